@@ -1,0 +1,17 @@
+using NortaRo.API;
+
+namespace NortaRo
+{
+	/// <summary>
+	/// HFS+ partition carver; m_detected starts at zero.
+	/// </summary>
+	internal class DeepHfspPartition : DeepAbstract
+	{
+		public int m_detected;
+
+		public DeepHfspPartition(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+			m_detected = 0;
+		}
+	}
+}

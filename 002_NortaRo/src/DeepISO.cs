@@ -1,0 +1,14 @@
+using NortaRo.API;
+
+namespace NortaRo
+{
+	/// <summary>
+	/// ISO carver with no state beyond the base class.
+	/// </summary>
+	internal class DeepISO : DeepAbstract
+	{
+		public DeepISO(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+		}
+	}
+}

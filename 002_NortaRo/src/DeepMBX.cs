@@ -1,0 +1,16 @@
+using dokan;
+using Claunia.PropertyList;
+
+namespace NortaRo
+{
+    /// <summary>
+    /// Holds no state beyond the base class.
+    /// </summary>
+    class DeepMBX : DeepAbstract
+
+    {
+        public DeepMBX(DeepScanner scanner, ulong block) : base(scanner, block)
+        {
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+
+namespace NortaRo
+{
+    internal class DeepMDP : DeepAbstract
+    {
+        /// <summary>
+        /// If clearData throws, the base is disposed before the exception leaves, so a half-built
+        /// handler keeps no resources.
+        /// </summary>
+        public DeepMDP(DeepScanner scanner, ulong block) : base(scanner, block)
+        {
+            bool flag = false;
+            try
+            {
+                this.clearData();
+                flag = true;
+            }
+            finally
+            {
+                if (!flag)
+                {
+                    base.Dispose(true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Resets every detection result so a later candidate does not inherit a name, size,
+        /// resolution or date.
+        /// </summary>
+        public void clearData()
+        {
+            this.setDetectedFileName(null);
+            base.fileSize = 0UL;
+            base.badFileDataIntegrity = false;
+            this.xres = 0u;
+            this.yres = 0u;
+            this.m_DateTime = null;
+        }
+
+        /// <summary>
+        /// Runs only while no name has been detected. Key 6 carries the date and also sets
+        /// modifiedDate. Keys 9 and 10 carry width and height, and are added only when both are
+        /// nonzero.
+        /// </summary>
+        private void setFileNameAndDate()
+        {
+            if (this.detectedFileName() == null)
+            {
+                Dictionary<ushort, object> dictionary = new Dictionary<ushort, object>();
+                ValueType valueType = this.m_DateTime;
+                ValueType valueType2;
+                if (valueType != null)
+                {
+                    valueType2 = valueType;
+                }
+                else
+                {
+                    valueType2 = null;
+                }
+                if (valueType2 != null)
+                {
+                    dictionary[6] = valueType2;
+                    base.modifiedDate = valueType2;
+                }
+                uint num = this.xres;
+                if (num > 0u && this.yres > 0u)
+                {
+                    dictionary[9] = num;
+                    dictionary[10] = this.yres;
+                }
+                // A null result leaves the detected name unset.
+                string text = Labeling.makeFileName(dictionary);
+                if (text != null)
+                {
+                    text = Labeling.normalizeFileName(text);
+                    this.setDetectedFileName(text);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns the stored date, or null when none was found.
+        /// </summary>
+        private ValueType GetImageDate()
+        {
+            ValueType valueType = this.m_DateTime;
+            if (valueType != null)
+            {
+                return valueType;
+            }
+            return null;
+        }
+
+        private uint xres;
+
+        private uint yres;
+
+        private ValueType m_DateTime;
+    }
+}

@@ -1,0 +1,14 @@
+namespace NortaRo;
+
+/// <summary>
+/// Keeps only a private raw location pointer beside the base state.
+/// </summary>
+internal class DeepOPJ : DeepAbstract
+{
+	private unsafe byte* fLocation;
+
+	public DeepOPJ(DeepScanner scanner, ulong block)
+		: base(scanner, block)
+	{
+	}
+}

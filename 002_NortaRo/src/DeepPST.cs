@@ -1,0 +1,9 @@
+namespace NortaRo;
+
+internal class DeepPST : DeepAbstract
+{
+	public DeepPST(DeepScanner scanner, ulong block)
+		: base(scanner, block)
+	{
+	}
+}

@@ -1,0 +1,337 @@
+using Claunia.PropertyList;
+using System;
+using System.Runtime.InteropServices;
+
+namespace NortaRo
+{
+    internal class DeepPTX : DeepAbstract
+    {
+        /// <summary>
+        /// Saves the full scan state so a scan can resume. The raw block is copied out of unmanaged
+        /// memory, so m_block must be non-null and hold at least DeepPTXBlockSize (9) bytes.
+        /// </summary>
+        public override unsafe NSDictionary encodeToDictionary()
+        {
+            NSDictionary nSDictionary = base.encodeToDictionary();
+            byte[] array = new byte[DeepPTX.DeepPTXBlockSize];
+            Marshal.Copy((IntPtr)((void*)this.m_block), array, 0, DeepPTX.DeepPTXBlockSize);
+            NSData value = NSObject.Wrap(array);
+            nSDictionary["block"] = value;
+            // Null arrays and null or empty strings are left out. On load, the matching field then
+            // keeps its current value.
+            byte[] array2 = this.xxor;
+            if (array2 != null)
+            {
+                NSData value2 = NSObject.Wrap(array2);
+                nSDictionary["xxor"] = value2;
+            }
+            byte[] array3 = this.buffer_unxored;
+            if (array3 != null)
+            {
+                NSData value3 = NSObject.Wrap(array3);
+                nSDictionary["buffer_unxored"] = value3;
+            }
+            NSNumber value4 = NSObject.Wrap(this.m_nextchunk);
+            nSDictionary["nextchunk"] = value4;
+            NSNumber value5 = NSObject.Wrap((long)this.m_lastUnxoredBlock);
+            nSDictionary["lastUnxoredBlock"] = value5;
+            NSNumber value6 = NSObject.Wrap((long)this.xor_type);
+            nSDictionary["xor_type"] = value6;
+            NSNumber value7 = NSObject.Wrap((long)this.m_blockCount);
+            nSDictionary["blockCount"] = value7;
+            NSNumber value8 = NSObject.Wrap((long)this.m_version);
+            nSDictionary["version"] = value8;
+            if (!string.IsNullOrEmpty(this.fileName))
+            {
+                NSObject value9 = NSObject.Wrap(this.fileName);
+                nSDictionary["fileName"] = value9;
+            }
+            if (!string.IsNullOrEmpty(this.fileType))
+            {
+                NSObject value10 = NSObject.Wrap(this.fileType);
+                nSDictionary["fileType"] = value10;
+            }
+            if (!string.IsNullOrEmpty(this.fileVersion))
+            {
+                NSObject value11 = NSObject.Wrap(this.fileVersion);
+                nSDictionary["fileVersion"] = value11;
+            }
+            if (!string.IsNullOrEmpty(this.productName))
+            {
+                NSObject value12 = NSObject.Wrap(this.productName);
+                nSDictionary["productName"] = value12;
+            }
+            // The flags and counters are always written, so a round trip restores them exactly.
+            NSNumber value13 = NSObject.Wrap(this.is_be);
+            nSDictionary["is_be"] = value13;
+            NSNumber value14 = NSObject.Wrap(this.searchPTX);
+            nSDictionary["searchPTX"] = value14;
+            NSNumber value15 = NSObject.Wrap(this.searchPTXP);
+            nSDictionary["searchPTXP"] = value15;
+            NSNumber value16 = NSObject.Wrap(this.searchPTS);
+            nSDictionary["searchPTS"] = value16;
+            NSNumber value17 = NSObject.Wrap(this.searchPTF);
+            nSDictionary["searchPTF"] = value17;
+            GC.KeepAlive(this);
+            return nSDictionary;
+        }
+
+        /// <summary>
+        /// Restores what encodeToDictionary saved. Each key is optional, and a missing key leaves
+        /// its field untouched.
+        /// </summary>
+        public override unsafe void initWithDictionary(NSDictionary dic)
+        {
+            NSObject obj = null;
+            base.initWithDictionary(dic);
+            if (dic != null)
+            {
+                obj = null;
+                // Exactly 9 bytes are copied into the existing native block; a stored array
+                // shorter than that makes Marshal.Copy throw.
+                if (dic.TryGetValue("block", out obj))
+                {
+                    byte[] array = (byte[])obj.ToObject();
+                    IntPtr destination = (IntPtr)((void*)this.m_block);
+                    Marshal.Copy(array, 0, destination, DeepPTX.DeepPTXBlockSize);
+                }
+                if (dic.TryGetValue("xxor", out obj))
+                {
+                    this.xxor = (byte[])obj.ToObject();
+                }
+                if (dic.TryGetValue("buffer_unxored", out obj))
+                {
+                    this.buffer_unxored = (byte[])obj.ToObject();
+                }
+                if (dic.TryGetValue("nextchunk", out obj))
+                {
+                    this.m_nextchunk = ((NSNumber)obj).ToLong();
+                }
+                if (dic.TryGetValue("lastUnxoredBlock", out obj))
+                {
+                    this.m_lastUnxoredBlock = (ulong)((NSNumber)obj).ToLong();
+                }
+                if (dic.TryGetValue("xor_type", out obj))
+                {
+                    // These explicit NSNumber conversions narrow the value; out-of-range numbers
+                    // are truncated to the field type.
+                    this.xor_type = (byte)((NSNumber)obj);
+                }
+                if (dic.TryGetValue("blockCount", out obj))
+                {
+                    this.m_blockCount = (uint)((NSNumber)obj);
+                }
+                if (dic.TryGetValue("version", out obj))
+                {
+                    this.m_version = (byte)((NSNumber)obj);
+                }
+                if (dic.TryGetValue("fileName", out obj))
+                {
+                    this.fileName = (string)obj.ToObject();
+                }
+                if (dic.TryGetValue("fileType", out obj))
+                {
+                    this.fileType = (string)obj.ToObject();
+                }
+                if (dic.TryGetValue("fileVersion", out obj))
+                {
+                    this.fileVersion = (string)obj.ToObject();
+                }
+                if (dic.TryGetValue("productName", out obj))
+                {
+                    this.productName = (string)obj.ToObject();
+                }
+                if (dic.TryGetValue("is_be", out obj))
+                {
+                    this.is_be = ((NSNumber)obj).ToBool();
+                }
+                if (dic.TryGetValue("searchPTX", out obj))
+                {
+                    this.searchPTX = ((NSNumber)obj).ToBool();
+                }
+                if (dic.TryGetValue("searchPTS", out obj))
+                {
+                    this.searchPTS = ((NSNumber)obj).ToBool();
+                }
+                if (dic.TryGetValue("searchPTF", out obj))
+                {
+                    this.searchPTF = ((NSNumber)obj).ToBool();
+                }
+                if (dic.TryGetValue("searchPTXP", out obj))
+                {
+                    this.searchPTXP = ((NSNumber)obj).ToBool();
+                }
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Finds the smallest n in 0..255 with n*mul mod 256 equal to xor_value, and returns n, or
+        /// -n as a byte when negative is set. For example, mul 3 and xor_value 6 give n 2, or 254
+        /// when negative. If no n matches (an even mul with an odd xor_value), the result is 0. A
+        /// xor_value of 0 also gives 0, since n 0 matches first.
+        /// </summary>
+        public byte genXorDelta(byte xor_value, byte mul, [MarshalAs(UnmanagedType.U1)] bool negative)
+        {
+            // The counter is a ushort so it can reach 256 and end the loop instead of wrapping as
+            // a byte would.
+            ushort num = 0;
+            do
+            {
+                if ((num * mul & 255) == xor_value)
+                {
+                    int num2;
+                    if (negative)
+                    {
+                        num2 = -(int)num;
+                    }
+                    else
+                    {
+                        num2 = (int)num;
+                    }
+                    return (byte)num2;
+                }
+                num += 1;
+            }
+            while (num < 256);
+            return 0;
+        }
+
+        /// <summary>
+        /// XORs the buffer in place from buffer_pos to the end, choosing each key byte from the
+        /// byte's file position. With xor_type 1 the index is the low byte of the position, so the
+        /// key repeats every 256 bytes. Otherwise bits 12 to 19 are used, so one key byte covers
+        /// each 4096-byte run. For example, position 0x1234 gives index 0x34 with type 1 and 0x01
+        /// otherwise. xxor needs 256 entries. A buffer_pos past the end changes nothing.
+        /// </summary>
+        public void unxor(byte[] buffer, ulong file_pos, int buffer_pos)
+        {
+            int num = buffer_pos;
+            int num2 = buffer.Length - 1;
+            if (buffer_pos <= num2)
+            {
+                while (true)
+                {
+                    ulong index;
+                    if (this.xor_type == 1)
+                    {
+                        index = (file_pos & 255UL);
+                    }
+                    else
+                    {
+                        index = (file_pos >> 12 & 255UL);
+                    }
+                    buffer[num] = (byte)(this.xxor[(int)((byte)index)] ^ buffer[num]);
+                    file_pos += 1UL;
+                    // The end check comes before the increment so the last index is processed and
+                    // the loop stops without running past the buffer.
+                    if (num == num2)
+                    {
+                        break;
+                    }
+                    num++;
+                }
+            }
+        }
+
+        private void delete()
+        {
+            this.releaseBlock();
+        }
+
+        /// <summary>
+        /// The pointer is cleared after deletion, so a second release does nothing.
+        /// </summary>
+        private unsafe void releaseBlock()
+        {
+            byte* block = this.m_block;
+            if (block != null)
+            {
+                Module1.delete((void*)block, 1UL);
+                this.m_block = null;
+            }
+        }
+
+        /// <summary>
+        /// The native block is freed before base disposal; the finally block makes the base run
+        /// even if the release throws.
+        /// </summary>
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                try
+                {
+                    this.releaseBlock();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                try
+                {
+                    this.releaseBlock();
+                }
+                finally
+                {
+                    base.Dispose(false);
+                }
+            }
+        }
+
+        public bool searchPTX;
+
+        public bool searchPTXP;
+
+        public bool searchPTS;
+
+        public bool searchPTF;
+
+        /// <summary>
+        /// DeepPTXBlockSize fixes how many bytes are saved from and restored into m_block; xor_len
+        /// is the key length.
+        /// </summary>
+        static DeepPTX()
+        {
+            DeepPTX.xor_len = 256;
+            DeepPTX.DeepPTXBlockSize = 9;
+        }
+
+        private static int DeepPTXBlockSize;
+
+        private unsafe byte* m_block;
+
+        private long m_nextchunk;
+
+        private ulong m_lastUnxoredBlock;
+
+        private byte[] xxor;
+
+        private byte[] buffer_unxored;
+
+        private byte xor_type;
+
+        private byte xor_value;
+
+        private byte xor_delta;
+
+        private static ushort xor_len;
+
+        private uint m_blockCount;
+
+        private byte m_version;
+
+        private bool is_be;
+
+        private string fileName;
+
+        private string fileType;
+
+        private string fileVersion;
+
+        private string productName;
+    }
+}

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace NortaRo
+{
+
+    /// <summary>
+    /// Runs jobs one at a time in the order they were added; only a thread that drains _jobs
+    /// through OnStart consumes them, and blocking callers wait on that thread.
+    /// </summary>
+    public class SerialQueue : IDisposable
+    {
+        /// <summary>
+        /// Holds one job; at most one of action1, action2 or func is set, and Run checks them in
+        /// that order.
+        /// </summary>
+        private sealed class SerialQueueTask
+        {
+            private Action action1;
+
+            private Action<object> action2;
+
+            private Func<object, object> func;
+
+            private object @object;
+
+            private ManualResetEvent mre;
+
+            public object result;
+
+            public SerialQueueTask(Func<object, object> func, object @object)
+            {
+                this.func = func;
+                this.@object = @object;
+            }
+
+            public SerialQueueTask(Action<object> action, object @object)
+            {
+                action2 = action;
+                this.@object = @object;
+            }
+
+            public SerialQueueTask(Action action)
+            {
+                action1 = action;
+            }
+
+            /// <summary>
+            /// Must be called before the task is added, otherwise Run can finish before mre exists
+            /// and Wait would return at once.
+            /// </summary>
+            public void Lock()
+            {
+                mre = new ManualResetEvent(false);
+            }
+
+            public void Run()
+            {
+                try
+                {
+                    if (action1 != null)
+                    {
+                        action1();
+                    }
+                    else if (action2 != null)
+                    {
+                        action2(@object);
+                    }
+                    else if (func != null)
+                    {
+                        Func<object, object> func = this.func;
+                        result = func(@object);
+                    }
+                }
+                finally
+                {
+                    ManualResetEvent manualResetEvent = mre;
+                    if (manualResetEvent != null)
+                    {
+                        manualResetEvent.Set();
+                    }
+                }
+            }
+
+            public void Wait()
+            {
+                ManualResetEvent manualResetEvent = mre;
+                if (manualResetEvent != null)
+                {
+                    manualResetEvent.WaitOne();
+                }
+            }
+        }
+
+        private readonly BlockingCollection<SerialQueueTask> _jobs;
+
+        private Thread thread =  null;
+
+        /// <summary>
+        /// Blocks until items arrive and ends only when the collection is marked complete for
+        /// adding.
+        /// </summary>
+        private void OnStart()
+        {
+            using IEnumerator<SerialQueueTask> enumerator = _jobs.GetConsumingEnumerable(CancellationToken.None).GetEnumerator();
+            while (enumerator.MoveNext())
+            {
+                enumerator.Current.Run();
+            }
+        }
+
+        public object Enqueue(Func<object, object> func, object @object)
+        {
+            SerialQueueTask serialQueueTask = new SerialQueueTask(func, @object);
+            // A call from the worker thread runs inline, because queueing it and waiting would
+            // block the worker on its own job forever.
+            if (Thread.CurrentThread == thread)
+            {
+                if (func != null)
+                {
+                    object result = func(@object);
+                    GC.KeepAlive(this);
+                    return result;
+                }
+
+                GC.KeepAlive(this);
+                return null;
+            }
+            serialQueueTask.Lock();
+            _jobs.Add(serialQueueTask);
+            // A null func still gets queued and waited on; Run does nothing and the result is
+            // null.
+            serialQueueTask.Wait();
+            GC.KeepAlive(this);
+            return serialQueueTask.result;
+        }
+
+        public void Enqueue(Action<object> action, object @object, bool async)
+        {
+            SerialQueueTask serialQueueTask = new SerialQueueTask(action, @object);
+            // Only synchronous calls run inline on the worker; async calls from the worker are
+            // queued behind the current job.
+            if (!async)
+            {
+                if (Thread.CurrentThread == thread)
+                {
+                    if (action != null)
+                    {
+                        action(@object);
+                    }
+
+                    GC.KeepAlive(this);
+                    return;
+                }
+
+                // Only blocking calls get an event; fire-and-forget tasks never allocate one.
+                serialQueueTask.Lock();
+            }
+
+            _jobs.Add(serialQueueTask);
+            if (!async)
+            {
+                serialQueueTask.Wait();
+            }
+
+            GC.KeepAlive(this);
+        }
+
+        public void Enqueue(Action action, bool async)
+        {
+            SerialQueueTask serialQueueTask = new SerialQueueTask(action);
+            if (!async)
+            {
+                if (Thread.CurrentThread == thread)
+                {
+                    if (action != null)
+                    {
+                        action();
+                    }
+
+                    GC.KeepAlive(this);
+                    return;
+                }
+
+                serialQueueTask.Lock();
+            }
+
+            _jobs.Add(serialQueueTask);
+            if (!async)
+            {
+                serialQueueTask.Wait();
+            }
+
+            GC.KeepAlive(this);
+        }
+
+        public void Enqueue(Action<object> action, object @object)
+        {
+            Enqueue(action, @object, async: true);
+        }
+
+        public void Enqueue(Action action)
+        {
+            Enqueue(action, async: true);
+        }
+
+        /// <summary>
+        /// True only on the thread stored in thread; while thread is null, this is always false.
+        /// </summary>
+        public bool isCurrentQueue
+        {
+            get
+            {
+                return Thread.CurrentThread == thread;
+            }
+        }
+
+        public void pfp()
+        {
+        }
+
+        /// <summary>
+        /// Disposing _jobs makes later Add calls throw, and callers already blocked in Wait are not
+        /// released.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                }
+                finally
+                {
+                    ((IDisposable)_jobs).Dispose();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+    }
+}

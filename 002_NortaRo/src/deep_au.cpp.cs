@@ -1,0 +1,14 @@
+using Claunia.PropertyList;
+using System.Runtime.CompilerServices;
+namespace NortaRo
+{
+	/// <summary>
+	/// Detector with no extra state beyond the base class.
+	/// </summary>
+	internal class DeepAU : DeepAbstract
+	{
+		public DeepAU(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+		}
+	}
+}

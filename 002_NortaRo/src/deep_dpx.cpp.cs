@@ -1,0 +1,14 @@
+using Claunia.PropertyList;
+using System.Runtime.CompilerServices;
+namespace NortaRo
+{
+	internal class DeepDPX : DeepAbstract
+	{
+		/// <summary>
+		/// No state beyond the base class.
+		/// </summary>
+		public DeepDPX(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+		}
+	}
+}

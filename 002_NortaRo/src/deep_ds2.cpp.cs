@@ -1,0 +1,14 @@
+using Claunia.PropertyList;
+using System.Runtime.CompilerServices;
+namespace NortaRo
+{
+	internal class DeepDS2 : DeepAbstract
+	{
+		/// <summary>
+		/// No state beyond the base class.
+		/// </summary>
+		public DeepDS2(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+		}
+	}
+}

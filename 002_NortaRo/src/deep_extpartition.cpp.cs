@@ -1,0 +1,16 @@
+using Claunia.PropertyList;
+using System.Runtime.CompilerServices;
+namespace NortaRo
+{
+	internal class DeepExtPartition : DeepAbstract
+	{
+		/// <summary>
+		/// Starts at zero; not saved to the dictionary.
+		/// </summary>
+		public int m_detected;
+		public DeepExtPartition(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+			m_detected = 0;
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using Claunia.PropertyList;
+using System;
+using System.Runtime.CompilerServices;
+namespace NortaRo
+{
+	internal class DeepFatPartition : DeepAbstract
+	{
+		public int m_detected;
+		public ulong m_lastVbrPosition;
+		/// <summary>
+		/// Both fields start at zero; only m_lastVbrPosition is saved.
+		/// </summary>
+		public DeepFatPartition(DeepScanner scanner, ulong block) : base(scanner, block)
+		{
+			m_detected = 0;
+			m_lastVbrPosition = 0uL;
+		}
+
+		public override NSDictionary encodeToDictionary()
+		{
+			NSDictionary nSDictionary = base.encodeToDictionary();
+			NSDictionary nSDictionary2 = nSDictionary;
+			// The ulong is stored as a signed long; values above long.MaxValue come back intact
+			// through the matching cast on restore.
+			NSObject nSObject = NSObject.Wrap((long)m_lastVbrPosition);
+			nSDictionary2["m_lastVbrPosition"] = nSObject;
+			GC.KeepAlive(this);
+			return nSDictionary;
+		}
+
+		public override void initWithDictionary(NSDictionary dic)
+		{
+			NSObject nSObject = null;
+			base.initWithDictionary(dic);
+			if (dic != null)
+			{
+				nSObject = null;
+				if (dic.TryGetValue("m_lastVbrPosition", out nSObject))
+				{
+					m_lastVbrPosition = (ulong)((NSNumber)nSObject).ToLong();
+				}
+				// Runs only when dic is not null, unlike the other restore methods.
+				GC.KeepAlive(this);
+			}
+		}
+	}
+}
