@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DD
+{
+    public partial class App : Application
+    {
+    }
+}
