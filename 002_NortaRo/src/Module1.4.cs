@@ -254,12 +254,6 @@ internal partial class Module1
     }
 
     
-    static unsafe void delete(void* _Ptr, void* place, __clr_placement_new_t tag)
-    {
-        return;
-    }
-
-    
     static unsafe void nyg(CStringArray* array)
     {
         pcm(array, 0L, -1L);
@@ -1091,7 +1085,7 @@ internal partial class Module1
     }
 
     
-    static Task<HttpResponseMessage> opk(string url, string hid, string m_key, string m_productId, string m_productVersion, string extQuery)
+    internal static Task<HttpResponseMessage> opk(string url, string hid, string m_key, string m_productId, string m_productVersion, string extQuery)
     {
         HttpClient httpClient;
         httpClient = new HttpClient();
