@@ -1354,7 +1354,7 @@ internal partial class Module1
     internal static unsafe void GenericErrorCategoryDeletingDestructor(std.ul* category)
     {
         mlk((std.uo*)category, *(long*)category);
-        delete(*(long*)category, 24ul);
+        delete((void*)*(long*)category, 24ul);
     }
 
     /// <summary>

@@ -775,7 +775,7 @@ internal partial class Module1
     
     static unsafe void one(xpath_ast_node* b, xpath_node_set_raw* ns, xml_attribute_struct* a, xml_node_struct* p, xpath_allocator* alloc, [MarshalAs(UnmanagedType.U1)] bool once, aii v)
     {
-        one(b, ns, p, alloc, once, v);
+        ojc(b, ns, p, alloc);
         return;
     }
 
