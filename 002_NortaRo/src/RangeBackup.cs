@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using HyoutaUtilities;
+using std;
 using Microsoft.Win32.SafeHandles;
 namespace NortaRo;
 
