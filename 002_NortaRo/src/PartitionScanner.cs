@@ -6,7 +6,7 @@ namespace NortaRo
 {
 	partial class PartitionScanner: IDisposable
 	{
-        public unsafe TSK_OFF_T* m_locations;
+        public unsafe Coll.Index.aeu* m_locations;
         public int m_state;
         public AbstractFileSystem m_afs;
         public ulong m_sentinel, m_current;

@@ -24,6 +24,12 @@ internal partial class Module1
         NativeMemory.Free(block);
     }
 
+    /// <summary>Unsized operator delete(void*).</summary>
+    internal static unsafe void delete(void* block)
+    {
+        NativeMemory.Free(block);
+    }
+
     /// <summary>malloc: returns null instead of throwing when memory runs out.</summary>
     internal static unsafe void* malloc(ulong size)
     {
