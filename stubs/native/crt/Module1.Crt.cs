@@ -183,19 +183,35 @@ internal partial class Module1
     /// <summary>First byte equal to value in [first, last), or last.</summary>
     internal static unsafe void* __std_find_trivial_1(void* first, void* last, byte value)
     {
-        byte* start = (byte*)first;
-        long count = (byte*)last - start;
-        int index = count > 0 ? new ReadOnlySpan<byte>(start, (int)count).IndexOf(value) : -1;
-        return index < 0 ? last : start + index;
+        byte* p = (byte*)first;
+        while (p < (byte*)last)
+        {
+            int chunk = (int)Math.Min((long)((byte*)last - p), int.MaxValue);
+            int index = new ReadOnlySpan<byte>(p, chunk).IndexOf(value);
+            if (index >= 0)
+            {
+                return p + index;
+            }
+            p += chunk;
+        }
+        return last;
     }
 
     /// <summary>First 8-byte element equal to value in [first, last), or last.</summary>
     internal static unsafe void* __std_find_trivial_8(void* first, void* last, ulong value)
     {
-        ulong* start = (ulong*)first;
-        long count = (ulong*)last - start;
-        int index = count > 0 ? new ReadOnlySpan<ulong>(start, (int)count).IndexOf(value) : -1;
-        return index < 0 ? last : start + index;
+        ulong* p = (ulong*)first;
+        while (p < (ulong*)last)
+        {
+            int chunk = (int)Math.Min((long)((ulong*)last - p), int.MaxValue);
+            int index = new ReadOnlySpan<ulong>(p, chunk).IndexOf(value);
+            if (index >= 0)
+            {
+                return p + index;
+            }
+            p += chunk;
+        }
+        return last;
     }
 
     /// <summary>Frees a system error message text, which the system allocated on the local heap.</summary>

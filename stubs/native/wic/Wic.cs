@@ -1,7 +1,8 @@
 // Stand-in for the COM IStream declarations of the WIC interop library that the code implements
 // (namespace WIC). The interface is the COM IStream of System.Runtime.InteropServices.ComTypes
 // (same GUID, same vtable order), with its flags typed as enums and the out-parameters as return
-// values, so a DDStream can be handed to any COM consumer of IStream.
+// values, so a DDStream can be handed to any COM consumer of IStream. STATSTG has the layout of
+// ComTypes.STATSTG with its type field typed as STGTY.
 using System;
 using System.Runtime.InteropServices;
 
@@ -63,24 +64,6 @@ namespace WIC
         public Guid clsid;
         public int grfStateBits;
         public int reserved;
-
-        public static implicit operator System.Runtime.InteropServices.ComTypes.STATSTG(STATSTG s)
-        {
-            return new System.Runtime.InteropServices.ComTypes.STATSTG
-            {
-                pwcsName = s.pwcsName,
-                type = (int)s.type,
-                cbSize = s.cbSize,
-                mtime = s.mtime,
-                ctime = s.ctime,
-                atime = s.atime,
-                grfMode = s.grfMode,
-                grfLocksSupported = s.grfLocksSupported,
-                clsid = s.clsid,
-                grfStateBits = s.grfStateBits,
-                reserved = s.reserved,
-            };
-        }
     }
 
     /// <summary>The COM sequential/seekable stream interface.</summary>

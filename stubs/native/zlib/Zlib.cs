@@ -12,8 +12,8 @@ public unsafe struct z_stream_s
 
 internal partial class Module1
 {
-    internal const int Z_OK = 0;
-    internal const int Z_STREAM_ERROR = -2;
+    private const int Z_OK = 0;
+    private const int Z_STREAM_ERROR = -2;
 
     /// <summary>Frees the inflater of a stream. Returns Z_STREAM_ERROR for a stream that has none.</summary>
     internal static unsafe int inflateEnd(z_stream_s* strm)
