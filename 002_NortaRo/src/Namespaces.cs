@@ -6,52 +6,52 @@ using System;
 namespace NortaRo.API
 {
     /// <summary>A directory of the recovery API.</summary>
-    public class directory { }
+    class directory { }
 
     /// <summary>A member (entry) of a recovery API directory.</summary>
-    public class member { }
+    class member { }
 
     /// <summary>The recovery API's functions.</summary>
-    public static class Recover { }
+    static class Recover { }
 }
 
 namespace NortaRo
 {
-    public static class Strings { }
+    static class Strings { }
 
-    public static class Settings { }
+    static class Settings { }
 
-    public static class DiskExplorer { }
+    static class DiskExplorer { }
 
-    public static class DDUtils { }
+    static class DDUtils { }
 
-    public static class DC { }
+    static class DC { }
 
-    public static class MyPaths { }
+    static class MyPaths { }
 
-    public static class Miscellaneous { }
+    static class Miscellaneous { }
 
-    public static class P2Tools { }
+    static class P2Tools { }
 
-    public static class Object1 { }
+    static class Object1 { }
 
-    public static class FileSearch { }
+    static class FileSearch { }
 
-    public static class IOBuffer { }
+    static class IOBuffer { }
 
     /// <summary>The kernel32 directory-walk functions (FindFirstFile and its kin).</summary>
-    public static partial class Kernel32_Methods { }
+    static partial class Kernel32_Methods { }
 }
 
 namespace NortaRo.Extensions
 {
-    public static class StringExtensions
+    static class StringExtensions
     {
         /// <summary>
         /// Whether a name read from file contents can serve as a file name: not blank, and free of
         /// control characters and of the replacement character that undecodable bytes turn into.
         /// </summary>
-        public static bool isFileNameValid(this string name)
+        internal static bool isFileNameValid(this string name)
         {
             if (string.IsNullOrWhiteSpace(name))
             {

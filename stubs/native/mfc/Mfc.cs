@@ -1,14 +1,38 @@
 // Stand-in for the MFC library that the native part of the module was linked with: its classes
-// are only held by pointer (object factories, runtime-class records, archives, the application
-// object), and the few Afx helpers the code calls do what their names say.
+// are only held by pointer (object factories, runtime-class records, the application object), an
+// archive writes to a System.IO.Stream, and the few Afx helpers the code calls do what their
+// names say.
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 public unsafe struct CObject { }
 
 public unsafe struct CRuntimeClass { }
 
-public unsafe struct CArchive { }
+/// <summary>
+/// An archive: a stream that serialized objects are written to. Its first field is a GCHandle
+/// to the System.IO.Stream underneath.
+/// </summary>
+public unsafe struct CArchive
+{
+    internal IntPtr stream;
+
+    /// <summary>CArchive::Write: appends size bytes from buffer to the archive's stream.</summary>
+    internal static void Write(CArchive* ar, void* buffer, uint size)
+    {
+        if (size == 0)
+        {
+            return;
+        }
+        if (ar == null || ar->stream == IntPtr.Zero)
+        {
+            throw new InvalidOperationException("The archive has no stream to write to.");
+        }
+        Stream target = (Stream)GCHandle.FromIntPtr(ar->stream).Target;
+        target.Write(new ReadOnlySpan<byte>(buffer, checked((int)size)));
+    }
+}
 
 public unsafe struct CWinApp { }
 
@@ -55,11 +79,11 @@ internal partial class Module1
         WriteArchiveValue(ar, length, 8U);
     }
 
-    /// <summary>Writes the low size bytes of value, little-endian, through the archive's write.</summary>
+    /// <summary>Writes the low size bytes of value, little-endian, to the archive.</summary>
     private static unsafe void WriteArchiveValue(CArchive* ar, ulong value, uint size)
     {
         ulong buffer = value;
-        osn(ar, &buffer, size);
+        CArchive.Write(ar, &buffer, size);
     }
 
     internal static void AfxThrowInvalidArgException()
