@@ -64,6 +64,9 @@ public unsafe struct CDeepZIP { }
 public unsafe struct CScannerRezult { }
 public unsafe struct CScannerSentry { }
 
+// The module's MFC application object (a CWinApp).
+public unsafe struct CDDCoreApp { }
+
 // File-system readers and deep scanners of the native engine.
 public unsafe struct Ext4DeepScanner { }
 public unsafe struct Ext4FileReader { }

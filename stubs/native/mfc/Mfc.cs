@@ -1,5 +1,5 @@
 // Stand-in for the MFC library that the native part of the module was linked with: its classes
-// are only held by pointer (object factories, runtime-class records, the application object), an
+// are only held by pointer (object factories, runtime-class records, the application base class), an
 // archive writes to a System.IO.Stream, and the few Afx helpers the code calls do what their
 // names say.
 using System;
@@ -39,9 +39,6 @@ public unsafe struct CWinApp { }
 public unsafe struct CDumpContext { }
 
 public unsafe struct CStringArray { }
-
-/// <summary>The module's MFC application object.</summary>
-public unsafe struct CDDCoreApp { }
 
 internal partial class Module1
 {
