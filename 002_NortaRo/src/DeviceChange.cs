@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// A native window that receives device messages and re-enumerates the disks.
     /// </summary>
-    unsafe internal class DeviceChange : NativeWindow, IDisposable
+    unsafe internal partial class DeviceChange : NativeWindow, IDisposable
     {
         private bool _isDisposed;
         private void* hDeviceNotify = null;

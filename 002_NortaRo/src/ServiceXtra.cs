@@ -13,6 +13,14 @@ namespace NortaRo
     {
         public readonly Service DDServ;
 
+        /// <summary>
+        /// Connects to the protection service.
+        /// </summary>
+        public AdminAccess()
+        {
+            DDServ = new Service();
+        }
+
         #pragma warning disable
         public void CheckCredentials()
         {
