@@ -315,7 +315,10 @@ namespace NortaRo
                 GprCameraType.CommonMdatFirst,
                 GprCameraType.CommonMoovFirst,
                 GprCameraType.PanasonicMdatFirst,
-                GprCameraType.iPhone
+                GprCameraType.iPhone,
+                GprCameraType.None,
+                GprCameraType.Auto4K,
+                GprCameraType.ShowAll
             };
 
             // Model strings are matched exactly and case-sensitively (ordinal), so spacing
@@ -2129,7 +2132,7 @@ namespace NortaRo
                 do
                 {
                     AbstractFile current = (AbstractFile)enumerator.Current;
-                    current.fileCategory = FILE_CATEGORY.FCGPRVIDEO;
+                    current.fileCategory = (byte)FILE_CATEGORY.FCGPRVIDEO;
                     string folder = cameraType2Folder(getCameraTypeInfoForVideoFile(current));
                     if (!string.IsNullOrEmpty(folder))
                     {
@@ -3306,7 +3309,7 @@ namespace NortaRo
         internal static bool isExistFileCategory(AbstractFile file)
         {
             int result;
-            FILE_CATEGORY fileCategory = file.fileCategory;
+            FILE_CATEGORY fileCategory = (FILE_CATEGORY)file.fileCategory;
             if (fileCategory != FILE_CATEGORY.FCVIDEO && fileCategory != FILE_CATEGORY.FCJPG && fileCategory != FILE_CATEGORY.FCGPR && fileCategory != FILE_CATEGORY.FC360 && fileCategory != FILE_CATEGORY.FCMPO && fileCategory != FILE_CATEGORY.FCTHM && fileCategory != FILE_CATEGORY.FCWAV && fileCategory != FILE_CATEGORY.FCRAW)
             {
                 result = 0;

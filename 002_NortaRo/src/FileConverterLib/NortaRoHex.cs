@@ -1,4 +1,4 @@
-namespace FileConverterLib
+namespace NortaRo
 {
     public enum GprCameraType
     {
@@ -44,7 +44,13 @@ namespace FileConverterLib
         Leica,
         Olympus,
         Ricoh,
-        iPhone
+        iPhone,
+        Hero7Silver,
+        // Values the app's screens use: None is "not set", Auto4K and ShowAll are the other
+        // automatic choices; none of them is a camera.
+        None = -2,
+        Auto4K = -3,
+        ShowAll = -4
     }
 
     public enum GprScanSubStage
@@ -54,7 +60,20 @@ namespace FileConverterLib
         RetryBaseFiles,
         LowRes,
         HighRes,
-        BothRes
+        BothRes,
+        // Sub-stages the app's progress text names.
+        SearchingFiles,
+        AnalyzingChangesInFiles,
+        ValidatingFiles,
+        ReconstructFile,
+        ReconstructFileFrameRGB,
+        ReconstructFilePPM,
+        firstComparing,
+        secondComparing,
+        searching,
+        extractingH264,
+        extractingH265,
+        extractingHEVC
     }
 
     public enum MP4BoxLayout : uint

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace NortaRo
+{
+    public partial class AllocationFragment
+    {
+        /// <summary>The file fragments that share this allocation range.</summary>
+        public List<FileFragment> _files;
+    }
+}
