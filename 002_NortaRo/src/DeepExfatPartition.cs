@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Looks for exFAT partitions by scanning raw blocks for their signature.
     /// </summary>
-    unsafe internal class DeepExfatPartition : DeepAbstract
+    unsafe internal partial class DeepExfatPartition : DeepAbstract
     {
         private _exfat_pscan_t_* m_pscan;
         private _apc_bench_t_* m_bench;

@@ -21,7 +21,7 @@ namespace NortaRo
     /// <summary>
     /// FLV carver that keeps a native buffer of DeepFLVBlockSize bytes next to the chunk counter.
     /// </summary>
-    internal class DeepFLV : DeepAbstract
+    internal partial class DeepFLV : DeepAbstract
     {
         /// <summary>
         /// Byte count copied out of and into m_member on save and load; the buffer must hold at

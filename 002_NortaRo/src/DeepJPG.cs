@@ -24,7 +24,7 @@ namespace NortaRo
 	/// data, text and date metadata used to name the file, and trailer sizes added to the length
 	/// when the file is finished.
 	/// </summary>
-	internal unsafe class DeepJPG : DeepAbstract
+	internal unsafe partial class DeepJPG : DeepAbstract
 	{
 		public bool searchJPG;
 

@@ -8,7 +8,7 @@ namespace NortaRo
 	/// LHA detector that keeps a header-sized native buffer and a next-chunk position across save
 	/// and restore.
 	/// </summary>
-	internal class DeepLHA : DeepAbstract
+	internal partial class DeepLHA : DeepAbstract
 	{
 		public unsafe byte* m_lha_entry;
 		public long m_nextchunk;

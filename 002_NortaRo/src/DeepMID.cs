@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Holds a native buffer of DeepMIDBlockSize bytes that is saved and restored as raw data.
     /// </summary>
-    class DeepMID : DeepAbstract
+    partial class DeepMID : DeepAbstract
 
     {
 

@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Holds a native buffer of DeepMLVBlockSize bytes that is saved and restored as raw data.
     /// </summary>
-    class DeepMLV : DeepAbstract
+    partial class DeepMLV : DeepAbstract
 
     {
 

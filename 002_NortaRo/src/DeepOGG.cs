@@ -8,7 +8,7 @@ namespace NortaRo;
 /// <summary>
 /// Carries its OGG/OGM scan position across blocks so a saved session can resume mid-stream.
 /// </summary>
-internal class DeepOGG : DeepAbstract
+internal partial class DeepOGG : DeepAbstract
 {
 	public bool isOGG;
 

@@ -9,7 +9,7 @@ namespace NortaRo;
 /// Only the three search/type flags are persisted; the parse state for objects, xref and encryption
 /// starts again after a restore.
 /// </summary>
-internal class DeepPDF : DeepAbstract
+internal partial class DeepPDF : DeepAbstract
 {
 	public bool isAI;
 

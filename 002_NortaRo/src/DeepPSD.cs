@@ -9,7 +9,7 @@ namespace NortaRo;
 /// Carries PSD/PSB header fields and IPTC/metadata text to build a file name for the recovered
 /// image.
 /// </summary>
-internal class DeepPSD : DeepAbstract
+internal partial class DeepPSD : DeepAbstract
 {
 	/// <summary>
 	/// Bytes copied in and out of m_psd_block; the block must hold at least this many.

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace NortaRo
 {
-    internal class DeepPTX : DeepAbstract
+    internal partial class DeepPTX : DeepAbstract
     {
         /// <summary>
         /// Saves the full scan state so a scan can resume. The raw block is copied out of unmanaged

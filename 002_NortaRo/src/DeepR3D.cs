@@ -8,7 +8,7 @@ namespace NortaRo;
 /// <summary>
 /// Keeps an 8-byte native block and clip metadata that name the recovered R3D file.
 /// </summary>
-internal class DeepR3D : DeepAbstract
+internal partial class DeepR3D : DeepAbstract
 {
 	public static int DeepR3DBlockSize = 8;
 

@@ -6,7 +6,7 @@ namespace NortaRo
     /// Scan state for RAR data; the fixed block, flags and counters below round-trip through a
     /// property-list dictionary so a scan can resume.
     /// </summary>
-    class DeepRAR : DeepAbstract
+    partial class DeepRAR : DeepAbstract
     {
         private unsafe byte* m_rar_block;
 

@@ -7,7 +7,7 @@ namespace NortaRo
     /// Scan state for RIFF data: search flags choose which subtypes to look for, and is flags
     /// record which subtype was found.
     /// </summary>
-    class DeepRIFF : DeepAbstract
+    partial class DeepRIFF : DeepAbstract
     {
         public bool searchWAV;
 

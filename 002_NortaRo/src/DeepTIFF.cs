@@ -8,7 +8,7 @@ namespace NortaRo
     /// Scans a raw disk block for TIFF-based camera raw formats and names each recovered photo from
     /// its embedded title, camera, author, date and size metadata.
     /// </summary>
-    class DeepTIFF : DeepAbstract
+    partial class DeepTIFF : DeepAbstract
     {
         unsafe public DeepTIFF(DeepScanner scanner, UInt64 block)
             : base(scanner, block)

@@ -3,7 +3,7 @@ using System;
 
 namespace NortaRo
 {
-    internal class DeepVP6 : DeepAbstract
+    internal partial class DeepVP6 : DeepAbstract
     {
         /// <summary>
         /// The native m_block buffer is treated as holding exactly this many bytes when saving and

@@ -7,7 +7,7 @@ using System.Xml;
 
 namespace NortaRo
 {
-    internal class DeepXCF : DeepAbstract
+    internal partial class DeepXCF : DeepAbstract
     {
         /// <summary>
         /// Reads XMP metadata into a dictionary of labeling keys (65281 and up). With XmlResolver

@@ -8,7 +8,7 @@ namespace NortaRo
     /// Scan state for the ZPR and ZBR signatures. searchZPR and searchZBR choose which kinds are
     /// looked for, and isZPR records which kind matched.
     /// </summary>
-    unsafe internal class DeepZPR : DeepAbstract
+    unsafe internal partial class DeepZPR : DeepAbstract
     {
         /// <summary>
         /// This many bytes of m_block are saved and restored, so the native buffer must hold at

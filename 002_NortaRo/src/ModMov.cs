@@ -19,7 +19,7 @@ namespace NortaRo
 	/// relatives); each search flag marks a brand still being tried and the matching is flag
 	/// records the result.
 	/// </summary>
-	internal class DeepMOV : DeepAbstract
+	internal partial class DeepMOV : DeepAbstract
 	{
 		public static int DeepMOVBlockSize = 16; // Libmagic uses 256
 		public bool searchMOV;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class DeepASF : DeepAbstract
+	internal partial class DeepASF : DeepAbstract
 	{
 		/// <summary>
 		/// Size in bytes of the native block behind m_asf_block; encode and restore copy exactly

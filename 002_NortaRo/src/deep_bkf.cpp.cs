@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class DeepBKF : DeepAbstract
+	internal partial class DeepBKF : DeepAbstract
 	{
 		/// <summary>
 		/// Byte count of the m_atom buffer that is saved to and restored from the dictionary.

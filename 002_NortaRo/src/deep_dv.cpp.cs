@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class DeepDV : DeepAbstract
+	internal partial class DeepDV : DeepAbstract
 	{
 		/// <summary>
 		/// The native m_dv_block buffer is saved and restored as exactly 8 bytes.

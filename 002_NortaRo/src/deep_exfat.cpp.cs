@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class DeepExfat : DeepAbstract
+	internal partial class DeepExfat : DeepAbstract
 	{
 		/// <summary>
 		/// Disposed only when disposing explicitly, after the base object.

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class ExfatLoop : IDisposable
+	internal partial class ExfatLoop : IDisposable
 	{
 		private ExfatSession m_sess;
 		private ulong offset;
