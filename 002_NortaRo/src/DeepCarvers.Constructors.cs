@@ -155,6 +155,35 @@ namespace NortaRo
         }
     }
 
+    internal partial class DeepMPG
+    {
+        public unsafe DeepMPG(DeepScanner scanner, ulong block)
+            : base(scanner, block)
+        {
+            m_block = (byte*)Module1.@new((ulong)DeepMPGBlockSize);
+            new Span<byte>(m_block, DeepMPGBlockSize).Clear();
+        }
+    }
+
+    internal partial class DeepMOV
+    {
+        /// <summary>
+        /// Takes one metadata pair into metaData: a new key is added, and of two values for the
+        /// same key the longer one stays.
+        /// </summary>
+        private void mergeMetaData(System.Collections.Generic.KeyValuePair<string, string> pair, System.Collections.Generic.Dictionary<string, string> metaData)
+        {
+            if (string.IsNullOrEmpty(pair.Value))
+            {
+                return;
+            }
+            if (!metaData.TryGetValue(pair.Key, out string current) || current == null || current.Length < pair.Value.Length)
+            {
+                metaData[pair.Key] = pair.Value;
+            }
+        }
+    }
+
     internal partial class DeepASF
     {
         public unsafe DeepASF(DeepScanner scanner, ulong block)

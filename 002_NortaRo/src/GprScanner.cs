@@ -3326,7 +3326,7 @@ namespace NortaRo
         /// scanned through its children.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static bool isWholeDisk(DiskInfo disk)
+        public static unsafe bool isWholeDisk(DiskInfo disk)
         {
             int result;
             if (disk.imgInfo != null && disk.diskType != DiskType.DTBitlockerVolume)

@@ -790,7 +790,7 @@ namespace NortaRo
 		unsafe private byte* fLocation;
 	}
 
-	internal class DeepMPG : DeepAbstract
+	internal partial class DeepMPG : DeepAbstract
 	{
 		/// <summary>
 		/// Size in bytes of the saved native m_block; serialisation copies exactly this many bytes

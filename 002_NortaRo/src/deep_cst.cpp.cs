@@ -27,7 +27,7 @@ namespace NortaRo
 			{
 				if (!flag)
 				{
-					base.Dispose(A_0: true);
+					base.Dispose(true);
 				}
 			}
 		}

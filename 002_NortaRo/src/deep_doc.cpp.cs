@@ -123,7 +123,7 @@ namespace NortaRo
 			{
 				if (!flag)
 				{
-					base.Dispose(A_0: true);
+					base.Dispose(true);
 				}
 			}
 		}

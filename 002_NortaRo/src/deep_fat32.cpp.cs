@@ -26,7 +26,7 @@ namespace NortaRo
 			{
 				if (!flag)
 				{
-					base.Dispose(A_0: true);
+					base.Dispose(true);
 				}
 			}
 		}
