@@ -327,7 +327,7 @@ internal struct ScanListener
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 224)]
-internal struct SmartInfo
+internal partial struct SmartInfo
 {
     private long alignment;
 }

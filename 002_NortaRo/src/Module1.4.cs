@@ -1119,7 +1119,7 @@ internal partial class Module1
     }
 
     
-    static NSDictionary opl(string s)
+    internal static NSDictionary opl(string s)
     {
         NameValueCollection nameValueCollection;
         nameValueCollection = HttpUtility.ParseQueryString(s);
@@ -1188,7 +1188,7 @@ internal partial class Module1
     }
 
     
-    static byte[] opn(RSA rsa, byte[] cipherData)
+    internal static byte[] opn(RSA rsa, byte[] cipherData)
     {
         BigInteger m;
         m = opm(cipherData);

@@ -48,7 +48,7 @@ namespace NortaRo
 				string mountPath = (string)m;
 				// WriteProtection makes the drive read-only, which matches the AccessDenied
 				// results of the write methods.
-				Dokan.Mount(this, mountPath, DokanOptions.WriteProtection | DokanOptions.RemovableDrive | DokanOptions.MountManager, logger);
+				dokanMount(mountPath, DokanOptions.WriteProtection | DokanOptions.RemovableDrive | DokanOptions.MountManager, logger);
 			}
 			catch (DokanException)
 			{
@@ -280,7 +280,7 @@ namespace NortaRo
 			return Trace(nameof(SetFileSecurity), fileName, info, DokanResult.NotImplemented);
 		}
 
-		public virtual NtStatus Mounted(IDokanFileInfo info)
+		public virtual NtStatus Mounted(string mountPoint, IDokanFileInfo info)
 		{
 			return Trace2(nameof(Mounted), null, info, DokanResult.Success, new object[0]);
 		}

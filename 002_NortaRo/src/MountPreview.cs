@@ -15,7 +15,7 @@ namespace NortaRo
     /// Hidden read-only Dokan volume that serves preview files from previewFilesMap, keyed by path;
     /// it remounts itself after an unmount unless unmount() cleared autoRemount.
     /// </summary>
-    class MountPreview : MountDokany
+    partial class MountPreview : MountDokany
     {
         int autoRemount = 0;
         string previewFolderExt;
@@ -34,7 +34,7 @@ namespace NortaRo
             try {
                 // Exceptions are swallowed so that unmounted is still set and unmount() does not
                 // wait its full timeout.
-                Dokan.Mount(this,mp,DokanOptions.MountManager|DokanOptions.WriteProtection,logger);
+                dokanMount(mp,DokanOptions.MountManager|DokanOptions.WriteProtection,logger);
             }
             catch ( DokanException ) {
             }
@@ -120,12 +120,12 @@ namespace NortaRo
                if ( paths.Count > 0 ) {
                   foreach ( string p in paths ) {
                      Console.WriteLine("Unmount preview from "+p);
-                     Dokan.RemoveMountPoint(p);
+                     removeMountPoint(p);
                   }
                }
                else {
                   Console.WriteLine("Unmount preview from "+mountPath);
-                  Dokan.RemoveMountPoint(mountPath);
+                  removeMountPoint(mountPath);
                }
             }
             catch ( Exception e ) {
@@ -205,9 +205,10 @@ namespace NortaRo
             return(result);
         }
 
-        public override NtStatus GetFileInformation(string fileName, ref FileInformation fileInfo, IDokanFileInfo info)
+        public override NtStatus GetFileInformation(string fileName, out FileInformation fileInfo, IDokanFileInfo info)
         {
                 NtStatus result = DokanResult.Success;
+                fileInfo = default(FileInformation);
 
                // The same folder rule as CreateFile: such paths get a read-only directory dated
                // with the shared modification date.
@@ -252,6 +253,13 @@ namespace NortaRo
                      AbstractFile f = en.Value as AbstractFile;
                      if ( fileName == @"\" || fileName != Path.GetDirectoryName((string)(en.Key)) ) { continue; }
                      if ( f.fileName == null ) { continue; } // safety verification now that we are synchonized
+                     DateTime created = (f.modifiedDate != null)?(DateTime)f.modifiedDate:Mounter.shared.modificationDate;
+                     files.Add(new FileInformation {
+                        FileName = Path.GetFileName((string)en.Key),
+                        Attributes = FileAttributes.ReadOnly,
+                        CreationTime = created,
+                        LastAccessTime = created, LastWriteTime = created, Length=(long)f.size
+                     });
                 }
 
             GC.KeepAlive(this);
@@ -269,7 +277,7 @@ namespace NortaRo
             return( base.GetVolumeInformation(out volumeLabel, out features, out fileSystemName, out maximumComponentLength, info) );
         }
 
-        public override NtStatus Mounted(IDokanFileInfo info)
+        public override NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             // Mount-path detection runs on its own task so that this callback returns without
             // waiting on it.

@@ -88,7 +88,7 @@ namespace NortaRo
             try {
             // The session callback runs even when removal throws, then the wait is up to 5000 ms
             // for __mount to finish.
-            Dokan.RemoveMountPoint(mountPath);
+            removeMountPoint(mountPath);
             }
             catch ( Exception e ) {
                string m = e.Message;
@@ -143,9 +143,10 @@ namespace NortaRo
             return(result);
         }
 
-        public override NtStatus GetFileInformation(string fileName, ref FileInformation fileInfo, IDokanFileInfo info)
+        public override NtStatus GetFileInformation(string fileName, out FileInformation fileInfo, IDokanFileInfo info)
         {
             NtStatus result = DokanResult.Success;
+            fileInfo = default(FileInformation);
 
             AbstractFSObject o= getAtPath(fileName);
             if ( o == null ) { result = DokanResult.FileNotFound; }
@@ -177,6 +178,13 @@ namespace NortaRo
 
             GC.KeepAlive(this);
             return(result);
+        }
+
+        public override NtStatus ReadFile(string fileName, byte[] buffer, out int bytesRead, long offset, IDokanFileInfo info)
+        {
+            // CreateFile keeps the opened file in info.Context; a read without it looks the path up.
+            AbstractFile f = (info.Context as AbstractFile) ?? (getAtPath(fileName) as AbstractFile);
+            return readFileData(fileName, f, buffer, out bytesRead, offset, info);
         }
 
         public override NtStatus FindFiles(string fileName, out IList<FileInformation> files, IDokanFileInfo info)
@@ -236,7 +244,7 @@ namespace NortaRo
             return( base.GetVolumeInformation(out volumeLabel, out features, out fileSystemName, out maximumComponentLength, info) );
         }
 
-        public override NtStatus Mounted(IDokanFileInfo info)
+        public override NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
          // Opens Explorer at the session mount path as soon as Dokan reports the mount.
          string mp = Mounter.shared.sessionMountPath;

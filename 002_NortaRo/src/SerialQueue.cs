@@ -99,6 +99,27 @@ namespace NortaRo
         private Thread thread =  null;
 
         /// <summary>
+        /// Starts the worker thread that runs the queued jobs.
+        /// </summary>
+        public SerialQueue()
+        {
+            _jobs = new BlockingCollection<SerialQueueTask>();
+            thread = new Thread(OnStart) { IsBackground = true, Name = "SerialQueue" };
+            thread.Start();
+        }
+
+        /// <summary>
+        /// The number of jobs queued and not yet started.
+        /// </summary>
+        public int jobCount
+        {
+            get
+            {
+                return _jobs.Count;
+            }
+        }
+
+        /// <summary>
         /// Blocks until items arrive and ends only when the collection is marked complete for
         /// adding.
         /// </summary>
@@ -231,6 +252,12 @@ namespace NortaRo
             {
                 try
                 {
+                    // No more jobs are taken; the worker ends once the queued ones have run.
+                    _jobs.CompleteAdding();
+                    if (thread != null && Thread.CurrentThread != thread)
+                    {
+                        thread.Join();
+                    }
                 }
                 finally
                 {

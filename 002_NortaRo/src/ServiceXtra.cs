@@ -13,6 +13,11 @@ namespace NortaRo
     {
         public readonly Service DDServ;
 
+        public AdminAccess()
+        {
+            DDServ = new Service();
+        }
+
         #pragma warning disable
         public void CheckCredentials()
         {

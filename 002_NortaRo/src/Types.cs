@@ -273,14 +273,14 @@ namespace NortaRo
     /// Adds the file being recovered to the range, with curSize measured against totalSize for
     /// progress.
     /// </summary>
-    public class RangeWithFile : Range {
+    public partial class RangeWithFile : Range {
         public AbstractFSObject file;
 
         public ulong curSize;
         public ulong totalSize;
     }
 
-    public class RangeWithStage : Range {
+    public partial class RangeWithStage : Range {
         public string stage;
     }
 

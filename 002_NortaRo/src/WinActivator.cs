@@ -34,7 +34,7 @@ namespace NortaRo
                 regSet(value, "ActivationData");
             }
         }
-        private void regSet(object @object, string key)
+        public void regSet(object @object, string key)
         {
             regSet(@object, key, null);
         }

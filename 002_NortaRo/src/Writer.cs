@@ -38,21 +38,21 @@ internal partial class Writer : IDisposable
 
     internal void waitWrite()
     {
-        writeQueue.Enqueue(_waitWrite, waitForComplete: false);
+        writeQueue.Enqueue(_waitWrite, async: true);
         GC.KeepAlive(this);
     }
 
     internal void Close()
     {
         // Queued rather than run directly, so the close comes after writes already queued.
-        writeQueue.Enqueue(_close, waitForComplete: false);
+        writeQueue.Enqueue(_close, async: true);
         GC.KeepAlive(this);
     }
 
     internal void Write(byte[] data, long offset)
     {
         DataWithOffset stateArgument = new DataWithOffset(data, offset);
-        writeQueue.Enqueue(_write2offset, stateArgument, waitForComplete: true);
+        writeQueue.Enqueue(_write2offset, stateArgument, async: false);
         // Once more than five jobs are pending, a wait job is queued behind them.
         if (writeQueue.jobCount > 5)
         {
@@ -62,7 +62,7 @@ internal partial class Writer : IDisposable
 
     internal void Write(byte[] data)
     {
-        writeQueue.Enqueue(_write, data, waitForComplete: true);
+        writeQueue.Enqueue(_write, data, async: false);
         if (writeQueue.jobCount > 5)
         {
             waitWrite();
