@@ -4,6 +4,7 @@ namespace DD.ViewModels
     using DD.classes;
     using DD.Resources;
     using NortaRo;
+    using Range = NortaRo.Range;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;

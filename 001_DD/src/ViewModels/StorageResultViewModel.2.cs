@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows.Interop;
 
 using NortaRo;
+using Range = NortaRo.Range;
 
 using DD.classes;
 using DD.ViewModels;

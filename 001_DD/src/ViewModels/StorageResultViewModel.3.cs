@@ -14,6 +14,7 @@ using DD.Resources;
 using DD.UserControls;
 using DD.Views;
 using NortaRo;
+using Range = NortaRo.Range;
 using DiskDrill.GA;
 using Microsoft.Win32;
 
