@@ -13,9 +13,6 @@ namespace NortaRo
     {
         public readonly Service DDServ;
 
-        /// <summary>
-        /// Connects to the protection service.
-        /// </summary>
         public AdminAccess()
         {
             DDServ = new Service();
