@@ -241,7 +241,7 @@ namespace NortaRo
       }
     }
 
-    public override DateTime modifiedDate
+    public override ValueType modifiedDate
     {
       get
       {
