@@ -11,7 +11,7 @@ using NortaRo;
 using System.Linq;
 using static System.Net.WebRequestMethods;
 using static AT.MIN.Tools;
-using static DiskDrill.GA;
+using DiskDrill.GA;
 using DD.Resources.Strings;
 using static DD.classes.Utils;
 using DD.Commands;
