@@ -916,5 +916,42 @@ namespace DD.Properties
                 return ((global::System.Drawing.Bitmap)(obj));
             }
         }
+    
+
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
+        public static global::System.Drawing.Bitmap arrowTableSortAscending_200pct
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("arrowTableSortAscending_200pct", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
+        public static global::System.Drawing.Bitmap arrowTableSortDescending_200pct
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("arrowTableSortDescending_200pct", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
+        public static global::System.Drawing.Bitmap emptyPlaceHolderImage100pct
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("emptyPlaceHolderImage100pct", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
     }
 }
