@@ -2,6 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using ATL;
+using pugi;
+using pugi.impl.u;
 
 /// <summary>
 /// The linked-in runtime pieces of Module1.4: the XML parser's buffer conversions and node
