@@ -105,26 +105,23 @@ internal partial class Module1
     // --- vault basket values ---------------------------------------------------------------------
 
     /// <summary>
-    /// A basket value (frame) lives inside a rod, one malloc'ed block holding the value and
-    /// everything it points to; the frame keeps the address of its rod in its first word.
+    /// A basket value (frame) is carved from a rod, the one operator-new block that holds the
+    /// value with everything it points to. The service packs each value into its own rod that
+    /// starts with the frame, so the frame's address is the rod's.
     /// </summary>
     internal static unsafe void* getRod__basket_frame(_basket_value_t_* frame)
     {
-        if (frame == null)
-        {
-            return null;
-        }
-        return *(void**)frame;
+        return frame;
     }
 
     /// <summary>
-    /// Frees a rod and with it every value that lives in it.
+    /// Frees a rod and with it every value carved from it.
     /// </summary>
     internal static unsafe void demolish__basket_rod(void* rod)
     {
         if (rod != null)
         {
-            free(rod);
+            delete(rod);
         }
     }
 
