@@ -198,7 +198,40 @@ internal partial class Module1
         return strictSize ? fsSize == size : fsSize <= size;
     }
 
-    // --- SSH ------------------------------------------------------------------------------------
+    // --- SSH -----------------------------------------------------------------------------------
+
+    /// <summary>
+    /// Offers a host announced over mDNS as a disk to connect to. A host already listed (by
+    /// its announcement, or a remembered connection to the same address) is only tagged with
+    /// the announcement; otherwise a new-connection item carries the address and port the
+    /// connection dialog starts from.
+    /// </summary>
+    internal static void addDiskFromMDNS(string instance, string address, ushort port)
+    {
+        DisksEnumerator enumerator = DisksEnumerator.shared;
+        if (enumerator.diskWithMDNS(instance) != null)
+        {
+            return;
+        }
+        foreach (DiskInfo known in enumerator.disks())
+        {
+            if (known.extraInfo != null
+                && known.extraInfo.TryGetValue(DiskInfo.ExtraSSHIPKey, out object ip)
+                && string.Equals(ip as string, address, StringComparison.OrdinalIgnoreCase))
+            {
+                known.extraInfo[DiskInfo.ExtraSSHMDNSKey] = instance;
+                return;
+            }
+        }
+        DiskInfo disk = new DiskInfo();
+        disk.diskType = DiskType.dtSSHNew;
+        disk.label = instance;
+        disk.diskUID = DisksEnumerator.uidFor("mdns://" + address + ":" + port, 0L);
+        disk.extraInfo[DiskInfo.ExtraSSHIPKey] = address;
+        disk.extraInfo[DiskInfo.ExtraSSHPortKey] = port;
+        disk.extraInfo[DiskInfo.ExtraSSHMDNSKey] = instance;
+        enumerator._addDisk(disk);
+    }
 
     /// <summary>
     /// The 8-byte native SSHConnectionHandle holds one GC handle (gcroot) to the
