@@ -170,12 +170,6 @@ internal partial class Module1
 
     // --- TSK file systems ---------------------------------------------------------------------
 
-    // Offsets in libtsk's public TSK_FS_INFO (tsk/fs/tsk_fs.h, 64-bit): offset, block_count,
-    // block_size.
-    private const int TskFsInfoOffset = 16;
-    private const int TskFsInfoBlockCount = 56;
-    private const int TskFsInfoBlockSize = 88;
-
     /// <summary>
     /// True when the file system lies on the byte range. Strict: it starts at offset and is
     /// exactly size bytes long. Loose: it starts at offset and is no longer than size.
@@ -187,10 +181,8 @@ internal partial class Module1
         {
             return false;
         }
-        long fsOffset = *(long*)((byte*)fs + TskFsInfoOffset);
-        ulong blockCount = *(ulong*)((byte*)fs + TskFsInfoBlockCount);
-        uint blockSize = *(uint*)((byte*)fs + TskFsInfoBlockSize);
-        long fsSize = (long)(blockCount * blockSize);
+        long fsOffset = tsk_fs_offset(fs);
+        long fsSize = (long)(tsk_fs_block_count(fs) * tsk_fs_block_size(fs));
         if (fsOffset != offset)
         {
             return false;
