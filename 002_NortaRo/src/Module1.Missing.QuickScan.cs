@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using NortaRo;
-using NortaRo.Scanners;
 
 /// <summary>
 /// The quick scan: the files a readable file system lists, live and deleted, read through The
