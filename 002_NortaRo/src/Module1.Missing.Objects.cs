@@ -122,7 +122,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void kfg(CDeepAbstract* self, CArchive* ar)
     {
-        osn(ar, (byte*)self + NativeObjectBlockOffset, 8U);
+        CArchive.Write(ar, (byte*)self + NativeObjectBlockOffset, 8U);
     }
 
     /// <summary>
