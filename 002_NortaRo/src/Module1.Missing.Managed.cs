@@ -125,13 +125,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Fills the link of a missed attachment: the element shows the file name and links to it.
-    /// attType is the attachment kind of the message (picture, voice, file...); the template
-    /// has one element for every kind, so only the name is shown.
+    /// Fills the link of a missed attachment: the file is not in the backup, so the element
+    /// shows its name without a target. attType is the attachment kind of the message
+    /// (picture, voice, file...); the template has one element for every kind, so only the
+    /// name is shown. A null name clears the element (the side that did not send it).
     /// </summary>
     internal static XmlElement idy(XmlElement el, string filename, int attType)
     {
-        return HtmlTemplateF.UpdateAttachment(el, filename, filename != null ? Path.GetFileName(filename) : null);
+        return HtmlTemplateF.UpdateAttachment(el, null, filename);
     }
 
     /// <summary>
