@@ -890,7 +890,7 @@ internal partial class Module1
 
     internal unsafe static void nka(NortaRo.PartitionScanner me)
     {
-        Coll.Index.aeu* locations = (Coll.Index.aeu*)me.m_locations;
+        Coll.Index.aeu* locations = me.m_locations;
         nkf(locations, 0ul);
         nkf(locations, 1ul);
         nkf(locations, 4ul);
