@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
@@ -23,41 +22,87 @@ internal partial class Module1
     /// </summary>
     internal static ulong exi;
 
+    private static bool IsPathSeparator(char c)
+    {
+        return c == '\\' || c == '/';
+    }
+
     /// <summary>
-    /// Joins a folder and a name with the Windows separator, as System::IO::Path::Combine does.
+    /// Joins two parts of a path with one backslash between them, whether or not either part
+    /// already has one there: "\" and "GoPro" give "\GoPro", "\GoPro" and "\DCIM\a.mp4" give
+    /// "\GoPro\DCIM\a.mp4". The names of found files are such backslash paths on every platform.
     /// </summary>
     internal static string gsm(string path1, string path2)
     {
-        return Path.Combine(path1, path2);
+        if (string.IsNullOrEmpty(path1))
+        {
+            return path2 ?? string.Empty;
+        }
+        if (string.IsNullOrEmpty(path2))
+        {
+            return path1;
+        }
+        bool endsWithSeparator = IsPathSeparator(path1[path1.Length - 1]);
+        bool startsWithSeparator = IsPathSeparator(path2[0]);
+        if (endsWithSeparator && startsWithSeparator)
+        {
+            return path1 + path2.Substring(1);
+        }
+        if (endsWithSeparator || startsWithSeparator)
+        {
+            return path1 + path2;
+        }
+        return path1 + "\\" + path2;
     }
 
     /// <summary>
-    /// The folder part of a path (Path::GetDirectoryName); empty when the path has none.
+    /// The folder part of a path: everything before the last separator ("\" for a name in the
+    /// root), or empty when the path has no folder.
     /// </summary>
     internal static string gso(string path)
     {
-        return Path.GetDirectoryName(path) ?? string.Empty;
+        if (string.IsNullOrEmpty(path))
+        {
+            return string.Empty;
+        }
+        int last = path.LastIndexOfAny(new[] { '\\', '/' });
+        if (last < 0)
+        {
+            return string.Empty;
+        }
+        return last == 0 ? path.Substring(0, 1) : path.Substring(0, last);
     }
 
     /// <summary>
-    /// The file-name part of a path (Path::GetFileName).
+    /// The file-name part of a path: everything after the last separator.
     /// </summary>
     internal static string gsp(string path)
     {
-        return Path.GetFileName(path) ?? string.Empty;
+        if (string.IsNullOrEmpty(path))
+        {
+            return string.Empty;
+        }
+        int last = path.LastIndexOfAny(new[] { '\\', '/' });
+        return last < 0 ? path : path.Substring(last + 1);
     }
 
     /// <summary>
-    /// The extension of a path with its dot (Path::GetExtension); empty when it has none.
+    /// The extension of a path's file name with its dot (".mp4"), or empty when it has none.
     /// </summary>
     internal static string gsr(string path)
     {
-        return Path.GetExtension(path) ?? string.Empty;
+        string name = gsp(path);
+        int dot = name.LastIndexOf('.');
+        return dot < 0 ? string.Empty : name.Substring(dot);
     }
 
+    /// <summary>
+    /// Joins a folder and a name the same way as gsm (the app data folder and a session file,
+    /// or a vault label and a file's name).
+    /// </summary>
     internal static string mja(string path1, string path2)
     {
-        return Path.Combine(path1, path2);
+        return gsm(path1, path2);
     }
 
     /// <summary>
