@@ -1,6 +1,7 @@
 using DD.classes;
 using DD.Resources;
-using Hardcodet.Wpf.TaskbarNotification;
+using Strings = DD.Resources.Strings;
+using H.NotifyIcon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,7 @@ namespace DD
         public DDWindow()
         {
             InitializeComponent();
+            taskBar = TaskbarItemInfo;
 
             userPrefs = new DD.classes.UserPreferences();
             // First-run setup runs once: isFirstRun5 is cleared below, so later starts restore the
@@ -73,6 +75,8 @@ namespace DD
             this.DataContext = new ViewModels.MainViewModel();
             this.Content = new Views.MainView();
             this.notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
+            // A tray icon kept in resources is shown only once it is created.
+            this.notifyIcon.ForceCreate(false);
         }
 
         private void Window_Closed(object sender, EventArgs e)

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Claunia.PropertyList;
 using DD.classes;
 using DD.Resources;
+using Strings = DD.Resources.Strings;
 using DD.StartViews;
 using DD.Views;
 using NortaRo;

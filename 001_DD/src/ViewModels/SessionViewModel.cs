@@ -3,6 +3,7 @@ namespace DD.ViewModels
     using AT.MIN;
     using DD.classes;
     using DD.Resources;
+    using Strings = DD.Resources.Strings;
     using NortaRo;
     using Microsoft.Win32;
     using System;

@@ -7,6 +7,7 @@ using DiskDrill.GA;
 using DD.Classes;
 using System.Windows;
 using DD.Resources;
+using Strings = DD.Resources.Strings;
 using DD.BaseControls.CustomElements;
 using System.Windows.Controls;
 using static DD.DataBase.Tables;

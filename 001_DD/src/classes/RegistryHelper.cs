@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using System.Linq;
 using NortaRo;
 using DD.Resources;
+using Strings = DD.Resources.Strings;
 using System.Windows;
 
 namespace DD.classes {
