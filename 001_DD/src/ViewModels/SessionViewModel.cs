@@ -5,6 +5,7 @@ namespace DD.ViewModels
     using DD.Resources;
     using Strings = DD.Resources.Strings;
     using NortaRo;
+    using Range = NortaRo.Range;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;
