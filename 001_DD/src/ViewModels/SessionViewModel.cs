@@ -3,6 +3,7 @@ namespace DD.ViewModels
     using AT.MIN;
     using DD.classes;
     using DD.Resources;
+    using Strings = DD.Resources.Strings;
     using NortaRo;
     using Range = NortaRo.Range;
     using Microsoft.Win32;
