@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -16,8 +15,6 @@ namespace NortaRo
     /// </summary>
     partial class BitlockerParserWrapper
     {
-        private const string BdeLibrary = "bde";
-        private const string BfioLibrary = "bfio";
         private const int LIBBDE_OPEN_READ = 1;
 
         /// <summary>
@@ -33,39 +30,25 @@ namespace NortaRo
         // Recovery passwords are 8 groups of 6 digits.
         private static readonly Regex recoveryPattern = new Regex("^\\d{6}(-\\d{6}){7}$");
 
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_initialize(void** volume, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_free(void** volume, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_set_utf8_password(void* volume, byte* password, nuint length, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_set_utf8_recovery_password(void* volume, byte* password, nuint length, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_open_file_io_handle(void* volume, void* fileIO, int flags, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_close(void* volume, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_is_locked(void* volume, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe nint libbde_volume_read_buffer_at_offset(void* volume, byte* buffer, nuint size, long offset, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_volume_get_size(void* volume, ulong* size, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbde_check_volume_signature_file_io_handle(void* fileIO, void** error);
-        [DllImport(BdeLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void libbde_error_free(void** error);
 
-        [DllImport(BfioLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbfio_file_range_initialize(void** handle, void** error);
-        [DllImport(BfioLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbfio_file_range_set_name(void* handle, byte* name, nuint length, void** error);
-        [DllImport(BfioLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbfio_file_range_set(void* handle, long offset, ulong size, void** error);
-        [DllImport(BfioLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int libbfio_handle_free(void** handle, void** error);
-        [DllImport(BfioLibrary, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void libbfio_error_free(void** error);
+
+        // libbde and libbfio entry points, bound by bindLibraries.
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbde_volume_initialize;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbde_volume_free;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int> libbde_volume_set_utf8_password;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int> libbde_volume_set_utf8_recovery_password;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, void*, int, void**, int> libbde_volume_open_file_io_handle;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, void**, int> libbde_volume_close;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, void**, int> libbde_volume_is_locked;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, byte*, nuint, long, void**, nint> libbde_volume_read_buffer_at_offset;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, ulong*, void**, int> libbde_volume_get_size;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, void**, int> libbde_check_volume_signature_file_io_handle;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbde_error_free;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_file_range_initialize;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int> libbfio_file_range_set_name;
+        private static unsafe delegate* unmanaged[Cdecl]<void*, long, ulong, void**, int> libbfio_file_range_set;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_handle_free;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbfio_error_free;
 
         [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
         private static extern unsafe void* tsk_img_malloc(nuint size);
@@ -77,26 +60,75 @@ namespace NortaRo
             delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void> close,
             delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void*, void> imgstat);
 
-        [ModuleInitializer]
-        internal static void RegisterLibraries()
+        [DllImport("libc.so.6", EntryPoint = "dlmopen")]
+        private static extern IntPtr dlmopen(long lmid, string file, int mode);
+        [DllImport("libc.so.6", EntryPoint = "dlinfo")]
+        private static extern int dlinfo(IntPtr handle, int request, out long lmid);
+
+        private const long LM_ID_NEWLM = -1;
+        private const int RTLD_NOW = 2;
+        private const int RTLD_DI_LMID = 1;
+
+        private static bool bound;
+
+        /// <summary>
+        /// Loads libbde and libbfio and binds their entry points, once; false when they are not
+        /// installed. On Linux both go into a link-map namespace of their own: the libyal libraries
+        /// that libtsk pulls in export the same internal symbols (libcthreads...) in other
+        /// versions, which would otherwise be bound in their place.
+        /// </summary>
+        private static unsafe bool bindLibraries()
         {
-            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+            lock (byImage)
             {
-                string[] candidates = name == BdeLibrary ? new[] { "libbde.so.1", "libbde.so", "libbde.dll", "libbde.1.dylib" }
-                    : name == BfioLibrary ? new[] { "libbfio.so.1", "libbfio.so", "libbfio.dll", "libbfio.1.dylib" }
-                    : null;
-                if (candidates != null)
+                if (bound)
                 {
-                    foreach (var c in candidates)
+                    return true;
+                }
+                IntPtr bde = IntPtr.Zero, bfio = IntPtr.Zero;
+                if (OperatingSystem.IsLinux())
+                {
+                    bde = dlmopen(LM_ID_NEWLM, "libbde.so.1", RTLD_NOW);
+                    if (bde != IntPtr.Zero && dlinfo(bde, RTLD_DI_LMID, out long lmid) == 0)
                     {
-                        if (NativeLibrary.TryLoad(c, out IntPtr h))
-                        {
-                            return h;
-                        }
+                        bfio = dlmopen(lmid, "libbfio.so.1", RTLD_NOW);
                     }
                 }
-                return IntPtr.Zero;
-            };
+                else
+                {
+                    foreach (var c in new[] { "libbde.dll", "libbde.1.dylib", "libbde.dylib" })
+                    {
+                        if (NativeLibrary.TryLoad(c, out bde)) break;
+                    }
+                    foreach (var c in new[] { "libbfio.dll", "libbfio.1.dylib", "libbfio.dylib" })
+                    {
+                        if (NativeLibrary.TryLoad(c, out bfio)) break;
+                    }
+                }
+                if (bde == IntPtr.Zero || bfio == IntPtr.Zero)
+                {
+                    Logger.Info("BitLocker: libbde/libbfio not found");
+                    return false;
+                }
+            libbde_volume_initialize = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_initialize");
+            libbde_volume_free = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_free");
+            libbde_volume_set_utf8_password = (delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_set_utf8_password");
+            libbde_volume_set_utf8_recovery_password = (delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_set_utf8_recovery_password");
+            libbde_volume_open_file_io_handle = (delegate* unmanaged[Cdecl]<void*, void*, int, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_open_file_io_handle");
+            libbde_volume_close = (delegate* unmanaged[Cdecl]<void*, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_close");
+            libbde_volume_is_locked = (delegate* unmanaged[Cdecl]<void*, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_is_locked");
+            libbde_volume_read_buffer_at_offset = (delegate* unmanaged[Cdecl]<void*, byte*, nuint, long, void**, nint>)NativeLibrary.GetExport(bde, "libbde_volume_read_buffer_at_offset");
+            libbde_volume_get_size = (delegate* unmanaged[Cdecl]<void*, ulong*, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_get_size");
+            libbde_check_volume_signature_file_io_handle = (delegate* unmanaged[Cdecl]<void*, void**, int>)NativeLibrary.GetExport(bde, "libbde_check_volume_signature_file_io_handle");
+            libbde_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bde, "libbde_error_free");
+            libbfio_file_range_initialize = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_initialize");
+            libbfio_file_range_set_name = (delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_set_name");
+            libbfio_file_range_set = (delegate* unmanaged[Cdecl]<void*, long, ulong, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_set");
+            libbfio_handle_free = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_handle_free");
+            libbfio_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bfio, "libbfio_error_free");
+                bound = true;
+                return true;
+            }
         }
 
         /// <summary>
@@ -124,7 +156,7 @@ namespace NortaRo
         /// </summary>
         internal unsafe DDBitlockerStatus open(string path, long offset, ulong size, string password)
         {
-            if (String.IsNullOrEmpty(path) || password == null)
+            if (String.IsNullOrEmpty(path) || password == null || !bindLibraries())
             {
                 return DDBitlockerStatus.DDBitlockerStatusError;
             }

@@ -198,8 +198,6 @@ internal partial class Module1
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern TSK_IMG_INFO* tsk_img_open_utf8_sing(byte* a_image, TSK_IMG_TYPE_ENUM type, uint a_ssize);
 
-    [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-    internal unsafe static extern TSK_IMG_INFO* tsk_img_open_utf8(int num_img, byte** images, TSK_IMG_TYPE_ENUM type, uint a_ssize);
 
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void tsk_img_close(TSK_IMG_INFO* img);
@@ -222,8 +220,6 @@ internal partial class Module1
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void tsk_fs_close(TSK_FS_INFO* fs);
 
-    [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-    internal unsafe static extern _TSK_POOL_INFO* tsk_pool_open_sing(TSK_VS_PART_INFO* part, uint type);
 
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void tsk_pool_close(_TSK_POOL_INFO* pool);
@@ -246,8 +242,6 @@ internal partial class Module1
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern byte* tsk_error_get();
 
-    [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-    internal static extern void tsk_error_reset();
 
     /// <summary>
     /// Opens one image file (raw, or any format the library was built with) by its path.
@@ -276,8 +270,4 @@ internal partial class Module1
     internal unsafe static ulong tsk_fs_block_count(TSK_FS_INFO* fs) { return *(ulong*)((byte*)fs + 56); }
     internal unsafe static uint tsk_fs_block_size(TSK_FS_INFO* fs) { return *(uint*)((byte*)fs + 88); }
     internal unsafe static TSK_FS_TYPE_ENUM tsk_fs_type(TSK_FS_INFO* fs) { return *(TSK_FS_TYPE_ENUM*)((byte*)fs + 112); }
-
-    // Fields of TSK_FS_FILE and TSK_FS_META.
-    internal unsafe static void* tsk_fs_file_meta(TSK_FS_FILE* file) { return *(void**)((byte*)file + 16); }
-    internal unsafe static long tsk_fs_meta_size(void* meta) { return *(long*)((byte*)meta + 32); }
 }
