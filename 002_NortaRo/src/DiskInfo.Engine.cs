@@ -512,6 +512,15 @@ namespace NortaRo
                     fs.blockSize = sectorSize;
                     _readVolume();
                 }
+                else
+                {
+                    // An image of a single BitLocker volume.
+                    string keyId = bitlockerRecoveryKeyId(img, 0);
+                    if (keyId != null)
+                    {
+                        _extraInfo[ExtraBitlockerRecoveryKey] = keyId;
+                    }
+                }
                 return;
             }
             try
@@ -554,6 +563,15 @@ namespace NortaRo
                         child.diskType = DiskType.DTVolume;
                         child._readVolume();
                     }
+                    else
+                    {
+                        string keyId = bitlockerRecoveryKeyId(img, (long)child.offset);
+                        if (keyId != null)
+                        {
+                            child.diskType = DiskType.DTBitlockerVolume;
+                            child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
+                        }
+                    }
                     child.addParent(this);
                     addChild(child);
                 }
@@ -562,6 +580,54 @@ namespace NortaRo
             {
                 Module1.tsk_vs_close(vs);
             }
+        }
+
+        /// <summary>
+        /// For a BitLocker volume (boot sector signature "-FVE-FS-") the identifier of its recovery
+        /// password key protector, as the unlock prompt shows it; "" when it has none; null when
+        /// the volume is not BitLocker.
+        /// </summary>
+        internal static unsafe string bitlockerRecoveryKeyId(TSK_IMG_INFO* img, long volumeOffset)
+        {
+            var boot = readBytes(img, volumeOffset, 512);
+            if (boot == null || Encoding.ASCII.GetString(boot, 3, 8) != "-FVE-FS-")
+            {
+                return null;
+            }
+            // The first of the three FVE metadata block offsets (from the volume start).
+            long metaOff = (long)BitConverter.ToUInt64(boot, 0xB0);
+            var block = readBytes(img, volumeOffset + metaOff, 64 * 1024);
+            if (block == null || Encoding.ASCII.GetString(block, 0, 8) != "-FVE-FS-")
+            {
+                return "";
+            }
+            // The metadata header follows the 64-byte block header; its entries follow its 48 bytes.
+            int metaSize = (int)BitConverter.ToUInt32(block, 64);
+            int end = Math.Min(block.Length, 64 + metaSize);
+            int pos = 64 + 48;
+            while (pos + 8 <= end)
+            {
+                int entrySize = BitConverter.ToUInt16(block, pos);
+                int entryType = BitConverter.ToUInt16(block, pos + 2);
+                int valueType = BitConverter.ToUInt16(block, pos + 4);
+                if (entrySize < 8 || pos + entrySize > end)
+                {
+                    break;
+                }
+                // A volume master key entry: key identifier (GUID), time, 2 bytes, protection type.
+                if (entryType == 0x0002 && valueType == 0x0008 && entrySize >= 8 + 28)
+                {
+                    int protection = BitConverter.ToUInt16(block, pos + 8 + 26);
+                    if (protection == 0x0800)
+                    {
+                        var id = new byte[16];
+                        Array.Copy(block, pos + 8, id, 0, 16);
+                        return new Guid(id).ToString("B").ToUpperInvariant();
+                    }
+                }
+                pos += entrySize;
+            }
+            return "";
         }
 
         /// <summary>

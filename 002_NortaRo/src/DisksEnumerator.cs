@@ -574,8 +574,6 @@ namespace NortaRo
     /// </summary>
     internal static unsafe class WindowsDisks
     {
-        private const int MaxDrives = 64;
-
         [StructLayout(LayoutKind.Sequential)]
         private struct STORAGE_DEVICE_DESCRIPTOR
         {
@@ -613,10 +611,95 @@ namespace NortaRo
             return s.Length == 0 ? null : s;
         }
 
+        // GUID_DEVINTERFACE_DISK
+        private static readonly Guid DiskInterface = new Guid("53f56307-b6bf-11d0-94f2-00a0c91efb8b");
+        private const uint DIGCF_PRESENT = 0x2;
+        private const uint DIGCF_DEVICEINTERFACE = 0x10;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SP_DEVICE_INTERFACE_DATA
+        {
+            public uint cbSize;
+            public Guid InterfaceClassGuid;
+            public uint Flags;
+            public UIntPtr Reserved;
+        }
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern IntPtr SetupDiGetClassDevsW(ref Guid classGuid, IntPtr enumerator, IntPtr hwndParent, uint flags);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiEnumDeviceInterfaces(IntPtr devInfo, IntPtr devInfoData, ref Guid classGuid, uint index, ref SP_DEVICE_INTERFACE_DATA data);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiGetDeviceInterfaceDetailW(IntPtr devInfo, ref SP_DEVICE_INTERFACE_DATA data, byte* detail, uint detailSize, out uint requiredSize, IntPtr devInfoData);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr devInfo);
+
+        /// <summary>
+        /// The numbers of the present disks: each disk interface SetupAPI lists is opened and asked
+        /// for its device number.
+        /// </summary>
+        private static List<int> diskNumbers()
+        {
+            var numbers = new List<int>();
+            Guid g = DiskInterface;
+            IntPtr set = SetupDiGetClassDevsW(ref g, IntPtr.Zero, IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
+            if (set == IntPtr.Zero || set == new IntPtr(-1))
+            {
+                return numbers;
+            }
+            try
+            {
+                var data = new SP_DEVICE_INTERFACE_DATA();
+                data.cbSize = (uint)sizeof(SP_DEVICE_INTERFACE_DATA);
+                for (uint i = 0; SetupDiEnumDeviceInterfaces(set, IntPtr.Zero, ref g, i, ref data); i++)
+                {
+                    uint need;
+                    SetupDiGetDeviceInterfaceDetailW(set, ref data, null, 0, out need, IntPtr.Zero);
+                    if (need < 8)
+                    {
+                        continue;
+                    }
+                    var detail = new byte[need];
+                    string path;
+                    fixed (byte* p = detail)
+                    {
+                        // SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize (8 on 64-bit, 6 on 32-bit), then the path.
+                        *(uint*)p = IntPtr.Size == 8 ? 8u : 6u;
+                        if (!SetupDiGetDeviceInterfaceDetailW(set, ref data, p, need, out need, IntPtr.Zero))
+                        {
+                            continue;
+                        }
+                        path = new string((char*)(p + 4));
+                    }
+                    using (SafeFileHandle h = DiskIoctl.CreateFileW(path, 0, DiskIoctl.FILE_SHARE_READ | DiskIoctl.FILE_SHARE_WRITE, IntPtr.Zero, DiskIoctl.OPEN_EXISTING, 0, IntPtr.Zero))
+                    {
+                        if (h.IsInvalid)
+                        {
+                            continue;
+                        }
+                        var num = new DiskIoctl.STORAGE_DEVICE_NUMBER();
+                        uint ret;
+                        if (DiskIoctl.DeviceIoControl(h, DiskIoctl.IOCTL_STORAGE_GET_DEVICE_NUMBER, null, 0, &num, (uint)sizeof(DiskIoctl.STORAGE_DEVICE_NUMBER), out ret, IntPtr.Zero))
+                        {
+                            numbers.Add((int)num.DeviceNumber);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                SetupDiDestroyDeviceInfoList(set);
+            }
+            return numbers;
+        }
+
         internal static List<DiskInfo> enumerate()
         {
             var list = new List<DiskInfo>();
-            for (int n = 0; n < MaxDrives; n++)
+            foreach (var n in diskNumbers())
             {
                 var d = openPhysical(n);
                 if (d != null)
@@ -689,6 +772,7 @@ namespace NortaRo
                     d.isDiskReadonly = (attrs.Attributes & DiskIoctl.DISK_ATTRIBUTE_READ_ONLY) != 0;
                 }
 
+                d.smartInfo = SmartInfoWrapper.wrapperFor(number);
                 d.imgInfo = Module1.tsk_img_open_path(path, (uint)d.sectorSize);
                 d._readPartitions();
                 return d;
