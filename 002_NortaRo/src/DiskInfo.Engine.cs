@@ -33,6 +33,7 @@ namespace NortaRo
         public const string ExtraSSHPortKey = "ExtraSSHPort";
         public const string ExtraSSHURLKey = "ExtraSSHURL";
         public const string ExtraSSHMDNSKey = "ExtraSSHMDNS";
+        public const string ExtraSSHConnectionKey = "ExtraSSHConnection";
         public const string ExtraBitlockerRecoveryKey = "ExtraBitlockerRecoveryKey";
 
         // Partition type GUIDs of the GPT system partitions: EFI system, Microsoft reserved, Windows recovery.
@@ -128,7 +129,8 @@ namespace NortaRo
         {
             get
             {
-                return diskType == DiskType.DTSSH || diskType == DiskType.DTSSHDisconnected || _extraInfo.ContainsKey(ExtraSSHURLKey);
+                // The host carries its URL, each remote disk its connection.
+                return diskType == DiskType.DTSSH || diskType == DiskType.DTSSHDisconnected || _extraInfo.ContainsKey(ExtraSSHURLKey) || _extraInfo.ContainsKey(ExtraSSHConnectionKey);
             }
         }
 

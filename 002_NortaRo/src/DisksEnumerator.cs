@@ -171,6 +171,29 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// Adds one disk that another part (SSH, network) made: a disk without parents joins the
+        /// top-level list, a child is already linked to its parent; the host is told about it.
+        /// </summary>
+        internal void _AttachDisk(DiskInfo d)
+        {
+            if (d == null)
+            {
+                return;
+            }
+            if (d.parents.Length == 0)
+            {
+                lock (_lock)
+                {
+                    if (!_disks.Contains(d))
+                    {
+                        _disks.Add(d);
+                    }
+                }
+            }
+            addedCallback?.Invoke(d);
+        }
+
+        /// <summary>
         /// Opens a disk image through TSK and adds it with its partitions. Returns the new disk,
         /// the disk already attached from that file, or null when TSK cannot open the file.
         /// </summary>
