@@ -121,7 +121,7 @@ namespace NortaRo
             get
             {
                 var f = activeFS;
-                return f != null && f.tskFS() != null;
+                return f != null && f.tskFS() != null && Module1.tsk_fs_type(f.tskFS()) != TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW;
             }
         }
 
@@ -522,9 +522,12 @@ namespace NortaRo
                     {
                         _extraInfo[ExtraBitlockerRecoveryKey] = keyId;
                     }
+                    openRaw(Module1.tsk_fs_open_img(img, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
                 }
                 return;
             }
+            // The whole disk is scanned and matched through a raw file system over all of it.
+            openRaw(Module1.tsk_fs_open_img(img, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
             try
             {
                 uint blockSize = vs->block_size;
@@ -573,6 +576,7 @@ namespace NortaRo
                             child.diskType = DiskType.DTBitlockerVolume;
                             child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
                         }
+                        child.openRaw(Module1.tsk_fs_open_vol(part, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
                     }
                     child.addParent(this);
                     addChild(child);
@@ -581,6 +585,20 @@ namespace NortaRo
             finally
             {
                 Module1.tsk_vs_close(vs);
+            }
+        }
+
+        /// <summary>
+        /// Takes a raw TSK file system (no structure, just the blocks) for an object in which no
+        /// file system was found, so that deep scans, reads and getPartition have one.
+        /// </summary>
+        private unsafe void openRaw(TSK_FS_INFO* raw)
+        {
+            if (raw != null)
+            {
+                fs = new AbstractFileSystem(raw);
+                fs.blockSize = sectorSize;
+                fsType = FSType.RAW;
             }
         }
 
