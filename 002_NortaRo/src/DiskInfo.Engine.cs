@@ -705,7 +705,7 @@ namespace NortaRo
         /// Switches a physical disk's read-only attribute (IOCTL_DISK_SET_DISK_ATTRIBUTES) on Windows.
         /// Opened images are read-only already, so only the flag changes for them.
         /// </summary>
-        internal unsafe bool setReadOnly(bool ro)
+        public unsafe bool setReadOnly(bool ro)
         {
             if (physicalNumber < 0 || !OperatingSystem.IsWindows())
             {
@@ -814,30 +814,66 @@ namespace NortaRo
 
         internal BitlockerParserWrapper bitlocker;
 
-        private static readonly Dictionary<string, string> bitlockerKeys = new Dictionary<string, string>();
+        private const string BitlockerCredentialPrefix = "BitLocker:";
 
         /// <summary>
-        /// Keeps a password that opened the volume with the given recovery-key identifier, so the
-        /// volume can be reopened without asking again in this run.
+        /// Stores a password that opened the volume with the given recovery-key identifier in the
+        /// Windows credential store, so the volume opens by itself when it appears again.
         /// </summary>
         public static void saveBitLockerWithIdentifier(string identifier, string password)
         {
-            if (identifier == null)
+            if (String.IsNullOrEmpty(identifier) || password == null)
             {
                 return;
             }
-            lock (bitlockerKeys)
+            try
             {
-                bitlockerKeys[identifier] = password;
+                using (var c = new CredentialManagement.Credential(identifier, password, BitlockerCredentialPrefix + identifier, CredentialManagement.CredentialType.Generic))
+                {
+                    c.Save();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Info("BitLocker: could not store the password for {0}: {1}", identifier, e.Message);
             }
         }
 
         internal static string savedBitLockerPassword(string identifier)
         {
-            lock (bitlockerKeys)
+            if (String.IsNullOrEmpty(identifier))
             {
-                string p;
-                return identifier != null && bitlockerKeys.TryGetValue(identifier, out p) ? p : null;
+                return null;
+            }
+            try
+            {
+                using (var c = new CredentialManagement.Credential { Target = BitlockerCredentialPrefix + identifier, Type = CredentialManagement.CredentialType.Generic })
+                {
+                    return c.Load() ? c.Password : null;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Opens the BitLocker volumes below this object whose password was saved.
+        /// </summary>
+        internal void openSavedBitlockers()
+        {
+            foreach (var c in allChildren.Concat(new[] { this }))
+            {
+                object id;
+                if (c.encfs == null && c._extraInfo.TryGetValue(ExtraBitlockerRecoveryKey, out id))
+                {
+                    var pw = savedBitLockerPassword(id as string);
+                    if (pw != null)
+                    {
+                        c.openBitlocker(pw);
+                    }
+                }
             }
         }
     }

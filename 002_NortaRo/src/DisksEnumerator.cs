@@ -237,6 +237,7 @@ namespace NortaRo
                 disk.isDiskReadonly = true;
                 disk._readPartitions();
                 _addDisk(disk);
+                disk.openSavedBitlockers();
                 return disk;
             }
             finally
