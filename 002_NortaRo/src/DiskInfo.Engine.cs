@@ -33,6 +33,7 @@ namespace NortaRo
         public const string ExtraSSHPortKey = "ExtraSSHPort";
         public const string ExtraSSHURLKey = "ExtraSSHURL";
         public const string ExtraSSHMDNSKey = "ExtraSSHMDNS";
+        public const string ExtraSSHConnectionKey = "ExtraSSHConnection";
         public const string ExtraBitlockerRecoveryKey = "ExtraBitlockerRecoveryKey";
 
         // Partition type GUIDs of the GPT system partitions: EFI system, Microsoft reserved, Windows recovery.
@@ -120,7 +121,7 @@ namespace NortaRo
             get
             {
                 var f = activeFS;
-                return f != null && f.tskFS() != null;
+                return f != null && f.tskFS() != null && Module1.tsk_fs_type(f.tskFS()) != TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW;
             }
         }
 
@@ -128,7 +129,8 @@ namespace NortaRo
         {
             get
             {
-                return diskType == DiskType.DTSSH || diskType == DiskType.DTSSHDisconnected || _extraInfo.ContainsKey(ExtraSSHURLKey);
+                // The host carries its URL, each remote disk its connection.
+                return diskType == DiskType.DTSSH || diskType == DiskType.DTSSHDisconnected || _extraInfo.ContainsKey(ExtraSSHURLKey) || _extraInfo.ContainsKey(ExtraSSHConnectionKey);
             }
         }
 
@@ -512,8 +514,20 @@ namespace NortaRo
                     fs.blockSize = sectorSize;
                     _readVolume();
                 }
+                else
+                {
+                    // An image of a single BitLocker volume.
+                    string keyId = bitlockerRecoveryKeyId(img, 0);
+                    if (keyId != null)
+                    {
+                        _extraInfo[ExtraBitlockerRecoveryKey] = keyId;
+                    }
+                    openRaw(Module1.tsk_fs_open_img(img, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
+                }
                 return;
             }
+            // The whole disk is scanned and matched through a raw file system over all of it.
+            openRaw(Module1.tsk_fs_open_img(img, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
             try
             {
                 uint blockSize = vs->block_size;
@@ -554,6 +568,16 @@ namespace NortaRo
                         child.diskType = DiskType.DTVolume;
                         child._readVolume();
                     }
+                    else
+                    {
+                        string keyId = bitlockerRecoveryKeyId(img, (long)child.offset);
+                        if (keyId != null)
+                        {
+                            child.diskType = DiskType.DTBitlockerVolume;
+                            child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
+                        }
+                        child.openRaw(Module1.tsk_fs_open_vol(part, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
+                    }
                     child.addParent(this);
                     addChild(child);
                 }
@@ -562,6 +586,68 @@ namespace NortaRo
             {
                 Module1.tsk_vs_close(vs);
             }
+        }
+
+        /// <summary>
+        /// Takes a raw TSK file system (no structure, just the blocks) for an object in which no
+        /// file system was found, so that deep scans, reads and getPartition have one.
+        /// </summary>
+        private unsafe void openRaw(TSK_FS_INFO* raw)
+        {
+            if (raw != null)
+            {
+                fs = new AbstractFileSystem(raw);
+                fs.blockSize = sectorSize;
+                fsType = FSType.RAW;
+            }
+        }
+
+        /// <summary>
+        /// For a BitLocker volume (boot sector signature "-FVE-FS-") the identifier of its recovery
+        /// password key protector, as the unlock prompt shows it; "" when it has none; null when
+        /// the volume is not BitLocker.
+        /// </summary>
+        internal static unsafe string bitlockerRecoveryKeyId(TSK_IMG_INFO* img, long volumeOffset)
+        {
+            var boot = readBytes(img, volumeOffset, 512);
+            if (boot == null || Encoding.ASCII.GetString(boot, 3, 8) != "-FVE-FS-")
+            {
+                return null;
+            }
+            // The first of the three FVE metadata block offsets (from the volume start).
+            long metaOff = (long)BitConverter.ToUInt64(boot, 0xB0);
+            var block = readBytes(img, volumeOffset + metaOff, 64 * 1024);
+            if (block == null || Encoding.ASCII.GetString(block, 0, 8) != "-FVE-FS-")
+            {
+                return "";
+            }
+            // The metadata header follows the 64-byte block header; its entries follow its 48 bytes.
+            int metaSize = (int)BitConverter.ToUInt32(block, 64);
+            int end = Math.Min(block.Length, 64 + metaSize);
+            int pos = 64 + 48;
+            while (pos + 8 <= end)
+            {
+                int entrySize = BitConverter.ToUInt16(block, pos);
+                int entryType = BitConverter.ToUInt16(block, pos + 2);
+                int valueType = BitConverter.ToUInt16(block, pos + 4);
+                if (entrySize < 8 || pos + entrySize > end)
+                {
+                    break;
+                }
+                // A volume master key entry: key identifier (GUID), time, 2 bytes, protection type.
+                if (entryType == 0x0002 && valueType == 0x0008 && entrySize >= 8 + 28)
+                {
+                    int protection = BitConverter.ToUInt16(block, pos + 8 + 26);
+                    if (protection == 0x0800)
+                    {
+                        var id = new byte[16];
+                        Array.Copy(block, pos + 8, id, 0, 16);
+                        return new Guid(id).ToString("B").ToUpperInvariant();
+                    }
+                }
+                pos += entrySize;
+            }
+            return "";
         }
 
         /// <summary>
@@ -619,7 +705,7 @@ namespace NortaRo
         /// Switches a physical disk's read-only attribute (IOCTL_DISK_SET_DISK_ATTRIBUTES) on Windows.
         /// Opened images are read-only already, so only the flag changes for them.
         /// </summary>
-        internal unsafe bool setReadOnly(bool ro)
+        public unsafe bool setReadOnly(bool ro)
         {
             if (physicalNumber < 0 || !OperatingSystem.IsWindows())
             {
@@ -728,30 +814,66 @@ namespace NortaRo
 
         internal BitlockerParserWrapper bitlocker;
 
-        private static readonly Dictionary<string, string> bitlockerKeys = new Dictionary<string, string>();
+        private const string BitlockerCredentialPrefix = "BitLocker:";
 
         /// <summary>
-        /// Keeps a password that opened the volume with the given recovery-key identifier, so the
-        /// volume can be reopened without asking again in this run.
+        /// Stores a password that opened the volume with the given recovery-key identifier in the
+        /// Windows credential store, so the volume opens by itself when it appears again.
         /// </summary>
         public static void saveBitLockerWithIdentifier(string identifier, string password)
         {
-            if (identifier == null)
+            if (String.IsNullOrEmpty(identifier) || password == null)
             {
                 return;
             }
-            lock (bitlockerKeys)
+            try
             {
-                bitlockerKeys[identifier] = password;
+                using (var c = new CredentialManagement.Credential(identifier, password, BitlockerCredentialPrefix + identifier, CredentialManagement.CredentialType.Generic))
+                {
+                    c.Save();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Info("BitLocker: could not store the password for {0}: {1}", identifier, e.Message);
             }
         }
 
         internal static string savedBitLockerPassword(string identifier)
         {
-            lock (bitlockerKeys)
+            if (String.IsNullOrEmpty(identifier))
             {
-                string p;
-                return identifier != null && bitlockerKeys.TryGetValue(identifier, out p) ? p : null;
+                return null;
+            }
+            try
+            {
+                using (var c = new CredentialManagement.Credential { Target = BitlockerCredentialPrefix + identifier, Type = CredentialManagement.CredentialType.Generic })
+                {
+                    return c.Load() ? c.Password : null;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Opens the BitLocker volumes below this object whose password was saved.
+        /// </summary>
+        internal void openSavedBitlockers()
+        {
+            foreach (var c in allChildren.Concat(new[] { this }))
+            {
+                object id;
+                if (c.encfs == null && c._extraInfo.TryGetValue(ExtraBitlockerRecoveryKey, out id))
+                {
+                    var pw = savedBitLockerPassword(id as string);
+                    if (pw != null)
+                    {
+                        c.openBitlocker(pw);
+                    }
+                }
             }
         }
     }
