@@ -1,6 +1,5 @@
 using Claunia.PropertyList;
 using NortaRo;
-using Localizer;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -662,7 +661,8 @@ namespace NortaRo
                     return Localizer.LocalizeString.Invoke("msg0694");
                 }
                 return s;
-            } }
+            }
+            set { _error = value; } }
 
         public virtual string StringType { get {
                 String rz = GetFileDescription(this.name);

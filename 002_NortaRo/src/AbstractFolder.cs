@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 namespace NortaRo;
 
-public class AbstractFolder : AbstractFSObject
+public partial class AbstractFolder : AbstractFSObject
 {
     internal AbstractFolder _parent;
 
@@ -25,7 +25,7 @@ public class AbstractFolder : AbstractFSObject
 
     private string _error;
 
-    public FolderObjectSort sort
+    public virtual FolderObjectSort sort
     {
         get
         {
@@ -871,7 +871,11 @@ public class AbstractFolder : AbstractFSObject
         }
     }
 
-    public virtual string Error => error;
+    public virtual string Error
+    {
+        get => error;
+        set => _error = value;
+    }
 
     public virtual string StringType
     {

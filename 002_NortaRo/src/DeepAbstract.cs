@@ -9,7 +9,7 @@ namespace NortaRo
     /// Base class for a carver of one file type. Subclasses override process, scanForSignature and
     /// probeWithMedia, and extend the plist encoding.
     /// </summary>
-    internal class DeepAbstract : DBCoding, IDisposable
+    internal partial class DeepAbstract : DBCoding, IDisposable
     {
         private string _detectedFileName;
         /// <summary>

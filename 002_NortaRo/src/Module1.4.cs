@@ -878,7 +878,7 @@ internal partial class Module1
     }
 
     
-    static void undeleteVault(DiskInfo disk, DoWorkEventArgs e)
+    internal static void undeleteVault(DiskInfo disk, DoWorkEventArgs e)
     {
         if (disk == null)
         {

@@ -12,7 +12,7 @@ namespace NortaRo
     /// <summary>
     /// Static state is shared by all instances and all scans.
     /// </summary>
-    class RecoveryChance : IDisposable
+    partial class RecoveryChance : IDisposable
     {
         private static StringBuilder descriptionStringBldr = null;
 

@@ -68,7 +68,7 @@ namespace NortaRo
             L_FC_LostDataStructures = @"\" + Localizer.LocalizeString("msg3499");
             // Static and overwritten by every constructor call, so all instances share the prefix
             // built from the most recent localization.
-            part_prefix = L_FC_Reconstructed + @"Partitions\";
+            part_prefix = L_FC_Reconstructed + @"\Partitions\";
             categoryPrefixes[(int)FileGroupType.HFS] = @"\" + L_lostPart + " - HFS+";
             categoryPrefixes[(int)FileGroupType.HFSDeep] = L_FC_Deep + " - HFS+";
             categoryPrefixes[(int)FileGroupType.EXFATDeep] = L_FC_Deep + " - EXFAT";

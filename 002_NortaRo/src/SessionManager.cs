@@ -713,6 +713,12 @@ namespace NortaRo
 						case 32:
 							GC.KeepAlive(this);
 							return ScanType.LiveScan;
+						case 64:
+							GC.KeepAlive(this);
+							return ScanType.stLostPartitions;
+						case 128:
+							GC.KeepAlive(this);
+							return ScanType.stGPRScan;
 						default:
 							// all others
 							break;

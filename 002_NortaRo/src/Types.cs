@@ -51,7 +51,103 @@ namespace NortaRo
         DTNullVolume = 37,
         DTRaid = 38,
         DTWinRaid = 39,
-        DTWinRaidMember = 40
+        DTWinRaidMember = 40,
+        // Names used by the app's other naming schemes; a name for the same kind of disk takes that kind's value.
+        Unknown = DTUnknown,
+        Unknow = DTUnknown,
+        kDiskTypeUnknown = DTUnknown,
+        kDiskTypePhysical = DTInternalDisk,
+        Physical = DTInternalDisk,
+        PhysicalDrive = DTInternalDisk,
+        real = DTInternalDisk,
+        DTHardDisk = DTInternalDisk,
+        WindowsHDD = DTInternalDisk,
+        kDiskTypeSSHphysical = DTSSHDisk,
+        RemovableDevice = DTExternalDisk,
+        Logic = DTVolume,
+        dtVolume = DTVolume,
+        kDiskTypeLogicalVolume = DTVolume,
+        APFSNormalVol = DTAPFSVolume,
+        dtAPFS = DTAPFSVolume,
+        kDiskTypeApfsLogicalVolume = DTAPFSVolume,
+        DTCoreStorage = DTCoreStorageVolume,
+        kDiskTypePartition = DTPartition,
+        APFSPartition = DTPartition,
+        kIOSDevice = DTIOS,
+        kDiskTypeImage = DTOpenedImage,
+        disk_image = DTOpenedImage,
+        dtVolumeImage = DTOpenedImage,
+        DTType26 = DTNetwork,
+        dtNetwork = DTNetwork,
+        APFSContainer = DTAPFSContainer,
+        kDiskTypeBitLockerVolume = DTBitlockerVolume,
+        dtBitlocker = DTBitlockerVolume,
+        RAID_Abstracted = DTRaid,
+        DTType18 = DTCustomIOSBackup,
+        DTType19 = DTVirtualRaid,
+        DTType41 = 41,
+        DTSSH = 42,
+        DTSSHDisconnected = 43,
+        DTSSHDisk = 44,
+        DTSSHFile = 45,
+        DTSSHPartition = 46,
+        DTSSHPool = 47,
+        DTSSHPoolDisk = 48,
+        DTSSHRAID = 49,
+        DTSSHRAIDPool = 50,
+        DTSSHzfs = 51,
+        DTAPM = 52,
+        DTGPT = 53,
+        DTMBR = 54,
+        DTDMGDevice = 55,
+        DTEncrypted = 56,
+        DTFolder = 57,
+        DTMain = 58,
+        DTMiPod = 59,
+        DTOtherDisk = 60,
+        DTPVolume = 61,
+        DTPad = 62,
+        DTPhone = 63,
+        DTTablet = 64,
+        DTRAID0 = 65,
+        DTRAID5 = 66,
+        RAID10 = 67,
+        RAID50 = 68,
+        DTRepaired = 69,
+        DTTimemachine = 70,
+        DTVirtualDisk = 71,
+        DT_HFS = 72,
+        DeepScan = 73,
+        OpticalDevice = 74,
+        System = 75,
+        Vault = 76,
+        dtNAS = 77,
+        dtSSHKnown = 78,
+        dtSSHNew = 79,
+        kDiskTypeApfsEncryptedPartition = 80,
+        kDiskTypeCdRom = 81,
+        kDiskTypeFloppy = 82,
+        kDiskTypeGPT_VMDKRAID = 83,
+        kDiskTypeIOSCoreStorage = 84,
+        kDiskTypeIOSLVM = 85,
+        kDiskTypeIOSLockdown = 86,
+        kDiskTypeIOSStandAlonePartition = 87,
+        kDiskTypeImageCue = 88,
+        kDiskTypeLinuxLvm = 89,
+        kDiskTypeLinuxMdRaid = 90,
+        kDiskTypeLinuxVolume = 91,
+        kDiskTypeSSHLVM = 92,
+        kDiskTypeSSHfinalVolume = 93,
+        kDiskTypeSSHintegratedRAID = 94,
+        kDiskTypeSSHlogicalVolume = 95,
+        kDiskTypeSSHpartition = 96,
+        kDiskTypeSSHraid = 97,
+        kDiskTypeScanFile = 98,
+        kDiskTypeScanImage = 99,
+        kDiskTypeThinProvisioningPool = 100,
+        kDiskTypeVHD = 101,
+        kDiskTypeVHDX = 102,
+        dtVault = Vault
 
     }
 
@@ -68,9 +164,22 @@ namespace NortaRo
         YAFFS = 9,
         SWAP = 10,
         ISO9660 = 11,
-        RAW = 12
+        RAW = 12,
+        // Names used by the app
+        None = -1,
+        FSUnknown = None,
+        FSTypeUknown = None,
+        FSType_APFS = APFS,
+        FSTypeMBR = 13,
+        FSFreecom = 14
     }
 
+    /// <summary>
+    /// Two groupings share this enum. AllFiles to Other (0 to 6) are the type groups that the
+    /// results filter and the per-group counters use. Existing to LostRawFolder are the result
+    /// folder groups: their values are the file categories kept in AbstractFile.fileCategory, and
+    /// they key ScannerRezult.categoryPrefixes. The two ranges are looked up in separate tables.
+    /// </summary>
     public enum FileGroupType {
         AllFiles = 0,
         Pictures = 1,
@@ -78,7 +187,45 @@ namespace NortaRo
         Audio = 3,
         Documents = 4,
         Archives = 5,
-        Other = 6
+        Other = 6,
+        // The app's names for the same type groups
+        ftAll = AllFiles,
+        pictures = Pictures,
+        Images = Pictures,
+        movies = Video,
+        music = Audio,
+        Document = Documents,
+        Archive = Archives,
+        archives = Archives,
+        other = Other,
+        ftOther = Other,
+        Encrypted = 7,
+        bad = 8,
+        Unknown = -1,
+        ftUnknown = Unknown,
+        // Result folder groups (file categories)
+        Deep = 0,
+        Existing = 1,
+        DeletedFat32 = 2,
+        VHD = 3,
+        ShadowCopy = 4,
+        HFS = 5,
+        Plain = 6,
+        HFSDeep = 7,
+        EXFATDeep = 8,
+        FAT32Deep = 9,
+        DeletedExFAT = 10,
+        APFSDeep = 11,
+        EXFAT = 12,
+        LostFilerNTFS = 13,
+        DeletedAPFS = 14,
+        EXT4 = 15,
+        LostFolder = 16,
+        LostRawFolder = 17,
+        LostFiler10NTFS = 19,
+        LostFilerBTRFS = 20,
+        LostFilerEXT = 21,
+        EXT4Deep = 22
     }
 
     /// <summary>
@@ -102,7 +249,34 @@ namespace NortaRo
         PathReverse = 13,
         MarkReverse = 14,
         ChancesReversed = 15,
-        RecoveredReverse = 16
+        RecoveredReverse = 16,
+        CreatedDate = 17,
+        Error = 18,
+        CleanupType = 19,
+        CreatedDateReverse = 25,
+        ErrorDesc = 26,
+        CleanupTypeReverse = 27,
+        // The names the comparers and the app use for the same orders
+        None = Undef,
+        ByName = Name, NameAZ = Name, foSortNameAsc = Name, csName = Name,
+        ByModifiedDate = MDate, foSortModifiedAsc = MDate, csDate = MDate,
+        ByType = Type, TypeAsc = Type, foSortTypeAsc = Type, csExt = Type,
+        BySize = Size, SizeAsc = Size, foSortSizeAsc = Size, csSize = Size,
+        csPath = Path,
+        ByMark = Mark,
+        DeletedType = Chances, ByRecoveryChance = Chances, foSortChanceAsc = Chances, csChance = Chances,
+        ByRecoveredType = Recovered,
+        ByNameReverted = NameReverse, NameZA = NameReverse, foSortNameDesc = NameReverse, ccName = NameReverse,
+        ByModifiedDateReverted = MDateReverse, foSortModifiedDesc = MDateReverse, ccDate = MDateReverse,
+        ByTypeReverted = TypeReverse, TypeDesc = TypeReverse, foSortTypeDesc = TypeReverse, ccExt = TypeReverse,
+        BySizeReverted = SizeReverse, SizeDesc = SizeReverse, foSortSizeDesc = SizeReverse, ccSize = SizeReverse,
+        ByNameRevert = PathReverse, ccPath = PathReverse,
+        ByMarkRevert = MarkReverse,
+        DeletedTypeRevert = ChancesReversed, ByRecoveryChanceDesc = ChancesReversed, foSortChanceDesc = ChancesReversed, ccChance = ChancesReversed,
+        ByRecoveredTypeRevert = RecoveredReverse,
+        foSortCreatedAsc = CreatedDate,
+        foSortCreatedDesc = CreatedDateReverse,
+        ByCleanupType = CleanupType
     }
 
     /// <summary>
@@ -127,7 +301,19 @@ namespace NortaRo
         /// 999 lies outside the rating scale, so any numeric comparison or sort ranks ZeroSize
         /// above Excellent.
         /// </summary>
-        ZeroSize = 999
+        ZeroSize = 999,
+        // The names the recovery-chance engine uses for the same scale
+        EXCELLENT = Excellent,
+        GOOD = Good,
+        RC_GOOD = Good,
+        ABOVE_AVERAGE = Above_average,
+        AVERAGE = Average,
+        RECOVERY_CHANCE_MEDIUM = Average,
+        BELOW_AVERAGE = Below_average,
+        POOR = Poor,
+        UNKNOWN = Unknown,
+        CALCULATION = Calculating,
+        WAITING = Waiting
     }
 
     /// <summary>
@@ -140,7 +326,10 @@ namespace NortaRo
         Average = 4,
         Low = 2,
         Unknown = 1,
-        Unset = 0
+        Unset = 0,
+        // The app's names for no filter
+        None = Unset,
+        rcAll = Unset
     }
 
     /// <summary>
@@ -255,7 +444,12 @@ namespace NortaRo
         Undef = -1,         // состояние, когда фаил ещё не анализировался
         Unchecked = 0,  
         Partial = 1,
-        Checked = 2
+        Checked = 2,
+        // The app's names
+        none = Unchecked,
+        OFF = Unchecked,
+        ON = Checked,
+        unmixed = Checked
     }
     
     public delegate void CompleteCallback (string error);

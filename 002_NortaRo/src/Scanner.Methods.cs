@@ -1,0 +1,447 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.InteropServices;
+using Claunia.PropertyList;
+
+namespace NortaRo
+{
+    /// <summary>
+    /// Reads the bytes of a scanned source: the disk image or device its DevicePath names, from
+    /// the source's own start (a partition that shares its disk's path starts at its offset).
+    /// Reads are made in whole sectors, as raw devices require.
+    /// </summary>
+    internal class SourceReader : IDisposable
+    {
+        private readonly FileStream stream;
+        private readonly ulong baseOffset;
+        internal readonly ulong size;
+        private readonly int sector;
+
+        internal SourceReader(DiskInfo disk, ulong partOffset, int sectorSize)
+        {
+            if (disk == null)
+                throw new ArgumentNullException(nameof(disk));
+            sector = sectorSize > 0 ? sectorSize : 512;
+            string path = disk.DevicePath;
+            DiskInfo whole = disk.disk;
+            if (string.IsNullOrEmpty(path) && whole != null)
+                path = whole.DevicePath;
+            if (string.IsNullOrEmpty(path))
+                throw new IOException("the source has no device path");
+            // A partition that names its disk's device lies at its offset on that device.
+            if (whole != null && whole != disk && (string.IsNullOrEmpty(disk.DevicePath) || disk.DevicePath == whole.DevicePath))
+                baseOffset = disk.offset;
+            stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, FileOptions.RandomAccess);
+            ulong len = 0;
+            try { len = (ulong)stream.Length; } catch (Exception) { }
+            size = disk.size > 0 ? disk.size : (len > baseOffset ? len - baseOffset : 0);
+            if (len > 0 && baseOffset + size > len && len > baseOffset)
+                size = len - baseOffset;
+        }
+
+        /// <summary>
+        /// Reads count bytes at offset (from the source's start) into buf; returns the bytes read,
+        /// fewer at the end of the source.
+        /// </summary>
+        internal int read(ulong offset, byte[] buf, int index, int count)
+        {
+            if (offset >= size)
+                return 0;
+            if ((ulong)count > size - offset)
+                count = (int)(size - offset);
+            ulong abs = baseOffset + offset;
+            ulong alignedStart = abs / (ulong)sector * (ulong)sector;
+            int head = (int)(abs - alignedStart);
+            if (head == 0 && count % sector == 0)
+                return readRaw(alignedStart, buf, index, count);
+            int total = ((head + count + sector - 1) / sector) * sector;
+            var tmp = new byte[total];
+            int got = readRaw(alignedStart, tmp, 0, total);
+            int n = Math.Max(0, Math.Min(count, got - head));
+            Buffer.BlockCopy(tmp, head, buf, index, n);
+            return n;
+        }
+
+        private int readRaw(ulong offset, byte[] buf, int index, int count)
+        {
+            stream.Position = (long)offset;
+            int done = 0;
+            while (done < count)
+            {
+                int r = stream.Read(buf, index + done, count - done);
+                if (r <= 0)
+                    break;
+                done += r;
+            }
+            return done;
+        }
+
+        /// <summary>
+        /// Writes a found file's bytes, run by run, into its place under folder (its path in the
+        /// results). progress gets the bytes written and stops the copy by returning false. Returns
+        /// null, or what went wrong.
+        /// </summary>
+        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress)
+        {
+            string rel = (file.fileName ?? file._fileName ?? "file").TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
+            string target = Path.Combine(folder, rel);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (File.Exists(target))
+                {
+                    string stem = Path.Combine(Path.GetDirectoryName(target), Path.GetFileNameWithoutExtension(target));
+                    string ext = Path.GetExtension(target);
+                    int k = 1;
+                    do target = stem + " (" + k++ + ")" + ext; while (File.Exists(target));
+                }
+                var fp = file.filePlace;
+                using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write);
+                ulong left = file.size;
+                ulong written = 0;
+                var buf = new byte[1 << 20];
+                if (fp != null)
+                {
+                    for (int i = 0; i < fp.size && left > 0; i++)
+                    {
+                        ulong start = fp.m_block[i].startBlock;
+                        ulong runBytes = fp.m_block[i].blockCount * (ulong)sector;
+                        ulong take = Math.Min(runBytes, left);
+                        ulong pos = 0;
+                        while (pos < take)
+                        {
+                            int n = (int)Math.Min((ulong)buf.Length, take - pos);
+                            int got;
+                            if (start == ulong.MaxValue)
+                            {
+                                Array.Clear(buf, 0, n);     // a sparse run reads as zeros
+                                got = n;
+                            }
+                            else
+                            {
+                                got = read(start * (ulong)sector + pos, buf, 0, n);
+                            }
+                            if (got <= 0)
+                                return "read error at block " + (start + pos / (ulong)sector);
+                            output.Write(buf, 0, got);
+                            pos += (ulong)got;
+                            written += (ulong)got;
+                            if (progress != null && !progress(written))
+                                return "cancelled";
+                        }
+                        left -= take;
+                    }
+                }
+                if (left > 0)
+                    return "the file's blocks end before its size";
+                if (file.modifiedDate is DateTime d)
+                {
+                    output.Flush();
+                    output.Close();
+                    File.SetLastWriteTimeUtc(target, d.ToUniversalTime());
+                }
+                return null;
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
+
+        public void Dispose()
+        {
+            stream.Dispose();
+        }
+    }
+}
+
+namespace NortaRo.Scanners
+{
+    /// <summary>
+    /// The scan methods Scanner runs on its worker thread.
+    /// </summary>
+    internal static class ScanMethod
+    {
+        /// <summary>
+        /// Runs the method type stands for; an error goes to e.Result.
+        /// </summary>
+        internal static void run(Scanner scanner, ScanType type, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
+        {
+            switch (type)
+            {
+                case ScanType.QuickScan:
+                    quick(scanner, disk, true, true, e);
+                    break;
+                case ScanType.LiveScan:
+                    quick(scanner, disk, true, false, e);
+                    break;
+                case ScanType.DeepScan:
+                    deep(scanner, disk, sc, resume, scanner.scanFreeSpaceOnly, e);
+                    break;
+                case ScanType.MegaScan:
+                    if (!resume && canQuickScan(disk))
+                        quick(scanner, disk, true, true, e);
+                    if (!scanner.isCancelled)
+                    {
+                        object quickError = e.Result;
+                        e.Result = null;
+                        deep(scanner, disk, sc, resume, scanner.scanFreeSpaceOnly && quickError == null, e);
+                    }
+                    break;
+                case ScanType.VaultScan:
+                    Module1.undeleteVault(disk, e);
+                    break;
+                case ScanType.LostHFSScan:
+                case ScanType.stLostPartitions:
+                    lostPartitions(scanner, disk, sc, e);
+                    break;
+                case ScanType.stGPRScan:
+                    gpr(scanner, disk, sc, resume, e);
+                    break;
+                default:
+                    e.Result = "Error: scan method " + type + " is not available for this source";
+                    break;
+            }
+        }
+
+        private static bool canQuickScan(DiskInfo disk)
+        {
+            try
+            {
+                return disk.canQuickScan;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The file system's files (live) and its deleted entries, through the file system reader.
+        /// </summary>
+        internal static void quick(Scanner scanner, DiskInfo disk, bool live, bool deleted, DoWorkEventArgs e)
+        {
+            if (!canQuickScan(disk))
+            {
+                e.Result = "Error: the file system of this source can not be read";
+                return;
+            }
+            var arg = new QuickScanArgument { scanLive = live, scanDeleted = deleted };
+            var args = new DoWorkEventArgs(arg);
+            scanner.ReportScanProgress(new RangeWithStage(0UL, 0UL, Localizer.LocalizeString("msg3036")), true);
+            Module1.quickRecovery(disk, args);
+            if (args.Result != null)
+                e.Result = args.Result;
+        }
+
+        /// <summary>
+        /// Reads the source block by block and hands the blocks to the carvers. With freeOnly, the
+        /// blocks the listed files use are skipped. An unfinished scan keeps its state in the
+        /// session, so that it can go on later.
+        /// </summary>
+        internal static unsafe void deep(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, bool freeOnly, DoWorkEventArgs e)
+        {
+            int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
+            DeepScanner deep = sc.deepScanner;
+            if (deep == null)
+            {
+                deep = new DeepScanner(bs, 0, disk.size);
+                if (resume && sc.deepScanState != null)
+                    deep.initWithDictionary(sc.deepScanState);
+                sc.deepScanner = deep;
+            }
+            if (deep.deepersList.Count == 0)
+                deep.initDeepersList();
+            run(scanner, disk, sc, deep, freeOnly, e, files => SessionManager.shared._processList(files));
+        }
+
+        /// <summary>
+        /// The block loop: read a round of blocks (with a look-ahead past them), give it to the
+        /// deep scanner, and pass the files it found on at most every ten seconds.
+        /// </summary>
+        internal static unsafe void run(Scanner scanner, DiskInfo disk, DBScannerSession sc, DeepScanner deep, bool freeOnly,
+            DoWorkEventArgs e, Action<List<AbstractFSObject>> deliver)
+        {
+            int bs = deep.blocksize;
+            SourceReader source;
+            try
+            {
+                source = new SourceReader(disk, sc.partOffset, bs);
+            }
+            catch (Exception ex)
+            {
+                e.Result = "Error: cannot read the source: " + ex.Message;
+                return;
+            }
+            using (source)
+            {
+                if (deep.dataSize == 0 || deep.dataSize > source.size)
+                    deep.dataSize = source.size;
+                ulong totalBlocks = deep.blockCount;
+                const int roundBlocksMax = 2048;
+                int look = DeepScanner.lookAhead;
+                var buffer = new byte[roundBlocksMax * bs + look];
+                var pending = new List<AbstractFSObject>();
+                long lastDeliver = Environment.TickCount64;
+                AbstractFilePlace free = freeOnly ? scanner.freeSpaceFor(totalBlocks) : null;
+                int freeIndex = 0;
+                string stage = Localizer.LocalizeString("msg2301");
+                var layout = deep.layout ?? DeepLayoutNotifier.create(disk, null);
+                ulong block = deep.currentBlock;
+                TSK_FS_INFO* tsk = disk.fs != null ? disk.fs.tskFS() : null;
+
+                while (block < totalBlocks)
+                {
+                    if (!scanner.waitIfPaused())
+                        break;
+                    // Free-space only: go to the next free run and read no further than its end.
+                    ulong limit = totalBlocks;
+                    if (free != null)
+                    {
+                        while (freeIndex < free.size && free.m_block[freeIndex].startBlock + free.m_block[freeIndex].blockCount <= block)
+                            freeIndex++;
+                        if (freeIndex >= free.size)
+                            break;
+                        if (block < free.m_block[freeIndex].startBlock)
+                        {
+                            block = free.m_block[freeIndex].startBlock;
+                            deep.processList.Clear();   // a file cannot run on through used blocks
+                        }
+                        limit = free.m_block[freeIndex].startBlock + free.m_block[freeIndex].blockCount;
+                    }
+                    int round = (int)Math.Min((ulong)roundBlocksMax, limit - block);
+                    int want = round * bs + look;
+                    int got = source.read(block * (ulong)bs, buffer, 0, want);
+                    if (got <= 0)
+                    {
+                        e.Result = "Error: read error at block " + block;
+                        break;
+                    }
+                    ulong roundBytes = Math.Min((ulong)round * (ulong)bs, (ulong)got);
+                    deep.validAfter = (ulong)got - roundBytes;
+                    List<AbstractFSObject> found;
+                    fixed (byte* p = buffer)
+                    {
+                        found = deep.getFilesFrom(p, roundBytes, block, true);
+                    }
+                    if (found != null)
+                        pending.AddRange(found);
+                    block += (roundBytes + (ulong)bs - 1) / (ulong)bs;
+                    deep.currentBlock = block;
+                    layout.advanceToPosition(block * (ulong)bs);
+                    sc.bytesScanned = block * (double)bs;
+                    scanner.ReportScanProgress(new RangeWithStage(block, totalBlocks, stage), false);
+
+                    if (pending.Count > 0 && Environment.TickCount64 - lastDeliver > 10000)
+                    {
+                        prepare(scanner, disk, sc, pending, tsk, bs, e);
+                        deliver(new List<AbstractFSObject>(pending));
+                        pending.Clear();
+                        lastDeliver = Environment.TickCount64;
+                    }
+                    if (scanner.isCancelled)
+                        break;
+                }
+                deep.validAfter = 0;
+                bool finished = !scanner.isCancelled && (block >= totalBlocks || free != null);
+                if (finished)
+                {
+                    deep.finish();
+                    sc.deepScanState = null;
+                }
+                else
+                {
+                    sc.deepScanState = deep.encodeToDictionary();
+                }
+                var last = deep.getFilesFrom(null, 0, block, false);
+                if (last != null)
+                    pending.AddRange(last);
+                if (pending.Count > 0)
+                {
+                    prepare(scanner, disk, sc, pending, tsk, bs, e);
+                    deliver(new List<AbstractFSObject>(pending));
+                }
+            }
+        }
+
+        /// <summary>
+        /// What the scan does to its found files before they join the results: sizes checked
+        /// against their blocks, a first recovery chance, and a found partition becomes a new
+        /// source that is quick-scanned at once.
+        /// </summary>
+        private static unsafe void prepare(Scanner scanner, DiskInfo disk, DBScannerSession sc, List<AbstractFSObject> files,
+            TSK_FS_INFO* tsk, int bs, DoWorkEventArgs e)
+        {
+            foreach (AbstractFSObject o in files)
+            {
+                var file = (AbstractFile)o;
+                file.fixSize(tsk);
+                RecoveryChance.setFileRecoveryChance(file, RECOVERY_CHANCE.RC_GOOD);
+                if (scanner.isCancelled || !file.isFoundPartition())
+                    continue;
+                var fp = file.filePlace;
+                if (fp == null || fp.size == 0)
+                    continue;
+                ulong offset = fp.m_block[0].startBlock * (ulong)bs;
+                DiskInfo part = disk.addVirtualPartition(offset);
+                sc.addVirtualPartition(offset);
+                SessionManager.shared.addLostPartition(file.fileName);
+                if (part != null && !scanner.isCancelled && canQuickScan(part))
+                {
+                    var args = new DoWorkEventArgs(new QuickScanArgument { scanLive = true, scanDeleted = true });
+                    Module1.quickRecovery(part, args);
+                    if (e.Result == null)
+                        e.Result = args.Result;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Looks for partitions that the partition table no longer lists, with the partition
+        /// probes; each found one becomes a new source under the disk.
+        /// </summary>
+        internal static unsafe void lostPartitions(Scanner scanner, DiskInfo disk, DBScannerSession sc, DoWorkEventArgs e)
+        {
+            int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
+            using var ps = new PartitionScanner(bs, disk);
+            ps.scan(scanner, disk, sc, e);
+            scanner.needNotifyAboutDiskScan = ps.foundPartitions() > 0;
+        }
+
+        /// <summary>
+        /// Camera recovery: the file system's files first, then the camera formats carved from the
+        /// blocks, which the GPR engine puts back together.
+        /// </summary>
+        internal static unsafe void gpr(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
+        {
+            var g = scanner.gprScanner ?? new GprScanner();
+            scanner.gprScanner = g;
+            g.selectedDisk = disk;
+            if (!resume && g.canQuickScan())
+            {
+                g.quickScan(disk);
+                g.cleanupAfterQuickScan();
+            }
+            if (scanner.isCancelled)
+                return;
+            int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
+            DeepScanner deep = sc.deepScanner;
+            if (deep == null)
+            {
+                deep = new DeepScanner(bs, 0, disk.size);
+                if (resume && sc.deepScanState != null)
+                    deep.initWithDictionary(sc.deepScanState);
+                sc.deepScanner = deep;
+            }
+            g.initDeepersList(deep);
+            deep.deepersList.Clear();
+            deep.deepersList.AddRange(g.deepersListForJpg);
+            deep.deepersList.AddRange(g.deepersListForMov);
+            deep.deepersList.AddRange(g.deepersListForTiff);
+            deep.deepersList.AddRange(g.deepersListForWav);
+            run(scanner, disk, sc, deep, false, e, files => g.processList(files));
+        }
+    }
+}
