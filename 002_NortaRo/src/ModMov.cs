@@ -19,7 +19,7 @@ namespace NortaRo
 	/// relatives); each search flag marks a brand still being tried and the matching is flag
 	/// records the result.
 	/// </summary>
-	internal class DeepMOV : DeepAbstract
+	internal partial class DeepMOV : DeepAbstract
 	{
 		public static int DeepMOVBlockSize = 16; // Libmagic uses 256
 		public bool searchMOV;
@@ -790,7 +790,7 @@ namespace NortaRo
 		unsafe private byte* fLocation;
 	}
 
-	internal class DeepMPG : DeepAbstract
+	internal partial class DeepMPG : DeepAbstract
 	{
 		/// <summary>
 		/// Size in bytes of the saved native m_block; serialisation copies exactly this many bytes
