@@ -36,9 +36,37 @@ namespace NortaRo
 
     public class CompareQuickSort : Comparer<FileFragment>
     {
+        /// <summary>
+        /// Files that still exist come before deleted ones; within each, higher start blocks come
+        /// first, as in CompareDeepSort.
+        /// </summary>
+        public override int Compare(FileFragment a, FileFragment b)
+        {
+            bool aExisting = a.isExistingFile();
+            bool bExisting = b.isExistingFile();
+            if (aExisting != bExisting)
+            {
+                return aExisting ? -1 : 1;
+            }
+            return b.file.startBlock.CompareTo(a.file.startBlock);
+        }
     }
 
     public class CompareQuickAndFsReconstructedSort : Comparer<FileFragment>
     {
+        /// <summary>
+        /// Files the file system lists come before files rebuilt from its records; then the order
+        /// of CompareQuickSort.
+        /// </summary>
+        public override int Compare(FileFragment a, FileFragment b)
+        {
+            bool aReconstructed = RecoveryChance.getRecoveryChanceCategory(a.file) == RECOVERY_CHANCE_CATEGORY.MEDIA;
+            bool bReconstructed = RecoveryChance.getRecoveryChanceCategory(b.file) == RECOVERY_CHANCE_CATEGORY.MEDIA;
+            if (aReconstructed != bReconstructed)
+            {
+                return aReconstructed ? 1 : -1;
+            }
+            return new CompareQuickSort().Compare(a, b);
+        }
     }
 }

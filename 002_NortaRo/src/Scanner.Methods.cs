@@ -206,11 +206,20 @@ namespace NortaRo.Scanners
             }
         }
 
+        /// <summary>
+        /// Whether a quick scan can read the source: its own file system, or one on a partition
+        /// of it.
+        /// </summary>
         private static bool canQuickScan(DiskInfo disk)
         {
             try
             {
-                return disk.canQuickScan;
+                if (disk.canQuickScan)
+                    return true;
+                foreach (DiskInfo child in disk.children)
+                    if (child.canQuickScan)
+                        return true;
+                return false;
             }
             catch (Exception)
             {
@@ -231,7 +240,7 @@ namespace NortaRo.Scanners
             var arg = new QuickScanArgument { scanLive = live, scanDeleted = deleted };
             var args = new DoWorkEventArgs(arg);
             scanner.ReportScanProgress(new RangeWithStage(0UL, 0UL, Localizer.LocalizeString("msg3036")), true);
-            Module1.quickRecovery(disk, args);
+            QuickScan.run(disk, args);
             if (args.Result != null)
                 e.Result = args.Result;
         }
@@ -391,7 +400,7 @@ namespace NortaRo.Scanners
                 if (part != null && !scanner.isCancelled && canQuickScan(part))
                 {
                     var args = new DoWorkEventArgs(new QuickScanArgument { scanLive = true, scanDeleted = true });
-                    Module1.quickRecovery(part, args);
+                    QuickScan.run(part, args);
                     if (e.Result == null)
                         e.Result = args.Result;
                 }
