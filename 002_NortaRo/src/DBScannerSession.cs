@@ -379,6 +379,8 @@ namespace NortaRo
                 _extCount.AddOrUpdate(ext, 1, (k, v) => v + 1);
             _fileGroupCntInfo.AddOrUpdate(FileGroupType.AllFiles, 1, (k, v) => v + 1);
             _fileGroupCntInfo.AddOrUpdate(groupForExt(ext), 1, (k, v) => v + 1);
+            if (SessionManager._EXT_ENCRYPTED.Contains(ext))
+                _fileGroupCntInfo.AddOrUpdate(FileGroupType.Encrypted, 1, (k, v) => v + 1);
         }
 
         /// <summary>

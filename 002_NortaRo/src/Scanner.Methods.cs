@@ -303,7 +303,7 @@ namespace NortaRo.Scanners
 
                 while (block < totalBlocks)
                 {
-                    if (!scanner.waitIfPaused())
+                    if (scanner.isCancelled)
                         break;
                     // Free-space only: go to the next free run and read no further than its end.
                     ulong limit = totalBlocks;

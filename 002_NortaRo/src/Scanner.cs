@@ -42,7 +42,6 @@ namespace NortaRo
         private double elapsedBefore;
         private long lastReport;
         private volatile bool _cancelled;
-        private readonly ManualResetEventSlim running = new ManualResetEventSlim(true);
 
         /// <summary>The source being scanned, and the disks it lies on.</summary>
         public DiskInfo scanDisk;
@@ -99,8 +98,11 @@ namespace NortaRo
 
         public bool userCancelled => cancelledByUser;
 
-        /// <summary>A deep scan is running and can be paused.</summary>
-        public bool canPaused => worker != null && running.IsSet && isDeepMethod(currentScanType);
+        /// <summary>
+        /// A deep scan is running: stopping it keeps where it got to, so it can go on later
+        /// (the host shows "pause" instead of "stop").
+        /// </summary>
+        public bool canPaused => worker != null && isDeepMethod(currentScanType);
 
         /// <summary>The current session is a deep scan that stopped before its end.</summary>
         public bool canResume
@@ -108,7 +110,7 @@ namespace NortaRo
             get
             {
                 if (worker != null)
-                    return !running.IsSet;
+                    return false;
                 var sc = SessionManager.shared._currentScan();
                 return sc != null && !sc.completed && sc.deepScanState != null;
             }
@@ -155,12 +157,6 @@ namespace NortaRo
         {
             if (worker != null)
             {
-                // A paused scan goes on.
-                if (!running.IsSet)
-                {
-                    resumeScan();
-                    return;
-                }
                 complete?.Invoke("Error: a scan is already running");
                 return;
             }
@@ -172,8 +168,12 @@ namespace NortaRo
             }
 
             DBScannerSession sc = SessionManager.shared._currentScan();
+            // A deep scan of the source whose deep (or all-methods) scan stopped early goes on
+            // from there; the session keeps its own scan type.
             bool resume = isDeepMethod(type) && sc != null && !sc.completed && sc.deepScanState != null
-                          && sc.diskUID == disk.diskUID && sc.scanType == sessionScanType(type);
+                          && sc.diskUID == disk.diskUID
+                          && (sc.scanType == sessionScanType(type)
+                              || (type == ScanType.DeepScan && sc.scanType == sessionScanType(ScanType.MegaScan)));
             if (!resume)
             {
                 SessionManager.shared.cleanScanSession();
@@ -212,7 +212,6 @@ namespace NortaRo
             cancelledByUser = false;
             needNotifyAboutDiskScan = false;
             appendedName = null;
-            running.Set();
             _progress = progress;
             _complete = complete;
             startScan = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
@@ -325,7 +324,6 @@ namespace NortaRo
             worker = null;
             _progress = null;
             _complete = null;
-            running.Set();
             Logger.Trace("{0}", "scan " + currentScanType.ScanTypeToString() + " ended: " + (result ?? "complete"));
             SessionManager.shared._autosaveFiles();
             comp?.Invoke(result);
@@ -350,37 +348,7 @@ namespace NortaRo
                 return;
             _cancelled = true;
             cancelPassword?.Invoke();
-            running.Set();
             worker?.CancelAsync();
-        }
-
-        /// <summary>
-        /// Pauses a deep scan: it waits before its next block until resumeScan.
-        /// </summary>
-        public void pauseScan()
-        {
-            if (!canPaused)
-                return;
-            running.Reset();
-            clock.Stop();
-        }
-
-        public void resumeScan()
-        {
-            if (worker == null || running.IsSet)
-                return;
-            clock.Start();
-            running.Set();
-        }
-
-        /// <summary>
-        /// Waits while the scan is paused; false once it is cancelled.
-        /// </summary>
-        internal bool waitIfPaused()
-        {
-            if (!running.IsSet)
-                running.Wait();
-            return !_cancelled;
         }
 
         /// <summary>
