@@ -8,13 +8,15 @@ using Claunia.PropertyList;
 namespace NortaRo
 {
     /// <summary>
-    /// Reads the bytes of a scanned source: the disk image or device its DevicePath names, from
-    /// the source's own start (a partition that shares its disk's path starts at its offset).
-    /// Reads are made in whole sectors, as raw devices require.
+    /// Reads the bytes of a scanned source, from the source's own start: through TSK's image of
+    /// the disk it lies on (a partition starts at its offset there; an opened BitLocker volume is
+    /// read decrypted), or, for a source with no image, from the device or file its DevicePath
+    /// names, in whole sectors as raw devices require.
     /// </summary>
-    internal class SourceReader : IDisposable
+    internal unsafe class SourceReader : IDisposable
     {
         private readonly FileStream stream;
+        private readonly TSK_IMG_INFO* img;
         private readonly ulong baseOffset;
         internal readonly ulong size;
         private readonly int sector;
@@ -24,8 +26,23 @@ namespace NortaRo
             if (disk == null)
                 throw new ArgumentNullException(nameof(disk));
             sector = sectorSize > 0 ? sectorSize : 512;
-            string path = disk.DevicePath;
             DiskInfo whole = disk.disk;
+            if (disk.bitlocker != null && disk.bitlocker.tskImg != null)
+            {
+                img = disk.bitlocker.tskImg;
+                baseOffset = 0;
+                size = (ulong)img->size;
+                return;
+            }
+            if (whole != null && whole.imgInfo != null)
+            {
+                img = whole.imgInfo;
+                baseOffset = whole == disk ? 0 : disk.offset;
+                ulong imgSize = img->size > 0 ? (ulong)img->size : 0;
+                size = disk.size > 0 ? disk.size : (imgSize > baseOffset ? imgSize - baseOffset : 0);
+                return;
+            }
+            string path = disk.DevicePath;
             if (string.IsNullOrEmpty(path) && whole != null)
                 path = whole.DevicePath;
             if (string.IsNullOrEmpty(path))
@@ -41,10 +58,6 @@ namespace NortaRo
                 size = len - baseOffset;
         }
 
-        /// <summary>
-        /// Reads count bytes at offset (from the source's start) into buf; returns the bytes read,
-        /// fewer at the end of the source.
-        /// </summary>
         internal int read(ulong offset, byte[] buf, int index, int count)
         {
             if (offset >= size)
@@ -66,6 +79,14 @@ namespace NortaRo
 
         private int readRaw(ulong offset, byte[] buf, int index, int count)
         {
+            if (img != null)
+            {
+                fixed (byte* p = buf)
+                {
+                    nint r = Module1.tsk_img_read(img, (long)offset, p + index, (nuint)count);
+                    return r < 0 ? 0 : (int)r;
+                }
+            }
             stream.Position = (long)offset;
             int done = 0;
             while (done < count)
@@ -152,7 +173,7 @@ namespace NortaRo
 
         public void Dispose()
         {
-            stream.Dispose();
+            stream?.Dispose();
         }
     }
 }
@@ -169,6 +190,7 @@ namespace NortaRo.Scanners
         /// </summary>
         internal static void run(Scanner scanner, ScanType type, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
         {
+            unlockIfEncrypted(scanner, disk);
             switch (type)
             {
                 case ScanType.QuickScan:
@@ -203,6 +225,28 @@ namespace NortaRo.Scanners
                 default:
                     e.Result = "Error: scan method " + type + " is not available for this source";
                     break;
+            }
+        }
+
+        /// <summary>
+        /// A BitLocker volume that is still locked is opened with the password the user gives
+        /// (asked up to three times); without it only its raw blocks can be scanned.
+        /// </summary>
+        internal static void unlockIfEncrypted(Scanner scanner, DiskInfo disk)
+        {
+            if (disk.diskType != DiskType.DTEncrypted && disk.diskType != DiskType.DTBitlockerVolume)
+                return;
+            if (disk.isBitlockerOpened || scanner.askPassword == null)
+                return;
+            string[] buttons = { Localizer.LocalizeString("msgok"), Localizer.LocalizeString("msgcancel") };
+            for (int attempt = 0; attempt < 3 && !scanner.isCancelled; attempt++)
+            {
+                string title = Localizer.LocalizeString(attempt == 0 ? "msg3788" : "msg3691");
+                string password = scanner.askPassword(title, disk.label ?? "", buttons);
+                if (password == null)
+                    return;
+                if (disk.openBitlocker(password) == DDBitlockerStatus.DDBitlockerStatusOk)
+                    return;
             }
         }
 

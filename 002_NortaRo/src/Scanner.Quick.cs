@@ -56,7 +56,7 @@ namespace NortaRo.Scanners
         internal static void run(DiskInfo disk, DoWorkEventArgs e)
         {
             var arg = e.Argument as QuickScanArgument ?? new QuickScanArgument();
-            if (disk.fs != null && disk.fs.tskFS() != null)
+            if (disk.activeFS != null && disk.activeFS.tskFS() != null)
             {
                 scanFileSystem(disk, arg, e);
                 return;
@@ -66,7 +66,7 @@ namespace NortaRo.Scanners
             {
                 if (Scanner.shared.isCancelled)
                     break;
-                if (part.fs == null || part.fs.tskFS() == null)
+                if (part.activeFS == null || part.activeFS.tskFS() == null)
                     continue;
                 any = true;
                 string saved = Scanner.shared.appendedName;
@@ -86,7 +86,7 @@ namespace NortaRo.Scanners
 
         private static void scanFileSystem(DiskInfo disk, QuickScanArgument arg, DoWorkEventArgs e)
         {
-            TSK_FS_INFO* fs = disk.fs.tskFS();
+            TSK_FS_INFO* fs = disk.activeFS.tskFS();
             byte* p = (byte*)fs;
             var w = new Walk();
             w.disk = disk;
@@ -95,7 +95,11 @@ namespace NortaRo.Scanners
             // The file system lies at its offset in the image; the session counts from the start
             // of the scanned source.
             DiskInfo scanned = Scanner.shared.scanDisk ?? disk;
-            w.fsOffsetOnSource = *(long*)(p + FS_INFO_offset) - (long)scanned.offset;
+            w.fsOffsetOnSource = *(long*)(p + FS_INFO_offset);
+            // A decrypted BitLocker file system counts from the start of the decrypted volume,
+            // which is what the scan reads of it.
+            if (disk.encfs == null || disk.encfs != disk.activeFS)
+                w.fsOffsetOnSource -= (long)scanned.offset;
             uint ftype = *(uint*)(p + FS_INFO_ftype);
             if (ftype == (uint)TSK_FS_TYPE_ENUM.TSK_FS_TYPE_EXFAT)
             {
