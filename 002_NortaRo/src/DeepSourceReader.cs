@@ -15,11 +15,36 @@ namespace NortaRo
         private static string openPath;
         private static FileStream stream;
 
-        /// <summary>The device or image the scan reads, or null when none is known.</summary>
-        internal static string sourcePath()
+        /// <summary>
+        /// Where a disk's bytes are read: its own device path, or that of the disk it lies on,
+        /// with the byte offset of its start there.
+        /// </summary>
+        internal static bool resolve(DiskInfo disk, out string path, out ulong baseOffset)
         {
-            DiskInfo disk = Scanner.shared.scanDisk;
-            return disk?.DevicePath;
+            path = null;
+            baseOffset = 0UL;
+            if (disk == null)
+            {
+                return false;
+            }
+            if (!string.IsNullOrEmpty(disk.DevicePath))
+            {
+                path = disk.DevicePath;
+                return true;
+            }
+            DiskInfo[] parents = disk.parents;
+            if (parents != null)
+            {
+                foreach (DiskInfo parent in parents)
+                {
+                    if (resolve(parent, out path, out ulong parentBase))
+                    {
+                        baseOffset = parentBase + (disk.offset - parent.offset);
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>
@@ -78,8 +103,12 @@ namespace NortaRo
             {
                 return false;
             }
-            ulong position = scanner.dataOffset + deep.startBlock * (ulong)scanner.blocksize + offset;
-            return read(sourcePath(), position, buffer, size) == size;
+            if (!resolve(Scanner.shared.scanDisk, out string path, out ulong baseOffset))
+            {
+                return false;
+            }
+            ulong position = baseOffset + scanner.dataOffset + deep.startBlock * (ulong)scanner.blocksize + offset;
+            return read(path, position, buffer, size) == size;
         }
 
         /// <summary>Closes the source; the next read opens it again.</summary>

@@ -2839,7 +2839,7 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool isClusterAlreadyInUse(ulong cluster, [MarshalAs(UnmanagedType.U1)] bool checkMap)
         {
-            return isBlockAlreadyInUse(clusterSizeSectors * cluster, checkMap);
+            return isBlockAlreadyInUse(clusterStartSector + clusterSizeSectors * cluster, checkMap);
         }
 
         /// <summary>
