@@ -25,7 +25,7 @@ namespace NortaRo
         /// disk cannot be read.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public bool scanDisk(DiskInfo disk)
+        public unsafe bool scanDisk(DiskInfo disk)
         {
             selectedDisk = disk;
             sectorSize = disk.sectorSize > 0 ? disk.sectorSize : 512;
@@ -104,19 +104,21 @@ namespace NortaRo
             frameMap?.Dispose();
             frameMap = new SectorMap();
             frameMap.initMap(clusterCount);
-            int groupBytes = (int)(clusterSizeBytes * (uint)clustersPerRead);
+            // About 16 MiB per read, whole clusters.
+            ulong perRead = Math.Max(1UL, Math.Min((ulong)clustersPerRead, (16UL << 20) / clusterSizeBytes));
+            int groupBytes = (int)(clusterSizeBytes * perRead);
             byte* buffer = (byte*)NativeMemory.AlignedAlloc((nuint)groupBytes, 4096);
             try
             {
                 using (ClusterGroupScanner cgs = new ClusterGroupScanner(this))
                 {
-                    for (ulong cluster = 0UL; cluster < clusterCount; cluster += clustersPerRead)
+                    for (ulong cluster = 0UL; cluster < clusterCount; cluster += perRead)
                     {
                         if (Scanner.shared.isCancelled)
                         {
                             return false;
                         }
-                        ulong count = Math.Min((ulong)clustersPerRead, clusterCount - cluster);
+                        ulong count = Math.Min(perRead, clusterCount - cluster);
                         ulong firstSector = clusterStartSector + cluster * clusterSizeSectors;
                         int read = DeepSourceReader.read(sourcePath, sourceBase + firstSector * (ulong)sectorSize, buffer, (int)(count * clusterSizeBytes));
                         if (read <= 0)
@@ -143,14 +145,20 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Picks the cluster size and start most found file starts agree on, unless the user set
-        /// both; the other candidates stay in SuggestedClusterParameters.
+        /// Settles the cluster size and start, unless the user set both: with three or more found
+        /// file starts, the layout most of them agree on (the first suggestion); with fewer there
+        /// is no telling a cluster from a run of them, so the partition's cluster size is kept,
+        /// or else the smallest suggested size, which lies on every larger grid, and the start
+        /// comes from where the files begin in it. The candidates stay in
+        /// SuggestedClusterParameters.
         /// </summary>
-        private void settleClusterParameters()
+        private unsafe void settleClusterParameters()
         {
+            Dictionary<uint, Dictionary<uint, SectionGroupInfo>> bySize = null;
             if (ftypSectionGroups.Count > 0)
             {
-                setSuggestedClusterParameter(getSectionsForAllClusterSizes(), suggestedClusterParameters);
+                bySize = getSectionsForAllClusterSizes();
+                setSuggestedClusterParameter(bySize, suggestedClusterParameters);
                 suggestedClusterParameters.Sort();
             }
             needToNotifyAboutOtherAvailableClusterParams = suggestedClusterParameters.Count > 1;
@@ -158,16 +166,33 @@ namespace NortaRo
             {
                 return;
             }
-            ClusterParametersSuggested best = suggestedClusterParameters[0];
             bool userSize = clusterSizeSectorsSelectedByUser != -1;
             bool userStart = clusterStartSectorSelectedByUser != -1;
+            uint size = suggestedClusterParameters[0].size;
+            uint start = suggestedClusterParameters[0].start;
+            if (*(int*)foundSections < 3)
+            {
+                size = userSize || clusterParametersBySelectedPartition ? clusterSizeSectors : 8U;
+                if (bySize.TryGetValue(size, out Dictionary<uint, SectionGroupInfo> groups) && groups.Count > 0)
+                {
+                    uint bestCount = 0U;
+                    foreach (KeyValuePair<uint, SectionGroupInfo> group in groups)
+                    {
+                        if (group.Value.count > bestCount)
+                        {
+                            bestCount = group.Value.count;
+                            start = (group.Key - 4U) / (uint)sectorSize;
+                        }
+                    }
+                }
+            }
             if (!userSize)
             {
-                clusterSizeSectors = best.size;
+                clusterSizeSectors = size;
             }
             if (!userStart)
             {
-                clusterStartSector = best.start;
+                clusterStartSector = start;
             }
             if (!userSize || !userStart)
             {
@@ -367,6 +392,7 @@ namespace NortaRo
             private bool chooseNext(ulong k, out ulong next)
             {
                 List<ulong> expected = expectedNalStarts(k);
+                ulong weak = ulong.MaxValue;
                 ulong last = chain[chain.Count - 1];
                 ulong limit = Math.Min(gpr.clusterCount, last + 1UL + nextClusterWindow);
                 for (ulong c = last + 1UL; c < limit; c++)
@@ -389,14 +415,64 @@ namespace NortaRo
                         }
                         continue;
                     }
-                    if (!startsOtherFile(data))
+                    if (startsOtherFile(data))
+                    {
+                        continue;
+                    }
+                    if (weak == ulong.MaxValue)
+                    {
+                        weak = c;
+                    }
+                    // Nothing to check in k itself: the cluster is taken when the free cluster
+                    // after it fits what k + 1 must hold (a run of another file's clusters ends
+                    // right before the file's own next one).
+                    int verdict = followerFits(k, c, limit);
+                    if (verdict >= 0)
                     {
                         next = c;
                         return true;
                     }
                 }
+                if (weak != ulong.MaxValue)
+                {
+                    next = weak;
+                    return true;
+                }
                 next = 0UL;
                 return false;
+            }
+
+            /// <summary>
+            /// With c placed as logical cluster k: 1 when the next free cluster after c passes the
+            /// NAL starts of k + 1, 0 when k + 1 has none to check, -1 when it fails them.
+            /// </summary>
+            private int followerFits(ulong k, ulong c, ulong limit)
+            {
+                chain.Add(c);
+                inChain.Add(c);
+                try
+                {
+                    List<ulong> expected = expectedNalStarts(k + 1UL);
+                    if (expected.Count == 0)
+                    {
+                        return 0;
+                    }
+                    for (ulong c2 = c + 1UL; c2 < limit; c2++)
+                    {
+                        if (inChain.Contains(c2) || gpr.isClusterAlreadyInUse(c2, true))
+                        {
+                            continue;
+                        }
+                        byte[] data = cluster(c2);
+                        return data != null && passes(k + 1UL, data, expected) ? 1 : -1;
+                    }
+                    return -1;
+                }
+                finally
+                {
+                    chain.RemoveAt(chain.Count - 1);
+                    inChain.Remove(c);
+                }
             }
 
             private bool startsOtherFile(byte[] data)
@@ -676,18 +752,18 @@ namespace NortaRo
                 ulong areaStart = (ulong)gpr.sectorSize * gpr.clusterStartSector;
                 ulong first = chain[0];
                 ulong best = ulong.MaxValue;
-                foreach (ulong moov in gpr.diskOffsetNotUsedMoov)
+                foreach (ulong offset in gpr.diskOffsetNotUsedMoov)
                 {
-                    if (moov < areaStart)
+                    if (offset < areaStart)
                     {
                         continue;
                     }
-                    ulong c = (moov - areaStart) / cs;
-                    if (c <= first || (moov - areaStart) % cs != moovLogical % cs || moov >= best)
+                    ulong c = (offset - areaStart) / cs;
+                    if (c <= first || (offset - areaStart) % cs != moovLogical % cs || offset >= best)
                     {
                         continue;
                     }
-                    best = moov;
+                    best = offset;
                 }
                 if (best == ulong.MaxValue)
                 {
@@ -888,7 +964,7 @@ namespace NortaRo
                 int pos = from;
                 while (pos + 8 <= to)
                 {
-                    long size = be32(b, pos);
+                    long size = (long)be32(b, pos);
                     if (size < 8 || pos + size > to)
                     {
                         yield break;
