@@ -145,6 +145,38 @@ namespace NortaRo
             GC.KeepAlive(this);
         }
 
+        /// <summary>
+        /// A photo's camera maker and model (from its metadata) count as a vote for its camera
+        /// type; the image's start is kept as an image signature.
+        /// </summary>
+        internal void countImageCamera(string make, string model, ulong diskOffset)
+        {
+            lock (diskOffsetImageSig)
+            {
+                diskOffsetImageSig.Add(diskOffset);
+                GprCameraType type = GprCameraType.Auto;
+                if (!string.IsNullOrWhiteSpace(model))
+                {
+                    model = model.Trim();
+                    addCounterForString(ref cameraModelsDetected, model);
+                    type = getCameraTypeByImageModel(model);
+                }
+                if (!string.IsNullOrWhiteSpace(make))
+                {
+                    make = make.Trim();
+                    addCounterForString(ref cameraMakersDetected, make);
+                    if (type == GprCameraType.Auto)
+                    {
+                        type = getCameraTypeByImageMaker(make);
+                    }
+                }
+                if (type != GprCameraType.Auto)
+                {
+                    addCounter(cameraTypesDetectedByImages, type);
+                }
+            }
+        }
+
         private static void addCounter(Dictionary<GprCameraType, int> dic, GprCameraType type)
         {
             dic.TryGetValue(type, out int count);
