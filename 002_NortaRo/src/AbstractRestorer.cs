@@ -58,6 +58,11 @@ namespace NortaRo
         internal ulong partOffset;
         internal ulong blockSize = 512;
 
+        /// <summary>
+        /// Where the scanned area starts on the source; the file places count from there.
+        /// </summary>
+        internal virtual ulong offsetOnSource => partOffset;
+
         private Stream _source;
         private readonly object _sourceLock = new object();
 
@@ -153,7 +158,7 @@ namespace NortaRo
                 {
                     ulong inRun = want - runStart;
                     int n = (int)Math.Min((ulong)(count - done), runBytes - inRun);
-                    ulong pos = partOffset + runs[i].startBlock * blockSize + inRun;
+                    ulong pos = offsetOnSource + runs[i].startBlock * blockSize + inRun;
                     lock (_sourceLock)
                     {
                         src.Seek((long)pos, SeekOrigin.Begin);

@@ -4,6 +4,24 @@ namespace NortaRo
 {
     internal partial class DDEXT4Restorer
     {
+        internal DDEXT4Restorer()
+        {
+        }
+
+        /// <summary>
+        /// A restorer of the file system that starts offset bytes into the disk or image at
+        /// devicePath, whose file places count in blocks of blockSize bytes.
+        /// </summary>
+        internal DDEXT4Restorer(string devicePath, ulong offset, ulong blockSize)
+        {
+            this.devicePath = devicePath;
+            m_offset = offset;
+            partOffset = offset;
+            this.blockSize = blockSize;
+        }
+
+        internal override ulong offsetOnSource => m_offset;
+
         /// <summary>
         /// Closes the disk reader and forgets the last file's reader, then closes the source, so
         /// the next restore opens everything afresh.

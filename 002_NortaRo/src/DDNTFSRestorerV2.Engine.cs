@@ -4,6 +4,24 @@ namespace NortaRo
 {
     internal unsafe partial class DDNTFSRestorerV2
     {
+        internal DDNTFSRestorerV2()
+        {
+        }
+
+        /// <summary>
+        /// A restorer of the file system that starts offset bytes into the disk or image at
+        /// devicePath, whose file places count in blocks of blockSize bytes.
+        /// </summary>
+        internal DDNTFSRestorerV2(string devicePath, ulong offset, ulong blockSize)
+        {
+            this.devicePath = devicePath;
+            m_offset = offset;
+            partOffset = offset;
+            this.blockSize = blockSize;
+        }
+
+        internal override ulong offsetOnSource => m_offset;
+
         /// <summary>
         /// Closes the disk reader and forgets the last file's reader, then closes the source.
         /// </summary>

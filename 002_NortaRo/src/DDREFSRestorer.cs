@@ -6,7 +6,7 @@ using Microsoft.VisualBasic.CompilerServices;
 
 namespace NortaRo
 {
-    class DDREFSRestorer : AbstractRestorer, IDisposable
+    partial class DDREFSRestorer : AbstractRestorer, IDisposable
     {
         public override NSDictionary encodeToDictionary()
         {
@@ -84,6 +84,8 @@ namespace NortaRo
                 Module1.refsfdr_close(lastReader, 0);
                 lastReader = null;
             }
+            lastAF = null;
+            closeSource();
         }
 
         /// <summary>

@@ -253,7 +253,8 @@ namespace NortaRo
             }
 
             // The later stages read the bad blocks again.
-            while (range.stage <= BackupRetryStages && range.badList.Length > 0)
+            int stages = range.retryCount > 0 ? range.retryCount : BackupRetryStages;
+            while (range.stage <= stages && range.badList.Length > 0)
             {
                 stageClock.Restart();
                 range.log(LogItemType.ltStageStart, range.stage.ToString());
