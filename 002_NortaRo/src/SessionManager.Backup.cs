@@ -193,11 +193,30 @@ namespace NortaRo
                     rbytes += count;
                     return true;
                 }
-                catch (IOException)
+                catch (IOException ex)
                 {
                     rtime += sw.Elapsed.TotalSeconds;
+                    // Not ready, no such device, device not connected: the disk is gone rather
+                    // than unreadable here.
+                    int code = ex.HResult & 0xFFFF;
+                    if (code == 21 || code == 55 || code == 433 || code == 1167)
+                    {
+                        range.disconnectDetected = true;
+                    }
                     return false;
                 }
+            }
+
+            if (range.disconnectDetected)
+            {
+                range.disconnectDetected = false;
+                range.log(LogItemType.ltReconnectedSD, null);
+            }
+
+            string gone()
+            {
+                range.log(LogItemType.ltInterruptedSD, null);
+                return "Error: source disk disconnected";
             }
 
             if (range.stage == 0)
@@ -222,6 +241,10 @@ namespace NortaRo
                     int count = (int)Math.Min((ulong)buf.Length, length - range.location);
                     if (!read(range.location, buf, count))
                     {
+                        if (range.disconnectDetected)
+                        {
+                            return gone();
+                        }
                         // Block by block, so that only the unreadable blocks are lost.
                         for (int off = 0; off < count; off += (int)bs)
                         {
@@ -269,7 +292,12 @@ namespace NortaRo
                     ulong pos = block * bs;
                     int n = (int)Math.Min(bs, length - pos);
                     byte[] one = new byte[n];
-                    if (read(pos, one, n))
+                    bool ok = read(pos, one, n);
+                    if (range.disconnectDetected)
+                    {
+                        return gone();
+                    }
+                    if (ok)
                     {
                         writer.Write(one, (long)pos);
                         if (writer.error != null)
