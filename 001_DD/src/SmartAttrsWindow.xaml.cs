@@ -1,4 +1,5 @@
 using DD.classes;
+using NortaRo;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -40,7 +41,7 @@ namespace DD
             {
                 lvSmartAttrs.Items.Clear();
                 if (SmartAttributes == null) { return; }
-                foreach (DD.SmartInfoAttribute attr in SmartAttributes)
+                foreach (NortaRo.SmartInfoAttribute attr in SmartAttributes)
                 {
                     lvSmartAttrs.Items.Add(new classes.SmartAttributeWrapper() { Attribute = attr, dInfo = dInfo });
                 }
