@@ -34,6 +34,18 @@ namespace NortaRo
             }
         }
 
+        /// <summary>
+        /// The restorer registered for the file's cookie, or null.
+        /// </summary>
+        internal static AbstractRestorer registeredFor(AbstractFile file)
+        {
+            lock (_byCookie)
+            {
+                AbstractRestorer r;
+                return _byCookie.TryGetValue(file.restorerCookie, out r) ? r : null;
+            }
+        }
+
         internal static void unregisterAll()
         {
             lock (_byCookie)
@@ -43,15 +55,12 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// The restorer that reads file, or null when none is registered for its cookie.
+        /// The restorer that reads file: the one registered for its cookie, else the one of the
+        /// open session's disk (null when there is none).
         /// </summary>
         internal static AbstractRestorer of(AbstractFile file)
         {
-            lock (_byCookie)
-            {
-                AbstractRestorer r;
-                return _byCookie.TryGetValue(file.restorerCookie, out r) ? r : null;
-            }
+            return registeredFor(file) ?? SessionRestorer.current;
         }
 
         internal string devicePath;
@@ -158,6 +167,14 @@ namespace NortaRo
                 {
                     ulong inRun = want - runStart;
                     int n = (int)Math.Min((ulong)(count - done), runBytes - inRun);
+                    if (runs[i].startBlock == ulong.MaxValue)
+                    {
+                        // A sparse run reads as zeros.
+                        Array.Clear(buffer, done, n);
+                        done += n;
+                        runStart += runBytes;
+                        continue;
+                    }
                     ulong pos = offsetOnSource + runs[i].startBlock * blockSize + inRun;
                     lock (_sourceLock)
                     {
