@@ -157,6 +157,11 @@ namespace NortaRo
         private String m_Year;
         private String m_Comment;
 
+        public DeepAAC(DeepScanner scanner, ulong block) : base(scanner, block) {
+            m_aac_block = (byte*)Module1.@new((ulong)DeepAACBlockSize);
+            new Span<byte>(m_aac_block, DeepAACBlockSize).Clear();
+        }
+
         void __del_refs() {
             __del_refs_internal();
         }
@@ -685,6 +690,11 @@ namespace NortaRo
         private int m_nextchunk;
         private byte* m_block;
         private bool wideband;
+
+        public DeepAMR(DeepScanner scanner, ulong block) : base(scanner, block) {
+            m_block = (byte*)Module1.@new((ulong)DeepAMRBlockSize);
+            new Span<byte>(m_block, DeepAMRBlockSize).Clear();
+        }
 
         void __del_refs() {
             __del_refs_internal();
