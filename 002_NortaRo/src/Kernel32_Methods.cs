@@ -10,7 +10,7 @@ namespace NortaRo
     /// each entry as a Win32_Find_Data. Where kernel32 is not there (another OS), the same entries
     /// come from System.IO.
     /// </summary>
-    public static class Kernel32_Methods
+    public static partial class Kernel32_Methods
     {
         private const int FindExInfoBasic = 1;
         private const int FindExSearchNameMatch = 0;
