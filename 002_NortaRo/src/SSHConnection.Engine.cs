@@ -456,12 +456,13 @@ namespace NortaRo
         internal DiskInfo makeDisks()
         {
             Uri uri = url();
-            DiskInfo machine = DisksEnumerator.shared.sshDisk(uri);
-            if (machine == null)
+            // A placeholder or an earlier listing of this host is replaced by a fresh one.
+            DiskInfo old = DisksEnumerator.shared.sshDisk(uri);
+            if (old != null)
             {
-                machine = new DiskInfo();
-                attachDisk(machine, null);
+                DisksEnumerator.shared._DetachDisk(old);
             }
+            DiskInfo machine = new DiskInfo();
             machine.diskType = DiskType.DTSSH;
             machine.label = _host;
             machine.bus = "SSH";
@@ -481,6 +482,8 @@ namespace NortaRo
             {
                 makeLinuxDisks(machine);
             }
+            // The host is added with its whole tree, so its disks are announced with it.
+            DisksEnumerator.shared._addDisk(machine);
             GC.KeepAlive(this);
             return machine;
         }
@@ -641,12 +644,8 @@ namespace NortaRo
 
         private static void attachDisk(DiskInfo d, DiskInfo parent)
         {
-            if (parent != null)
-            {
-                parent.addChild(d);
-                d.addParent(parent);
-            }
-            DisksEnumerator.shared._AttachDisk(d);
+            parent.addChild(d);
+            d.addParent(parent);
         }
 
         /// <summary>
