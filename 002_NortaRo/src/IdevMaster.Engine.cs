@@ -353,7 +353,9 @@ namespace NortaRo
         {
             if (local == null || !File.Exists(local)) return;
             AbstractFile af = CommenceFile();
-            af._fileName = Path.Combine(folder, EnsureUniqueStemInDirectory(Path.GetFileNameWithoutExtension(name), folder) + Path.GetExtension(name));
+            // Found files are named by their place in the results: "\\Group\\Sub\\name".
+            folder = folder.Replace('/', '\\').Trim('\\');
+            af._fileName = "\\" + folder + "\\" + EnsureUniqueStemInDirectory(Path.GetFileNameWithoutExtension(name), folder) + Path.GetExtension(name);
             af.size = (ulong)new FileInfo(local).Length;
             af._date = date ?? File.GetLastWriteTimeUtc(local);
             af.restorerCookie = m_afcCookie;

@@ -5,7 +5,7 @@ namespace NortaRo
   /// <summary>
   /// Exposes the module's readiness, last error message and workspace path.
   /// </summary>
-  public static class IdevModule
+  public static partial class IdevModule
   {
     /// <summary>
     /// Reported until an initialization attempt replaces it.
