@@ -820,11 +820,15 @@ namespace NortaRo
             foreach (ChatLine line in lines)
             {
                 ulong ts = (ulong)Math.Max(0, (line.date - DateTime.UnixEpoch).TotalSeconds);
+                // Every stanza kind is one template element reused for each message, so both
+                // sides are set every time: the side that did not speak is cleared.
+                string peerName = line.fromMe ? null : line.sender;
                 if (line.text != null && line.text.Trim('\uFFFC').Length > 0)
                 {
                     html.StartMessageWithTimestamp(ts);
-                    if (line.fromMe) html.AddMeText(line.text);
-                    else { html.AddPeerNameForText(line.sender); html.AddPeerText(line.text); }
+                    html.AddPeerNameForText(peerName);
+                    html.AddPeerText(line.fromMe ? null : line.text);
+                    html.AddMeText(line.fromMe ? line.text : null);
                     html.EmitText();
                     html.EndMessage();
                     text.AppendFormat("[{0:u}] {1}: {2}\r\n", line.date, line.fromMe ? "Me" : line.sender, line.text);
@@ -839,9 +843,11 @@ namespace NortaRo
                     html.StartMessageWithTimestamp(ts);
                     if (local == null)
                     {
-                        if (line.fromMe) html.AddMeMissed(name, 0, false);
-                        else { html.AddPeerNameForMissed(line.sender); html.AddPeerMissed(name, 0, false); }
+                        html.AddPeerNameForMissed(peerName);
+                        html.AddPeerMissed(line.fromMe ? null : name, 0, false);
+                        html.AddMeMissed(line.fromMe ? name : null, 0, false);
                         html.EmitMissed();
+                        text.AppendFormat("[{0:u}] {1}: <{2}, missing>\r\n", line.date, line.fromMe ? "Me" : line.sender, name);
                     }
                     else
                     {
@@ -849,25 +855,27 @@ namespace NortaRo
                         string attName = EnsureUniqueStemInDirectory(Path.GetFileNameWithoutExtension(name), attDir) + Path.GetExtension(name);
                         File.Copy(local, Path.Combine(attDir, attName), true);
                         string href = stem + " files/" + attName;
+                        string peerHref = line.fromMe ? null : href;
+                        string meHref = line.fromMe ? href : null;
                         string mime = att.Item2 ?? "";
                         if (mime.StartsWith("image/"))
                         {
-                            if (line.fromMe) html.AddMePicture(href); else { html.AddPeerNameForPicture(line.sender); html.AddPeerPicture(href); }
+                            html.AddPeerNameForPicture(peerName); html.AddPeerPicture(peerHref); html.AddMePicture(meHref);
                             html.EmitPicture();
                         }
                         else if (mime.StartsWith("audio/"))
                         {
-                            if (line.fromMe) html.AddMeVoice(href); else { html.AddPeerNameForVoice(line.sender); html.AddPeerVoice(href); }
+                            html.AddPeerNameForVoice(peerName); html.AddPeerVoice(peerHref); html.AddMeVoice(meHref);
                             html.EmitVoice();
                         }
                         else if (mime.StartsWith("video/"))
                         {
-                            if (line.fromMe) html.AddMeClip(href); else { html.AddPeerNameForClip(line.sender); html.AddPeerClip(href); }
+                            html.AddPeerNameForClip(peerName); html.AddPeerClip(peerHref); html.AddMeClip(meHref);
                             html.EmitClip();
                         }
                         else
                         {
-                            if (line.fromMe) html.AddMeFile(href); else { html.AddPeerNameForFile(line.sender); html.AddPeerFile(href); }
+                            html.AddPeerNameForFile(peerName); html.AddPeerFile(peerHref); html.AddMeFile(meHref);
                             html.EmitFile();
                         }
                         AddFile(Path.Combine(group, stem + " files"), attName, Path.Combine(attDir, attName), line.date);
