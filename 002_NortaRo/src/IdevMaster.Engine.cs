@@ -355,7 +355,9 @@ namespace NortaRo
             AbstractFile af = CommenceFile();
             // Found files are named by their place in the results: "\\Group\\Sub\\name".
             folder = folder.Replace('/', '\\').Trim('\\');
-            af._fileName = "\\" + folder + "\\" + EnsureUniqueStemInDirectory(Path.GetFileNameWithoutExtension(name), folder) + Path.GetExtension(name);
+            // Names are made unique per folder and extension, so "a.vcf" and "a.html" both stay.
+            string ext = Path.GetExtension(name);
+            af._fileName = "\\" + folder + "\\" + EnsureUniqueStemInDirectory(Path.GetFileNameWithoutExtension(name), folder + "|" + ext.ToLowerInvariant()) + ext;
             af.size = (ulong)new FileInfo(local).Length;
             af._date = date ?? File.GetLastWriteTimeUtc(local);
             af.restorerCookie = m_afcCookie;
@@ -441,13 +443,37 @@ namespace NortaRo
                     {
                         string[] n = person.Item2;
                         var values = new List<Tuple<int, string, string>>();
+                        // Addresses (5) and messaging accounts (13) keep their parts as entries.
+                        var parts = new List<Tuple<int, string, Dictionary<string, string>>>();
+                        bool hasEntries = HasTable(db, "ABMultiValueEntry") && HasTable(db, "ABMultiValueEntryKey");
+                        var multi = new List<Tuple<long, int, string, string>>();
                         using (var cmd = db.CreateCommand())
                         {
-                            cmd.CommandText = "SELECT mv.property, l.value, mv.value FROM ABMultiValue mv LEFT JOIN ABMultiValueLabel l ON l.ROWID = mv.label WHERE mv.record_id = $id ORDER BY mv.UID";
+                            cmd.CommandText = "SELECT mv.UID, mv.property, l.value, mv.value FROM ABMultiValue mv LEFT JOIN ABMultiValueLabel l ON l.ROWID = mv.label WHERE mv.record_id = $id ORDER BY mv.UID";
                             cmd.Parameters.AddWithValue("$id", person.Item1);
                             using (var r = cmd.ExecuteReader())
                                 while (r.Read())
-                                    values.Add(Tuple.Create(r.IsDBNull(0) ? 0 : r.GetInt32(0), CleanLabel(Str(r, 1)), Str(r, 2)));
+                                    multi.Add(Tuple.Create(r.GetInt64(0), r.IsDBNull(1) ? 0 : r.GetInt32(1), CleanLabel(Str(r, 2)), Str(r, 3)));
+                        }
+                        foreach (var mv in multi)
+                        {
+                            if ((mv.Item2 == 5 || mv.Item2 == 13) && hasEntries)
+                            {
+                                var entry = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                                using (var cmd = db.CreateCommand())
+                                {
+                                    cmd.CommandText = "SELECT k.value, e.value FROM ABMultiValueEntry e JOIN ABMultiValueEntryKey k ON k.ROWID = e.key WHERE e.parent_id = $p";
+                                    cmd.Parameters.AddWithValue("$p", mv.Item1);
+                                    using (var r = cmd.ExecuteReader())
+                                        while (r.Read())
+                                            if (!r.IsDBNull(0)) entry[Str(r, 0)] = Str(r, 1);
+                                }
+                                parts.Add(Tuple.Create(mv.Item2, mv.Item3, entry));
+                            }
+                            else
+                            {
+                                values.Add(Tuple.Create(mv.Item2, mv.Item3, mv.Item4));
+                            }
                         }
                         string fn = string.Join(" ", new[] { n[0], n[1], n[2], n[3], n[4] }.Where(s => !string.IsNullOrEmpty(s)));
                         if (fn.Length == 0) fn = n[5] ?? n[8] ?? values.Select(v => v.Item3).FirstOrDefault(v => v != null) ?? "Contact " + person.Item1;
@@ -465,6 +491,14 @@ namespace NortaRo
                             else if (v.Item1 == 4) card.AppendFormat("EMAIL;TYPE={0}:{1}\r\n", Vc(v.Item2 ?? "internet"), Vc(v.Item3));
                             else if (v.Item1 == 22) card.AppendFormat("URL:{0}\r\n", Vc(v.Item3));
                         }
+                        Func<Dictionary<string, string>, string, string> part = (d, k) => { string v; return d.TryGetValue(k, out v) ? v : null; };
+                        foreach (var a in parts)
+                        {
+                            if (a.Item1 == 5)
+                                card.AppendFormat("ADR;TYPE={0}:;;{1};{2};{3};{4};{5}\r\n", Vc(a.Item2 ?? "home"), Vc(part(a.Item3, "Street")), Vc(part(a.Item3, "City")), Vc(part(a.Item3, "State")), Vc(part(a.Item3, "ZIP")), Vc(part(a.Item3, "Country")));
+                            else
+                                card.AppendFormat("IMPP:{0}:{1}\r\n", Vc((part(a.Item3, "service") ?? "im").ToLowerInvariant()), Vc(part(a.Item3, "username")));
+                        }
                         card.Append("END:VCARD\r\n");
                         vcf.Append(card);
 
@@ -479,6 +513,13 @@ namespace NortaRo
                         html.AddORG(n[5], n[6], n[7]);
                         foreach (var v in values.Where(v => v.Item3 != null && (v.Item1 == 3 || v.Item1 == 4 || v.Item1 == 22)))
                             html.AddFIELD(v.Item2 ?? (v.Item1 == 3 ? "phone" : v.Item1 == 4 ? "email" : "url"), v.Item3);
+                        foreach (var a in parts)
+                        {
+                            if (a.Item1 == 5)
+                                html.AddADR(a.Item2 ?? "address", part(a.Item3, "Street"), part(a.Item3, "City"), part(a.Item3, "ZIP"), part(a.Item3, "State"), part(a.Item3, "Country"));
+                            else
+                                html.AddIMPP(a.Item2 ?? "IM", part(a.Item3, "username"), part(a.Item3, "service"));
+                        }
                         html.EndContact();
                         string htmlFile = Path.Combine(dir, stem + ".html");
                         html.SaveToFile(htmlFile);

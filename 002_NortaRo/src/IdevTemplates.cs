@@ -24,8 +24,11 @@ namespace NortaRo
 
         internal const string Contact =
             "<html><head><meta charset=\"utf-8\"/><title>Contact</title>" + Style + "</head><body>" +
-            "<p><a dd-id=\"vcard-file\"></a></p><img dd-id=\"card-logo\"/><h1 dd-id=\"names\"></h1><table>" +
-            "<tr dd-id=\"field\"><td dd-id=\"field-name\"></td><td dd-id=\"field-text\"><span dd-id=\"adr-street\"></span> <span dd-id=\"adr-city\"></span> <span dd-id=\"adr-zip\"></span> <span dd-id=\"adr-state\"></span> <span dd-id=\"adr-country\"></span><span dd-id=\"impp-userid\"></span> <span dd-id=\"impp-imservice\"></span></td></tr>" +
+            "<p><a dd-id=\"vcard-file\"></a></p><img dd-id=\"card-logo\"/>" +
+            "<div dd-id=\"names\"><h1 dd-id=\"names-FN\"></h1><div dd-id=\"names-N\"></div><div dd-id=\"names-ORG\"></div><div dd-id=\"names-TITLE\"></div></div><table>" +
+            "<tr dd-id=\"field\"><td dd-id=\"field-name\"></td><td><span dd-id=\"field-text\"></span>" +
+            "<span dd-id=\"field-ADR\"><span dd-id=\"adr-street\"></span>, <span dd-id=\"adr-city\"></span> <span dd-id=\"adr-zip\"></span>, <span dd-id=\"adr-state\"></span>, <span dd-id=\"adr-country\"></span></span>" +
+            "<span dd-id=\"field-IMPP\"><span dd-id=\"impp-userid\"></span> (<span dd-id=\"impp-imservice\"></span>)</span></td></tr>" +
             "</table></body></html>";
 
         internal const string Bookmark =
