@@ -80,7 +80,13 @@ internal partial class Module1
     private static unsafe void WriteArchiveValue(CArchive* ar, ulong value, uint size)
     {
         ulong buffer = value;
-        CArchive.Write(ar, &buffer, size);
+        osn(ar, &buffer, size);
+    }
+
+    /// <summary>CArchive::Write under the translator's name.</summary>
+    internal static unsafe void osn(CArchive* ar, void* buffer, uint size)
+    {
+        CArchive.Write(ar, buffer, size);
     }
 
     internal static void AfxThrowInvalidArgException()
