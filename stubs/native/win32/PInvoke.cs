@@ -1,6 +1,7 @@
 // Stand-in for the generated Win32 interop class (PInvoke.X) and the kernel32 functions the
-// translated native code calls as Module1.x: real [DllImport]s into user32 and kernel32, plus the
-// message and reparse-tag numbers the code names.
+// translated native code calls as Module1.x: real [DllImport]s into user32 and kernel32 (the
+// tick counts and Sleep over their .NET equivalents), plus the message and reparse-tag numbers
+// the code names.
 using System;
 using System.Runtime.InteropServices;
 
@@ -44,14 +45,23 @@ internal partial class Module1
         return (uint)Marshal.GetLastSystemError();
     }
 
-    [DllImport("kernel32.dll", ExactSpelling = true)]
-    internal static extern uint GetTickCount();
+    /// <summary>Milliseconds since the system started, wrapping every 49.7 days.</summary>
+    internal static uint GetTickCount()
+    {
+        return (uint)Environment.TickCount;
+    }
 
-    [DllImport("kernel32.dll", ExactSpelling = true)]
-    internal static extern ulong GetTickCount64();
+    /// <summary>Milliseconds since the system started.</summary>
+    internal static ulong GetTickCount64()
+    {
+        return (ulong)Environment.TickCount64;
+    }
 
-    [DllImport("kernel32.dll", ExactSpelling = true)]
-    internal static extern void Sleep(uint dwMilliseconds);
+    /// <summary>Suspends the calling thread; INFINITE (0xFFFFFFFF) waits forever.</summary>
+    internal static void Sleep(uint dwMilliseconds)
+    {
+        System.Threading.Thread.Sleep(dwMilliseconds == uint.MaxValue ? System.Threading.Timeout.Infinite : (int)Math.Min(dwMilliseconds, (uint)int.MaxValue));
+    }
 
     [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
     internal static extern uint SetThreadExecutionState(uint esFlags);
