@@ -738,7 +738,8 @@ namespace NortaRo
         private static DiskInfo openPhysical(int number)
         {
             string path = String.Format("\\\\.\\PhysicalDrive{0}", number);
-            using (SafeFileHandle h = DiskIoctl.CreateFileW(path, 0, DiskIoctl.FILE_SHARE_READ | DiskIoctl.FILE_SHARE_WRITE, IntPtr.Zero, DiskIoctl.OPEN_EXISTING, 0, IntPtr.Zero))
+            // The length query needs read access.
+            using (SafeFileHandle h = DiskIoctl.CreateFileW(path, DiskIoctl.GENERIC_READ, DiskIoctl.FILE_SHARE_READ | DiskIoctl.FILE_SHARE_WRITE, IntPtr.Zero, DiskIoctl.OPEN_EXISTING, 0, IntPtr.Zero))
             {
                 if (h.IsInvalid)
                 {
