@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
@@ -23,41 +22,87 @@ internal partial class Module1
     /// </summary>
     internal static ulong exi;
 
+    private static bool IsPathSeparator(char c)
+    {
+        return c == '\\' || c == '/';
+    }
+
     /// <summary>
-    /// Joins a folder and a name with the Windows separator, as System::IO::Path::Combine does.
+    /// Joins two parts of a path with one backslash between them, whether or not either part
+    /// already has one there: "\" and "GoPro" give "\GoPro", "\GoPro" and "\DCIM\a.mp4" give
+    /// "\GoPro\DCIM\a.mp4". The names of found files are such backslash paths on every platform.
     /// </summary>
     internal static string gsm(string path1, string path2)
     {
-        return Path.Combine(path1, path2);
+        if (string.IsNullOrEmpty(path1))
+        {
+            return path2 ?? string.Empty;
+        }
+        if (string.IsNullOrEmpty(path2))
+        {
+            return path1;
+        }
+        bool endsWithSeparator = IsPathSeparator(path1[path1.Length - 1]);
+        bool startsWithSeparator = IsPathSeparator(path2[0]);
+        if (endsWithSeparator && startsWithSeparator)
+        {
+            return path1 + path2.Substring(1);
+        }
+        if (endsWithSeparator || startsWithSeparator)
+        {
+            return path1 + path2;
+        }
+        return path1 + "\\" + path2;
     }
 
     /// <summary>
-    /// The folder part of a path (Path::GetDirectoryName); empty when the path has none.
+    /// The folder part of a path: everything before the last separator ("\" for a name in the
+    /// root), or empty when the path has no folder.
     /// </summary>
     internal static string gso(string path)
     {
-        return Path.GetDirectoryName(path) ?? string.Empty;
+        if (string.IsNullOrEmpty(path))
+        {
+            return string.Empty;
+        }
+        int last = path.LastIndexOfAny(new[] { '\\', '/' });
+        if (last < 0)
+        {
+            return string.Empty;
+        }
+        return last == 0 ? path.Substring(0, 1) : path.Substring(0, last);
     }
 
     /// <summary>
-    /// The file-name part of a path (Path::GetFileName).
+    /// The file-name part of a path: everything after the last separator.
     /// </summary>
     internal static string gsp(string path)
     {
-        return Path.GetFileName(path) ?? string.Empty;
+        if (string.IsNullOrEmpty(path))
+        {
+            return string.Empty;
+        }
+        int last = path.LastIndexOfAny(new[] { '\\', '/' });
+        return last < 0 ? path : path.Substring(last + 1);
     }
 
     /// <summary>
-    /// The extension of a path with its dot (Path::GetExtension); empty when it has none.
+    /// The extension of a path's file name with its dot (".mp4"), or empty when it has none.
     /// </summary>
     internal static string gsr(string path)
     {
-        return Path.GetExtension(path) ?? string.Empty;
+        string name = gsp(path);
+        int dot = name.LastIndexOf('.');
+        return dot < 0 ? string.Empty : name.Substring(dot);
     }
 
+    /// <summary>
+    /// Joins a folder and a name the same way as gsm (the app data folder and a session file,
+    /// or a vault label and a file's name).
+    /// </summary>
     internal static string mja(string path1, string path2)
     {
-        return Path.Combine(path1, path2);
+        return gsm(path1, path2);
     }
 
     /// <summary>
@@ -125,13 +170,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Fills the link of a missed attachment: the element shows the file name and links to it.
-    /// attType is the attachment kind of the message (picture, voice, file...); the template
-    /// has one element for every kind, so only the name is shown.
+    /// Fills the link of a missed attachment: the file is not in the backup, so the element
+    /// shows its name without a target. attType is the attachment kind of the message
+    /// (picture, voice, file...); the template has one element for every kind, so only the
+    /// name is shown. A null name clears the element (the side that did not send it).
     /// </summary>
     internal static XmlElement idy(XmlElement el, string filename, int attType)
     {
-        return HtmlTemplateF.UpdateAttachment(el, filename, filename != null ? Path.GetFileName(filename) : null);
+        return HtmlTemplateF.UpdateAttachment(el, null, filename);
     }
 
     /// <summary>
@@ -170,12 +216,6 @@ internal partial class Module1
 
     // --- TSK file systems ---------------------------------------------------------------------
 
-    // Offsets in libtsk's public TSK_FS_INFO (tsk/fs/tsk_fs.h, 64-bit): offset, block_count,
-    // block_size.
-    private const int TskFsInfoOffset = 16;
-    private const int TskFsInfoBlockCount = 56;
-    private const int TskFsInfoBlockSize = 88;
-
     /// <summary>
     /// True when the file system lies on the byte range. Strict: it starts at offset and is
     /// exactly size bytes long. Loose: it starts at offset and is no longer than size.
@@ -187,10 +227,8 @@ internal partial class Module1
         {
             return false;
         }
-        long fsOffset = *(long*)((byte*)fs + TskFsInfoOffset);
-        ulong blockCount = *(ulong*)((byte*)fs + TskFsInfoBlockCount);
-        uint blockSize = *(uint*)((byte*)fs + TskFsInfoBlockSize);
-        long fsSize = (long)(blockCount * blockSize);
+        long fsOffset = tsk_fs_offset(fs);
+        long fsSize = (long)(tsk_fs_block_count(fs) * tsk_fs_block_size(fs));
         if (fsOffset != offset)
         {
             return false;
@@ -198,7 +236,40 @@ internal partial class Module1
         return strictSize ? fsSize == size : fsSize <= size;
     }
 
-    // --- SSH ------------------------------------------------------------------------------------
+    // --- SSH -----------------------------------------------------------------------------------
+
+    /// <summary>
+    /// Offers a host announced over mDNS as a disk to connect to. A host already listed (by
+    /// its announcement, or a remembered connection to the same address) is only tagged with
+    /// the announcement; otherwise a new-connection item carries the address and port the
+    /// connection dialog starts from.
+    /// </summary>
+    internal static void addDiskFromMDNS(string instance, string address, ushort port)
+    {
+        DisksEnumerator enumerator = DisksEnumerator.shared;
+        if (enumerator.diskWithMDNS(instance) != null)
+        {
+            return;
+        }
+        foreach (DiskInfo known in enumerator.disks())
+        {
+            if (known.extraInfo != null
+                && known.extraInfo.TryGetValue(DiskInfo.ExtraSSHIPKey, out object ip)
+                && string.Equals(ip as string, address, StringComparison.OrdinalIgnoreCase))
+            {
+                known.extraInfo[DiskInfo.ExtraSSHMDNSKey] = instance;
+                return;
+            }
+        }
+        DiskInfo disk = new DiskInfo();
+        disk.diskType = DiskType.dtSSHNew;
+        disk.label = instance;
+        disk.diskUID = DisksEnumerator.uidFor("mdns://" + address + ":" + port, 0L);
+        disk.extraInfo[DiskInfo.ExtraSSHIPKey] = address;
+        disk.extraInfo[DiskInfo.ExtraSSHPortKey] = port;
+        disk.extraInfo[DiskInfo.ExtraSSHMDNSKey] = instance;
+        enumerator._addDisk(disk);
+    }
 
     /// <summary>
     /// The 8-byte native SSHConnectionHandle holds one GC handle (gcroot) to the
