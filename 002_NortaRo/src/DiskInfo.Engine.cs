@@ -61,7 +61,7 @@ namespace NortaRo
 
         public string diskUID;
 
-        private FSType _fsType = FSType.RAW;
+        private FSType _fsType = FSType.FSUnknown;
 
         /// <summary>
         /// Free bytes of a mounted volume as Windows reports them; other objects keep the value
@@ -526,8 +526,10 @@ namespace NortaRo
                 }
                 return;
             }
-            // The whole disk is scanned and matched through a raw file system over all of it.
+            // The whole disk is scanned and matched through a raw file system over all of it; it
+            // shows as a partitioned disk.
             openRaw(Module1.tsk_fs_open_img(img, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
+            fsType = FSType.FSTypeMBR;
             try
             {
                 uint blockSize = vs->block_size;

@@ -242,6 +242,9 @@ internal partial class Module1
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern byte* tsk_error_get();
 
+    [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void tsk_error_reset();
+
 
     /// <summary>
     /// Opens one image file (raw, or any format the library was built with) by its path.
