@@ -89,13 +89,30 @@ namespace NortaRo
         /// </summary>
         internal static IEnumerable<Type> carverTypes(bool partitions)
         {
-            foreach (Type t in typeof(DeepAbstract).Assembly.GetTypes())
+            Type[] all;
+            try
             {
-                if (t.IsAbstract || t == typeof(DeepAbstract) || !typeof(DeepAbstract).IsAssignableFrom(t))
+                all = typeof(DeepAbstract).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                // Types tied to libraries the host lacks (window toolkits) are left out.
+                all = e.Types.Where(t => t != null).ToArray();
+            }
+            foreach (Type t in all)
+            {
+                try
+                {
+                    if (t.IsAbstract || t == typeof(DeepAbstract) || !typeof(DeepAbstract).IsAssignableFrom(t))
+                        continue;
+                    if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                            new[] { typeof(DeepScanner), typeof(ulong) }, null) == null)
+                        continue;
+                }
+                catch (Exception)
+                {
                     continue;
-                if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                        new[] { typeof(DeepScanner), typeof(ulong) }, null) == null)
-                    continue;
+                }
                 bool isPartition = t.Name.IndexOf("Partition", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (isPartition == partitions)
                     yield return t;
@@ -134,7 +151,7 @@ namespace NortaRo
                 }
                 catch (Exception ex)
                 {
-                    Logger.Trace("DeepScanner: carver " + t.Name + " left out: " + (ex.InnerException ?? ex).Message);
+                    Logger.Trace("DeepScanner: carver {0} left out: {1}", t.Name, (ex.InnerException ?? ex).Message);
                 }
             }
         }
@@ -180,7 +197,7 @@ namespace NortaRo
                     }
                     catch (Exception ex)
                     {
-                        Logger.Trace("DeepScanner: " + deep.GetType().Name + " dropped at block " + nblock + ": " + ex.Message);
+                        Logger.Trace("DeepScanner: {0} dropped at block {1}: {2}", deep.GetType().Name, nblock, ex.Message);
                         deep.removeMe();
                     }
                 }
@@ -195,7 +212,7 @@ namespace NortaRo
                 }
                 catch (Exception ex)
                 {
-                    Logger.Trace("DeepScanner: " + deep.GetType().Name + " failed at block " + nblock + ": " + ex.Message);
+                    Logger.Trace("DeepScanner: {0} failed at block {1}: {2}", deep.GetType().Name, nblock, ex.Message);
                     hit = false;
                 }
                 if (hit)

@@ -197,7 +197,8 @@ namespace NortaRo
             var found = new System.Collections.Generic.List<ResourceManager>();
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
-                if (asm.IsDynamic)
+                string an = asm.GetName().Name ?? "";
+                if (asm.IsDynamic || an.StartsWith("System") || an.StartsWith("Microsoft") || an == typeof(Localizer).Assembly.GetName().Name)
                     continue;
                 Type[] types;
                 try { types = asm.GetTypes(); }
@@ -205,11 +206,18 @@ namespace NortaRo
                 catch (Exception) { continue; }
                 foreach (var t in types)
                 {
-                    if (t.Namespace == null || !t.Namespace.EndsWith(".Strings"))
-                        continue;
-                    var prop = t.GetProperty("ResourceManager", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (prop != null && prop.GetValue(null) is ResourceManager rm)
-                        found.Add(rm);
+                    try
+                    {
+                        if (t.IsNested || t.Namespace == null || !t.Namespace.EndsWith(".Strings"))
+                            continue;
+                        var prop = t.GetProperty("ResourceManager", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                        if (prop != null && prop.GetValue(null) is ResourceManager rm)
+                            found.Add(rm);
+                    }
+                    catch (Exception)
+                    {
+                        // A type whose dependencies cannot be loaded here holds no strings.
+                    }
                 }
             }
             return found.ToArray();

@@ -30,9 +30,9 @@ namespace NortaRo
         /// </summary>
         virtual internal void recreateStructured()
         {
-            _structuredFiles = Activator.CreateInstance(folderClass()) as AbstractFolder;
-            _plainFiles = Activator.CreateInstance(folderClass()) as AbstractFolder;
-            _rawFiles = Activator.CreateInstance(folderClass()) as AbstractFolder;
+            _structuredFiles = Activator.CreateInstance(folderClass(), true) as AbstractFolder;
+            _plainFiles = Activator.CreateInstance(folderClass(), true) as AbstractFolder;
+            _rawFiles = Activator.CreateInstance(folderClass(), true) as AbstractFolder;
             // m_resultFiles aliases the children of the new raw folder, so it must be reassigned
             // every time _rawFiles is replaced or it keeps pointing at the old tree.
             m_resultFiles = _rawFiles._children;
@@ -234,9 +234,9 @@ namespace NortaRo
                 {
                     if (createNew)
                     {
-                        var parentName = Path.GetDirectoryName(path);
+                        var parentName = GlobalMembers.getFilePath(path);
                         AbstractFolder parentFolder;
-                        // Path.GetDirectoryName("\\a") returns "\\", which means the parent is the
+                        // getFilePath("\\a") returns "\\", which means the parent is the
                         // root folder.
                         if (parentName.Length == 1 && parentName == "\\")
                         {
@@ -253,7 +253,7 @@ namespace NortaRo
                         {
                             return null;
                         }
-                        folder = (AbstractFolder)Activator.CreateInstance(folderClass());
+                        folder = (AbstractFolder)Activator.CreateInstance(folderClass(), true);
                         folder._fileName = path;
                         subFoldersMap[path] = folder;
                         folder._parent = parentFolder;
