@@ -133,9 +133,7 @@ namespace NortaRo.Scanners
             {
                 if (tsk_fs_dir_walk(fs, root, flags, &onFile, (void*)GCHandle.ToIntPtr(handle)) != 0 && w.count == 0)
                 {
-                    byte* err = Module1.tsk_error_get();
-                    e.Result = "Error: " + (err != null ? Marshal.PtrToStringUTF8((IntPtr)err) : "the file system can not be read");
-                    Module1.tsk_error_reset();
+                    e.Result = "Error: " + (Module1.tsk_error_text() ?? "the file system can not be read");
                 }
             }
             finally
@@ -232,10 +230,7 @@ namespace NortaRo.Scanners
         {
             byte* attr = tsk_fs_file_attr_get(file);
             if (attr == null)
-            {
-                Module1.tsk_error_reset();
                 return null;
-            }
             if ((*(uint*)(attr + ATTR_flags) & ATTR_NONRES) == 0)
                 return null;
             var runs = new List<FileRun>();
