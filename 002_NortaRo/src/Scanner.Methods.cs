@@ -460,7 +460,6 @@ namespace NortaRo.Scanners
             int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
             using var ps = new PartitionScanner(bs, disk);
             ps.scan(scanner, disk, sc, e);
-            scanner.needNotifyAboutDiskScan = ps.foundPartitions() > 0;
         }
 
         /// <summary>

@@ -60,7 +60,8 @@ namespace NortaRo
         public bool isCalculateRecoveryChances = true;
 
         /// <summary>
-        /// The scan of a whole disk found partitions the host should tell the user about.
+        /// The scan read one volume of a larger disk: the host offers to scan the entire disk,
+        /// where more may be found.
         /// </summary>
         public bool needNotifyAboutDiskScan;
 
@@ -265,6 +266,9 @@ namespace NortaRo
                 }
             }
             sc.saveRequired = true;
+            DiskInfo whole = job.disk.disk;
+            needNotifyAboutDiskScan = !_cancelled && whole != null && whole != job.disk
+                                      && job.type != ScanType.VaultScan && job.type != ScanType.stLostPartitions;
         }
 
         /// <summary>
