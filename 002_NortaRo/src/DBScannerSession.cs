@@ -201,10 +201,19 @@ namespace NortaRo
             {
                 if (connection == null)
                     return;
+                // Changes are written in batches, like new rows; flush (and saving) commits them.
+                beginBatch();
                 using var cmd = command("UPDATE files SET " + column + " = $v WHERE id = $id");
                 cmd.Parameters.AddWithValue("$v", value);
                 cmd.Parameters.AddWithValue("$id", file.dbRow);
                 cmd.ExecuteNonQuery();
+                if (++pendingRows >= 5000)
+                {
+                    pending.Commit();
+                    pending.Dispose();
+                    pending = null;
+                    pendingRows = 0;
+                }
             }
         }
 

@@ -58,6 +58,7 @@ namespace NortaRo
                 if ((i & 1023) == 0)
                     Scanner.shared.ReportScanProgress(new RangeWithStage((ulong)i, (ulong)n, Localizer.LocalizeString("msg2779")), false);
             }
+            scan.database?.flush();
             GC.KeepAlive(this);
         }
 
