@@ -155,6 +155,15 @@ namespace NortaRo
                         left -= take;
                     }
                 }
+                if (left > 0 && (fp == null || fp.size == 0) && file.attributes != null
+                    && file.attributes.TryGetValue(NortaRo.Scanners.QuickScan.ResidentDataKey, out NSObject resident)
+                    && resident is NSData data && (ulong)data.Bytes.Length >= left)
+                {
+                    // The file's data lives inside its file-system record.
+                    output.Write(data.Bytes, 0, (int)left);
+                    written += left;
+                    left = 0;
+                }
                 if (left > 0)
                     return "the file's blocks end before its size";
                 if (file.modifiedDate is DateTime d)

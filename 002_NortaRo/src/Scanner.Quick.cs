@@ -17,7 +17,16 @@ namespace NortaRo.Scanners
         // libtsk 4.x structure offsets (64-bit; the same under Windows and Linux).
         private const int FS_INFO_offset = 16, FS_INFO_root_inum = 32, FS_INFO_block_size = 88, FS_INFO_ftype = 112;
         private const int FILE_name = 8, FILE_meta = 16;
-        private const int NAME_name = 8, NAME_type = 80, NAME_flags = 84;
+        private const int NAME_name = 8, NAME_meta_addr = 40, NAME_type = 80, NAME_flags = 84;
+
+        /// <summary>
+        /// The attribute that keeps the data of a file stored inside its file-system record (no
+        /// blocks of its own), read during the scan.
+        /// </summary>
+        internal const string ResidentDataKey = "ResidentData";
+
+        /// <summary>The largest resident data kept (NTFS records hold well under this).</summary>
+        private const int ResidentMax = 64 * 1024;
         private const int META_flags = 4, META_type = 16, META_size = 32, META_mtime = 48;
         private const int ATTR_flags = 16, ATTR_size = 48, ATTR_run = 56;
         private const int RUN_next = 0, RUN_addr = 16, RUN_len = 24, RUN_flags = 40;
@@ -216,7 +225,17 @@ namespace NortaRo.Scanners
                 if (mtime > 0)
                     dd._date = DateTime.UnixEpoch.AddSeconds(mtime);
             }
+            dd.index = *(ulong*)(name + NAME_meta_addr);
             dd.filePlace = runsOf(w, file);
+            if (dd.filePlace == null && dd.size > 0 && dd.size <= ResidentMax)
+            {
+                var data = new byte[dd.size];
+                nint n;
+                fixed (byte* d = data)
+                    n = Module1.tsk_fs_file_read(file, 0, d, (nuint)data.Length, 0);
+                if (n == data.Length)
+                    dd.setAttribute(ResidentDataKey, new Claunia.PropertyList.NSData(data));
+            }
             RecoveryChance.setFileQuickscanPartitionType(dd, w.partType);
             w.batch.Add(dd);
             w.count++;
