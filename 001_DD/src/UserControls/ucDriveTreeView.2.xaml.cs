@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows.Controls.Primitives;
 using AT.MIN;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 using NortaRo;
 using DD.Resources;
 using NortaRo.Resources;

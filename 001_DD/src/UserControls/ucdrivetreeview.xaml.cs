@@ -12,7 +12,7 @@ using DD.ViewModels;
 using DD.Commands;
 using AT.MIN;
 using NortaRo;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 using AuthenticodeExaminer;
 
 namespace DD.UserControls;

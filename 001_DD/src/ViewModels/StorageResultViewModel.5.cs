@@ -11,7 +11,7 @@ using DD.UserControls;
 using DD.Views;
 using DiskDrill.GA;
 using NortaRo;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 
 namespace DD.ViewModels
 {

@@ -16,7 +16,7 @@ using DD.Resources.Strings;
 using DD.UserControls;
 using DD.classes;
 using DiskDrill.GA;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 
 namespace DD.Views
 {

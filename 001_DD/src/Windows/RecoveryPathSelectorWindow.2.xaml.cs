@@ -3,7 +3,7 @@ using DD.classes;
 using DD.Resources.Strings;
 using DD.winrt;
 using NortaRo;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

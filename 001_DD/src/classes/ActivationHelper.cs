@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Threading;
 using System.Reflection;
 using System.Management;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 using Microsoft.Win32;
 using AT.MIN;
 using DD.Language;

@@ -1,5 +1,5 @@
 using NortaRo;
-using NortaRo.Localizer;
+using static NortaRo.Localizer;
 using DD.Views;
 using AT.MIN;
 using System;
