@@ -46,6 +46,7 @@ namespace NortaRo
             }
 
             int n = all.Count;
+            ulong bad = 0;
             for (int i = 0; i < n; i++)
             {
                 if (Scanner.shared.isCancelled || (_scanWorker != null && _scanWorker.CancellationPending))
@@ -53,11 +54,16 @@ namespace NortaRo
                 if (!(all[i] is AbstractFile file))
                     continue;
                 rateFile(file, fsByStart);
+                var chance = getFileRecoveryChance(file);
+                if (chance == RECOVERY_CHANCE.POOR || chance == RECOVERY_CHANCE.BELOW_AVERAGE)
+                    bad++;
                 if (file is DDFile dd)
                     dd.deletedStateChanged();
                 if ((i & 1023) == 0)
                     Scanner.shared.ReportScanProgress(new RangeWithStage((ulong)i, (ulong)n, Localizer.LocalizeString("msg2779")), false);
             }
+            // The files with poor chances make the "bad" group the host lists.
+            ScannerRezult._fileGroupCntInfo[FileGroupType.bad] = bad;
             scan.database?.flush();
             GC.KeepAlive(this);
         }
