@@ -342,6 +342,10 @@ namespace NortaRo
         internal DBScannerSession()
         {
             database = SessionDatabase.createTemporary();
+            // A category with no folder of its own keeps its name as it is.
+            for (int c = 0; c <= byte.MaxValue; c++)
+                if (!categoryPrefixes.ContainsKey(c))
+                    categoryPrefixes[c] = "";
             recreateStructured();
             _extCount.Clear();
             foreach (FileGroupType g in new[] { FileGroupType.AllFiles, FileGroupType.Pictures, FileGroupType.Video,
@@ -351,6 +355,16 @@ namespace NortaRo
         }
 
         internal override string saveFileName => _saveFileName;
+
+        /// <summary>
+        /// The media categories (7, 8, 9, 11, 12 and 19 to 22) are the camera files' own in a
+        /// camera-recovery session, which files by camera folder; they get no category folder.
+        /// </summary>
+        internal void useCameraCategories()
+        {
+            foreach (int c in new[] { 7, 8, 9, 11, 12, 19, 20, 21, 22 })
+                categoryPrefixes[c] = "";
+        }
 
         /// <summary>
         /// The type group of a file name's extension (Other when it is in none of the lists).
@@ -514,6 +528,8 @@ namespace NortaRo
             if (d.TryGetValue("diskName", out o)) diskName = o.ToString();
             if (d.TryGetValue("diskType", out o)) diskType = (DiskType)((NSNumber)o).ToInt();
             if (d.TryGetValue("scanType", out o)) scanType = ((NSNumber)o).ToInt();
+            if (scanType == Scanner.sessionScanType(ScanType.stGPRScan))
+                useCameraCategories();
             if (d.TryGetValue("partOffset", out o)) partOffset = (ulong)((NSNumber)o).ToLong();
             if (d.TryGetValue("partSize", out o)) partSize = (ulong)((NSNumber)o).ToLong();
             if (d.TryGetValue("completed", out o)) completed = ((NSNumber)o).ToBool();

@@ -191,6 +191,8 @@ namespace NortaRo
                 sc.partSize = disk.size;
                 sc.sectorSize = disk.sectorSize > 0 ? disk.sectorSize : 512;
                 sc.scanType = sessionScanType(type);
+                if (type == ScanType.stGPRScan)
+                    sc.useCameraCategories();
                 sc.scanParameters = parameters;
                 sc.badBlocksCount = disk.badBlocks;
                 elapsedBefore = 0;
