@@ -357,6 +357,11 @@ namespace NortaRo
         internal override string saveFileName => _saveFileName;
 
         /// <summary>
+        /// A filter changed since the trees were built with the filters.
+        /// </summary>
+        internal override bool isFilterChanged => SessionManager.shared.filtersChanged();
+
+        /// <summary>
         /// The media categories (7, 8, 9, 11, 12 and 19 to 22) are the camera files' own in a
         /// camera-recovery session, which files by camera folder; they get no category folder.
         /// </summary>

@@ -116,7 +116,6 @@ namespace NortaRo
 			if (old != null) {
 				try { old.Dispose(); } catch (Exception) { }
 			}
-			_autosaveFiles();
 			return created;
 		}
 
@@ -395,13 +394,13 @@ namespace NortaRo
 		internal void rebuildTrees(DBScannerSession sc, BackgroundWorker worker, DoWorkEventArgs e)
 		{
 			List<AbstractFSObject> all;
+			var structured = sc._structuredFiles;
+			// The list is taken and the trees emptied at once, so a file found meanwhile goes
+			// into the new trees and is not lost.
 			lock (sessionLock) {
 				all = new List<AbstractFSObject>(sc.m_resultFiles);
 				duplicateKeys = null;
 				searchRegexFor = null;
-			}
-			var structured = sc._structuredFiles;
-			lock (sessionLock) {
 				structured.removeAllObjects();
 				sc._plainFiles.removeAllObjects();
 				sc.subFoldersMap.Clear();
