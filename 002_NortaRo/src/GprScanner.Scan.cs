@@ -170,9 +170,11 @@ namespace NortaRo
             bool userStart = clusterStartSectorSelectedByUser != -1;
             uint size = suggestedClusterParameters[0].size;
             uint start = suggestedClusterParameters[0].start;
+            clusterSizeUnsure = false;
             if (*(int*)foundSections < 3)
             {
-                size = userSize || clusterParametersBySelectedPartition ? clusterSizeSectors : 8U;
+                clusterSizeUnsure = !userSize && !clusterParametersBySelectedPartition;
+                size = clusterSizeUnsure ? 8U : clusterSizeSectors;
                 if (bySize.TryGetValue(size, out Dictionary<uint, SectionGroupInfo> groups) && groups.Count > 0)
                 {
                     uint bestCount = 0U;
@@ -226,15 +228,26 @@ namespace NortaRo
                 }
                 ulong cluster = (start - areaStart) / clusterSizeBytes;
                 currentProcessingFileStartBlock = clusterStartSector + cluster * clusterSizeSectors;
-                Mp4Rebuild rebuild = new Mp4Rebuild(this, cluster);
+                Mp4Rebuild rebuild = null;
                 AbstractFile file = null;
-                try
+                // With an unsure grid, the file's own cluster is looked for from the largest size
+                // down: a size larger than the file system's breaks where another file's clusters
+                // start, a smaller one only makes the choices less sure.
+                foreach (ulong multiple in clusterMultiples())
                 {
-                    file = rebuild.run();
-                }
-                catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is IndexOutOfRangeException || ex is ArgumentException)
-                {
-                    file = null;
+                    rebuild = new Mp4Rebuild(this, cluster, multiple);
+                    try
+                    {
+                        file = rebuild.run();
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is IndexOutOfRangeException || ex is ArgumentException)
+                    {
+                        file = null;
+                    }
+                    if (file != null)
+                    {
+                        break;
+                    }
                 }
                 if (file == null)
                 {
@@ -249,12 +262,56 @@ namespace NortaRo
                 }
                 foreach (ulong c in rebuild.chain)
                 {
-                    sectorMap.setSect(c);
+                    for (ulong i = 0UL; i < rebuild.clustersPerStep; i++)
+                    {
+                        sectorMap.setSect(c + i);
+                    }
                 }
                 highVideoFilesReconstructed++;
                 addFile2Results(file, found, true, false, 0L);
                 reportReconstructionProgress(false);
             }
+        }
+
+        // Set when the cluster size is a guess (few file starts, no size from the user or the
+        // partition).
+        private bool clusterSizeUnsure;
+
+        /// <summary>
+        /// The cluster sizes, in clusters of the scan's grid, a video is rebuilt with: the grid's
+        /// own, or when it is a guess every power of two up to 1024 sectors, largest first.
+        /// </summary>
+        private List<ulong> clusterMultiples()
+        {
+            List<ulong> multiples = new List<ulong>();
+            if (clusterSizeUnsure)
+            {
+                for (ulong m = 1024UL / Math.Max(1U, clusterSizeSectors); m > 1UL; m >>= 1)
+                {
+                    multiples.Add(m);
+                }
+            }
+            multiples.Add(1UL);
+            return multiples;
+        }
+
+        /// <summary>Reads count clusters from cluster on; null past the disk's end.</summary>
+        internal byte[] readClusters(ulong cluster, ulong count)
+        {
+            if (count == 1UL)
+            {
+                return readCluster(cluster);
+            }
+            if (cluster + count > clusterCount)
+            {
+                return null;
+            }
+            byte[] data = new byte[clusterSizeBytes * count];
+            if (readDisk(((ulong)clusterStartSector + cluster * clusterSizeSectors) * (ulong)sectorSize, data, data.Length) != data.Length)
+            {
+                return null;
+            }
+            return data;
         }
 
         /// <summary>Reads one cluster of the cluster area; null past the disk's end.</summary>
@@ -296,7 +353,10 @@ namespace NortaRo
         internal sealed class Mp4Rebuild
         {
             private readonly GprScanner gpr;
+            // The file's cluster: step clusters of the scan's grid, counted from the file's start
+            // (a file starts on a cluster, so its clusters lie on that grid).
             private readonly ulong cs;
+            private readonly ulong step;
             internal readonly List<ulong> chain = new List<ulong>();
             private readonly HashSet<ulong> inChain = new HashSet<ulong>();
             internal readonly List<ulong> usedMoovOffsets = new List<ulong>();
@@ -314,10 +374,11 @@ namespace NortaRo
             private ulong mdatStart;
             private ulong mdatEnd;
 
-            internal Mp4Rebuild(GprScanner scanner, ulong firstCluster)
+            internal Mp4Rebuild(GprScanner scanner, ulong firstCluster, ulong clustersPerStep)
             {
                 gpr = scanner;
-                cs = scanner.clusterSizeBytes;
+                step = Math.Max(1UL, clustersPerStep);
+                cs = scanner.clusterSizeBytes * step;
                 chain.Add(firstCluster);
                 inChain.Add(firstCluster);
             }
@@ -326,7 +387,7 @@ namespace NortaRo
             {
                 if (!cache.TryGetValue(c, out byte[] data))
                 {
-                    data = gpr.readCluster(c);
+                    data = gpr.readClusters(c, step);
                     if (cache.Count > 64)
                     {
                         cache.Clear();
@@ -394,10 +455,10 @@ namespace NortaRo
                 List<ulong> expected = expectedNalStarts(k);
                 ulong weak = ulong.MaxValue;
                 ulong last = chain[chain.Count - 1];
-                ulong limit = Math.Min(gpr.clusterCount, last + 1UL + nextClusterWindow);
-                for (ulong c = last + 1UL; c < limit; c++)
+                ulong limit = Math.Min(gpr.clusterCount, last + step + nextClusterWindow * step);
+                for (ulong c = last + step; c + step <= limit; c += step)
                 {
-                    if (inChain.Contains(c) || gpr.isClusterAlreadyInUse(c, true))
+                    if (inChain.Contains(c) || inUse(c))
                     {
                         continue;
                     }
@@ -457,9 +518,9 @@ namespace NortaRo
                     {
                         return 0;
                     }
-                    for (ulong c2 = c + 1UL; c2 < limit; c2++)
+                    for (ulong c2 = c + step; c2 + step <= limit; c2 += step)
                     {
-                        if (inChain.Contains(c2) || gpr.isClusterAlreadyInUse(c2, true))
+                        if (inChain.Contains(c2) || inUse(c2))
                         {
                             continue;
                         }
@@ -473,6 +534,19 @@ namespace NortaRo
                     chain.RemoveAt(chain.Count - 1);
                     inChain.Remove(c);
                 }
+            }
+
+            /// <summary>Whether any cluster of the step starting at c is taken.</summary>
+            private bool inUse(ulong c)
+            {
+                for (ulong i = 0UL; i < step; i++)
+                {
+                    if (gpr.isClusterAlreadyInUse(c + i, true))
+                    {
+                        return true;
+                    }
+                }
+                return false;
             }
 
             private bool startsOtherFile(byte[] data)
@@ -682,7 +756,7 @@ namespace NortaRo
                         mdatStart = pos + headerSize;
                         mdatEnd = pos + size;
                         haveMdat = true;
-                        if (!haveMoov && !findMoovAfterMdat(mdatEnd))
+                        if (!haveMoov && !coversLogical(mdatEnd + 8UL) && !findMoovAfterMdat(mdatEnd))
                         {
                             return null;
                         }
@@ -709,6 +783,11 @@ namespace NortaRo
                     chain.RemoveAt(chain.Count - 1);
                 }
                 return makeFile(pos);
+            }
+
+            internal ulong clustersPerStep
+            {
+                get { return step; }
             }
 
             internal bool coversLogical(ulong pos)
@@ -750,16 +829,11 @@ namespace NortaRo
             private bool findMoovAfterMdat(ulong moovLogical)
             {
                 ulong areaStart = (ulong)gpr.sectorSize * gpr.clusterStartSector;
-                ulong first = chain[0];
+                ulong fileStart = areaStart + chain[0] * gpr.clusterSizeBytes;
                 ulong best = ulong.MaxValue;
                 foreach (ulong offset in gpr.diskOffsetNotUsedMoov)
                 {
-                    if (offset < areaStart)
-                    {
-                        continue;
-                    }
-                    ulong c = (offset - areaStart) / cs;
-                    if (c <= first || (offset - areaStart) % cs != moovLogical % cs || offset >= best)
+                    if (offset <= fileStart || (offset - fileStart) % cs != moovLogical % cs || offset >= best)
                     {
                         continue;
                     }
@@ -784,12 +858,12 @@ namespace NortaRo
                 {
                     return false;
                 }
-                ulong physical = (best - areaStart) / cs;
+                ulong physical = (best - moovLogical % cs - areaStart) / gpr.clusterSizeBytes;
                 ulong logical = moovLogical / cs;
                 ulong lastLogical = (moovLogical + size - 1UL) / cs;
                 for (ulong k = logical; k <= lastLogical; k++)
                 {
-                    forced[k] = physical + (k - logical);
+                    forced[k] = physical + (k - logical) * step;
                 }
                 usedMoovOffsets.Add(best);
                 return true;
@@ -997,6 +1071,10 @@ namespace NortaRo
                 {
                     ulong bytes = Math.Min(left, cs);
                     ulong sectors = (bytes + (ulong)gpr.sectorSize - 1UL) / (ulong)gpr.sectorSize;
+                    if (bytes == 0UL)
+                    {
+                        break;
+                    }
                     FileRun run = new FileRun();
                     run.startBlock = gpr.clusterStartSector + c * gpr.clusterSizeSectors;
                     run.blockCount = sectors;
