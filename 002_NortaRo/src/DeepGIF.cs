@@ -20,7 +20,7 @@ namespace NortaRo
 	/// <summary>
 	/// GIF carver; procceedXtra and m_nextchunk are the state that survives a resume.
 	/// </summary>
-	internal class DeepGIF : DeepAbstract
+	internal partial class DeepGIF : DeepAbstract
 	{
 		public int m_nextchunk;
 

@@ -6,7 +6,7 @@ namespace NortaRo
 	/// <summary>
 	/// ICNS carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepICNS : DeepAbstract
+	internal partial class DeepICNS : DeepAbstract
 	{
 		public DeepICNS(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

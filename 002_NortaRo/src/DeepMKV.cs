@@ -8,7 +8,7 @@ namespace NortaRo
     /// Scan state for one block while searching for MKV, WebM and EBML signatures, with flags
     /// recording which format was found.
     /// </summary>
-    class DeepMKV : DeepAbstract
+    partial class DeepMKV : DeepAbstract
 
     {
 

@@ -7,7 +7,7 @@ namespace NortaRo;
 /// <summary>
 /// Walks PNG chunks and gathers metadata that becomes the recovered file name and date.
 /// </summary>
-internal class DeepPNG : DeepAbstract
+internal partial class DeepPNG : DeepAbstract
 {
 	private ParseState m_parse_state;
 

@@ -7,7 +7,7 @@ namespace NortaRo
     /// SQLite probe that records which database kinds it searches for and which one it found, so a
     /// scan can be saved and resumed.
     /// </summary>
-    class DeepSQLITE: DeepAbstract
+    partial class DeepSQLITE: DeepAbstract
     {
 
 

@@ -3,7 +3,7 @@ namespace NortaRo
     /// <summary>
     /// Probe for this format, built on a scanner and the block where its match starts.
     /// </summary>
-    class DeepSWF: DeepAbstract
+    partial class DeepSWF: DeepAbstract
     {
         
         /// Constructor

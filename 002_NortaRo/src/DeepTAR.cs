@@ -3,7 +3,7 @@ using System;
 
 namespace NortaRo
 {
-    internal class DeepTAR : DeepAbstract
+    internal partial class DeepTAR : DeepAbstract
     {
         /// <summary>
         /// Starts with no chunk, no files and no detected variant, except isXHW, which starts true.

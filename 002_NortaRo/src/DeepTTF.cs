@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// TrueType probe; the list holds the table tags a font must contain.
     /// </summary>
-    class DeepTTF: DeepAbstract
+    partial class DeepTTF: DeepAbstract
     {
         static string [] _requiredTables = {
             "cmap", "glyf", "head", "hhea", "hmtx", "loca", "maxp", "name", "post"

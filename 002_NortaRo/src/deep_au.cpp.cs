@@ -5,7 +5,7 @@ namespace NortaRo
 	/// <summary>
 	/// Detector with no extra state beyond the base class.
 	/// </summary>
-	internal class DeepAU : DeepAbstract
+	internal partial class DeepAU : DeepAbstract
 	{
 		public DeepAU(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepBLEND : DeepAbstract
+	internal partial class DeepBLEND : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class never allocates or frees it.

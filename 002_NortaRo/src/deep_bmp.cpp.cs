@@ -5,7 +5,7 @@ namespace NortaRo
 	/// <summary>
 	/// Holds only image fields; nothing here saves or restores them.
 	/// </summary>
-	internal class DeepBMP : DeepAbstract
+	internal partial class DeepBMP : DeepAbstract
 	{
 		private uint imageWidth;
 		private uint imageHeight;

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepCAB : DeepAbstract
+	internal partial class DeepCAB : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDJVU : DeepAbstract
+	internal partial class DeepDJVU : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.
