@@ -34,6 +34,18 @@ namespace NortaRo
             }
         }
 
+        /// <summary>
+        /// The restorer registered for the file's cookie, or null.
+        /// </summary>
+        internal static AbstractRestorer registeredFor(AbstractFile file)
+        {
+            lock (_byCookie)
+            {
+                AbstractRestorer r;
+                return _byCookie.TryGetValue(file.restorerCookie, out r) ? r : null;
+            }
+        }
+
         internal static void unregisterAll()
         {
             lock (_byCookie)
@@ -43,20 +55,22 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// The restorer that reads file, or null when none is registered for its cookie.
+        /// The restorer that reads file: the one registered for its cookie, else the one of the
+        /// open session's disk (null when there is none).
         /// </summary>
         internal static AbstractRestorer of(AbstractFile file)
         {
-            lock (_byCookie)
-            {
-                AbstractRestorer r;
-                return _byCookie.TryGetValue(file.restorerCookie, out r) ? r : null;
-            }
+            return registeredFor(file) ?? SessionRestorer.current;
         }
 
         internal string devicePath;
         internal ulong partOffset;
         internal ulong blockSize = 512;
+
+        /// <summary>
+        /// Where the scanned area starts on the source; the file places count from there.
+        /// </summary>
+        internal virtual ulong offsetOnSource => partOffset;
 
         private Stream _source;
         private readonly object _sourceLock = new object();
@@ -153,7 +167,15 @@ namespace NortaRo
                 {
                     ulong inRun = want - runStart;
                     int n = (int)Math.Min((ulong)(count - done), runBytes - inRun);
-                    ulong pos = partOffset + runs[i].startBlock * blockSize + inRun;
+                    if (runs[i].startBlock == ulong.MaxValue)
+                    {
+                        // A sparse run reads as zeros.
+                        Array.Clear(buffer, done, n);
+                        done += n;
+                        runStart += runBytes;
+                        continue;
+                    }
+                    ulong pos = offsetOnSource + runs[i].startBlock * blockSize + inRun;
                     lock (_sourceLock)
                     {
                         src.Seek((long)pos, SeekOrigin.Begin);
