@@ -6,7 +6,7 @@ namespace NortaRo
     /// says whether it was found. The state can be saved to a property-list dictionary and restored
     /// from one, so a scan can be resumed.
     /// </summary>
-    internal class DeepRTF : DeepAbstract
+    internal partial class DeepRTF : DeepAbstract
     {
         /// <summary>
         /// These are the "is" flags. Each one is true once its type has been found, and false until
@@ -440,7 +440,7 @@ namespace NortaRo
     /// This type adds no state of its own. Its saved form and its behavior are only those of
     /// DeepAbstract.
     /// </summary>
-    internal class DeepRX2 : DeepAbstract
+    internal partial class DeepRX2 : DeepAbstract
     {
         public DeepRX2(DeepScanner scanner, ulong block) : base(scanner, block)
         {

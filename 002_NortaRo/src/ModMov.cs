@@ -778,7 +778,7 @@ namespace NortaRo
 		#endregion "IDisposable Support"
 	}
 
-	internal class DeepMP3 : DeepAbstract
+	internal partial class DeepMP3 : DeepAbstract
 	{
 		//
 		//---------------------------------------------[public init methods]---
@@ -919,7 +919,7 @@ namespace NortaRo
 		unsafe private byte* fLocation;
 	}
 
-	internal class DeepMXF : DeepAbstract
+	internal partial class DeepMXF : DeepAbstract
 	{
 		//
 		//---------------------------------------------[public init methods]---
