@@ -466,6 +466,10 @@ namespace NortaRo
             {
                 _loadKnownSSHs();
                 __enumerate();
+                // iOS backups and devices, and the hosts announced on the network.
+                IdevSources.addBackups();
+                IdevSources.watch();
+                SSHConnection.addMissed();
             }
             finally
             {

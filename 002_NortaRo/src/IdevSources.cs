@@ -45,6 +45,18 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// Adds the backups found that the list does not hold yet.
+        /// </summary>
+        public static void addBackups()
+        {
+            foreach (DiskInfo disk in backupDisks())
+            {
+                if (DisksEnumerator.shared.getDiskByUID(disk.diskUID) == null)
+                    DisksEnumerator.shared._addDisk(disk);
+            }
+        }
+
+        /// <summary>
         /// A backup folder the user picked; throws when it holds no backup.
         /// </summary>
         public static DiskInfo customBackupDisk(string path)
