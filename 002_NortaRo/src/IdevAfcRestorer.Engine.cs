@@ -16,6 +16,11 @@ namespace NortaRo
         /// </summary>
         internal const string LocalPathKey = "IdevLocalPath";
 
+        /// <summary>
+        /// The restorer cookie of the files an iOS scan finds.
+        /// </summary>
+        internal const byte Cookie = 0xFE;
+
         internal IdevAfcRestorer(IdevDeviceHandle device, string bundleId)
         {
             m_device = device;

@@ -146,15 +146,17 @@ namespace NortaRo
 
             var master = new IdevMaster();
             master.WorkspacePath = IdevModule.WorkspacePath;
-            master.AFCCookie = 1;
+            master.AFCCookie = IdevAfcRestorer.Cookie;
             if (disk.diskType == DiskType.DTIOS)
             {
                 disk.extraInfo.TryGetValue(ExtraIdevDeviceKey, out handleObj);
                 master.OpenWithDevice(info, handleObj as IdevDeviceHandle);
+                AbstractRestorer.register(IdevAfcRestorer.Cookie, new IdevAfcRestorer(handleObj as IdevDeviceHandle, null));
             }
             else
             {
                 master.OpenWithBackup(info);
+                AbstractRestorer.register(IdevAfcRestorer.Cookie, new IdevAfcRestorer());
             }
 
             NSObject udidObj;
