@@ -482,6 +482,11 @@ namespace NortaRo
             {
                 makeLinuxDisks(machine);
             }
+            // Each remote disk is read as a TSK image, as local disks are.
+            foreach (DiskInfo d in machine.allChildren)
+            {
+                openImage(d);
+            }
             // The host is added with its whole tree, so its disks are announced with it.
             DisksEnumerator.shared._addDisk(machine);
             GC.KeepAlive(this);
