@@ -190,6 +190,12 @@ namespace NortaRo.Scanners
         /// </summary>
         internal static void run(Scanner scanner, ScanType type, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
         {
+            // An iPhone/iPad backup or device is read through its backup, whatever the method.
+            if (IdevSources.isIdevDisk(disk))
+            {
+                IdevSources.run(scanner, disk, sc, e);
+                return;
+            }
             unlockIfEncrypted(scanner, disk);
             switch (type)
             {
