@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Claunia.PropertyList;
@@ -56,11 +57,14 @@ namespace NortaRo
             }
         }
 
-        private SSHConnection()
+        private unsafe SSHConnection()
         {
             closeQueue = new SerialQueue();
             diskLinks = new HashSet<string>();
             _type = SSHServerType.Unknown;
+            // The native handle holds a weak reference to this connection (freed in free_struct).
+            selfHandle = (SSHConnectionHandle*)Module1.@new(8);
+            *(IntPtr*)selfHandle = GCHandle.ToIntPtr(GCHandle.Alloc(new WeakReference<SSHConnection>(this)));
         }
 
         /// <summary>
