@@ -659,7 +659,7 @@ namespace NortaRo
                     var html = new IdevNoteHtml(tpl);
                     html.AddTitle(note.Item1 ?? "");
                     if (note.Item4)
-                        html.AddMissed(Localizer.LocalizeString != null ? Localizer.LocalizeString("msg2344") : "Locked note", null);
+                        html.AddMissed("Locked note", null);
                     else
                         html.AddPlainText(note.Item2 ?? "");
                     string stem = EnsureUniqueStemInDirectory(FileSafe(note.Item1), dir);

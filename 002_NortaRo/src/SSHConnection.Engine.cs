@@ -133,11 +133,7 @@ namespace NortaRo
             }
             catch (SshAuthenticationException e)
             {
-                error = Localizer.LocalizeString != null ? Localizer.LocalizeString("msg2563") : null;
-                if (string.IsNullOrEmpty(error) || error == "msg2563")
-                {
-                    error = e.Message;
-                }
+                error = e.Message;
                 return false;
             }
             catch (Exception e)
