@@ -746,7 +746,8 @@ namespace NortaRo
             if (_extraInfo.TryGetValue(ExtraSSHURLKey, out url) && url != null)
             {
                 var uri = new Uri(url.ToString());
-                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(uri, uri.UserInfo));
+                // Passwords are stored under the host's URL without the user (see removePassword).
+                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(new UriBuilder(uri) { UserName = "" }.Uri, Uri.UnescapeDataString(uri.UserInfo)));
             }
             if (connection == null)
             {
