@@ -60,14 +60,22 @@ namespace NortaRo.Cleanup
             }
 
             string stage = Localizer.LocalizeString != null ? Localizer.LocalizeString("msg0993") : null;
+            // Progress goes out at most ten times a second; the host's answer to the last report
+            // stands in between.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            long last = -1000;
+            bool walking = true;
             bool finished = root.Walk((folder, found) =>
             {
                 if (progress == null) return true;
+                if (clock.ElapsedMilliseconds - last < 100) return walking;
+                last = clock.ElapsedMilliseconds;
                 var range = new RangeWithStage();
                 range.location = length > 0 && found > length ? length : found;
                 range.length = length;
                 range.stage = stage;
-                return progress(range);
+                walking = progress(range);
+                return walking;
             }, files, folders);
             return finished ? root : null;
         }
