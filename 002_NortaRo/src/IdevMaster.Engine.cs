@@ -1153,12 +1153,14 @@ namespace NortaRo
                     html.StartCard();
                     string cardDir = e.path.Substring(0, e.path.Length - "pass.json".Length);
                     string logo = LocalFile(Find("HomeDomain", cardDir + "logo.png"));
+                    string logoName = null;
                     if (logo != null)
                     {
-                        string logoName = EnsureUniqueStemInDirectory("logo", dir) + ".png";
+                        logoName = EnsureUniqueStemInDirectory("logo", dir) + ".png";
                         File.Copy(logo, Path.Combine(dir, logoName), true);
-                        html.AddLogo(logoName);
                     }
+                    // Set for every card, so a card without a logo does not show the last one.
+                    html.AddLogo(logoName);
                     foreach (string key in new[] { "organizationName", "description", "serialNumber" })
                         if (json[key] != null) html.AddField(key, json[key].ToString());
                     foreach (var style in json.Properties().Where(p => p.Value is Newtonsoft.Json.Linq.JObject))
