@@ -1158,6 +1158,7 @@ namespace NortaRo
                     {
                         logoName = EnsureUniqueStemInDirectory("logo", dir) + ".png";
                         File.Copy(logo, Path.Combine(dir, logoName), true);
+                        AddFile("Wallet", logoName, Path.Combine(dir, logoName), null);
                     }
                     // Set for every card, so a card without a logo does not show the last one.
                     html.AddLogo(logoName);
