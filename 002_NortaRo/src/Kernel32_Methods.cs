@@ -21,9 +21,13 @@ namespace NortaRo
         private struct WIN32_FIND_DATAW
         {
             public uint dwFileAttributes;
-            public long ftCreationTime;
-            public long ftLastAccessTime;
-            public long ftLastWriteTime;
+            // FILETIMEs are two DWORDs each, so they sit at offset 4 with no 8-byte padding.
+            public uint ftCreationTimeLow;
+            public uint ftCreationTimeHigh;
+            public uint ftLastAccessTimeLow;
+            public uint ftLastAccessTimeHigh;
+            public uint ftLastWriteTimeLow;
+            public uint ftLastWriteTimeHigh;
             public uint nFileSizeHigh;
             public uint nFileSizeLow;
             public uint dwReserved0;
@@ -75,7 +79,7 @@ namespace NortaRo
                     entry.name = data.cFileName;
                     entry.attr = (FileAttributes)data.dwFileAttributes;
                     entry.size = ((ulong)data.nFileSizeHigh << 32) | data.nFileSizeLow;
-                    entry.ftLastWriteTime = DateTime.FromFileTimeUtc(data.ftLastWriteTime);
+                    entry.ftLastWriteTime = DateTime.FromFileTimeUtc((long)(((ulong)data.ftLastWriteTimeHigh << 32) | data.ftLastWriteTimeLow));
                     entry.dwReserved0 = data.dwReserved0;
                     result.Add(entry);
                 }
