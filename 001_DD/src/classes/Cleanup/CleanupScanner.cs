@@ -129,7 +129,7 @@ namespace DD.classes.Cleanup
             string path = scannedPath;
             if (path == null)
             {
-                OnUI(() => complete?.Invoke(Default_aspx.msg3668));
+                OnUI(() => complete?.Invoke(Default_aspx.msg3734));
                 return;
             }
             FolderSizeScanner.VolumeSpace(path, out _total, out _free);
@@ -140,6 +140,12 @@ namespace DD.classes.Cleanup
                 ExistingFolder root = null;
                 try
                 {
+                    // A source that cannot be opened at all is reported as access denied, which
+                    // the clean-up screen shows with its own title and text.
+                    using (var probe = System.IO.Directory.EnumerateFileSystemEntries(path).GetEnumerator())
+                    {
+                        probe.MoveNext();
+                    }
                     root = FolderSizeScanner.Scan(path,
                         range =>
                         {
@@ -148,6 +154,10 @@ namespace DD.classes.Cleanup
                             return go;
                         },
                         FilesDictionary, FoldersDictionary, out error);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    error = Default_aspx.msg3668;
                 }
                 catch (Exception e)
                 {
@@ -172,7 +182,7 @@ namespace DD.classes.Cleanup
         /// </summary>
         public bool ShowExitMessage()
         {
-            return Utils.ShowInterruptMessage(Default_aspx.msg3395) == MessageBoxResult.Yes;
+            return Utils.ShowInterruptMessage(Default_aspx.msg3478) == MessageBoxResult.Yes;
         }
 
         /// <summary>
@@ -182,7 +192,7 @@ namespace DD.classes.Cleanup
         {
             OnUI(() =>
             {
-                var mbox = new CustomMessageBoxWindow(Default_aspx.msg3669, Default_aspx.msg3668, MessageBoxButton.OK, MessageBoxImage.Warning);
+                var mbox = new CustomMessageBoxWindow(Default_aspx.msg3734, Default_aspx.msg3734, MessageBoxButton.OK, MessageBoxImage.Warning);
                 mbox.OkButtonText = Default_aspx.msgok;
                 Global.Instance.OverlayVisible = true;
                 mbox.ShowDialog();
