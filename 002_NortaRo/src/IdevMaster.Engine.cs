@@ -831,14 +831,33 @@ namespace NortaRo
                     var lines = new List<ChatLine>();
                     using (var cmd = db.CreateCommand())
                     {
-                        cmd.CommandText = "SELECT ZTEXT, ZMESSAGEDATE, ZISFROMME, ZFROMJID FROM ZWAMESSAGE WHERE ZCHATSESSION = $chat ORDER BY ZMESSAGEDATE";
+                        bool media = HasTable(db, "ZWAMEDIAITEM");
+                        cmd.CommandText = "SELECT m.ZTEXT, m.ZMESSAGEDATE, m.ZISFROMME, m.ZFROMJID, " + (media ? "i.ZMEDIALOCALPATH, i.ZTITLE" : "NULL, NULL") +
+                            " FROM ZWAMESSAGE m " + (media ? "LEFT JOIN ZWAMEDIAITEM i ON i.Z_PK = m.ZMEDIAITEM " : "") + "WHERE m.ZCHATSESSION = $chat ORDER BY m.ZMESSAGEDATE";
                         cmd.Parameters.AddWithValue("$chat", chat.Item1);
                         using (var r = cmd.ExecuteReader())
                             while (r.Read())
-                                lines.Add(new ChatLine { text = Str(r, 0), date = FromAppleTime(Num(r, 1)), fromMe = Num(r, 2) != 0, sender = Str(r, 3) ?? chat.Item2 });
+                            {
+                                var line = new ChatLine { text = Str(r, 0), date = FromAppleTime(Num(r, 1)), fromMe = Num(r, 2) != 0, sender = Str(r, 3) ?? chat.Item2 };
+                                string local = Str(r, 4);
+                                if (!string.IsNullOrEmpty(local))
+                                    line.attachments.Add(Tuple.Create("Message/" + local.TrimStart('/'), MimeOf(local), Str(r, 5) != null ? Str(r, 5) + Path.GetExtension(local) : null));
+                                lines.Add(line);
+                            }
                     }
-                    if (lines.Count > 0) WriteChat("WhatsApp", chat.Item2, lines, null);
+                    if (lines.Count > 0) WriteChat("WhatsApp", chat.Item2, lines, "AppDomainGroup-group.net.whatsapp.WhatsApp.shared");
                 }
+            }
+        }
+
+        private static string MimeOf(string path)
+        {
+            switch (Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".jpg": case ".jpeg": case ".png": case ".gif": case ".heic": case ".webp": return "image/" + Path.GetExtension(path).Substring(1).ToLowerInvariant();
+                case ".opus": case ".m4a": case ".aac": case ".mp3": case ".amr": return "audio/" + Path.GetExtension(path).Substring(1).ToLowerInvariant();
+                case ".mp4": case ".mov": case ".3gp": return "video/" + Path.GetExtension(path).Substring(1).ToLowerInvariant();
+                default: return "application/octet-stream";
             }
         }
 
@@ -1060,7 +1079,23 @@ namespace NortaRo
                         }
                     }
                 }
-                foreach (ManifestEntry e in Entries(x => x.domain == "MediaDomain" && x.path.StartsWith("Media/Recordings/") && x.path.EndsWith(".m4a", StringComparison.OrdinalIgnoreCase)))
+                // Newer systems keep the memos in the Voice Memos app's group container.
+                const string group = "AppDomainGroup-group.com.apple.VoiceMemos.shared";
+                using (SqliteConnection db = OpenDatabase(group, "Recordings/CloudRecordings.db"))
+                {
+                    if (db != null && HasTable(db, "ZCLOUDRECORDING"))
+                    {
+                        using (var cmd = db.CreateCommand())
+                        {
+                            cmd.CommandText = "SELECT ZPATH, ZCUSTOMLABEL, ZDATE FROM ZCLOUDRECORDING";
+                            using (var r = cmd.ExecuteReader())
+                                while (r.Read())
+                                    if (!r.IsDBNull(0)) labels[Path.GetFileName(Str(r, 0))] = Tuple.Create(Str(r, 1), r.IsDBNull(2) ? (DateTime?)null : FromAppleTime(Num(r, 2)));
+                        }
+                    }
+                }
+                foreach (ManifestEntry e in Entries(x => ((x.domain == "MediaDomain" && x.path.StartsWith("Media/Recordings/")) || (x.domain == group && x.path.StartsWith("Recordings/")))
+                    && x.path.EndsWith(".m4a", StringComparison.OrdinalIgnoreCase)))
                 {
                     string name = Path.GetFileName(e.path);
                     Tuple<string, DateTime?> label;
