@@ -366,7 +366,8 @@ namespace NortaRo
             if (disk != null && disk.extraInfo.TryGetValue(DiskInfo.ExtraSSHURLKey, out url) && url != null)
             {
                 var uri = new Uri(url.ToString());
-                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(uri, uri.UserInfo));
+                // Passwords are stored under the host's URL without the user (see removePassword).
+                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(new UriBuilder(uri) { UserName = "" }.Uri, Uri.UnescapeDataString(uri.UserInfo)));
             }
             if (connection == null)
             {
@@ -490,6 +491,10 @@ namespace NortaRo
             {
                 _loadKnownSSHs();
                 __enumerate();
+                // iOS backups and devices, and the hosts announced on the network.
+                IdevSources.addBackups();
+                IdevSources.watch();
+                SSHConnection.addMissed();
             }
             finally
             {

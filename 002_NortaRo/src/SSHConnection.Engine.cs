@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Claunia.PropertyList;
@@ -56,11 +57,14 @@ namespace NortaRo
             }
         }
 
-        private SSHConnection()
+        private unsafe SSHConnection()
         {
             closeQueue = new SerialQueue();
             diskLinks = new HashSet<string>();
             _type = SSHServerType.Unknown;
+            // The native handle holds a weak reference to this connection (freed in free_struct).
+            selfHandle = (SSHConnectionHandle*)Module1.@new(8);
+            *(IntPtr*)selfHandle = GCHandle.ToIntPtr(GCHandle.Alloc(new WeakReference<SSHConnection>(this)));
         }
 
         /// <summary>
@@ -129,11 +133,7 @@ namespace NortaRo
             }
             catch (SshAuthenticationException e)
             {
-                error = Localizer.LocalizeString != null ? Localizer.LocalizeString("msg2563") : null;
-                if (string.IsNullOrEmpty(error) || error == "msg2563")
-                {
-                    error = e.Message;
-                }
+                error = e.Message;
                 return false;
             }
             catch (Exception e)
@@ -481,6 +481,11 @@ namespace NortaRo
             else
             {
                 makeLinuxDisks(machine);
+            }
+            // Each remote disk is read as a TSK image, as local disks are.
+            foreach (DiskInfo d in machine.allChildren)
+            {
+                openImage(d);
             }
             // The host is added with its whole tree, so its disks are announced with it.
             DisksEnumerator.shared._addDisk(machine);
