@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using DD.classes;
 using NortaRo;
-using DataVirtualization;
 using System.Windows.Controls.Primitives;
 
 namespace DD {

@@ -8,7 +8,7 @@ namespace DD.UserControls
     /// Adapter that exposes a DiskInfoTreeItem hierarchy to the TreeList; the root item itself is
     /// never shown, only its children.
     /// </summary>
-    public class DriveItemModel : ITreeModel
+    public partial class DriveItemModel : ITreeModel
     {
         public DriveItemModel(DiskInfoTreeItem node)
         {

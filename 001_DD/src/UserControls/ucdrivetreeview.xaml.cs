@@ -13,7 +13,6 @@ using DD.Commands;
 using AT.MIN;
 using NortaRo;
 using NortaRo.Localizer;
-using AuthenticodeExaminer;
 
 namespace DD.UserControls;
 /// <summary>

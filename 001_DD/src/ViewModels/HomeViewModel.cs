@@ -10,7 +10,6 @@ using DD.Commands;
 using System.Threading;
 using static System.Net.Mime.MediaTypeNames;
 using DD.Resources.Strings;
-using static DDLite.QuickStartWindow;
 using DD.Resources;
 using NortaRo;
 namespace DD.ViewModels

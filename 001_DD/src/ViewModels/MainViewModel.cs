@@ -12,7 +12,6 @@ using DD.Resources.Strings;
 using System.IO;
 using NortaRo;
 using System.Xml.Linq;
-using DDLite;
 using System.IO.Ports;
 
 namespace DD.ViewModels

@@ -15,8 +15,6 @@ using DiskDrill.GA;
 using DD.Resources.Strings;
 using static DD.classes.Utils;
 using DD.Commands;
-using FolderItem;
-using PSTFile;
 using DiskDrill;
 using AT.MIN.Common;
 using System.Net.Http.Headers;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Collections.Generic;
 using DD.classes;
 using DD.Views;
-using DataVirtualization;
 using NortaRo;
 using System.Windows.Threading;
 using System.IO;

@@ -1,6 +1,5 @@
 using DD.classes;
 using DD.Commands;
-using DD.DiskDrill.Modules;
 using DD.ViewModels;
 using NortaRo;
 using System;

@@ -6,7 +6,6 @@ using DD.UserControls;
 using DD.ViewModels;
 using NortaRo;
 using NortaRo.Scanners;
-using static WIC.WICManager;
 
 namespace DD.Views
 {

@@ -1,5 +1,4 @@
 using AT.MIN;
-using AuthenticodeExaminer;
 using DD.Resources.Strings;
 using DD.Views;
 using System;
