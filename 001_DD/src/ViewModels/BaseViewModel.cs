@@ -589,8 +589,16 @@ namespace DD.ViewModels
         {
         }
 
+        /// <summary>
+        /// Quit: a screen that must first stop or save something sets args.Handled (and puts
+        /// cmdQuit into Global.FinalizationCommand); when nothing did, the program ends.
+        /// </summary>
         public virtual void QuitAction(object sender, HandledEventArgs args)
         {
+            if (args == null || args.Handled)
+                return;
+            args.Handled = true;
+            (Application.Current as App)?.Quit();
         }
 
         public virtual void HomeAction(object sender, HandledEventArgs args)

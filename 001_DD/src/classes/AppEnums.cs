@@ -36,19 +36,6 @@ namespace DD
         DTSSHPlaceholderMask = 1UL << (int)NortaRo.DiskType.DTSSH
     }
 
-    /// <summary>The groups the disk lists are split into, in their display order.</summary>
-    public enum DiskTypeGroup
-    {
-        DTGHardwareDisks,
-        DTGLogicalVolumes,
-        DTGPartitions,
-        DTGRaids,
-        DTGSSH,
-        DTGIOS,
-        DTGMountedImages,
-        DTGOthers
-    }
-
     /// <summary>Long operations that are running; several can run at once.</summary>
     [Flags]
     public enum ProcessActivity
@@ -122,6 +109,29 @@ namespace DD
 
 namespace DD.classes
 {
+    /// <summary>The groups the disk lists are split into, in their display order.</summary>
+    public enum DiskTypeGroup
+    {
+        DTGHardwareDisks,
+        DTGLogicalVolumes,
+        DTGPartitions,
+        DTGRaids,
+        DTGSSH,
+        DTGIOS,
+        DTGMountedImages,
+        DTGOthers
+    }
+
+    /// <summary>A scan method a storage offers (the storage screen's method list).</summary>
+    public enum StorageScanMethod
+    {
+        Quick,
+        Deep,
+        AllMethods,
+        GPR,
+        LostPartitions
+    }
+
     /// <summary>State of a finished or running process screen.</summary>
     public enum PrState
     {
