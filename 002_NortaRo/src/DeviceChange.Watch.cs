@@ -18,16 +18,6 @@ namespace NortaRo
         // GUID_DEVINTERFACE_DISK
         private static readonly Guid DiskInterface = new Guid("53f56307-b6bf-11d0-94f2-00a0c91efb8b");
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct DEV_BROADCAST_DEVICEINTERFACE_W
-        {
-            public int dbcc_size;
-            public int dbcc_devicetype;
-            public int dbcc_reserved;
-            public Guid dbcc_classguid;
-            public char dbcc_name;
-        }
-
         [DllImport("user32.dll", SetLastError = true)]
         private static extern void* RegisterDeviceNotificationW(IntPtr hRecipient, void* notificationFilter, uint flags);
 
@@ -55,5 +45,19 @@ namespace NortaRo
             }
             base.WndProc(ref m);
         }
+    }
+
+    /// <summary>
+    /// The filter of RegisterDeviceNotification for a device interface class. Kept outside
+    /// DeviceChange, whose WinForms base is not loadable where WinForms is absent.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct DEV_BROADCAST_DEVICEINTERFACE_W
+    {
+        public int dbcc_size;
+        public int dbcc_devicetype;
+        public int dbcc_reserved;
+        public Guid dbcc_classguid;
+        public char dbcc_name;
     }
 }
