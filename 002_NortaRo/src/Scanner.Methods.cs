@@ -155,6 +155,15 @@ namespace NortaRo
                         left -= take;
                     }
                 }
+                if (left > 0 && (fp == null || fp.size == 0) && file.attributes != null
+                    && file.attributes.TryGetValue(NortaRo.Scanners.QuickScan.ResidentDataKey, out NSObject resident)
+                    && resident is NSData data && (ulong)data.Bytes.Length >= left)
+                {
+                    // The file's data lives inside its file-system record.
+                    output.Write(data.Bytes, 0, (int)left);
+                    written += left;
+                    left = 0;
+                }
                 if (left > 0)
                     return "the file's blocks end before its size";
                 if (file.modifiedDate is DateTime d)
@@ -190,6 +199,12 @@ namespace NortaRo.Scanners
         /// </summary>
         internal static void run(Scanner scanner, ScanType type, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
         {
+            // An iPhone/iPad backup or device is read through its backup, whatever the method.
+            if (IdevSources.isIdevDisk(disk))
+            {
+                IdevSources.run(scanner, disk, sc, e);
+                return;
+            }
             unlockIfEncrypted(scanner, disk);
             switch (type)
             {
@@ -460,7 +475,6 @@ namespace NortaRo.Scanners
             int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
             using var ps = new PartitionScanner(bs, disk);
             ps.scan(scanner, disk, sc, e);
-            scanner.needNotifyAboutDiskScan = ps.foundPartitions() > 0;
         }
 
         /// <summary>
