@@ -482,7 +482,8 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Lists the disks, then keeps watching device changes on a background thread (Windows).
+        /// Adds the remembered SSH hosts, then lists the disks and keeps watching device changes
+        /// on a background thread (Windows), so the caller's thread is not held up by the disks.
         /// </summary>
         public void startWatch()
         {
@@ -490,11 +491,6 @@ namespace NortaRo
             try
             {
                 _loadKnownSSHs();
-                __enumerate();
-                // iOS backups and devices, and the hosts announced on the network.
-                IdevSources.addBackups();
-                IdevSources.watch();
-                SSHConnection.addMissed();
             }
             finally
             {
@@ -506,6 +502,11 @@ namespace NortaRo
             }
             _watchThread = new Thread(() =>
             {
+                __enumerate();
+                if (terminated)
+                {
+                    return;
+                }
                 using (var w = new DeviceChange())
                 {
                     _watcher = w;
