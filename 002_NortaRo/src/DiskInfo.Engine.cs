@@ -709,6 +709,15 @@ namespace NortaRo
         /// </summary>
         public unsafe bool setReadOnly(bool ro)
         {
+            if (physicalNumber < 0)
+            {
+                // A partition or volume switches the physical disk it lies on.
+                var root = rootParent;
+                if (root != this && root.physicalNumber >= 0)
+                {
+                    return root.setReadOnly(ro);
+                }
+            }
             if (physicalNumber < 0 || !OperatingSystem.IsWindows())
             {
                 isDiskReadonly = ro;
