@@ -578,6 +578,10 @@ namespace NortaRo
                             child.diskType = DiskType.DTBitlockerVolume;
                             child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
                         }
+                        else
+                        {
+                            child._readPool(part);
+                        }
                         child.openRaw(Module1.tsk_fs_open_vol(part, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW));
                     }
                     child.addParent(this);
@@ -591,6 +595,57 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// The pool (APFS container) this partition holds, kept open while its volumes are.
+        /// </summary>
+        internal TSKPOOLContainer pool;
+
+        /// <summary>
+        /// Makes a partition that TSK reads as a pool (APFS container) the container of its
+        /// volumes: one child per volume, each reading through the pool's image of it.
+        /// </summary>
+        private unsafe void _readPool(TSK_VS_PART_INFO* part)
+        {
+            _TSK_POOL_INFO* p = Module1.tsk_pool_open_sing(part, 0);
+            if (p == null)
+            {
+                return;
+            }
+            pool = new TSKPOOLContainer();
+            pool.pool = p;
+            diskType = DiskType.DTAPFSContainer;
+            fsType = FSType.APFS;
+            for (TSK_POOL_VOLUME_INFO* v = p->vol_list; v != null; v = v->next)
+            {
+                TSK_IMG_INFO* volImg = p->get_img_info(p, v->block);
+                if (volImg == null)
+                {
+                    continue;
+                }
+                var vol = new DiskInfo();
+                vol.diskType = DiskType.DTAPFSVolume;
+                vol.imgInfo = volImg;
+                vol.sectorSize = sectorSize;
+                vol.offset = offset;
+                vol.size = v->num_blocks * p->block_size;
+                vol.diskUID = diskUID + "-apfs" + v->index.ToString();
+                vol.isDiskReadonly = true;
+                if (v->desc != null)
+                {
+                    vol.label = Marshal.PtrToStringUTF8((IntPtr)v->desc);
+                }
+                TSK_FS_INFO* vfs = Module1.tsk_fs_open_img(volImg, 0, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_APFS);
+                if (vfs != null)
+                {
+                    vol.fs = new AbstractFileSystem(vfs);
+                    vol.fs.blockSize = sectorSize;
+                    vol.fsType = FSType.APFS;
+                }
+                vol.addParent(this);
+                addChild(vol);
+            }
+        }
+
+        /// <summary>
         /// Takes a raw TSK file system (no structure, just the blocks) for an object in which no
         /// file system was found, so that deep scans, reads and getPartition have one.
         /// </summary>
@@ -600,7 +655,10 @@ namespace NortaRo
             {
                 fs = new AbstractFileSystem(raw);
                 fs.blockSize = sectorSize;
-                fsType = FSType.RAW;
+                if (fsType == FSType.FSUnknown)
+                {
+                    fsType = FSType.RAW;
+                }
             }
         }
 

@@ -298,6 +298,8 @@ namespace NortaRo
             d.encfs?.Dispose();
             d.bitlocker?.Dispose();
             d.Dispose();
+            // A container's pool goes after its volumes, which read through it.
+            d.pool?.Dispose();
         }
 
         /// <summary>

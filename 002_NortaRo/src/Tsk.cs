@@ -144,7 +144,30 @@ internal unsafe struct _TSK_POOL_INFO
     public ulong num_blocks;
     public int num_vols;
     public ulong img_offset;
-    public void* vol_list;
+    public TSK_POOL_VOLUME_INFO* vol_list;
+    public void* close;
+    public void* poolstat;
+    /// <summary>
+    /// TSK_IMG_INFO* (*)(const TSK_POOL_INFO*, TSK_DADDR_T): the image of one pool volume.
+    /// </summary>
+    public delegate* unmanaged[Cdecl]<_TSK_POOL_INFO*, ulong, TSK_IMG_INFO*> get_img_info;
+}
+
+/// <summary>
+/// One volume of a pool (an APFS container).
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct TSK_POOL_VOLUME_INFO
+{
+    public uint tag;
+    public int index;
+    public byte* desc;
+    public byte* password_hint;
+    public ulong block;
+    public ulong num_blocks;
+    public TSK_POOL_VOLUME_INFO* next;
+    public TSK_POOL_VOLUME_INFO* prev;
+    public uint flags;
 }
 
 /// <summary>
@@ -220,6 +243,12 @@ internal partial class Module1
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void tsk_fs_close(TSK_FS_INFO* fs);
 
+
+    /// <summary>
+    /// Opens the pool (APFS container) in a partition; type 0 detects it.
+    /// </summary>
+    [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
+    internal unsafe static extern _TSK_POOL_INFO* tsk_pool_open_sing(TSK_VS_PART_INFO* part, uint type);
 
     [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void tsk_pool_close(_TSK_POOL_INFO* pool);
