@@ -284,22 +284,36 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Frees a disk and its descendants; children go first, because their file systems read
-        /// through the parent's image.
+        /// Closes the file systems and images of a disk and its descendants; children go first,
+        /// because they read through the parent's image. The objects themselves stay readable for
+        /// screens that still show them; their reads then find nothing.
         /// </summary>
-        internal static void release(DiskInfo d)
+        internal static unsafe void release(DiskInfo d)
         {
             foreach (var c in d.children)
             {
                 c.removeFromParent();
                 release(c);
             }
-            d.fs?.Dispose();
-            d.encfs?.Dispose();
+            closeFS(d.encfs);
+            closeFS(d.fs);
+            d.encfs = null;
+            d.fs = null;
             d.bitlocker?.Dispose();
-            d.Dispose();
+            d.bitlocker = null;
+            d.FreeTSKData();
             // A container's pool goes after its volumes, which read through it.
             d.pool?.Dispose();
+            d.pool = null;
+        }
+
+        private static unsafe void closeFS(AbstractFileSystem f)
+        {
+            if (f != null)
+            {
+                f.Dispose();
+                f.setTskFS(null);
+            }
         }
 
         /// <summary>
