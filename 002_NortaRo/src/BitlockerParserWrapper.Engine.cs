@@ -30,8 +30,6 @@ namespace NortaRo
         // Recovery passwords are 8 groups of 6 digits.
         private static readonly Regex recoveryPattern = new Regex("^\\d{6}(-\\d{6}){7}$");
 
-
-
         // libbde and libbfio entry points, bound by bindLibraries.
         private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbde_volume_initialize;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbde_volume_free;
