@@ -8,8 +8,8 @@ using System.Text.RegularExpressions;
 namespace NortaRo
 {
     /// <summary>
-    /// The other half of BitlockerParserWrapper: opens a BitLocker volume (a byte range of an image
-    /// file or a disk device) with libbde, and serves the decrypted bytes to TSK as an external
+    /// The other half of BitlockerParserWrapper: opens a BitLocker volume (a byte range of a TSK
+    /// image, read through a libbfio handle of its own) with libbde, and serves the decrypted bytes to TSK as an external
     /// image, so the decrypted file system opens like any other. bitlockerParser holds the libbde
     /// volume and imgInfo the TSK image over it.
     /// </summary>
@@ -26,6 +26,7 @@ namespace NortaRo
         private static readonly Dictionary<IntPtr, BitlockerParserWrapper> byImage = new Dictionary<IntPtr, BitlockerParserWrapper>();
 
         private unsafe void* fileIO;
+        private unsafe IoRange* range;
 
         // Recovery passwords are 8 groups of 6 digits.
         private static readonly Regex recoveryPattern = new Regex("^\\d{6}(-\\d{6}){7}$");
@@ -42,9 +43,18 @@ namespace NortaRo
         private static unsafe delegate* unmanaged[Cdecl]<void*, ulong*, void**, int> libbde_volume_get_size;
         private static unsafe delegate* unmanaged[Cdecl]<void*, void**, int> libbde_check_volume_signature_file_io_handle;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbde_error_free;
-        private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_file_range_initialize;
-        private static unsafe delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int> libbfio_file_range_set_name;
-        private static unsafe delegate* unmanaged[Cdecl]<void*, long, ulong, void**, int> libbfio_file_range_set;
+        private static unsafe delegate* unmanaged[Cdecl]<void**, IoRange*,
+            delegate* unmanaged[Cdecl]<IoRange**, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange**, IoRange*, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange*, int, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
+            delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
+            delegate* unmanaged[Cdecl]<IoRange*, long, int, void**, long>,
+            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+            delegate* unmanaged[Cdecl]<IoRange*, ulong*, void**, int>,
+            byte, void**, int> libbfio_handle_initialize;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_handle_free;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbfio_error_free;
 
@@ -119,9 +129,18 @@ namespace NortaRo
             libbde_volume_get_size = (delegate* unmanaged[Cdecl]<void*, ulong*, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_get_size");
             libbde_check_volume_signature_file_io_handle = (delegate* unmanaged[Cdecl]<void*, void**, int>)NativeLibrary.GetExport(bde, "libbde_check_volume_signature_file_io_handle");
             libbde_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bde, "libbde_error_free");
-            libbfio_file_range_initialize = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_initialize");
-            libbfio_file_range_set_name = (delegate* unmanaged[Cdecl]<void*, byte*, nuint, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_set_name");
-            libbfio_file_range_set = (delegate* unmanaged[Cdecl]<void*, long, ulong, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_file_range_set");
+            libbfio_handle_initialize = (delegate* unmanaged[Cdecl]<void**, IoRange*,
+                delegate* unmanaged[Cdecl]<IoRange**, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange**, IoRange*, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange*, int, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
+                delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
+                delegate* unmanaged[Cdecl]<IoRange*, long, int, void**, long>,
+                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
+                delegate* unmanaged[Cdecl]<IoRange*, ulong*, void**, int>,
+                byte, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_handle_initialize");
             libbfio_handle_free = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_handle_free");
             libbfio_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bfio, "libbfio_error_free");
                 bound = true;
@@ -149,12 +168,12 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Opens the BitLocker volume that lies at offset (size bytes) of the image file or device
-        /// at path, with a password or a 48-digit recovery password.
+        /// Opens the BitLocker volume that lies at offset (size bytes) of a TSK image (any image
+        /// format, or a disk device), with a password or a 48-digit recovery password.
         /// </summary>
-        internal unsafe DDBitlockerStatus open(string path, long offset, ulong size, string password)
+        internal unsafe DDBitlockerStatus open(TSK_IMG_INFO* img, long offset, ulong size, string password)
         {
-            if (String.IsNullOrEmpty(path) || password == null || !bindLibraries())
+            if (img == null || password == null || !bindLibraries())
             {
                 return DDBitlockerStatus.DDBitlockerStatusError;
             }
@@ -163,23 +182,17 @@ namespace NortaRo
                 close();
                 void* error = null;
                 void* io = null;
-                if (libbfio_file_range_initialize(&io, &error) != 1)
+                range = (IoRange*)NativeMemory.AllocZeroed((nuint)sizeof(IoRange));
+                range->img = img;
+                range->offset = offset;
+                range->size = size;
+                if (libbfio_handle_initialize(&io, range, &ioFree, &ioClone, &ioOpen, &ioClose, &ioRead, &ioWrite, &ioSeek, &ioExists, &ioIsOpen, &ioGetSize, 0, &error) != 1)
                 {
                     libbfio_error_free(&error);
+                    close();
                     return DDBitlockerStatus.DDBitlockerStatusError;
                 }
                 fileIO = io;
-                byte[] name = Encoding.UTF8.GetBytes(path);
-                fixed (byte* n = name)
-                {
-                    if (libbfio_file_range_set_name(io, n, (nuint)name.Length, &error) != 1 ||
-                        libbfio_file_range_set(io, offset, size, &error) != 1)
-                    {
-                        libbfio_error_free(&error);
-                        close();
-                        return DDBitlockerStatus.DDBitlockerStatusError;
-                    }
-                }
                 if (libbde_check_volume_signature_file_io_handle(io, &error) != 1)
                 {
                     freeError(&error);
@@ -233,17 +246,17 @@ namespace NortaRo
                     close();
                     return DDBitlockerStatus.DDBitlockerStatusError;
                 }
-                TSK_IMG_INFO* img = tsk_img_open_external(ext, (long)volumeSize, 512, &readDecrypted, &closeImage, &imageStat);
-                if (img == null)
+                TSK_IMG_INFO* decrypted = tsk_img_open_external(ext, (long)volumeSize, 512, &readDecrypted, &closeImage, &imageStat);
+                if (decrypted == null)
                 {
                     tsk_img_free(ext);
                     close();
                     return DDBitlockerStatus.DDBitlockerStatusError;
                 }
-                imgInfo = (BITLOCKER_IMG_INFO*)img;
+                imgInfo = (BITLOCKER_IMG_INFO*)decrypted;
                 lock (byImage)
                 {
-                    byImage[(IntPtr)img] = this;
+                    byImage[(IntPtr)decrypted] = this;
                 }
                 return DDBitlockerStatus.DDBitlockerStatusOk;
             }
@@ -290,6 +303,99 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// The libbfio io handle: a byte range of a TSK image, with its own position.
+        /// </summary>
+        private unsafe struct IoRange
+        {
+            public TSK_IMG_INFO* img;
+            public long offset;
+            public ulong size;
+            public long pos;
+            public int isOpen;
+        }
+
+        // The libbfio callbacks of the range; the range itself is freed by close().
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioFree(IoRange** io, void** error)
+        {
+            return 1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioClone(IoRange** destination, IoRange* source, void** error)
+        {
+            return -1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioOpen(IoRange* io, int flags, void** error)
+        {
+            io->isOpen = 1;
+            io->pos = 0;
+            return 1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioClose(IoRange* io, void** error)
+        {
+            io->isOpen = 0;
+            return 0;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe nint ioRead(IoRange* io, byte* buffer, nuint size, void** error)
+        {
+            if (io->pos < 0 || (ulong)io->pos >= io->size)
+            {
+                return 0;
+            }
+            ulong n = Math.Min((ulong)size, io->size - (ulong)io->pos);
+            nint r = Module1.tsk_img_read(io->img, io->offset + io->pos, buffer, (nuint)n);
+            if (r > 0)
+            {
+                io->pos += r;
+            }
+            return r;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe nint ioWrite(IoRange* io, byte* buffer, nuint size, void** error)
+        {
+            return -1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe long ioSeek(IoRange* io, long offset, int whence, void** error)
+        {
+            long p = whence == 0 ? offset : whence == 1 ? io->pos + offset : (long)io->size + offset;
+            if (p < 0)
+            {
+                return -1;
+            }
+            io->pos = p;
+            return p;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioExists(IoRange* io, void** error)
+        {
+            return 1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioIsOpen(IoRange* io, void** error)
+        {
+            return io->isOpen;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static unsafe int ioGetSize(IoRange* io, ulong* size, void** error)
+        {
+            *size = io->size;
+            return 1;
+        }
+
+        /// <summary>
         /// Closes the TSK image, the libbde volume and the file range, in that order; each pointer
         /// is cleared so a second call does nothing.
         /// </summary>
@@ -322,6 +428,11 @@ namespace NortaRo
                     {
                         libbfio_error_free(&error);
                     }
+                }
+                if (range != null)
+                {
+                    NativeMemory.Free(range);
+                    range = null;
                 }
             }
         }

@@ -859,7 +859,7 @@ namespace NortaRo
                 return DDBitlockerStatus.DDBitlockerStatusError;
             }
             var w = new BitlockerParserWrapper();
-            var st = w.open(d.DevicePath, d == this ? 0 : (long)offset, size, password);
+            var st = w.open(d.imgInfo, d == this ? 0 : (long)offset, size, password);
             if (st != DDBitlockerStatus.DDBitlockerStatusOk)
             {
                 w.Dispose();
