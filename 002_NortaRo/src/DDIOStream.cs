@@ -5,8 +5,8 @@ namespace NortaRo
 {
     /// <summary>
     /// A read-only, seekable stream over a found file (read through the selected disk's file
-    /// system) or over the bytes of a disk, partition or volume (read through its image); the hex
-    /// viewer shows it.
+    /// system) or over the bytes of a disk, partition or volume (read through its image, or over
+    /// SSH for a remote disk); the hex viewer shows it.
     /// </summary>
     public class DDIOStream : Stream
     {
@@ -30,10 +30,22 @@ namespace NortaRo
         {
             _disk = disk ?? throw new ArgumentNullException(nameof(disk));
             var d = disk.disk;
-            if (d == null || d.imgInfo == null)
+            _ssh = remoteConnection(disk);
+            if ((d == null || d.imgInfo == null) && _ssh == null)
             {
                 throw new InvalidOperationException("The disk has no image to read.");
             }
+        }
+
+        private readonly SSHConnection _ssh;
+
+        /// <summary>
+        /// The connection through which a remote (SSH) disk is read, or null for a local one.
+        /// </summary>
+        private static SSHConnection remoteConnection(DiskInfo disk)
+        {
+            object c;
+            return disk.extraInfo != null && disk.extraInfo.TryGetValue(DiskInfo.ExtraSSHConnectionKey, out c) ? c as SSHConnection : null;
         }
 
         public override bool CanRead => true;
@@ -73,6 +85,17 @@ namespace NortaRo
                 {
                     Buffer.BlockCopy(tmp, 0, buffer, offset, got);
                 }
+            }
+            else if (_ssh != null)
+            {
+                string error = null;
+                var data = _ssh.readDisk(_disk, (ulong)_pos, (ulong)want, ref error);
+                if (data == null)
+                {
+                    throw new IOException(error ?? "Read error.");
+                }
+                got = Math.Min(data.Length, want);
+                Buffer.BlockCopy(data, 0, buffer, offset, got);
             }
             else
             {

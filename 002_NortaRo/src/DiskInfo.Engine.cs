@@ -292,7 +292,8 @@ namespace NortaRo
         {
             get
             {
-                return size > 0 && (disk != null || !String.IsNullOrEmpty(DevicePath));
+                // Local objects are read through an image, remote ones through their connection.
+                return size > 0 && (disk != null || _extraInfo.ContainsKey(ExtraSSHConnectionKey));
             }
         }
 
