@@ -394,7 +394,7 @@ namespace NortaRo.Scanners
                     deep.currentBlock = block;
                     layout.advanceToPosition(block * (ulong)bs);
                     sc.bytesScanned = block * (double)bs;
-                    scanner.ReportScanProgress(new RangeWithStage(block, totalBlocks, stage), false);
+                    scanner.ReportScanProgress(new RangeWithStageDeep(block, totalBlocks, stage), false);
 
                     if (pending.Count > 0 && Environment.TickCount64 - lastDeliver > 10000)
                     {
@@ -472,37 +472,27 @@ namespace NortaRo.Scanners
         }
 
         /// <summary>
-        /// Camera recovery: the file system's files first, then the camera formats carved from the
-        /// blocks, which the GPR engine puts back together.
+        /// Camera recovery: the file system's files first, then the camera engine reads the disk
+        /// cluster by cluster and rebuilds the camera files (GprScanner.scanDisk).
         /// </summary>
-        internal static unsafe void gpr(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
+        internal static void gpr(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
         {
             var g = scanner.gprScanner ?? new GprScanner();
             scanner.gprScanner = g;
             g.selectedDisk = disk;
-            if (!resume && g.canQuickScan())
+            try
             {
-                g.quickScan(disk);
+                if (g.canQuickScan())
+                    g.quickScan(disk);
+                if (scanner.isCancelled)
+                    return;
+                if (!g.scanDisk(disk) && !scanner.isCancelled)
+                    e.Result = "Error: the disk cannot be read";
+            }
+            finally
+            {
                 g.cleanupAfterQuickScan();
             }
-            if (scanner.isCancelled)
-                return;
-            int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
-            DeepScanner deep = sc.deepScanner;
-            if (deep == null)
-            {
-                deep = new DeepScanner(bs, 0, disk.size);
-                if (resume && sc.deepScanState != null)
-                    deep.initWithDictionary(sc.deepScanState);
-                sc.deepScanner = deep;
-            }
-            g.initDeepersList(deep);
-            deep.deepersList.Clear();
-            deep.deepersList.AddRange(g.deepersListForJpg);
-            deep.deepersList.AddRange(g.deepersListForMov);
-            deep.deepersList.AddRange(g.deepersListForTiff);
-            deep.deepersList.AddRange(g.deepersListForWav);
-            run(scanner, disk, sc, deep, false, e, files => g.processList(files));
         }
     }
 }

@@ -120,9 +120,12 @@ namespace NortaRo
         /// <summary>The seconds the scan has run, pauses left out.</summary>
         public double elapsedTime => elapsedBefore + clock.Elapsed.TotalSeconds;
 
+        /// <summary>
+        /// The methods whose block reading can stop and go on later.
+        /// </summary>
         private static bool isDeepMethod(ScanType t)
         {
-            return t == ScanType.DeepScan || t == ScanType.MegaScan || t == ScanType.stGPRScan;
+            return t == ScanType.DeepScan || t == ScanType.MegaScan;
         }
 
         /// <summary>
