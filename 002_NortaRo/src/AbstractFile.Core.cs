@@ -209,12 +209,43 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// The object's icon: the image its type has; isFileIcon tells that it is an icon and not
-        /// the file's own picture.
+        /// The largest picture decoded for a preview.
+        /// </summary>
+        private const ulong PreviewMaxSize = 64UL << 20;
+
+        /// <summary>
+        /// What the preview panel shows: a found picture decoded from its recovered bytes (at most
+        /// 512 pixels wide), or else the icon of the object's type, in which case isFileIcon is
+        /// set.
         /// </summary>
         public static ImageSource GetPreview(this AbstractFSObject o, out bool isFileIcon)
         {
             isFileIcon = true;
+            if (o is AbstractFile f && f.size > 0 && f.size <= PreviewMaxSize
+                && SessionManager._EXT_PICTURE.Contains(DBScannerSession.extOf(f._fileName)))
+            {
+                try
+                {
+                    var data = new MemoryStream();
+                    using (var source = new DDIOStream(f))
+                        source.CopyTo(data);
+                    data.Position = 0;
+                    var bmp = new System.Windows.Media.Imaging.BitmapImage();
+                    bmp.BeginInit();
+                    bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    bmp.DecodePixelWidth = 512;
+                    bmp.StreamSource = data;
+                    bmp.EndInit();
+                    bmp.Freeze();
+                    isFileIcon = false;
+                    return bmp;
+                }
+                catch (Exception ex)
+                {
+                    // A picture whose bytes cannot be read or decoded shows its type's icon.
+                    Logger.Trace("preview of {0}: {1}", f._fileName, ex.Message);
+                }
+            }
             return o?.Image;
         }
     }
