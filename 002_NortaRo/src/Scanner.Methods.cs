@@ -449,11 +449,23 @@ namespace NortaRo.Scanners
                 ulong offset = fp.m_block[0].startBlock * (ulong)bs;
                 DiskInfo part = disk.addVirtualPartition(offset);
                 sc.addVirtualPartition(offset);
-                SessionManager.shared.addLostPartition(file.fileName);
+                // The lost partition is listed under its name, and its files lie in a folder of
+                // that name, which the lost-partition filter looks for.
+                string lostName = part != null && !string.IsNullOrEmpty(part.label) ? part.label : GlobalMembers.getFileName(file._fileName);
+                SessionManager.shared.addLostPartition(lostName);
                 if (part != null && !scanner.isCancelled && canQuickScan(part))
                 {
                     var args = new DoWorkEventArgs(new QuickScanArgument { scanLive = true, scanDeleted = true });
-                    QuickScan.run(part, args);
+                    string saved = scanner.appendedName;
+                    scanner.appendedName = "\\" + DiskInfo.fixFileName(lostName);
+                    try
+                    {
+                        QuickScan.run(part, args);
+                    }
+                    finally
+                    {
+                        scanner.appendedName = saved;
+                    }
                     if (e.Result == null)
                         e.Result = args.Result;
                 }

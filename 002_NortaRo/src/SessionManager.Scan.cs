@@ -298,8 +298,12 @@ namespace NortaRo
 			if (!chanceMatches(filterRecoveryChance, file.deletedState))
 				return false;
 
-			if (!string.IsNullOrEmpty(filterLostPartition) && (name == null || !name.StartsWith(filterLostPartition, StringComparison.OrdinalIgnoreCase)))
-				return false;
+			// A lost partition's files lie in a folder named after it (Scanner puts them there).
+			if (!string.IsNullOrEmpty(filterLostPartition)) {
+				string folder = "\\" + DiskInfo.fixFileName(filterLostPartition) + "\\";
+				if (name == null || name.IndexOf(folder, StringComparison.OrdinalIgnoreCase) < 0)
+					return false;
+			}
 
 			var ff = filterFolder;
 			if (ff != null && ff.fileName != null && ff.fileName != "\\") {
