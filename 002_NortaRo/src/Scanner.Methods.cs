@@ -350,7 +350,9 @@ namespace NortaRo.Scanners
                 AbstractFilePlace free = freeOnly ? scanner.freeSpaceFor(totalBlocks) : null;
                 int freeIndex = 0;
                 string stage = Localizer.LocalizeString("msg2301");
-                var layout = deep.layout ?? DeepLayoutNotifier.create(disk, null);
+                // A whole disk is followed over its partitions (their offsets count from its start).
+                var layout = deep.layout ?? DeepLayoutNotifier.create(disk, disk.disk == disk ? disk.children : null);
+                deep.layout = layout;
                 ulong block = deep.currentBlock;
                 TSK_FS_INFO* tsk = disk.fs != null ? disk.fs.tskFS() : null;
 
