@@ -314,6 +314,9 @@ namespace NortaRo.Scanners
                     deep.initWithDictionary(sc.deepScanState);
                 sc.deepScanner = deep;
             }
+            // A source whose file system cannot be opened is treated as damaged by the carvers
+            // that rebuild file systems.
+            deep.corrupt = disk.activeFS == null && (disk.children == null || disk.children.Length == 0);
             if (deep.deepersList.Count == 0)
                 deep.initDeepersList();
             run(scanner, disk, sc, deep, freeOnly, e, files => SessionManager.shared._processList(files));
