@@ -50,6 +50,15 @@ namespace NortaRo
             }
         }
 
+        private static readonly System.Collections.Generic.HashSet<string> repairableVideo =
+            new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase) { "mp4", "mov", "m4v", "3gp", "3g2", "mxf" };
+
+        /// <summary>
+        /// A video in a container the video repair takes (MP4/QuickTime family, MXF): after its
+        /// recovery the host offers to repair it.
+        /// </summary>
+        public bool isSuitableForVR => size > 0 && repairableVideo.Contains(DBScannerSession.extOf(_fileName));
+
         /// <summary>
         /// A size for the user: bytes, KB, MB... as getTitleForSize writes it.
         /// </summary>

@@ -104,10 +104,10 @@ namespace NortaRo
         /// results). progress gets the bytes written and stops the copy by returning false. Returns
         /// null, or what went wrong.
         /// </summary>
-        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress)
+        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress, out string target)
         {
             string rel = (file.fileName ?? file._fileName ?? "file").TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
-            string target = Path.Combine(folder, rel);
+            target = Path.Combine(folder, rel);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -120,6 +120,19 @@ namespace NortaRo
                 }
                 var fp = file.filePlace;
                 using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write);
+                // A file whose scan registered a restorer of its own (the vault, a device) is
+                // read by that restorer.
+                AbstractRestorer own = AbstractRestorer.registeredFor(file);
+                if (own != null)
+                {
+                    string err = own.restoreFile(file, output, progress);
+                    if (err == null && file.modifiedDate is DateTime dt)
+                    {
+                        output.Close();
+                        File.SetLastWriteTimeUtc(target, dt.ToUniversalTime());
+                    }
+                    return err;
+                }
                 ulong left = file.size;
                 ulong written = 0;
                 var buf = new byte[1 << 20];

@@ -636,7 +636,7 @@ namespace NortaRo
 					string error = source.recoverFile(f, dest, (ulong cur) => {
 						state.curSize = cur;
 						return !worker.CancellationPending;
-					});
+					}, out string written);
 					if (error != null) {
 						_recoverErrorFiles++;
 						__recoverErrorSize += f.size;
@@ -645,6 +645,7 @@ namespace NortaRo
 					}
 					else {
 						f.recovered = true;
+						f.recoveredFileName = written;
 						(f as DDFile)?.recoveredChanged();
 					}
 					done += f.size;
