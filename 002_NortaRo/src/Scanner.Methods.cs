@@ -364,6 +364,8 @@ namespace NortaRo.Scanners
                 var pending = new List<AbstractFSObject>();
                 long lastDeliver = Environment.TickCount64;
                 AbstractFilePlace free = freeOnly ? scanner.freeSpaceFor(totalBlocks) : null;
+                if (free != null)
+                    sc.freeSpace = free;
                 int freeIndex = 0;
                 string stage = Localizer.LocalizeString("msg2301");
                 // A whole disk is followed over its partitions (their offsets count from its start).
