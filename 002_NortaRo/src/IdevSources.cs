@@ -45,6 +45,18 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// Adds the backups found that the list does not hold yet.
+        /// </summary>
+        public static void addBackups()
+        {
+            foreach (DiskInfo disk in backupDisks())
+            {
+                if (DisksEnumerator.shared.getDiskByUID(disk.diskUID) == null)
+                    DisksEnumerator.shared._addDisk(disk);
+            }
+        }
+
+        /// <summary>
         /// A backup folder the user picked; throws when it holds no backup.
         /// </summary>
         public static DiskInfo customBackupDisk(string path)
@@ -134,15 +146,17 @@ namespace NortaRo
 
             var master = new IdevMaster();
             master.WorkspacePath = IdevModule.WorkspacePath;
-            master.AFCCookie = 1;
+            master.AFCCookie = IdevAfcRestorer.Cookie;
             if (disk.diskType == DiskType.DTIOS)
             {
                 disk.extraInfo.TryGetValue(ExtraIdevDeviceKey, out handleObj);
                 master.OpenWithDevice(info, handleObj as IdevDeviceHandle);
+                AbstractRestorer.register(IdevAfcRestorer.Cookie, new IdevAfcRestorer(handleObj as IdevDeviceHandle, null));
             }
             else
             {
                 master.OpenWithBackup(info);
+                AbstractRestorer.register(IdevAfcRestorer.Cookie, new IdevAfcRestorer());
             }
 
             NSObject udidObj;
