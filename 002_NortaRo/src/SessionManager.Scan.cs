@@ -357,19 +357,14 @@ namespace NortaRo
 		public void updateFiles(ProgressCallback progress, CompleteCallback complete)
 		{
 			lock (sessionLock) {
-				if (workerUpdateFiles != null) {
-					// A rebuild is running: it is asked to stop and this one follows it.
-					workerUpdateFiles.CancelAsync();
-				}
-			}
-			while (workerUpdateFiles != null) {
-				Thread.Sleep(20);
-				if ((Module1.mainThreadId == Thread.CurrentThread.ManagedThreadId) && (DoEvents != null))
-					DoEvents();
-			}
-			lock (sessionLock) {
 				_updateFilesProgress = progress;
 				_updateFilesComplete = complete;
+				if (workerUpdateFiles != null) {
+					// A rebuild is running: it starts over with the current filters and reports to
+					// this caller, so no one waits here.
+					rebuildAgain = true;
+					return;
+				}
 				workerUpdateFiles = new BackgroundWorker();
 				workerUpdateFiles.WorkerReportsProgress = true;
 				workerUpdateFiles.WorkerSupportsCancellation = true;
@@ -380,6 +375,11 @@ namespace NortaRo
 			}
 		}
 
+		/// <summary>
+		/// Set when the filters changed again while the trees were being rebuilt.
+		/// </summary>
+		private volatile bool rebuildAgain;
+
 		private void updateFilesWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			var worker = (BackgroundWorker)sender;
@@ -389,7 +389,10 @@ namespace NortaRo
 				return;
 			}
 			_waitForProcessListFinished();
-			rebuildTrees(sc, worker, e);
+			do {
+				rebuildAgain = false;
+				rebuildTrees(sc, worker, e);
+			} while (rebuildAgain && !worker.CancellationPending);
 		}
 
 		/// <summary>
@@ -417,6 +420,8 @@ namespace NortaRo
 					if (e != null) e.Cancel = true;
 					return;
 				}
+				if (rebuildAgain)
+					return;
 				if (all[i] is AbstractFile f) {
 					lock (sessionLock) {
 						if (passesFilters(f))
@@ -592,13 +597,29 @@ namespace NortaRo
 				workerRecover.DoWork += recoverWorker_DoWork;
 				workerRecover.ProgressChanged += recoverWorker_Progress;
 				workerRecover.RunWorkerCompleted += recoverWorker_Completed;
+				recoverIdle.Reset();
 				workerRecover.RunWorkerAsync(path);
 			}
 		}
 
+		/// <summary>
+		/// Set while no recovery work runs (the worker's completion may still be on its way).
+		/// </summary>
+		private readonly ManualResetEventSlim recoverIdle = new ManualResetEventSlim(true);
+
 		private void recoverWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
-			var worker = (BackgroundWorker)sender;
+			recoverIdle.Reset();
+			try {
+				recoverFilesWork((BackgroundWorker)sender, e);
+			}
+			finally {
+				recoverIdle.Set();
+			}
+		}
+
+		private void recoverFilesWork(BackgroundWorker worker, DoWorkEventArgs e)
+		{
 			string dest = e.Argument as string;
 			DBScannerSession sc = _currentScan();
 			DiskInfo disk = recoverDisk;
@@ -690,8 +711,9 @@ namespace NortaRo
 				return;
 			if (w.WorkerSupportsCancellation)
 				w.CancelAsync();
-			while (workerRecover != null) {
-				Thread.Sleep(50);
+			// The recovery work itself is waited for; its completion report reaches the host on
+			// the host's thread afterwards, so this may be called from that thread.
+			while (!recoverIdle.Wait(50)) {
 				if ((Module1.mainThreadId == Thread.CurrentThread.ManagedThreadId) && (DoEvents != null))
 					DoEvents();
 			}
