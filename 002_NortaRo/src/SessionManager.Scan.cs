@@ -53,6 +53,31 @@ namespace NortaRo
 			filterGroupPrev = FileGroupType.AllFiles;
 			filterRecoveryChance = RecoveryChanceFilter.Unset;
 			__sortFiles = FolderObjectSort.Undef;
+			DoEvents = pumpHostEvents;
+		}
+
+		/// <summary>
+		/// What DoEvents does unless the host sets its own: while the host's thread waits here for a
+		/// worker, the messages queued for that thread (the workers' completion reports among them)
+		/// are handled, so the wait can end.
+		/// </summary>
+		private static void pumpHostEvents()
+		{
+			var ctx = SynchronizationContext.Current;
+			if (ctx == null || ctx.GetType().Name != "DispatcherSynchronizationContext")
+				return;
+			pumpDispatcher();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void pumpDispatcher()
+		{
+			var frame = new System.Windows.Threading.DispatcherFrame();
+			System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
+				System.Windows.Threading.DispatcherPriority.Background,
+				new System.Windows.Threading.DispatcherOperationCallback(f => { ((System.Windows.Threading.DispatcherFrame)f).Continue = false; return null; }),
+				frame);
+			System.Windows.Threading.Dispatcher.PushFrame(frame);
 		}
 
 		/// <summary>
