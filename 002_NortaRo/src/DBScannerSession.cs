@@ -448,6 +448,14 @@ namespace NortaRo
             string dir = GlobalMembers.getFilePath(full);
             if (string.IsNullOrEmpty(dir))
                 dir = "\\";
+            else if (SessionManager.ignoreDirStructure && dir.Length > 1)
+            {
+                // Without the folder structure a file lies straight in its top folder (its
+                // category).
+                int second = dir.IndexOf('\\', 1);
+                if (second > 0)
+                    dir = dir.Substring(0, second);
+            }
             AbstractFolder folder = getFolderFor(dir, true) ?? _structuredFiles;
             file.parent = folder;
             folder.addObject(file);
