@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Windows.Threading;
+using NortaRo;
 using static DD.classes.StringExtension;
 using static DD.classes.ImageExtension;
 using static DD.Resources.Strings.Default_aspx;

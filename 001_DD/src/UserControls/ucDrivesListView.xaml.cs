@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using AT.MIN;
 using DD.classes;
+using NortaRo;
 using DD.Resources.Strings;
 
 namespace DD.UserControls
