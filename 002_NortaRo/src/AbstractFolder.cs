@@ -390,7 +390,7 @@ public partial class AbstractFolder : AbstractFSObject
         }
     }
 
-    internal virtual void removeObject(AbstractFSObject @object)
+    public virtual void removeObject(AbstractFSObject @object)
     {
         ulong num = 0uL;
         ulong removedCount = 0uL;

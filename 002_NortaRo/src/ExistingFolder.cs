@@ -561,7 +561,7 @@ namespace NortaRo
       GC.KeepAlive(this);
     }
 
-    internal override void removeObject(AbstractFSObject @object)
+    public override void removeObject(AbstractFSObject @object)
     {
       bool flag;
       ExistingFolder existingFolder;
