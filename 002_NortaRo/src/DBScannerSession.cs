@@ -342,6 +342,10 @@ namespace NortaRo
         internal DBScannerSession()
         {
             database = SessionDatabase.createTemporary();
+            // The files of a lost partition found again: in the lost-partition folder, the deleted
+            // ones in its deleted folder.
+            categoryPrefixes[FileCategory.@virtual] = "\\" + L_lostPart;
+            categoryPrefixes[FileCategory.virtualU] = "\\" + L_lostPart + " - " + L_FC_Deleted.TrimStart('\\');
             // A category with no folder of its own keeps its name as it is.
             for (int c = 0; c <= byte.MaxValue; c++)
                 if (!categoryPrefixes.ContainsKey(c))

@@ -118,9 +118,9 @@ namespace NortaRo.Scanners
             }
             else if ((ftype & (uint)TSK_FS_TYPE_ENUM.TSK_FS_TYPE_APFS) != 0)
             {
-                w.liveCategory = FileCategory.@virtual;
-                w.deletedCategory = FileCategory.virtualU;
-                w.partType = QUICKSCAN_FS_TYPE.QUICKSCAN_FS_VIRTUAL;
+                w.liveCategory = (byte)FileGroupType.EXT4;
+                w.deletedCategory = (byte)FileGroupType.DeletedAPFS;
+                w.partType = QUICKSCAN_FS_TYPE.QUICKSCAN_FS_EXISTING;
             }
             else
             {
@@ -236,7 +236,7 @@ namespace NortaRo.Scanners
                 if (n == data.Length)
                     dd.setAttribute(ResidentDataKey, new Claunia.PropertyList.NSData(data));
             }
-            RecoveryChance.setFileQuickscanPartitionType(dd, w.partType);
+            RecoveryChance.setFileQuickscanPartitionType(dd, w.disk.fs != null && w.disk.fs.isVirtual ? QUICKSCAN_FS_TYPE.QUICKSCAN_FS_VIRTUAL : w.partType);
             w.batch.Add(dd);
             w.count++;
         }

@@ -126,8 +126,8 @@ namespace NortaRo
         QUICKSCAN_FS_UNKNOWN = 0,
         PART_TYPE_NTFS = 1,
         PART_TYPE_EXFAT = 2,
-        QUICKSCAN_FS_EXISTING = 3,
-        QUICKSCAN_FS_VIRTUAL = 4,
+        QUICKSCAN_FS_VIRTUAL = 3,
+        QUICKSCAN_FS_EXISTING = 4,
         QUICKSCAN_FS_NOT_MOUNTABLE = 5,
         QUICKSCAN_FS_DIPS = 6
     }
@@ -142,7 +142,7 @@ namespace NortaRo
 
     /// <summary>
     /// The file categories that AbstractFile.fileCategory holds (a byte); the values are those of
-    /// the result folder groups in FileGroupType.
+    /// the result folder groups in FileGroupType, and 23 and 24 for the files of lost partitions.
     /// </summary>
     internal static class FileCategory
     {
@@ -150,10 +150,10 @@ namespace NortaRo
         public const byte unreadable = (byte)FileGroupType.Existing;
         /// <summary>A deleted file the file system still describes.</summary>
         public const byte undelete = (byte)FileGroupType.DeletedFat32;
-        /// <summary>A listed file of a virtual file system.</summary>
-        public const byte @virtual = (byte)FileGroupType.EXT4;
+        /// <summary>A listed file of a virtual file system (a lost partition found again).</summary>
+        public const byte @virtual = 23;
         /// <summary>A deleted file of a virtual file system.</summary>
-        public const byte virtualU = (byte)FileGroupType.DeletedAPFS;
+        public const byte virtualU = 24;
         public const byte deep = (byte)FileGroupType.Deep;
         public const byte plain = (byte)FileGroupType.Plain;
         public const byte vaultRV = (byte)FileGroupType.ShadowCopy;
