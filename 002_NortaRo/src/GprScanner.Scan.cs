@@ -134,6 +134,7 @@ namespace NortaRo
                             cgs.nextCluster();
                         }
                         reportReconstructionProgress(false);
+                        checkVirtualMemory();
                     }
                 }
             }
@@ -270,6 +271,7 @@ namespace NortaRo
                 highVideoFilesReconstructed++;
                 addFile2Results(file, found, true, false, 0L);
                 reportReconstructionProgress(false);
+                checkVirtualMemory();
             }
         }
 
@@ -293,6 +295,19 @@ namespace NortaRo
             }
             multiples.Add(1UL);
             return multiples;
+        }
+
+        /// <summary>
+        /// Raises the low-memory notice once the memory left for the scan runs low, unless the
+        /// user chose to ignore it.
+        /// </summary>
+        private void checkVirtualMemory()
+        {
+            if (!ignoreLowVirtualMemory && !needToNotifyAboutLowVirtualMemory && vma != null && vma.isLowVirtualMemory())
+            {
+                needToNotifyAboutLowVirtualMemory = true;
+                Logger.Info("[GoPro]: low virtual memory");
+            }
         }
 
         /// <summary>Reads count clusters from cluster on; null past the disk's end.</summary>

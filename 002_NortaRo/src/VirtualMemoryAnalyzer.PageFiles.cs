@@ -66,6 +66,28 @@ namespace NortaRo
 		}
 
 		/// <summary>
+		/// Whether the memory the scan may still use (free physical memory plus what the page
+		/// files have free and may still grow by) is below minSufficientMemory. The figures are
+		/// read again at most every updateDiskFreeSpaceInterval seconds.
+		/// </summary>
+		public bool isLowVirtualMemory()
+		{
+			if (!OperatingSystem.IsWindows())
+			{
+				return false;
+			}
+			ulong now = (ulong)Environment.TickCount64 / 1000uL;
+			prevTsCheckingLowVM = now;
+			if (now - prevTs >= updateDiskFreeSpaceInterval || prevTs == 0uL)
+			{
+				prevTs = now;
+				UpdatePageFilesInfo();
+			}
+			ulong canGrow = maxTotalPageFile > totalAllocatedSize ? maxTotalPageFile - totalAllocatedSize : 0uL;
+			return prevAvailPhys + prevAvailPageFile + canGrow < minSufficientMemory;
+		}
+
+		/// <summary>
 		/// Refreshes the memory figures and, per page file, its allocated size and the size it may
 		/// grow to (its configured maximum, or rateForAutoPageFileMaxSize times the physical memory
 		/// when the system manages it).
