@@ -6,7 +6,7 @@ namespace NortaRo
     /// A deep-scan handler bound to a scanner and a starting block; it holds no state of its own
     /// beyond the whitespace set.
     /// </summary>
-    internal class DeepGED : DeepAbstract
+    internal partial class DeepGED : DeepAbstract
     {
         static DeepGED()
         {

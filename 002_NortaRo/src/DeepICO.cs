@@ -8,7 +8,7 @@ namespace NortaRo
 	/// <summary>
 	/// ICO carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepICO : DeepAbstract
+	internal partial class DeepICO : DeepAbstract
 	{
 		public DeepICO(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

@@ -8,7 +8,7 @@ namespace NortaRo
     /// Scan state for one block while looking for M2T, TS, M2TS and TOD stream signatures; the
     /// search flags and found flags all start false.
     /// </summary>
-    class DeepM2TS : DeepAbstract
+    partial class DeepM2TS : DeepAbstract
 
     {
 

@@ -2,7 +2,7 @@ using System;
 
 namespace NortaRo
 {
-    internal class DeepPPM : DeepAbstract
+    internal partial class DeepPPM : DeepAbstract
     {
         /// <summary>
         /// If clearData throws, the base is disposed before the exception leaves.

@@ -1,6 +1,6 @@
 namespace NortaRo;
 
-internal class DeepPST : DeepAbstract
+internal partial class DeepPST : DeepAbstract
 {
 	public DeepPST(DeepScanner scanner, ulong block)
 		: base(scanner, block)

@@ -4,7 +4,7 @@ using System;
 
 namespace NortaRo
 {
-    internal class DeepSTL : DeepAbstract
+    internal partial class DeepSTL : DeepAbstract
     {
         /// <summary>
         /// Unlike DeepGED's set, this one includes plain space.

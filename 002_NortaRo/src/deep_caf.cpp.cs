@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepCAF : DeepAbstract
+	internal partial class DeepCAF : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDOC : DeepAbstract
+	internal partial class DeepDOC : DeepAbstract
 	{
 		/// <summary>
 		/// Lowercase extensions of the types listed for labeling; 13 entries.

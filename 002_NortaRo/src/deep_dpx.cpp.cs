@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDPX : DeepAbstract
+	internal partial class DeepDPX : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.

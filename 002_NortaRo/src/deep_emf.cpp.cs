@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepEMF : DeepAbstract
+	internal partial class DeepEMF : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.
