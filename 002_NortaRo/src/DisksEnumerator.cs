@@ -366,7 +366,8 @@ namespace NortaRo
             if (disk != null && disk.extraInfo.TryGetValue(DiskInfo.ExtraSSHURLKey, out url) && url != null)
             {
                 var uri = new Uri(url.ToString());
-                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(uri, uri.UserInfo));
+                // Passwords are stored under the host's URL without the user (see removePassword).
+                connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(new UriBuilder(uri) { UserName = "" }.Uri, Uri.UnescapeDataString(uri.UserInfo)));
             }
             if (connection == null)
             {
@@ -490,6 +491,10 @@ namespace NortaRo
             {
                 _loadKnownSSHs();
                 __enumerate();
+                // iOS backups and devices, and the hosts announced on the network.
+                IdevSources.addBackups();
+                IdevSources.watch();
+                SSHConnection.addMissed();
             }
             finally
             {
@@ -738,7 +743,8 @@ namespace NortaRo
         private static DiskInfo openPhysical(int number)
         {
             string path = String.Format("\\\\.\\PhysicalDrive{0}", number);
-            using (SafeFileHandle h = DiskIoctl.CreateFileW(path, 0, DiskIoctl.FILE_SHARE_READ | DiskIoctl.FILE_SHARE_WRITE, IntPtr.Zero, DiskIoctl.OPEN_EXISTING, 0, IntPtr.Zero))
+            // The length query needs read access.
+            using (SafeFileHandle h = DiskIoctl.CreateFileW(path, DiskIoctl.GENERIC_READ, DiskIoctl.FILE_SHARE_READ | DiskIoctl.FILE_SHARE_WRITE, IntPtr.Zero, DiskIoctl.OPEN_EXISTING, 0, IntPtr.Zero))
             {
                 if (h.IsInvalid)
                 {
