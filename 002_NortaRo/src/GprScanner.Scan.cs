@@ -56,7 +56,6 @@ namespace NortaRo
 
             // The geometry the found file starts agree on, unless the user set it.
             settleClusterParameters();
-            setDetectedCameraTypes();
 
             // Stage 2: rebuild the videos.
             currentStage = 2;
@@ -67,6 +66,8 @@ namespace NortaRo
             markAllNonProcessedSectionClusersAsUsed();
             List<AbstractFSObject> found = new List<AbstractFSObject>();
             rebuildVideos(found);
+            // The camera types: the rebuilt videos' own, else what the photos told.
+            setDetectedCameraTypes();
             if (found.Count > 0)
             {
                 processList(found);
