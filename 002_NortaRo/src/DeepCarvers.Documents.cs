@@ -55,7 +55,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 8UL;
             byte[] head = new byte[12];
             int chunks = 0;
@@ -111,7 +111,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 0UL;
             byte[] chunk = new byte[packet * 256];
             while (true)
@@ -152,7 +152,7 @@ namespace NortaRo
             string head = Encoding.ASCII.GetString(buffer, Math.Min(size, 512));
             if (head.Contains("facet normal", StringComparison.Ordinal))
             {
-                CarveView v = new CarveView(this, buffer, size);
+                CarveView v = new CarveView(this, nblock, buffer, size);
                 byte[] chunk = new byte[64 * 1024];
                 byte[] mark = Encoding.ASCII.GetBytes("endsolid");
                 ulong pos = 0UL;
@@ -354,7 +354,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] chunk = new byte[64 * 1024];
             byte[] mark = Encoding.ASCII.GetBytes("0 TRLR");
             int matched = 0;
@@ -413,7 +413,7 @@ namespace NortaRo
             }
             pdfVer = head.Substring(5, 3);
             isLinearized = head.Contains("/Linearized", StringComparison.Ordinal);
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] chunk = new byte[256 * 1024];
             byte[] mark = Encoding.ASCII.GetBytes("%%EOF");
             ulong pos = 0UL;
@@ -486,7 +486,7 @@ namespace NortaRo
                 return false;
             }
             ulong sector = 1UL << shift;
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             uint fatSectors = (uint)(buffer[0x2C] | buffer[0x2D] << 8 | buffer[0x2E] << 16 | buffer[0x2F] << 24);
             uint directory = (uint)(buffer[0x30] | buffer[0x31] << 8 | buffer[0x32] << 16 | buffer[0x33] << 24);
             uint difat = (uint)(buffer[0x44] | buffer[0x45] << 8 | buffer[0x46] << 16 | buffer[0x47] << 24);

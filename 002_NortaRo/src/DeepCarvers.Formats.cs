@@ -10,15 +10,18 @@ namespace NortaRo
     internal sealed unsafe class CarveView
     {
         private readonly DeepAbstract deep;
+        // The file's first block in the scanned data.
+        private readonly ulong startBlock;
         private readonly byte* buffer;
         private readonly int bufferSize;
         private byte[] window = new byte[256 * 1024];
         private ulong windowStart = ulong.MaxValue;
         private int windowLength;
 
-        internal CarveView(DeepAbstract deep, byte* buffer, int size)
+        internal CarveView(DeepAbstract deep, ulong startBlock, byte* buffer, int size)
         {
             this.deep = deep;
+            this.startBlock = startBlock;
             this.buffer = buffer;
             bufferSize = size;
         }
@@ -39,21 +42,15 @@ namespace NortaRo
             {
                 fixed (byte* p = dst)
                 {
-                    return DeepSourceReader.readFileBytes(deep, offset, p, n);
+                    return readDisk(offset, p, n) == n;
                 }
             }
             if (windowStart == ulong.MaxValue || offset < windowStart || offset + (ulong)n > windowStart + (ulong)windowLength)
             {
                 windowStart = offset;
-                windowLength = 0;
-                DeepScanner scanner = deep.scanner;
-                if (!DeepSourceReader.resolve(Scanner.shared.scanDisk, out string path, out ulong baseOffset))
-                {
-                    return false;
-                }
                 fixed (byte* p = window)
                 {
-                    windowLength = DeepSourceReader.read(path, baseOffset + scanner.dataOffset + deep.startBlock * (ulong)scanner.blocksize + offset, p, window.Length);
+                    windowLength = readDisk(offset, p, window.Length);
                 }
                 if ((ulong)windowLength < (ulong)n)
                 {
@@ -62,6 +59,17 @@ namespace NortaRo
             }
             Array.Copy(window, (long)(offset - windowStart), dst, 0, n);
             return true;
+        }
+
+        /// <summary>Reads bytes of the file at offset from the disk; the count read.</summary>
+        private int readDisk(ulong offset, byte* p, int n)
+        {
+            DeepScanner scanner = deep.scanner;
+            if (!DeepSourceReader.resolve(Scanner.shared.scanDisk, out string path, out ulong baseOffset))
+            {
+                return 0;
+            }
+            return DeepSourceReader.read(path, baseOffset + scanner.dataOffset + startBlock * (ulong)scanner.blocksize + offset, p, n);
         }
 
         private readonly byte[] small = new byte[8];
@@ -188,7 +196,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 8UL;
             byte[] type = new byte[4];
             for (int n = 0; n < 1000000; n++)
@@ -234,7 +242,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             if (!v.u8(10UL, out uint flags))
             {
                 return false;
@@ -357,7 +365,7 @@ namespace NortaRo
                     typeName = "OGG Video - ";
                 }
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 0UL;
             byte[] table = new byte[255];
             for (int n = 0; n < 10000000; n++)
@@ -391,7 +399,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] header = new byte[512];
             ulong pos = 0UL;
             while (true)
@@ -631,7 +639,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 14UL;
             for (uint t = 0U; t < tracks; t++)
             {
@@ -659,7 +667,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = headerSize + 4UL;
             int tags = 0;
             byte[] head = new byte[11];
@@ -693,7 +701,7 @@ namespace NortaRo
             }
             ulong pointer = buffer[7] == (byte)'-' ? 8UL : 4UL;
             bool little = buffer[8] == (byte)'v';
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 12UL;
             ulong header = 16UL + pointer;
             for (int n = 0; n < 10000000; n++)

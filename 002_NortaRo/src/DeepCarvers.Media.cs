@@ -59,7 +59,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             ulong pos = 0UL;
             if (id3)
             {
@@ -104,7 +104,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] h = new byte[14];
             ulong pos = 0UL;
             int packs = 0;
@@ -167,7 +167,7 @@ namespace NortaRo
             {
                 return false;
             }
-            CarveView v = new CarveView(this, buffer, size);
+            CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] key = new byte[4];
             byte[] len = new byte[9];
             ulong pos = 0UL;
@@ -348,7 +348,7 @@ namespace NortaRo
             {
                 return false;
             }
-            ulong end = textEnd(new CarveView(this, buffer, size), endMark, braces);
+            ulong end = textEnd(new CarveView(this, nblock, buffer, size), endMark, braces);
             if (end < 16UL)
             {
                 return false;

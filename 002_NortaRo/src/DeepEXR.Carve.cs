@@ -29,7 +29,7 @@ namespace NortaRo
             DeepEXR deep = new DeepEXR(scanner, nblock);
             try
             {
-                ulong end = deep.walk(new CarveView(deep, buffer, size), flags);
+                ulong end = deep.walk(new CarveView(deep, nblock, buffer, size), flags);
                 if (end == 0UL)
                 {
                     return false;
