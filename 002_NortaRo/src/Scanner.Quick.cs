@@ -65,7 +65,7 @@ namespace NortaRo.Scanners
         internal static void run(DiskInfo disk, DoWorkEventArgs e)
         {
             var arg = e.Argument as QuickScanArgument ?? new QuickScanArgument();
-            if (disk.activeFS != null && disk.activeFS.tskFS() != null)
+            if (hasFileTree(disk))
             {
                 scanFileSystem(disk, arg, e);
                 return;
@@ -75,7 +75,7 @@ namespace NortaRo.Scanners
             {
                 if (Scanner.shared.isCancelled)
                     break;
-                if (part.activeFS == null || part.activeFS.tskFS() == null)
+                if (!hasFileTree(part))
                     continue;
                 any = true;
                 string saved = Scanner.shared.appendedName;
@@ -91,6 +91,19 @@ namespace NortaRo.Scanners
             }
             if (!any)
                 e.Result = "Error: the file system of this source can not be read";
+        }
+
+        /// <summary>
+        /// Whether the source holds a file system with files to list (TSK's raw and swap views of
+        /// a disk have none).
+        /// </summary>
+        internal static bool hasFileTree(DiskInfo disk)
+        {
+            TSK_FS_INFO* fs = disk.activeFS != null ? disk.activeFS.tskFS() : null;
+            if (fs == null)
+                return false;
+            uint ftype = *(uint*)((byte*)fs + FS_INFO_ftype);
+            return ftype != (uint)TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW && ftype != (uint)TSK_FS_TYPE_ENUM.TSK_FS_TYPE_SWAP;
         }
 
         private static void scanFileSystem(DiskInfo disk, QuickScanArgument arg, DoWorkEventArgs e)
