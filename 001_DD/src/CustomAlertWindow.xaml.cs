@@ -11,7 +11,6 @@ namespace DD
 
     using Microsoft.Win32;
 
-    using WindowsHelpers;
 
 
     using System.Windows;

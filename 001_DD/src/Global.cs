@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Shell;
 using DD.classes;
+using DD.classes.Cleanup;
 using DD.Commands;
 using DD.UserControls;
 using DD.ViewModels;

@@ -20,7 +20,7 @@ namespace DD.ViewModels
 	/// Root view model: it owns HomeVM, wires the disk enumerator and scanner callbacks to the UI,
 	/// and decides which view is current.
 	/// </summary>
-	public class MainViewModel : BaseViewModel
+	public partial class MainViewModel : BaseViewModel
 	{
 		private BaseViewModel resultsViewModel;
 		public HomeViewModel HomeVM { get; set; }

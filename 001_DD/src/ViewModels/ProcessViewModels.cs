@@ -46,6 +46,12 @@ namespace DD.ViewModels
         public double ProgressVal { get => progressVal; set { progressVal = value; OnPropertyChanged(nameof(ProgressVal)); } }
         public PrState CompleteSate { get => completeSate; set { completeSate = value; OnPropertyChanged(nameof(CompleteSate)); } }
 
+        /// <summary>The screen goes away: the shared progress it showed is cleared.</summary>
+        public virtual void Dispose()
+        {
+            Global.Instance.ResetProgress();
+        }
+
         public override void UpdateNaviControls()
         {
             base.UpdateNaviControls();
@@ -126,12 +132,8 @@ namespace DD.ViewModels
         /// <summary>The user's folders, kept in the registry.</summary>
         private List<string> CustomFolders
         {
-            get
-            {
-                string value = RegistryHelper.GetStringValue(CustomFoldersKey, string.Empty) ?? string.Empty;
-                return value.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            }
-            set => RegistryHelper.SaveStringValue(string.Join("|", value), CustomFoldersKey);
+            get => RegistryHelper.GetMultyStringValue(CustomFoldersKey);
+            set => RegistryHelper.SaveMultyStringValue(value, CustomFoldersKey);
         }
 
         /// <summary>Rebuilds the list: the mounted volumes, then the custom folders.</summary>

@@ -224,19 +224,6 @@ namespace DD
         }
     }
 
-    /// <summary>
-    /// What a start, notification or session action carries: the disk (Item) or a session file,
-    /// the scan type or notification as Args.
-    /// </summary>
-    public class ScanObject
-    {
-        public DiskInfoWrapper Item { get; set; }
-        public string SessionFile { get; set; }
-        public bool SessionContinue { get; set; }
-        public object Args { get; set; }
-        public NotificationActionType ActionType { get; set; }
-    }
-
     /// <summary>What RecoverProcessViewModel recovers, where to, and how it ended.</summary>
     public class RecoverParameters
     {
@@ -293,6 +280,19 @@ namespace DD
 
 namespace DD.classes
 {
+    /// <summary>
+    /// What a start, notification or session action carries: the disk (Item) or a session file,
+    /// the scan type or notification as Args.
+    /// </summary>
+    public class ScanObject
+    {
+        public DiskInfoWrapper Item { get; set; }
+        public string SessionFile { get; set; }
+        public bool SessionContinue { get; set; }
+        public object Args { get; set; }
+        public NotificationActionType ActionType { get; set; }
+    }
+
     /// <summary>
     /// An entry of a side menu (home sections, or file groups/extensions of the results). Type
     /// is a MainViewMode for the home menu, a FileGroupType for the results.
