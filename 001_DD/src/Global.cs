@@ -309,6 +309,9 @@ namespace DD
             set { notificationsOffset = value; OnPropertyChanged(); }
         }
 
+        /// <summary>The "scan complete" notification of the results.</summary>
+        public ucFloatingNotification CompleteNotification { get; set; }
+
         /// <summary>The notification that asks to share anonymous statistics (first run).</summary>
         public ucFloatingNotification AppstatNotification { get; set; }
 
@@ -383,7 +386,7 @@ namespace DD
         }
 
         /// <summary>A tray balloon (scan or recovery finished while the window is in the background).</summary>
-        public void ShowToastNotification(string title, string text)
+        public void ShowToastNotification(string title, string text = "")
         {
             (Application.Current as App)?.notifyHelper?.ShowInfoNotification(title, text);
         }

@@ -239,7 +239,7 @@ namespace DD
                     Utils.ExecuteActionInMainThread(() =>
                     {
                         this.Close();
-                        UpdateOfferWindow wnd = new UpdateOfferWindow(validateLicence: false);
+                        UpdateOfferWindow wnd = new UpdateOfferWindow(false);
                         wnd.Owner = Global.Instance.MainWindow;
 
                         wnd.ShowDialog();

@@ -9,6 +9,15 @@ using System.Text;
 
 namespace AT.MIN
 {
+    /// <summary>Tools.sprintf called on the format string ("%d files".sprintf(n)).</summary>
+    public static class ToolsExtensions
+    {
+        public static string sprintf(this string Format, params object[] Parameters)
+        {
+            return Tools.sprintf(Format, Parameters);
+        }
+    }
+
     public static class Tools
     {
         /// <summary>
@@ -18,7 +27,7 @@ namespace AT.MIN
         /// argument itself carries its size. Arguments may be picked by position (%2$s). A
         /// conversion without an argument is written as it stands.
         /// </summary>
-        public static string sprintf(this string Format, params object[] Parameters)
+        public static string sprintf(string Format, params object[] Parameters)
         {
             if (Format == null)
                 return string.Empty;

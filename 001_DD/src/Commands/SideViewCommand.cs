@@ -10,7 +10,7 @@ namespace DD.Commands;
 /// <summary>
 /// Picks the side-panel tool screen for HomeViewModel from a menu item or a MainViewMode.
 /// </summary>
-public class SideViewCommand
+public partial class SideViewCommand
 {
 	private readonly HomeViewModel viewModel;
 	private StorageStartViewModel? StorageStartVM { get; set; }

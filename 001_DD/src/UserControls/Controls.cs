@@ -65,7 +65,7 @@ namespace DD.UserControls
     /// <summary>A tray menu entry for one disk (S.M.A.R.T. state); DiskInfo is the disk.</summary>
     public class ContextMenuItem : MenuItem
     {
-        public DiskInfo DiskInfo { get; set; }
+        public DiskInfoWrapper DiskInfo { get; set; }
     }
 
     /// <summary>A toggle button that shows OnImage while checked and OffImage otherwise.</summary>
@@ -232,8 +232,8 @@ namespace DD.UserControls
             var panel = new DockPanel { Margin = new Thickness(16), Width = 520 };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
             DockPanel.SetDock(buttons, Dock.Bottom);
-            var agree = new Button { Content = Resources.Strings.Default_aspx.msgcontinue, MinWidth = 100, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
-            var disagree = new Button { Content = Resources.Strings.Default_aspx.msgquit, MinWidth = 100, IsCancel = true };
+            var agree = new Button { Content = DD.Resources.Strings.Default_aspx.msgcontinue, MinWidth = 100, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
+            var disagree = new Button { Content = DD.Resources.Strings.Default_aspx.msgquit, MinWidth = 100, IsCancel = true };
             agree.Click += BtnAgree_Click;
             disagree.Click += BtnDisagree_Click;
             buttons.Children.Add(agree);

@@ -400,7 +400,7 @@ namespace DD.UserControls
         public FilterShow(FilterObject properties)
         {
             FilterProperties = properties;
-            var apply = new Button { Content = Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
+            var apply = new Button { Content = DD.Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
             apply.Click += (s, e) => ApplyAction(this, EventArgs.Empty);
             var panel = new StackPanel();
             panel.Children.Add(folders);
@@ -413,7 +413,7 @@ namespace DD.UserControls
         public override void Init()
         {
             base.Init();
-            var items = new List<ShowItem> { new ShowItem { Label = Resources.Strings.Default_aspx.msgall, ObjectValue = null } };
+            var items = new List<ShowItem> { new ShowItem { Label = DD.Resources.Strings.Default_aspx.msgall, ObjectValue = null } };
             var root = SessionManager.shared.structuredFiles();
             if (root != null)
             {
@@ -428,7 +428,7 @@ namespace DD.UserControls
             hideSystem.IsChecked = FilterProperties.isHideSystem;
             hideDuplicates.IsChecked = FilterProperties.isHideDuplicates;
             folders.IsEnabled = FilterProperties.EnableItems;
-            FilterProperties.FilterTitle ??= Resources.Strings.Default_aspx.msgall;
+            FilterProperties.FilterTitle ??= DD.Resources.Strings.Default_aspx.msgall;
         }
 
         public override void ApplyAction(object sender, EventArgs args)
@@ -447,7 +447,7 @@ namespace DD.UserControls
             FilterProperties.ObjectValue = null;
             FilterProperties.isHideSystem = false;
             FilterProperties.isHideDuplicates = false;
-            FilterProperties.FilterTitle = Resources.Strings.Default_aspx.msgall;
+            FilterProperties.FilterTitle = DD.Resources.Strings.Default_aspx.msgall;
             hideSystem.IsChecked = hideDuplicates.IsChecked = false;
             if (folders.Items.Count > 0)
                 folders.SelectedIndex = 0;
@@ -538,7 +538,7 @@ namespace DD.UserControls
         {
             FilterProperties = properties;
             chances.ItemsSource = new[] { RecoveryChanceFilter.rcAll, RecoveryChanceFilter.High, RecoveryChanceFilter.Average, RecoveryChanceFilter.Low, RecoveryChanceFilter.Unknown };
-            var apply = new Button { Content = Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
+            var apply = new Button { Content = DD.Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
             apply.Click += (s, e) => ApplyAction(this, EventArgs.Empty);
             var panel = new StackPanel();
             panel.Children.Add(chances);
@@ -578,7 +578,7 @@ namespace DD.UserControls
             row.Children.Add(to);
             if (!string.IsNullOrEmpty(unit))
                 row.Children.Add(new TextBlock { Text = " " + unit, VerticalAlignment = VerticalAlignment.Center });
-            var button = new Button { Content = Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
+            var button = new Button { Content = DD.Resources.Strings.Default_aspx.msgok, HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 80 };
             button.Click += (s, e) => apply();
             var panel = new StackPanel();
             panel.Children.Add(row);

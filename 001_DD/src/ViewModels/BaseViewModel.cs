@@ -441,6 +441,31 @@ namespace DD.ViewModels
             set { MainToolbar.Instance.UnmountResultsButtonVisible = value; OnPropertyChanged("UnmountResultsButtonVisible"); }
         }
 
+        private bool _splashViewVisible;
+        /// <summary>The screen's introduction (splash) is shown instead of its content.</summary>
+        public bool SplashViewVisible
+        {
+            get { return _splashViewVisible; }
+            set { _splashViewVisible = value; OnPropertyChanged("SplashViewVisible"); }
+        }
+
+        /// <summary>The first-run "usage statistics" notification, while it is open.</summary>
+        public ucFloatingNotification AppstatNotification
+        {
+            get { return Global.Instance.AppstatNotification; }
+        }
+
+        private bool _pauseProcess;
+        /// <summary>The screen's process is paused.</summary>
+        public bool PauseProcess
+        {
+            get { return _pauseProcess; }
+            set { _pauseProcess = value; OnPropertyChanged("PauseProcess"); }
+        }
+
+        /// <summary>The side menu tree that shows SideMenuCollection (it registers itself).</summary>
+        public DD.Views.SideBarTreeView SideBarTree { get; set; }
+
         /// <summary>The shared toolbar state.</summary>
         public MainToolbar MainToolbar
         {
@@ -512,6 +537,19 @@ namespace DD.ViewModels
         }
 
         public virtual void SideMenuSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+        }
+
+        /// <summary>The main segmented control (results view switch) changed its selection.</summary>
+        public virtual void MainSegmentedControlSelectionChanged(int selectedIndex, HandledEventArgs args)
+        {
+        }
+
+        /// <summary>
+        /// Lets the screen adapt a disk's context menu before the disk list does; a screen that
+        /// did it all sets args.Handled.
+        /// </summary>
+        public virtual void ValidateContextMenu(System.Windows.Controls.ContextMenu menu, DiskInfoWrapper disk, HandledEventArgs args)
         {
         }
 

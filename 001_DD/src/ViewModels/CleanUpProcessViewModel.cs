@@ -679,7 +679,7 @@ namespace DD.ViewModels
                 if (success)
                 {
                     removedSize += folder.size;
-                    removedCount += folder.allCount;
+                    removedCount += (ulong)folder.allCount;
                 }
             }
             if (success)

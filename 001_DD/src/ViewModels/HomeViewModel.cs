@@ -11,6 +11,7 @@ using System.Threading;
 using static System.Net.Mime.MediaTypeNames;
 using DD.Resources.Strings;
 using DD.Resources;
+using strings = DD.Resources.Strings.Default_aspx;
 using NortaRo;
 namespace DD.ViewModels
 {
@@ -83,7 +84,7 @@ namespace DD.ViewModels
         /// match. Only top-level items are compared, so child view modes are never found here. If
         /// no item matches, nothing is selected and param is dropped.
         /// </summary>
-        public void SwitchToExtras(MainViewMode mode, object param)
+        public void SwitchToExtras(MainViewMode mode, object param = null)
         {
             foreach (SideMenuItem item in SideMenuCollection)
             {

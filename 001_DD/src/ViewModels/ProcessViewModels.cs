@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using DD.classes;
+using static DD.classes.Cleanup.CleanupRemover;
 using DD.classes.Cleanup;
 using DD.Commands;
 using DD.UserControls;

@@ -62,13 +62,9 @@ namespace DD.ViewModels
             set { selectedSideMenuItem = value; OnPropertyChanged(nameof(SelectedSideMenuItem)); }
         }
 
-        /// <summary>The first-run "usage statistics" notification.</summary>
-        public DD.UserControls.ucFloatingNotification AppstatNotification => Global.Instance.AppstatNotification;
-
         #region Bindable state
 
         private bool bitlockerPanelVisibility;
-        private bool splashViewVisible;
         private bool diskInfoVisibility = true;
         private bool diskListVisible = true;
         private bool sideBarInfoVisible = true;
@@ -92,7 +88,6 @@ namespace DD.ViewModels
         private string lastSessionLabel;
 
         public bool BitlockerPanelVisibility { get => bitlockerPanelVisibility; set { bitlockerPanelVisibility = value; OnPropertyChanged(nameof(BitlockerPanelVisibility)); } }
-        public bool SplashViewVisible { get => splashViewVisible; set { splashViewVisible = value; OnPropertyChanged(nameof(SplashViewVisible)); } }
         public bool DiskInfoVisibility { get => diskInfoVisibility; set { diskInfoVisibility = value; OnPropertyChanged(nameof(DiskInfoVisibility)); } }
         public bool DiskListVisible { get => diskListVisible; set { diskListVisible = value; OnPropertyChanged(nameof(DiskListVisible)); } }
         public bool SideBarInfoVisible { get => sideBarInfoVisible; set { sideBarInfoVisible = value; OnPropertyChanged(nameof(SideBarInfoVisible)); } }

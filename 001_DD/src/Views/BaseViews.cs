@@ -7,7 +7,7 @@ using NortaRo;
 namespace DD.Views
 {
     /// <summary>Base of the screens' views: the shared toolbar state.</summary>
-    public class BaseView : UserControl
+    public partial class BaseView : UserControl
     {
         public MainToolbar MainToolbar => MainToolbar.Instance;
     }

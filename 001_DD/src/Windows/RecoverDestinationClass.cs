@@ -3,7 +3,7 @@ using NortaRo;
 
 namespace DD.Windows
 {
-    public class RecoverDestinationClass
+    public partial class RecoverDestinationClass
     {
         /// <summary>
         /// Lower-case name kept as is; bindings refer to it by this exact name.

@@ -114,7 +114,7 @@ namespace DD.classes
             this.delaySeconds = delaySeconds;
         }
 
-        public MessageBoxResult Result { get; private set; } = MessageBoxResult.None;
+        public MessageBoxResult Result { get; set; } = MessageBoxResult.None;
 
         public string OkButtonText { get => btnOk.Content as string; set => btnOk.Content = value; }
         public string YesButtonText { get => btnYes.Content as string; set => btnYes.Content = value; }

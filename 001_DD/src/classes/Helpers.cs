@@ -298,14 +298,16 @@ namespace DD.classes
             {
                 if (Attribute == null)
                     return string.Empty;
-                switch (Attribute.Status)
-                {
-                    case SmartStatus.Good: return "OK";
-                    case SmartStatus.Warning: return "Warning";
-                    case SmartStatus.Critical: return "Critical";
-                    case SmartStatus.Bad: return "Bad";
-                    default: return "Unknown";
-                }
+                var status = Attribute.Status;
+                if (status == SmartStatus.Good)
+                    return "OK";
+                if (status == SmartStatus.Warning)
+                    return "Warning";
+                if (status == SmartStatus.Critical)
+                    return "Critical";
+                if (status == SmartStatus.Bad)
+                    return "Bad";
+                return "Unknown";
             }
         }
     }

@@ -207,7 +207,8 @@ namespace DD
         public FileGroupType GroupType { get; set; }
         public string Label { get; set; }
         public string Extension { get; set; }
-        public string[] Extensions { get; set; }
+        /// <summary>The extensions of a file type (shown when the type is chosen).</summary>
+        public ObservableCollection<FTypeItem> Extensions { get; set; }
         public ImageSource Icon { get; set; }
         public ulong Count { get => count; set => Set(ref count, value); }
     }
@@ -229,7 +230,8 @@ namespace DD
     {
         public DiskInfoWrapper DiskItem { get; set; }
         public string RecoverPath { get; set; }
-        public List<AbstractFSObject> vrFiles { get; set; }
+        /// <summary>Recovered videos that the video repair tool can mend.</summary>
+        public Stack<AbstractFSObject> vrFiles { get; set; }
         public bool HasErrors { get; set; }
         public bool IsCanceled { get; set; }
     }

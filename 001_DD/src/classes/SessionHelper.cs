@@ -9,7 +9,7 @@ namespace DD.classes
 	/// <summary>
 	/// Each recent session is a subkey of RecentSessions named by its uid.
 	/// </summary>
-	public class SessionHelper
+	public partial class SessionHelper
 	{
 		const string CHILDREN_COUNT_KEY = "ChildrenCount";
 		const string SIZE_KEY = "Size";

@@ -82,22 +82,9 @@ namespace DD.classes
         }
 
         /// <summary>The name of a scan method, as the results and logs show it.</summary>
-        public static string ScanTypeToString(this ScanType type)
+        public static string ScanTypeToString(ScanType type)
         {
-            switch (type)
-            {
-                case ScanType.stQuickScan: return "Quick scan";
-                case ScanType.stDeepScan: return "Deep scan";
-                case ScanType.stMegaScan: return "All recovery methods";
-                case ScanType.stGPR: return "Camera recovery";
-                case ScanType.stLostPartitions: return "Search for lost partitions";
-                case ScanType.stVaultScan: return "Recovery Vault";
-                case ScanType.stFSCheck: return "File system check";
-                case ScanType.stFSCheckFix: return "File system check and repair";
-                case ScanType.stCloneEnScan: return "Byte-to-byte scan";
-                case ScanType.NotSet: return "Unknown scan";
-                default: return type.ToString();
-            }
+            return ScanTypeExtensions.ScanTypeToString(type);
         }
 
         #endregion
@@ -377,14 +364,14 @@ namespace DD.classes
         /// </summary>
         public static bool CheckServiceVailtActivity()
         {
-            if (DisksEnumerator.shared.isVaultServiceActive())
+            if (DisksEnumerator.shared.isVaultServiceActive)
                 return true;
             var answer = ShowMessage(Strings.msg0864, Strings.msgalert, MessageBoxButton.YesNo,
                 yesText: Strings.msgyes, noText: Strings.msgno, image: MessageBoxImage.Warning);
             if (answer != MessageBoxResult.Yes)
                 return false;
             DisksEnumerator.shared.activateVaultService();
-            return DisksEnumerator.shared.isVaultServiceActive();
+            return DisksEnumerator.shared.isVaultServiceActive;
         }
 
         /// <summary>
@@ -524,7 +511,7 @@ namespace DD.classes
     public static class ProcessStartHelper
     {
         /// <summary>Opens the file with its program, or asks for one ("Open with").</summary>
-        public static void OpenWithDialog(string path, bool alwaysAsk)
+        public static void OpenWithDialog(string path, bool alwaysAsk = true)
         {
             try
             {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using NortaRo;
 using NortaRo.Cleanup;
+using DD.Commands;
 using Default_aspx = DD.Resources.Strings.Default_aspx;
 
 namespace DD.classes.Cleanup
