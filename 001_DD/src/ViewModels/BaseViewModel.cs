@@ -321,6 +321,22 @@ namespace DD.ViewModels
             set { _filtersButtonChecked = value; OnPropertyChanged("FiltersButtonChecked"); }
         }
 
+        private System.Windows.Media.ImageSource _startStopButtonImage;
+        /// <summary>The image of the start/stop button (start, pause, stop, complete...).</summary>
+        public System.Windows.Media.ImageSource StartStopButtonImage
+        {
+            get { return _startStopButtonImage; }
+            set { _startStopButtonImage = value; OnPropertyChanged("StartStopButtonImage"); }
+        }
+
+        private DD.Commands.MainCommands _startStopButtonArg = DD.Commands.MainCommands.cmdStart;
+        /// <summary>The command the start/stop button runs now.</summary>
+        public DD.Commands.MainCommands StartStopButtonArg
+        {
+            get { return _startStopButtonArg; }
+            set { _startStopButtonArg = value; OnPropertyChanged("StartStopButtonArg"); }
+        }
+
         #endregion
 
         #region Screen state

@@ -1,6 +1,7 @@
 using DD.classes;
 using DD.Commands;
 using DD.Windows;
+using NortaRo;
 
 namespace DD.ViewModels
 {

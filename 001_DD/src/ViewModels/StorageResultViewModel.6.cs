@@ -24,7 +24,7 @@ using Strings = DD.Resources.Strings.Default_aspx;
 
 namespace DD.ViewModels
 {
-    public class StorageResultViewModel : BaseViewModel
+    public partial class StorageResultViewModel : BaseViewModel
     {
         
         ScanObject backupObject;
@@ -4252,6 +4252,7 @@ namespace DD.ViewModels
                     if (!StartStopButtonEnable)
                         StartStopButtonEnable = true;
                 }
+                ReloadPreview?.Invoke();
             }
             if (RecoveryPathSelector != null)
             {
@@ -4286,6 +4287,7 @@ namespace DD.ViewModels
                     this.CloseAllWindowsIfNeed();
                     Utils.CloseAllMessageBoxes();
                     Utils.CloseAllPopups();
+                    ReloadPreview?.Invoke();
                 }
                 if (RecoveryPathSelector != null)
                 {

@@ -173,7 +173,7 @@ namespace DD
     /// <summary>A file group of the results dashboard, with its count and size.</summary>
     public class FileTypeItem : NotifyObject
     {
-        private int count;
+        private ulong count;
         private string sizeLabel;
 
         public FileTypeItem()
@@ -183,12 +183,12 @@ namespace DD
         public FileTypeItem(FileGroupType type, int count)
         {
             FileType = type;
-            this.count = count;
+            this.count = (ulong)Math.Max(0, count);
             Title = Label = Utils.FileGroupTypeToString(type);
         }
 
         public FileGroupType FileType { get; set; }
-        public int Count { get => count; set => Set(ref count, value); }
+        public ulong Count { get => count; set => Set(ref count, value); }
         public string FolderPath { get; set; }
         public bool IsLast { get; set; }
         public bool IsLostPartition { get; set; }
@@ -250,7 +250,7 @@ namespace DD
         private bool chooseVarVisible;
         private string chooseVarTitle;
         private object chooseVarSelectedItem;
-        private IEnumerable<object> chooseVarItems;
+        private List<string> chooseVarItems;
 
         public NotificationActionType NotificationType { get; set; }
         public string Title { get => title; set => Set(ref title, value); }
@@ -263,20 +263,20 @@ namespace DD
         public bool ScanNotificationSecondBtnVisible { get => secondBtnVisible; set => Set(ref secondBtnVisible, value); }
         public bool ScanNotificationChooseVarVisible { get => chooseVarVisible; set => Set(ref chooseVarVisible, value); }
         public string ScanNotificationChooseVarTitle { get => chooseVarTitle; set => Set(ref chooseVarTitle, value); }
-        public IEnumerable<object> ScanNotificationChooseVarItems { get => chooseVarItems; set => Set(ref chooseVarItems, value); }
+        public List<string> ScanNotificationChooseVarItems { get => chooseVarItems; set => Set(ref chooseVarItems, value); }
 
-        /// <summary>The chosen entry; choosing one runs ChooseVarSelectionChanged.</summary>
+        /// <summary>The chosen entry; choosing one raises ChooseVarSelectionChanged.</summary>
         public object ScanNotificationChooseVarSelectedItem
         {
             get => chooseVarSelectedItem;
             set
             {
                 if (Set(ref chooseVarSelectedItem, value))
-                    ChooseVarSelectionChanged?.Invoke(this, value);
+                    ChooseVarSelectionChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public Action<ScanNotificationInfo, object> ChooseVarSelectionChanged { get; set; }
+        public event EventHandler ChooseVarSelectionChanged;
     }
 }
 
