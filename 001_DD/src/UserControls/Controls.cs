@@ -447,6 +447,12 @@ namespace DD.UserControls
             }
         }
 
+        /// <summary>The results' root changed (its disk went away): the files are shown again.</summary>
+        public void ReloadRootFolder()
+        {
+            SessionManager.shared.filesChanged(true);
+        }
+
         /// <summary>Hands the session manager's filters to the shown files again.</summary>
         public void ApplyFilters()
         {

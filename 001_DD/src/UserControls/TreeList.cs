@@ -382,7 +382,8 @@ namespace DD.UserControls
             {
                 if (Equals(child.Tag, tag))
                     return child;
-                if (child.Tag is DiskInfoTreeItem a && tag is DiskInfoTreeItem b && a.DIWrapper != null && ReferenceEquals(a.DIWrapper, b.DIWrapper))
+                if (child.Tag is DiskInfoTreeItem a && a.DIWrapper != null &&
+                    ((tag is DiskInfoTreeItem b && ReferenceEquals(a.DIWrapper, b.DIWrapper)) || ReferenceEquals(a.DIWrapper, tag)))
                     return child;
                 var found = FindNode(child, tag);
                 if (found != null)

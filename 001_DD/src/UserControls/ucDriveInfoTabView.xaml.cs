@@ -8,6 +8,8 @@ using System.Windows.Threading;
 using NortaRo;
 using static DD.classes.StringExtension;
 using static DD.classes.ImageExtension;
+using static DD.classes.SmartStatusExtension;
+using static DD.classes.SmartStatusColors;
 using static DD.Resources.Strings.Default_aspx;
 
 namespace DD.UserControls
@@ -265,7 +267,7 @@ namespace DD.UserControls
 			// than from the entry itself.
 			if (driveInfo.dInfo != null && driveInfo.dInfo.parents != null && driveInfo.dInfo.parents.Count() > 0)
 			{
-				if (driveInfo.GroupOrder == 300 || driveInfo.GroupOrder == 400)
+				if ((int)driveInfo.GroupOrder == 300 || (int)driveInfo.GroupOrder == 400)
 				{
 					info = driveInfo.dInfo.parents.First();
 				}
@@ -297,7 +299,7 @@ namespace DD.UserControls
 			// For GroupOrder 100 and 200 a block is added for each child, headed by the child's
 			// label. For 300 and 400 one block describes the entry itself, under the msg2712
 			// header.
-			if (driveInfo.GroupOrder == 100 || driveInfo.GroupOrder == 200)
+			if ((int)driveInfo.GroupOrder == 100 || (int)driveInfo.GroupOrder == 200)
 			{
 			    for (int i = 0; i < driveInfo.dInfo.children.Count(); i++)
 			        SetMoreInfo(driveInfo.dInfo.children[i], driveInfo.dInfo.children[i].label);
@@ -305,7 +307,7 @@ namespace DD.UserControls
 			    return;
 			}
 
-			if (driveInfo.GroupOrder == 300 || driveInfo.GroupOrder == 400)
+			if ((int)driveInfo.GroupOrder == 300 || (int)driveInfo.GroupOrder == 400)
 			{
 				SetMoreInfo(driveInfo.dInfo);
 				return;

@@ -355,7 +355,7 @@ namespace DD.UserControls
                     case 4: //Set *Read only*
                         // Read only is offered only for container entries. The header switches
                         // between the two localized texts according to the current state.
-                        if (item.GroupOrder == (int)DiskInfoWrapper.TreeOrder.Container)
+                        if ((int)item.GroupOrder == (int)DiskInfoWrapper.TreeOrder.Container)
                         {
                             mnuItem.Visibility = Visibility.Visible;
                             if (item.IsReadOnly)
@@ -385,7 +385,7 @@ namespace DD.UserControls
 
                     case 8:
                         // Searching for lost data is enabled only for entries in the System group.
-                        mnuItem.IsEnabled = item.GroupOrder == (int)DiskInfoWrapper.TreeOrder.System;
+                        mnuItem.IsEnabled = (int)item.GroupOrder == (int)DiskInfoWrapper.TreeOrder.System;
                         break;
 
                     default:

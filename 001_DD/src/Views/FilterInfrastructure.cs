@@ -257,10 +257,23 @@ namespace DD.Views
 
         public event RoutedEventHandler TextChanged;
 
+        /// <summary>A search is asked for: Enter pressed, or the text cleared.</summary>
+        public event EventHandler OnSearchAction;
+
         public SearchTextView()
         {
             txtSearch = new TextBox { MinWidth = 160 };
-            txtSearch.TextChanged += (s, e) => TextChanged?.Invoke(this, e);
+            txtSearch.TextChanged += (s, e) =>
+            {
+                TextChanged?.Invoke(this, e);
+                if (txtSearch.Text.Length == 0)
+                    OnSearchAction?.Invoke(this, EventArgs.Empty);
+            };
+            txtSearch.KeyDown += (s, e) =>
+            {
+                if (e.Key == System.Windows.Input.Key.Enter)
+                    OnSearchAction?.Invoke(this, EventArgs.Empty);
+            };
             Content = txtSearch;
         }
 

@@ -109,17 +109,20 @@ namespace DD
 
 namespace DD.classes
 {
-    /// <summary>The groups the disk lists are split into, in their display order.</summary>
+    /// <summary>
+    /// The groups the disk lists are split into, in their display order. The older disk list
+    /// compares them as numbers (DiskInfoWrapper.GroupOrder 100 ... 400).
+    /// </summary>
     public enum DiskTypeGroup
     {
-        DTGHardwareDisks,
-        DTGLogicalVolumes,
-        DTGPartitions,
-        DTGRaids,
-        DTGSSH,
-        DTGIOS,
-        DTGMountedImages,
-        DTGOthers
+        DTGHardwareDisks = 100,
+        DTGRaids = 200,
+        DTGLogicalVolumes = 300,
+        DTGPartitions = 400,
+        DTGSSH = 500,
+        DTGIOS = 600,
+        DTGMountedImages = 700,
+        DTGOthers = 800
     }
 
     /// <summary>A scan method a storage offers (the storage screen's method list).</summary>

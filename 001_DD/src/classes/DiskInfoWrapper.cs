@@ -27,7 +27,7 @@ namespace DD.classes
     /// vault data. Get keeps one wrapper per DiskInfo. As a DependencyObject it is tied to the
     /// thread that created it, so build and read it on the UI thread.
     /// </summary>
-    public class DiskInfoWrapper : DependencyObject, INotifyPropertyChanged
+    public partial class DiskInfoWrapper : DependencyObject, INotifyPropertyChanged
     {
         public DetailInfoWindow InfoWindow;
 
