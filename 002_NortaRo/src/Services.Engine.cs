@@ -127,7 +127,7 @@ namespace NortaRo
             VaultRestorer restorer = VaultRestorer.shared;
             foreach (ProtectedFile pf in v.files(path))
             {
-                AbstractFile f = new AbstractFile();
+                AbstractFile f = new DDFile();
                 string original = pf.originalPath ?? Path.GetFileName(pf.storedPath);
                 string root = Path.GetPathRoot(original) ?? "";
                 f._fileName = "\\" + original.Substring(root.Length).Replace('/', '\\');
