@@ -151,6 +151,16 @@ namespace NortaRo
                 return true;
             }
             ulong start = nblock * (ulong)scanner.blocksize;
+            // A signature inside the last file this carver found (a TAR member's header, a
+            // thumbnail) is part of that file, not another one.
+            lock (coveredUntil)
+            {
+                if (coveredUntil.TryGetValue(proto, out System.Runtime.CompilerServices.StrongBox<ulong> until) && nblock < until.Value)
+                {
+                    return false;
+                }
+                coveredUntil.AddOrUpdate(proto, new System.Runtime.CompilerServices.StrongBox<ulong>(nblock + (size + (ulong)scanner.blocksize - 1UL) / (ulong)scanner.blocksize));
+            }
             DeepAbstract found = new DeepAbstract(scanner, nblock);
             try
             {
@@ -169,6 +179,9 @@ namespace NortaRo
             }
             return true;
         }
+
+        // Per carver, the block after the last file it found.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DeepAbstract, System.Runtime.CompilerServices.StrongBox<ulong>> coveredUntil = new System.Runtime.CompilerServices.ConditionalWeakTable<DeepAbstract, System.Runtime.CompilerServices.StrongBox<ulong>>();
 
         internal static unsafe bool starts(byte* p, int size, string sig)
         {
