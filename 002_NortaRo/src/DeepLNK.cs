@@ -5,7 +5,7 @@ namespace NortaRo
 	/// <summary>
 	/// LNK carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepLNK : DeepAbstract
+	internal partial class DeepLNK : DeepAbstract
 	{
 		public DeepLNK(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

@@ -5,7 +5,7 @@ using NortaRo;
 /// <summary>
 /// Scanner state that records which of the PFX, P8 and CER searches are switched on.
 /// </summary>
-internal class DeepPFX : DeepAbstract
+internal partial class DeepPFX : DeepAbstract
 {
 	public bool searchPFX;
 	public bool searchP8;

@@ -1,6 +1,6 @@
 namespace NortaRo;
 
-internal class DeepPSAFE3 : DeepAbstract
+internal partial class DeepPSAFE3 : DeepAbstract
 {
 	public unsafe byte* fLocation;
 

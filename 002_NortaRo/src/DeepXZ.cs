@@ -3,7 +3,7 @@ namespace NortaRo
     /// <summary>
     /// Probe for this format, holding a raw pointer into the data it reads.
     /// </summary>
-    class DeepXZ: DeepAbstract
+    partial class DeepXZ: DeepAbstract
     {
         private unsafe byte* fLocation;
 
