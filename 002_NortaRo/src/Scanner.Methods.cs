@@ -104,10 +104,10 @@ namespace NortaRo
         /// results). progress gets the bytes written and stops the copy by returning false. Returns
         /// null, or what went wrong.
         /// </summary>
-        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress)
+        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress, out string target)
         {
             string rel = (file.fileName ?? file._fileName ?? "file").TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
-            string target = Path.Combine(folder, rel);
+            target = Path.Combine(folder, rel);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -120,6 +120,19 @@ namespace NortaRo
                 }
                 var fp = file.filePlace;
                 using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write);
+                // A file whose scan registered a restorer of its own (the vault, a device) is
+                // read by that restorer.
+                AbstractRestorer own = AbstractRestorer.registeredFor(file);
+                if (own != null)
+                {
+                    string err = own.restoreFile(file, output, progress);
+                    if (err == null && file.modifiedDate is DateTime dt)
+                    {
+                        output.Close();
+                        File.SetLastWriteTimeUtc(target, dt.ToUniversalTime());
+                    }
+                    return err;
+                }
                 ulong left = file.size;
                 ulong written = 0;
                 var buf = new byte[1 << 20];
@@ -320,6 +333,9 @@ namespace NortaRo.Scanners
                     deep.initWithDictionary(sc.deepScanState);
                 sc.deepScanner = deep;
             }
+            // A source whose file system cannot be opened is treated as damaged by the carvers
+            // that rebuild file systems.
+            deep.corrupt = disk.activeFS == null && (disk.children == null || disk.children.Length == 0);
             if (deep.deepersList.Count == 0)
                 deep.initDeepersList();
             run(scanner, disk, sc, deep, freeOnly, e, files => SessionManager.shared._processList(files));
@@ -354,9 +370,13 @@ namespace NortaRo.Scanners
                 var pending = new List<AbstractFSObject>();
                 long lastDeliver = Environment.TickCount64;
                 AbstractFilePlace free = freeOnly ? scanner.freeSpaceFor(totalBlocks) : null;
+                if (free != null)
+                    sc.freeSpace = free;
                 int freeIndex = 0;
                 string stage = Localizer.LocalizeString("msg2301");
-                var layout = deep.layout ?? DeepLayoutNotifier.create(disk, null);
+                // A whole disk is followed over its partitions (their offsets count from its start).
+                var layout = deep.layout ?? DeepLayoutNotifier.create(disk, disk.disk == disk ? disk.children : null);
+                deep.layout = layout;
                 ulong block = deep.currentBlock;
                 TSK_FS_INFO* tsk = disk.fs != null ? disk.fs.tskFS() : null;
 
@@ -400,7 +420,7 @@ namespace NortaRo.Scanners
                     deep.currentBlock = block;
                     layout.advanceToPosition(block * (ulong)bs);
                     sc.bytesScanned = block * (double)bs;
-                    scanner.ReportScanProgress(new RangeWithStage(block, totalBlocks, stage), false);
+                    scanner.ReportScanProgress(new RangeWithStageDeep(block, totalBlocks, stage), false);
 
                     if (pending.Count > 0 && Environment.TickCount64 - lastDeliver > 10000)
                     {
@@ -455,11 +475,23 @@ namespace NortaRo.Scanners
                 ulong offset = fp.m_block[0].startBlock * (ulong)bs;
                 DiskInfo part = disk.addVirtualPartition(offset);
                 sc.addVirtualPartition(offset);
-                SessionManager.shared.addLostPartition(file.fileName);
+                // The lost partition is listed under its name, and its files lie in a folder of
+                // that name, which the lost-partition filter looks for.
+                string lostName = part != null && !string.IsNullOrEmpty(part.label) ? part.label : GlobalMembers.getFileName(file._fileName);
+                SessionManager.shared.addLostPartition(lostName);
                 if (part != null && !scanner.isCancelled && canQuickScan(part))
                 {
                     var args = new DoWorkEventArgs(new QuickScanArgument { scanLive = true, scanDeleted = true });
-                    QuickScan.run(part, args);
+                    string saved = scanner.appendedName;
+                    scanner.appendedName = "\\" + DiskInfo.fixFileName(lostName);
+                    try
+                    {
+                        QuickScan.run(part, args);
+                    }
+                    finally
+                    {
+                        scanner.appendedName = saved;
+                    }
                     if (e.Result == null)
                         e.Result = args.Result;
                 }
@@ -478,37 +510,27 @@ namespace NortaRo.Scanners
         }
 
         /// <summary>
-        /// Camera recovery: the file system's files first, then the camera formats carved from the
-        /// blocks, which the GPR engine puts back together.
+        /// Camera recovery: the file system's files first, then the camera engine reads the disk
+        /// cluster by cluster and rebuilds the camera files (GprScanner.scanDisk).
         /// </summary>
-        internal static unsafe void gpr(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
+        internal static void gpr(Scanner scanner, DiskInfo disk, DBScannerSession sc, bool resume, DoWorkEventArgs e)
         {
             var g = scanner.gprScanner ?? new GprScanner();
             scanner.gprScanner = g;
             g.selectedDisk = disk;
-            if (!resume && g.canQuickScan())
+            try
             {
-                g.quickScan(disk);
+                if (g.canQuickScan())
+                    g.quickScan(disk);
+                if (scanner.isCancelled)
+                    return;
+                if (!g.scanDisk(disk) && !scanner.isCancelled)
+                    e.Result = "Error: the disk cannot be read";
+            }
+            finally
+            {
                 g.cleanupAfterQuickScan();
             }
-            if (scanner.isCancelled)
-                return;
-            int bs = sc.sectorSize > 0 ? sc.sectorSize : 512;
-            DeepScanner deep = sc.deepScanner;
-            if (deep == null)
-            {
-                deep = new DeepScanner(bs, 0, disk.size);
-                if (resume && sc.deepScanState != null)
-                    deep.initWithDictionary(sc.deepScanState);
-                sc.deepScanner = deep;
-            }
-            g.initDeepersList(deep);
-            deep.deepersList.Clear();
-            deep.deepersList.AddRange(g.deepersListForJpg);
-            deep.deepersList.AddRange(g.deepersListForMov);
-            deep.deepersList.AddRange(g.deepersListForTiff);
-            deep.deepersList.AddRange(g.deepersListForWav);
-            run(scanner, disk, sc, deep, false, e, files => g.processList(files));
         }
     }
 }
