@@ -65,7 +65,7 @@ namespace NortaRo
         private int readDisk(ulong offset, byte* p, int n)
         {
             DeepScanner scanner = deep.scanner;
-            if (!DeepSourceReader.resolve(Scanner.shared.scanDisk, out string path, out ulong baseOffset))
+            if (!DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
             {
                 return 0;
             }

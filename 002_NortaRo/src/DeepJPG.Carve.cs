@@ -229,7 +229,7 @@ namespace NortaRo
                 insertRezFileWithExt(ext, ext == "mpo" ? "MPO Image - " : "JPEG Image - ", buildFilePlace());
                 if (gprScanner)
                 {
-                    Scanner.shared.gprScanner?.countImageCamera(m_Make, m_Model, scanner.dataOffset + startBlock * (ulong)scanner.blocksize);
+                    GprScanner.current?.countImageCamera(m_Make, m_Model, scanner.dataOffset + startBlock * (ulong)scanner.blocksize);
                 }
             }
             removeMe();

@@ -107,7 +107,7 @@ namespace NortaRo
                 found.insertRezFileWithExt(ext, typeName);
                 if (wav && gprScanner)
                 {
-                    Scanner.shared.gprScanner?.diskOffsetWavSig.Add(scanner.dataOffset + nblock * (ulong)scanner.blocksize);
+                    GprScanner.current?.diskOffsetWavSig.Add(scanner.dataOffset + nblock * (ulong)scanner.blocksize);
                 }
             }
             finally

@@ -12,6 +12,17 @@ namespace NortaRo
     internal static class DeepSourceReader
     {
         private static readonly object sync = new object();
+
+        /// <summary>
+        /// The disk a scan run outside the Scanner reads (the camera scan sets it for its run);
+        /// otherwise the Scanner's disk.
+        /// </summary>
+        internal static DiskInfo sourceDisk;
+
+        internal static DiskInfo scannedDisk()
+        {
+            return sourceDisk ?? Scanner.shared.scanDisk;
+        }
         private static string openPath;
         private static FileStream stream;
 
@@ -103,7 +114,7 @@ namespace NortaRo
             {
                 return false;
             }
-            if (!resolve(Scanner.shared.scanDisk, out string path, out ulong baseOffset))
+            if (!resolve(scannedDisk(), out string path, out ulong baseOffset))
             {
                 return false;
             }

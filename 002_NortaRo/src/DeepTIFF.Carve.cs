@@ -64,7 +64,7 @@ namespace NortaRo
                 deep.insertRezFileWithExt(ext, ext.ToUpperInvariant() + " Image - ", deep.buildFilePlace());
                 if (gprScanner)
                 {
-                    Scanner.shared.gprScanner?.countImageCamera(deep.m_Make, deep.m_Model, scanner.dataOffset + nblock * (ulong)scanner.blocksize);
+                    GprScanner.current?.countImageCamera(deep.m_Make, deep.m_Model, scanner.dataOffset + nblock * (ulong)scanner.blocksize);
                 }
                 return true;
             }

@@ -19,6 +19,18 @@ namespace NortaRo
         private string sourcePath;
         private ulong sourceBase;
 
+        // The camera scan in progress; its carvers report the photos' cameras to it.
+        internal static GprScanner running;
+
+        /// <summary>The camera scan the carvers work for: the running one, else the Scanner's.</summary>
+        internal static GprScanner current
+        {
+            get { return running ?? Scanner.shared.gprScanner; }
+        }
+
+        // Photos, raws and WAVs the carvers found in stage 1.
+        private readonly List<AbstractFSObject> carvedFiles = new List<AbstractFSObject>();
+
         /// <summary>
         /// Scans the disk (a partition, a whole disk or an image) for camera files and puts what it
         /// rebuilds into the session's results. Returns false when the scan was cancelled or the
@@ -43,6 +55,27 @@ namespace NortaRo
             suggestedClusterParameters.Clear();
             cameraTypesDetectedExactly.Clear();
             new Span<byte>(foundSections, (int)foundStatisticsSize).Clear();
+            carvedFiles.Clear();
+            diskOffsetImageSig.Clear();
+            diskOffsetWavSig.Clear();
+            cameraTypesDetectedByImages.Clear();
+            cameraModelsDetected.Clear();
+            cameraMakersDetected.Clear();
+            DeepSourceReader.sourceDisk = disk;
+            running = this;
+            try
+            {
+                return scanDiskStages(disk);
+            }
+            finally
+            {
+                DeepSourceReader.sourceDisk = null;
+                running = null;
+            }
+        }
+
+        private unsafe bool scanDiskStages(DiskInfo disk)
+        {
             initClusterParameters();
 
             // Stage 1: sections and frames.
@@ -64,6 +97,20 @@ namespace NortaRo
             sectorMap = new SectorMap();
             sectorMap.initMap(clusterCount);
             markAllNonProcessedSectionClusersAsUsed();
+            markAllNonProcessedImageClusersAsUsed();
+            // The photos, raws and WAVs: into the results, their clusters taken.
+            List<AbstractFSObject> pictures = new List<AbstractFSObject>();
+            foreach (AbstractFSObject carved in carvedFiles)
+            {
+                if (carved is AbstractFile picture)
+                {
+                    addFile2Results(picture, pictures, false, true, 0L);
+                }
+            }
+            if (pictures.Count > 0)
+            {
+                SessionManager.shared._processList(pictures);
+            }
             List<AbstractFSObject> found = new List<AbstractFSObject>();
             rebuildVideos(found);
             // The camera types: the rebuilt videos' own, else what the photos told.
@@ -111,6 +158,15 @@ namespace NortaRo
             byte* buffer = (byte*)NativeMemory.AlignedAlloc((nuint)groupBytes, 4096);
             try
             {
+                // The photo, raw and WAV carvers read the same data, sector by sector.
+                DeepScanner deep = new DeepScanner(sectorSize, 0UL, selectedDisk.size);
+                initDeepersList(deep);
+                deep.deepersList.Clear();
+                deep.deepersList.AddRange(deepersListForJpg);
+                deep.deepersList.AddRange(deepersListForMov);
+                deep.deepersList.AddRange(deepersListForTiff);
+                deep.deepersList.AddRange(deepersListForWav);
+                using (deep)
                 using (ClusterGroupScanner cgs = new ClusterGroupScanner(this))
                 {
                     for (ulong cluster = 0UL; cluster < clusterCount; cluster += perRead)
@@ -126,6 +182,11 @@ namespace NortaRo
                         {
                             break;
                         }
+                        List<AbstractFSObject> carved = deep.getFilesFrom(buffer, (ulong)read, firstSector, true);
+                        if (carved != null)
+                        {
+                            carvedFiles.AddRange(carved);
+                        }
                         cgs.setClustersBuffer(buffer, (ulong)read, firstSector);
                         ulong index = cluster;
                         while (!cgs.isEOF())
@@ -137,6 +198,7 @@ namespace NortaRo
                         reportReconstructionProgress(false);
                         checkVirtualMemory();
                     }
+                    deep.finish();
                 }
             }
             finally
