@@ -63,6 +63,13 @@ internal partial class Module1
         System.Threading.Thread.Sleep(dwMilliseconds == uint.MaxValue ? System.Threading.Timeout.Infinite : (int)Math.Min(dwMilliseconds, (uint)int.MaxValue));
     }
 
-    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-    internal static extern uint SetThreadExecutionState(uint esFlags);
+    /// <summary>Keeps the system awake while a scan runs; elsewhere than Windows there is no
+    /// such request to make, and 0 (not set) is returned.</summary>
+    internal static uint SetThreadExecutionState(uint esFlags)
+    {
+        return OperatingSystem.IsWindows() ? SetThreadExecutionStateW(esFlags) : 0;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "SetThreadExecutionState", ExactSpelling = true, SetLastError = true)]
+    private static extern uint SetThreadExecutionStateW(uint esFlags);
 }
