@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# What the t2 tests need: mkntfs (ntfs-3g) to make the small NTFS volume of the vault tests.
+set -euo pipefail
+export DEBIAN_FRONTEND=noninteractive
+if ! command -v mkntfs >/dev/null 2>&1; then
+  apt-get update -qq
+  apt-get install -y -qq ntfs-3g >/dev/null
+fi
