@@ -56,7 +56,6 @@ namespace NortaRo
 
             // The geometry the found file starts agree on, unless the user set it.
             settleClusterParameters();
-            setDetectedCameraTypes();
 
             // Stage 2: rebuild the videos.
             currentStage = 2;
@@ -67,6 +66,8 @@ namespace NortaRo
             markAllNonProcessedSectionClusersAsUsed();
             List<AbstractFSObject> found = new List<AbstractFSObject>();
             rebuildVideos(found);
+            // The camera types: the rebuilt videos' own, else what the photos told.
+            setDetectedCameraTypes();
             if (found.Count > 0)
             {
                 processList(found);
@@ -134,6 +135,7 @@ namespace NortaRo
                             cgs.nextCluster();
                         }
                         reportReconstructionProgress(false);
+                        checkVirtualMemory();
                     }
                 }
             }
@@ -270,6 +272,7 @@ namespace NortaRo
                 highVideoFilesReconstructed++;
                 addFile2Results(file, found, true, false, 0L);
                 reportReconstructionProgress(false);
+                checkVirtualMemory();
             }
         }
 
@@ -293,6 +296,19 @@ namespace NortaRo
             }
             multiples.Add(1UL);
             return multiples;
+        }
+
+        /// <summary>
+        /// Raises the low-memory notice once the memory left for the scan runs low, unless the
+        /// user chose to ignore it.
+        /// </summary>
+        private void checkVirtualMemory()
+        {
+            if (!ignoreLowVirtualMemory && !needToNotifyAboutLowVirtualMemory && vma != null && vma.isLowVirtualMemory())
+            {
+                needToNotifyAboutLowVirtualMemory = true;
+                Logger.Info("[GoPro]: low virtual memory");
+            }
         }
 
         /// <summary>Reads count clusters from cluster on; null past the disk's end.</summary>
