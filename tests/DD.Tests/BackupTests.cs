@@ -2,6 +2,8 @@ using System.Reflection;
 using NortaRo;
 using Xunit;
 
+// Tests that select a disk (DisksEnumerator.shared.selected) run one at a time.
+[Collection("DisksEnumerator.selected")]
 public class BackupTests : IDisposable
 {
     const int MiB = 1024 * 1024;

@@ -3,6 +3,7 @@ using NortaRo;
 using VaultService;
 using Xunit;
 
+[Collection("DisksEnumerator.selected")]
 public class VaultTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N"));
