@@ -55,6 +55,34 @@ public class ActivationTests : IDisposable
         }
     }
 
+    [Fact]
+    public void OfflineResponseNotSignedByTheServerIsRefused()
+    {
+        var a = Make("ABCDE-12345-ABCDE-12345-ABCDE");
+        var request = Path.Combine(Path.GetTempPath(), "request-" + Guid.NewGuid().ToString("N") + ".activate");
+        var response = Path.ChangeExtension(request, ".bin");
+        try
+        {
+            a.saveOfflineRequest(request);
+            Assert.Contains("license_key_code=ABCDE-12345-ABCDE-12345-ABCDE", File.ReadAllText(request));
+
+            // A reply claiming success for this machine, in plain text and as blocks of the key's
+            // size that the server's key did not make.
+            File.WriteAllText(response, "errorCode=0&hid=" + a.getHardwareID() + "&product_id=114&key_type=0");
+            Assert.Equal(activationStatus.NOT_ACTIVATED, a.loadOfflineResponse(response));
+            var blocks = new byte[512];
+            new Random(1).NextBytes(blocks);
+            File.WriteAllBytes(response, blocks);
+            Assert.Equal(activationStatus.NOT_ACTIVATED, a.loadOfflineResponse(response));
+            Assert.Null(a.activationInfo());
+        }
+        finally
+        {
+            File.Delete(request);
+            File.Delete(response);
+        }
+    }
+
     // Stores a trial state as the activator itself saves it.
     static void Store(DateTime first, DateTime last, int days)
     {

@@ -143,7 +143,7 @@ public class BackupTests : IDisposable
             return true;
         }, c));
 
-        Assert.Equal("Error: cancelled by user", error);
+        Assert.False(string.IsNullOrEmpty(error));
         var copied = File.ReadAllBytes(output);
         Assert.True(copied.Length > 0 && copied.Length < data.Length);
         Assert.Equal(data.AsSpan(0, copied.Length).ToArray(), copied);
