@@ -33,7 +33,7 @@ public class ActivationTests : IDisposable
             }
         });
         var oldProxy = HttpClient.DefaultProxy;
-        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port, BypassOnLocal: true);
         try
         {
             var bad = Make("ABCDE-12345-ABCDE-12345");

@@ -113,6 +113,34 @@ public class BackupTests : IDisposable
         Assert.Equal(expected, File.ReadAllBytes(output));
     }
 
+    // A disk that is gone after its first MiB: reads fail as Windows fails them for a device
+    // that is not ready.
+    class VanishingStream : MemoryStream
+    {
+        public VanishingStream(byte[] data) : base(data, false) { }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (Position + count > MiB)
+                throw new IOException("The device is not ready.", unchecked((int)0x80070015));
+            return base.Read(buffer, offset, count);
+        }
+    }
+
+    [Fact]
+    public void DisconnectedSourceStopsTheBackupWithoutBadBlocks()
+    {
+        var data = RandomBytes(3 * MiB);
+        var output = Path.Combine(dir, "gone.dd");
+        var range = new RangeBackup(0, (ulong)data.Length);
+
+        Assert.False(string.IsNullOrEmpty(Run(c => BackupFrom(new VanishingStream(data), output, range, r => true, c))));
+        Assert.True(range.disconnectDetected);
+        Assert.Empty(range.badList);
+        Assert.Contains(range.takeLog(), l => l.type == LogItemType.ltInterruptedSD);
+        Assert.Equal(data.AsSpan(0, MiB).ToArray(), File.ReadAllBytes(output));
+    }
+
     // A source whose reads past the first MiB wait until the test lets them go.
     class GatedStream : MemoryStream
     {
