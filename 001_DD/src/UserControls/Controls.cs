@@ -183,9 +183,20 @@ namespace DD.UserControls
         }
     }
 
-    /// <summary>The placeholder shown where a list is empty (its text comes from the view model).</summary>
+    /// <summary>
+    /// The placeholder shown where a list is empty (its text comes from the view model); a click
+    /// on it raises Click.
+    /// </summary>
     public class ucEmptyPlaceholder : UserControl
     {
+        public event RoutedEventHandler Click;
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            Click?.Invoke(this, new RoutedEventArgs());
+        }
+
         public ucEmptyPlaceholder()
         {
             var text = new TextBlock
