@@ -122,7 +122,8 @@ namespace DD
 
         /// <summary>
         /// Marks an operation as ended. When nothing else runs and a command waits for the end
-        /// (quit after a stopped scan, home after a saved session), that command runs now.
+        /// (quit after a stopped scan, home after a saved session), that command runs next, once
+        /// the caller has finished (callers still read FinalizationCommand after this).
         /// </summary>
         public void CompleteProcess(ProcessActivity process)
         {
@@ -132,8 +133,17 @@ namespace DD
             var cmd = FinalizationCommand;
             if (cmd == MainCommands.cmdEmpty || cmd == MainCommands.cmdNone || cmd == MainCommands.None)
                 return;
-            FinalizationCommand = MainCommands.cmdEmpty;
-            Utils.ExecuteActionInMainThread(() => MainCommand?.Execute(cmd));
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+                return;
+            dispatcher.BeginInvoke(new Action(() =>
+            {
+                // Run only if nobody ran or replaced it meanwhile.
+                if (FinalizationCommand != cmd)
+                    return;
+                FinalizationCommand = MainCommands.cmdEmpty;
+                MainCommand?.Execute(cmd);
+            }));
         }
 
         #endregion

@@ -210,10 +210,16 @@ namespace DD.UserControls
         }
     }
 
-    /// <summary>Tips below the disk list; RotateTips shows the next one.</summary>
+    /// <summary>Tips shown while the disk list is empty; RotateTips shows the next one.</summary>
     public class ucTipView : UserControl
     {
-        private static readonly string[] TipKeys = { "msg3117", "msg3118", "msg3119", "msg3120" };
+        private static readonly string[] Tips =
+        {
+            "Connect the drive you want to recover files from; it appears in the list.",
+            "A disk image (.dmg, .iso, .dd) can be attached from the menu and scanned like a disk.",
+            "Choose a disk and search it for lost data; results can be reviewed while the scan runs.",
+            "Do not save recovered files to the disk you are recovering from."
+        };
         private readonly TextBlock text = new TextBlock { TextWrapping = TextWrapping.Wrap };
         private int index = -1;
 
@@ -225,8 +231,8 @@ namespace DD.UserControls
 
         public void RotateTips()
         {
-            index = (index + 1) % TipKeys.Length;
-            text.Text = Localizer.LocalizeString?.Invoke(TipKeys[index]) ?? string.Empty;
+            index = (index + 1) % Tips.Length;
+            text.Text = Tips[index];
         }
     }
 
@@ -253,7 +259,8 @@ namespace DD.UserControls
             panel.Children.Add(new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
-                Text = Localizer.LocalizeString?.Invoke("msg0595") ?? string.Empty
+                Text = "Please read and accept the licence agreement to use the program. "
+                     + "Continue accepts it; Quit declines it and closes the program."
             });
             Content = panel;
         }

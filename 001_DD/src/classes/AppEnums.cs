@@ -232,9 +232,10 @@ namespace DD.Commands
     public enum MainCommands
     {
         None,
-        nil,
         cmdNone,
+        /// <summary>No command waits (Global.FinalizationCommand).</summary>
         cmdEmpty,
+        nil = cmdEmpty,
         cmdMain,
         cmdSecondary,
         cmdOK,
