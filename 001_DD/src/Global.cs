@@ -311,6 +311,9 @@ namespace DD
         /// <summary>The notification that asks to share anonymous statistics (first run).</summary>
         public ucFloatingNotification AppstatNotification { get; set; }
 
+        /// <summary>The "scan complete" notification of the results screen, while it is shown.</summary>
+        public ucFloatingNotification CompleteNotification { get; set; }
+
         /// <summary>Makes a notification without showing it.</summary>
         public ucFloatingNotification CreateNotification(string title, string description, string buttonTitle, ImageSource image, NotificationActionType type)
         {
@@ -367,6 +370,8 @@ namespace DD
                 NotificationsSource.Remove(n);
                 if (ReferenceEquals(n, AppstatNotification))
                     AppstatNotification = null;
+                if (ReferenceEquals(n, CompleteNotification))
+                    CompleteNotification = null;
                 NotificationVisible = NotificationsSource.Count > 0;
             });
         }
@@ -382,7 +387,7 @@ namespace DD
         }
 
         /// <summary>A tray balloon (scan or recovery finished while the window is in the background).</summary>
-        public void ShowToastNotification(string title, string text)
+        public void ShowToastNotification(string title, string text = "")
         {
             (Application.Current as App)?.notifyHelper?.ShowInfoNotification(title, text);
         }

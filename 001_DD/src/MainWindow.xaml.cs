@@ -84,7 +84,7 @@ namespace DD
         {
             DetailInfoWindow detailInfoWindow = new DetailInfoWindow();
             detailInfoWindow.Owner = (System.Windows.Application.Current as App).MainWnd;
-            detailInfoWindow.driveInfo = driveInfo;
+            detailInfoWindow.CurrentItem = driveInfo;
             detailInfoWindow.UpdateInfo();
             detailInfoWindow.Show();
             driveInfo.InfoWindow = detailInfoWindow;

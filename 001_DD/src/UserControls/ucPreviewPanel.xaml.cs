@@ -208,7 +208,7 @@ namespace DD.UserControls
             PathCaption = string.Empty;
         }
 
-        public void ShowEmptyPreview(bool show)
+        public void ShowEmptyPreview(bool show = true)
         {
             if (show)
             {

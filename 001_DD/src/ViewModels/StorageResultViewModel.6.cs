@@ -24,7 +24,7 @@ using Strings = DD.Resources.Strings.Default_aspx;
 
 namespace DD.ViewModels
 {
-    public class StorageResultViewModel : BaseViewModel
+    public partial class StorageResultViewModel : BaseViewModel
     {
         
         ScanObject backupObject;
@@ -1434,6 +1434,7 @@ namespace DD.ViewModels
             RootFolder = null;
             ResetFolders?.Invoke();
             UserCancelProcess = false;
+            skippingWrongFilesShowed = false;
         }
 
         private void ScanComplete(string error)
@@ -1612,6 +1613,7 @@ namespace DD.ViewModels
             }
             CheckForScanEntireDisk();
             CheckForContinueScan();
+            CheckForBitlockerPartition();
 
             if (!IsOffline)
             {
@@ -2153,6 +2155,7 @@ namespace DD.ViewModels
                     {
                         CheckForGprLowVirtualMemory();
                     }
+                    CheckForGprSkippingWrongFiles();
 
                 }
                 else
@@ -2451,7 +2454,7 @@ namespace DD.ViewModels
             {
                 FileTypeItem fti = AllTypesList[i];
                 ulong count = SessionManager.shared.countForFileGroup(fti.FileType);
-                fti.Count = count;
+                fti.Count = (int)count;
             }
         }
 
@@ -2597,6 +2600,11 @@ namespace DD.ViewModels
             }
 
             UpdateFileListTypes(null);
+            // The type filter's side menu item is selected again once the counts are rebuilt.
+            if (CurrentTypeFilterProperties != null && CurrentTypeFilterProperties.FileType != FileGroupType.ftAll)
+            {
+                SelectSideMenuItem(CurrentTypeFilterProperties);
+            }
             UpdateLostPartitions();
         }
 
@@ -2855,7 +2863,8 @@ namespace DD.ViewModels
             {
                 string fs;
                 string size;
-                string strToView = GetToolTipForLostPartition(lp, out fs, out size);
+                string lbl;
+                string strToView = GetToolTipForLostPartition(lp, out fs, out size, out lbl);
                 SideMenuCollection.Add(new SideMenuItem
                 {
                     Title = lp,
@@ -2870,7 +2879,7 @@ namespace DD.ViewModels
                     IconKey = "SideBarLostPartitionIcon",
                     Icon = Utils.FindImageByName("SideBarLostPartitionIcon")
                 });
-                CreateLostPartitionSimpleViewItem(lp, fs, strToView, size);
+                CreateLostPartitionSimpleViewItem(lp, lbl, fs, strToView, size);
             }
 
         }
@@ -2929,6 +2938,7 @@ namespace DD.ViewModels
                 // Programmatic menu changes during the refresh must not re-trigger filtering
                 // through SideMenuSelectedItemChanged.
                 IgnoreSideMenuSelection = true;
+                UpdateFilterViewIfNeed();
                 ReloadData();
                 if (SelectedSideMenuItem != null && SelectedSideMenuItem.Title != null)
                 {
@@ -3438,8 +3448,7 @@ namespace DD.ViewModels
                 GPRProperties.Disk = DiskInfoWrapper.Get(DisksEnumerator.shared.selected);
             }
             ResetSession();
-            ScanNotificationInfoList.Clear();
-            ScanNotificationVisible = false;
+            ResetScanNotifications();
             ScanEntireDisk(scanObject);
         }
 
@@ -4023,6 +4032,7 @@ namespace DD.ViewModels
                     }
                     break;
                 case FilterMode.fmFileType:
+                    CurrentTypeFilterProperties = null;
                     if (SessionManager.shared.filterGroup != FileGroupType.ftAll || SessionManager.shared.filterExts != null)
                     {
                         SessionManager.shared.filterGroup = FileGroupType.ftAll;
@@ -4117,6 +4127,7 @@ namespace DD.ViewModels
                     modif = true;
                     break;
                 case FilterMode.fmFileType:
+                    CurrentTypeFilterProperties = properties;
                     if (properties.ExcludeExt != null)
                     {
                         SessionManager.shared.filterExts = properties.ExcludeExt;
@@ -4252,6 +4263,7 @@ namespace DD.ViewModels
                     if (!StartStopButtonEnable)
                         StartStopButtonEnable = true;
                 }
+                ReloadPreview?.Invoke();
             }
             if (RecoveryPathSelector != null)
             {
@@ -4286,6 +4298,7 @@ namespace DD.ViewModels
                     this.CloseAllWindowsIfNeed();
                     Utils.CloseAllMessageBoxes();
                     Utils.CloseAllPopups();
+                    ReloadPreview?.Invoke();
                 }
                 if (RecoveryPathSelector != null)
                 {
@@ -4992,6 +5005,15 @@ namespace DD.ViewModels
                                     this.ScanStoppedWithError("Memory limit exceeded");
                                 }
                                 break;
+                            case NotificationActionType.ntGprSkippingWrongFiles:
+                                // CheckForGprSkippingWrongFiles creates this notice only when a
+                                // GPR scanner exists.
+                                NortaRo.Scanner.shared.gprScanner.SkipWrongFilesReconstruction = true;
+                                NortaRo.Logger.Info("apply 'Skipping Wrong Files Reconstruction'");
+                                break;
+                            case NotificationActionType.ntBitlockerPartitionsFound:
+                                Global.Instance.MainCommand.Execute(MainCommands.cmdHome);
+                                break;
                         }
                         if (SelectedScanNotification != null)
                         {
@@ -5040,6 +5062,9 @@ namespace DD.ViewModels
                             case NotificationActionType.ntGprMemoryLimitExceeded:
                                 // "Continue" on the memory-limit notice resumes the scan.
                                 this.ResumeScan();
+                                break;
+                            case NotificationActionType.ntGprSkippingWrongFiles:
+                                NortaRo.Logger.Info("ignore 'Skipping Wrong Files Reconstruction'");
                                 break;
                         }
                         if (SelectedScanNotification != null)

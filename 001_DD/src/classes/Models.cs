@@ -261,7 +261,7 @@ namespace DD
         private bool chooseVarVisible;
         private string chooseVarTitle;
         private object chooseVarSelectedItem;
-        private IEnumerable<object> chooseVarItems;
+        private List<string> chooseVarItems;
 
         public NotificationActionType NotificationType { get; set; }
         public string Title { get => title; set => Set(ref title, value); }
@@ -274,7 +274,7 @@ namespace DD
         public bool ScanNotificationSecondBtnVisible { get => secondBtnVisible; set => Set(ref secondBtnVisible, value); }
         public bool ScanNotificationChooseVarVisible { get => chooseVarVisible; set => Set(ref chooseVarVisible, value); }
         public string ScanNotificationChooseVarTitle { get => chooseVarTitle; set => Set(ref chooseVarTitle, value); }
-        public IEnumerable<object> ScanNotificationChooseVarItems { get => chooseVarItems; set => Set(ref chooseVarItems, value); }
+        public List<string> ScanNotificationChooseVarItems { get => chooseVarItems; set => Set(ref chooseVarItems, value); }
 
         /// <summary>The chosen entry; choosing one runs ChooseVarSelectionChanged.</summary>
         public object ScanNotificationChooseVarSelectedItem
@@ -283,11 +283,11 @@ namespace DD
             set
             {
                 if (Set(ref chooseVarSelectedItem, value))
-                    ChooseVarSelectionChanged?.Invoke(this, value);
+                    ChooseVarSelectionChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public Action<ScanNotificationInfo, object> ChooseVarSelectionChanged { get; set; }
+        public event EventHandler ChooseVarSelectionChanged;
     }
 }
 
