@@ -139,7 +139,7 @@ namespace DD.Views
         bool isGprDisk(DiskInfo disk)
         {
             DiskInfoWrapper wrapper = DiskInfoWrapper.Get(disk);
-            if (wrapper != null && wrapper.HasRaid(disk))
+            if (wrapper != null && wrapper.HasRaid())
                 return false;
             // not gpr available
             if (!wrapper.IsGPRAvailable && !ShowHidden)

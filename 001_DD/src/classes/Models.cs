@@ -207,7 +207,7 @@ namespace DD
         public FileGroupType GroupType { get; set; }
         public string Label { get; set; }
         public string Extension { get; set; }
-        public string[] Extensions { get; set; }
+        public ObservableCollection<FTypeItem> Extensions { get; set; }
         public ImageSource Icon { get; set; }
         public ulong Count { get => count; set => Set(ref count, value); }
     }
