@@ -366,7 +366,7 @@ namespace DD.classes
         {
             if (DisksEnumerator.shared.isVaultServiceActive)
                 return true;
-            var answer = ShowMessage(Strings.msg0864, Strings.msgalert, MessageBoxButton.YesNo,
+            var answer = ShowMessage(Strings.msg2981, Strings.msg2257, MessageBoxButton.YesNo,
                 yesText: Strings.msgyes, noText: Strings.msgno, image: MessageBoxImage.Warning);
             if (answer != MessageBoxResult.Yes)
                 return false;
@@ -458,10 +458,13 @@ namespace DD.classes
             }
         }
 
-        /// <summary>The page of the video repair tool, in the program's language.</summary>
+        /// <summary>
+        /// The page about repairing recovered videos. The resources hold no address of its own,
+        /// so the help pages (msg0607) are opened.
+        /// </summary>
         public static string GetVRUrl()
         {
-            return Localizer.LocalizeString("msg3841");
+            return Strings.msg0607;
         }
 
         /// <summary>Opens a folder in Explorer.</summary>
