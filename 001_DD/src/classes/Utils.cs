@@ -464,7 +464,7 @@ namespace DD.classes
         /// </summary>
         public static string GetVRUrl()
         {
-            return Strings.msg0607;
+            return Localizer.LocalizeString("msg0607");
         }
 
         /// <summary>Opens a folder in Explorer.</summary>
