@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Shell;
 using DD.classes;
+using DD.classes.Cleanup;
 using DD.Commands;
 using DD.UserControls;
 using DD.ViewModels;
@@ -308,6 +309,9 @@ namespace DD
             set { notificationsOffset = value; OnPropertyChanged(); }
         }
 
+        /// <summary>The "scan complete" notification of the results.</summary>
+        public ucFloatingNotification CompleteNotification { get; set; }
+
         /// <summary>The notification that asks to share anonymous statistics (first run).</summary>
         public ucFloatingNotification AppstatNotification { get; set; }
 
@@ -382,7 +386,7 @@ namespace DD
         }
 
         /// <summary>A tray balloon (scan or recovery finished while the window is in the background).</summary>
-        public void ShowToastNotification(string title, string text)
+        public void ShowToastNotification(string title, string text = "")
         {
             (Application.Current as App)?.notifyHelper?.ShowInfoNotification(title, text);
         }

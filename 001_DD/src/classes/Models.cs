@@ -207,7 +207,8 @@ namespace DD
         public FileGroupType GroupType { get; set; }
         public string Label { get; set; }
         public string Extension { get; set; }
-        public string[] Extensions { get; set; }
+        /// <summary>The extensions of a file type (shown when the type is chosen).</summary>
+        public ObservableCollection<FTypeItem> Extensions { get; set; }
         public ImageSource Icon { get; set; }
         public ulong Count { get => count; set => Set(ref count, value); }
     }
@@ -224,25 +225,13 @@ namespace DD
         }
     }
 
-    /// <summary>
-    /// What a start, notification or session action carries: the disk (Item) or a session file,
-    /// the scan type or notification as Args.
-    /// </summary>
-    public class ScanObject
-    {
-        public DiskInfoWrapper Item { get; set; }
-        public string SessionFile { get; set; }
-        public bool SessionContinue { get; set; }
-        public object Args { get; set; }
-        public NotificationActionType ActionType { get; set; }
-    }
-
     /// <summary>What RecoverProcessViewModel recovers, where to, and how it ended.</summary>
     public class RecoverParameters
     {
         public DiskInfoWrapper DiskItem { get; set; }
         public string RecoverPath { get; set; }
-        public List<AbstractFSObject> vrFiles { get; set; }
+        /// <summary>Recovered videos that the video repair tool can mend.</summary>
+        public Stack<AbstractFSObject> vrFiles { get; set; }
         public bool HasErrors { get; set; }
         public bool IsCanceled { get; set; }
     }
@@ -293,6 +282,19 @@ namespace DD
 
 namespace DD.classes
 {
+    /// <summary>
+    /// What a start, notification or session action carries: the disk (Item) or a session file,
+    /// the scan type or notification as Args.
+    /// </summary>
+    public class ScanObject
+    {
+        public DiskInfoWrapper Item { get; set; }
+        public string SessionFile { get; set; }
+        public bool SessionContinue { get; set; }
+        public object Args { get; set; }
+        public NotificationActionType ActionType { get; set; }
+    }
+
     /// <summary>
     /// An entry of a side menu (home sections, or file groups/extensions of the results). Type
     /// is a MainViewMode for the home menu, a FileGroupType for the results.
