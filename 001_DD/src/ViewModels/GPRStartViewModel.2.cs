@@ -18,7 +18,7 @@ namespace DD.ViewModels
     /// Start screen for a camera-footage recovery scan; collects disk, camera type, cluster size
     /// and cluster start, then hands them to a result view.
     /// </summary>
-    public class GPRStartViewModel : StorageStartBaseViewModel
+    public partial class GPRStartViewModel : StorageStartBaseViewModel
     {
         private BackupParamsWindow backupParamsWindow { get; set; }
 
