@@ -1,64 +1,42 @@
 using System.Collections.Generic;
-using DD.classes;
 
 namespace DD.ViewModels
 {
-    /// <summary>
-    /// The camera-recovery choices that the disk info panel (StorageInfoView's GPR options) shows
-    /// and MainAction hands to the scan as GPRScanProperties.
-    /// </summary>
+    /// <summary>The camera recovery parameters the GPR start screen offers (camera type, cluster size and start).</summary>
     public partial class GPRStartViewModel
     {
-        private bool gprPropertiesVisible;
-        private List<PropertiesItem> cameraTypeList;
-        private List<PropertiesItem> clusterSizeList;
-        private List<PropertiesItem> clusterStartList;
+        private bool gprProprtiesVisible;
         private PropertiesItem selectedCameraType;
         private PropertiesItem selectedClusterSize;
         private PropertiesItem selectedClusterStart;
 
-        /// <summary>The camera type, cluster size and cluster start choices are shown.</summary>
+        /// <summary>The parameters panel is shown.</summary>
         public bool GPRProprtiesVisible
         {
-            get { return gprPropertiesVisible; }
-            set { gprPropertiesVisible = value; OnPropertyChanged("GPRProprtiesVisible"); }
+            get => gprProprtiesVisible;
+            set { gprProprtiesVisible = value; OnPropertyChanged(nameof(GPRProprtiesVisible)); }
         }
 
-        public List<PropertiesItem> CameraTypeList
-        {
-            get { return cameraTypeList; }
-            set { cameraTypeList = value; OnPropertyChanged("CameraTypeList"); }
-        }
-
-        public List<PropertiesItem> ClusterSizeList
-        {
-            get { return clusterSizeList; }
-            set { clusterSizeList = value; OnPropertyChanged("ClusterSizeList"); }
-        }
-
-        /// <summary>Rebuilt by UpdateClusterStart whenever the cluster size changes.</summary>
-        public List<PropertiesItem> ClusterStartList
-        {
-            get { return clusterStartList; }
-            set { clusterStartList = value; }
-        }
+        public List<PropertiesItem> CameraTypeList { get; set; }
+        public List<PropertiesItem> ClusterSizeList { get; set; }
+        public List<PropertiesItem> ClusterStartList { get; set; }
 
         public PropertiesItem SelectedCameraType
         {
-            get { return selectedCameraType; }
-            set { selectedCameraType = value; OnPropertyChanged("SelectedCameraType"); }
+            get => selectedCameraType;
+            set { selectedCameraType = value; OnPropertyChanged(nameof(SelectedCameraType)); }
         }
 
         public PropertiesItem SelectedClusterSize
         {
-            get { return selectedClusterSize; }
-            set { selectedClusterSize = value; OnPropertyChanged("SelectedClusterSize"); }
+            get => selectedClusterSize;
+            set { selectedClusterSize = value; OnPropertyChanged(nameof(SelectedClusterSize)); }
         }
 
         public PropertiesItem SelectedClusterStart
         {
-            get { return selectedClusterStart; }
-            set { selectedClusterStart = value; }
+            get => selectedClusterStart;
+            set { selectedClusterStart = value; OnPropertyChanged(nameof(SelectedClusterStart)); }
         }
     }
 }
