@@ -11,7 +11,7 @@ using DD.Resources.Strings;
 
 namespace DD.ViewModels
 {
-	public class BackupStartViewModel : StorageStartBaseViewModel
+	public partial class BackupStartViewModel : StorageStartBaseViewModel
 	{
 		#region Constructors
 		public BackupStartViewModel(HomeViewModel home, object di)

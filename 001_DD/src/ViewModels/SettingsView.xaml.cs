@@ -5,7 +5,7 @@ using NortaRo;
 
 namespace DD.ViewModels
 {
-    public class StorageStartViewModel : StorageStartBaseViewModel
+    public partial class StorageStartViewModel : StorageStartBaseViewModel
     {
         public static System.Windows.DependencyProperty SSHEmptyPlaceholderVisibleProperty = System.Windows.DependencyProperty.Register( "SHEmptyPlaceholderVisible", typeof (bool), typeof (StorageStartViewModel), new System.Windows.PropertyMetadata((object) false));
 

@@ -39,6 +39,7 @@ namespace DD.Views
 
         private void StorageInfoView_LinkedButtonClicked(object? sender, EventArgs e)
         {
+            ViewModel?.LoadLastSession();
         }
 
         private void panEmptyPlaceHolder_Click(object sender, RoutedEventArgs e)
