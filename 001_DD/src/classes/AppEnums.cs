@@ -229,9 +229,10 @@ namespace DD.Commands
     public enum MainCommands
     {
         None,
-        nil,
-        cmdNone,
-        cmdEmpty,
+        // The code names "no command" four ways; they are one value.
+        nil = None,
+        cmdNone = None,
+        cmdEmpty = None,
         cmdMain,
         cmdSecondary,
         cmdOK,
