@@ -100,12 +100,12 @@ namespace NortaRo
         public Deep3DM(DeepScanner scanner, ulong block) : base(scanner, block) { }
     }
 
-    unsafe internal class Deep7Z : DeepAbstract
+    unsafe internal partial class Deep7Z : DeepAbstract
     {
         public Deep7Z(DeepScanner scanner, ulong block) : base(scanner, block) { }
     }
 
-    unsafe internal class DeepAA : DeepAbstract
+    unsafe internal partial class DeepAA : DeepAbstract
     {
         public DeepAA(DeepScanner scanner, ulong block) : base(scanner, block) { }
     }
@@ -114,7 +114,7 @@ namespace NortaRo
     /// Scan state for AAC, MPEG audio and MP3. The search flags choose the formats, the is flags
     /// record which one matched, and the tag strings name the recovered file.
     /// </summary>
-    unsafe internal class DeepAAC : DeepAbstract
+    unsafe internal partial class DeepAAC : DeepAbstract
     {
         /// <summary>
         /// This many bytes of m_aac_block are saved and restored, so the native buffer must hold at
@@ -533,7 +533,7 @@ namespace NortaRo
         }
     }
 
-    unsafe internal class DeepAEP : DeepAbstract
+    unsafe internal partial class DeepAEP : DeepAbstract
     {
         /// <summary>
         /// Both fields are cleared in the constructor and saved, so a scan can resume partway
@@ -591,7 +591,7 @@ namespace NortaRo
         public DeepAFDESIGN(DeepScanner scanner, ulong block) : base(scanner, block) { }
     }
 
-    unsafe internal class DeepAIF : DeepAbstract
+    unsafe internal partial class DeepAIF : DeepAbstract
     {
         public bool searchAIF;
         public bool searchLXO;
@@ -676,7 +676,7 @@ namespace NortaRo
     /// <summary>
     /// Scan state for AMR and AWB. wideband records which kind matched.
     /// </summary>
-    unsafe internal class DeepAMR : DeepAbstract
+    unsafe internal partial class DeepAMR : DeepAbstract
     {
         /// <summary>
         /// This many bytes of m_block are saved and restored, so the native buffer must hold at
@@ -799,7 +799,7 @@ namespace NortaRo
         }
     }
 
-    unsafe internal class DeepARJ : DeepAbstract
+    unsafe internal partial class DeepARJ : DeepAbstract
     {
         private byte* fLocation = null;
         public DeepARJ(DeepScanner scanner, ulong block) : base(scanner, block) { }
