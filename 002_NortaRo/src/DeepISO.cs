@@ -5,7 +5,7 @@ namespace NortaRo
 	/// <summary>
 	/// ISO carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepISO : DeepAbstract
+	internal partial class DeepISO : DeepAbstract
 	{
 		public DeepISO(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepCHM : DeepAbstract
+	internal partial class DeepCHM : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDMG : DeepAbstract
+	internal partial class DeepDMG : DeepAbstract
 	{
 		/// <summary>
 		/// Raw public pointer; this class does not free it.
