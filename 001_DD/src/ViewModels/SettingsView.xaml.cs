@@ -263,7 +263,7 @@ if (this.SelectedItem != null) { this.ScanButtonVisible = this.SelectedItem.dInf
                     GPRScanProperties gprProperties = new GPRScanProperties()
                     {
                         Disk = this.SelectedItem,
-                        CameraType = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = GprCameraType.Auto },
+                        CameraType = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = NortaRo.GprCameraType.Auto },
                         ClusterStart = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = -1 },
                         ClusterSize = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = -1 }
                     };
