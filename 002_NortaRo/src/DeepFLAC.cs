@@ -14,7 +14,7 @@ namespace NortaRo
 	/// <summary>
 	/// FLAC carver whose only extra resume state is the next-chunk counter.
 	/// </summary>
-	internal class DeepFLAC  : DeepAbstract
+	internal partial class DeepFLAC  : DeepAbstract
 	{
 		private int m_nextchunk;
         public DeepFLAC(DeepScanner scanner, ulong block) : base(scanner, block)

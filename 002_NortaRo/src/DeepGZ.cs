@@ -13,7 +13,7 @@ namespace NortaRo
 	/// <summary>
 	/// Gzip carver holding a raw position pointer and no saved state.
 	/// </summary>
-	internal unsafe class DeepGZ : DeepAbstract
+	internal unsafe partial class DeepGZ : DeepAbstract
 	{
 		private byte* fLocation;
 

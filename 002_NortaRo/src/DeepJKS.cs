@@ -14,7 +14,7 @@ namespace NortaRo
 	/// <summary>
 	/// JKS carver holding a raw position pointer and no saved state.
 	/// </summary>
-	internal unsafe class DeepJKS : DeepAbstract
+	internal unsafe partial class DeepJKS : DeepAbstract
 	{
 		public byte* fLocation;
 

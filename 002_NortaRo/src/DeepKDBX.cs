@@ -15,7 +15,7 @@ namespace NortaRo
 	/// Carver for KDBX and KDB password databases, with search and detection flags per format that
 	/// are saved for resume.
 	/// </summary>
-	internal unsafe class DeepKDBX : DeepAbstract
+	internal unsafe partial class DeepKDBX : DeepAbstract
 	{
 		public bool searchKDBX;
 
