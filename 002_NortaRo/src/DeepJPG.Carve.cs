@@ -51,7 +51,59 @@ namespace NortaRo
                 Dispose();
                 return;
             }
-            long end = bufferOffset + size;
+            if (parse(buf, bufferOffset, bufferOffset + size, ref pos))
+            {
+                return;
+            }
+            if (pos < bufferOffset + (long)bs)
+            {
+                // The next block's data will not reach back to pos (the end of what the scan
+                // has read): the rest is read from the disk.
+                continueFromDisk(pos);
+                return;
+            }
+            m_jpg_nextchunk = (int)Math.Min(pos, int.MaxValue);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>Follows the photo from pos to its end with reads of the disk.</summary>
+        private void continueFromDisk(long pos)
+        {
+            CarveView v = new CarveView(this, startBlock, null, 0);
+            byte[] chunk = new byte[128 * 1024];
+            while (true)
+            {
+                int n = chunk.Length;
+                while (n > 0 && !v.read((ulong)pos, chunk, n))
+                {
+                    n >>= 1;
+                }
+                long before = pos;
+                if (n > 0)
+                {
+                    fixed (byte* p = chunk)
+                    {
+                        if (parse(p, pos, pos + n, ref pos))
+                        {
+                            return;
+                        }
+                    }
+                }
+                if (n == 0 || pos == before)
+                {
+                    removeMe();
+                    Dispose();
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads markers and scans from pos on, in the bytes at buf (file offsets bufferOffset to
+        /// end). Returns true when the photo ended (recorded or dropped); else pos is where to go on.
+        /// </summary>
+        private bool parse(byte* buf, long bufferOffset, long end, ref long pos)
+        {
             while (pos < end)
             {
                 byte* p = buf + (pos - bufferOffset);
@@ -62,7 +114,7 @@ namespace NortaRo
                     pos += stop;
                     if (verdict == 0)
                     {
-                        // Ran out of buffer; a trailing 0xFF is read again with what follows.
+                        // Ran out of bytes; a trailing 0xFF is read again with what follows.
                         break;
                     }
                     if (verdict < 0)
@@ -70,7 +122,7 @@ namespace NortaRo
                         // Data that cannot be in a scan: the photo ends here, damaged.
                         badFileDataIntegrity = true;
                         finish(pos);
-                        return;
+                        return true;
                     }
                     m_jpg_img_scan = false;
                     continue;
@@ -83,7 +135,7 @@ namespace NortaRo
                 {
                     badFileDataIntegrity = true;
                     finish(pos);
-                    return;
+                    return true;
                 }
                 byte marker = p[1];
                 if (marker == 0xFF)
@@ -102,7 +154,7 @@ namespace NortaRo
                     pos += 2;
                     if (imageDone(buf, bufferOffset, end, pos))
                     {
-                        return;
+                        return true;
                     }
                     continue;
                 }
@@ -116,35 +168,27 @@ namespace NortaRo
                 {
                     badFileDataIntegrity = true;
                     finish(pos);
-                    return;
+                    return true;
                 }
-                if (left < 2 + length && length <= 0xFFFF)
+                if (left < 2 + length)
                 {
-                    // A segment is read whole; it fits in the next buffers (they reach 64 KiB
-                    // past their block).
-                    if (2L + length <= (long)DeepScanner.lookAhead)
-                    {
-                        break;
-                    }
+                    // A segment is read whole; it fits in the next bytes.
+                    break;
                 }
-                else
-                {
-                    readSegment(marker, p + 4, length - 2, pos);
-                }
+                readSegment(marker, p + 4, length - 2, pos);
                 pos += 2 + length;
                 if (marker == 0xDA)
                 {
                     m_jpg_img_scan = true;
                 }
-                if (pos - (long)0 > (long)maxJpegSize())
+                if (pos > (long)maxJpegSize())
                 {
                     removeMe();
                     Dispose();
-                    return;
+                    return true;
                 }
             }
-            m_jpg_nextchunk = (int)Math.Min(pos, int.MaxValue);
-            GC.KeepAlive(this);
+            return false;
         }
 
         private ulong maxJpegSize()

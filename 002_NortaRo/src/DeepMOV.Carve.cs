@@ -6,10 +6,10 @@ namespace NortaRo
 {
     /// <summary>
     /// ISO base-media carving: a block that starts with an ftyp box whose brand the carver
-    /// searches; the file is followed box by box (m_nextchunk is the file offset of the next
-    /// top-level box, m_atomcnt how many were read) and ends before the first header that is no
-    /// top-level box, or at the end of the data. A moov read whole gives the duration, the
-    /// picture size and the text tags the name is made of.
+    /// searches; the file is walked box by box (m_nextchunk ends at the file's end, m_atomcnt
+    /// counts the boxes) and ends before the first header that is no top-level box, or at the
+    /// end of the data. A moov read whole gives the duration, the picture size and the text tags
+    /// the name is made of.
     /// </summary>
     internal partial class DeepMOV
     {
@@ -35,13 +35,88 @@ namespace NortaRo
                 return true;
             }
             DeepMOV deep = new DeepMOV(scanner, nblock);
-            deep.gprScanner = gprScanner;
-            deep.setKind(ext);
-            deep.m_nextchunk = 0L;
-            addToProcess(deep);
-            deep.process(buffer, size, nblock);
-            GC.KeepAlive(this);
-            return true;
+            try
+            {
+                deep.gprScanner = gprScanner;
+                deep.setKind(ext);
+                ulong end = deep.walk(new CarveView(deep, nblock, buffer, size));
+                if (end == 0UL)
+                {
+                    return false;
+                }
+                string name = deep.makeMovFileName();
+                return CarveView.emit(this, nblock, end, ext, ext.ToUpperInvariant() + " Video - ", d =>
+                {
+                    if (name != null)
+                    {
+                        d.setDetectedFileName(Labeling.normalizeFileName(name));
+                    }
+                    d.modifiedDate = deep.m_movCreationTime;
+                    d.badFileDataIntegrity = deep.badFileDataIntegrity;
+                });
+            }
+            finally
+            {
+                deep.Dispose();
+                GC.KeepAlive(this);
+            }
+        }
+
+        /// <summary>
+        /// Walks the top-level boxes: the file ends before the first header that is no top-level
+        /// box (or at the end of the data, then marked damaged). A moov of up to 16 MiB is read
+        /// for the name.
+        /// </summary>
+        private unsafe ulong walk(CarveView v)
+        {
+            ulong pos = 0UL;
+            byte[] p = new byte[16];
+            ulong dataLeft = scanner.dataSize != 0UL ? scanner.dataSize - startBlock * (ulong)scanner.blocksize : ulong.MaxValue;
+            while (true)
+            {
+                if (!v.read(pos, p, 8))
+                {
+                    break;
+                }
+                ulong boxSize = (ulong)(p[0] << 24 | p[1] << 16 | p[2] << 8 | p[3]);
+                string type = Encoding.Latin1.GetString(p, 4, 4);
+                ulong header = 8UL;
+                if (boxSize == 1UL)
+                {
+                    if (!v.read(pos, p, 16))
+                    {
+                        break;
+                    }
+                    boxSize = (ulong)(p[8] << 24 | p[9] << 16 | p[10] << 8 | p[11]) << 32 | (ulong)(uint)(p[12] << 24 | p[13] << 16 | p[14] << 8 | p[15]);
+                    header = 16UL;
+                }
+                if (!isTopLevel(type, m_atomcnt) || boxSize < header)
+                {
+                    break;
+                }
+                if (type == "moov" && boxSize <= 16UL << 20)
+                {
+                    byte[] moov = new byte[(int)boxSize];
+                    if (v.read(pos, moov, moov.Length))
+                    {
+                        fixed (byte* m = moov)
+                        {
+                            readMoov(m, moov.Length);
+                        }
+                    }
+                }
+                m_hasVideo |= type == "moov";
+                m_atomcnt++;
+                pos += boxSize;
+                if (pos >= dataLeft)
+                {
+                    badFileDataIntegrity = pos > dataLeft;
+                    pos = dataLeft;
+                    break;
+                }
+            }
+            m_nextchunk = (long)pos;
+            return m_atomcnt > 1 && pos > 16UL ? pos : 0UL;
         }
 
         /// <summary>The extension of a brand this carver searches, or null.</summary>
@@ -128,61 +203,6 @@ namespace NortaRo
             return isMOV ? "mov" : isCR3 ? "cr3" : isM4A ? "m4a" : isM4B ? "m4b" : isM4V ? "m4v" : isM4P ? "m4p" : isJP2 ? "jp2" : isJPX ? "jpx" : isHEIC ? "heic" : isHEIF ? "heif" : isCRM ? "crm" : is3GP ? "3gp" : is3G2 ? "3g2" : "mp4";
         }
 
-        public override unsafe void process(byte* buf, int size, ulong nblock)
-        {
-            long bufferOffset = (long)((nblock - startBlock) * (ulong)scanner.blocksize);
-            long end = bufferOffset + size;
-            long pos = m_nextchunk;
-            if (pos < bufferOffset)
-            {
-                removeMe();
-                Dispose();
-                return;
-            }
-            bool lastBuffer = scanner.dataSize != 0UL && startBlock * (ulong)scanner.blocksize + (ulong)end >= scanner.dataSize;
-            while (pos + 16 <= end)
-            {
-                byte* p = buf + (pos - bufferOffset);
-                ulong boxSize = be32(p);
-                string type = Encoding.Latin1.GetString(p + 4, 4);
-                ulong header = 8UL;
-                if (boxSize == 1UL)
-                {
-                    boxSize = (ulong)be32(p + 8) << 32 | be32(p + 12);
-                    header = 16UL;
-                }
-                if (!isTopLevel(type, m_atomcnt) || boxSize < header)
-                {
-                    finish(pos);
-                    return;
-                }
-                if (type == "moov" && (long)boxSize <= end - pos)
-                {
-                    readMoov(p, (int)boxSize);
-                }
-                if (type == "moov" || type == "mdat")
-                {
-                    m_hasVideo |= type == "moov";
-                }
-                m_atomcnt++;
-                pos += (long)boxSize;
-                if (scanner.dataSize != 0UL && (ulong)pos + startBlock * (ulong)scanner.blocksize > scanner.dataSize)
-                {
-                    // The box runs past the end of the data: the file is cut.
-                    badFileDataIntegrity = true;
-                    finish((long)(scanner.dataSize - startBlock * (ulong)scanner.blocksize));
-                    return;
-                }
-            }
-            if (lastBuffer)
-            {
-                finish(Math.Min(pos, end));
-                return;
-            }
-            m_nextchunk = pos;
-            GC.KeepAlive(this);
-        }
-
         private static bool isTopLevel(string type, int index)
         {
             if (index == 0)
@@ -217,27 +237,6 @@ namespace NortaRo
                 default:
                     return false;
             }
-        }
-
-        private unsafe void finish(long size)
-        {
-            if (size > 16L && m_atomcnt > 1)
-            {
-                fileSize = (ulong)size;
-                string name = makeMovFileName();
-                if (name != null)
-                {
-                    setDetectedFileName(Labeling.normalizeFileName(name));
-                }
-                if (m_movCreationTime != null)
-                {
-                    modifiedDate = m_movCreationTime;
-                }
-                string ext = kindExtension();
-                insertRezFileWithExt(ext, ext.ToUpperInvariant() + " Video - ", buildFilePlace());
-            }
-            removeMe();
-            Dispose();
         }
 
         /// <summary>The duration (mvhd), the first picture size (tkhd) and the udta text tags.</summary>
