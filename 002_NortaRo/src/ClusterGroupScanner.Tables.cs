@@ -75,6 +75,10 @@ namespace NortaRo
             // A cluster shorter than a whole one (at the buffer's end) that is all zero is empty
             // too.
             skipBytes = empty >= size ? gprScanner.clusterSizeBytes : empty;
+            if (skipBytes == gprScanner.clusterSizeBytes)
+            {
+                gprScanner.noteEmptyCluster();
+            }
             waitForEmptyDataCheck.Set();
         }
 

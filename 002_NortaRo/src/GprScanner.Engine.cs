@@ -177,6 +177,18 @@ namespace NortaRo
             }
         }
 
+        /// <summary>
+        /// An empty (all zero) cluster was read: unless the user already chose to skip them, the
+        /// app is to offer skipping them when files are rebuilt.
+        /// </summary>
+        internal void noteEmptyCluster()
+        {
+            if (!ignoreEmptyClusters)
+            {
+                needToNotifyAboutEmptyClusters = true;
+            }
+        }
+
         private static void addCounter(Dictionary<GprCameraType, int> dic, GprCameraType type)
         {
             dic.TryGetValue(type, out int count);
