@@ -65,7 +65,18 @@ namespace NortaRo
             running = this;
             try
             {
-                return scanDiskStages(disk);
+                bool done = scanDiskStages(disk);
+                // Files that could not be rebuilt may come out with another of the suggested
+                // cluster layouts.
+                needToNotifyAboutPossibleBetterResultsForOtherInitialClusterParams = notReconstructed > 0U && suggestedClusterParameters.Count > 1;
+                return done;
+            }
+            catch (OutOfMemoryException ex)
+            {
+                innerException = ex;
+                needToNotifyAboutMemoryLimitExceeded = true;
+                Logger.Info("[GoPro]: memory limit exceeded");
+                return false;
             }
             finally
             {
