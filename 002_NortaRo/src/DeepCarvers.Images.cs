@@ -115,4 +115,77 @@ namespace NortaRo
             return v;
         }
     }
+
+    /// <summary>
+    /// PCX: the RLE-coded planes of every line (bytes per line x planes x height), then the
+    /// 256-colour palette a version 5 file may carry.
+    /// </summary>
+    internal partial class DeepPCX
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 128 || buffer[0] != 0x0A || buffer[2] != 1 || !(buffer[1] == 0 || buffer[1] == 2 || buffer[1] == 3 || buffer[1] == 4 || buffer[1] == 5))
+            {
+                return false;
+            }
+            int bpp = buffer[3];
+            int xmin = buffer[4] | buffer[5] << 8;
+            int ymin = buffer[6] | buffer[7] << 8;
+            int xmax = buffer[8] | buffer[9] << 8;
+            int ymax = buffer[10] | buffer[11] << 8;
+            int planes = buffer[65];
+            int lineBytes = buffer[66] | buffer[67] << 8;
+            if (!(bpp == 1 || bpp == 2 || bpp == 4 || bpp == 8) || planes < 1 || planes > 4 || xmax < xmin || ymax < ymin || lineBytes == 0 || (lineBytes & 1) != 0 || buffer[64] != 0)
+            {
+                return false;
+            }
+            ulong total = (ulong)lineBytes * (ulong)planes * (ulong)(ymax - ymin + 1);
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            byte[] chunk = new byte[64 * 1024];
+            ulong pos = 128UL;
+            ulong decoded = 0UL;
+            int n = 0;
+            int i = 0;
+            while (decoded < total)
+            {
+                if (i >= n)
+                {
+                    n = chunk.Length;
+                    while (n > 0 && !v.read(pos, chunk, n))
+                    {
+                        n >>= 1;
+                    }
+                    if (n < 2)
+                    {
+                        return false;
+                    }
+                    i = 0;
+                }
+                byte b = chunk[i];
+                if ((b & 0xC0) == 0xC0)
+                {
+                    if (i + 1 >= n)
+                    {
+                        // The run's value byte lies in the next piece.
+                        n = 0;
+                        continue;
+                    }
+                    decoded += (ulong)(b & 0x3F);
+                    i += 2;
+                    pos += 2UL;
+                }
+                else
+                {
+                    decoded++;
+                    i++;
+                    pos++;
+                }
+            }
+            if (buffer[1] == 5 && bpp == 8 && planes == 1 && v.u8(pos, out uint marker) && marker == 0x0CU)
+            {
+                pos += 769UL;
+            }
+            return CarveView.emit(this, nblock, pos, "pcx", "PCX Image - ");
+        }
+    }
 }

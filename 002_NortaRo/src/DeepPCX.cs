@@ -5,7 +5,7 @@ namespace NortaRo;
 /// <summary>
 /// Persists the image resolution so a resumed scan keeps it.
 /// </summary>
-internal class DeepPCX : DeepAbstract
+internal partial class DeepPCX : DeepAbstract
 {
 	private uint xres;
 
