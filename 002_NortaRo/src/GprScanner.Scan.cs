@@ -109,6 +109,21 @@ namespace NortaRo
             sectorMap.initMap(clusterCount);
             markAllNonProcessedSectionClusersAsUsed();
             markAllNonProcessedImageClusersAsUsed();
+            // The files the quick scan found stay as they are: their clusters are taken and a
+            // rebuilt copy of one of them is not added again.
+            if (SessionManager.shared.scan is DBScannerSession && SessionManager.shared.scan.m_resultFiles != null)
+            {
+                collectQuickScanFiles();
+                foreach (AbstractFile existing in quickScanFiles.Values)
+                {
+                    ulong bytes = getConfirmedSizeForFile(existing);
+                    if (bytes == 0UL)
+                    {
+                        bytes = existing.size;
+                    }
+                    setFileClustersUsedState(existing, (int)((bytes + clusterSizeBytes - 1UL) / clusterSizeBytes), 0L);
+                }
+            }
             // The photos, raws and WAVs: into the results, their clusters taken.
             List<AbstractFSObject> pictures = new List<AbstractFSObject>();
             foreach (AbstractFSObject carved in carvedFiles)
@@ -369,6 +384,27 @@ namespace NortaRo
             }
             multiples.Add(1UL);
             return multiples;
+        }
+
+        /// <summary>
+        /// Keeps, by start sector, the session's files with a camera extension (those the quick
+        /// scan found), so addFile2Results skips a file found again.
+        /// </summary>
+        private void collectQuickScanFiles()
+        {
+            SessionManager.shared._waitForProcessListFinished();
+            foreach (AbstractFSObject item in SessionManager.shared.scan.m_resultFiles.ToArray())
+            {
+                if (!(item is AbstractFile file) || file.filePlace == null || file.startBlock == ulong.MaxValue)
+                {
+                    continue;
+                }
+                string ext = (Module1.gsr(file._fileName) ?? "").ToLowerInvariant();
+                if (ext.Length > 1 && processedExtFromQuickScan.Contains(ext + ".", StringComparison.Ordinal))
+                {
+                    quickScanFiles[file.startBlock] = file;
+                }
+            }
         }
 
         /// <summary>
