@@ -81,6 +81,7 @@ namespace NortaRo
             finally
             {
                 DeepSourceReader.sourceDisk = null;
+                DeepSourceReader.close();
                 running = null;
             }
         }
