@@ -1,0 +1,74 @@
+using NortaRo;
+using Xunit;
+
+/// <summary>
+/// Job 10: the lost-partition scan (Scanner.beginScan with stLostPartitions, as
+/// StorageStartViewModel starts it) finds the file systems of a disk whose partition table is
+/// blank and adds them to the disk as virtual partitions.
+/// </summary>
+[Collection("engine")]
+public class LostPartitionsTests : IDisposable
+{
+    const int MiB = 1 << 20;
+    readonly string dir = Path.Combine(Path.GetTempPath(), "lost-" + Guid.NewGuid().ToString("N"));
+    DiskInfo? disk;
+
+    public LostPartitionsTests()
+    {
+        Directory.CreateDirectory(dir);
+        SynchronizationContext.SetSynchronizationContext(null);
+    }
+
+    public void Dispose()
+    {
+        if (disk != null) DisksEnumerator.shared.DetachDisk(disk);
+        DisksEnumerator.shared.selected = null;
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>
+    /// 16 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB).
+    /// damage changes the image before it is written.
+    /// </summary>
+    DiskInfo Attach(Action<byte[]>? damage = null)
+    {
+        var image = new byte[16 * MiB];
+        DiskImages.MakeFs(dir, "mkfs.exfat", "-L LOSTEX {0}", 4096).CopyTo(image, MiB);
+        DiskImages.MakeFs(dir, "mkntfs", "-F -f -q -s 512 -p 12288 -H 255 -S 63 -L LOSTNTFS {0}", 8192).CopyTo(image, 6 * MiB);
+        damage?.Invoke(image);
+        var path = Path.Combine(dir, "disk.img");
+        File.WriteAllBytes(path, image);
+        disk = DisksEnumerator.shared.AttachImage(path);
+        Assert.NotNull(disk);
+        Assert.Empty(disk.children);
+        DisksEnumerator.shared.selected = disk;
+        return disk;
+    }
+
+    static string? Scan()
+    {
+        string? result = "no answer";
+        using var done = new ManualResetEventSlim();
+        Scanner.shared.beginScan(ScanType.stLostPartitions, r => true, err => { result = err; done.Set(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the scan did not end");
+        return result;
+    }
+
+    [Fact]
+    public void BothFileSystemsAreFoundAsPartitions()
+    {
+        var d = Attach();
+        Assert.Null(Scan());
+
+        var found = d.children.OrderBy(c => c.offset).ToArray();
+        foreach (var c in found) Console.WriteLine($"{c.offset} {c.size} {c.fsType} {c.label} {c.diskType}");
+        Console.WriteLine(string.Join(" / ", SessionManager.shared.foundLostPartitions));
+        Assert.Equal(2, found.Length);
+        Assert.All(found, c => Assert.Equal(DiskType.DTVirtualPartition, c.diskType));
+        Assert.Equal((ulong)MiB, found[0].offset);
+        Assert.Equal(FSType.EXFAT, found[0].fsType);
+        Assert.Equal((ulong)(6 * MiB), found[1].offset);
+        Assert.Equal(FSType.NTFS, found[1].fsType);
+        Assert.Equal(2, SessionManager.shared.foundLostPartitions.Length);
+    }
+}
