@@ -41,7 +41,7 @@ namespace NortaRo
         /// The boot sector of this probe's file system in the size bytes at buffer (which lie at
         /// byte diskOffset of the source), searched sector by sector; null when there is none. A
         /// boot sector found is reported as a found partition (its file system, start and length),
-        /// unless mode is 1 (look only). exFAT and ReFS probes know their boot sectors here.
+        /// unless mode is 1 (look only). exFAT, ReFS and NTFS probes know their boot sectors here.
         /// </summary>
         protected unsafe byte* ScanBytes(long mode, ulong diskOffset, ulong size, byte* buffer)
         {
@@ -80,10 +80,31 @@ namespace NortaRo
                         }
                     }
                 }
+                else if (this is DeepNtfsPartition)
+                {
+                    if (bytesAt(p, 512, 3, "NTFS    ") && p[510] == 0x55 && p[511] == 0xAA)
+                    {
+                        ushort bytesPerSector = *(ushort*)(p + 11);
+                        if (bytesPerSector >= 512 && bytesPerSector <= 4096)
+                        {
+                            // The count leaves out the backup boot sector at the partition's end.
+                            partSize = (*(ulong*)(p + 40) + 1) * bytesPerSector;
+                            fs = "NTFS";
+                        }
+                    }
+                }
                 if (fs == null || partSize == 0)
                     continue;
+                // A backup boot sector inside the partition this probe found last is no new one.
+                ulong at512 = (diskOffset + at) / 512;
+                if (fileSize > 0 && at512 >= startBlock && at512 < startBlock + fileSize / 512)
+                    continue;
                 if (mode != 1 && !scanner.quick)
+                {
+                    startBlock = at512;
+                    fileSize = partSize;
                     scanner.addFoundPartition(this, fs, (diskOffset + at) / (ulong)bs, partSize);
+                }
                 return p;
             }
             return null;

@@ -12,4 +12,9 @@ internal class DeepNtfsPartition : DeepAbstract
 	{
 		m_detected = 0;
 	}
+
+	public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+	{
+		return ScanBytes(0L, (ulong)scanner.blocksize * nblock, (ulong)size, buffer) != null;
+	}
 }
