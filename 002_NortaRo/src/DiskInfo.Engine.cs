@@ -447,7 +447,7 @@ namespace NortaRo
                 var buf = new byte[256];
                 fixed (byte* p = buf)
                 {
-                    var n = Module1.tsk_fs_file_read_type(file, 0x60, 0, 0, p, (nuint)buf.Length, 0x04);
+                    var n = Module1.tsk_fs_file_read_type(file, 0x60, 0, 0, p, (nuint)buf.Length, 0x02);
                     if (n <= 0)
                     {
                         return null;
