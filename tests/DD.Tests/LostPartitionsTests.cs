@@ -61,14 +61,29 @@ public class LostPartitionsTests : IDisposable
         Assert.Null(Scan());
 
         var found = d.children.OrderBy(c => c.offset).ToArray();
-        foreach (var c in found) Console.WriteLine($"{c.offset} {c.size} {c.fsType} {c.label} {c.diskType}");
-        Console.WriteLine(string.Join(" / ", SessionManager.shared.foundLostPartitions));
         Assert.Equal(2, found.Length);
         Assert.All(found, c => Assert.Equal(DiskType.DTVirtualPartition, c.diskType));
         Assert.Equal((ulong)MiB, found[0].offset);
+        Assert.Equal((ulong)(4 * MiB), found[0].size);
         Assert.Equal(FSType.EXFAT, found[0].fsType);
         Assert.Equal((ulong)(6 * MiB), found[1].offset);
+        // TSK counts the NTFS volume in whole 4 KiB clusters; the backup boot sector ends the 8 MiB.
+        Assert.InRange(found[1].size, (ulong)(8 * MiB - 4096), (ulong)(8 * MiB));
         Assert.Equal(FSType.NTFS, found[1].fsType);
-        Assert.Equal(2, SessionManager.shared.foundLostPartitions.Length);
+        // Each once: the backup boot sectors inside them are no partitions of their own.
+        Assert.Equal(new[] { "Lost \"LOSTEX\" (EXFAT)", "Lost \"LOSTNTFS\" (NTFS)" }, SessionManager.shared.foundLostPartitions.OrderBy(n => n));
+    }
+
+    [Fact]
+    public void BootRecordWithABadSectorSizeIsNotReported()
+    {
+        // exFAT's bytes-per-sector shift (9 to 12) is 8 in its boot sector and in the backup.
+        var d = Attach(image => { image[MiB + 108] = 8; image[MiB + 12 * 512 + 108] = 8; });
+        Assert.Null(Scan());
+
+        var found = Assert.Single(d.children);
+        Assert.Equal((ulong)(6 * MiB), found.offset);
+        Assert.Equal(FSType.NTFS, found.fsType);
+        Assert.Single(SessionManager.shared.foundLostPartitions);
     }
 }
