@@ -5,7 +5,7 @@ using Xunit;
 /// Job 5: attaching a disk image (DisksEnumerator.AttachImage, as the attach command calls it)
 /// lists the disk with its partitions; detaching removes them.
 /// </summary>
-[Collection("engine")]
+[Collection("DisksEnumerator.selected")]
 public class AttachImageTests : IDisposable
 {
     const int MiB = 1 << 20;

@@ -6,7 +6,7 @@ using Xunit;
 /// StorageStartViewModel starts it) finds the file systems of a disk whose partition table is
 /// blank and adds them to the disk as virtual partitions.
 /// </summary>
-[Collection("engine")]
+[Collection("DisksEnumerator.selected")]
 public class LostPartitionsTests : IDisposable
 {
     const int MiB = 1 << 20;
