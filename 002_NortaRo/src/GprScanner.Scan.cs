@@ -534,6 +534,7 @@ namespace NortaRo
                 ulong weak = ulong.MaxValue;
                 ulong last = chain[chain.Count - 1];
                 ulong limit = Math.Min(gpr.clusterCount, last + step + nextClusterWindow * step);
+                ulong stride = chain.Count > 1 && last > chain[chain.Count - 2] ? last - chain[chain.Count - 2] : step;
                 for (ulong c = last + step; c + step <= limit; c += step)
                 {
                     if (inChain.Contains(c) || inUse(c))
@@ -564,9 +565,11 @@ namespace NortaRo
                     }
                     // Nothing to check in k itself: the cluster is taken when the free cluster
                     // after it fits what k + 1 must hold (a run of another file's clusters ends
-                    // right before the file's own next one).
+                    // right before the file's own next one). With nothing to check there either
+                    // (the file's last cluster), the file keeps the gap its clusters kept so far,
+                    // as a camera writing two files in turn leaves it.
                     int verdict = followerFits(k, c, limit);
-                    if (verdict >= 0)
+                    if (verdict > 0 || verdict == 0 && c == last + stride)
                     {
                         next = c;
                         return true;
