@@ -1,0 +1,132 @@
+using System.Text;
+using Claunia.PropertyList;
+using NortaRo;
+using Xunit;
+
+/// <summary>
+/// Job 12: camera media recovery. The camera scan (Scanner.beginScan with stGPRScan and the
+/// parameters GPRStartView gives) rebuilds an MP4 whose clusters another file's clusters split,
+/// and the recovery writes it whole.
+/// </summary>
+[Collection("DisksEnumerator.selected")]
+public class CameraRecoveryTests : IDisposable
+{
+    const int Cluster = 32 * 1024;      // 64 sectors, the scan's own default
+    readonly string dir = Path.Combine(Path.GetTempPath(), "gpr-" + Guid.NewGuid().ToString("N"));
+    DiskInfo? disk;
+
+    public CameraRecoveryTests()
+    {
+        Directory.CreateDirectory(dir);
+        SynchronizationContext.SetSynchronizationContext(null);
+    }
+
+    public void Dispose()
+    {
+        if (disk != null) DisksEnumerator.shared.DetachDisk(disk);
+        DisksEnumerator.shared.selected = null;
+        Directory.Delete(dir, true);
+    }
+
+    static byte[] Box(string type, params byte[][] content)
+    {
+        var body = content.SelectMany(b => b).ToArray();
+        return BE((uint)(body.Length + 8)).Concat(Encoding.ASCII.GetBytes(type)).Concat(body).ToArray();
+    }
+
+    static byte[] BE(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+
+    static byte[] Full(params uint[] words) => new byte[4].Concat(words.SelectMany(BE)).ToArray();
+
+    /// <summary>
+    /// An H.264 MP4 as a camera writes it, moov first: frames of 6 to 12 KiB, each one NAL unit
+    /// (an IDR slice, then others), one frame a chunk.
+    /// </summary>
+    static byte[] MakeMp4(int frames, int seed)
+    {
+        var rnd = new Random(seed);
+        var data = new List<byte[]>();
+        for (int i = 0; i < frames; i++)
+        {
+            var nal = new byte[6000 + rnd.Next(6000)];
+            rnd.NextBytes(nal);
+            nal[0] = (byte)(i == 0 ? 0x65 : 0x41);
+            data.Add(BE((uint)nal.Length).Concat(nal).ToArray());
+        }
+        var ftyp = Box("ftyp", Encoding.ASCII.GetBytes("isom"), BE(0x200), Encoding.ASCII.GetBytes("isomavc1"));
+        byte[] Moov(uint firstOffset)
+        {
+            var offsets = new List<uint>();
+            uint at = firstOffset;
+            foreach (var f in data) { offsets.Add(at); at += (uint)f.Length; }
+            var avcC = Box("avcC", new byte[] { 1, 0x64, 0, 0x1F, 0xFF, 0xE1, 0, 4, 0x67, 0x64, 0, 0x1F, 1, 0, 2, 0x68, 0xEE });
+            var avc1 = Box("avc1", new byte[6], new byte[] { 0, 1 }, new byte[16], new byte[] { 0, 64, 0, 48 },
+                BE(0x480000), BE(0x480000), new byte[4], new byte[] { 0, 1 }, new byte[32], new byte[] { 0, 0x18, 0xFF, 0xFF }, avcC);
+            var stbl = Box("stbl",
+                Box("stsd", Full(1), avc1),
+                Box("stsz", Full(new uint[] { 0, (uint)frames }.Concat(data.Select(f => (uint)f.Length)).ToArray())),
+                Box("stsc", Full(1, 1, 1, 1)),
+                Box("stco", Full(new[] { (uint)frames }.Concat(offsets).ToArray())));
+            var hdlr = Box("hdlr", Full(0), Encoding.ASCII.GetBytes("vide"), new byte[13]);
+            return Box("moov", Box("mvhd", Full(0, 0, 1000, 1000 * (uint)frames / 30, 0x10000), new byte[80]),
+                Box("trak", Box("mdia", hdlr, Box("minf", stbl))));
+        }
+        int moovSize = Moov(0).Length;
+        var mdat = Box("mdat", data.ToArray());
+        return ftyp.Concat(Moov((uint)(ftyp.Length + moovSize + 8))).Concat(mdat).ToArray();
+    }
+
+    static string? Run(Action<CompleteCallback> start)
+    {
+        string? result = "no answer";
+        using var done = new ManualResetEventSlim();
+        start(err => { result = err; done.Set(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no end");
+        return result;
+    }
+
+    /// <summary>Writes the image, attaches it and runs the camera scan with automatic settings.</summary>
+    void Scan(byte[] image)
+    {
+        var path = Path.Combine(dir, "card.img");
+        File.WriteAllBytes(path, image);
+        disk = DisksEnumerator.shared.AttachImage(path);
+        Assert.NotNull(disk);
+        DisksEnumerator.shared.selected = disk;
+        // "Auto" in GPRStartView: -1 for the camera type, the cluster size and its start.
+        var parameters = new NSDictionary { { "CameraType", -1L }, { "ClusterSize", -1L }, { "ClusterStart", -1L } };
+        Assert.Null(Run(c => Scanner.shared.beginScan(ScanType.stGPRScan, r => true, parameters, c)));
+    }
+
+    [Fact]
+    public void InterleavedVideoIsRebuiltAndRecoveredWhole()
+    {
+        var mp4 = MakeMp4(40, 1);
+        var other = new byte[20 * Cluster];
+        new Random(2).NextBytes(other);
+        // Clusters: empty, then the video's and the other file's in turn, then empty.
+        int videoClusters = (mp4.Length + Cluster - 1) / Cluster;
+        var image = new byte[(2 * videoClusters + 4) * Cluster];
+        for (int k = 0; k < videoClusters; k++)
+        {
+            int n = Math.Min(Cluster, mp4.Length - k * Cluster);
+            Array.Copy(mp4, k * Cluster, image, (1 + 2 * k) * Cluster, n);
+            Array.Copy(other, k * Cluster, image, (2 + 2 * k) * Cluster, Cluster);
+        }
+        Scan(image);
+
+        string? err = "no answer";
+        using (var done = new ManualResetEventSlim())
+        {
+            SessionManager.shared.updateFiles(null, e => { err = e; done.Set(); });
+            Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        }
+        Assert.Null(err);
+        SessionManager.shared.structuredFiles().Mark = true;
+        var dest = Path.Combine(dir, "out");
+        Assert.Null(Run(c => SessionManager.shared.recoverFiles(dest, r => true, c)));
+        var written = Directory.GetFiles(dest, "*.mp4", SearchOption.AllDirectories);
+        var file = Assert.Single(written);
+        Assert.Equal(mp4, File.ReadAllBytes(file));
+    }
+}
