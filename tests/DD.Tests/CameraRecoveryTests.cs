@@ -76,6 +76,16 @@ public class CameraRecoveryTests : IDisposable
         return ftyp.Concat(Moov((uint)(ftyp.Length + moovSize + 8))).Concat(mdat).ToArray();
     }
 
+    static IEnumerable<AbstractFile> Files(AbstractFolder folder)
+    {
+        for (long i = 0; i < folder.childrenCount; i++)
+        {
+            var o = folder.childAtIndex(i);
+            if (o is AbstractFile f) yield return f;
+            else if (o is AbstractFolder sub) foreach (var g in Files(sub)) yield return g;
+        }
+    }
+
     static string? Run(Action<CompleteCallback> start)
     {
         string? result = "no answer";
@@ -115,18 +125,30 @@ public class CameraRecoveryTests : IDisposable
         }
         Scan(image);
 
-        string? err = "no answer";
-        using (var done = new ManualResetEventSlim())
-        {
-            SessionManager.shared.updateFiles(null, e => { err = e; done.Set(); });
-            Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-        }
-        Assert.Null(err);
+        Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         SessionManager.shared.structuredFiles().Mark = true;
         var dest = Path.Combine(dir, "out");
         Assert.Null(Run(c => SessionManager.shared.recoverFiles(dest, r => true, c)));
         var written = Directory.GetFiles(dest, "*.mp4", SearchOption.AllDirectories);
         var file = Assert.Single(written);
         Assert.Equal(mp4, File.ReadAllBytes(file));
+    }
+
+    [Fact]
+    public void ClusterLayoutTheVideoStartsAgreeOnIsSuggestedFirst()
+    {
+        // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9.
+        const int start = 32 * 512;
+        var image = new byte[start + 12 * Cluster];
+        foreach (int k in new[] { 1, 4, 9 })
+            MakeMp4(3, k).CopyTo(image, start + k * Cluster);
+        Scan(image);
+
+        var suggested = Scanner.shared.gprScanner.SuggestedClusterParameters;
+        Assert.Equal(new ClusterParametersSuggested(64, 32, 3), suggested[0]);
+        Assert.True(suggested.Count > 1);
+        // The scan rebuilds with that layout: each video from its own cluster.
+        Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
+        Assert.Equal(3, Files(SessionManager.shared.structuredFiles()).Count(f => f.name.EndsWith(".mp4")));
     }
 }
