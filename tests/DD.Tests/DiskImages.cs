@@ -8,12 +8,16 @@ static class DiskImages
 {
     public const int Sector = 512;
 
-    /// <summary>A file system of the given size (KiB) made by a mkfs tool; "{0}" in args is the file.</summary>
-    public static byte[] MakeFs(string dir, string tool, string args, int kib)
+    /// <summary>
+    /// A file system of the given size (KiB) made by a mkfs tool, then changed by the tools of
+    /// then (such as ntfscp); "{0}" in args is the file.
+    /// </summary>
+    public static byte[] MakeFs(string dir, string tool, string args, int kib, params (string tool, string args)[] then)
     {
         var file = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".fs");
         using (var f = new FileStream(file, FileMode.CreateNew)) f.SetLength(kib * 1024L);
         Run(tool, string.Format(args, file));
+        foreach (var t in then) Run(t.tool, string.Format(t.args, file));
         var bytes = File.ReadAllBytes(file);
         File.Delete(file);
         return bytes;

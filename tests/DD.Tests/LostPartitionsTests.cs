@@ -26,15 +26,21 @@ public class LostPartitionsTests : IDisposable
         Directory.Delete(dir, true);
     }
 
+    static readonly byte[] Note = Enumerable.Range(0, 7000).Select(i => (byte)(i * 11 + 3)).ToArray();
+
     /// <summary>
-    /// 16 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB).
+    /// 16 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB) holding
+    /// NOTE.TXT.
     /// damage changes the image before it is written.
     /// </summary>
     DiskInfo Attach(Action<byte[]>? damage = null)
     {
         var image = new byte[16 * MiB];
         DiskImages.MakeFs(dir, "mkfs.exfat", "-L LOSTEX {0}", 4096).CopyTo(image, MiB);
-        DiskImages.MakeFs(dir, "mkntfs", "-F -f -q -s 512 -p 12288 -H 255 -S 63 -L LOSTNTFS {0}", 8192).CopyTo(image, 6 * MiB);
+        var note = Path.Combine(dir, "note.txt");
+        File.WriteAllBytes(note, Note);
+        DiskImages.MakeFs(dir, "mkntfs", "-F -f -q -s 512 -p 12288 -H 255 -S 63 -L LOSTNTFS {0}", 8192,
+            ("ntfscp", "-f -q {0} " + note + " NOTE.TXT")).CopyTo(image, 6 * MiB);
         damage?.Invoke(image);
         var path = Path.Combine(dir, "disk.img");
         File.WriteAllBytes(path, image);
@@ -45,13 +51,25 @@ public class LostPartitionsTests : IDisposable
         return disk;
     }
 
-    static string? Scan()
+    static string? Run(Action<CompleteCallback> start)
     {
         string? result = "no answer";
         using var done = new ManualResetEventSlim();
-        Scanner.shared.beginScan(ScanType.stLostPartitions, r => true, err => { result = err; done.Set(); });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the scan did not end");
+        start(err => { result = err; done.Set(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no end");
         return result;
+    }
+
+    static string? Scan() => Run(c => Scanner.shared.beginScan(ScanType.stLostPartitions, r => true, c));
+
+    static IEnumerable<AbstractFile> Files(AbstractFolder folder)
+    {
+        for (long i = 0; i < folder.childrenCount; i++)
+        {
+            var o = folder.childAtIndex(i);
+            if (o is AbstractFile f) yield return f;
+            else if (o is AbstractFolder sub) foreach (var g in Files(sub)) yield return g;
+        }
     }
 
     [Fact]
@@ -72,6 +90,16 @@ public class LostPartitionsTests : IDisposable
         Assert.Equal(FSType.NTFS, found[1].fsType);
         // Each once: the backup boot sectors inside them are no partitions of their own.
         Assert.Equal(new[] { "Lost \"LOSTEX\" (EXFAT)", "Lost \"LOSTNTFS\" (NTFS)" }, SessionManager.shared.foundLostPartitions.OrderBy(n => n));
+
+        // The found partitions are read at once: NOTE.TXT is listed under its partition and
+        // recovers whole.
+        Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
+        var listed = Assert.Single(Files(SessionManager.shared.structuredFiles()), f => f.name == "NOTE.TXT");
+        Assert.Contains("LOSTNTFS", listed.fileName);
+        SessionManager.shared.SetMark(new AbstractFSObject[] { listed }, true);
+        var dest = Path.Combine(dir, "out");
+        Assert.Null(Run(c => SessionManager.shared.recoverFiles(dest, r => true, c)));
+        Assert.Equal(Note, File.ReadAllBytes(Assert.Single(Directory.GetFiles(dest, "NOTE.TXT", SearchOption.AllDirectories))));
     }
 
     [Fact]
