@@ -41,7 +41,8 @@ namespace NortaRo
         /// The boot sector of this probe's file system in the size bytes at buffer (which lie at
         /// byte diskOffset of the source), searched sector by sector; null when there is none. A
         /// boot sector found is reported as a found partition (its file system, start and length),
-        /// unless mode is 1 (look only). exFAT, ReFS and NTFS probes know their boot sectors here.
+        /// unless mode is 1 (look only). exFAT, ReFS, NTFS, FAT and ext probes know their boot
+        /// sectors (ext: its superblock) here.
         /// </summary>
         protected unsafe byte* ScanBytes(long mode, ulong diskOffset, ulong size, byte* buffer)
         {
@@ -56,6 +57,7 @@ namespace NortaRo
                 byte* p = buffer + at;
                 string fs = null;
                 ulong partSize = 0;
+                ulong back = 0;
                 if (this is DeepExfatPartition)
                 {
                     if (bytesAt(p, 512, 3, "EXFAT   ") && p[510] == 0x55 && p[511] == 0xAA)
@@ -93,17 +95,44 @@ namespace NortaRo
                         }
                     }
                 }
+                else if (this is DeepFatPartition)
+                {
+                    ushort bytesPerSector = *(ushort*)(p + 11);
+                    byte perCluster = p[13];
+                    bool fat32 = bytesAt(p, 512, 82, "FAT32   ");
+                    if (p[510] == 0x55 && p[511] == 0xAA && (fat32 || bytesAt(p, 512, 54, "FAT1")) && bytesPerSector >= 512
+                        && bytesPerSector <= 4096 && (bytesPerSector & (bytesPerSector - 1)) == 0 && perCluster != 0
+                        && (perCluster & (perCluster - 1)) == 0 && *(ushort*)(p + 14) != 0 && (p[16] == 1 || p[16] == 2))
+                    {
+                        ushort small = *(ushort*)(p + 19);
+                        partSize = (small != 0 ? small : *(uint*)(p + 32)) * (ulong)bytesPerSector;
+                        fs = fat32 ? "FAT32" : "FAT";
+                    }
+                }
+                else if (this is DeepExtPartition)
+                {
+                    // The superblock lies 1024 bytes into the partition; backups in other block
+                    // groups carry their group's number.
+                    uint logBlock = *(uint*)(p + 24);
+                    if (*(ushort*)(p + 56) == 0xEF53 && logBlock <= 6 && *(ushort*)(p + 90) == 0 && diskOffset + at >= 1024)
+                    {
+                        partSize = (ulong)*(uint*)(p + 4) << (int)(10 + logBlock);
+                        back = 1024;
+                        fs = "ext";
+                    }
+                }
                 if (fs == null || partSize == 0)
                     continue;
                 // A backup boot sector inside the partition this probe found last is no new one.
-                ulong at512 = (diskOffset + at) / 512;
+                ulong partStart = diskOffset + at - back;
+                ulong at512 = partStart / 512;
                 if (fileSize > 0 && at512 >= startBlock && at512 < startBlock + fileSize / 512)
                     continue;
                 if (mode != 1 && !scanner.quick)
                 {
                     startBlock = at512;
                     fileSize = partSize;
-                    scanner.addFoundPartition(this, fs, (diskOffset + at) / (ulong)bs, partSize);
+                    scanner.addFoundPartition(this, fs, partStart / (ulong)bs, partSize);
                 }
                 return p;
             }

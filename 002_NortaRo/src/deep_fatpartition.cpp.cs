@@ -43,5 +43,10 @@ namespace NortaRo
 				GC.KeepAlive(this);
 			}
 		}
+
+		public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+		{
+			return ScanBytes(0L, (ulong)scanner.blocksize * nblock, (ulong)size, buffer) != null;
+		}
 	}
 }
