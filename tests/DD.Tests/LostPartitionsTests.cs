@@ -29,18 +29,20 @@ public class LostPartitionsTests : IDisposable
     static readonly byte[] Note = Enumerable.Range(0, 7000).Select(i => (byte)(i * 11 + 3)).ToArray();
 
     /// <summary>
-    /// 16 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB) holding
-    /// NOTE.TXT.
+    /// 24 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB) holding
+    /// NOTE.TXT, FAT16 at 15 MiB (4 MiB), ext4 at 20 MiB (3 MiB).
     /// damage changes the image before it is written.
     /// </summary>
     DiskInfo Attach(Action<byte[]>? damage = null)
     {
-        var image = new byte[16 * MiB];
+        var image = new byte[24 * MiB];
         DiskImages.MakeFs(dir, "mkfs.exfat", "-L LOSTEX {0}", 4096).CopyTo(image, MiB);
         var note = Path.Combine(dir, "note.txt");
         File.WriteAllBytes(note, Note);
         DiskImages.MakeFs(dir, "mkntfs", "-F -f -q -s 512 -p 12288 -H 255 -S 63 -L LOSTNTFS {0}", 8192,
             ("ntfscp", "-f -q {0} " + note + " NOTE.TXT")).CopyTo(image, 6 * MiB);
+        DiskImages.MakeFs(dir, "mkfs.fat", "-F 16 -s 1 -n LOSTFAT {0}", 4096).CopyTo(image, 15 * MiB);
+        DiskImages.MakeFs(dir, "mkfs.ext4", "-q -F -L LOSTEXT {0}", 3072).CopyTo(image, 20 * MiB);
         damage?.Invoke(image);
         var path = Path.Combine(dir, "disk.img");
         File.WriteAllBytes(path, image);
@@ -79,17 +81,18 @@ public class LostPartitionsTests : IDisposable
         Assert.Null(Scan());
 
         var found = d.children.OrderBy(c => c.offset).ToArray();
-        Assert.Equal(2, found.Length);
+        Assert.Equal(4, found.Length);
         Assert.All(found, c => Assert.Equal(DiskType.DTVirtualPartition, c.diskType));
-        Assert.Equal((ulong)MiB, found[0].offset);
+        Assert.Equal(new ulong[] { MiB, 6 * MiB, 15 * MiB, 20 * MiB }, found.Select(c => c.offset));
+        Assert.Equal(new[] { FSType.EXFAT, FSType.NTFS, FSType.FAT16, FSType.EXT }, found.Select(c => c.fsType));
         Assert.Equal((ulong)(4 * MiB), found[0].size);
-        Assert.Equal(FSType.EXFAT, found[0].fsType);
-        Assert.Equal((ulong)(6 * MiB), found[1].offset);
         // TSK counts the NTFS volume in whole 4 KiB clusters; the backup boot sector ends the 8 MiB.
         Assert.InRange(found[1].size, (ulong)(8 * MiB - 4096), (ulong)(8 * MiB));
-        Assert.Equal(FSType.NTFS, found[1].fsType);
+        Assert.Equal((ulong)(4 * MiB), found[2].size);
+        Assert.Equal((ulong)(3 * MiB), found[3].size);
         // Each once: the backup boot sectors inside them are no partitions of their own.
-        Assert.Equal(new[] { "Lost \"LOSTEX\" (EXFAT)", "Lost \"LOSTNTFS\" (NTFS)" }, SessionManager.shared.foundLostPartitions.OrderBy(n => n));
+        Assert.Equal(new[] { "Lost \"LOSTEX\" (EXFAT)", "Lost \"LOSTEXT\" (EXT)", "Lost \"LOSTFAT\" (FAT16)", "Lost \"LOSTNTFS\" (NTFS)" },
+            SessionManager.shared.foundLostPartitions.OrderBy(n => n, StringComparer.Ordinal));
 
         // The found partitions are read at once: NOTE.TXT is listed under its partition and
         // recovers whole.
@@ -109,9 +112,7 @@ public class LostPartitionsTests : IDisposable
         var d = Attach(image => { image[MiB + 108] = 8; image[MiB + 12 * 512 + 108] = 8; });
         Assert.Null(Scan());
 
-        var found = Assert.Single(d.children);
-        Assert.Equal((ulong)(6 * MiB), found.offset);
-        Assert.Equal(FSType.NTFS, found.fsType);
-        Assert.Single(SessionManager.shared.foundLostPartitions);
+        Assert.Equal(new ulong[] { 6 * MiB, 15 * MiB, 20 * MiB }, d.children.Select(c => c.offset).OrderBy(o => o));
+        Assert.Equal(3, SessionManager.shared.foundLostPartitions.Length);
     }
 }
