@@ -39,10 +39,10 @@ public class CameraRecoveryTests : IDisposable
     static byte[] Full(params uint[] words) => new byte[4].Concat(words.SelectMany(BE)).ToArray();
 
     /// <summary>
-    /// An H.264 MP4 as a camera writes it, moov first: frames of 6 to 12 KiB, each one NAL unit
-    /// (an IDR slice, then others), one frame a chunk.
+    /// An H.264 MP4: frames of 6 to 12 KiB, each one NAL unit (an IDR slice, then others), one
+    /// frame a chunk; the moov before the mdat, or after it as action cameras write it.
     /// </summary>
-    static byte[] MakeMp4(int frames, int seed)
+    static byte[] MakeMp4(int frames, int seed, bool moovFirst = true)
     {
         var rnd = new Random(seed);
         var data = new List<byte[]>();
@@ -73,6 +73,8 @@ public class CameraRecoveryTests : IDisposable
         }
         int moovSize = Moov(0).Length;
         var mdat = Box("mdat", data.ToArray());
+        if (!moovFirst)
+            return ftyp.Concat(mdat).Concat(Moov((uint)(ftyp.Length + 8))).ToArray();
         return ftyp.Concat(Moov((uint)(ftyp.Length + moovSize + 8))).Concat(mdat).ToArray();
     }
 
@@ -108,10 +110,12 @@ public class CameraRecoveryTests : IDisposable
         Assert.Null(Run(c => Scanner.shared.beginScan(ScanType.stGPRScan, r => true, parameters, c)));
     }
 
-    [Fact]
-    public void InterleavedVideoIsRebuiltAndRecoveredWhole()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void InterleavedVideoIsRebuiltAndRecoveredWhole(bool moovFirst)
     {
-        var mp4 = MakeMp4(40, 1);
+        var mp4 = MakeMp4(40, 1, moovFirst);
         var other = new byte[20 * Cluster];
         new Random(2).NextBytes(other);
         // Clusters: empty, then the video's and the other file's in turn, then empty.
