@@ -1,0 +1,60 @@
+#!/usr/bin/env bash
+# What the SSH test (SshTests) needs: an OpenSSH server of its own on 127.0.0.1:2222 with the test
+# account ddtest (password ddtest-pw, sudo with that password), and a loop device over a small
+# image file, the remote disk the test reads through the remote dd. Run as root; idempotent.
+set -euo pipefail
+export DEBIAN_FRONTEND=noninteractive
+if [ ! -x /usr/sbin/sshd ] || ! command -v sudo >/dev/null 2>&1 || ! command -v losetup >/dev/null 2>&1; then
+  apt-get update -qq
+  apt-get install -y -qq openssh-server sudo util-linux >/dev/null
+fi
+
+if ! id ddtest >/dev/null 2>&1; then
+  useradd -m -s /bin/sh ddtest
+fi
+echo 'ddtest:ddtest-pw' | chpasswd
+echo 'ddtest ALL=(ALL) ALL' > /etc/sudoers.d/ddtest
+chmod 440 /etc/sudoers.d/ddtest
+
+dir=/var/lib/ddtests
+mkdir -p "$dir"
+if [ ! -s "$dir/ssh-disk.img" ]; then
+  head -c 2097152 /dev/urandom > "$dir/ssh-disk.img.tmp"
+  mv "$dir/ssh-disk.img.tmp" "$dir/ssh-disk.img"
+fi
+chmod 755 "$dir"
+chmod 644 "$dir/ssh-disk.img"
+# Where loop devices cannot be attached (some containers), the test reads another disk the
+# server lists.
+if [ -z "$(losetup -j "$dir/ssh-disk.img" 2>/dev/null)" ]; then
+  losetup -f -r "$dir/ssh-disk.img" 2>/dev/null || echo "t3.sh: no loop device for $dir/ssh-disk.img" >&2
+fi
+
+ssh-keygen -A >/dev/null
+mkdir -p /run/sshd
+chmod 755 /run/sshd
+cat > /etc/ssh/ddtests_sshd_config <<'EOF'
+Port 2222
+ListenAddress 127.0.0.1
+HostKey /etc/ssh/ssh_host_ed25519_key
+HostKey /etc/ssh/ssh_host_ecdsa_key
+HostKey /etc/ssh/ssh_host_rsa_key
+PidFile /run/ddtests-sshd.pid
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+UsePAM no
+PermitRootLogin no
+AllowUsers ddtest
+Subsystem sftp internal-sftp
+EOF
+if ! { [ -s /run/ddtests-sshd.pid ] && kill -0 "$(cat /run/ddtests-sshd.pid)" 2>/dev/null; }; then
+  /usr/sbin/sshd -f /etc/ssh/ddtests_sshd_config
+fi
+for _ in $(seq 50); do
+  if (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
+    exit 0
+  fi
+  sleep 0.2
+done
+echo "t3.sh: sshd does not answer on 127.0.0.1:2222" >&2
+exit 1
