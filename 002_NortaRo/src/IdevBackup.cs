@@ -47,14 +47,14 @@ namespace NortaRo
       flag2 = flag;
       bool result = false;
       str = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-      path = Path.Combine(str, "Apple\\MobileSync\\Backup");
+      path = Path.Combine(str, "Apple", "MobileSync", "Backup");
       if (Directory.Exists(path))
       {
         // Both known backup roots are scanned; a folder found under both is keyed by its full
         // path, so the two never collide.
         result = ProcessBackupsPlace(path, backups, flag2);
       }
-      path = Path.Combine(str, "AppData\\Roaming\\Apple Computer\\MobileSync\\Backup");
+      path = Path.Combine(str, "AppData", "Roaming", "Apple Computer", "MobileSync", "Backup");
       if (Directory.Exists(path))
       {
         // Non-short-circuit OR so the second root is scanned even when the first already failed.
