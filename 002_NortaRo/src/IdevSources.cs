@@ -203,17 +203,11 @@ namespace NortaRo
                 master.Close();
             }
 
-            foreach (AbstractFSObject o in files)
-            {
-                var file = o as AbstractFile;
-                if (file == null) continue;
-                string name = file._fileName;
-                int cut = name.LastIndexOf('\\');
-                AbstractFolder folder = sc.getFolderFor(cut > 0 ? name.Substring(0, cut) : "\\", true);
-                if (folder == null) continue;
-                file.parent = folder;
-                folder.addObject(file);
-            }
+            // Into the session as every scan's finds go: its list of all files (which recovery
+            // reads), its database and counts, and the folder tree, where the found items stand
+            // under their own groups ("\Messages\..."), in no category folder.
+            sc.categoryPrefixes[FileCategory.deep] = "";
+            SessionManager.shared._processList(files);
             Logger.Info("[iOS] {0} items found in {1}.", files.Count, disk.label);
         }
     }

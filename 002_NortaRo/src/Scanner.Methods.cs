@@ -47,6 +47,9 @@ namespace NortaRo
                 path = whole.DevicePath;
             if (string.IsNullOrEmpty(path))
                 throw new IOException("the source has no device path");
+            // A folder (an iOS backup) has no bytes of its own: its files are read by their restorer.
+            if (Directory.Exists(path))
+                return;
             // A partition that names its disk's device lies at its offset on that device.
             if (whole != null && whole != disk && (string.IsNullOrEmpty(disk.DevicePath) || disk.DevicePath == whole.DevicePath))
                 baseOffset = disk.offset;
@@ -123,7 +126,16 @@ namespace NortaRo
                 ulong left = file.size;
                 ulong written = 0;
                 var buf = new byte[1 << 20];
-                if (fp != null)
+                AbstractRestorer restorer = AbstractRestorer.registeredFor(file);
+                if (restorer != null)
+                {
+                    // A file its scan keeps a restorer for (iOS) is read through that restorer.
+                    string error = restorer.restoreFile(file, output, progress);
+                    if (error != null)
+                        return error;
+                    left = 0;
+                }
+                else if (fp != null)
                 {
                     for (int i = 0; i < fp.size && left > 0; i++)
                     {
