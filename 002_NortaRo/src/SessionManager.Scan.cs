@@ -53,6 +53,31 @@ namespace NortaRo
 			filterGroupPrev = FileGroupType.AllFiles;
 			filterRecoveryChance = RecoveryChanceFilter.Unset;
 			__sortFiles = FolderObjectSort.Undef;
+			DoEvents = pumpHostEvents;
+		}
+
+		/// <summary>
+		/// What DoEvents does unless the host sets its own: while the host's thread waits here for a
+		/// worker, the messages queued for that thread (the workers' completion reports among them)
+		/// are handled, so the wait can end.
+		/// </summary>
+		private static void pumpHostEvents()
+		{
+			var ctx = SynchronizationContext.Current;
+			if (ctx == null || ctx.GetType().Name != "DispatcherSynchronizationContext")
+				return;
+			pumpDispatcher();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void pumpDispatcher()
+		{
+			var frame = new System.Windows.Threading.DispatcherFrame();
+			System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
+				System.Windows.Threading.DispatcherPriority.Background,
+				new System.Windows.Threading.DispatcherOperationCallback(f => { ((System.Windows.Threading.DispatcherFrame)f).Continue = false; return null; }),
+				frame);
+			System.Windows.Threading.Dispatcher.PushFrame(frame);
 		}
 
 		/// <summary>
@@ -298,8 +323,12 @@ namespace NortaRo
 			if (!chanceMatches(filterRecoveryChance, file.deletedState))
 				return false;
 
-			if (!string.IsNullOrEmpty(filterLostPartition) && (name == null || !name.StartsWith(filterLostPartition, StringComparison.OrdinalIgnoreCase)))
-				return false;
+			// A lost partition's files lie in a folder named after it (Scanner puts them there).
+			if (!string.IsNullOrEmpty(filterLostPartition)) {
+				string folder = "\\" + DiskInfo.fixFileName(filterLostPartition) + "\\";
+				if (name == null || name.IndexOf(folder, StringComparison.OrdinalIgnoreCase) < 0)
+					return false;
+			}
 
 			var ff = filterFolder;
 			if (ff != null && ff.fileName != null && ff.fileName != "\\") {
@@ -353,19 +382,14 @@ namespace NortaRo
 		public void updateFiles(ProgressCallback progress, CompleteCallback complete)
 		{
 			lock (sessionLock) {
-				if (workerUpdateFiles != null) {
-					// A rebuild is running: it is asked to stop and this one follows it.
-					workerUpdateFiles.CancelAsync();
-				}
-			}
-			while (workerUpdateFiles != null) {
-				Thread.Sleep(20);
-				if ((Module1.mainThreadId == Thread.CurrentThread.ManagedThreadId) && (DoEvents != null))
-					DoEvents();
-			}
-			lock (sessionLock) {
 				_updateFilesProgress = progress;
 				_updateFilesComplete = complete;
+				if (workerUpdateFiles != null) {
+					// A rebuild is running: it starts over with the current filters and reports to
+					// this caller, so no one waits here.
+					rebuildAgain = true;
+					return;
+				}
 				workerUpdateFiles = new BackgroundWorker();
 				workerUpdateFiles.WorkerReportsProgress = true;
 				workerUpdateFiles.WorkerSupportsCancellation = true;
@@ -376,6 +400,11 @@ namespace NortaRo
 			}
 		}
 
+		/// <summary>
+		/// Set when the filters changed again while the trees were being rebuilt.
+		/// </summary>
+		private volatile bool rebuildAgain;
+
 		private void updateFilesWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			var worker = (BackgroundWorker)sender;
@@ -385,7 +414,10 @@ namespace NortaRo
 				return;
 			}
 			_waitForProcessListFinished();
-			rebuildTrees(sc, worker, e);
+			do {
+				rebuildAgain = false;
+				rebuildTrees(sc, worker, e);
+			} while (rebuildAgain && !worker.CancellationPending);
 		}
 
 		/// <summary>
@@ -413,6 +445,8 @@ namespace NortaRo
 					if (e != null) e.Cancel = true;
 					return;
 				}
+				if (rebuildAgain)
+					return;
 				if (all[i] is AbstractFile f) {
 					lock (sessionLock) {
 						if (passesFilters(f))
@@ -588,13 +622,29 @@ namespace NortaRo
 				workerRecover.DoWork += recoverWorker_DoWork;
 				workerRecover.ProgressChanged += recoverWorker_Progress;
 				workerRecover.RunWorkerCompleted += recoverWorker_Completed;
+				recoverIdle.Reset();
 				workerRecover.RunWorkerAsync(path);
 			}
 		}
 
+		/// <summary>
+		/// Set while no recovery work runs (the worker's completion may still be on its way).
+		/// </summary>
+		private readonly ManualResetEventSlim recoverIdle = new ManualResetEventSlim(true);
+
 		private void recoverWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
-			var worker = (BackgroundWorker)sender;
+			recoverIdle.Reset();
+			try {
+				recoverFilesWork((BackgroundWorker)sender, e);
+			}
+			finally {
+				recoverIdle.Set();
+			}
+		}
+
+		private void recoverFilesWork(BackgroundWorker worker, DoWorkEventArgs e)
+		{
 			string dest = e.Argument as string;
 			DBScannerSession sc = _currentScan();
 			DiskInfo disk = recoverDisk;
@@ -632,7 +682,7 @@ namespace NortaRo
 					string error = source.recoverFile(f, dest, (ulong cur) => {
 						state.curSize = cur;
 						return !worker.CancellationPending;
-					});
+					}, out string written);
 					if (error != null) {
 						_recoverErrorFiles++;
 						__recoverErrorSize += f.size;
@@ -641,6 +691,7 @@ namespace NortaRo
 					}
 					else {
 						f.recovered = true;
+						f.recoveredFileName = written;
 						(f as DDFile)?.recoveredChanged();
 					}
 					done += f.size;
@@ -685,8 +736,9 @@ namespace NortaRo
 				return;
 			if (w.WorkerSupportsCancellation)
 				w.CancelAsync();
-			while (workerRecover != null) {
-				Thread.Sleep(50);
+			// The recovery work itself is waited for; its completion report reaches the host on
+			// the host's thread afterwards, so this may be called from that thread.
+			while (!recoverIdle.Wait(50)) {
 				if ((Module1.mainThreadId == Thread.CurrentThread.ManagedThreadId) && (DoEvents != null))
 					DoEvents();
 			}

@@ -12,7 +12,6 @@ using DD.Resources.Strings;
 using System.IO;
 using NortaRo;
 using System.Xml.Linq;
-using DDLite;
 using System.IO.Ports;
 
 namespace DD.ViewModels
@@ -21,7 +20,7 @@ namespace DD.ViewModels
 	/// Root view model: it owns HomeVM, wires the disk enumerator and scanner callbacks to the UI,
 	/// and decides which view is current.
 	/// </summary>
-	public class MainViewModel : BaseViewModel
+	public partial class MainViewModel : BaseViewModel
 	{
 		private BaseViewModel resultsViewModel;
 		public HomeViewModel HomeVM { get; set; }
