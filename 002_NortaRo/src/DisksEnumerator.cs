@@ -498,8 +498,9 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Adds the remembered SSH hosts, then lists the disks and keeps watching device changes
-        /// on a background thread (Windows), so the caller's thread is not held up by the disks.
+        /// Adds the remembered SSH hosts, the iOS sources and the hosts announced on the network,
+        /// then lists the disks and keeps watching device changes on a background thread
+        /// (Windows), so the caller's thread is not held up by the disks.
         /// </summary>
         public void startWatch()
         {
@@ -507,6 +508,10 @@ namespace NortaRo
             try
             {
                 _loadKnownSSHs();
+                // iOS backups and devices, and the hosts announced on the network.
+                IdevSources.addBackups();
+                IdevSources.watch();
+                SSHConnection.addMissed();
             }
             finally
             {
