@@ -665,7 +665,19 @@ namespace NortaRo
                 error = "Not a remote disk.";
                 return null;
             }
-            return readFromDevice((string)path, true, offset, len, (uint)bsize, ref error);
+            // The remote dd reads whole blocks: the blocks that hold the range are read, and the
+            // range is cut out of them.
+            ulong bs = (uint)bsize;
+            ulong start = offset / bs * bs;
+            byte[] data = readFromDevice((string)path, true, start, (offset + len - start + bs - 1) / bs * bs, (uint)bsize, ref error);
+            if (data == null || start == offset && (ulong)data.Length <= len)
+            {
+                return data;
+            }
+            int skip = (int)(offset - start);
+            var range = new byte[Math.Max(0, Math.Min((int)len, data.Length - skip))];
+            Array.Copy(data, skip, range, 0, range.Length);
+            return range;
         }
     }
 }
