@@ -30,11 +30,6 @@ public class CleanupTests : IDisposable
         File.WriteAllBytes(path, new byte[size]);
     }
 
-    // CleanUpProcessViewModel calls the internal removeObject.
-    static void RemoveObject(ExistingFolder folder, AbstractFSObject item) =>
-        typeof(ExistingFolder).GetMethod("removeObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(folder, new object[] { item });
-
     ExistingFolder Scan()
     {
         var reports = 0;
@@ -67,8 +62,8 @@ public class CleanupTests : IDisposable
         string moved = Path.Combine(root, "moved");
         Assert.Equal(FileRemover.S_OK, FileRemover.DeletePermanently(a.fileName, false));
         Assert.Equal(FileRemover.S_OK, FileRemover.MoveToFolder(big.fileName, false, moved));
-        RemoveObject((ExistingFolder)a.parent, a);
-        RemoveObject((ExistingFolder)big.parent, big);
+        ((ExistingFolder)a.parent).removeObject(a);
+        ((ExistingFolder)big.parent).removeObject(big);
 
         Assert.False(File.Exists(Path.Combine(root, "docs", "a.txt")));
         Assert.False(File.Exists(Path.Combine(root, "big.bin")));

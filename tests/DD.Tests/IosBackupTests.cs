@@ -7,6 +7,7 @@ using Xunit;
 
 // iPhone backup (issue 13): a backup folder in the place iTunes keeps them, found by the disk list,
 // scanned with the normal Scan, and its chats and contacts recovered as the exported pages.
+[Collection("DisksEnumerator.selected")]
 public class IosBackupTests : IDisposable
 {
     readonly string backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Apple", "MobileSync", "Backup");

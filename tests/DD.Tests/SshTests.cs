@@ -52,8 +52,7 @@ public class SshTests
             DiskInfo disk = loop != null ? remote.Single(d => d.label == loop) : remote.First(d => d.size >= 4096);
             string direct = loop != null ? Image : disk.DevicePath;
 
-            // As the hex viewer reads a disk: across the remote dd's 1 MB chunks when the disk
-            // is big enough.
+            // As the hex viewer reads a disk (DDIOStream), from a place off the block grid.
             long at = disk.size >= (2 << 20) ? (1 << 20) - 1000 : 100;
             int len = (int)Math.Min(5000, (long)disk.size - at);
             var remoteBytes = new byte[len];
