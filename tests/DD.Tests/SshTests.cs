@@ -3,6 +3,7 @@ using Xunit;
 
 // Remote disks over SSH (issue 14), against the OpenSSH server that tests/setup/t3.sh starts on
 // 127.0.0.1:2222 with the account ddtest and a loop device over /var/lib/ddtests/ssh-disk.img.
+[Collection("engine")]
 public class SshTests
 {
     const string Host = "127.0.0.1";
