@@ -50,7 +50,7 @@ public class SshTests
             // one, any listed disk against its device.
             string loop = Directory.GetDirectories("/sys/class/block", "loop*").Select(Path.GetFileName)
                 .FirstOrDefault(n => File.Exists($"/sys/class/block/{n}/loop/backing_file") && Sys(n, "loop/backing_file") == Image);
-            DiskInfo disk = loop != null ? remote.Single(d => d.label == loop) : remote.First(d => d.size >= 4096);
+            DiskInfo disk = loop != null ? remote.Single(d => d.label == loop) : remote.First(d => d.size >= 4096 && File.Exists(d.DevicePath));
             string direct = loop != null ? Image : disk.DevicePath;
 
             // As the hex viewer reads a disk (DDIOStream), from a place off the block grid.
