@@ -55,22 +55,36 @@ public class IosBackupTests : IDisposable
         return db;
     }
 
-    // Info.plist, Manifest.plist and Manifest.db mapping sms.db and AddressBook.sqlitedb, stored
-    // under their file IDs (SHA-1 of "domain-path").
-    string MakeBackup(bool withManifest)
+    public enum Manifest { None, Db, Mbdb }
+
+    // Info.plist, Manifest.plist and the manifest (Manifest.db, or Manifest.mbdb of iOS 9 and
+    // older) mapping sms.db and AddressBook.sqlitedb, stored under their file IDs (SHA-1 of
+    // "domain-path"). An encrypted backup gets a keybag whose class key no password opens.
+    string MakeBackup(Manifest kind, bool encrypted = false)
     {
         string path = Path.Combine(backups, udid);
         Directory.CreateDirectory(path);
         var info = new NSDictionary { { "Display Name", "Test iPhone" }, { "Target Identifier", udid }, { "Product Version", "17.1" } };
         PropertyListParser.SaveAsXml(info, new FileInfo(Path.Combine(path, "Info.plist")));
-        PropertyListParser.SaveAsXml(new NSDictionary { { "IsEncrypted", false } }, new FileInfo(Path.Combine(path, "Manifest.plist")));
-        if (!withManifest) return path;
+        var plist = new NSDictionary { { "IsEncrypted", encrypted } };
+        if (encrypted)
+            plist["BackupKeyBag"] = new NSData(Tlv("VERS", 3).Concat(Tlv("UUID", new byte[16])).Concat(Tlv("SALT", new byte[20])).Concat(Tlv("ITER", 1))
+                .Concat(Tlv("UUID", new byte[16])).Concat(Tlv("CLAS", 1)).Concat(Tlv("WRAP", 2)).Concat(Tlv("WPKY", RandomNumberGenerator.GetBytes(40))).ToArray());
+        PropertyListParser.SaveAsXml(plist, new FileInfo(Path.Combine(path, "Manifest.plist")));
+        if (kind == Manifest.None) return path;
 
-        using var manifest = Db(Path.Combine(path, "Manifest.db"));
-        Sql(manifest, "CREATE TABLE Files (fileID TEXT PRIMARY KEY, domain TEXT, relativePath TEXT, flags INTEGER, file BLOB)");
+        using var manifest = kind == Manifest.Db ? Db(Path.Combine(path, "Manifest.db")) : null;
+        if (manifest != null)
+            Sql(manifest, "CREATE TABLE Files (fileID TEXT PRIMARY KEY, domain TEXT, relativePath TEXT, flags INTEGER, file BLOB)");
+        var mbdb = new List<(string domain, string relative, string file)>();
         string Stored(string domain, string relative)
         {
             string id = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(domain + "-" + relative))).ToLowerInvariant();
+            if (manifest == null)
+            {
+                mbdb.Add((domain, relative, Path.Combine(path, id)));
+                return Path.Combine(path, id);
+            }
             Sql(manifest, "INSERT INTO Files VALUES ($1, $2, $3, 1, NULL)", id, domain, relative);
             Directory.CreateDirectory(Path.Combine(path, id[..2]));
             return Path.Combine(path, id[..2], id);
@@ -100,8 +114,29 @@ public class IosBackupTests : IDisposable
             Sql(book, "INSERT INTO ABMultiValue VALUES (1, 1, 3, 0, 1, $1)", "+15550001");
             Sql(book, "INSERT INTO ABMultiValue VALUES (2, 2, 4, 0, NULL, $1)", "bob@example.com");
         }
+        if (manifest == null)
+        {
+            // Per file: domain, path, link target, hash, key, mode, inode, uid, gid, three
+            // times, size, protection class, property count; numbers big-endian.
+            var b = new List<byte>(Encoding.ASCII.GetBytes("mbdb\x05\x00"));
+            void Num(long v, int n) { for (int i = n - 1; i >= 0; i--) b.Add((byte)(v >> (8 * i))); }
+            void Str(string t) { if (t == null) Num(0xFFFF, 2); else { Num(Encoding.UTF8.GetByteCount(t), 2); b.AddRange(Encoding.UTF8.GetBytes(t)); } }
+            foreach (var (domain, relative, file) in mbdb)
+            {
+                Str(domain); Str(relative); Str(null); Str(null); Str(null);
+                Num(0x81A4, 2); Num(1, 8); Num(501, 4); Num(501, 4); Num(700000000, 4); Num(700000000, 4); Num(700000000, 4);
+                Num(new FileInfo(file).Length, 8); Num(0, 1); Num(0, 1);
+            }
+            File.WriteAllBytes(Path.Combine(path, "Manifest.mbdb"), b.ToArray());
+        }
         return path;
     }
+
+    // A keybag entry: tag, big-endian length, value.
+    static byte[] Tlv(string tag, int value) => Tlv(tag, BitConverter.GetBytes(value).Reverse().ToArray());
+
+    static byte[] Tlv(string tag, byte[] value) =>
+        Encoding.ASCII.GetBytes(tag).Concat(BitConverter.GetBytes(value.Length).Reverse()).Concat(value).ToArray();
 
     static DiskInfo Listed(string path)
     {
@@ -143,7 +178,7 @@ public class IosBackupTests : IDisposable
     [Fact]
     public void BackupIsFoundScannedAndItsChatsAndContactsExported()
     {
-        string path = MakeBackup(true);
+        string path = MakeBackup(Manifest.Db);
         DiskInfo disk = Listed(path);
         Assert.NotNull(disk);
         Assert.Equal(DiskType.DTIOSBackup, disk.diskType);
@@ -171,15 +206,47 @@ public class IosBackupTests : IDisposable
     [Fact]
     public void BackupWithoutManifestIsNotListedAndOneThatLostItFailsItsScan()
     {
-        string path = MakeBackup(false);
+        string path = MakeBackup(Manifest.None);
         Assert.Null(Listed(path));
 
         Directory.Delete(path, true);
-        path = MakeBackup(true);
+        path = MakeBackup(Manifest.Db);
         DiskInfo disk = Listed(path);
         Assert.NotNull(disk);
         SqliteConnection.ClearAllPools();
         File.Delete(Path.Combine(path, "Manifest.db"));
         Assert.Equal("Error: iOS scan exception, code NoManifest.", Scan(disk));
+    }
+
+    [Fact]
+    public void OlderBackupIsReadThroughManifestMbdb()
+    {
+        DiskInfo disk = Listed(MakeBackup(Manifest.Mbdb));
+        Assert.NotNull(disk);
+        Assert.Null(Scan(disk));
+        Assert.Contains("Lunch at noon?", Recover(Found("\\Messages").Single(f => f.name == "+15550001.html")));
+    }
+
+    [Fact]
+    public void EncryptedBackupAsksForItsPasswordUntilTheUserGivesUp()
+    {
+        DiskInfo disk = Listed(MakeBackup(Manifest.Db, encrypted: true));
+        Assert.NotNull(disk);
+        // No one to ask: the scan stops at the lock.
+        Assert.Equal("Error: the backup is encrypted", Scan(disk));
+
+        var titles = new List<string>();
+        Scanner.shared.askPassword = (title, text, buttons) => { titles.Add(title); return titles.Count == 1 ? "not-the-password" : null; };
+        try
+        {
+            Assert.Equal("Error: wrong backup password", Scan(disk));
+        }
+        finally
+        {
+            Scanner.shared.askPassword = null;
+        }
+        // Asked again after the wrong password, with the retry title.
+        Assert.Equal(2, titles.Count);
+        Assert.NotEqual(titles[0], titles[1]);
     }
 }
