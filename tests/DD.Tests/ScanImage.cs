@@ -25,9 +25,10 @@ sealed class ScanImage : IDisposable
 
     /// <summary>
     /// Makes the image (4 MiB, FAT16, 512-byte clusters): KEEP.DAT and GONE.DAT (deleted) in
-    /// DOCS, the carved formats at fixed places past them; truncate cuts the image short.
+    /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
+    /// it longer (zeros).
     /// </summary>
-    public ScanImage(long truncateAt = 0, bool attach = true)
+    public ScanImage(long length = 0, bool attach = true)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -45,7 +46,7 @@ sealed class ScanImage : IDisposable
                 fs.Position = at;
                 fs.Write(data);
             }
-            if (truncateAt > 0) fs.SetLength(truncateAt);
+            if (length > 0) fs.SetLength(length);
         }
         if (attach) Attach();
     }

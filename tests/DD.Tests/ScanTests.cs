@@ -1,25 +1,61 @@
 using NortaRo;
 using Xunit;
-using Xunit.Abstractions;
 
+/// <summary>Issue 6: quick and deep scans of an image, through Scanner.shared.beginScan.</summary>
 [Collection("DisksEnumerator.selected")]
 public class ScanTests
 {
-    readonly ITestOutputHelper output;
-    public ScanTests(ITestOutputHelper o) => output = o;
+    static List<(string path, ulong size, ulong start)> Found()
+    {
+        ScanImage.Update();
+        return ScanImage.Files(SessionManager.shared.structuredFiles()).Select(f => (f.fileName, f.size, f.startBlock)).ToList();
+    }
 
     [Fact]
-    public void Smoke()
+    public void QuickScanListsLiveAndDeletedFilesDeepScanCarvesPngJpegPdf()
     {
         using var img = new ScanImage();
-        output.WriteLine("children " + img.Disk.children.Length + " canQuick " + img.Disk.canQuickScan);
-        output.WriteLine("quick: " + ScanImage.Scan(ScanType.QuickScan));
-        ScanImage.Update();
-        foreach (var f in ScanImage.Files(SessionManager.shared.structuredFiles()))
-            output.WriteLine($"{f.fileName} {f.size} path={f.path} st={f.deletedState}");
-        output.WriteLine("deep: " + ScanImage.Scan(ScanType.DeepScan));
-        ScanImage.Update();
-        foreach (var f in ScanImage.Files(SessionManager.shared.structuredFiles()))
-            output.WriteLine($"{f.fileName} {f.size} path={f.path} st={f.deletedState} sb={f.startBlock}");
+        Assert.Null(ScanImage.Scan(ScanType.QuickScan));
+        var quick = Found();
+        string live = "\\" + Localizer.LocalizeString("msg3508"), deleted = "\\" + Localizer.LocalizeString("msg3506");
+        Assert.Contains((live + "\\DOCS\\KEEP.DAT", 5000UL), quick.Select(f => (f.path, f.size)));
+        // FAT keeps a deleted name without its first letter.
+        Assert.Contains((deleted + "\\DOCS\\_ONE.DAT", 3000UL), quick.Select(f => (f.path, f.size)));
+        Assert.Equal(2, quick.Count(f => f.path.EndsWith(".DAT")));
+
+        Assert.Null(ScanImage.Scan(ScanType.DeepScan));
+        var deep = Found();
+        // Carved files go under the identified-files group, in a folder named by their type.
+        string carved = "\\" + Localizer.LocalizeString("msg2650") + "\\";
+        var byFolder = deep.Select(f => (f.path.Substring(0, f.path.LastIndexOf('\\') + 1), f.size, f.start)).ToList();
+        Assert.Contains((carved + "png\\", (ulong)ScanImage.Png.Length, (ulong)(ScanImage.PngAt / ScanImage.Sector)), byFolder);
+        Assert.Contains((carved + "jpg\\", (ulong)ScanImage.Jpeg.Length, (ulong)(ScanImage.JpegAt / ScanImage.Sector)), byFolder);
+        Assert.Contains((carved + "pdf\\", (ulong)ScanImage.Pdf.Length, (ulong)(ScanImage.PdfAt / ScanImage.Sector)), byFolder);
+        Assert.Equal(2UL, SessionManager.shared.countForFileGroup(FileGroupType.Pictures));
+        Assert.True(SessionManager.shared.scanComplete);
+    }
+
+    [Fact]
+    public void PdfCutShortByTheEndOfTheSourceIsNotGivenItsFullSize()
+    {
+        using var img = new ScanImage(length: ScanImage.PdfAt + 100);
+        Assert.Null(ScanImage.Scan(ScanType.DeepScan));
+        var deep = Found();
+        Assert.Contains(deep, f => f.path.EndsWith(".png") && f.size == (ulong)ScanImage.Png.Length);
+        Assert.DoesNotContain(deep, f => f.path.EndsWith(".pdf") && f.size > 100);
+    }
+
+    [Fact]
+    public void CancelledDeepScanStopsEarlyAndResumesWhereItStopped()
+    {
+        using var img = new ScanImage(length: 256L << 20);
+        ScanImage.Scan(ScanType.DeepScan, r => false);
+        Assert.True(Scanner.shared.userCancelled);
+        Assert.False(SessionManager.shared.scanComplete);
+        Assert.True(Scanner.shared.canResume);
+        // Scanning the same source again goes on in the same session, to the end.
+        Assert.Null(ScanImage.Scan(ScanType.DeepScan));
+        Assert.True(SessionManager.shared.scanComplete);
+        Assert.Equal(3, Found().Count(f => f.start * ScanImage.Sector >= ScanImage.PngAt));
     }
 }
