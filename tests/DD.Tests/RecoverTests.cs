@@ -1,0 +1,66 @@
+using NortaRo;
+using Xunit;
+
+/// <summary>Issue 8: recovering the marked files of a scan to a folder with SessionManager.recoverFiles.</summary>
+[Collection("DisksEnumerator.selected")]
+public class RecoverTests : IDisposable
+{
+    readonly ScanImage img = new ScanImage();
+    readonly string dest;
+
+    public RecoverTests()
+    {
+        dest = Path.Combine(img.Dir, "out");
+        Assert.Null(ScanImage.Scan(ScanType.MegaScan));
+        ScanImage.Update();
+        SessionManager.shared.structuredFiles().Mark = true;
+    }
+
+    public void Dispose() => img.Dispose();
+
+    static string? Recover(string to)
+    {
+        string? result = "no answer";
+        using var done = new ManualResetEventSlim();
+        SessionManager.shared.recoverFiles(to, r => true, err => { result = err; done.Set(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        return result;
+    }
+
+    static string Local(string fileName) => Path.Combine(fileName.TrimStart('\\').Split('\\'));
+
+    [Fact]
+    public void MarkedFilesAreWrittenByteForByteInTheirFolders()
+    {
+        Assert.Null(Recover(dest));
+        Assert.Equal(0UL, SessionManager.shared.recoverErrorFiles);
+        var expected = new Dictionary<string, byte[]>
+        {
+            ["\\" + Localizer.LocalizeString("msg3508") + "\\DOCS\\KEEP.DAT"] = ScanImage.Kept,
+            ["\\" + Localizer.LocalizeString("msg3506") + "\\DOCS\\_ONE.DAT"] = ScanImage.Gone,
+        };
+        foreach (var f in ScanImage.Files(SessionManager.shared.structuredFiles()))
+        {
+            if (f.name.EndsWith(".png")) expected[f.fileName] = ScanImage.Png;
+            if (f.name.EndsWith(".jpg")) expected[f.fileName] = ScanImage.Jpeg;
+            if (f.name.EndsWith(".pdf")) expected[f.fileName] = ScanImage.Pdf;
+        }
+        Assert.Equal(5, expected.Count);
+        foreach (var (name, bytes) in expected)
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dest, Local(name))));
+        Assert.All(ScanImage.Files(SessionManager.shared.structuredFiles()), f => Assert.True(f.recovered));
+    }
+
+    [Fact]
+    public void DestinationThatCannotBeWrittenCountsEachFileAsAnError()
+    {
+        File.WriteAllText(dest, "a file, not a folder");
+        Recover(Path.Combine(dest, "sub"));
+        ulong marked = SessionManager.shared.selectedFiles;
+        Assert.True(marked >= 5);
+        Assert.Equal(marked, SessionManager.shared.recoverErrorFiles);
+        Assert.Equal(SessionManager.shared.selectedSize, SessionManager.shared.recoverErrorSize);
+        Assert.Contains("KEEP.DAT", SessionManager.shared.recoverLog);
+        Assert.DoesNotContain(ScanImage.Files(SessionManager.shared.structuredFiles()), f => f.recovered);
+    }
+}
