@@ -13,6 +13,10 @@ namespace NortaRo
     /// </summary>
     class MountSession : MountDokany
     {
+        // Dokan's paths and the results' names are Windows paths: split at backslashes on every system.
+        static string dirOf( string p ) { int i = p.LastIndexOf('\\'); return ( i <= 0 ) ? @"\" : p.Substring(0, i); }
+        static string nameOf( string p ) { return p.Substring(p.LastIndexOf('\\') + 1); }
+
         /// <summary>
         /// Resolves a volume path to a session object: the root maps to the structured file tree,
         /// other paths go through their parent folder. Returns null if no disk is selected or the
@@ -25,7 +29,7 @@ namespace NortaRo
 
             if ( path != null && path != @"\" ) {
                 try {
-                    var d = SessionManager.shared.getFolderFor(Path.GetDirectoryName(path));
+                    var d = SessionManager.shared.getFolderFor(dirOf(path));
                     if ( d != null ) { var ret = (AbstractFSObject)d.fsObjectOf(path); GC.KeepAlive(this); return(ret); }
                 }
                 catch(Exception) {
@@ -156,7 +160,7 @@ namespace NortaRo
             if ( d != null ) {
                 DateTime created = Mounter.shared.modificationDate;
                 fileInfo = new FileInformation {
-                    FileName = Path.GetFileName(d.fileName),
+                    FileName = nameOf(d.fileName),
                     Attributes = FileAttributes.Directory|FileAttributes.ReadOnly,
                     CreationTime = created, LastAccessTime = created, LastWriteTime = created,
                     Length = 0
@@ -165,7 +169,7 @@ namespace NortaRo
             else {
                 // Anything that is not a folder is taken to be an AbstractFile here.
                 AbstractFile f = o as AbstractFile;
-                string name = Path.GetFileName(f.fileName);
+                string name = nameOf(f.fileName);
                 DateTime created = (f.modifiedDate != null)?(DateTime)f.modifiedDate:Mounter.shared.modificationDate;
                 fileInfo = new FileInformation {
                     FileName = name,
@@ -205,7 +209,7 @@ namespace NortaRo
                if ( fo != null ) {
                   files.Add(new FileInformation
                   {
-                     FileName = Path.GetFileName(fo.fileName),
+                     FileName = nameOf(fo.fileName),
                      Attributes = FileAttributes.Directory|FileAttributes.ReadOnly,
                      CreationTime = Mounter.shared.modificationDate, LastAccessTime = Mounter.shared.modificationDate, LastWriteTime = Mounter.shared.modificationDate,
                      Length = 0
@@ -213,7 +217,7 @@ namespace NortaRo
                }
                else if ( o != null ) {
                   AbstractFile fil = o as AbstractFile;
-                  string name = Path.GetFileName(fil.fileName);
+                  string name = nameOf(fil.fileName);
                   DateTime created = (fil.modifiedDate != null)?(DateTime)fil.modifiedDate:Mounter.shared.modificationDate;
                   files.Add(new FileInformation
                   {
