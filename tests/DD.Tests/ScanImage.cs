@@ -5,11 +5,15 @@ using System.Text;
 using NortaRo;
 using Xunit;
 
+// The engine is a set of shared instances (DisksEnumerator.shared, Scanner.shared,
+// SessionManager.shared): tests in different collections that attach, select and scan disks
+// would see each other's disks and sessions, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A small FAT image the scan tests share: two files in its file system (one of them deleted)
 /// and, in its free space, a PNG, a JPEG and a PDF; attached and selected as the app does, and
-/// scanned through Scanner.shared. The engine is one shared instance: the tests that use it run
-/// one at a time, in the collection of the tests that select a disk.
+/// scanned through Scanner.shared.
 /// </summary>
 sealed class ScanImage : IDisposable
 {
