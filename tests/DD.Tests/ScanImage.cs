@@ -17,7 +17,7 @@ using Xunit;
 /// </summary>
 sealed class ScanImage : IDisposable
 {
-    public const int Sector = 512;
+    public const int Sector = 512, PartAt = 1 << 20;
     public const long PngAt = 2 << 20, JpegAt = (2 << 20) + 64 * 1024, PdfAt = (2 << 20) + 128 * 1024;
     public static readonly byte[] Kept = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
     public static readonly byte[] Gone = Enumerable.Range(0, 3000).Select(i => (byte)(i * 13 + 1)).ToArray();
@@ -30,9 +30,9 @@ sealed class ScanImage : IDisposable
     /// <summary>
     /// Makes the image (4 MiB, FAT16, 512-byte clusters): KEEP.DAT and GONE.DAT (deleted) in
     /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
-    /// it longer (zeros).
+    /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk.
     /// </summary>
-    public ScanImage(long length = 0, bool attach = true)
+    public ScanImage(long length = 0, bool attach = true, bool partitioned = false)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -51,6 +51,14 @@ sealed class ScanImage : IDisposable
                 fs.Write(data);
             }
             if (length > 0) fs.SetLength(length);
+        }
+        if (partitioned)
+        {
+            var fat = File.ReadAllBytes(Path_);
+            var disk = new byte[PartAt + fat.Length];
+            fat.CopyTo(disk, PartAt);
+            DiskImages.WriteMbr(disk, (0x06, PartAt / Sector, (uint)(fat.Length / Sector)));
+            File.WriteAllBytes(Path_, disk);
         }
         if (attach) Attach();
     }

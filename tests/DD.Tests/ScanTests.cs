@@ -36,6 +36,21 @@ public class ScanTests
     }
 
     [Fact]
+    public void WholeDiskListsTheFileSystemOfItsPartitionAndCarvesAtDiskOffsets()
+    {
+        using var img = new ScanImage(partitioned: true);
+        Assert.Null(ScanImage.Scan(ScanType.MegaScan));
+        var found = Found();
+        Assert.Contains(("\\" + Localizer.LocalizeString("msg3508") + "\\TESTVOL\\DOCS\\KEEP.DAT", 5000UL), found.Select(f => (f.path, f.size)));
+        Assert.Contains(found, f => f.path.EndsWith(".png") && f.start == (ulong)((ScanImage.PartAt + ScanImage.PngAt) / ScanImage.Sector));
+        var keep = ScanImage.Files(SessionManager.shared.structuredFiles()).Single(f => f.name == "KEEP.DAT");
+        using var stream = new DDIOStream(keep);
+        var bytes = new byte[ScanImage.Kept.Length];
+        Assert.Equal(bytes.Length, stream.Read(bytes, 0, bytes.Length));
+        Assert.Equal(ScanImage.Kept, bytes);
+    }
+
+    [Fact]
     public void PdfCutShortByTheEndOfTheSourceIsNotGivenItsFullSize()
     {
         using var img = new ScanImage(length: ScanImage.PdfAt + 100);
