@@ -325,9 +325,6 @@ namespace DD
         /// <summary>The notification that asks to share anonymous statistics (first run).</summary>
         public ucFloatingNotification AppstatNotification { get; set; }
 
-        /// <summary>The "scan complete" notification of the results screen, while it is shown.</summary>
-        public ucFloatingNotification CompleteNotification { get; set; }
-
         /// <summary>Makes a notification without showing it.</summary>
         public ucFloatingNotification CreateNotification(string title, string description, string buttonTitle, ImageSource image, NotificationActionType type)
         {
