@@ -266,13 +266,34 @@ namespace DD.ViewModels
     /// </summary>
     public class CleanUpResultViewModel : BaseViewModel
     {
+        private ExistingFolder currentFolder;
+
         public CleanUpResultViewModel(AbstractFolder rootFolder)
         {
             RootFolder = rootFolder;
+            currentFolder = rootFolder as ExistingFolder;
             Title = "Disk Drill";
         }
 
         public AbstractFolder RootFolder { get; }
+
+        /// <summary>The folder whose contents the tree map shows.</summary>
+        public ExistingFolder CurrentFolder
+        {
+            get => currentFolder;
+            set { currentFolder = value; OnPropertyChanged(nameof(CurrentFolder)); UpdateNaviControls(); }
+        }
+
+        /// <summary>Shows the parent folder again.</summary>
+        public override void BackAction(object sender, HandledEventArgs args)
+        {
+            base.BackAction(sender, args);
+            if (currentFolder != null && !ReferenceEquals(currentFolder, RootFolder) && currentFolder.parent is ExistingFolder parent)
+            {
+                args.Handled = true;
+                CurrentFolder = parent;
+            }
+        }
 
         private CleanupScanner Scanner => Global.Instance.CleanupScanner;
 
@@ -282,6 +303,8 @@ namespace DD.ViewModels
         {
             base.UpdateNaviControls();
             HomeButtonVisible = HomeButtonEnable = true;
+            BackButtonVisible = true;
+            BackButtonEnable = currentFolder != null && !ReferenceEquals(currentFolder, RootFolder);
             MainButtonVisible = true;
             MainButtonEnable = Scanner != null && Scanner.Caddy.Count > 0;
         }
