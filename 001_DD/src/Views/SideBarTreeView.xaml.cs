@@ -39,6 +39,10 @@ namespace DD.Views {
         }
 
         private void TreeViewSideMenu_Loaded(object sender, RoutedEventArgs e) {
+            // Reading the view model registers this tree with it, so the screen can reach the
+            // tree (IgnoreSelection) before the first selection change.
+            if (DataContext is BaseViewModel)
+                _ = ViewModel;
         }
     }
 }
