@@ -5292,6 +5292,23 @@ namespace DD.ViewModels
 
         private void CloseOrModifyGprNotification(bool afterLoadSession)
         {
+            // Once a GPR scan has ended, the notices whose actions steer the running scan (memory,
+            // empty clusters, skipping damaged files) have nothing left to act on and are closed;
+            // the camera type and cluster parameter notices stay, since they lead to a rescan.
+            NotificationActionType[] scanTimeNotices =
+            {
+                NotificationActionType.ntGprLowVirtualMemory,
+                NotificationActionType.ntGprMemoryLimitExceeded,
+                NotificationActionType.ntGprSkipEmptyClusters,
+                NotificationActionType.ntGprSkippingWrongFiles,
+            };
+            foreach (NotificationActionType t in scanTimeNotices)
+            {
+                if (this.FindNotification(t) != null)
+                {
+                    CloseScanInformer(t);
+                }
+            }
         }
         #endregion
 
