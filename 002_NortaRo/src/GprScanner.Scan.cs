@@ -65,11 +65,23 @@ namespace NortaRo
             running = this;
             try
             {
-                return scanDiskStages(disk);
+                bool done = scanDiskStages(disk);
+                // Files that could not be rebuilt may come out with another of the suggested
+                // cluster layouts.
+                needToNotifyAboutPossibleBetterResultsForOtherInitialClusterParams = notReconstructed > 0U && suggestedClusterParameters.Count > 1;
+                return done;
+            }
+            catch (OutOfMemoryException ex)
+            {
+                innerException = ex;
+                needToNotifyAboutMemoryLimitExceeded = true;
+                Logger.Info("[GoPro]: memory limit exceeded");
+                return false;
             }
             finally
             {
                 DeepSourceReader.sourceDisk = null;
+                DeepSourceReader.close();
                 running = null;
             }
         }
@@ -98,6 +110,21 @@ namespace NortaRo
             sectorMap.initMap(clusterCount);
             markAllNonProcessedSectionClusersAsUsed();
             markAllNonProcessedImageClusersAsUsed();
+            // The files the quick scan found stay as they are: their clusters are taken and a
+            // rebuilt copy of one of them is not added again.
+            if (SessionManager.shared.scan is DBScannerSession && SessionManager.shared.scan.m_resultFiles != null)
+            {
+                collectQuickScanFiles();
+                foreach (AbstractFile existing in quickScanFiles.Values)
+                {
+                    ulong bytes = getConfirmedSizeForFile(existing);
+                    if (bytes == 0UL)
+                    {
+                        bytes = existing.size;
+                    }
+                    setFileClustersUsedState(existing, (int)((bytes + clusterSizeBytes - 1UL) / clusterSizeBytes), 0L);
+                }
+            }
             // The photos, raws and WAVs: into the results, their clusters taken.
             List<AbstractFSObject> pictures = new List<AbstractFSObject>();
             foreach (AbstractFSObject carved in carvedFiles)
@@ -361,6 +388,27 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// Keeps, by start sector, the session's files with a camera extension (those the quick
+        /// scan found), so addFile2Results skips a file found again.
+        /// </summary>
+        private void collectQuickScanFiles()
+        {
+            SessionManager.shared._waitForProcessListFinished();
+            foreach (AbstractFSObject item in SessionManager.shared.scan.m_resultFiles.ToArray())
+            {
+                if (!(item is AbstractFile file) || file.filePlace == null || file.startBlock == ulong.MaxValue)
+                {
+                    continue;
+                }
+                string ext = (Module1.gsr(file._fileName) ?? "").ToLowerInvariant();
+                if (ext.Length > 1 && processedExtFromQuickScan.Contains(ext + ".", StringComparison.Ordinal))
+                {
+                    quickScanFiles[file.startBlock] = file;
+                }
+            }
+        }
+
+        /// <summary>
         /// Raises the low-memory notice once the memory left for the scan runs low, unless the
         /// user chose to ignore it.
         /// </summary>
@@ -534,6 +582,7 @@ namespace NortaRo
                 ulong weak = ulong.MaxValue;
                 ulong last = chain[chain.Count - 1];
                 ulong limit = Math.Min(gpr.clusterCount, last + step + nextClusterWindow * step);
+                ulong stride = chain.Count > 1 && last > chain[chain.Count - 2] ? last - chain[chain.Count - 2] : step;
                 for (ulong c = last + step; c + step <= limit; c += step)
                 {
                     if (inChain.Contains(c) || inUse(c))
@@ -564,9 +613,11 @@ namespace NortaRo
                     }
                     // Nothing to check in k itself: the cluster is taken when the free cluster
                     // after it fits what k + 1 must hold (a run of another file's clusters ends
-                    // right before the file's own next one).
+                    // right before the file's own next one). With nothing to check there either
+                    // (the file's last cluster), the file keeps the gap its clusters kept so far,
+                    // as a camera writing two files in turn leaves it.
                     int verdict = followerFits(k, c, limit);
-                    if (verdict >= 0)
+                    if (verdict > 0 || verdict == 0 && c == last + stride)
                     {
                         next = c;
                         return true;

@@ -1,10 +1,11 @@
 using DD.classes;
 using DD.Commands;
 using DD.Windows;
+using NortaRo;
 
 namespace DD.ViewModels
 {
-    public class StorageStartViewModel : StorageStartBaseViewModel
+    public partial class StorageStartViewModel : StorageStartBaseViewModel
     {
         public static System.Windows.DependencyProperty SSHEmptyPlaceholderVisibleProperty = System.Windows.DependencyProperty.Register( "SHEmptyPlaceholderVisible", typeof (bool), typeof (StorageStartViewModel), new System.Windows.PropertyMetadata((object) false));
 
@@ -263,7 +264,7 @@ if (this.SelectedItem != null) { this.ScanButtonVisible = this.SelectedItem.dInf
                     GPRScanProperties gprProperties = new GPRScanProperties()
                     {
                         Disk = this.SelectedItem,
-                        CameraType = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = GprCameraType.Auto },
+                        CameraType = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = NortaRo.GprCameraType.Auto },
                         ClusterStart = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = -1 },
                         ClusterSize = new PropertiesItem() { Label = DD.Resources.Strings.Default_aspx.msg2041, Value = -1 }
                     };

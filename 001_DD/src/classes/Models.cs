@@ -173,7 +173,7 @@ namespace DD
     /// <summary>A file group of the results dashboard, with its count and size.</summary>
     public class FileTypeItem : NotifyObject
     {
-        private int count;
+        private ulong count;
         private string sizeLabel;
 
         public FileTypeItem()
@@ -183,12 +183,12 @@ namespace DD
         public FileTypeItem(FileGroupType type, int count)
         {
             FileType = type;
-            this.count = count;
+            this.count = (ulong)Math.Max(0, count);
             Title = Label = Utils.FileGroupTypeToString(type);
         }
 
         public FileGroupType FileType { get; set; }
-        public int Count { get => count; set => Set(ref count, value); }
+        public ulong Count { get => count; set => Set(ref count, value); }
         public string FolderPath { get; set; }
         public bool IsLast { get; set; }
         public bool IsLostPartition { get; set; }
@@ -207,6 +207,7 @@ namespace DD
         public FileGroupType GroupType { get; set; }
         public string Label { get; set; }
         public string Extension { get; set; }
+        /// <summary>The extensions of a file type (shown when the type is chosen).</summary>
         public ObservableCollection<FTypeItem> Extensions { get; set; }
         public ImageSource Icon { get; set; }
         public ulong Count { get => count; set => Set(ref count, value); }
@@ -229,7 +230,8 @@ namespace DD
     {
         public DiskInfoWrapper DiskItem { get; set; }
         public string RecoverPath { get; set; }
-        public List<AbstractFSObject> vrFiles { get; set; }
+        /// <summary>Recovered videos that the video repair tool can mend.</summary>
+        public Stack<AbstractFSObject> vrFiles { get; set; }
         public bool HasErrors { get; set; }
         public bool IsCanceled { get; set; }
     }
@@ -263,7 +265,7 @@ namespace DD
         public string ScanNotificationChooseVarTitle { get => chooseVarTitle; set => Set(ref chooseVarTitle, value); }
         public List<string> ScanNotificationChooseVarItems { get => chooseVarItems; set => Set(ref chooseVarItems, value); }
 
-        /// <summary>The chosen entry; choosing one runs ChooseVarSelectionChanged.</summary>
+        /// <summary>The chosen entry; choosing one raises ChooseVarSelectionChanged.</summary>
         public object ScanNotificationChooseVarSelectedItem
         {
             get => chooseVarSelectedItem;
