@@ -2454,7 +2454,7 @@ namespace DD.ViewModels
             {
                 FileTypeItem fti = AllTypesList[i];
                 ulong count = SessionManager.shared.countForFileGroup(fti.FileType);
-                fti.Count = (int)count;
+                fti.Count = count;
             }
         }
 
