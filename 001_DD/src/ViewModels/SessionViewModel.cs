@@ -215,8 +215,11 @@ namespace DD.ViewModels
             WindowProgressVisible = true;
             WindowProgressIsIndeterminate = true;
             ProgressCaption = Strings.Default_aspx.msg0454;
-            // LoadComplete receives null on success or the error text otherwise.
-            SessionManager.shared.loadSession(SessionFile, LoadProgress, LoadComplete);
+            // The results screen loads the session and shows its files (as LoadSessionAction
+            // does for a listed session).
+            var vm = new StorageResultViewModel();
+            Global.Instance.MainCommand.ShowResultsWithView(vm);
+            vm.ContinueSession(SessionFile);
         }
 
         /// <summary>
