@@ -381,6 +381,8 @@ namespace DD
                 NotificationsSource.Remove(n);
                 if (ReferenceEquals(n, AppstatNotification))
                     AppstatNotification = null;
+                if (ReferenceEquals(n, CompleteNotification))
+                    CompleteNotification = null;
                 NotificationVisible = NotificationsSource.Count > 0;
             });
         }
