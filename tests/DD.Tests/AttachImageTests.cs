@@ -78,6 +78,30 @@ public class AttachImageTests : IDisposable
     }
 
     [Fact]
+    public void GptPartitionsAreListedWithTheirNames()
+    {
+        var image = new byte[8 * MiB];
+        DiskImages.MakeFs(dir, "mkfs.fat", "-F 16 -s 1 -n TESTVOL {0}", 4096).CopyTo(image, MiB);
+        DiskImages.WriteGpt(image, ("BOOT", 2048, 8192), ("DATA", 10240, 4096));
+        var path = Path.Combine(dir, "gpt.img");
+        File.WriteAllBytes(path, image);
+        var disk = DisksEnumerator.shared.AttachImage(path);
+        Assert.NotNull(disk);
+        try
+        {
+            var parts = disk.children.OrderBy(c => c.offset).ToArray();
+            Assert.Equal(2, parts.Length);
+            Assert.Equal(((ulong)MiB, (ulong)(4 * MiB), FSType.FAT16, "TESTVOL"), (parts[0].offset, parts[0].size, parts[0].fsType, parts[0].label));
+            // A partition without a file system keeps the name the table gives it.
+            Assert.Equal(((ulong)(5 * MiB), (ulong)(2 * MiB), FSType.RAW, "DATA"), (parts[1].offset, parts[1].size, parts[1].fsType, parts[1].label));
+        }
+        finally
+        {
+            DisksEnumerator.shared.DetachDisk(disk);
+        }
+    }
+
+    [Fact]
     public void MissingFileIsNotAttached()
     {
         int before = DisksEnumerator.shared.disks().Length;

@@ -47,4 +47,52 @@ static class DiskImages
         }
         image[510] = 0x55; image[511] = 0xAA;
     }
+
+    /// <summary>
+    /// A GUID partition table (protective MBR, header and 128 entries at sector 2; no backup
+    /// copy): named partitions of basic data type (first sector, sectors).
+    /// </summary>
+    public static void WriteGpt(byte[] image, params (string name, ulong start, ulong sectors)[] parts)
+    {
+        ulong last = (ulong)image.Length / Sector - 1;
+        WriteMbr(image, (0xEE, 1, (uint)last));
+        var entries = new byte[128 * 128];
+        var basicData = new Guid("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7").ToByteArray();
+        for (int i = 0; i < parts.Length; i++)
+        {
+            int e = 128 * i;
+            basicData.CopyTo(entries, e);
+            Guid.NewGuid().ToByteArray().CopyTo(entries, e + 16);
+            BitConverter.GetBytes(parts[i].start).CopyTo(entries, e + 32);
+            BitConverter.GetBytes(parts[i].start + parts[i].sectors - 1).CopyTo(entries, e + 40);
+            System.Text.Encoding.Unicode.GetBytes(parts[i].name).CopyTo(entries, e + 56);
+        }
+        var h = new byte[92];
+        System.Text.Encoding.ASCII.GetBytes("EFI PART").CopyTo(h, 0);
+        BitConverter.GetBytes(0x00010000u).CopyTo(h, 8);
+        BitConverter.GetBytes(92u).CopyTo(h, 12);
+        BitConverter.GetBytes(1ul).CopyTo(h, 24);
+        BitConverter.GetBytes(last).CopyTo(h, 32);
+        BitConverter.GetBytes(34ul).CopyTo(h, 40);
+        BitConverter.GetBytes(last - 33).CopyTo(h, 48);
+        Guid.NewGuid().ToByteArray().CopyTo(h, 56);
+        BitConverter.GetBytes(2ul).CopyTo(h, 72);
+        BitConverter.GetBytes(128u).CopyTo(h, 80);
+        BitConverter.GetBytes(128u).CopyTo(h, 84);
+        BitConverter.GetBytes(Crc32(entries)).CopyTo(h, 88);
+        BitConverter.GetBytes(Crc32(h)).CopyTo(h, 16);
+        h.CopyTo(image, Sector);
+        entries.CopyTo(image, 2 * Sector);
+    }
+
+    static uint Crc32(byte[] d)
+    {
+        uint c = 0xFFFFFFFF;
+        foreach (byte x in d)
+        {
+            c ^= x;
+            for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320 & (uint)-(int)(c & 1));
+        }
+        return ~c;
+    }
 }
