@@ -30,8 +30,8 @@ public class LostPartitionsTests : IDisposable
 
     /// <summary>
     /// 24 MiB with a blank first sector: exFAT at 1 MiB (4 MiB), NTFS at 6 MiB (8 MiB) holding
-    /// NOTE.TXT, FAT16 at 15 MiB (4 MiB), ext4 at 20 MiB (3 MiB).
-    /// damage changes the image before it is written.
+    /// NOTE.TXT, FAT16 at 15 MiB (4 MiB), ext4 at 20 MiB (3 MiB); damage changes it before it is
+    /// written.
     /// </summary>
     DiskInfo Attach(Action<byte[]>? damage = null)
     {
@@ -75,7 +75,7 @@ public class LostPartitionsTests : IDisposable
     }
 
     [Fact]
-    public void BothFileSystemsAreFoundAsPartitions()
+    public void FileSystemsOfEachKindAreFoundAsPartitionsAndRead()
     {
         var d = Attach();
         Assert.Null(Scan());
