@@ -122,7 +122,8 @@ namespace DD
 
         /// <summary>
         /// Marks an operation as ended. When nothing else runs and a command waits for the end
-        /// (quit after a stopped scan, home after a saved session), that command runs now.
+        /// (quit after a stopped scan, home after a saved session), that command runs next, once
+        /// the caller has finished (callers still read FinalizationCommand after this).
         /// </summary>
         public void CompleteProcess(ProcessActivity process)
         {
@@ -132,8 +133,17 @@ namespace DD
             var cmd = FinalizationCommand;
             if (cmd == MainCommands.cmdEmpty || cmd == MainCommands.cmdNone || cmd == MainCommands.None)
                 return;
-            FinalizationCommand = MainCommands.cmdEmpty;
-            Utils.ExecuteActionInMainThread(() => MainCommand?.Execute(cmd));
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+                return;
+            dispatcher.BeginInvoke(new Action(() =>
+            {
+                // Run only if nobody ran or replaced it meanwhile.
+                if (FinalizationCommand != cmd)
+                    return;
+                FinalizationCommand = MainCommands.cmdEmpty;
+                MainCommand?.Execute(cmd);
+            }));
         }
 
         #endregion
@@ -309,6 +319,9 @@ namespace DD
             set { notificationsOffset = value; OnPropertyChanged(); }
         }
 
+        /// <summary>The "scan complete" notification of the results.</summary>
+        public ucFloatingNotification CompleteNotification { get; set; }
+
         /// <summary>The notification that asks to share anonymous statistics (first run).</summary>
         public ucFloatingNotification AppstatNotification { get; set; }
 
@@ -368,6 +381,8 @@ namespace DD
                 NotificationsSource.Remove(n);
                 if (ReferenceEquals(n, AppstatNotification))
                     AppstatNotification = null;
+                if (ReferenceEquals(n, CompleteNotification))
+                    CompleteNotification = null;
                 NotificationVisible = NotificationsSource.Count > 0;
             });
         }
@@ -383,7 +398,7 @@ namespace DD
         }
 
         /// <summary>A tray balloon (scan or recovery finished while the window is in the background).</summary>
-        public void ShowToastNotification(string title, string text)
+        public void ShowToastNotification(string title, string text = "")
         {
             (Application.Current as App)?.notifyHelper?.ShowInfoNotification(title, text);
         }

@@ -5,15 +5,19 @@ using System.Text;
 using NortaRo;
 using Xunit;
 
+// The engine is a set of shared instances (DisksEnumerator.shared, Scanner.shared,
+// SessionManager.shared): tests in different collections that attach, select and scan disks
+// would see each other's disks and sessions, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A small FAT image the scan tests share: two files in its file system (one of them deleted)
 /// and, in its free space, a PNG, a JPEG and a PDF; attached and selected as the app does, and
-/// scanned through Scanner.shared. The engine is one shared instance: the tests that use it run
-/// one at a time, in the collection of the tests that select a disk.
+/// scanned through Scanner.shared.
 /// </summary>
 sealed class ScanImage : IDisposable
 {
-    public const int Sector = 512;
+    public const int Sector = 512, PartAt = 1 << 20;
     public const long PngAt = 2 << 20, JpegAt = (2 << 20) + 64 * 1024, PdfAt = (2 << 20) + 128 * 1024;
     public static readonly byte[] Kept = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
     public static readonly byte[] Gone = Enumerable.Range(0, 3000).Select(i => (byte)(i * 13 + 1)).ToArray();
@@ -25,9 +29,10 @@ sealed class ScanImage : IDisposable
 
     /// <summary>
     /// Makes the image (4 MiB, FAT16, 512-byte clusters): KEEP.DAT and GONE.DAT (deleted) in
-    /// DOCS, the carved formats at fixed places past them; truncate cuts the image short.
+    /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
+    /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk.
     /// </summary>
-    public ScanImage(long truncateAt = 0, bool attach = true)
+    public ScanImage(long length = 0, bool attach = true, bool partitioned = false)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -45,7 +50,15 @@ sealed class ScanImage : IDisposable
                 fs.Position = at;
                 fs.Write(data);
             }
-            if (truncateAt > 0) fs.SetLength(truncateAt);
+            if (length > 0) fs.SetLength(length);
+        }
+        if (partitioned)
+        {
+            var fat = File.ReadAllBytes(Path_);
+            var disk = new byte[PartAt + fat.Length];
+            fat.CopyTo(disk, PartAt);
+            DiskImages.WriteMbr(disk, (0x06, PartAt / Sector, (uint)(fat.Length / Sector)));
+            File.WriteAllBytes(Path_, disk);
         }
         if (attach) Attach();
     }

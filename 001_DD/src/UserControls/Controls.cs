@@ -65,7 +65,7 @@ namespace DD.UserControls
     /// <summary>A tray menu entry for one disk (S.M.A.R.T. state); DiskInfo is the disk.</summary>
     public class ContextMenuItem : MenuItem
     {
-        public DiskInfo DiskInfo { get; set; }
+        public DiskInfoWrapper DiskInfo { get; set; }
     }
 
     /// <summary>A toggle button that shows OnImage while checked and OffImage otherwise.</summary>
@@ -183,9 +183,20 @@ namespace DD.UserControls
         }
     }
 
-    /// <summary>The placeholder shown where a list is empty (its text comes from the view model).</summary>
+    /// <summary>
+    /// The placeholder shown where a list is empty (its text comes from the view model); a click
+    /// on it raises Click.
+    /// </summary>
     public class ucEmptyPlaceholder : UserControl
     {
+        public event RoutedEventHandler Click;
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            Click?.Invoke(this, new RoutedEventArgs());
+        }
+
         public ucEmptyPlaceholder()
         {
             var text = new TextBlock
@@ -199,10 +210,16 @@ namespace DD.UserControls
         }
     }
 
-    /// <summary>Tips below the disk list; RotateTips shows the next one.</summary>
+    /// <summary>Tips shown while the disk list is empty; RotateTips shows the next one.</summary>
     public class ucTipView : UserControl
     {
-        private static readonly string[] TipKeys = { "msg3117", "msg3118", "msg3119", "msg3120" };
+        private static readonly string[] Tips =
+        {
+            "Connect the drive you want to recover files from; it appears in the list.",
+            "A disk image (.dmg, .iso, .dd) can be attached from the menu and scanned like a disk.",
+            "Choose a disk and search it for lost data; results can be reviewed while the scan runs.",
+            "Do not save recovered files to the disk you are recovering from."
+        };
         private readonly TextBlock text = new TextBlock { TextWrapping = TextWrapping.Wrap };
         private int index = -1;
 
@@ -214,8 +231,8 @@ namespace DD.UserControls
 
         public void RotateTips()
         {
-            index = (index + 1) % TipKeys.Length;
-            text.Text = Localizer.LocalizeString?.Invoke(TipKeys[index]) ?? string.Empty;
+            index = (index + 1) % Tips.Length;
+            text.Text = Tips[index];
         }
     }
 
@@ -232,8 +249,8 @@ namespace DD.UserControls
             var panel = new DockPanel { Margin = new Thickness(16), Width = 520 };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
             DockPanel.SetDock(buttons, Dock.Bottom);
-            var agree = new Button { Content = Resources.Strings.Default_aspx.msgcontinue, MinWidth = 100, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
-            var disagree = new Button { Content = Resources.Strings.Default_aspx.msgquit, MinWidth = 100, IsCancel = true };
+            var agree = new Button { Content = DD.Resources.Strings.Default_aspx.msgcontinue, MinWidth = 100, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
+            var disagree = new Button { Content = DD.Resources.Strings.Default_aspx.msgquit, MinWidth = 100, IsCancel = true };
             agree.Click += BtnAgree_Click;
             disagree.Click += BtnDisagree_Click;
             buttons.Children.Add(agree);
@@ -242,7 +259,8 @@ namespace DD.UserControls
             panel.Children.Add(new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
-                Text = Localizer.LocalizeString?.Invoke("msg0595") ?? string.Empty
+                Text = "Please read and accept the licence agreement to use the program. "
+                     + "Continue accepts it; Quit declines it and closes the program."
             });
             Content = panel;
         }
@@ -445,6 +463,12 @@ namespace DD.UserControls
                 if (Application.Current.Windows[i] is HexViewerWindow hex && hex.disk == null)
                     hex.Close();
             }
+        }
+
+        /// <summary>The results' root changed (its disk went away): the files are shown again.</summary>
+        public void ReloadRootFolder()
+        {
+            SessionManager.shared.filesChanged(true);
         }
 
         /// <summary>Hands the session manager's filters to the shown files again.</summary>

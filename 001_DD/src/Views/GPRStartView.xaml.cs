@@ -39,6 +39,7 @@ namespace DD.Views
 
         private void StorageInfoView_LinkedButtonClicked(object? sender, EventArgs e)
         {
+            ViewModel?.LoadLastSession();
         }
 
         private void panEmptyPlaceHolder_Click(object sender, RoutedEventArgs e)
@@ -139,7 +140,7 @@ namespace DD.Views
         bool isGprDisk(DiskInfo disk)
         {
             DiskInfoWrapper wrapper = DiskInfoWrapper.Get(disk);
-            if (wrapper != null && wrapper.HasRaid(disk))
+            if (wrapper != null && DiskInfoWrapper.HasRaid(disk))
                 return false;
             // not gpr available
             if (!wrapper.IsGPRAvailable && !ShowHidden)

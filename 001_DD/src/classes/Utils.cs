@@ -82,22 +82,9 @@ namespace DD.classes
         }
 
         /// <summary>The name of a scan method, as the results and logs show it.</summary>
-        public static string ScanTypeToString(this ScanType type)
+        public static string ScanTypeToString(ScanType type)
         {
-            switch (type)
-            {
-                case ScanType.stQuickScan: return "Quick scan";
-                case ScanType.stDeepScan: return "Deep scan";
-                case ScanType.stMegaScan: return "All recovery methods";
-                case ScanType.stGPR: return "Camera recovery";
-                case ScanType.stLostPartitions: return "Search for lost partitions";
-                case ScanType.stVaultScan: return "Recovery Vault";
-                case ScanType.stFSCheck: return "File system check";
-                case ScanType.stFSCheckFix: return "File system check and repair";
-                case ScanType.stCloneEnScan: return "Byte-to-byte scan";
-                case ScanType.NotSet: return "Unknown scan";
-                default: return type.ToString();
-            }
+            return ScanTypeExtensions.ScanTypeToString(type);
         }
 
         #endregion
@@ -377,14 +364,14 @@ namespace DD.classes
         /// </summary>
         public static bool CheckServiceVailtActivity()
         {
-            if (DisksEnumerator.shared.isVaultServiceActive())
+            if (DisksEnumerator.shared.isVaultServiceActive)
                 return true;
-            var answer = ShowMessage(Strings.msg0864, Strings.msgalert, MessageBoxButton.YesNo,
+            var answer = ShowMessage(Strings.msg2981, Strings.msg2257, MessageBoxButton.YesNo,
                 yesText: Strings.msgyes, noText: Strings.msgno, image: MessageBoxImage.Warning);
             if (answer != MessageBoxResult.Yes)
                 return false;
             DisksEnumerator.shared.activateVaultService();
-            return DisksEnumerator.shared.isVaultServiceActive();
+            return DisksEnumerator.shared.isVaultServiceActive;
         }
 
         /// <summary>
@@ -471,10 +458,13 @@ namespace DD.classes
             }
         }
 
-        /// <summary>The page of the video repair tool, in the program's language.</summary>
+        /// <summary>
+        /// The page about repairing recovered videos. The resources hold no address of its own,
+        /// so the help pages (msg0607) are opened.
+        /// </summary>
         public static string GetVRUrl()
         {
-            return Localizer.LocalizeString("msg3841");
+            return Localizer.LocalizeString("msg0607");
         }
 
         /// <summary>Opens a folder in Explorer.</summary>
@@ -524,7 +514,7 @@ namespace DD.classes
     public static class ProcessStartHelper
     {
         /// <summary>Opens the file with its program, or asks for one ("Open with").</summary>
-        public static void OpenWithDialog(string path, bool alwaysAsk)
+        public static void OpenWithDialog(string path, bool alwaysAsk = true)
         {
             try
             {
