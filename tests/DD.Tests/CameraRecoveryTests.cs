@@ -42,7 +42,7 @@ public class CameraRecoveryTests : IDisposable
     /// An H.264 MP4: frames of 6 to 12 KiB, each one NAL unit (an IDR slice, then others), one
     /// frame a chunk; the moov before the mdat, or after it as action cameras write it.
     /// </summary>
-    static byte[] MakeMp4(int frames, int seed, bool moovFirst = true)
+    static byte[] MakeMp4(int frames, int seed, bool moovFirst = true, string? firmware = null)
     {
         var rnd = new Random(seed);
         var data = new List<byte[]>();
@@ -68,8 +68,9 @@ public class CameraRecoveryTests : IDisposable
                 Box("stsc", Full(1, 1, 1, 1)),
                 Box("stco", Full(new[] { (uint)frames }.Concat(offsets).ToArray())));
             var hdlr = Box("hdlr", Full(0), Encoding.ASCII.GetBytes("vide"), new byte[13]);
+            var udta = firmware == null ? Array.Empty<byte>() : Box("udta", Box("FIRM", Encoding.ASCII.GetBytes(firmware)));
             return Box("moov", Box("mvhd", Full(0, 0, 1000, 1000 * (uint)frames / 30, 0x10000), new byte[80]),
-                Box("trak", Box("mdia", hdlr, Box("minf", stbl))));
+                Box("trak", Box("mdia", hdlr, Box("minf", stbl))), udta);
         }
         int moovSize = Moov(0).Length;
         var mdat = Box("mdat", data.ToArray());
@@ -139,13 +140,14 @@ public class CameraRecoveryTests : IDisposable
     }
 
     [Fact]
-    public void ClusterLayoutTheVideoStartsAgreeOnIsSuggestedFirst()
+    public void ClusterLayoutAndCameraTypeComeFromTheVideosFound()
     {
-        // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9.
+        // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9,
+        // two from a Hero9, one from a Hero8.
         const int start = 32 * 512;
         var image = new byte[start + 12 * Cluster];
         foreach (int k in new[] { 1, 4, 9 })
-            MakeMp4(3, k).CopyTo(image, start + k * Cluster);
+            MakeMp4(3, k, firmware: k == 4 ? "HD8.01.02.51.00" : "HD9.01.01.60.00").CopyTo(image, start + k * Cluster);
         Scan(image);
 
         var suggested = Scanner.shared.gprScanner.SuggestedClusterParameters;
@@ -154,5 +156,8 @@ public class CameraRecoveryTests : IDisposable
         // The scan rebuilds with that layout: each video from its own cluster.
         Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         Assert.Equal(3, Files(SessionManager.shared.structuredFiles()).Count(f => f.name.EndsWith(".mp4")));
+        // The camera types the host is told of: by the videos' firmware, most found first.
+        Assert.Equal(new[] { GprCameraType.Hero9, GprCameraType.Hero8 }, Scanner.shared.gprScanner.CameraTypesDetectedSorted.Select(kv => kv.Key));
+        Assert.Equal(GprCameraType.Hero9, Scanner.shared.gprScanner.CameraType);
     }
 }
