@@ -102,6 +102,47 @@ public class AttachImageTests : IDisposable
     }
 
     [Fact]
+    public void BitLockerPartitionShowsTheIdOfItsRecoveryKey()
+    {
+        // A BitLocker volume at 1 MiB: its boot sector points at the FVE metadata block at 64 KiB,
+        // whose entries hold a key protected by a startup key and one by a recovery password.
+        var image = new byte[4 * MiB];
+        var vol = MiB;
+        System.Text.Encoding.ASCII.GetBytes("-FVE-FS-").CopyTo(image, vol + 3);
+        BitConverter.GetBytes(65536ul).CopyTo(image, vol + 0xB0);
+        image[vol + 510] = 0x55; image[vol + 511] = 0xAA;
+        int meta = vol + 65536;
+        System.Text.Encoding.ASCII.GetBytes("-FVE-FS-").CopyTo(image, meta);
+        var recoveryId = Guid.NewGuid();
+        int at = meta + 64 + 48;
+        foreach (var (id, protection) in new[] { (Guid.NewGuid(), (ushort)0x0200), (recoveryId, (ushort)0x0800) })
+        {
+            BitConverter.GetBytes((ushort)36).CopyTo(image, at);
+            BitConverter.GetBytes((ushort)2).CopyTo(image, at + 2);      // volume master key
+            BitConverter.GetBytes((ushort)8).CopyTo(image, at + 4);
+            id.ToByteArray().CopyTo(image, at + 8);
+            BitConverter.GetBytes(protection).CopyTo(image, at + 8 + 26);
+            at += 36;
+        }
+        BitConverter.GetBytes((uint)(at - meta - 64)).CopyTo(image, meta + 64);
+        DiskImages.WriteMbr(image, (0x07, 2048, 4096));
+        var path = Path.Combine(dir, "bitlocker.img");
+        File.WriteAllBytes(path, image);
+        var disk = DisksEnumerator.shared.AttachImage(path);
+        Assert.NotNull(disk);
+        try
+        {
+            var part = Assert.Single(disk.children);
+            Assert.Equal(DiskType.DTBitlockerVolume, part.diskType);
+            Assert.Equal(recoveryId.ToString("B").ToUpperInvariant(), part.extraInfo[DiskInfo.ExtraBitlockerRecoveryKey]);
+        }
+        finally
+        {
+            DisksEnumerator.shared.DetachDisk(disk);
+        }
+    }
+
+    [Fact]
     public void MissingFileIsNotAttached()
     {
         int before = DisksEnumerator.shared.disks().Length;
