@@ -98,37 +98,48 @@ public class CameraRecoveryTests : IDisposable
         return result;
     }
 
-    /// <summary>Writes the image, attaches it and runs the camera scan with automatic settings.</summary>
-    void Scan(byte[] image)
+    /// <summary>
+    /// Writes the image, attaches it and runs the camera scan with the cluster size and start
+    /// (sectors) the user gave, -1 for "auto" as GPRStartView passes it.
+    /// </summary>
+    void Scan(byte[] image, long clusterSize = -1, long clusterStart = -1)
     {
         var path = Path.Combine(dir, "card.img");
         File.WriteAllBytes(path, image);
         disk = DisksEnumerator.shared.AttachImage(path);
         Assert.NotNull(disk);
         DisksEnumerator.shared.selected = disk;
-        // "Auto" in GPRStartView: -1 for the camera type, the cluster size and its start.
-        var parameters = new NSDictionary { { "CameraType", -1L }, { "ClusterSize", -1L }, { "ClusterStart", -1L } };
+        var parameters = new NSDictionary { { "CameraType", -1L }, { "ClusterSize", clusterSize }, { "ClusterStart", clusterStart } };
         Assert.Null(Run(c => Scanner.shared.beginScan(ScanType.stGPRScan, r => true, parameters, c)));
     }
 
+    /// <summary>
+    /// Camera writes at 32 KiB clusters (the scan's default grid), the moov first or last; and at
+    /// 16 KiB clusters, which the user gives.
+    /// </summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void InterleavedVideoIsRebuiltAndRecoveredWhole(bool moovFirst)
+    [InlineData(true, -1)]
+    [InlineData(false, -1)]
+    [InlineData(false, 32)]
+    public void InterleavedVideoIsRebuiltAndRecoveredWhole(bool moovFirst, int userClusterSectors)
     {
+        int cluster = userClusterSectors > 0 ? userClusterSectors * 512 : Cluster;
         var mp4 = MakeMp4(40, 1, moovFirst);
-        var other = new byte[20 * Cluster];
+        int videoClusters = (mp4.Length + cluster - 1) / cluster;
+        var other = new byte[videoClusters * cluster];
         new Random(2).NextBytes(other);
         // Clusters: empty, then the video's and the other file's in turn, then empty.
-        int videoClusters = (mp4.Length + Cluster - 1) / Cluster;
-        var image = new byte[(2 * videoClusters + 4) * Cluster];
+        var image = new byte[(2 * videoClusters + 4) * cluster];
         for (int k = 0; k < videoClusters; k++)
         {
-            int n = Math.Min(Cluster, mp4.Length - k * Cluster);
-            Array.Copy(mp4, k * Cluster, image, (1 + 2 * k) * Cluster, n);
-            Array.Copy(other, k * Cluster, image, (2 + 2 * k) * Cluster, Cluster);
+            int n = Math.Min(cluster, mp4.Length - k * cluster);
+            Array.Copy(mp4, k * cluster, image, (1 + 2 * k) * cluster, n);
+            Array.Copy(other, k * cluster, image, (2 + 2 * k) * cluster, cluster);
         }
-        Scan(image);
+        if (userClusterSectors > 0)
+            Scan(image, userClusterSectors, 0);
+        else
+            Scan(image);
 
         Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         SessionManager.shared.structuredFiles().Mark = true;
