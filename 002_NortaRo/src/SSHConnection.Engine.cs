@@ -482,15 +482,32 @@ namespace NortaRo
             {
                 makeLinuxDisks(machine);
             }
-            // Each remote disk is read as a TSK image, as local disks are.
+            // Each remote disk is read as a TSK image, as local disks are; a device without
+            // partitions of its own (a partition, or a disk that holds a file system directly)
+            // opens its file system through it, as a local volume does.
             foreach (DiskInfo d in machine.allChildren)
             {
-                openImage(d);
+                if (openImage(d) && d.children.Length == 0)
+                {
+                    openFileSystem(d);
+                }
             }
             // The host is added with its whole tree, so its disks are announced with it.
             DisksEnumerator.shared._addDisk(machine);
             GC.KeepAlive(this);
             return machine;
+        }
+
+        private static unsafe void openFileSystem(DiskInfo d)
+        {
+            TSK_FS_INFO* tfs = Module1.smartOpenImg(d.imgInfo, 0);
+            if (tfs == null)
+            {
+                return;
+            }
+            d.fs = new AbstractFileSystem(tfs);
+            d.fs.blockSize = d.sectorSize;
+            d._readVolume();
         }
 
         private void makeLinuxDisks(DiskInfo machine)
