@@ -2,14 +2,21 @@ using NortaRo;
 using Xunit;
 
 // Remote disks over SSH (issue 14), against the OpenSSH server that tests/setup/t3.sh starts on
-// 127.0.0.1:2222 with the account ddtest and a loop device over /var/lib/ddtests/ssh-disk.img.
-[Collection("engine")]
-public class SshTests
+// 127.0.0.1:2222 with the account ddtest and a loop device over /var/lib/ddtests/ssh-fat.img, a
+// FAT16 file system holding REMOTE.BIN.
+[Collection("DisksEnumerator.selected")]
+public class SshTests : IDisposable
 {
     const string Host = "127.0.0.1";
     const ushort Port = 2222;
     const string User = "ddtest";
-    const string Image = "/var/lib/ddtests/ssh-disk.img";
+    const string Image = "/var/lib/ddtests/ssh-fat.img";
+    readonly string output = Path.Combine(Path.GetTempPath(), "ssh-out-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(output)) Directory.Delete(output, true);
+    }
 
     // As NewConnectionWindow does: DisksEnumerator.connectSHH, the answer on another thread.
     static (string error, DiskInfo disk) Connect(string password)
@@ -25,6 +32,16 @@ public class SshTests
 
     static string Sys(string name, string file) => File.ReadAllText($"/sys/class/block/{name}/{file}").Trim();
 
+    static string Name(DiskInfo d) => Path.GetFileName(d.DevicePath);
+
+    // The loop device over the setup's image, as the server lists it.
+    static DiskInfo RemoteLoop(DiskInfo machine)
+    {
+        string loop = Directory.GetDirectories("/sys/class/block", "loop*").Select(Path.GetFileName)
+            .FirstOrDefault(n => File.Exists($"/sys/class/block/{n}/loop/backing_file") && Sys(n, "loop/backing_file") == Image);
+        return loop == null ? null : machine.allChildren.Single(d => Name(d) == loop);
+    }
+
     [Fact]
     public void ConnectListsDisksAndReadsThroughRemoteDd()
     {
@@ -39,19 +56,17 @@ public class SshTests
             foreach (DiskInfo d in remote)
             {
                 // Sizes from blockdev (run through sudo), partitions under their disks.
-                Assert.Equal(ulong.Parse(Sys(d.label, "size")) * 512, d.size);
-                bool partition = File.Exists($"/sys/class/block/{d.label}/partition");
+                Assert.Equal(ulong.Parse(Sys(Name(d), "size")) * 512, d.size);
+                bool partition = File.Exists($"/sys/class/block/{Name(d)}/partition");
                 Assert.Equal(partition, d.diskType == DiskType.DTSSHPartition);
-                string sysParent = Path.GetFileName(Path.GetDirectoryName(new DirectoryInfo($"/sys/class/block/{d.label}").ResolveLinkTarget(true)!.FullName));
-                Assert.Equal(partition ? sysParent : Host, d.parents[0].label);
+                string sysParent = Path.GetFileName(Path.GetDirectoryName(new DirectoryInfo($"/sys/class/block/{Name(d)}").ResolveLinkTarget(true)!.FullName));
+                Assert.Equal(partition ? sysParent : Host, partition ? Name(d.parents[0]) : d.parents[0].label);
             }
 
-            // The loop device over the setup's image, read against the image itself; without
-            // one, any listed disk against its device.
-            string loop = Directory.GetDirectories("/sys/class/block", "loop*").Select(Path.GetFileName)
-                .FirstOrDefault(n => File.Exists($"/sys/class/block/{n}/loop/backing_file") && Sys(n, "loop/backing_file") == Image);
-            DiskInfo disk = loop != null ? remote.Single(d => d.label == loop) : remote.First(d => d.size >= 4096 && File.Exists(d.DevicePath));
-            string direct = loop != null ? Image : disk.DevicePath;
+            // The loop device read against the image itself; without one, any listed disk
+            // against its device.
+            DiskInfo disk = RemoteLoop(machine) ?? remote.First(d => d.size >= 4096 && File.Exists(d.DevicePath));
+            string direct = RemoteLoop(machine) != null ? Image : disk.DevicePath;
 
             // As the hex viewer reads a disk (DDIOStream), from a place off the block grid.
             long at = disk.size >= (2 << 20) ? (1 << 20) - 1000 : 100;
@@ -89,5 +104,46 @@ public class SshTests
         Assert.Null(disk);
         Assert.Contains("Permission denied", error);
         Assert.Null(DisksEnumerator.shared.disks().FirstOrDefault(d => d.diskType == DiskType.DTSSH && d.label == Host));
+    }
+
+    [Fact]
+    public void RemoteVolumeIsScannedAndItsFileRecovered()
+    {
+        var (error, machine) = Connect("ddtest-pw");
+        Assert.Null(error);
+        try
+        {
+            // Its file system read through the TSK image over the remote dd.
+            DiskInfo disk = RemoteLoop(machine);
+            Assert.True(disk != null, "no loop device over " + Image);
+            Assert.Equal(FSType.FAT16, disk.fsType);
+            Assert.Equal("REMOTEVOL", disk.label);
+
+            DisksEnumerator.shared.selected = disk;
+            string result = "no answer";
+            using (var done = new ManualResetEventSlim())
+            {
+                Scanner.shared.beginScan(ScanType.QuickScan, null, e => { result = e; done.Set(); });
+                Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            }
+            Assert.Null(result);
+            AbstractFolder plain = SessionManager.shared.plainFiles();
+            AbstractFSObject file = Enumerable.Range(0, (int)plain.childrenCount).Select(i => plain.childAtIndex(i)).Single(f => f.name == "REMOTE.BIN");
+
+            SessionManager.shared.SetMark(new[] { file }, true);
+            result = "no answer";
+            using (var done = new ManualResetEventSlim())
+            {
+                SessionManager.shared.recoverFiles(output, null, e => { result = e; done.Set(); });
+                Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            }
+            Assert.Null(result);
+            string recovered = Directory.GetFiles(output, "REMOTE.BIN", SearchOption.AllDirectories).Single();
+            Assert.Equal(File.ReadAllBytes("/var/lib/ddtests/REMOTE.BIN"), File.ReadAllBytes(recovered));
+        }
+        finally
+        {
+            DisksEnumerator.shared.DetachDisk(machine);
+        }
     }
 }

@@ -1,12 +1,14 @@
 #!/usr/bin/env bash
 # What the SSH test (SshTests) needs: an OpenSSH server of its own on 127.0.0.1:2222 with the test
 # account ddtest (password ddtest-pw, sudo with that password), and a loop device over a small
-# image file, the remote disk the test reads through the remote dd. Run as root; idempotent.
+# image file, the remote disk the test reads through the remote dd: a FAT16 file system holding
+# REMOTE.BIN (1.5 MiB). Run as root; idempotent.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
-if [ ! -x /usr/sbin/sshd ] || ! command -v sudo >/dev/null 2>&1 || ! command -v losetup >/dev/null 2>&1; then
+if [ ! -x /usr/sbin/sshd ] || ! command -v sudo >/dev/null 2>&1 || ! command -v losetup >/dev/null 2>&1 \
+   || ! command -v mkfs.fat >/dev/null 2>&1 || ! command -v mcopy >/dev/null 2>&1; then
   apt-get update -qq
-  apt-get install -y -qq openssh-server sudo util-linux >/dev/null
+  apt-get install -y -qq openssh-server sudo util-linux dosfstools mtools >/dev/null
 fi
 
 if ! id ddtest >/dev/null 2>&1; then
@@ -18,16 +20,22 @@ chmod 440 /etc/sudoers.d/ddtest
 
 dir=/var/lib/ddtests
 mkdir -p "$dir"
-if [ ! -s "$dir/ssh-disk.img" ]; then
-  head -c 2097152 /dev/urandom > "$dir/ssh-disk.img.tmp"
-  mv "$dir/ssh-disk.img.tmp" "$dir/ssh-disk.img"
+img="$dir/ssh-fat.img"
+if [ ! -s "$img" ] || [ ! -s "$dir/REMOTE.BIN" ]; then
+  losetup -j "$img" 2>/dev/null | cut -d: -f1 | xargs -r losetup -d
+  rm -f "$img.tmp" "$dir/REMOTE.BIN"
+  truncate -s 4M "$img.tmp"
+  mkfs.fat -F 16 -s 1 -n REMOTEVOL "$img.tmp" >/dev/null
+  head -c 1572864 /dev/urandom > "$dir/REMOTE.BIN"
+  mcopy -i "$img.tmp" "$dir/REMOTE.BIN" ::/REMOTE.BIN
+  mv "$img.tmp" "$img"
 fi
 chmod 755 "$dir"
-chmod 644 "$dir/ssh-disk.img"
+chmod 644 "$img" "$dir/REMOTE.BIN"
 # Where loop devices cannot be attached (some containers), the test reads another disk the
 # server lists.
-if [ -z "$(losetup -j "$dir/ssh-disk.img" 2>/dev/null)" ]; then
-  losetup -f -r "$dir/ssh-disk.img" 2>/dev/null || echo "t3.sh: no loop device for $dir/ssh-disk.img" >&2
+if [ -z "$(losetup -j "$img" 2>/dev/null)" ]; then
+  losetup -f -r "$img" 2>/dev/null || echo "t3.sh: no loop device for $img" >&2
 fi
 
 ssh-keygen -A >/dev/null
