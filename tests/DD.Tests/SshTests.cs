@@ -65,8 +65,9 @@ public class SshTests : IDisposable
 
             // The loop device read against the image itself; without one, any listed disk
             // against its device.
-            DiskInfo disk = RemoteLoop(machine) ?? remote.First(d => d.size >= 4096 && File.Exists(d.DevicePath));
-            string direct = RemoteLoop(machine) != null ? Image : disk.DevicePath;
+            DiskInfo loop = RemoteLoop(machine);
+            DiskInfo disk = loop ?? remote.First(d => d.size >= 4096 && File.Exists(d.DevicePath));
+            string direct = loop != null ? Image : disk.DevicePath;
 
             // As the hex viewer reads a disk (DDIOStream), from a place off the block grid.
             long at = disk.size >= (2 << 20) ? (1 << 20) - 1000 : 100;
