@@ -57,7 +57,16 @@ namespace NortaRo
         {
             string file = Path.Combine(Path.GetTempPath(), "nortaro-" + Guid.NewGuid().ToString("N") + ".ddscan");
             File.Copy(sessionFile, file, true);
-            return new SessionDatabase(file, true);
+            try
+            {
+                return new SessionDatabase(file, true);
+            }
+            catch (Exception)
+            {
+                // A file that is no session database leaves no working copy behind.
+                try { File.Delete(file); } catch (Exception) { }
+                throw;
+            }
         }
 
         /// <summary>
