@@ -32,7 +32,7 @@ sealed class ScanImage : IDisposable
     /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
     /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk.
     /// </summary>
-    public ScanImage(long length = 0, bool attach = true, bool partitioned = false)
+    public ScanImage(long length = 0, bool partitioned = false)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -60,25 +60,25 @@ sealed class ScanImage : IDisposable
             DiskImages.WriteMbr(disk, (0x06, PartAt / Sector, (uint)(fat.Length / Sector)));
             File.WriteAllBytes(Path_, disk);
         }
-        if (attach) Attach();
+        Attach();
     }
 
+    /// <summary>Attaches the image as the attach command does and selects it.</summary>
     public void Attach()
     {
         Disk = DisksEnumerator.shared.AttachImage(Path_) ?? throw new Exception("the image did not open");
         DisksEnumerator.shared.selected = Disk;
     }
 
-    public byte[] ImageBytes(long at, int count) => File.ReadAllBytes(Path_).Skip((int)at).Take(count).ToArray();
-
     static void Run(string tool, string args)
     {
         var psi = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.Environment["MTOOLS_SKIP_CHECK"] = "1";
         using var p = Process.Start(psi)!;
-        string err = p.StandardError.ReadToEnd();
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        if (p.ExitCode != 0) throw new Exception(tool + " " + args + ": " + err);
+        if (p.ExitCode != 0) throw new Exception(tool + " " + args + ": " + err.Result);
     }
 
     /// <summary>Runs a scan as the app does and waits for its end; returns what complete got.</summary>
@@ -116,6 +116,7 @@ sealed class ScanImage : IDisposable
 
     public void Dispose()
     {
+        SessionManager.shared.cleanScanSession();   // closes the session's working file
         if (Disk != null) DisksEnumerator.shared.DetachDisk(Disk);
         DisksEnumerator.shared.selected = null;
         Directory.Delete(Dir, true);
