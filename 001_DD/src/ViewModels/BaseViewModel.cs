@@ -321,6 +321,22 @@ namespace DD.ViewModels
             set { _filtersButtonChecked = value; OnPropertyChanged("FiltersButtonChecked"); }
         }
 
+        private System.Windows.Media.ImageSource _startStopButtonImage;
+        /// <summary>The image of the start/stop button (start, pause, stop, complete...).</summary>
+        public System.Windows.Media.ImageSource StartStopButtonImage
+        {
+            get { return _startStopButtonImage; }
+            set { _startStopButtonImage = value; OnPropertyChanged("StartStopButtonImage"); }
+        }
+
+        private DD.Commands.MainCommands _startStopButtonArg = DD.Commands.MainCommands.cmdStart;
+        /// <summary>The command the start/stop button runs now.</summary>
+        public DD.Commands.MainCommands StartStopButtonArg
+        {
+            get { return _startStopButtonArg; }
+            set { _startStopButtonArg = value; OnPropertyChanged("StartStopButtonArg"); }
+        }
+
         #endregion
 
         #region Screen state
@@ -441,6 +457,31 @@ namespace DD.ViewModels
             set { MainToolbar.Instance.UnmountResultsButtonVisible = value; OnPropertyChanged("UnmountResultsButtonVisible"); }
         }
 
+        private bool _splashViewVisible;
+        /// <summary>The screen's introduction (splash) is shown instead of its content.</summary>
+        public bool SplashViewVisible
+        {
+            get { return _splashViewVisible; }
+            set { _splashViewVisible = value; OnPropertyChanged("SplashViewVisible"); }
+        }
+
+        /// <summary>The first-run "usage statistics" notification, while it is open.</summary>
+        public ucFloatingNotification AppstatNotification
+        {
+            get { return Global.Instance.AppstatNotification; }
+        }
+
+        private bool _pauseProcess;
+        /// <summary>The screen's process is paused.</summary>
+        public bool PauseProcess
+        {
+            get { return _pauseProcess; }
+            set { _pauseProcess = value; OnPropertyChanged("PauseProcess"); }
+        }
+
+        /// <summary>The side menu tree that shows SideMenuCollection (it registers itself).</summary>
+        public DD.Views.SideBarTreeView SideBarTree { get; set; }
+
         /// <summary>The shared toolbar state.</summary>
         public MainToolbar MainToolbar
         {
@@ -512,6 +553,19 @@ namespace DD.ViewModels
         }
 
         public virtual void SideMenuSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+        }
+
+        /// <summary>The main segmented control (results view switch) changed its selection.</summary>
+        public virtual void MainSegmentedControlSelectionChanged(int selectedIndex, HandledEventArgs args)
+        {
+        }
+
+        /// <summary>
+        /// Lets the screen adapt a disk's context menu before the disk list does; a screen that
+        /// did it all sets args.Handled.
+        /// </summary>
+        public virtual void ValidateContextMenu(System.Windows.Controls.ContextMenu menu, DiskInfoWrapper disk, HandledEventArgs args)
         {
         }
 
