@@ -30,9 +30,10 @@ sealed class ScanImage : IDisposable
     /// <summary>
     /// Makes the image (4 MiB, FAT16, 512-byte clusters): KEEP.DAT and GONE.DAT (deleted) in
     /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
-    /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk.
+    /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk;
+    /// pngFile adds the PNG as the live file DOCS/PIC.PNG.
     /// </summary>
-    public ScanImage(long length = 0, bool partitioned = false)
+    public ScanImage(long length = 0, bool partitioned = false, bool pngFile = false)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -43,6 +44,11 @@ sealed class ScanImage : IDisposable
         Run("mcopy", $"-i {Path_} {Dir}/keep.dat ::/DOCS/KEEP.DAT");
         Run("mcopy", $"-i {Path_} {Dir}/gone.dat ::/DOCS/GONE.DAT");
         Run("mdel", $"-i {Path_} ::/DOCS/GONE.DAT");
+        if (pngFile)
+        {
+            File.WriteAllBytes(Path.Combine(Dir, "pic.png"), Png);
+            Run("mcopy", $"-i {Path_} {Dir}/pic.png ::/DOCS/PIC.PNG");
+        }
         using (var fs = new FileStream(Path_, FileMode.Open))
         {
             foreach (var (at, data) in new[] { (PngAt, Png), (JpegAt, Jpeg), (PdfAt, Pdf) })

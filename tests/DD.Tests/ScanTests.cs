@@ -51,6 +51,25 @@ public class ScanTests
     }
 
     [Fact]
+    public void FreeSpaceOnlyScanLeavesOutTheBlocksOfListedFiles()
+    {
+        using var img = new ScanImage(pngFile: true);
+        try
+        {
+            Scanner.shared.scanFreeSpaceOnly = true;
+            Assert.Null(ScanImage.Scan(ScanType.MegaScan));
+        }
+        finally
+        {
+            Scanner.shared.scanFreeSpaceOnly = false;
+        }
+        var found = Found();
+        Assert.Contains(found, f => f.path.EndsWith("\\DOCS\\PIC.PNG"));
+        // The PNG in the free space is carved; the one in PIC.PNG's blocks is not.
+        Assert.Equal(ScanImage.PngAt / ScanImage.Sector, (long)Assert.Single(found, f => f.path.EndsWith(".png")).start);
+    }
+
+    [Fact]
     public void PdfCutShortByTheEndOfTheSourceIsNotGivenItsFullSize()
     {
         using var img = new ScanImage(length: ScanImage.PdfAt + 100);
