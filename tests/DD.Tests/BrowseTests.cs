@@ -79,4 +79,17 @@ public class BrowseTests : IDisposable
         S.filterSizeMax = 1000UL;
         Assert.Empty(Shown());
     }
+
+    [Fact]
+    public void PlainListSortsBySizeBothWays()
+    {
+        ScanImage.Update();
+        var plain = S.plainFiles();
+        ulong[] Sizes() => Enumerable.Range(0, (int)plain.childrenCount).Select(i => ((AbstractFile)plain.childAtIndex(i)).size).ToArray();
+        plain.sort = FolderObjectSort.Size;
+        Assert.Equal(Sizes().OrderBy(x => x), Sizes());
+        Assert.Equal(6, Sizes().Length);
+        plain.sort = FolderObjectSort.SizeReverse;
+        Assert.Equal(Sizes().OrderByDescending(x => x), Sizes());
+    }
 }

@@ -49,6 +49,10 @@ public class RecoverTests : IDisposable
         foreach (var (name, bytes) in expected)
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dest, Local(name))));
         Assert.All(ScanImage.Files(SessionManager.shared.structuredFiles()), f => Assert.True(f.recovered));
+        // "Mark not recovered" then finds nothing left to mark.
+        SessionManager.shared.structuredFiles().Mark = false;
+        SessionManager.shared.checkOnlyUnrecovered();
+        Assert.Equal(0UL, SessionManager.shared.selectedFiles);
     }
 
     [Fact]
