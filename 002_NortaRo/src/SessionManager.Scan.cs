@@ -559,6 +559,10 @@ namespace NortaRo
 				e.Result = "Error: cant create new scan";
 				return;
 			}
+			// The loaded session reads from its own disk (partitionForLoadedSession), not from the
+			// disk scanned last.
+			Scanner.shared.scanDisk = null;
+			Scanner.shared.scanDiskParents.Clear();
 			sc.database.Close();
 			sc.database = db;
 			sc.initSession(db.getInfo("session") as NSDictionary);
