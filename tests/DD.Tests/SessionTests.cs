@@ -38,10 +38,9 @@ public class SessionTests : IDisposable
         ulong pictures = SessionManager.shared.countForFileGroup(FileGroupType.Pictures);
         Assert.Null(Run(SessionManager.shared.saveSession, file));
 
-        // A fresh start: the session and the image are let go, the image is attached again.
-        SessionManager.shared.cleanScanSession();
-        DisksEnumerator.shared.DetachDisk(img.Disk);
-        img.Attach();
+        // Another disk is scanned meanwhile; then the session is loaded in its place.
+        using var other = new ScanImage(partitioned: true);
+        Assert.Null(ScanImage.Scan(ScanType.DeepScan));
 
         Assert.Null(Run(SessionManager.shared.loadSession, file));
         Assert.Equal(before, Listed());
@@ -49,12 +48,18 @@ public class SessionTests : IDisposable
         Assert.Equal(1UL, SessionManager.shared.selectedFiles);
         Assert.Equal((ulong)ScanImage.Pdf.Length, SessionManager.shared.selectedSize);
         Assert.Same(img.Disk, SessionManager.shared.partitionForLoadedSession());
+        DisksEnumerator.shared.selected = img.Disk;
 
         var loaded = ScanImage.Files(SessionManager.shared.structuredFiles()).Single(f => f.name.EndsWith(".pdf"));
         using var stream = new DDIOStream(loaded);
         var bytes = new byte[ScanImage.Pdf.Length];
         Assert.Equal(bytes.Length, stream.Read(bytes, 0, bytes.Length));
         Assert.Equal(ScanImage.Pdf, bytes);
+
+        // The loaded session's files are recovered from its own disk.
+        string dest = Path.Combine(img.Dir, "out");
+        Assert.Null(Run((to, p, c) => SessionManager.shared.recoverFiles(to, r => true, c), dest));
+        Assert.Equal(ScanImage.Pdf, File.ReadAllBytes(Path.Combine(dest, Path.Combine(loaded.fileName.TrimStart('\\').Split('\\')))));
     }
 
     [Fact]
