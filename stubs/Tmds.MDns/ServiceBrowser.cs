@@ -65,7 +65,10 @@ namespace Tmds.MDns
                     throw new InvalidOperationException("Browsing has already started.");
                 _types.Clear();
                 _types.AddRange(serviceTypes.Select(t => t.TrimEnd('.')));
-                _mdns = new MulticastService();
+                // DD_MDNS_INTERFACE keeps the browsing on one network interface (the tests name the
+                // loopback one, so that nothing leaves this machine).
+                string only = Environment.GetEnvironmentVariable("DD_MDNS_INTERFACE");
+                _mdns = only == null ? new MulticastService() : new MulticastService(nics => nics.Where(n => n.Name == only));
                 _discovery = new ServiceDiscovery(_mdns);
                 _discovery.ServiceInstanceDiscovered += OnInstanceDiscovered;
                 _discovery.ServiceInstanceShutdown += OnInstanceShutdown;
