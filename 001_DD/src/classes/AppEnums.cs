@@ -125,14 +125,12 @@ namespace DD.classes
         DTGOthers = 800
     }
 
-    /// <summary>A scan method a storage offers (the storage screen's method list).</summary>
+    /// <summary>
+    /// A scan method a storage offers (StorageStartBaseViewModel.ScanMethods). No method is put
+    /// in the list yet, so no member is named.
+    /// </summary>
     public enum StorageScanMethod
     {
-        Quick,
-        Deep,
-        AllMethods,
-        GPR,
-        LostPartitions
     }
 
     /// <summary>State of a finished or running process screen.</summary>
