@@ -482,15 +482,32 @@ namespace NortaRo
             {
                 makeLinuxDisks(machine);
             }
-            // Each remote disk is read as a TSK image, as local disks are.
+            // Each remote disk is read as a TSK image, as local disks are; a device without
+            // partitions of its own (a partition, or a disk that holds a file system directly)
+            // opens its file system through it, as a local volume does.
             foreach (DiskInfo d in machine.allChildren)
             {
-                openImage(d);
+                if (openImage(d) && d.children.Length == 0)
+                {
+                    openFileSystem(d);
+                }
             }
             // The host is added with its whole tree, so its disks are announced with it.
             DisksEnumerator.shared._addDisk(machine);
             GC.KeepAlive(this);
             return machine;
+        }
+
+        private static unsafe void openFileSystem(DiskInfo d)
+        {
+            TSK_FS_INFO* tfs = Module1.smartOpenImg(d.imgInfo, 0);
+            if (tfs == null)
+            {
+                return;
+            }
+            d.fs = new AbstractFileSystem(tfs);
+            d.fs.blockSize = d.sectorSize;
+            d._readVolume();
         }
 
         private void makeLinuxDisks(DiskInfo machine)
@@ -665,7 +682,19 @@ namespace NortaRo
                 error = "Not a remote disk.";
                 return null;
             }
-            return readFromDevice((string)path, true, offset, len, (uint)bsize, ref error);
+            // The remote dd reads whole blocks: the blocks that hold the range are read, and the
+            // range is cut out of them.
+            ulong bs = (uint)bsize;
+            ulong start = offset / bs * bs;
+            byte[] data = readFromDevice((string)path, true, start, (offset + len - start + bs - 1) / bs * bs, (uint)bsize, ref error);
+            if (data == null || start == offset && (ulong)data.Length <= len)
+            {
+                return data;
+            }
+            int skip = (int)(offset - start);
+            var range = new byte[Math.Max(0, Math.Min((int)len, data.Length - skip))];
+            Array.Copy(data, skip, range, 0, range.Length);
+            return range;
         }
     }
 }

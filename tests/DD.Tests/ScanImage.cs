@@ -5,15 +5,19 @@ using System.Text;
 using NortaRo;
 using Xunit;
 
+// The engine is a set of shared instances (DisksEnumerator.shared, Scanner.shared,
+// SessionManager.shared): tests in different collections that attach, select and scan disks
+// would see each other's disks and sessions, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A small FAT image the scan tests share: two files in its file system (one of them deleted)
 /// and, in its free space, a PNG, a JPEG and a PDF; attached and selected as the app does, and
-/// scanned through Scanner.shared. The engine is one shared instance: the tests that use it run
-/// one at a time, in the collection of the tests that select a disk.
+/// scanned through Scanner.shared.
 /// </summary>
 sealed class ScanImage : IDisposable
 {
-    public const int Sector = 512;
+    public const int Sector = 512, PartAt = 1 << 20;
     public const long PngAt = 2 << 20, JpegAt = (2 << 20) + 64 * 1024, PdfAt = (2 << 20) + 128 * 1024;
     public static readonly byte[] Kept = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
     public static readonly byte[] Gone = Enumerable.Range(0, 3000).Select(i => (byte)(i * 13 + 1)).ToArray();
@@ -25,9 +29,11 @@ sealed class ScanImage : IDisposable
 
     /// <summary>
     /// Makes the image (4 MiB, FAT16, 512-byte clusters): KEEP.DAT and GONE.DAT (deleted) in
-    /// DOCS, the carved formats at fixed places past them; truncate cuts the image short.
+    /// DOCS, the carved formats at fixed places past them; length cuts the image short or makes
+    /// it longer (zeros). partitioned puts the file system in a partition at 1 MiB of a disk;
+    /// pngFile adds the PNG as the live file DOCS/PIC.PNG.
     /// </summary>
-    public ScanImage(long truncateAt = 0, bool attach = true)
+    public ScanImage(long length = 0, bool partitioned = false, bool pngFile = false)
     {
         Directory.CreateDirectory(Dir);
         Path_ = Path.Combine(Dir, "disk.img");
@@ -38,6 +44,11 @@ sealed class ScanImage : IDisposable
         Run("mcopy", $"-i {Path_} {Dir}/keep.dat ::/DOCS/KEEP.DAT");
         Run("mcopy", $"-i {Path_} {Dir}/gone.dat ::/DOCS/GONE.DAT");
         Run("mdel", $"-i {Path_} ::/DOCS/GONE.DAT");
+        if (pngFile)
+        {
+            File.WriteAllBytes(Path.Combine(Dir, "pic.png"), Png);
+            Run("mcopy", $"-i {Path_} {Dir}/pic.png ::/DOCS/PIC.PNG");
+        }
         using (var fs = new FileStream(Path_, FileMode.Open))
         {
             foreach (var (at, data) in new[] { (PngAt, Png), (JpegAt, Jpeg), (PdfAt, Pdf) })
@@ -45,27 +56,35 @@ sealed class ScanImage : IDisposable
                 fs.Position = at;
                 fs.Write(data);
             }
-            if (truncateAt > 0) fs.SetLength(truncateAt);
+            if (length > 0) fs.SetLength(length);
         }
-        if (attach) Attach();
+        if (partitioned)
+        {
+            var fat = File.ReadAllBytes(Path_);
+            var disk = new byte[PartAt + fat.Length];
+            fat.CopyTo(disk, PartAt);
+            DiskImages.WriteMbr(disk, (0x06, PartAt / Sector, (uint)(fat.Length / Sector)));
+            File.WriteAllBytes(Path_, disk);
+        }
+        Attach();
     }
 
+    /// <summary>Attaches the image as the attach command does and selects it.</summary>
     public void Attach()
     {
         Disk = DisksEnumerator.shared.AttachImage(Path_) ?? throw new Exception("the image did not open");
         DisksEnumerator.shared.selected = Disk;
     }
 
-    public byte[] ImageBytes(long at, int count) => File.ReadAllBytes(Path_).Skip((int)at).Take(count).ToArray();
-
     static void Run(string tool, string args)
     {
         var psi = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.Environment["MTOOLS_SKIP_CHECK"] = "1";
         using var p = Process.Start(psi)!;
-        string err = p.StandardError.ReadToEnd();
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        if (p.ExitCode != 0) throw new Exception(tool + " " + args + ": " + err);
+        if (p.ExitCode != 0) throw new Exception(tool + " " + args + ": " + err.Result);
     }
 
     /// <summary>Runs a scan as the app does and waits for its end; returns what complete got.</summary>
@@ -103,6 +122,7 @@ sealed class ScanImage : IDisposable
 
     public void Dispose()
     {
+        SessionManager.shared.cleanScanSession();   // closes the session's working file
         if (Disk != null) DisksEnumerator.shared.DetachDisk(Disk);
         DisksEnumerator.shared.selected = null;
         Directory.Delete(Dir, true);

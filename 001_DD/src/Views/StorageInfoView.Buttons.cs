@@ -5,13 +5,13 @@ namespace DD.Views
 {
     public partial class StorageInfoView
     {
-        /// <summary>The scan button: the screen that shows this panel starts its action.</summary>
+        /// <summary>The scan button: the screen that holds this panel starts its job.</summary>
         private void MainButton_Click(object sender, RoutedEventArgs e)
         {
             MainButtonClicked?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>The "last session" link: the screen opens the disk's last session.</summary>
+        /// <summary>The last session link: the screen opens the disk's last session.</summary>
         private void LastSessionButton_Click(object sender, RoutedEventArgs e)
         {
             LinkedButtonClicked?.Invoke(this, EventArgs.Empty);
