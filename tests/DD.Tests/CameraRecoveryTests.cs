@@ -42,7 +42,7 @@ public class CameraRecoveryTests : IDisposable
     /// An H.264 MP4: frames of 6 to 12 KiB, each one NAL unit (an IDR slice, then others), one
     /// frame a chunk; the moov before the mdat, or after it as action cameras write it.
     /// </summary>
-    static byte[] MakeMp4(int frames, int seed, bool moovFirst = true)
+    static byte[] MakeMp4(int frames, int seed, bool moovFirst = true, string? firmware = null)
     {
         var rnd = new Random(seed);
         var data = new List<byte[]>();
@@ -68,8 +68,9 @@ public class CameraRecoveryTests : IDisposable
                 Box("stsc", Full(1, 1, 1, 1)),
                 Box("stco", Full(new[] { (uint)frames }.Concat(offsets).ToArray())));
             var hdlr = Box("hdlr", Full(0), Encoding.ASCII.GetBytes("vide"), new byte[13]);
+            var udta = firmware == null ? Array.Empty<byte>() : Box("udta", Box("FIRM", Encoding.ASCII.GetBytes(firmware)));
             return Box("moov", Box("mvhd", Full(0, 0, 1000, 1000 * (uint)frames / 30, 0x10000), new byte[80]),
-                Box("trak", Box("mdia", hdlr, Box("minf", stbl))));
+                Box("trak", Box("mdia", hdlr, Box("minf", stbl))), udta);
         }
         int moovSize = Moov(0).Length;
         var mdat = Box("mdat", data.ToArray());
@@ -97,37 +98,48 @@ public class CameraRecoveryTests : IDisposable
         return result;
     }
 
-    /// <summary>Writes the image, attaches it and runs the camera scan with automatic settings.</summary>
-    void Scan(byte[] image)
+    /// <summary>
+    /// Writes the image, attaches it and runs the camera scan with the cluster size and start
+    /// (sectors) the user gave, -1 for "auto" as GPRStartView passes it.
+    /// </summary>
+    void Scan(byte[] image, long clusterSize = -1, long clusterStart = -1)
     {
         var path = Path.Combine(dir, "card.img");
         File.WriteAllBytes(path, image);
         disk = DisksEnumerator.shared.AttachImage(path);
         Assert.NotNull(disk);
         DisksEnumerator.shared.selected = disk;
-        // "Auto" in GPRStartView: -1 for the camera type, the cluster size and its start.
-        var parameters = new NSDictionary { { "CameraType", -1L }, { "ClusterSize", -1L }, { "ClusterStart", -1L } };
+        var parameters = new NSDictionary { { "CameraType", -1L }, { "ClusterSize", clusterSize }, { "ClusterStart", clusterStart } };
         Assert.Null(Run(c => Scanner.shared.beginScan(ScanType.stGPRScan, r => true, parameters, c)));
     }
 
+    /// <summary>
+    /// Camera writes at 32 KiB clusters (the scan's default grid), the moov first or last; and at
+    /// 16 KiB clusters, which the user gives.
+    /// </summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void InterleavedVideoIsRebuiltAndRecoveredWhole(bool moovFirst)
+    [InlineData(true, -1)]
+    [InlineData(false, -1)]
+    [InlineData(false, 32)]
+    public void InterleavedVideoIsRebuiltAndRecoveredWhole(bool moovFirst, int userClusterSectors)
     {
+        int cluster = userClusterSectors > 0 ? userClusterSectors * 512 : Cluster;
         var mp4 = MakeMp4(40, 1, moovFirst);
-        var other = new byte[20 * Cluster];
+        int videoClusters = (mp4.Length + cluster - 1) / cluster;
+        var other = new byte[videoClusters * cluster];
         new Random(2).NextBytes(other);
         // Clusters: empty, then the video's and the other file's in turn, then empty.
-        int videoClusters = (mp4.Length + Cluster - 1) / Cluster;
-        var image = new byte[(2 * videoClusters + 4) * Cluster];
+        var image = new byte[(2 * videoClusters + 4) * cluster];
         for (int k = 0; k < videoClusters; k++)
         {
-            int n = Math.Min(Cluster, mp4.Length - k * Cluster);
-            Array.Copy(mp4, k * Cluster, image, (1 + 2 * k) * Cluster, n);
-            Array.Copy(other, k * Cluster, image, (2 + 2 * k) * Cluster, Cluster);
+            int n = Math.Min(cluster, mp4.Length - k * cluster);
+            Array.Copy(mp4, k * cluster, image, (1 + 2 * k) * cluster, n);
+            Array.Copy(other, k * cluster, image, (2 + 2 * k) * cluster, cluster);
         }
-        Scan(image);
+        if (userClusterSectors > 0)
+            Scan(image, userClusterSectors, 0);
+        else
+            Scan(image);
 
         Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         SessionManager.shared.structuredFiles().Mark = true;
@@ -139,13 +151,14 @@ public class CameraRecoveryTests : IDisposable
     }
 
     [Fact]
-    public void ClusterLayoutTheVideoStartsAgreeOnIsSuggestedFirst()
+    public void ClusterLayoutAndCameraTypeComeFromTheVideosFound()
     {
-        // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9.
+        // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9,
+        // two from a Hero9, one from a Hero8.
         const int start = 32 * 512;
         var image = new byte[start + 12 * Cluster];
         foreach (int k in new[] { 1, 4, 9 })
-            MakeMp4(3, k).CopyTo(image, start + k * Cluster);
+            MakeMp4(3, k, firmware: k == 4 ? "HD8.01.02.51.00" : "HD9.01.01.60.00").CopyTo(image, start + k * Cluster);
         Scan(image);
 
         var suggested = Scanner.shared.gprScanner.SuggestedClusterParameters;
@@ -154,5 +167,8 @@ public class CameraRecoveryTests : IDisposable
         // The scan rebuilds with that layout: each video from its own cluster.
         Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         Assert.Equal(3, Files(SessionManager.shared.structuredFiles()).Count(f => f.name.EndsWith(".mp4")));
+        // The camera types the host is told of: by the videos' firmware, most found first.
+        Assert.Equal(new[] { GprCameraType.Hero9, GprCameraType.Hero8 }, Scanner.shared.gprScanner.CameraTypesDetectedSorted.Select(kv => kv.Key));
+        Assert.Equal(GprCameraType.Hero9, Scanner.shared.gprScanner.CameraType);
     }
 }
