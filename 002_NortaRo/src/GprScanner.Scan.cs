@@ -154,16 +154,27 @@ namespace NortaRo
         /// The geometry stage 1 reads with: the user's values, else the partition's cluster size,
         /// else the defaults.
         /// </summary>
-        private void initClusterParameters()
+        private unsafe void initClusterParameters()
         {
             clusterParametersByDefault = false;
             clusterParametersBySelectedPartition = false;
             clusterStartSector = 0U;
             clusterSizeSectors = 0U;
             AbstractFileSystem fs = selectedDisk.fs;
-            if (fs != null && !fs.isVirtual && fs.blockSize >= sectorSize && fs.blockSize % sectorSize == 0)
+            // The file system's cluster: TSK's block, but for FAT and exFAT (whose TSK blocks are
+            // sectors) the boot sector's; fs.blockSize is the sector its file places count in.
+            TSK_FS_INFO* tfs = fs != null && !fs.isVirtual ? fs.tskFS() : null;
+            uint fsCluster = tfs != null ? Module1.tsk_fs_block_size(tfs) : 0U;
+            byte* boot = stackalloc byte[512];
+            if (tfs != null && (Module1.tsk_fs_type(tfs) & TSK_FS_TYPE_ENUM.TSK_FS_TYPE_FAT_DETECT) != 0
+                && Module1.tsk_img_read(Module1.tsk_fs_img(tfs), Module1.tsk_fs_offset(tfs), boot, 512) == 512)
             {
-                clusterSizeSectors = (uint)(fs.blockSize / sectorSize);
+                fsCluster = Module1.tsk_fs_type(tfs) == TSK_FS_TYPE_ENUM.TSK_FS_TYPE_EXFAT
+                    ? (1U << boot[108]) << boot[109] : (uint)(*(ushort*)(boot + 11) * boot[13]);
+            }
+            if (fsCluster >= sectorSize && fsCluster % sectorSize == 0)
+            {
+                clusterSizeSectors = (uint)(fsCluster / sectorSize);
                 clusterParametersBySelectedPartition = true;
             }
             setDefaultClusterParameters();
