@@ -151,6 +151,32 @@ public class CameraRecoveryTests : IDisposable
     }
 
     [Fact]
+    public void DeletedVideoOnACardIsRebuiltWithTheCardsClusterSize()
+    {
+        // A FAT12 card with 16 KiB clusters; a deleted video's clusters lie in its free space
+        // with another file's between them.
+        var image = DiskImages.MakeFs(dir, "mkfs.fat", "-F 12 -s 32 -n CARD {0}", 16384);
+        int dataStart = (BitConverter.ToUInt16(image, 14) + image[16] * BitConverter.ToUInt16(image, 22)) * 512
+                        + BitConverter.ToUInt16(image, 17) * 32;
+        const int cluster = 16 * 1024;
+        var mp4 = MakeMp4(40, 3, false);
+        var other = new byte[mp4.Length + cluster];
+        new Random(4).NextBytes(other);
+        for (int k = 0; k * cluster < mp4.Length; k++)
+        {
+            Array.Copy(mp4, k * cluster, image, dataStart + (10 + 2 * k) * cluster, Math.Min(cluster, mp4.Length - k * cluster));
+            Array.Copy(other, k * cluster, image, dataStart + (11 + 2 * k) * cluster, cluster);
+        }
+        Scan(image);
+
+        Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
+        SessionManager.shared.structuredFiles().Mark = true;
+        var dest = Path.Combine(dir, "out");
+        Assert.Null(Run(c => SessionManager.shared.recoverFiles(dest, r => true, c)));
+        Assert.Equal(mp4, File.ReadAllBytes(Assert.Single(Directory.GetFiles(dest, "*.mp4", SearchOption.AllDirectories))));
+    }
+
+    [Fact]
     public void ClusterLayoutAndCameraTypeComeFromTheVideosFound()
     {
         // Cluster area at sector 32, clusters of 64 sectors; videos start in clusters 1, 4 and 9,
