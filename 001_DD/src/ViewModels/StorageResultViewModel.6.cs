@@ -2454,7 +2454,7 @@ namespace DD.ViewModels
             {
                 FileTypeItem fti = AllTypesList[i];
                 ulong count = SessionManager.shared.countForFileGroup(fti.FileType);
-                fti.Count = (int)count;
+                fti.Count = count;
             }
         }
 
@@ -5292,6 +5292,23 @@ namespace DD.ViewModels
 
         private void CloseOrModifyGprNotification(bool afterLoadSession)
         {
+            // Once a GPR scan has ended, the notices whose actions steer the running scan (memory,
+            // empty clusters, skipping damaged files) have nothing left to act on and are closed;
+            // the camera type and cluster parameter notices stay, since they lead to a rescan.
+            NotificationActionType[] scanTimeNotices =
+            {
+                NotificationActionType.ntGprLowVirtualMemory,
+                NotificationActionType.ntGprMemoryLimitExceeded,
+                NotificationActionType.ntGprSkipEmptyClusters,
+                NotificationActionType.ntGprSkippingWrongFiles,
+            };
+            foreach (NotificationActionType t in scanTimeNotices)
+            {
+                if (this.FindNotification(t) != null)
+                {
+                    CloseScanInformer(t);
+                }
+            }
         }
         #endregion
 
