@@ -167,7 +167,7 @@ namespace DD.UserControls
 				foreach (SmartInfoAttribute a in attribs)
 				{
 					if (a.Status != SmartStatus.Good && a.Status != SmartStatus.Unknown) {
-						detInfo.Add(new DetailedInfo { Caption = a.AttributeName, Value = a.badValue.ToString(), Status = a.Status });
+						detInfo.Add(new DetailedInfo { Caption = new DD.classes.SmartAttributeWrapper { Attribute = a }.AttributeName, Value = a.badValue.ToString(), Status = a.Status });
 					}
 				}
 
