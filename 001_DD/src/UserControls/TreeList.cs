@@ -120,6 +120,8 @@ namespace DD.UserControls
     /// <summary>The expand/collapse arrow of a row; its Tag (or DataContext) is the row's TreeNode.</summary>
     public class RowExpander : ToggleButton
     {
+        private TreeNode watched;
+
         public RowExpander()
         {
             Width = 16;
@@ -132,9 +134,26 @@ namespace DD.UserControls
 
         private TreeNode Node => (Tag as TreeNode) ?? (DataContext as TreeNode);
 
+        private void Watch(TreeNode node)
+        {
+            if (ReferenceEquals(watched, node))
+                return;
+            if (watched != null)
+                watched.PropertyChanged -= OnNodeChanged;
+            watched = node;
+            if (watched != null)
+                watched.PropertyChanged += OnNodeChanged;
+        }
+
+        private void OnNodeChanged(object sender, PropertyChangedEventArgs e)
+        {
+            UpdateState();
+        }
+
         private void UpdateState()
         {
             var node = Node;
+            Watch(node);
             if (node == null)
                 return;
             Margin = new Thickness(Math.Max(0, node.Level) * 16, 0, 0, 0);
@@ -263,6 +282,8 @@ namespace DD.UserControls
                 CollectExpanded(root, expanded);
             Rows.Clear();
             root = new TreeNode(this, null, null);
+            // The root is not a row; its children are always shown.
+            root.SetExpandedFlag(true);
             if (model == null)
                 return;
             foreach (var node in root.Children)
@@ -298,7 +319,7 @@ namespace DD.UserControls
         /// <summary>Expands or collapses a node, inserting or removing its descendants' rows.</summary>
         public void SetIsExpanded(TreeNode node, bool value)
         {
-            if (node == null || node.IsExpanded == value)
+            if (node == null || ReferenceEquals(node, root) || node.IsExpanded == value)
                 return;
             if (value && !node.IsExpandable)
                 return;
@@ -306,7 +327,7 @@ namespace DD.UserControls
             {
                 node.SetExpandedFlag(true);
                 int index = Rows.IndexOf(node);
-                if (index >= 0 || node == root)
+                if (index >= 0)
                     Rows.InsertRange(index + 1, VisibleDescendants(node).ToList());
                 if (node.Tag is AbstractFSObject fs && !expandedPath.Contains(fs.fileName))
                     expandedPath.Add(fs.fileName);
