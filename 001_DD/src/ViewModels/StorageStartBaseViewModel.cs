@@ -247,16 +247,6 @@ namespace DD.ViewModels
             OnCloseSplashView(sender);
         }
 
-        /// <summary>The start (scan) button of a start screen runs its main action.</summary>
-        public override void StartAction(object sender, HandledEventArgs args)
-        {
-            args ??= new HandledEventArgs(false);
-            base.StartAction(sender, args);
-            if (args.Handled)
-                return;
-            MainAction(sender, args);
-        }
-
         public override void NotificationCloseAction(object sender, HandledEventArgs args)
         {
             base.NotificationCloseAction(sender, args);
