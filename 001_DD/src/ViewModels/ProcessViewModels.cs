@@ -231,6 +231,7 @@ namespace DD.ViewModels
         public override void UpdateControls()
         {
             base.UpdateControls();
+            MainButtonTitle = "Scan";
             MainButtonVisible = true;
             MainButtonEnable = SelectedTreeItem?.DIWrapper != null;
         }
