@@ -189,7 +189,8 @@ public class CameraRecoveryTests : IDisposable
 
         var suggested = Scanner.shared.gprScanner.SuggestedClusterParameters;
         Assert.Equal(new ClusterParametersSuggested(64, 32, 3), suggested[0]);
-        Assert.True(suggested.Count > 1);
+        // The others are offered to the user.
+        Assert.True(suggested.Count > 1 && Scanner.shared.gprScanner.IsNeedToNotifyAboutOtherAvailableClusterParams);
         // The scan rebuilds with that layout: each video from its own cluster.
         Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
         Assert.Equal(3, Files(SessionManager.shared.structuredFiles()).Count(f => f.name.EndsWith(".mp4")));
