@@ -78,6 +78,27 @@ public class AttachImageTests : IDisposable
     }
 
     [Fact]
+    public void EwfImageIsReadLikeTheDiskItHolds()
+    {
+        // The same disk acquired into an EnCase (.E01) image, one of the formats the attach
+        // dialog lists; TSK reads it through libewf.
+        var raw = MakeImage();
+        DiskImages.Run("ewfacquire", $"-u -q -c none -t {Path.Combine(dir, "disk")} {raw}");
+        var disk = DisksEnumerator.shared.AttachImage(Path.Combine(dir, "disk.E01"));
+        Assert.NotNull(disk);
+        try
+        {
+            Assert.Equal((ulong)(8 * MiB), disk.size);
+            var parts = disk.children.OrderBy(c => c.offset).ToArray();
+            Assert.Equal(new[] { ((ulong)MiB, FSType.FAT16), ((ulong)(5 * MiB), FSType.RAW) }, parts.Select(p => (p.offset, p.fsType)));
+        }
+        finally
+        {
+            DisksEnumerator.shared.DetachDisk(disk);
+        }
+    }
+
+    [Fact]
     public void GptPartitionsAreListedWithTheirNames()
     {
         var image = new byte[8 * MiB];
