@@ -67,4 +67,18 @@ public class RecoverTests : IDisposable
         Assert.Contains("KEEP.DAT", SessionManager.shared.recoverLog);
         Assert.DoesNotContain(ScanImage.Files(SessionManager.shared.structuredFiles()), f => f.recovered);
     }
+
+    [Fact]
+    public void FilesWhoseBlocksCannotBeReadAreErrorsAndTheOthersAreRecovered()
+    {
+        using (var fs = new FileStream(img.Path_, FileMode.Open)) fs.SetLength(ScanImage.PngAt + 100);
+        Assert.Null(Recover(dest));
+        Assert.Equal(3UL, SessionManager.shared.recoverErrorFiles);
+        Assert.Equal((ulong)(ScanImage.Png.Length + ScanImage.Jpeg.Length + ScanImage.Pdf.Length), SessionManager.shared.recoverErrorSize);
+        var files = ScanImage.Files(SessionManager.shared.structuredFiles());
+        Assert.All(files.Where(f => f.name.EndsWith(".pdf") || f.name.EndsWith(".png")), f => Assert.False(f.recovered));
+        var keep = files.Single(f => f.name == "KEEP.DAT");
+        Assert.True(keep.recovered);
+        Assert.Equal(ScanImage.Kept, File.ReadAllBytes(Path.Combine(dest, Local(keep.fileName))));
+    }
 }
