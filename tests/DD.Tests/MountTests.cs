@@ -1,3 +1,4 @@
+#nullable enable
 using System.Security.Principal;
 using DokanNet;
 using NortaRo;

@@ -1,3 +1,4 @@
+#nullable enable
 using NortaRo;
 using Xunit;
 
