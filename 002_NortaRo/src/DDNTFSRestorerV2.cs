@@ -89,12 +89,12 @@ namespace NortaRo
         public ulong m_partLength;                     /* length of partition */
     }
 
-    unsafe internal class Deep1CD : DeepAbstract
+    unsafe internal partial class Deep1CD : DeepAbstract
     {
         public Deep1CD(DeepScanner scanner, ulong block) : base(scanner, block) { }
     }
 
-    unsafe internal class Deep3DM : DeepAbstract
+    unsafe internal partial class Deep3DM : DeepAbstract
     {
         public byte* fLocation;
         public Deep3DM(DeepScanner scanner, ulong block) : base(scanner, block) { }

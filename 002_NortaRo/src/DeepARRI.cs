@@ -9,7 +9,7 @@ namespace NortaRo
     /// The format of this type of file is defined in the following articles
     /// http://www.arri.com/digital_cameras/product/arri_raw.html
     /// </summary>
-    internal class DeepARRI : DeepAbstract
+    internal partial class DeepARRI : DeepAbstract
     {
         public bool searchARI;
         public bool searchARX;

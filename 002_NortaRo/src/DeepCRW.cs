@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace NortaRo
 {
-    internal class DeepCRW : DeepAbstract
+    internal partial class DeepCRW : DeepAbstract
     {
         /// <summary>
         /// Lists the tag values that are allowed at the root.

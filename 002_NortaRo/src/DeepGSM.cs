@@ -2,7 +2,7 @@ using Microsoft.VisualBasic.CompilerServices;
 
 namespace NortaRo
 {
-    internal class DeepGSM : DeepAbstract
+    internal partial class DeepGSM : DeepAbstract
     {
         /// <summary>
         /// Adds nothing to the base handler for the given block.

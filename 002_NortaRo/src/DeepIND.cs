@@ -7,7 +7,7 @@ namespace NortaRo
 	/// Carver for INDB, INDD and INDL data, keeping one search flag and one detection flag per
 	/// variant.
 	/// </summary>
-	internal class DeepIND : DeepAbstract
+	internal partial class DeepIND : DeepAbstract
 	{
 		public bool searchINDB;
 

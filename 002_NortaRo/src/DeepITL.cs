@@ -7,7 +7,7 @@ namespace NortaRo
 	/// <summary>
 	/// ITL carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepITL : DeepAbstract
+	internal partial class DeepITL : DeepAbstract
 	{
 		public DeepITL(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

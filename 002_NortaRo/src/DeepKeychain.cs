@@ -5,7 +5,7 @@ namespace NortaRo
 	/// <summary>
 	/// Keychain carver with no state beyond the base class.
 	/// </summary>
-	internal class DeepKeychain : DeepAbstract
+	internal partial class DeepKeychain : DeepAbstract
 	{
 		public DeepKeychain(DeepScanner scanner, ulong block) : base(scanner, block)
 		{

@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Tracks only the next chunk position for one block.
     /// </summary>
-    class DeepMDB : DeepAbstract
+    partial class DeepMDB : DeepAbstract
 
     {
 

@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Adds only a native pointer to the base state.
     /// </summary>
-    class DeepMOBI : DeepAbstract
+    partial class DeepMOBI : DeepAbstract
 
     {
 

@@ -7,7 +7,7 @@ namespace NortaRo
     /// Scan state for RealMedia data: the search flags, the detected subtype and chunk-walking
     /// progress.
     /// </summary>
-    class DeepRMF : DeepAbstract
+    partial class DeepRMF : DeepAbstract
     {
         public bool searchRA;
 

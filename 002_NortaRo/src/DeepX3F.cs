@@ -8,7 +8,7 @@ namespace NortaRo
 	/// X3F probe that also covers the X3I variant and collects image metadata used to name the
 	/// recovered file.
 	/// </summary>
-	class DeepX3F: DeepAbstract
+	partial class DeepX3F: DeepAbstract
 	{
 		unsafe byte* fLocation;
 

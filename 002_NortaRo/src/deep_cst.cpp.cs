@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepCST : DeepAbstract
+	internal partial class DeepCST : DeepAbstract
 	{
 		public bool searchCST;
 		public bool searchCXT;
