@@ -585,7 +585,7 @@ namespace NortaRo
         }
     }
 
-    unsafe internal class DeepAFDESIGN : DeepAbstract
+    unsafe internal partial class DeepAFDESIGN : DeepAbstract
     {
         public byte* fLocation;
         public DeepAFDESIGN(DeepScanner scanner, ulong block) : base(scanner, block) { }

@@ -21,7 +21,7 @@ namespace NortaRo
 	/// Carver state for the FH family: per-variant search flags, per-variant detection flags and a
 	/// minimum size, all carried across resume through the dictionary.
 	/// </summary>
-	internal class DeepFH : DeepAbstract
+	internal partial class DeepFH : DeepAbstract
 	{
 		public bool searchFH3;
 

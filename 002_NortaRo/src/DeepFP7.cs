@@ -20,7 +20,7 @@ namespace NortaRo
 	/// <summary>
 	/// Carver for FP7 and FMP12 data, with per-format search flags and one detection flag.
 	/// </summary>
-	internal class DeepFP7 : DeepAbstract
+	internal partial class DeepFP7 : DeepAbstract
 	{
 		private bool isFMP12;
 

@@ -18,7 +18,7 @@ namespace NortaRo
 	/// GPX carver with search and detection flags for GPX, GP3, GP4 and GP5 plus a raw position
 	/// pointer; none of these are saved for resume.
 	/// </summary>
-	internal unsafe class DeepGPX : DeepAbstract
+	internal unsafe partial class DeepGPX : DeepAbstract
 	{
 		public byte* fLocation;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace NortaRo
 {
-    internal class DeepMDP : DeepAbstract
+    internal partial class DeepMDP : DeepAbstract
     {
         /// <summary>
         /// If clearData throws, the base is disposed before the exception leaves, so a half-built

@@ -3,7 +3,7 @@ namespace NortaRo;
 /// <summary>
 /// Keeps only a private raw location pointer beside the base state.
 /// </summary>
-internal class DeepOPJ : DeepAbstract
+internal partial class DeepOPJ : DeepAbstract
 {
 	private unsafe byte* fLocation;
 

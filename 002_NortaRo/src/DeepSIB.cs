@@ -3,7 +3,7 @@ namespace NortaRo
 	/// <summary>
 	/// Probe for this format, holding a raw pointer into the data it reads.
 	/// </summary>
-	class DeepSIB: DeepAbstract
+	partial class DeepSIB: DeepAbstract
 	{
         private unsafe byte* fLocation;
 

@@ -3,7 +3,7 @@ namespace NortaRo
     /// <summary>
     /// Probe for this format, holding a raw pointer into the data it reads.
     /// </summary>
-    class DeepSKP: DeepAbstract
+    partial class DeepSKP: DeepAbstract
     {
         private unsafe byte* fLocation;
         

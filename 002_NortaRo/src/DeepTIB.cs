@@ -3,7 +3,7 @@ namespace NortaRo
     /// <summary>
     /// Probe for this format, with a public raw data pointer.
     /// </summary>
-    class DeepTIB: DeepAbstract
+    partial class DeepTIB: DeepAbstract
     {
         public unsafe byte* fLocation;
 

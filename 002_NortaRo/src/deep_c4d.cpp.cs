@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepC4D : DeepAbstract
+	internal partial class DeepC4D : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; neither saved nor freed by this class.

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepCWK : DeepAbstract
+	internal partial class DeepCWK : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class neither frees nor saves it.

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDS2 : DeepAbstract
+	internal partial class DeepDS2 : DeepAbstract
 	{
 		/// <summary>
 		/// No state beyond the base class.

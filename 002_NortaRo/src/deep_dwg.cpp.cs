@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepDWG : DeepAbstract
+	internal partial class DeepDWG : DeepAbstract
 	{
 		/// <summary>
 		/// Public raw pointer; this class does not free it.
