@@ -145,6 +145,7 @@ namespace DD.Views
         private readonly TextBlock arrow;
         private FilterBaseView customContent;
         private string defaultTitle;
+        private bool applied;
 
         public event EventHandler ApplyFilterAction;
         public event EventHandler CancelFilterAction;
@@ -171,12 +172,15 @@ namespace DD.Views
             {
                 IsChecked = false;
                 customContent?.ClosingControl(this, EventArgs.Empty);
-                CancelFilterAction?.Invoke(customContent, EventArgs.Empty);
+                // Closed without applying: the panel's changes are dropped.
+                if (!applied)
+                    CancelFilterAction?.Invoke(customContent, EventArgs.Empty);
             };
             Checked += (s, e) =>
             {
                 if (customContent == null)
                     return;
+                applied = false;
                 customContent.ShowingControl(this, EventArgs.Empty);
                 popup.IsOpen = true;
             };
@@ -234,6 +238,7 @@ namespace DD.Views
 
         internal void RaiseApply(FilterBaseView panel)
         {
+            applied = true;
             popup.IsOpen = false;
             ApplyFilterAction?.Invoke(panel, EventArgs.Empty);
         }
