@@ -59,6 +59,7 @@ namespace DD.Views
 
         private void OpenSession_Click(object sender, RoutedEventArgs e)
         {
+            this.ViewModel.OpenSessionAction(this, new System.ComponentModel.HandledEventArgs());
         }
 
         /// <summary>
