@@ -221,9 +221,9 @@ namespace DD
 
         private void MenuToggleSMART_Click(object sender, RoutedEventArgs e)
         {
-            // Here a missing UsageSmart value reads as 0, so the first toggle turns monitoring on;
-            // the tray menu reads the same missing value as on.
-            bool isSmartValue = !Convert.ToBoolean(DD.classes.RegistryHelper.GetIntValue("UsageSmart", 0));
+            // A missing UsageSmart value reads as on, as the tray menu shows it, so the first toggle
+            // turns monitoring off.
+            bool isSmartValue = !Convert.ToBoolean(DD.classes.RegistryHelper.GetIntValue("UsageSmart", 1));
             DD.classes.RegistryHelper.SaveIntValue(Convert.ToInt32(isSmartValue), "UsageSmart");
             if (isSmartValue)
             {

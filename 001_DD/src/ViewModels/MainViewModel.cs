@@ -403,6 +403,10 @@ namespace DD.ViewModels
 
 		private void UpdateSmartAttributes(object sender, EventArgs e)
 		{
+			// The drives' S.M.A.R.T. data is read again before the screens reload it.
+			if (Global.Instance != null)
+				foreach (var d in Global.Instance.DisksList.ToArray())
+					d.dInfo?.smartInfo?.refresh();
 			Global.Instance?.MainCommand?.Execute(MainCommands.cmdReloadSMART);
 		}
 

@@ -288,7 +288,7 @@ namespace DD.classes
         public byte Id => Attribute?.Id ?? 0;
         public string AttributeName => Attribute == null ? string.Empty : (Names.TryGetValue(Attribute.Id, out var n) ? n : "Vendor Specific");
         public byte CurrentValue => Attribute?.CurrentValue ?? 0;
-        public string ThresholdValue => Threshold?.ToString() ?? string.Empty;
+        public string ThresholdValue => Threshold?.ToString() ?? Attribute?.BadValue.ToString() ?? string.Empty;
         public uint Value => Attribute?.RawDECValue ?? 0;
         public string Flag => Attribute == null ? string.Empty : "0x" + Attribute.StatusFlags.ToString("X4");
 
