@@ -87,8 +87,8 @@ namespace DD
         /// <summary>Rebuild the results tree ignoring the folder structure of damaged volumes.</summary>
         public bool UseAdaptiveIgnoreStructure
         {
-            get => RegistryHelper.GetIntValue("UseAdaptiveIgnoreStructure", 1) == 1;
-            set => RegistryHelper.SaveIntValue(value ? 1 : 0, "UseAdaptiveIgnoreStructure");
+            get => RegistryHelper.GetIntValue("AdaptiveIgnoreDirStructure", 1) == 1;
+            set => RegistryHelper.SaveIntValue(value ? 1 : 0, "AdaptiveIgnoreDirStructure");
         }
 
         /// <summary>The command to run once the running operation has stopped (quit, home...).</summary>

@@ -1744,6 +1744,8 @@ namespace DD.ViewModels
 
                 SessionManager.adaptiveIgnoreDirStructure = Global.Instance.UseAdaptiveIgnoreStructure;
                 Logger.Info("UseAdaptiveIgnoreStructure: {0}", Global.Instance.UseAdaptiveIgnoreStructure);
+                // The preference "deep scan the free space only" (checked when never saved).
+                NortaRo.Scanner.shared.scanFreeSpaceOnly = RegistryHelper.GetIntValue("DeepScanFreeSpace", 1) == 1;
 
                 StartStopButtonTitle = Strings.stopScan;
                 StartStopButtonImage = Utils.FindImageByName("GlobalNavButtonStop");

@@ -250,10 +250,13 @@ namespace DD.classes
                 CheckWithUi();
         }
 
-        /// <summary>Checks for an update; WinSparkle asks only when one is found.</summary>
+        /// <summary>
+        /// Checks for an update; WinSparkle asks only when one is found. Skipped when the
+        /// preference "CheckForUpdates" is off (on when never saved).
+        /// </summary>
         public static void win_sparkle_check_update_without_ui()
         {
-            if (Ensure())
+            if (RegistryHelper.GetIntValue("CheckForUpdates", 1) != 0 && Ensure())
                 CheckWithoutUi();
         }
     }
