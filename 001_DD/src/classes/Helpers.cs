@@ -250,10 +250,13 @@ namespace DD.classes
                 CheckWithUi();
         }
 
-        /// <summary>Checks for an update; WinSparkle asks only when one is found.</summary>
+        /// <summary>
+        /// Checks for an update; WinSparkle asks only when one is found. Skipped when the
+        /// preference "CheckForUpdates" is off (on when never saved).
+        /// </summary>
         public static void win_sparkle_check_update_without_ui()
         {
-            if (Ensure())
+            if (RegistryHelper.GetIntValue("CheckForUpdates", 1) != 0 && Ensure())
                 CheckWithoutUi();
         }
     }
@@ -288,7 +291,7 @@ namespace DD.classes
         public byte Id => Attribute?.Id ?? 0;
         public string AttributeName => Attribute == null ? string.Empty : (Names.TryGetValue(Attribute.Id, out var n) ? n : "Vendor Specific");
         public byte CurrentValue => Attribute?.CurrentValue ?? 0;
-        public string ThresholdValue => Threshold?.ToString() ?? string.Empty;
+        public string ThresholdValue => Threshold?.ToString() ?? Attribute?.BadValue.ToString() ?? string.Empty;
         public uint Value => Attribute?.RawDECValue ?? 0;
         public string Flag => Attribute == null ? string.Empty : "0x" + Attribute.StatusFlags.ToString("X4");
 
