@@ -661,8 +661,14 @@ namespace NortaRo
 				return;
 			}
 			List<AbstractFile> files;
-			lock (sessionLock)
-				files = sc.m_resultFiles.OfType<AbstractFile>().Where(f => f._mark && !f._recovered).ToList();
+			lock (sessionLock) {
+				files = sc.m_resultFiles.OfType<AbstractFile>().Where(f => f._mark).ToList();
+				// The recovery log (selectedFilesFolder) lists the files of this recovery.
+				lock (sc._selectedFiles) {
+					sc._selectedFiles._children.Clear();
+					sc._selectedFiles._children.AddRange(files);
+				}
+			}
 			ulong total = 0;
 			foreach (var f in files) total += f.size;
 			ulong done = 0;
@@ -670,21 +676,20 @@ namespace NortaRo
 			__recoverErrorSize = 0;
 			var log = new System.Text.StringBuilder();
 			using (var source = new SourceReader(disk, sc.partOffset, sc.sectorSize)) {
-				foreach (var f in files) {
+				for (int i = 0; i < files.Count; i++) {
+					var f = files[i];
 					if (worker.CancellationPending) {
 						e.Cancel = true;
 						break;
 					}
-					var state = new RangeWithFile();
-					state.location = done;
-					state.length = total;
-					state.file = f;
-					state.curSize = 0;
-					state.totalSize = f.size;
+					// As the host reads it: location and length count files, curSize and
+					// totalSize count bytes of the whole recovery.
+					var state = new RangeWithFile((ulong)i, (ulong)files.Count, done, total, f);
 					_recoverState = state;
 					reportRecoverProgress(total == 0 ? 0 : (int)(done * 100 / total), state);
+					ulong before = done;
 					string error = source.recoverFile(f, dest, (ulong cur) => {
-						state.curSize = cur;
+						state.curSize = before + cur;
 						return !worker.CancellationPending;
 					}, out string written);
 					if (error != null) {
@@ -697,8 +702,14 @@ namespace NortaRo
 						f.recovered = true;
 						f.recoveredFileName = written;
 						(f as DDFile)?.recoveredChanged();
+						// A recovered file leaves the selection: what stays marked is what
+						// failed or was not reached (the host counts recovered bytes so).
+						lock (sessionLock)
+							f.SetMark(false, false);
 					}
 					done += f.size;
+					state.location = (ulong)i + 1;
+					state.curSize = done;
 				}
 			}
 			sc.logError = log.Length > 0 ? log.ToString() : null;

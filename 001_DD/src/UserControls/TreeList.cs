@@ -589,6 +589,9 @@ namespace DD.UserControls
             var folder = parent == null ? root : parent as AbstractFolder;
             if (folder == null)
                 yield break;
+            // The engine orders the folder's children by the chosen sort (CompareByFolderSort).
+            if (isNeedSort && FSObjectBase.CurrentSort != FolderObjectSort.Undef)
+                folder.sort = FSObjectBase.CurrentSort;
             long count = folder.childrenCount;
             var items = new List<AbstractFSObject>((int)Math.Min(count, int.MaxValue));
             for (long i = 0; i < count; i++)

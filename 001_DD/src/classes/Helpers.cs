@@ -176,8 +176,12 @@ namespace DD.classes
     /// <summary>Facts about the file systems files are saved to, and the results' sort.</summary>
     public static class FSObjectBase
     {
-        /// <summary>The sort of the results.</summary>
-        public static FolderObjectSort CurrentSort { get; set; }
+        /// <summary>The sort of the results: the "LastSort" value the column headers save.</summary>
+        public static FolderObjectSort CurrentSort
+        {
+            get => (FolderObjectSort)RegistryHelper.GetIntValue("LastSort", (int)FolderObjectSort.Name);
+            set => RegistryHelper.SaveIntValue((int)value, "LastSort");
+        }
 
         /// <summary>Free bytes of the volume that holds path; false when it cannot be read.</summary>
         public static bool DriveFreeBytes(string path, out ulong freeBytes)

@@ -279,6 +279,15 @@ namespace DD.classes
         {
             if (string.IsNullOrEmpty(path))
                 return;
+            // Raw images hold whole 512-byte sectors (as MainWindow.AttachImage checks); the
+            // container formats the attach dialog adds (EWF, Parallels, sparse bundles) do not.
+            string ext = Path.GetExtension(path).ToLowerInvariant();
+            if (File.Exists(path) && new FileInfo(path).Length % 512L != 0L
+                && Array.IndexOf(new[] { ".e01", ".s01", ".l01", ".ex01", ".lx01", ".hdd", ".sparsebundle" }, ext) < 0)
+            {
+                ShowMessage(AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg2002"), path, "DiskDrill"), Strings.msg0995, MessageBoxButton.OK, Strings.msgok, image: MessageBoxImage.Error);
+                return;
+            }
             var disk = DisksEnumerator.shared.AttachImage(path);
             if (disk == null)
             {
