@@ -33,7 +33,8 @@ namespace NortaRo
             Stream source;
             try
             {
-                source = new FileStream(disk.DevicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.None);
+                // A remote disk is read over its SSH connection, a local one from its device.
+                source = disk.isSSH ? new DDIOStream(disk) : new FileStream(disk.DevicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.None);
             }
             catch (Exception e)
             {
