@@ -122,7 +122,8 @@ namespace NortaRo
         System = 75,
         Vault = 76,
         dtNAS = 77,
-        dtSSHKnown = 78,
+        // A remembered SSH host that is not connected: the list shows it, MainAction reconnects it.
+        dtSSHKnown = DTSSHDisconnected,
         dtSSHNew = 79,
         kDiskTypeApfsEncryptedPartition = 80,
         kDiskTypeCdRom = 81,
