@@ -731,7 +731,9 @@ namespace DD.classes
                 if (dInfo.diskType == NortaRo.DiskType.kDiskTypeIOSLVM ||
                     dInfo.diskType == NortaRo.DiskType.kDiskTypeIOSCoreStorage ||
                     dInfo.diskType == NortaRo.DiskType.kDiskTypeIOSLockdown ||
-                    dInfo.diskType == NortaRo.DiskType.kDiskTypeIOSStandAlonePartition)
+                    dInfo.diskType == NortaRo.DiskType.kDiskTypeIOSStandAlonePartition ||
+                    dInfo.diskType == NortaRo.DiskType.DTIOS || dInfo.diskType == NortaRo.DiskType.DTIOSUnpaired ||
+                    dInfo.diskType == NortaRo.DiskType.DTIOSBackup || dInfo.diskType == NortaRo.DiskType.DTCustomIOSBackup)
                     return DiskTypeGroup.DTGIOS;
 
                 if (dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHphysical ||
@@ -741,7 +743,10 @@ namespace DD.classes
                     dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHLVM ||
                     dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHraid ||
                     dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHintegratedRAID ||
-                    dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHfinalVolume)
+                    dInfo.diskType == NortaRo.DiskType.kDiskTypeSSHfinalVolume ||
+                    dInfo.diskType == NortaRo.DiskType.DTSSH || dInfo.diskType == NortaRo.DiskType.DTSSHDisconnected ||
+                    dInfo.diskType == NortaRo.DiskType.DTSSHPartition || dInfo.diskType == NortaRo.DiskType.DTSSHRAID ||
+                    dInfo.diskType == NortaRo.DiskType.dtSSHNew)
                     return DiskTypeGroup.DTGSSH;
 
                 return DiskTypeGroup.DTGOthers;
