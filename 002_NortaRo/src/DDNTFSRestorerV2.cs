@@ -667,7 +667,7 @@ namespace NortaRo
         }
     }
 
-    unsafe internal class DeepALS : DeepAbstract
+    unsafe internal partial class DeepALS : DeepAbstract
     {
         private byte* fLocation;
         public DeepALS(DeepScanner scanner, ulong block) : base(scanner, block) { }

@@ -128,7 +128,7 @@ namespace NortaRo
         }
 
         /// <summary>The end of the member at pos, or 0 when its data is not a deflate stream.</summary>
-        private static ulong member(CarveView v, ulong pos, byte flags)
+        internal static ulong member(CarveView v, ulong pos, byte flags)
         {
             ulong at = pos + 10UL;
             if ((flags & 4) != 0)

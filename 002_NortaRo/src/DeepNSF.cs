@@ -6,7 +6,7 @@ using Claunia.PropertyList;
 
 namespace NortaRo
 {
-    class DeepNSF : DeepAbstract
+    partial class DeepNSF : DeepAbstract
     {
         string m_Title;
         System.ValueType m_DateTime;

@@ -1,6 +1,6 @@
 namespace NortaRo;
 
-internal class DeepPGD : DeepAbstract
+internal partial class DeepPGD : DeepAbstract
 {
 	private unsafe byte* fLocation;
 

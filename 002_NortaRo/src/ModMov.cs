@@ -907,7 +907,7 @@ namespace NortaRo
 		#endregion "IDisposable Support"
 	}
 
-	internal class DeepMUS : DeepAbstract
+	internal partial class DeepMUS : DeepAbstract
 	{
 		//
 		//---------------------------------------------[public init methods]---

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepBPN : DeepAbstract
+	internal partial class DeepBPN : DeepAbstract
 	{
 		public bool searchPLN;
 		public bool searchPLA;

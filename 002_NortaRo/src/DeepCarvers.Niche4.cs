@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace NortaRo
+{
+    /// <summary>Finale scores (MUS): the "Finale" banner of the ENIGMA header.</summary>
+    internal partial class DeepMUS
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 128 || !CarveView.starts(buffer, size, "Finale"))
+            {
+                return false;
+            }
+            if (Encoding.Latin1.GetString(buffer, 96).IndexOf("ENIG", StringComparison.OrdinalIgnoreCase) < 0)
+            {
+                return false;
+            }
+            fLocation = buffer;
+            return CarveSimple.untilNext(this, buffer, size, nblock, "mus", "Finale Score - ");
+        }
+    }
+
+    /// <summary>PGPdisk volumes: the PGPdMAIN header; the encrypted volume runs to the next file.</summary>
+    internal partial class DeepPGD
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 512 || !CarveView.starts(buffer, size, "PGPdMAIN"))
+            {
+                return false;
+            }
+            fLocation = buffer;
+            return CarveSimple.untilNext(this, buffer, size, nblock, "pgd", "PGP Disk - ", 0UL, 1UL << 40);
+        }
+    }
+
+    /// <summary>
+    /// Lotus Notes databases and templates: the 1A 00 signature and the size of the database
+    /// header after it; the on-disk structure version follows.
+    /// </summary>
+    internal partial class DeepNSF
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 1024 || buffer[0] != 0x1A || buffer[1] != 0 || !searchNSF && !searchNTF)
+            {
+                return false;
+            }
+            uint headerSize = (uint)(buffer[2] | buffer[3] << 8 | buffer[4] << 16 | buffer[5] << 24);
+            m_Version = (uint)(buffer[6] | buffer[7] << 8);
+            if (headerSize < 0x100U || headerSize > 0x10000U || (headerSize & 0xFFU) != 0U)
+            {
+                return false;
+            }
+            isNTF = !searchNSF;
+            return CarveSimple.untilNext(this, buffer, size, nblock, isNTF ? "ntf" : "nsf", "Lotus Notes Database - ", headerSize, 1UL << 40);
+        }
+    }
+
+    /// <summary>
+    /// ArchiCAD projects (PLN, PLA, BPN, TPL): ArchiCAD 17 and later open with "ROF FDB "; the
+    /// file states no size, so it runs to the next file.
+    /// </summary>
+    internal partial class DeepBPN
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 16 || !CarveView.starts(buffer, size, "ROF FDB "))
+            {
+                return false;
+            }
+            isPLN = searchPLN;
+            isPLA = !isPLN && searchPLA;
+            isBPN = !isPLN && !isPLA && searchBPN;
+            isTPL = !isPLN && !isPLA && !isBPN && searchTPL;
+            if (!isPLN && !isPLA && !isBPN && !isTPL)
+            {
+                return false;
+            }
+            string ext = isPLN ? "pln" : isPLA ? "pla" : isBPN ? "bpn" : "tpl";
+            return CarveSimple.untilNext(this, buffer, size, nblock, ext, "ArchiCAD Project - ", 0UL, 4UL << 30);
+        }
+    }
+
+    /// <summary>
+    /// Ableton Live sets: a gzip member whose XML opens with the Ableton element; the member
+    /// ends where its deflate stream and trailer do.
+    /// </summary>
+    internal partial class DeepALS
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 64 || buffer[0] != 0x1F || buffer[1] != 0x8B || buffer[2] != 8 || (buffer[3] & 0xE0) != 0)
+            {
+                return false;
+            }
+            byte[] head = new byte[Math.Min(size, 4096)];
+            new ReadOnlySpan<byte>(buffer, head.Length).CopyTo(head);
+            byte[] text = new byte[512];
+            int got = 0;
+            try
+            {
+                using (GZipStream z = new GZipStream(new MemoryStream(head), CompressionMode.Decompress))
+                {
+                    int n;
+                    while (got < text.Length && (n = z.Read(text, got, text.Length - got)) > 0)
+                    {
+                        got += n;
+                    }
+                }
+            }
+            catch (InvalidDataException)
+            {
+            }
+            catch (EndOfStreamException)
+            {
+            }
+            if (Encoding.UTF8.GetString(text, 0, got).IndexOf("<Ableton", StringComparison.Ordinal) < 0)
+            {
+                return false;
+            }
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            ulong end = DeepGZ.member(v, 0UL, buffer[3]);
+            fLocation = buffer;
+            return end > 0UL && CarveView.emit(this, nblock, end, "als", "Ableton Live Set - ");
+        }
+    }
+}
