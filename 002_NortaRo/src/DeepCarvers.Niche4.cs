@@ -129,3 +129,53 @@ namespace NortaRo
         }
     }
 }
+
+namespace NortaRo
+{
+    /// <summary>Outlook Express 4 mailboxes (MBX): the JMF6 header states the file size.</summary>
+    internal partial class DeepMBX
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 84 || !CarveView.starts(buffer, size, "JMF6"))
+            {
+                return false;
+            }
+            uint messages = (uint)(buffer[8] | buffer[9] << 8 | buffer[10] << 16 | buffer[11] << 24);
+            uint length = (uint)(buffer[16] | buffer[17] << 8 | buffer[18] << 16 | buffer[19] << 24);
+            if (length < 84U || messages > length / 16U)
+            {
+                return false;
+            }
+            return CarveView.emit(this, nblock, length, "mbx", "Outlook Express Mailbox - ");
+        }
+    }
+
+    /// <summary>Final Draft 5-7 scripts (FDR): the FD FD FD FD header.</summary>
+    internal partial class DeepFDR
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 16 || buffer[0] != 0xFD || buffer[1] != 0xFD || buffer[2] != 0xFD || buffer[3] != 0xFD || buffer[4] == 0xFD)
+            {
+                return false;
+            }
+            fLocation = buffer;
+            return CarveSimple.untilNext(this, buffer, size, nblock, "fdr", "Final Draft Script - ", 0UL, 64UL << 20);
+        }
+    }
+
+    /// <summary>TurboTax returns: "TTFN", or the text header of the older ones.</summary>
+    internal partial class DeepTAX
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 32 || !CarveView.starts(buffer, size, "TTFN") && !CarveView.starts(buffer, size, "TurboTax\r\nFormat="))
+            {
+                return false;
+            }
+            fLocation = buffer;
+            return CarveSimple.untilNext(this, buffer, size, nblock, "tax", "TurboTax Return - ", 0UL, 256UL << 20);
+        }
+    }
+}

@@ -6,7 +6,7 @@ namespace NortaRo
     /// <summary>
     /// Holds no state beyond the base class.
     /// </summary>
-    class DeepMBX : DeepAbstract
+    partial class DeepMBX : DeepAbstract
 
     {
         public DeepMBX(DeepScanner scanner, ulong block) : base(scanner, block)

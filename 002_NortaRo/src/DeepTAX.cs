@@ -3,7 +3,7 @@ namespace NortaRo
 	/// <summary>
 	/// Probe for this format, holding a raw pointer into the data it reads.
 	/// </summary>
-	class DeepTAX: DeepAbstract
+	partial class DeepTAX: DeepAbstract
 	{
         private unsafe byte* fLocation;
 

@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepFDR : DeepAbstract
+	internal partial class DeepFDR : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class does not free it.
