@@ -263,6 +263,8 @@ namespace NortaRo
             ulong total = 4096UL + calculateRawDataSize();
             return CarveView.emit(this, nblock, total, "ari", DeepAbstract.msg1003, d =>
             {
+                setDetectedFileName(null);
+                modifiedDate = null;
                 setFileNameAndDate();
                 d.setDetectedFileName(detectedFileName());
                 d.modifiedDate = modifiedDate;
@@ -316,7 +318,18 @@ namespace NortaRo
                     }
                     fLocation = buffer;
                     ulong end = tableAt + 2UL + 10UL * (ulong)count + 4UL;
-                    return CarveView.emit(this, nblock, end, "crw", DeepAbstract.msg1002);
+                    m_Make = m_Model = null;
+                    m_DateTime = null;
+                    xres = yres = 0U;
+                    readHeap(v, heapStart, end - heapStart, 0);
+                    return CarveView.emit(this, nblock, end, "crw", DeepAbstract.msg1002, d =>
+                    {
+                        setDetectedFileName(null);
+                        modifiedDate = null;
+                        setFileNameAndDate();
+                        d.setDetectedFileName(detectedFileName());
+                        d.modifiedDate = modifiedDate;
+                    });
                 }
                 pos += (ulong)chunk;
             }
@@ -712,9 +725,14 @@ namespace NortaRo
                     {
                         isLookingForEndFirstX3F = false;
                         fLocation = buffer;
+                        m_Make = m_Model = null;
+                        m_DateTime = null;
+                        readProperties(v, dir, entries);
                         ulong end = dir + 12UL + 12UL * entries + 4UL;
                         return CarveView.emit(this, nblock, end, "x3f", "X3F Image - ", d =>
                         {
+                            setDetectedFileName(null);
+                            modifiedDate = null;
                             setFileNameAndDate();
                             d.setDetectedFileName(detectedFileName());
                             d.modifiedDate = modifiedDate;
@@ -738,12 +756,19 @@ namespace NortaRo
             {
                 return false;
             }
+            bool varies = false;
             for (int i = 0; i < 100; i++)
             {
                 if ((buffer[i * frame] & 0xF0) != 0xD0)
                 {
                     return false;
                 }
+                varies |= i > 0 && !new ReadOnlySpan<byte>(buffer + i * frame, frame).SequenceEqual(new ReadOnlySpan<byte>(buffer, frame));
+            }
+            // A fill pattern repeats one frame; speech does not.
+            if (!varies)
+            {
+                return false;
             }
             CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] chunk = new byte[frame * 1024];

@@ -309,6 +309,8 @@ namespace NortaRo
             }
             return CarveView.emit(this, nblock, 20UL + xmlSize + binSize, "mdp", "MediBang Paint - ", d =>
             {
+                setDetectedFileName(null);
+                modifiedDate = null;
                 setFileNameAndDate();
                 d.setDetectedFileName(detectedFileName());
                 d.modifiedDate = modifiedDate;

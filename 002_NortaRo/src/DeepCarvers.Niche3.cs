@@ -207,6 +207,8 @@ namespace NortaRo
                 m_cachedSize = xcfEnd;
                 return CarveView.emit(this, nblock, xcfEnd, "xcf", "GIMP Image - ", d =>
                 {
+                    setDetectedFileName(null);
+                    modifiedDate = null;
                     setFileNameAndDate();
                     d.setDetectedFileName(detectedFileName());
                     d.modifiedDate = modifiedDate;

@@ -179,3 +179,20 @@ namespace NortaRo
         }
     }
 }
+
+namespace NortaRo
+{
+    /// <summary>Final Cut Pro 1-7 projects: the A2 "KeyG" header.</summary>
+    internal partial class DeepFCP
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 16 || buffer[0] != 0xA2 || !CarveView.starts(buffer + 1, 4, "KeyG"))
+            {
+                return false;
+            }
+            fLocation = buffer;
+            return CarveSimple.untilNext(this, buffer, size, nblock, "fcp", "Final Cut Pro Project - ");
+        }
+    }
+}

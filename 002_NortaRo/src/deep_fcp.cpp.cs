@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepFCP : DeepAbstract
+	internal partial class DeepFCP : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class does not free it.
