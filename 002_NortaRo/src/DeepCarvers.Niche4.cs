@@ -196,3 +196,74 @@ namespace NortaRo
         }
     }
 }
+
+namespace NortaRo
+{
+    /// <summary>
+    /// macOS text clippings: a binary property list holding the UTI-Data dictionary; the file
+    /// ends with the 32-byte trailer, found where its offset table ends.
+    /// </summary>
+    internal partial class DeepTEXTCLIPPING
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 64 || !CarveView.starts(buffer, size, "bplist00"))
+            {
+                return false;
+            }
+            int look = Math.Min(size, 4096);
+            if (Encoding.ASCII.GetString(buffer, look).IndexOf("UTI-Data", StringComparison.Ordinal) < 0)
+            {
+                return false;
+            }
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            const int chunk = 64 * 1024;
+            byte[] data = new byte[chunk + 32];
+            for (ulong pos = 8UL; pos < 16UL << 20; pos += chunk)
+            {
+                int n = chunk + 32;
+                while (n > 32 && !v.read(pos, data, n))
+                {
+                    n = n > 4096 + 32 ? n - 4096 : n - 32;
+                }
+                if (n <= 32)
+                {
+                    return false;
+                }
+                for (int i = 0; i + 32 <= n; i++)
+                {
+                    if (data[i] != 0 || data[i + 1] != 0 || data[i + 2] != 0 || data[i + 3] != 0 || data[i + 4] != 0 || data[i + 5] != 0)
+                    {
+                        continue;
+                    }
+                    int offsetSize = data[i + 6];
+                    int refSize = data[i + 7];
+                    if (offsetSize < 1 || offsetSize > 8 || refSize < 1 || refSize > 8)
+                    {
+                        continue;
+                    }
+                    ulong objects = be64(data, i + 8);
+                    ulong top = be64(data, i + 16);
+                    ulong table = be64(data, i + 24);
+                    ulong here = pos + (ulong)i;
+                    if (objects == 0UL || objects > 1UL << 24 || top >= objects || table < 9UL || table + objects * (ulong)offsetSize != here)
+                    {
+                        continue;
+                    }
+                    return CarveView.emit(this, nblock, here + 32UL, "textclipping", "Text Clipping - ");
+                }
+            }
+            return false;
+        }
+
+        private static ulong be64(byte[] b, int at)
+        {
+            ulong value = 0UL;
+            for (int k = 0; k < 8; k++)
+            {
+                value = value << 8 | b[at + k];
+            }
+            return value;
+        }
+    }
+}

@@ -3,7 +3,7 @@ namespace NortaRo
 	/// <summary>
 	/// Probe for this format, built on a scanner and its starting block.
 	/// </summary>
-	class DeepTEXTCLIPPING: DeepAbstract
+	partial class DeepTEXTCLIPPING: DeepAbstract
 	{
 		/// Constructor
 		///
