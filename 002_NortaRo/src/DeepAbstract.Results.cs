@@ -37,12 +37,17 @@ namespace NortaRo
             return true;
         }
 
+        private static unsafe uint bigEndian32(byte* p)
+        {
+            return (uint)(p[0] << 24 | p[1] << 16 | p[2] << 8 | p[3]);
+        }
+
         /// <summary>
         /// The boot sector of this probe's file system in the size bytes at buffer (which lie at
         /// byte diskOffset of the source), searched sector by sector; null when there is none. A
         /// boot sector found is reported as a found partition (its file system, start and length),
-        /// unless mode is 1 (look only). exFAT, ReFS, NTFS, FAT and ext probes know their boot
-        /// sectors (ext: its superblock) here.
+        /// unless mode is 1 (look only). exFAT, ReFS, NTFS, FAT, ext, HFS+ and BitLocker probes
+        /// know their boot sectors (ext: its superblock, HFS+: its volume header) here.
         /// </summary>
         protected unsafe byte* ScanBytes(long mode, ulong diskOffset, ulong size, byte* buffer)
         {
@@ -119,6 +124,39 @@ namespace NortaRo
                         partSize = (ulong)*(uint*)(p + 4) << (int)(10 + logBlock);
                         back = 1024;
                         fs = "ext";
+                    }
+                }
+                else if (this is DeepHfspPartition)
+                {
+                    // The HFS+ (or HFSX) volume header lies 1024 bytes into the partition, its
+                    // numbers big-endian; its alternate copy near the end lies inside the partition.
+                    bool plus = p[0] == 'H' && p[1] == '+' && p[2] == 0 && p[3] == 4;
+                    bool hfsx = p[0] == 'H' && p[1] == 'X' && p[2] == 0 && p[3] == 5;
+                    uint blockSize = bigEndian32(p + 40);
+                    uint totalBlocks = bigEndian32(p + 44);
+                    if ((plus || hfsx) && blockSize >= 512 && (blockSize & (blockSize - 1)) == 0
+                        && bigEndian32(p + 48) <= totalBlocks && diskOffset + at >= 1024)
+                    {
+                        partSize = (ulong)totalBlocks * blockSize;
+                        back = 1024;
+                        fs = plus ? "HFS+" : "HFSX";
+                    }
+                }
+                else if (this is DeepBitlockerPartition)
+                {
+                    if (bytesAt(p, 512, 3, "-FVE-FS-") && p[510] == 0x55 && p[511] == 0xAA)
+                    {
+                        ushort bytesPerSector = *(ushort*)(p + 11);
+                        if (bytesPerSector >= 512 && bytesPerSector <= 4096 && (bytesPerSector & (bytesPerSector - 1)) == 0)
+                        {
+                            // The sector count stands in the first of its 16-, 32- and 64-bit
+                            // fields that is not zero.
+                            ushort small = *(ushort*)(p + 19);
+                            uint large = *(uint*)(p + 32);
+                            ulong sectors = small != 0 ? small : large != 0 ? large : *(ulong*)(p + 40);
+                            partSize = sectors * bytesPerSector;
+                            fs = "BitLocker";
+                        }
                     }
                 }
                 if (fs == null || partSize == 0)

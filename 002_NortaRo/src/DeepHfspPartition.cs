@@ -13,5 +13,10 @@ namespace NortaRo
 		{
 			m_detected = 0;
 		}
+
+		public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+		{
+			return ScanBytes(0L, (ulong)scanner.blocksize * nblock, (ulong)size, buffer) != null;
+		}
 	}
 }
