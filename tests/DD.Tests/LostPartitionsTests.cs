@@ -115,4 +115,24 @@ public class LostPartitionsTests : IDisposable
         Assert.Equal(new ulong[] { 6 * MiB, 15 * MiB, 20 * MiB }, d.children.Select(c => c.offset).OrderBy(o => o));
         Assert.Equal(3, SessionManager.shared.foundLostPartitions.Length);
     }
+
+    [Fact]
+    public void HfsPlusVolumeHeaderIsFound()
+    {
+        // A bare HFS+ volume header (version 4, 4 KiB blocks, 256 of them) 1024 bytes into 23 MiB.
+        var d = Attach(image =>
+        {
+            int h = 23 * MiB + 1024;
+            image[h] = (byte)'H'; image[h + 1] = (byte)'+'; image[h + 3] = 4;
+            image[h + 42] = 0x10; image[h + 46] = 1;
+        });
+        Assert.Null(Scan());
+
+        // TSK reads no catalog there, so it is listed by its probe's name, not added to the disk.
+        Assert.Equal(4, d.children.Length);
+        Assert.Contains("HFS+ partition at " + 23 * MiB + ".hfs+", SessionManager.shared.foundLostPartitions);
+        Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
+        var found = Assert.Single(Files(SessionManager.shared.structuredFiles()), f => f.name.StartsWith("HFS+"));
+        Assert.Equal((ulong)MiB, found.size);
+    }
 }
