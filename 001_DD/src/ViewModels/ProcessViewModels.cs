@@ -315,10 +315,20 @@ namespace DD.ViewModels
         {
             if (Scanner == null || item == null)
                 return;
+            // The chosen size and count follow the Caddy (a folder counts all it holds).
+            ulong count = item is ExistingFolder folder ? folder.RawCount : 1;
             if (Scanner.Caddy.Contains(item))
+            {
                 Scanner.Caddy.Remove(item);
+                Scanner.SizeForRemove -= Math.Min(item.size, Scanner.SizeForRemove);
+                Scanner.CountForRemove -= Math.Min(count, Scanner.CountForRemove);
+            }
             else
+            {
                 Scanner.Caddy.Add(item);
+                Scanner.SizeForRemove += item.size;
+                Scanner.CountForRemove += count;
+            }
             Scanner.SetNeedRecalcSize();
             OnPropertyChanged(nameof(Caddy));
             UpdateNaviControls();
@@ -332,7 +342,8 @@ namespace DD.ViewModels
                 return;
             args.Handled = true;
             var window = new Windows.RemoveSelectorWindow { Owner = Global.Instance.MainWindow };
-            window.ResetAllEvent += (s, e) => { Scanner.Caddy.Clear(); OnPropertyChanged(nameof(Caddy)); };
+            window.RemoveItemEvent += (s, e) => ToggleForRemove(s as AbstractFSObject);
+            window.ResetAllEvent += (s, e) => { Scanner.Caddy.Clear(); Scanner.SizeForRemove = Scanner.CountForRemove = 0; OnPropertyChanged(nameof(Caddy)); };
             OverlayVisible = true;
             bool ok = window.ShowDialog() == true;
             OverlayVisible = false;
