@@ -29,8 +29,14 @@ namespace DD.Views
         public CleanUpResultView()
         {
             var dock = new DockPanel();
-            DockPanel.SetDock(caption, Dock.Top);
-            dock.Children.Add(caption);
+            var top = new DockPanel();
+            var info = new Button { Content = "i", Width = 24, Margin = new Thickness(6) };
+            info.Click += (s, e) => ShowSourceInfo();
+            DockPanel.SetDock(info, Dock.Right);
+            top.Children.Add(info);
+            top.Children.Add(caption);
+            DockPanel.SetDock(top, Dock.Top);
+            dock.Children.Add(top);
             dock.Children.Add(map);
             Content = dock;
             map.SelectionChangingEvent = OnTileClicked;
@@ -70,6 +76,25 @@ namespace DD.Views
                 if (child is TileView tile)
                     tile.Background = IsChosen(tile.DataObject) ? Chosen : SystemColors.ControlBrush;
             }
+        }
+
+        /// <summary>
+        /// The scanned drive's (or folder's) capacity, free space and what the removal would free.
+        /// </summary>
+        private void ShowSourceInfo()
+        {
+            var scanner = Global.Instance.CleanupScanner;
+            if (scanner == null || !scanner.IsExists)
+                return;
+            var disk = scanner.scannedDisk;
+            if (disk == null)
+            {
+                disk = DiskInfoWrapper.Get(null, true);
+                disk.customFolder = scanner.scannedFolder;
+            }
+            var window = new SourceInfoWindow { Owner = Global.Instance.MainWindow };
+            window.Disk = disk;
+            window.ShowDialog();
         }
 
         private bool IsChosen(AbstractFSObject item)
