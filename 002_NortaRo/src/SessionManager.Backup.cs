@@ -25,7 +25,7 @@ namespace NortaRo
         public void backup2dmg(string path, RangeBackup range, ProgressCallback progress, CompleteCallback complete)
         {
             DiskInfo disk = DisksEnumerator.shared.selected;
-            if (disk == null || disk.DevicePath == null)
+            if (disk == null)
             {
                 complete?.Invoke("Error: no disk selected");
                 return;
@@ -33,7 +33,16 @@ namespace NortaRo
             Stream source;
             try
             {
-                source = new FileStream(disk.DevicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.None);
+                // Through the disk's image or connection (a partition at its offset, a container
+                // format as the disk it holds); a device without either is read as a file.
+                try
+                {
+                    source = new DDIOStream(disk);
+                }
+                catch (InvalidOperationException) when (disk.DevicePath != null)
+                {
+                    source = new FileStream(disk.DevicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.None);
+                }
             }
             catch (Exception e)
             {
