@@ -690,6 +690,9 @@ namespace NortaRo
 					ulong before = done;
 					string error = source.recoverFile(f, dest, (ulong cur) => {
 						state.curSize = before + cur;
+						// The host answers a progress report with false to stop, also inside a
+						// long file.
+						reportRecoverProgress(total == 0 ? 0 : (int)(state.curSize * 100 / total), state);
 						return !worker.CancellationPending;
 					}, out string written);
 					if (error != null) {
