@@ -219,7 +219,11 @@ namespace DD.ViewModels
             // does for a listed session).
             var vm = new StorageResultViewModel();
             Global.Instance.MainCommand.ShowResultsWithView(vm);
-            vm.ContinueSession(SessionFile);
+            // The listed entry brings the disk's name and scan type (an offline session shows them).
+            if (SelectedSession != null && SelectedSession.SessionFile == SessionFile)
+                vm.ContinueSession(SelectedSession);
+            else
+                vm.ContinueSession(SessionFile);
         }
 
         /// <summary>
