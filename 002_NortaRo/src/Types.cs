@@ -124,7 +124,9 @@ namespace NortaRo
         dtNAS = 77,
         // A remembered SSH host that is not connected: the list shows it, MainAction reconnects it.
         dtSSHKnown = DTSSHDisconnected,
-        dtSSHNew = 79,
+        // A host found on the network, not yet connected. The app's views take one bit per kind
+        // (1 << value) and the NAS view's bits are 38..45, so the value stays there.
+        dtSSHNew = 45,
         kDiskTypeApfsEncryptedPartition = 80,
         kDiskTypeCdRom = 81,
         kDiskTypeFloppy = 82,
