@@ -267,3 +267,51 @@ namespace NortaRo
         }
     }
 }
+
+namespace NortaRo
+{
+    /// <summary>
+    /// Ensoniq sampler files in Giebler's form (EFA, EFE): a 512-byte text header ("\r\nEps
+    /// File: " and the name and type), then the file's 512-byte blocks, counted in the header
+    /// twice.
+    /// </summary>
+    internal partial class DeepEFA
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 512 || buffer[0] != 0x0D || buffer[1] != 0x0A || !CarveView.starts(buffer + 5, 7, " File: ") || buffer[0x2F] != 0x0D || buffer[0x30] != 0x0A || buffer[0x31] != 0x1A)
+            {
+                return false;
+            }
+            string kind = Encoding.ASCII.GetString(buffer + 2, 3);
+            if (kind != "Eps" && kind != "Asr" && kind != "ASR" && kind != "EPS")
+            {
+                return false;
+            }
+            // The block count stands twice; its byte order is the one in which both copies agree.
+            uint be = (uint)(buffer[0x34] << 8 | buffer[0x35]);
+            uint le = (uint)(buffer[0x35] | buffer[0x36] << 8);
+            uint blocks;
+            if (be == (uint)(buffer[0x36] << 8 | buffer[0x37]))
+            {
+                blocks = be;
+            }
+            else if (le == (uint)(buffer[0x37] | buffer[0x38] << 8))
+            {
+                blocks = le;
+            }
+            else
+            {
+                return false;
+            }
+            if (blocks == 0U)
+            {
+                return false;
+            }
+            fLocation = buffer;
+            string ext = kind.Equals("Asr", StringComparison.OrdinalIgnoreCase) ? "efa" : "efe";
+            string name = Encoding.ASCII.GetString(buffer + 0x12, 16).Trim();
+            return CarveView.emit(this, nblock, 512UL + blocks * 512UL, ext, "Ensoniq File - ", d => d.setDetectedFileName(name));
+        }
+    }
+}

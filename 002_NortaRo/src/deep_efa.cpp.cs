@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepEFA : DeepAbstract
+	internal partial class DeepEFA : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class does not free it.
