@@ -335,7 +335,8 @@ namespace NortaRo
             bool pal = (buffer[3] & 0x80) != 0;
             ulong frame = pal ? 144000UL : 120000UL;
             // The next DIF blocks are subcode (0x3F) and VAUX sections.
-            if ((buffer[80] & 0xE0) != 0x20 || (buffer[240] & 0xE0) != 0x40)
+            // Each block's ID carries the three reserved bits set.
+            if ((buffer[80] & 0xE0) != 0x20 || (buffer[240] & 0xE0) != 0x40 || (buffer[1] & 0x07) != 0x07 || (buffer[81] & 0x07) != 0x07 || (buffer[241] & 0x07) != 0x07)
             {
                 return false;
             }
