@@ -83,7 +83,26 @@ namespace NortaRo
                 }
             }
             fLocation = buffer;
-            return CarveSimple.untilNext(this, buffer, size, nblock, "dwg", "AutoCAD Drawing - ");
+            // R13 to R2000 list their sections after the header (number, address, size): the
+            // file reaches at least to the end of the last one.
+            ulong minSize = 0UL;
+            int version = (buffer[4] - '0') * 10 + (buffer[5] - '0');
+            if (version >= 12 && version <= 15)
+            {
+                uint records = (uint)(buffer[0x15] | buffer[0x16] << 8 | buffer[0x17] << 16 | buffer[0x18] << 24);
+                for (uint i = 0; i < records && i < 8U && 0x19 + 9 * (int)i + 9 <= size; i++)
+                {
+                    byte* r = buffer + 0x19 + 9 * i;
+                    uint address = (uint)(r[1] | r[2] << 8 | r[3] << 16 | r[4] << 24);
+                    uint length = (uint)(r[5] | r[6] << 8 | r[7] << 16 | r[8] << 24);
+                    minSize = Math.Max(minSize, (ulong)address + length);
+                }
+            }
+            if (minSize > 1UL << 30)
+            {
+                return false;
+            }
+            return CarveSimple.untilNext(this, buffer, size, nblock, "dwg", "AutoCAD Drawing - ", minSize);
         }
     }
 
