@@ -233,34 +233,34 @@ namespace NortaRo
     }
 
     /// <summary>
-    /// ARRIRAW frames (ARI): a 4096-byte header, then the 12-bit image it states the width and
-    /// height of.
+    /// ARRIRAW frames (ARI): the "ARRI" header (little-endian) states where the image data
+    /// starts and the width and height of the 12-bit image after it; the camera model follows.
     /// </summary>
     internal partial class DeepARRI
     {
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
-            if (size < 64 || !searchARI)
+            if (size < 700 || !searchARI || !CarveView.starts(buffer, size, "ARRI") || buffer[4] != 0x78 || buffer[5] != 0x56 || buffer[6] != 0x34 || buffer[7] != 0x12)
             {
                 return false;
             }
-            bool le = buffer[0] == 0x78 && buffer[1] == 0x56 && buffer[2] == 0x34 && buffer[3] == 0x12;
-            bool be = buffer[0] == 0x12 && buffer[1] == 0x34 && buffer[2] == 0x56 && buffer[3] == 0x78;
-            if (!le && !be)
-            {
-                return false;
-            }
-            uint read32(int at) => le ? (uint)(buffer[at] | buffer[at + 1] << 8 | buffer[at + 2] << 16 | buffer[at + 3] << 24)
-                                      : (uint)(buffer[at] << 24 | buffer[at + 1] << 16 | buffer[at + 2] << 8 | buffer[at + 3]);
-            xres = read32(20);
-            yres = read32(24);
-            if (xres < 16U || yres < 16U || xres > 16384U || yres > 16384U)
+            uint dataOffset = (uint)(buffer[8] | buffer[9] << 8 | buffer[10] << 16 | buffer[11] << 24);
+            xres = (uint)(buffer[20] | buffer[21] << 8 | buffer[22] << 16 | buffer[23] << 24);
+            yres = (uint)(buffer[24] | buffer[25] << 8 | buffer[26] << 16 | buffer[27] << 24);
+            if (xres < 16U || yres < 16U || xres > 16384U || yres > 16384U || dataOffset < 28U || dataOffset > 1U << 20)
             {
                 return false;
             }
             isARX = false;
             m_Make = "ARRI";
-            ulong total = 4096UL + calculateRawDataSize();
+            byte[] model = new byte[30];
+            new ReadOnlySpan<byte>(buffer + 668, 30).CopyTo(model);
+            m_Model = CarveEnd.latin1(model, 0, 30);
+            if (m_Model.Length == 0)
+            {
+                m_Model = null;
+            }
+            ulong total = dataOffset + calculateRawDataSize();
             return CarveView.emit(this, nblock, total, "ari", DeepAbstract.msg1003, d =>
             {
                 setDetectedFileName(null);
