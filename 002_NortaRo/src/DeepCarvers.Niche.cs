@@ -414,11 +414,15 @@ namespace NortaRo
     }
 
     /// <summary>
-    /// InDesign documents, books and libraries: the page count of the master page times 4096.
+    /// InDesign documents, books and libraries: the database pages the newer of the two master
+    /// pages counts (4 KB each), then the contiguous objects (header GUID, length, data,
+    /// trailer), padded to a whole page.
     /// </summary>
     internal partial class DeepIND
     {
         private static readonly byte[] guid = { 0x06, 0x06, 0xED, 0xF5, 0xD8, 0x1D, 0x46, 0xE5, 0xBD, 0x31, 0xEF, 0xE7, 0xFE, 0x74, 0xB7, 0x1D };
+        private static readonly byte[] objectHeader = { 0xDE, 0x39, 0x39, 0x79, 0x51, 0x88, 0x4B, 0x6C, 0x8E, 0x63, 0xEE, 0xF8, 0xAE, 0xE0, 0xDD, 0x38 };
+        private static readonly byte[] objectTrailer = { 0xFD, 0xCE, 0xDB, 0x70, 0xF7, 0x86, 0x4B, 0x4F, 0xA4, 0xD3, 0xC7, 0x28, 0xB3, 0x41, 0x71, 0x06 };
 
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
@@ -430,22 +434,43 @@ namespace NortaRo
             isINDD = kind == "DOCUMENT" && searchINDD;
             isINDB = kind.StartsWith("BOOK", StringComparison.Ordinal) && searchINDB;
             isINDL = kind.StartsWith("LIBRARY", StringComparison.Ordinal) && searchINDL;
-            if (!isINDD && !isINDB && !isINDL)
+            if (!isINDD && !isINDB && !isINDL || buffer[24] != 1 && buffer[24] != 2)
             {
                 return false;
             }
-            // The byte order of the object streams: 1 little-endian, 2 big-endian.
-            byte endian = buffer[24];
-            uint pages = endian == 2
-                ? (uint)(buffer[280] << 24 | buffer[281] << 16 | buffer[282] << 8 | buffer[283])
-                : (uint)(buffer[280] | buffer[281] << 8 | buffer[282] << 16 | buffer[283] << 24);
-            if (pages < 2U || pages > 0x100000U)
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            byte[] page = new byte[288];
+            byte[] second = new byte[288];
+            if (!v.read(0UL, page, page.Length))
             {
                 return false;
             }
+            // The master page with the higher sequence number is the current one.
+            if (v.read(4096UL, second, second.Length) && second.AsSpan(0, 16).SequenceEqual(guid) && BitConverter.ToUInt64(second, 264) > BitConverter.ToUInt64(page, 264))
+            {
+                page = second;
+            }
+            uint pages = BitConverter.ToUInt32(page, 280);
+            if (pages < 2U || pages > 0x1000000U)
+            {
+                return false;
+            }
+            ulong pos = (ulong)pages * 4096UL;
+            byte[] head = new byte[32];
+            byte[] tail = new byte[16];
+            while (v.read(pos, head, 32) && head.AsSpan(0, 16).SequenceEqual(objectHeader))
+            {
+                uint length = BitConverter.ToUInt32(head, 24);
+                if (!v.read(pos + 32UL + length, tail, 16) || !tail.AsSpan().SequenceEqual(objectTrailer))
+                {
+                    break;
+                }
+                pos += 32UL + length + 32UL;
+            }
+            ulong end = (pos + 4095UL) / 4096UL * 4096UL;
             string ext = isINDD ? "indd" : isINDB ? "indb" : "indl";
             string typeName = isINDD ? "InDesign Document - " : isINDB ? "InDesign Book - " : "InDesign Library - ";
-            return CarveView.emit(this, nblock, (ulong)pages * 4096UL, ext, typeName);
+            return CarveView.emit(this, nblock, end, ext, typeName);
         }
     }
 
