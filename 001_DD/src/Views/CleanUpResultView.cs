@@ -43,7 +43,11 @@ namespace DD.Views
             map.MouseDoubleClickEvent = (s, e) =>
             {
                 if ((s as TileView)?.DataObject is ExistingFolder folder && viewModel != null)
+                {
+                    // The double click's first click chose the folder; opening it undoes that.
+                    viewModel.ToggleForRemove(folder);
                     viewModel.CurrentFolder = folder;
+                }
             };
             map.SizeChanged += (s, e) => map.UpdateTiles();
             DataContextChanged += (s, e) => Attach(DataContext as CleanUpResultViewModel);
