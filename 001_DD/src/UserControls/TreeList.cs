@@ -484,8 +484,11 @@ namespace DD.UserControls
                 var column = view.Columns[i];
                 if (column.Header is GridViewColumnHeader h)
                 {
+                    // A header's Tag, when it has one, is the sort it stands for (as
+                    // GridViewColumnHeaderClick reads it); else its position.
+                    int key = h.Tag != null && int.TryParse(h.Tag.ToString(), out int tag) ? tag : i;
                     string text = (h.Content as string ?? string.Empty).TrimEnd(' ', '\u25B4', '\u25BE');
-                    h.Content = i == index ? text + (SortDirection == ListSortDirection.Ascending ? " \u25B4" : " \u25BE") : text;
+                    h.Content = key == index ? text + (SortDirection == ListSortDirection.Ascending ? " \u25B4" : " \u25BE") : text;
                 }
             }
         }
