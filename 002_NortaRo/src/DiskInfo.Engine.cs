@@ -120,8 +120,10 @@ namespace NortaRo
         {
             get
             {
+                // The raw file system of a disk or partition without a known one counts too: the
+                // app offers the hex view and the camera scan of whatever TSK reads.
                 var f = activeFS;
-                return f != null && f.tskFS() != null && Module1.tsk_fs_type(f.tskFS()) != TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW;
+                return f != null && f.tskFS() != null;
             }
         }
 
@@ -256,11 +258,11 @@ namespace NortaRo
         /// <summary>
         /// A quick scan needs a file system that TSK opened and that the quick scanners read.
         /// </summary>
-        public bool canQuickScan
+        public unsafe bool canQuickScan
         {
             get
             {
-                if (!hasTSKFS)
+                if (!hasTSKFS || Module1.tsk_fs_type(activeFS.tskFS()) == TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW)
                 {
                     return false;
                 }
