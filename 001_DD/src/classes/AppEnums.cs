@@ -29,7 +29,9 @@ namespace DD
     [Flags]
     public enum DiskTypeMask : ulong
     {
-        DTUnknowMask = 1UL << (int)NortaRo.DiskType.DTUnknown,
+        // No bit: the "other" storage view's mask, which BaseDiskListView.shouldDisplayDisk reads
+        // as the leftover disks (iOS sources among them).
+        DTUnknowMask = 0,
         DTInternalDiskMask = 1UL << (int)NortaRo.DiskType.DTInternalDisk,
         DTExternalDiskMask = 1UL << (int)NortaRo.DiskType.DTExternalDisk,
         DTVolumeMask = 1UL << (int)NortaRo.DiskType.DTVolume,
