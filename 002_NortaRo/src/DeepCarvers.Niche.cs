@@ -61,8 +61,18 @@ namespace NortaRo
             ulong pos = Math.Max((minSize + bs - 1UL) / bs * bs, bs);
             while (pos < maxSize)
             {
-                if (!v.read(pos, block, (int)bs) || Array.TrueForAll(block, b => b == 0) || startsOtherFile(block))
+                int n = readUpTo(v, pos, block, (int)bs);
+                if (n == 0 || Array.TrueForAll(block, b => b == 0) || startsOtherFile(block))
                 {
+                    break;
+                }
+                if (n < (int)bs)
+                {
+                    // The data ends inside this block.
+                    if (block.AsSpan(0, n).IndexOfAnyExcept((byte)0) >= 0)
+                    {
+                        pos += (ulong)n;
+                    }
                     break;
                 }
                 pos += bs;
@@ -90,22 +100,18 @@ namespace NortaRo
             ulong pos = from;
             while (pos < limit)
             {
-                int n = (int)Math.Min((ulong)chunk, limit - pos + (ulong)pattern.Length - 1UL);
-                if (!v.read(pos, data, n))
+                int want = (int)Math.Min((ulong)chunk, limit - pos + (ulong)pattern.Length - 1UL);
+                int n = readUpTo(v, pos, data, want);
+                if (n < pattern.Length)
                 {
-                    // The last piece of the readable data, in smaller steps.
-                    n = readSome(v, pos, data, n);
-                    if (n < pattern.Length)
-                    {
-                        return -1;
-                    }
+                    return -1;
                 }
                 int i = data.AsSpan(0, n).IndexOf(pattern);
                 if (i >= 0)
                 {
                     return (long)(pos + (ulong)i);
                 }
-                if (n < chunk)
+                if (n < want || n < chunk)
                 {
                     return -1;
                 }
@@ -114,29 +120,32 @@ namespace NortaRo
             return -1;
         }
 
-        private static int readSome(CarveView v, ulong pos, byte[] data, int n)
+        /// <summary>
+        /// Copies up to max bytes at pos into dst: all of them, or as many as the readable data
+        /// still holds (found by halving). The count copied.
+        /// </summary>
+        internal static int readUpTo(CarveView v, ulong pos, byte[] dst, int max)
         {
-            int got = 0;
-            for (int step = 4096; step >= 1 && got < n; step /= 8)
+            if (max <= 0 || v.read(pos, dst, max))
             {
-                while (got + step <= n && v.read(pos + (ulong)got, tmp(step), step))
+                return Math.Max(max, 0);
+            }
+            int low = 0;
+            int high = max;
+            // The last readable byte lies before high and at or after low.
+            while (high - low > 1)
+            {
+                int mid = low + (high - low) / 2;
+                if (v.u8(pos + (ulong)mid - 1UL, out _))
                 {
-                    Array.Copy(lastTmp, 0, data, got, step);
-                    got += step;
+                    low = mid;
+                }
+                else
+                {
+                    high = mid;
                 }
             }
-            return got;
-        }
-
-        [ThreadStatic] private static byte[] lastTmp;
-
-        private static byte[] tmp(int n)
-        {
-            if (lastTmp == null || lastTmp.Length != n)
-            {
-                lastTmp = new byte[n];
-            }
-            return lastTmp;
+            return low > 0 && v.read(pos, dst, low) ? low : 0;
         }
 
         internal static string latin1(byte[] b, int start, int count)
@@ -296,12 +305,13 @@ namespace NortaRo
             ulong pos = heapStart;
             while (pos < maxSize)
             {
-                int n = chunk + 256;
-                if (!v.read(pos, data, n))
+                // Near the end of the data, what is left.
+                int n = CarveEnd.readUpTo(v, pos, data, chunk + 256);
+                if (n < 64)
                 {
                     return false;
                 }
-                for (int i = 0; i < chunk; i += 2)
+                for (int i = 0; i < Math.Min(chunk, n - 2); i += 2)
                 {
                     int count = data[i] | data[i + 1] << 8;
                     if (count < 2 || count > 16 || i + 2 + 10 * count + 4 > n)
@@ -330,6 +340,10 @@ namespace NortaRo
                         d.setDetectedFileName(detectedFileName());
                         d.modifiedDate = modifiedDate;
                     });
+                }
+                if (n < chunk + 256)
+                {
+                    return false;
                 }
                 pos += (ulong)chunk;
             }

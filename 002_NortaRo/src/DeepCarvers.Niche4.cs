@@ -221,12 +221,8 @@ namespace NortaRo
             byte[] data = new byte[chunk + 32];
             for (ulong pos = 8UL; pos < 16UL << 20; pos += chunk)
             {
-                int n = chunk + 32;
-                while (n > 32 && !v.read(pos, data, n))
-                {
-                    n = n > 4096 + 32 ? n - 4096 : n - 32;
-                }
-                if (n <= 32)
+                int n = CarveEnd.readUpTo(v, pos, data, chunk + 32);
+                if (n < 32)
                 {
                     return false;
                 }
