@@ -51,10 +51,9 @@ namespace NortaRo
         /// <summary>
         /// The size of a file that states none: its data runs on, block by block from minSize,
         /// up to the first block that is all zeros or starts another known file, the end of the
-        /// readable data, or maxSize. With trim, the zero bytes at the end of the last block are
-        /// left out (text ends there).
+        /// readable data, or maxSize.
         /// </summary>
-        internal static ulong untilNextFile(CarveView v, DeepAbstract proto, ulong minSize, ulong maxSize, bool trim)
+        internal static ulong untilNextFile(CarveView v, DeepAbstract proto, ulong minSize, ulong maxSize)
         {
             ulong bs = (ulong)Math.Max(proto.scanner.blocksize, 1);
             byte[] block = new byte[bs];
@@ -77,17 +76,7 @@ namespace NortaRo
                 }
                 pos += bs;
             }
-            pos = Math.Min(pos, maxSize);
-            if (trim && pos >= bs && v.read(pos - bs, block, (int)bs))
-            {
-                int last = (int)bs;
-                while (last > 0 && block[last - 1] == 0)
-                {
-                    last--;
-                }
-                pos = pos - bs + (ulong)last;
-            }
-            return pos;
+            return Math.Min(pos, maxSize);
         }
 
         /// <summary>
@@ -630,7 +619,7 @@ namespace NortaRo
             }
             else
             {
-                end = CarveEnd.untilNextFile(v, this, previous + 1UL, previous + (64UL << 10), false);
+                end = CarveEnd.untilNextFile(v, this, previous + 1UL, previous + (64UL << 10));
             }
             // The full title, from the MOBI header of record 0, or the database name.
             string title = null;

@@ -10,10 +10,10 @@ namespace NortaRo
     /// </summary>
     internal static class CarveSimple
     {
-        internal static unsafe bool untilNext(DeepAbstract proto, byte* buffer, int size, ulong nblock, string ext, string typeName, ulong minSize = 0UL, ulong maxSize = 512UL << 20, bool trim = false)
+        internal static unsafe bool untilNext(DeepAbstract proto, byte* buffer, int size, ulong nblock, string ext, string typeName, ulong minSize = 0UL, ulong maxSize = 512UL << 20)
         {
             CarveView v = new CarveView(proto, nblock, buffer, size);
-            ulong end = CarveEnd.untilNextFile(v, proto, minSize, maxSize, trim);
+            ulong end = CarveEnd.untilNextFile(v, proto, minSize, maxSize);
             return end >= minSize && CarveView.emit(proto, nblock, end, ext, typeName);
         }
     }
@@ -126,7 +126,7 @@ namespace NortaRo
                 return false;
             }
             CarveView v = new CarveView(this, nblock, buffer, size);
-            ulong end = CarveEnd.untilNextFile(v, this, 4096UL, 8UL << 30, false);
+            ulong end = CarveEnd.untilNextFile(v, this, 4096UL, 8UL << 30);
             // Whole blocks only.
             end = end / 4096UL * 4096UL;
             m_nextchunk = (int)Math.Min(end / 4096UL, int.MaxValue);
