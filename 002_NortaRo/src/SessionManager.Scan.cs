@@ -703,6 +703,7 @@ namespace NortaRo
 					}
 					else {
 						f.recovered = true;
+						f.error = null;
 						f.recoveredFileName = written;
 						(f as DDFile)?.recoveredChanged();
 						// A recovered file leaves the selection: what stays marked is what
