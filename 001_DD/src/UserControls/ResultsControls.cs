@@ -437,7 +437,7 @@ namespace DD.UserControls
             FilterProperties.ObjectValue = item;
             FilterProperties.isHideSystem = hideSystem.IsChecked == true;
             FilterProperties.isHideDuplicates = hideDuplicates.IsChecked == true;
-            FilterProperties.isActive = item?.ObjectValue != null || FilterProperties.isHideSystem || FilterProperties.isHideDuplicates;
+            FilterProperties.isActive = item?.ObjectValue != null || !FilterProperties.isHideSystem || FilterProperties.isHideDuplicates;
             FilterProperties.FilterTitle = item?.Label;
             base.ApplyAction(sender, args);
         }
@@ -445,10 +445,11 @@ namespace DD.UserControls
         public override void ResetAction(object sender, EventArgs args)
         {
             FilterProperties.ObjectValue = null;
-            FilterProperties.isHideSystem = false;
+            FilterProperties.isHideSystem = true;
             FilterProperties.isHideDuplicates = false;
             FilterProperties.FilterTitle = DD.Resources.Strings.Default_aspx.msgall;
-            hideSystem.IsChecked = hideDuplicates.IsChecked = false;
+            hideSystem.IsChecked = true;
+            hideDuplicates.IsChecked = false;
             if (folders.Items.Count > 0)
                 folders.SelectedIndex = 0;
         }

@@ -50,8 +50,8 @@ namespace DD.Views
         /// <summary>The filter's choices can be changed (the show filter is fixed in the plain view).</summary>
         public bool EnableItems { get; set; } = true;
 
-        // fmShow
-        public bool isHideSystem { get; set; }
+        // fmShow (system files are hidden until the user shows them: SessionManager.filterSystem false)
+        public bool isHideSystem { get; set; } = true;
         public bool isHideDuplicates { get; set; }
         /// <summary>The chosen ShowItem of the show filter.</summary>
         public object ObjectValue { get; set; }
