@@ -113,7 +113,7 @@ namespace DD
         /// <summary>The title of the window while results or a session are shown.</summary>
         private void BtnReturnSetContent(string text)
         {
-            Title = string.IsNullOrEmpty(text) ? "Disk Drill" : "Disk Drill - " + text;
+            Title = string.IsNullOrEmpty(text) ? "DD" : "DD - " + text;
         }
 
         private void CloseFloatNotification()

@@ -117,7 +117,7 @@ namespace DD.ViewModels
         {
             this.home = home;
             SortDirection = RegistryHelper.GetIntValue("LastCleanupDiskSort", 0) < 4;
-            Title = "Disk Drill";
+            Title = "DD";
         }
 
         /// <summary>The view (set by the view when it takes this model).</summary>
@@ -273,7 +273,7 @@ namespace DD.ViewModels
         {
             RootFolder = rootFolder;
             currentFolder = rootFolder as ExistingFolder;
-            Title = "Disk Drill";
+            Title = "DD";
         }
 
         public AbstractFolder RootFolder { get; }
@@ -379,7 +379,7 @@ namespace DD.ViewModels
 
         public SMARTViewModel(object representedObject)
         {
-            Title = "Disk Drill";
+            Title = "DD";
             disk = representedObject as DiskInfoWrapper
                 ?? (representedObject is DiskInfo d ? DiskInfoWrapper.Get(d) : null)
                 ?? Global.Instance.DisksList.FirstOrDefault(x => x.dInfo?.smartInfo != null);

@@ -285,7 +285,7 @@ namespace DD.classes
             if (File.Exists(path) && new FileInfo(path).Length % 512L != 0L
                 && Array.IndexOf(new[] { ".e01", ".s01", ".l01", ".ex01", ".lx01", ".hdd", ".sparsebundle" }, ext) < 0)
             {
-                ShowMessage(AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg2002"), path, "DiskDrill"), Strings.msg0995, MessageBoxButton.OK, Strings.msgok, image: MessageBoxImage.Error);
+                ShowMessage(AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg2002"), path, "DD"), Strings.msg0995, MessageBoxButton.OK, Strings.msgok, image: MessageBoxImage.Error);
                 return;
             }
             var disk = DisksEnumerator.shared.AttachImage(path);
