@@ -438,7 +438,7 @@ namespace NortaRo
 
                     string dir = OutputFolder("Contacts");
                     string tpl = IdevTemplates.PathOf(m_builderPath, "contact", IdevTemplates.Contact);
-                    var vcf = new StringBuilder();
+                    var vcf = new MemoryStream();
                     foreach (var person in people)
                     {
                         string[] n = person.Item2;
@@ -478,33 +478,36 @@ namespace NortaRo
                         string fn = string.Join(" ", new[] { n[0], n[1], n[2], n[3], n[4] }.Where(s => !string.IsNullOrEmpty(s)));
                         if (fn.Length == 0) fn = n[5] ?? n[8] ?? values.Select(v => v.Item3).FirstOrDefault(v => v != null) ?? "Contact " + person.Item1;
 
-                        var card = new StringBuilder();
-                        card.Append("BEGIN:VCARD\r\nVERSION:3.0\r\n");
-                        card.AppendFormat("N:{0};{1};{2};{3};{4}\r\n", Vc(n[3]), Vc(n[1]), Vc(n[2]), Vc(n[0]), Vc(n[4]));
-                        card.AppendFormat("FN:{0}\r\n", Vc(fn));
-                        if (n[5] != null || n[6] != null) card.AppendFormat("ORG:{0};{1}\r\n", Vc(n[5]), Vc(n[6]));
-                        if (n[7] != null) card.AppendFormat("TITLE:{0}\r\n", Vc(n[7]));
-                        if (n[8] != null) card.AppendFormat("NICKNAME:{0}\r\n", Vc(n[8]));
+                        var card = new MemoryStream();
+                        var vp = new VpdiAssembler(card);
+                        Vp(vp, "BEGIN", null, "VCARD");
+                        Vp(vp, "VERSION", null, "3.0");
+                        Vp(vp, "N", null, n[3], n[1], n[2], n[0], n[4]);
+                        Vp(vp, "FN", null, fn);
+                        if (n[5] != null || n[6] != null) Vp(vp, "ORG", null, n[5], n[6]);
+                        if (n[7] != null) Vp(vp, "TITLE", null, n[7]);
+                        if (n[8] != null) Vp(vp, "NICKNAME", null, n[8]);
                         foreach (var v in values.Where(v => v.Item3 != null))
                         {
-                            if (v.Item1 == 3) card.AppendFormat("TEL;TYPE={0}:{1}\r\n", Vc(v.Item2 ?? "voice"), Vc(v.Item3));
-                            else if (v.Item1 == 4) card.AppendFormat("EMAIL;TYPE={0}:{1}\r\n", Vc(v.Item2 ?? "internet"), Vc(v.Item3));
-                            else if (v.Item1 == 22) card.AppendFormat("URL:{0}\r\n", Vc(v.Item3));
+                            if (v.Item1 == 3) Vp(vp, "TEL", v.Item2 ?? "voice", v.Item3);
+                            else if (v.Item1 == 4) Vp(vp, "EMAIL", v.Item2 ?? "internet", v.Item3);
+                            else if (v.Item1 == 22) Vp(vp, "URL", null, v.Item3);
                         }
                         Func<Dictionary<string, string>, string, string> part = (d, k) => { string v; return d.TryGetValue(k, out v) ? v : null; };
                         foreach (var a in parts)
                         {
                             if (a.Item1 == 5)
-                                card.AppendFormat("ADR;TYPE={0}:;;{1};{2};{3};{4};{5}\r\n", Vc(a.Item2 ?? "home"), Vc(part(a.Item3, "Street")), Vc(part(a.Item3, "City")), Vc(part(a.Item3, "State")), Vc(part(a.Item3, "ZIP")), Vc(part(a.Item3, "Country")));
+                                Vp(vp, "ADR", a.Item2 ?? "home", "", "", part(a.Item3, "Street"), part(a.Item3, "City"), part(a.Item3, "State"), part(a.Item3, "ZIP"), part(a.Item3, "Country"));
                             else
-                                card.AppendFormat("IMPP:{0}:{1}\r\n", Vc((part(a.Item3, "service") ?? "im").ToLowerInvariant()), Vc(part(a.Item3, "username")));
+                                Vp(vp, "IMPP", null, (part(a.Item3, "service") ?? "im").ToLowerInvariant() + ":" + part(a.Item3, "username"));
                         }
-                        card.Append("END:VCARD\r\n");
-                        vcf.Append(card);
+                        Vp(vp, "END", null, "VCARD");
+                        card.Position = 0;
+                        card.CopyTo(vcf);
 
                         string stem = EnsureUniqueStemInDirectory(FileSafe(fn), dir);
                         string cardFile = Path.Combine(dir, stem + ".vcf");
-                        File.WriteAllText(cardFile, card.ToString());
+                        File.WriteAllBytes(cardFile, card.ToArray());
                         var html = new IdevContactHtml(tpl);
                         html.StartContact();
                         html.AddVcard(Path.GetFileName(cardFile));
@@ -527,7 +530,7 @@ namespace NortaRo
                         AddFile("Contacts", stem + ".html", htmlFile, null);
                     }
                     string all = Path.Combine(dir, "All Contacts.vcf");
-                    File.WriteAllText(all, vcf.ToString());
+                    File.WriteAllBytes(all, vcf.ToArray());
                     AddFile("Contacts", "All Contacts.vcf", all, null);
                 }
             });
@@ -540,10 +543,18 @@ namespace NortaRo
             return label.Replace("_$!<", "").Replace(">!$_", "");
         }
 
-        private static string Vc(string s)
+        /// <summary>One content line: the name, an optional TYPE parameter and the value's components.</summary>
+        private static void Vp(VpdiAssembler vp, string name, string type, params string[] value)
         {
-            if (s == null) return "";
-            return s.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r", "").Replace("\n", "\\n");
+            vp.WriteStartProperty(name);
+            if (type != null)
+            {
+                vp.WriteStartParam("TYPE");
+                vp.WriteParamValue(type);
+                vp.WriteEndParam();
+            }
+            vp.WriteValue(value);
+            vp.WriteEndProperty();
         }
 
         /// <summary>
@@ -558,7 +569,11 @@ namespace NortaRo
                 using (SqliteConnection db = OpenDatabase("HomeDomain", "Library/Calendar/Calendar.sqlitedb"))
                 {
                     if (db == null || !HasTable(db, "CalendarItem")) return;
-                    var ics = new StringBuilder("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//NortaRo//iOS backup//EN\r\n");
+                    var ics = new MemoryStream();
+                    var vp = new VpdiAssembler(ics);
+                    Vp(vp, "BEGIN", null, "VCALENDAR");
+                    Vp(vp, "VERSION", null, "2.0");
+                    Vp(vp, "PRODID", null, "-//NortaRo//iOS backup//EN");
                     int count = 0;
                     using (var cmd = db.CreateCommand())
                     {
@@ -566,20 +581,20 @@ namespace NortaRo
                         using (var r = cmd.ExecuteReader())
                             while (r.Read())
                             {
-                                ics.Append("BEGIN:VEVENT\r\n");
-                                ics.AppendFormat("UID:{0}\r\n", r.GetInt64(0));
-                                ics.AppendFormat("DTSTART:{0:yyyyMMdd'T'HHmmss'Z'}\r\n", FromAppleTime(Num(r, 2)));
-                                ics.AppendFormat("DTEND:{0:yyyyMMdd'T'HHmmss'Z'}\r\n", FromAppleTime(Num(r, 3)));
-                                ics.AppendFormat("SUMMARY:{0}\r\n", Vc(Str(r, 1)));
-                                if (!r.IsDBNull(4)) ics.AppendFormat("DESCRIPTION:{0}\r\n", Vc(Str(r, 4)));
-                                ics.Append("END:VEVENT\r\n");
+                                Vp(vp, "BEGIN", null, "VEVENT");
+                                Vp(vp, "UID", null, r.GetInt64(0).ToString(CultureInfo.InvariantCulture));
+                                Vp(vp, "DTSTART", null, FromAppleTime(Num(r, 2)).ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture));
+                                Vp(vp, "DTEND", null, FromAppleTime(Num(r, 3)).ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture));
+                                Vp(vp, "SUMMARY", null, Str(r, 1));
+                                if (!r.IsDBNull(4)) Vp(vp, "DESCRIPTION", null, Str(r, 4));
+                                Vp(vp, "END", null, "VEVENT");
                                 count++;
                             }
                     }
-                    ics.Append("END:VCALENDAR\r\n");
+                    Vp(vp, "END", null, "VCALENDAR");
                     if (count == 0) return;
                     string file = Path.Combine(OutputFolder("Calendar"), "Calendar.ics");
-                    File.WriteAllText(file, ics.ToString());
+                    File.WriteAllBytes(file, ics.ToArray());
                     AddFile("Calendar", "Calendar.ics", file, null);
                 }
             });
@@ -960,7 +975,16 @@ namespace NortaRo
             m_stage = IdevStage.Calls;
             Guard("calls", () =>
             {
-                var csv = new StringBuilder("Date,Number,Name,Duration (s),Direction,Answered\r\n");
+                var data = new MemoryStream();
+                data.Write(Encoding.UTF8.GetPreamble());
+                var csv = new CsvAssembler(data);
+                Action<string[]> row = fields =>
+                {
+                    csv.WriteStartRow();
+                    foreach (string f in fields) csv.WriteField(f);
+                    csv.WriteEndRow();
+                };
+                row(new string[] { "Date", "Number", "Name", "Duration (s)", "Direction", "Answered" });
                 int count = 0;
                 using (SqliteConnection db = OpenDatabase("HomeDomain", "Library/CallHistoryDB/CallHistory.storedata"))
                 {
@@ -973,7 +997,7 @@ namespace NortaRo
                                 while (r.Read())
                                 {
                                     string address = r.IsDBNull(1) ? "" : (r.GetValue(1) is byte[] bytes ? Encoding.UTF8.GetString(bytes) : Str(r, 1));
-                                    csv.AppendFormat(CultureInfo.InvariantCulture, "{0:u},{1},{2},{3:0},{4},{5}\r\n", FromAppleTime(Num(r, 0)), Csv(address), Csv(Str(r, 2)), Num(r, 3), Num(r, 4) != 0 ? "outgoing" : "incoming", Num(r, 5) != 0 ? "yes" : "no");
+                                    row(new string[] { FromAppleTime(Num(r, 0)).ToString("u", CultureInfo.InvariantCulture), address, Str(r, 2), Num(r, 3).ToString("0", CultureInfo.InvariantCulture), Num(r, 4) != 0 ? "outgoing" : "incoming", Num(r, 5) != 0 ? "yes" : "no" });
                                     count++;
                                 }
                         }
@@ -989,7 +1013,7 @@ namespace NortaRo
                             using (var r = cmd.ExecuteReader())
                                 while (r.Read())
                                 {
-                                    csv.AppendFormat(CultureInfo.InvariantCulture, "{0:u},{1},,{2:0},{3},\r\n", DateTimeOffset.FromUnixTimeSeconds((long)Num(r, 0)).UtcDateTime, Csv(Str(r, 1)), Num(r, 2), ((long)Num(r, 3) & 1) != 0 ? "outgoing" : "incoming");
+                                    row(new string[] { DateTimeOffset.FromUnixTimeSeconds((long)Num(r, 0)).UtcDateTime.ToString("u", CultureInfo.InvariantCulture), Str(r, 1), null, Num(r, 2).ToString("0", CultureInfo.InvariantCulture), ((long)Num(r, 3) & 1) != 0 ? "outgoing" : "incoming", null });
                                     count++;
                                 }
                         }
@@ -997,15 +1021,9 @@ namespace NortaRo
                 }
                 if (count == 0) return;
                 string file = Path.Combine(OutputFolder("Calls"), "Call History.csv");
-                File.WriteAllText(file, csv.ToString(), new UTF8Encoding(true));
+                File.WriteAllBytes(file, data.ToArray());
                 AddFile("Calls", "Call History.csv", file, null);
             });
-        }
-
-        private static string Csv(string s)
-        {
-            if (s == null) return "";
-            return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
         }
 
         /// <summary>
