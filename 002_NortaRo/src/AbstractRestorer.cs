@@ -46,6 +46,18 @@ namespace NortaRo
             }
         }
 
+        /// <summary>
+        /// The restorer registered for cookie, or null.
+        /// </summary>
+        internal static AbstractRestorer registered(byte cookie)
+        {
+            lock (_byCookie)
+            {
+                AbstractRestorer r;
+                return _byCookie.TryGetValue(cookie, out r) ? r : null;
+            }
+        }
+
         internal static void unregisterAll()
         {
             lock (_byCookie)

@@ -38,7 +38,7 @@ namespace NortaRo
             exec("PRAGMA synchronous=OFF");
             exec("CREATE TABLE IF NOT EXISTS info (key TEXT PRIMARY KEY, value BLOB)");
             exec("CREATE TABLE IF NOT EXISTS files (id INTEGER PRIMARY KEY, name TEXT NOT NULL, size INTEGER, category INTEGER, " +
-                 "deletedState INTEGER, mark INTEGER, recovered INTEGER, date REAL, place BLOB, attributes BLOB)");
+                 "deletedState INTEGER, mark INTEGER, recovered INTEGER, date REAL, place BLOB, attributes BLOB, cookie INTEGER)");
         }
 
         /// <summary>
@@ -148,8 +148,8 @@ namespace NortaRo
                 if (connection == null)
                     return;
                 beginBatch();
-                using var cmd = command("INSERT INTO files (name, size, category, deletedState, mark, recovered, date, place, attributes) " +
-                                        "VALUES ($n, $s, $c, $d, $m, $r, $t, $p, $a)");
+                using var cmd = command("INSERT INTO files (name, size, category, deletedState, mark, recovered, date, place, attributes, cookie) " +
+                                        "VALUES ($n, $s, $c, $d, $m, $r, $t, $p, $a, $k)");
                 cmd.Parameters.AddWithValue("$n", file._fileName ?? "");
                 cmd.Parameters.AddWithValue("$s", (long)file.size);
                 cmd.Parameters.AddWithValue("$c", (int)file.fileCategory);
@@ -159,6 +159,7 @@ namespace NortaRo
                 cmd.Parameters.AddWithValue("$t", file._date is DateTime dt ? (object)(dt.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds : DBNull.Value);
                 cmd.Parameters.AddWithValue("$p", file.filePlace != null ? BinaryPropertyListWriter.WriteToArray(file.filePlace.encode()) : (object)DBNull.Value);
                 cmd.Parameters.AddWithValue("$a", file.attributes != null && file.attributes.Count > 0 ? encodeAttributes(file.attributes) : (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$k", (int)file.restorerCookie);
                 cmd.ExecuteNonQuery();
                 using (var id = command("SELECT last_insert_rowid()"))
                 {
@@ -240,7 +241,7 @@ namespace NortaRo
                 long total;
                 using (var cnt = command("SELECT COUNT(*) FROM files"))
                     total = (long)cnt.ExecuteScalar();
-                using var cmd = command("SELECT id, name, size, category, deletedState, mark, recovered, date, place, attributes FROM files ORDER BY id");
+                using var cmd = command("SELECT id, name, size, category, deletedState, mark, recovered, date, place, attributes, cookie FROM files ORDER BY id");
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
                 {
@@ -258,6 +259,8 @@ namespace NortaRo
                         f.filePlace = AbstractFilePlace.decode(PropertyListParser.Parse((byte[])r.GetValue(8)) as NSArray);
                     if (!r.IsDBNull(9))
                         f.attributes = PropertyListParser.Parse((byte[])r.GetValue(9)) as NSDictionary;
+                    if (!r.IsDBNull(10))
+                        f.restorerCookie = (byte)r.GetInt32(10);
                     list.Add(f);
                     if (progress != null && (list.Count & 4095) == 0 && !progress(list.Count, total))
                         break;
@@ -542,6 +545,20 @@ namespace NortaRo
             NSDictionary deep = deepScanner != null && !completed ? deepScanner.encodeToDictionary() : deepScanState;
             if (deep != null)
                 d["deepScanner"] = deep;
+            // The restorers the session's scans registered (cookies 1 to currentCookie), each
+            // with its class, so loading registers them again for the files that carry them.
+            d["currentCookie"] = NSObject.Wrap((long)currentCookie);
+            var restorers = new NSDictionary();
+            for (int c = 1; c <= currentCookie; c++)
+            {
+                AbstractRestorer r = AbstractRestorer.registered((byte)c);
+                if (r == null)
+                    continue;
+                NSDictionary rd = r.encodeToDictionary();
+                rd["class"] = NSObject.Wrap(r.GetType().FullName);
+                restorers[c.ToString()] = rd;
+            }
+            d["restorers"] = restorers;
             return d;
         }
 
@@ -570,6 +587,15 @@ namespace NortaRo
                     virtualPartitions.Add((ulong)((NSNumber)p).ToLong());
             if (d.TryGetValue("scanParameters", out o)) scanParameters = o as NSDictionary;
             if (d.TryGetValue("deepScanner", out o)) deepScanState = o as NSDictionary;
+            if (d.TryGetValue("currentCookie", out o)) currentCookie = (byte)((NSNumber)o).ToInt();
+            if (d.TryGetValue("restorers", out o) && o is NSDictionary restorers)
+                foreach (var kv in restorers)
+                {
+                    var rd = (NSDictionary)kv.Value;
+                    var r = (AbstractRestorer)Activator.CreateInstance(Type.GetType(rd["class"].ToString()), true);
+                    r.initWithDictionary(rd);
+                    AbstractRestorer.register(byte.Parse(kv.Key), r);
+                }
         }
 
         protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -9,7 +9,7 @@ using NortaRo.Constants;
 
 namespace NortaRo
 {
-	class DDGPRRestorer : AbstractRestorer, IDisposable
+	partial class DDGPRRestorer : AbstractRestorer, IDisposable
     {
 
         private void InitializeCount()
@@ -45,6 +45,7 @@ namespace NortaRo
 		// Protected implementation of Dispose pattern. 
 		protected virtual void Dispose(bool disposing)
         {
+            closeSource();
         }
 
         public void Dispose()

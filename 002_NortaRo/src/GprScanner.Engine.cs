@@ -141,6 +141,7 @@ namespace NortaRo
                     addCounter(cameraTypesDetectedExactly, type);
                 }
             }
+            file.restorerCookie = restorerCookie;
             foundFiles.Add(file);
             GC.KeepAlive(this);
         }

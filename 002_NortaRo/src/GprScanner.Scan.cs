@@ -47,6 +47,11 @@ namespace NortaRo
                 Logger.Info("[GoPro]: the disk cannot be read");
                 return false;
             }
+            // The rebuilt files are read back where this scan reads them, by a restorer of the
+            // session under a cookie of its own.
+            DBScannerSession session = SessionManager.shared.scan;
+            restorerCookie = session != null ? ++session.currentCookie : (byte)1;
+            AbstractRestorer.register(restorerCookie, new DDGPRRestorer(sourcePath, sourceBase, (ulong)sectorSize));
             resetStats();
             resetMoovHashes();
             diskOffsetNotUsedFtyp.Clear();
