@@ -51,33 +51,32 @@ namespace NortaRo
         /// <summary>
         /// The size of a file that states none: its data runs on, block by block from minSize,
         /// up to the first block that is all zeros or starts another known file, the end of the
-        /// readable data, or maxSize. With trim, the zero bytes at the end of the last block are
-        /// left out (text ends there).
+        /// readable data, or maxSize.
         /// </summary>
-        internal static ulong untilNextFile(CarveView v, DeepAbstract proto, ulong minSize, ulong maxSize, bool trim)
+        internal static ulong untilNextFile(CarveView v, DeepAbstract proto, ulong minSize, ulong maxSize)
         {
             ulong bs = (ulong)Math.Max(proto.scanner.blocksize, 1);
             byte[] block = new byte[bs];
             ulong pos = Math.Max((minSize + bs - 1UL) / bs * bs, bs);
             while (pos < maxSize)
             {
-                if (!v.read(pos, block, (int)bs) || Array.TrueForAll(block, b => b == 0) || startsOtherFile(block))
+                int n = readUpTo(v, pos, block, (int)bs);
+                if (n == 0 || Array.TrueForAll(block, b => b == 0) || startsOtherFile(block))
                 {
+                    break;
+                }
+                if (n < (int)bs)
+                {
+                    // The data ends inside this block.
+                    if (block.AsSpan(0, n).IndexOfAnyExcept((byte)0) >= 0)
+                    {
+                        pos += (ulong)n;
+                    }
                     break;
                 }
                 pos += bs;
             }
-            pos = Math.Min(pos, maxSize);
-            if (trim && pos >= bs && v.read(pos - bs, block, (int)bs))
-            {
-                int last = (int)bs;
-                while (last > 0 && block[last - 1] == 0)
-                {
-                    last--;
-                }
-                pos = pos - bs + (ulong)last;
-            }
-            return pos;
+            return Math.Min(pos, maxSize);
         }
 
         /// <summary>
@@ -90,22 +89,18 @@ namespace NortaRo
             ulong pos = from;
             while (pos < limit)
             {
-                int n = (int)Math.Min((ulong)chunk, limit - pos + (ulong)pattern.Length - 1UL);
-                if (!v.read(pos, data, n))
+                int want = (int)Math.Min((ulong)chunk, limit - pos + (ulong)pattern.Length - 1UL);
+                int n = readUpTo(v, pos, data, want);
+                if (n < pattern.Length)
                 {
-                    // The last piece of the readable data, in smaller steps.
-                    n = readSome(v, pos, data, n);
-                    if (n < pattern.Length)
-                    {
-                        return -1;
-                    }
+                    return -1;
                 }
                 int i = data.AsSpan(0, n).IndexOf(pattern);
                 if (i >= 0)
                 {
                     return (long)(pos + (ulong)i);
                 }
-                if (n < chunk)
+                if (n < want || n < chunk)
                 {
                     return -1;
                 }
@@ -114,29 +109,32 @@ namespace NortaRo
             return -1;
         }
 
-        private static int readSome(CarveView v, ulong pos, byte[] data, int n)
+        /// <summary>
+        /// Copies up to max bytes at pos into dst: all of them, or as many as the readable data
+        /// still holds (found by halving). The count copied.
+        /// </summary>
+        internal static int readUpTo(CarveView v, ulong pos, byte[] dst, int max)
         {
-            int got = 0;
-            for (int step = 4096; step >= 1 && got < n; step /= 8)
+            if (max <= 0 || v.read(pos, dst, max))
             {
-                while (got + step <= n && v.read(pos + (ulong)got, tmp(step), step))
+                return Math.Max(max, 0);
+            }
+            int low = 0;
+            int high = max;
+            // The last readable byte lies before high and at or after low.
+            while (high - low > 1)
+            {
+                int mid = low + (high - low) / 2;
+                if (v.u8(pos + (ulong)mid - 1UL, out _))
                 {
-                    Array.Copy(lastTmp, 0, data, got, step);
-                    got += step;
+                    low = mid;
+                }
+                else
+                {
+                    high = mid;
                 }
             }
-            return got;
-        }
-
-        [ThreadStatic] private static byte[] lastTmp;
-
-        private static byte[] tmp(int n)
-        {
-            if (lastTmp == null || lastTmp.Length != n)
-            {
-                lastTmp = new byte[n];
-            }
-            return lastTmp;
+            return low > 0 && v.read(pos, dst, low) ? low : 0;
         }
 
         internal static string latin1(byte[] b, int start, int count)
@@ -233,34 +231,34 @@ namespace NortaRo
     }
 
     /// <summary>
-    /// ARRIRAW frames (ARI): a 4096-byte header, then the 12-bit image it states the width and
-    /// height of.
+    /// ARRIRAW frames (ARI): the "ARRI" header (little-endian) states where the image data
+    /// starts and the width and height of the 12-bit image after it; the camera model follows.
     /// </summary>
     internal partial class DeepARRI
     {
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
-            if (size < 64 || !searchARI)
+            if (size < 700 || !searchARI || !CarveView.starts(buffer, size, "ARRI") || buffer[4] != 0x78 || buffer[5] != 0x56 || buffer[6] != 0x34 || buffer[7] != 0x12)
             {
                 return false;
             }
-            bool le = buffer[0] == 0x78 && buffer[1] == 0x56 && buffer[2] == 0x34 && buffer[3] == 0x12;
-            bool be = buffer[0] == 0x12 && buffer[1] == 0x34 && buffer[2] == 0x56 && buffer[3] == 0x78;
-            if (!le && !be)
-            {
-                return false;
-            }
-            uint read32(int at) => le ? (uint)(buffer[at] | buffer[at + 1] << 8 | buffer[at + 2] << 16 | buffer[at + 3] << 24)
-                                      : (uint)(buffer[at] << 24 | buffer[at + 1] << 16 | buffer[at + 2] << 8 | buffer[at + 3]);
-            xres = read32(20);
-            yres = read32(24);
-            if (xres < 16U || yres < 16U || xres > 16384U || yres > 16384U)
+            uint dataOffset = (uint)(buffer[8] | buffer[9] << 8 | buffer[10] << 16 | buffer[11] << 24);
+            xres = (uint)(buffer[20] | buffer[21] << 8 | buffer[22] << 16 | buffer[23] << 24);
+            yres = (uint)(buffer[24] | buffer[25] << 8 | buffer[26] << 16 | buffer[27] << 24);
+            if (xres < 16U || yres < 16U || xres > 16384U || yres > 16384U || dataOffset < 28U || dataOffset > 1U << 20)
             {
                 return false;
             }
             isARX = false;
             m_Make = "ARRI";
-            ulong total = 4096UL + calculateRawDataSize();
+            byte[] model = new byte[30];
+            new ReadOnlySpan<byte>(buffer + 668, 30).CopyTo(model);
+            m_Model = CarveEnd.latin1(model, 0, 30);
+            if (m_Model.Length == 0)
+            {
+                m_Model = null;
+            }
+            ulong total = dataOffset + calculateRawDataSize();
             return CarveView.emit(this, nblock, total, "ari", DeepAbstract.msg1003, d =>
             {
                 setDetectedFileName(null);
@@ -296,12 +294,13 @@ namespace NortaRo
             ulong pos = heapStart;
             while (pos < maxSize)
             {
-                int n = chunk + 256;
-                if (!v.read(pos, data, n))
+                // Near the end of the data, what is left.
+                int n = CarveEnd.readUpTo(v, pos, data, chunk + 256);
+                if (n < 64)
                 {
                     return false;
                 }
-                for (int i = 0; i < chunk; i += 2)
+                for (int i = 0; i < Math.Min(chunk, n - 2); i += 2)
                 {
                     int count = data[i] | data[i + 1] << 8;
                     if (count < 2 || count > 16 || i + 2 + 10 * count + 4 > n)
@@ -330,6 +329,10 @@ namespace NortaRo
                         d.setDetectedFileName(detectedFileName());
                         d.modifiedDate = modifiedDate;
                     });
+                }
+                if (n < chunk + 256)
+                {
+                    return false;
                 }
                 pos += (ulong)chunk;
             }
@@ -414,11 +417,15 @@ namespace NortaRo
     }
 
     /// <summary>
-    /// InDesign documents, books and libraries: the page count of the master page times 4096.
+    /// InDesign documents, books and libraries: the database pages the newer of the two master
+    /// pages counts (4 KB each), then the contiguous objects (header GUID, length, data,
+    /// trailer), padded to a whole page.
     /// </summary>
     internal partial class DeepIND
     {
         private static readonly byte[] guid = { 0x06, 0x06, 0xED, 0xF5, 0xD8, 0x1D, 0x46, 0xE5, 0xBD, 0x31, 0xEF, 0xE7, 0xFE, 0x74, 0xB7, 0x1D };
+        private static readonly byte[] objectHeader = { 0xDE, 0x39, 0x39, 0x79, 0x51, 0x88, 0x4B, 0x6C, 0x8E, 0x63, 0xEE, 0xF8, 0xAE, 0xE0, 0xDD, 0x38 };
+        private static readonly byte[] objectTrailer = { 0xFD, 0xCE, 0xDB, 0x70, 0xF7, 0x86, 0x4B, 0x4F, 0xA4, 0xD3, 0xC7, 0x28, 0xB3, 0x41, 0x71, 0x06 };
 
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
@@ -430,22 +437,43 @@ namespace NortaRo
             isINDD = kind == "DOCUMENT" && searchINDD;
             isINDB = kind.StartsWith("BOOK", StringComparison.Ordinal) && searchINDB;
             isINDL = kind.StartsWith("LIBRARY", StringComparison.Ordinal) && searchINDL;
-            if (!isINDD && !isINDB && !isINDL)
+            if (!isINDD && !isINDB && !isINDL || buffer[24] != 1 && buffer[24] != 2)
             {
                 return false;
             }
-            // The byte order of the object streams: 1 little-endian, 2 big-endian.
-            byte endian = buffer[24];
-            uint pages = endian == 2
-                ? (uint)(buffer[280] << 24 | buffer[281] << 16 | buffer[282] << 8 | buffer[283])
-                : (uint)(buffer[280] | buffer[281] << 8 | buffer[282] << 16 | buffer[283] << 24);
-            if (pages < 2U || pages > 0x100000U)
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            byte[] page = new byte[288];
+            byte[] second = new byte[288];
+            if (!v.read(0UL, page, page.Length))
             {
                 return false;
             }
+            // The master page with the higher sequence number is the current one.
+            if (v.read(4096UL, second, second.Length) && second.AsSpan(0, 16).SequenceEqual(guid) && BitConverter.ToUInt64(second, 264) > BitConverter.ToUInt64(page, 264))
+            {
+                page = second;
+            }
+            uint pages = BitConverter.ToUInt32(page, 280);
+            if (pages < 2U || pages > 0x1000000U)
+            {
+                return false;
+            }
+            ulong pos = (ulong)pages * 4096UL;
+            byte[] head = new byte[32];
+            byte[] tail = new byte[16];
+            while (v.read(pos, head, 32) && head.AsSpan(0, 16).SequenceEqual(objectHeader))
+            {
+                uint length = BitConverter.ToUInt32(head, 24);
+                if (!v.read(pos + 32UL + length, tail, 16) || !tail.AsSpan().SequenceEqual(objectTrailer))
+                {
+                    break;
+                }
+                pos += 32UL + length + 32UL;
+            }
+            ulong end = (pos + 4095UL) / 4096UL * 4096UL;
             string ext = isINDD ? "indd" : isINDB ? "indb" : "indl";
             string typeName = isINDD ? "InDesign Document - " : isINDB ? "InDesign Book - " : "InDesign Library - ";
-            return CarveView.emit(this, nblock, (ulong)pages * 4096UL, ext, typeName);
+            return CarveView.emit(this, nblock, end, ext, typeName);
         }
     }
 
@@ -591,7 +619,7 @@ namespace NortaRo
             }
             else
             {
-                end = CarveEnd.untilNextFile(v, this, previous + 1UL, previous + (64UL << 10), false);
+                end = CarveEnd.untilNextFile(v, this, previous + 1UL, previous + (64UL << 10));
             }
             // The full title, from the MOBI header of record 0, or the database name.
             string title = null;
