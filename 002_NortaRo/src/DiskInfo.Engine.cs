@@ -716,8 +716,10 @@ namespace NortaRo
         /// <summary>
         /// Adds a found (lost) partition at a byte offset of this object as a virtual child, if TSK
         /// finds a file system there; an existing child at the same offset is returned instead.
+        /// A BitLocker or ReFS volume, which TSK does not read, becomes a child over the raw file
+        /// system with the length its probe found; BitLocker is marked as such for openBitlocker.
         /// </summary>
-        internal unsafe DiskInfo addVirtualPartition(ulong vra)
+        internal unsafe DiskInfo addVirtualPartition(ulong vra, ulong length = 0)
         {
             var d = disk;
             if (d == null)
@@ -736,12 +738,33 @@ namespace NortaRo
                 }
             }
             TSK_FS_INFO* tfs = Module1.smartOpenImg(d.imgInfo, (long)abs);
+            string keyId = null;
             if (tfs == null)
             {
-                return null;
+                keyId = bitlockerRecoveryKeyId(d.imgInfo, (long)abs);
+                var boot = keyId == null ? readBytes(d.imgInfo, (long)abs, 512) : null;
+                if (keyId == null && (boot == null || Encoding.ASCII.GetString(boot, 3, 5) != "ReFS\0"
+                    || Encoding.ASCII.GetString(boot, 16, 4) != "FSRS"))
+                {
+                    return null;
+                }
+                tfs = Module1.tsk_fs_open_img(d.imgInfo, (long)abs, TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW);
+                if (tfs == null)
+                {
+                    return null;
+                }
             }
             var child = new DiskInfo();
             child.diskType = DiskType.DTVirtualPartition;
+            if (keyId != null)
+            {
+                child.diskType = DiskType.DTBitlockerVolume;
+                child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
+            }
+            if (Module1.tsk_fs_type(tfs) == TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW)
+            {
+                child.size = length;
+            }
             child.sectorSize = sectorSize;
             child.offset = abs;
             child.fs = new AbstractFileSystem(tfs);
@@ -751,7 +774,7 @@ namespace NortaRo
             int num;
             lock (_lockObj)
             {
-                num = _children.Count(c => c.diskType == DiskType.DTVirtualPartition) + 1;
+                num = _children.Count(c => c.isVirtualFS) + 1;
             }
             child._buildLostName("Lost", num);
             child.addParent(this);

@@ -485,7 +485,7 @@ namespace NortaRo.Scanners
                 if (fp == null || fp.size == 0)
                     continue;
                 ulong offset = fp.m_block[0].startBlock * (ulong)bs;
-                DiskInfo part = disk.addVirtualPartition(offset);
+                DiskInfo part = disk.addVirtualPartition(offset, file.size);
                 sc.addVirtualPartition(offset);
                 // The lost partition is listed under its name, and its files lie in a folder of
                 // that name, which the lost-partition filter looks for.

@@ -135,4 +135,30 @@ public class LostPartitionsTests : IDisposable
         var found = Assert.Single(Files(SessionManager.shared.structuredFiles()), f => f.name.StartsWith("HFS+"));
         Assert.Equal((ulong)MiB, found.size);
     }
+
+    [Fact]
+    public void BitLockerAndReFSVolumesBecomeRawChildren()
+    {
+        // Bare boot sectors: BitLocker at 5 MiB (2048 sectors in its 16-bit count), ReFS at
+        // 19 MiB (2048 sectors of 512 bytes).
+        var d = Attach(image =>
+        {
+            int b = 5 * MiB, r = 19 * MiB;
+            System.Text.Encoding.ASCII.GetBytes("-FVE-FS-").CopyTo(image, b + 3);
+            image[b + 12] = 2; image[b + 20] = 8; image[b + 510] = 0x55; image[b + 511] = 0xAA;
+            System.Text.Encoding.ASCII.GetBytes("ReFS\0\0\0\0\0\0\0\0\0FSRS").CopyTo(image, r + 3);
+            image[r + 25] = 8; image[r + 33] = 2;
+        });
+        Assert.Null(Scan());
+
+        var bitlocker = Assert.Single(d.children, c => c.offset == 5 * MiB);
+        Assert.Equal(DiskType.DTBitlockerVolume, bitlocker.diskType);
+        Assert.True(bitlocker.isVirtualFS);
+        Assert.Equal((ulong)MiB, bitlocker.size);
+        Assert.Equal("", bitlocker.extraInfo[DiskInfo.ExtraBitlockerRecoveryKey]);
+        var refs = Assert.Single(d.children, c => c.offset == 19 * MiB);
+        Assert.Equal(DiskType.DTVirtualPartition, refs.diskType);
+        Assert.Equal((FSType.RAW, (ulong)MiB), (refs.fsType, refs.size));
+        Assert.Equal(6, SessionManager.shared.foundLostPartitions.Length);
+    }
 }
