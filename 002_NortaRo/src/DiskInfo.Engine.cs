@@ -739,6 +739,7 @@ namespace NortaRo
             }
             TSK_FS_INFO* tfs = Module1.smartOpenImg(d.imgInfo, (long)abs);
             string keyId = null;
+            ulong rawSize = 0;
             if (tfs == null)
             {
                 keyId = bitlockerRecoveryKeyId(d.imgInfo, (long)abs);
@@ -753,6 +754,7 @@ namespace NortaRo
                 {
                     return null;
                 }
+                rawSize = length;
             }
             var child = new DiskInfo();
             child.diskType = DiskType.DTVirtualPartition;
@@ -761,10 +763,7 @@ namespace NortaRo
                 child.diskType = DiskType.DTBitlockerVolume;
                 child._extraInfo[ExtraBitlockerRecoveryKey] = keyId;
             }
-            if (Module1.tsk_fs_type(tfs) == TSK_FS_TYPE_ENUM.TSK_FS_TYPE_RAW)
-            {
-                child.size = length;
-            }
+            child.size = rawSize;
             child.sectorSize = sectorSize;
             child.offset = abs;
             child.fs = new AbstractFileSystem(tfs);
