@@ -314,13 +314,7 @@ namespace NortaRo
             clock.Stop();
             elapsedBefore += clock.Elapsed.TotalSeconds;
             clock.Reset();
-            string result = null;
-            if (e.Error != null)
-                result = e.Error.Message;
-            else if (e.Cancelled)
-                result = "Error: cancelled by user";
-            else if (e.Result != null)
-                result = e.Result.ToString();
+            string result = SessionManager.workerResult(e);
             try
             {
                 scanDisk?.restoreReadOnly();

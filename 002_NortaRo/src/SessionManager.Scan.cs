@@ -730,15 +730,24 @@ namespace NortaRo
 			}
 		}
 
+		/// <summary>
+		/// What a finished worker reports to its completion callback: the error's message, the
+		/// text of a cancel, or the result as text (null when there is none).
+		/// </summary>
+		internal static string workerResult(RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error != null)
+				return e.Error.Message;
+			if (e.Cancelled)
+				return "Error: cancelled by user";
+			if (e.Result != null)
+				return e.Result.ToString();
+			return null;
+		}
+
 		private void recoverWorker_Completed(object sender, RunWorkerCompletedEventArgs e)
 		{
-			string result = null;
-			if (e.Error != null)
-				result = e.Error.Message;
-			else if (e.Cancelled)
-				result = "Error: cancelled by user";
-			else if (e.Result != null)
-				result = e.Result.ToString();
+			string result = workerResult(e);
 			var comp = _recoverComplete;
 			_clean_workerRecover();
 			comp?.Invoke(result);

@@ -167,14 +167,7 @@ namespace NortaRo
 
 		private void backgroundWorkerSessionSave_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			String result = null;
-
-			if (e.Error != null)
-				result = e.Error.Message;
-			else if (e.Cancelled)
-				result = "Error: cancelled by user";
-			else if (e.Result != null)
-				result = e.Result.ToString();
+			String result = workerResult(e);
 
 			// The callback is copied before the worker state is cleared, because cleaning nulls
 			// _sessionComplete; the copy also lets the callback start a new session worker without
@@ -188,14 +181,7 @@ namespace NortaRo
 
 		private void backgroundWorkerSessionLoad_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			String result = null;
-
-			if (e.Error != null)
-				result = e.Error.Message;
-			else if (e.Cancelled)
-				result = "Error: cancelled by user";
-			else if (e.Result != null)
-				result = e.Result.ToString();
+			String result = workerResult(e);
 
 			// The callback is copied before cleaning because _clean_workerSession nulls
 			// _sessionComplete.
@@ -221,14 +207,7 @@ namespace NortaRo
 
 		private void updateFilesWorker_Compeleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			String result = null;
-
-			if (e.Error != null)
-				result = e.Error.Message;
-			else if (e.Cancelled)
-				result = "Error: cancelled by user";
-			else if (e.Result != null)
-				result = e.Result.ToString();
+			String result = workerResult(e);
 
 			// The callback is copied before cleaning for the same reason, and it runs before the
 			// mount is told that the file list changed.
