@@ -163,11 +163,7 @@ namespace NortaRo
             {
                 count = (int)(size - offset);
             }
-            Stream src = source;
-            if (src == null)
-            {
-                throw new IOException("no source to read from");
-            }
+            RunReader read = runReader();
             FileRun[] runs = place.m_block;
             int done = 0;
             ulong runStart = 0;
@@ -183,30 +179,53 @@ namespace NortaRo
                     {
                         // A sparse run reads as zeros.
                         Array.Clear(buffer, done, n);
-                        done += n;
-                        runStart += runBytes;
-                        continue;
                     }
-                    ulong pos = offsetOnSource + runs[i].startBlock * blockSize + inRun;
-                    lock (_sourceLock)
+                    else
                     {
-                        src.Seek((long)pos, SeekOrigin.Begin);
-                        int got = 0;
-                        while (got < n)
-                        {
-                            int r = src.Read(buffer, done + got, n - got);
-                            if (r <= 0)
-                            {
-                                throw new IOException("read beyond the end of the source");
-                            }
-                            got += r;
-                        }
+                        read(runs[i].startBlock, inRun, buffer, done, n);
                     }
                     done += n;
                 }
                 runStart += runBytes;
             }
             return done;
+        }
+
+        /// <summary>
+        /// Reads n bytes of a run that starts at block startBlock, from inRun bytes into it, into
+        /// buffer at index at; a failed read throws IOException.
+        /// </summary>
+        protected delegate void RunReader(ulong startBlock, ulong inRun, byte[] buffer, int at, int n);
+
+        /// <summary>
+        /// How readFile reads the runs of one call: from the source, where the scanned area starts
+        /// at offsetOnSource. With no source it throws IOException.
+        /// </summary>
+        protected virtual RunReader runReader()
+        {
+            Stream src = source;
+            if (src == null)
+            {
+                throw new IOException("no source to read from");
+            }
+            return (startBlock, inRun, buffer, at, n) =>
+            {
+                ulong pos = offsetOnSource + startBlock * blockSize + inRun;
+                lock (_sourceLock)
+                {
+                    src.Seek((long)pos, SeekOrigin.Begin);
+                    int got = 0;
+                    while (got < n)
+                    {
+                        int r = src.Read(buffer, at + got, n - got);
+                        if (r <= 0)
+                        {
+                            throw new IOException("read beyond the end of the source");
+                        }
+                        got += r;
+                    }
+                }
+            };
         }
 
         /// <summary>

@@ -53,48 +53,29 @@ namespace NortaRo
 
         internal override int readFile(AbstractFile file, ulong offset, byte[] buffer, int count)
         {
-            AbstractFilePlace place = file.filePlace;
-            ulong size = file.size;
-            if (place == null || place.size <= 0 || offset >= size)
-            {
-                return 0;
-            }
-            if ((ulong)count > size - offset)
-            {
-                count = (int)(size - offset);
-            }
             lock (this)
             {
-                if (_reader == null)
-                {
-                    _reader = new SourceReader(_disk, _scan.partOffset, _scan.sectorSize);
-                }
-                FileRun[] runs = place.m_block;
-                int done = 0;
-                ulong runStart = 0;
-                for (int i = 0; i < place.size && done < count; i++)
-                {
-                    ulong runBytes = runs[i].blockCount * blockSize;
-                    ulong want = offset + (ulong)done;
-                    if (want < runStart + runBytes)
-                    {
-                        ulong inRun = want - runStart;
-                        int n = (int)Math.Min((ulong)(count - done), runBytes - inRun);
-                        if (runs[i].startBlock == ulong.MaxValue)
-                        {
-                            // A sparse run reads as zeros.
-                            Array.Clear(buffer, done, n);
-                        }
-                        else if (_reader.read(runs[i].startBlock * blockSize + inRun, buffer, done, n) != n)
-                        {
-                            throw new IOException("read error at block " + (runs[i].startBlock + inRun / blockSize));
-                        }
-                        done += n;
-                    }
-                    runStart += runBytes;
-                }
-                return done;
+                return base.readFile(file, offset, buffer, count);
             }
+        }
+
+        /// <summary>
+        /// The runs are read through a SourceReader over the session's disk, made on first use;
+        /// readFile holds the lock while it reads.
+        /// </summary>
+        protected override RunReader runReader()
+        {
+            if (_reader == null)
+            {
+                _reader = new SourceReader(_disk, _scan.partOffset, _scan.sectorSize);
+            }
+            return (startBlock, inRun, buffer, at, n) =>
+            {
+                if (_reader.read(startBlock * blockSize + inRun, buffer, at, n) != n)
+                {
+                    throw new IOException("read error at block " + (startBlock + inRun / blockSize));
+                }
+            };
         }
 
         protected override void Dispose(bool disposing)
