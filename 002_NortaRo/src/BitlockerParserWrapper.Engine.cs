@@ -17,13 +17,8 @@ namespace NortaRo
     {
         private const int LIBBDE_OPEN_READ = 1;
 
-        /// <summary>
-        /// sizeof(TSK_IMG_INFO) of libtsk 4.x on 64-bit systems (its read cache included).
-        /// </summary>
-        private const int TskImgInfoSize = 2097896;
-
-        // The wrappers by their TSK image, for the callbacks that TSK makes.
-        private static readonly Dictionary<IntPtr, BitlockerParserWrapper> byImage = new Dictionary<IntPtr, BitlockerParserWrapper>();
+        // Held while the libraries are bound.
+        private static readonly object bindLock = new object();
 
         private unsafe void* fileIO;
         private unsafe IoRange* range;
@@ -58,16 +53,6 @@ namespace NortaRo
         private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_handle_free;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbfio_error_free;
 
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void* tsk_img_malloc(nuint size);
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void tsk_img_free(void* img);
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe TSK_IMG_INFO* tsk_img_open_external(void* ext, long size, uint sectorSize,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, long, byte*, nuint, nint> read,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void> close,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void*, void> imgstat);
-
         [DllImport("libc.so.6", EntryPoint = "dlmopen")]
         private static extern IntPtr dlmopen(long lmid, string file, int mode);
         [DllImport("libc.so.6", EntryPoint = "dlinfo")]
@@ -87,7 +72,7 @@ namespace NortaRo
         /// </summary>
         private static unsafe bool bindLibraries()
         {
-            lock (byImage)
+            lock (bindLock)
             {
                 if (bound)
                 {
@@ -240,24 +225,13 @@ namespace NortaRo
                     close();
                     return DDBitlockerStatus.DDBitlockerStatusError;
                 }
-                void* ext = tsk_img_malloc((nuint)TskImgInfoSize);
-                if (ext == null)
-                {
-                    close();
-                    return DDBitlockerStatus.DDBitlockerStatusError;
-                }
-                TSK_IMG_INFO* decrypted = tsk_img_open_external(ext, (long)volumeSize, 512, &readDecrypted, &closeImage, &imageStat);
+                TSK_IMG_INFO* decrypted = TskExternalImage.open((long)volumeSize, 512, &readDecrypted, this);
                 if (decrypted == null)
                 {
-                    tsk_img_free(ext);
                     close();
                     return DDBitlockerStatus.DDBitlockerStatusError;
                 }
                 imgInfo = (BITLOCKER_IMG_INFO*)decrypted;
-                lock (byImage)
-                {
-                    byImage[(IntPtr)decrypted] = this;
-                }
                 return DDBitlockerStatus.DDBitlockerStatusOk;
             }
         }
@@ -265,11 +239,7 @@ namespace NortaRo
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
         private static unsafe nint readDecrypted(TSK_IMG_INFO* img, long off, byte* buf, nuint len)
         {
-            BitlockerParserWrapper w;
-            lock (byImage)
-            {
-                byImage.TryGetValue((IntPtr)img, out w);
-            }
+            BitlockerParserWrapper w = TskExternalImage.ownerOf<BitlockerParserWrapper>(img);
             if (w == null || w.bitlockerParser == null)
             {
                 return -1;
@@ -281,25 +251,6 @@ namespace NortaRo
                 freeError(&error);
                 return r;
             }
-        }
-
-        /// <summary>
-        /// TSK calls this from tsk_img_close: the image block is freed here; the volume stays with
-        /// the wrapper, whose close() frees it.
-        /// </summary>
-        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
-        private static unsafe void closeImage(TSK_IMG_INFO* img)
-        {
-            lock (byImage)
-            {
-                byImage.Remove((IntPtr)img);
-            }
-            tsk_img_free(img);
-        }
-
-        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
-        private static unsafe void imageStat(TSK_IMG_INFO* img, void* file)
-        {
         }
 
         /// <summary>

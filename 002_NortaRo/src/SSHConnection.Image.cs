@@ -12,22 +12,8 @@ namespace NortaRo
     /// </summary>
     public partial class SSHConnection
     {
-        /// <summary>
-        /// sizeof(TSK_IMG_INFO) of libtsk 4.x on 64-bit systems (its read cache included).
-        /// </summary>
-        private const int TskImgInfoSize = 2097896;
         private const int ChunkSize = 1 << 20;
         private const int ChunksKept = 8;
-
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void* tsk_img_malloc(nuint size);
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe void tsk_img_free(void* img);
-        [DllImport(TskLibrary.Name, CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe TSK_IMG_INFO* tsk_img_open_external(void* ext, long size, uint sectorSize,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, long, byte*, nuint, nint> read,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void> close,
-            delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, void*, void> imgstat);
 
         private sealed class RemoteImage
         {
@@ -37,8 +23,6 @@ namespace NortaRo
             public long size;
             public readonly LinkedList<KeyValuePair<long, byte[]>> chunks = new LinkedList<KeyValuePair<long, byte[]>>();
         }
-
-        private static readonly Dictionary<IntPtr, RemoteImage> byImage = new Dictionary<IntPtr, RemoteImage>();
 
         /// <summary>
         /// Opens a disk made by makeDisks as its TSK image (imgInfo); false when TSK is not there.
@@ -53,18 +37,12 @@ namespace NortaRo
             }
             try
             {
-                void* ext = tsk_img_malloc((nuint)TskImgInfoSize);
-                if (ext == null) return false;
                 uint sector = (uint)bsize;
-                TSK_IMG_INFO* img = tsk_img_open_external(ext, (long)disk.size, sector, &readRemote, &closeRemote, &statRemote);
+                var image = new RemoteImage { connection = this, path = (string)path, blockSize = sector, size = (long)disk.size };
+                TSK_IMG_INFO* img = TskExternalImage.open((long)disk.size, sector, &readRemote, image);
                 if (img == null)
                 {
-                    tsk_img_free(ext);
                     return false;
-                }
-                lock (byImage)
-                {
-                    byImage[(IntPtr)img] = new RemoteImage { connection = this, path = (string)path, blockSize = sector, size = (long)disk.size };
                 }
                 disk.imgInfo = img;
                 return true;
@@ -111,11 +89,7 @@ namespace NortaRo
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
         private static unsafe nint readRemote(TSK_IMG_INFO* img, long off, byte* buf, nuint len)
         {
-            RemoteImage image;
-            lock (byImage)
-            {
-                byImage.TryGetValue((IntPtr)img, out image);
-            }
+            RemoteImage image = TskExternalImage.ownerOf<RemoteImage>(img);
             if (image == null || off < 0) return -1;
             long done = 0;
             long want = (long)Math.Min((ulong)len, (ulong)Math.Max(0, image.size - off));
@@ -132,24 +106,6 @@ namespace NortaRo
                 done += n;
             }
             return (nint)done;
-        }
-
-        /// <summary>
-        /// TSK calls this from tsk_img_close: the image block is freed, the connection stays.
-        /// </summary>
-        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
-        private static unsafe void closeRemote(TSK_IMG_INFO* img)
-        {
-            lock (byImage)
-            {
-                byImage.Remove((IntPtr)img);
-            }
-            tsk_img_free(img);
-        }
-
-        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
-        private static unsafe void statRemote(TSK_IMG_INFO* img, void* file)
-        {
         }
     }
 }
