@@ -5,6 +5,21 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
+// The type of libbfio_handle_initialize: the handle, the io range and its callbacks (free, clone,
+// open, close, read, write, seek, exists, is_open, get_size), the access flags and the error.
+using unsafe BfioHandleInitialize = delegate* unmanaged[Cdecl]<void**, NortaRo.BitlockerParserWrapper.IoRange*,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange**, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange**, NortaRo.BitlockerParserWrapper.IoRange*, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, int, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, byte*, nuint, void**, nint>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, byte*, nuint, void**, nint>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, long, int, void**, long>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, void**, int>,
+    delegate* unmanaged[Cdecl]<NortaRo.BitlockerParserWrapper.IoRange*, ulong*, void**, int>,
+    byte, void**, int>;
+
 namespace NortaRo
 {
     /// <summary>
@@ -38,18 +53,7 @@ namespace NortaRo
         private static unsafe delegate* unmanaged[Cdecl]<void*, ulong*, void**, int> libbde_volume_get_size;
         private static unsafe delegate* unmanaged[Cdecl]<void*, void**, int> libbde_check_volume_signature_file_io_handle;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbde_error_free;
-        private static unsafe delegate* unmanaged[Cdecl]<void**, IoRange*,
-            delegate* unmanaged[Cdecl]<IoRange**, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange**, IoRange*, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange*, int, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
-            delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
-            delegate* unmanaged[Cdecl]<IoRange*, long, int, void**, long>,
-            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-            delegate* unmanaged[Cdecl]<IoRange*, ulong*, void**, int>,
-            byte, void**, int> libbfio_handle_initialize;
+        private static unsafe BfioHandleInitialize libbfio_handle_initialize;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void**, int> libbfio_handle_free;
         private static unsafe delegate* unmanaged[Cdecl]<void**, void> libbfio_error_free;
 
@@ -114,18 +118,7 @@ namespace NortaRo
             libbde_volume_get_size = (delegate* unmanaged[Cdecl]<void*, ulong*, void**, int>)NativeLibrary.GetExport(bde, "libbde_volume_get_size");
             libbde_check_volume_signature_file_io_handle = (delegate* unmanaged[Cdecl]<void*, void**, int>)NativeLibrary.GetExport(bde, "libbde_check_volume_signature_file_io_handle");
             libbde_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bde, "libbde_error_free");
-            libbfio_handle_initialize = (delegate* unmanaged[Cdecl]<void**, IoRange*,
-                delegate* unmanaged[Cdecl]<IoRange**, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange**, IoRange*, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange*, int, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
-                delegate* unmanaged[Cdecl]<IoRange*, byte*, nuint, void**, nint>,
-                delegate* unmanaged[Cdecl]<IoRange*, long, int, void**, long>,
-                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange*, void**, int>,
-                delegate* unmanaged[Cdecl]<IoRange*, ulong*, void**, int>,
-                byte, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_handle_initialize");
+            libbfio_handle_initialize = (BfioHandleInitialize)NativeLibrary.GetExport(bfio, "libbfio_handle_initialize");
             libbfio_handle_free = (delegate* unmanaged[Cdecl]<void**, void**, int>)NativeLibrary.GetExport(bfio, "libbfio_handle_free");
             libbfio_error_free = (delegate* unmanaged[Cdecl]<void**, void>)NativeLibrary.GetExport(bfio, "libbfio_error_free");
                 bound = true;
@@ -256,7 +249,7 @@ namespace NortaRo
         /// <summary>
         /// The libbfio io handle: a byte range of a TSK image, with its own position.
         /// </summary>
-        private unsafe struct IoRange
+        internal unsafe struct IoRange
         {
             public TSK_IMG_INFO* img;
             public long offset;
