@@ -79,6 +79,21 @@ namespace NortaRo
         internal ulong partOffset;
         internal ulong blockSize = 512;
 
+        protected AbstractRestorer()
+        {
+        }
+
+        /// <summary>
+        /// A restorer of the area that starts partOffset bytes into the disk or image at
+        /// devicePath, whose file places count in blocks of blockSize bytes.
+        /// </summary>
+        protected AbstractRestorer(string devicePath, ulong partOffset, ulong blockSize)
+        {
+            this.devicePath = devicePath;
+            this.partOffset = partOffset;
+            this.blockSize = blockSize;
+        }
+
         /// <summary>
         /// Where the scanned area starts on the source; the file places count from there.
         /// </summary>

@@ -13,11 +13,9 @@ namespace NortaRo
         /// devicePath, whose file places count in blocks of blockSize bytes.
         /// </summary>
         internal DDEXT4Restorer(string devicePath, ulong offset, ulong blockSize)
+            : base(devicePath, offset, blockSize)
         {
-            this.devicePath = devicePath;
             m_offset = offset;
-            partOffset = offset;
-            this.blockSize = blockSize;
         }
 
         internal override ulong offsetOnSource => m_offset;

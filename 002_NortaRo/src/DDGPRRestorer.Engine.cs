@@ -14,10 +14,8 @@ namespace NortaRo
         }
 
         internal DDGPRRestorer(string devicePath, ulong offset, ulong blockSize)
+            : base(devicePath, offset, blockSize)
         {
-            this.devicePath = devicePath;
-            partOffset = offset;
-            this.blockSize = blockSize;
         }
     }
 }
