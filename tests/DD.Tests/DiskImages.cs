@@ -85,7 +85,8 @@ static class DiskImages
         entries.CopyTo(image, 2 * Sector);
     }
 
-    static uint Crc32(byte[] d)
+    /// <summary>The CRC-32 (IEEE) of d, as the GPT header and PNG chunks carry it.</summary>
+    internal static uint Crc32(byte[] d)
     {
         uint c = 0xFFFFFFFF;
         foreach (byte x in d)

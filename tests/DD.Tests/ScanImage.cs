@@ -134,19 +134,8 @@ sealed class ScanImage : IDisposable
         b.AddRange(BitConverter.GetBytes(data.Length).Reverse());
         var td = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
         b.AddRange(td);
-        b.AddRange(BitConverter.GetBytes(Crc32(td)).Reverse());
+        b.AddRange(BitConverter.GetBytes(DiskImages.Crc32(td)).Reverse());
         return b.ToArray();
-    }
-
-    static uint Crc32(byte[] d)
-    {
-        uint c = 0xFFFFFFFF;
-        foreach (byte x in d)
-        {
-            c ^= x;
-            for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320 & (uint)-(int)(c & 1));
-        }
-        return ~c;
     }
 
     /// <summary>A 16x16 grey PNG.</summary>
