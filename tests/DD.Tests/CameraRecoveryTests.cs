@@ -9,23 +9,12 @@ using Xunit;
 /// and the recovery writes it whole.
 /// </summary>
 [Collection("DisksEnumerator.selected")]
-public class CameraRecoveryTests : IDisposable
+public class CameraRecoveryTests : AttachedDiskTest
 {
     const int Cluster = 32 * 1024;      // 64 sectors, the scan's own default
-    readonly string dir = Path.Combine(Path.GetTempPath(), "gpr-" + Guid.NewGuid().ToString("N"));
-    DiskInfo? disk;
 
-    public CameraRecoveryTests()
+    public CameraRecoveryTests() : base("gpr-")
     {
-        Directory.CreateDirectory(dir);
-        SynchronizationContext.SetSynchronizationContext(null);
-    }
-
-    public void Dispose()
-    {
-        if (disk != null) DisksEnumerator.shared.DetachDisk(disk);
-        DisksEnumerator.shared.selected = null;
-        Directory.Delete(dir, true);
     }
 
     static byte[] Box(string type, params byte[][] content)

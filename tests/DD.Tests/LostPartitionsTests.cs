@@ -7,23 +7,12 @@ using Xunit;
 /// blank and adds them to the disk as virtual partitions.
 /// </summary>
 [Collection("DisksEnumerator.selected")]
-public class LostPartitionsTests : IDisposable
+public class LostPartitionsTests : AttachedDiskTest
 {
     const int MiB = 1 << 20;
-    readonly string dir = Path.Combine(Path.GetTempPath(), "lost-" + Guid.NewGuid().ToString("N"));
-    DiskInfo? disk;
 
-    public LostPartitionsTests()
+    public LostPartitionsTests() : base("lost-")
     {
-        Directory.CreateDirectory(dir);
-        SynchronizationContext.SetSynchronizationContext(null);
-    }
-
-    public void Dispose()
-    {
-        if (disk != null) DisksEnumerator.shared.DetachDisk(disk);
-        DisksEnumerator.shared.selected = null;
-        Directory.Delete(dir, true);
     }
 
     static readonly byte[] Note = Enumerable.Range(0, 7000).Select(i => (byte)(i * 11 + 3)).ToArray();
