@@ -153,48 +153,21 @@ namespace NortaRo
             if (head.Contains("facet normal", StringComparison.Ordinal))
             {
                 CarveView v = new CarveView(this, nblock, buffer, size);
-                byte[] chunk = new byte[64 * 1024];
-                byte[] mark = Encoding.ASCII.GetBytes("endsolid");
-                ulong pos = 0UL;
-                int matched = 0;
-                while (true)
+                if (!v.textUntil("endsolid", out ulong end, out ulong pos, out int n))
                 {
-                    int n = chunk.Length;
-                    while (n > 0 && !v.read(pos, chunk, n))
-                    {
-                        n >>= 1;
-                    }
-                    if (n == 0)
-                    {
-                        break;
-                    }
-                    for (int i = 0; i < n; i++)
-                    {
-                        byte b = chunk[i];
-                        if (b == 0)
-                        {
-                            return false;
-                        }
-                        matched = b == mark[matched] ? matched + 1 : (b == mark[0] ? 1 : 0);
-                        if (matched == mark.Length)
-                        {
-                            // The rest of the endsolid line.
-                            ulong end = pos + (ulong)i + 1UL;
-                            byte[] one = new byte[1];
-                            while (v.read(end, one, 1) && one[0] != (byte)'\n' && one[0] != 0 && end - pos < 1024UL + (ulong)n)
-                            {
-                                end++;
-                            }
-                            if (one[0] == (byte)'\n')
-                            {
-                                end++;
-                            }
-                            return CarveView.emit(this, nblock, end, "stl", "STL Model - ");
-                        }
-                    }
-                    pos += (ulong)n;
+                    return false;
                 }
-                return false;
+                // The rest of the endsolid line.
+                byte[] one = new byte[1];
+                while (v.read(end, one, 1) && one[0] != (byte)'\n' && one[0] != 0 && end - pos < 1024UL + (ulong)n)
+                {
+                    end++;
+                }
+                if (one[0] == (byte)'\n')
+                {
+                    end++;
+                }
+                return CarveView.emit(this, nblock, end, "stl", "STL Model - ");
             }
             uint triangles = (uint)(buffer[80] | buffer[81] << 8 | buffer[82] << 16 | buffer[83] << 24);
             if (triangles == 0U || triangles > 100000000U)
@@ -355,42 +328,16 @@ namespace NortaRo
                 return false;
             }
             CarveView v = new CarveView(this, nblock, buffer, size);
-            byte[] chunk = new byte[64 * 1024];
-            byte[] mark = Encoding.ASCII.GetBytes("0 TRLR");
-            int matched = 0;
-            ulong pos = 0UL;
-            while (true)
+            if (!v.textUntil("0 TRLR", out ulong end, out _, out _))
             {
-                int n = chunk.Length;
-                while (n > 0 && !v.read(pos, chunk, n))
-                {
-                    n >>= 1;
-                }
-                if (n == 0)
-                {
-                    return false;
-                }
-                for (int i = 0; i < n; i++)
-                {
-                    byte b = chunk[i];
-                    if (b == 0)
-                    {
-                        return false;
-                    }
-                    matched = b == mark[matched] ? matched + 1 : (b == mark[0] ? 1 : 0);
-                    if (matched == mark.Length)
-                    {
-                        ulong end = pos + (ulong)i + 1UL;
-                        byte[] tail = new byte[2];
-                        if (v.read(end, tail, 2))
-                        {
-                            end += tail[0] == (byte)'\r' ? (tail[1] == (byte)'\n' ? 2UL : 1UL) : tail[0] == (byte)'\n' ? 1UL : 0UL;
-                        }
-                        return CarveView.emit(this, nblock, end, "ged", "GEDCOM - ");
-                    }
-                }
-                pos += (ulong)n;
+                return false;
             }
+            byte[] tail = new byte[2];
+            if (v.read(end, tail, 2))
+            {
+                end += tail[0] == (byte)'\r' ? (tail[1] == (byte)'\n' ? 2UL : 1UL) : tail[0] == (byte)'\n' ? 1UL : 0UL;
+            }
+            return CarveView.emit(this, nblock, end, "ged", "GEDCOM - ");
         }
     }
 

@@ -136,6 +136,51 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// Reads the file as text from its start, in chunks of 64 KiB (halved where less can be
+        /// read), up to the first mark: end is the offset just past it, in the chunk that starts
+        /// at chunkStart and holds chunkLength bytes. False when a NUL byte or the end of the
+        /// readable data comes first.
+        /// </summary>
+        internal bool textUntil(string mark, out ulong end, out ulong chunkStart, out int chunkLength)
+        {
+            byte[] chunk = new byte[64 * 1024];
+            byte[] m = Encoding.ASCII.GetBytes(mark);
+            int matched = 0;
+            ulong pos = 0UL;
+            end = chunkStart = 0UL;
+            chunkLength = 0;
+            while (true)
+            {
+                int n = chunk.Length;
+                while (n > 0 && !read(pos, chunk, n))
+                {
+                    n >>= 1;
+                }
+                if (n == 0)
+                {
+                    return false;
+                }
+                for (int i = 0; i < n; i++)
+                {
+                    byte b = chunk[i];
+                    if (b == 0)
+                    {
+                        return false;
+                    }
+                    matched = b == m[matched] ? matched + 1 : (b == m[0] ? 1 : 0);
+                    if (matched == m.Length)
+                    {
+                        end = pos + (ulong)i + 1UL;
+                        chunkStart = pos;
+                        chunkLength = n;
+                        return true;
+                    }
+                }
+                pos += (ulong)n;
+            }
+        }
+
+        /// <summary>
         /// Records a found file of size bytes as the carver's next result (within the scanned
         /// data) and returns true.
         /// </summary>
