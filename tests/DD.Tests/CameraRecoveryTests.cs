@@ -68,25 +68,6 @@ public class CameraRecoveryTests : AttachedDiskTest
         return ftyp.Concat(Moov((uint)(ftyp.Length + moovSize + 8))).Concat(mdat).ToArray();
     }
 
-    static IEnumerable<AbstractFile> Files(AbstractFolder folder)
-    {
-        for (long i = 0; i < folder.childrenCount; i++)
-        {
-            var o = folder.childAtIndex(i);
-            if (o is AbstractFile f) yield return f;
-            else if (o is AbstractFolder sub) foreach (var g in Files(sub)) yield return g;
-        }
-    }
-
-    static string? Run(Action<CompleteCallback> start)
-    {
-        string? result = "no answer";
-        using var done = new ManualResetEventSlim();
-        start(err => { result = err; done.Set(); });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no end");
-        return result;
-    }
-
     /// <summary>
     /// Writes the image, attaches it and runs the camera scan with the cluster size and start
     /// (sectors) the user gave, -1 for "auto" as GPRStartView passes it.

@@ -42,26 +42,7 @@ public class LostPartitionsTests : AttachedDiskTest
         return disk;
     }
 
-    static string? Run(Action<CompleteCallback> start)
-    {
-        string? result = "no answer";
-        using var done = new ManualResetEventSlim();
-        start(err => { result = err; done.Set(); });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no end");
-        return result;
-    }
-
     static string? Scan() => Run(c => Scanner.shared.beginScan(ScanType.stLostPartitions, r => true, c));
-
-    static IEnumerable<AbstractFile> Files(AbstractFolder folder)
-    {
-        for (long i = 0; i < folder.childrenCount; i++)
-        {
-            var o = folder.childAtIndex(i);
-            if (o is AbstractFile f) yield return f;
-            else if (o is AbstractFolder sub) foreach (var g in Files(sub)) yield return g;
-        }
-    }
 
     [Fact]
     public void FileSystemsOfEachKindAreFoundAsPartitionsAndRead()
