@@ -88,16 +88,73 @@ namespace NortaRo
     /// <summary>MPEG transport streams: 188-byte packets (192 with a timecode) while their sync byte holds.</summary>
     internal partial class DeepM2TS
     {
+        private const int checkedPackets = 16;
+
+        /// <summary>
+        /// Whether the first packets at buffer are those of a transport stream: each has the sync
+        /// byte, no error flag, a valid adaptation field, and a continuity counter that counts on
+        /// from the last packet of its PID (repeated PIDs are what a stream is made of); 192-byte
+        /// packets also carry arrival time stamps that never go back.
+        /// </summary>
+        private static unsafe bool packetsHold(byte* buffer, int packet, int sync)
+        {
+            int[] lastCounter = new int[8192];
+            Array.Fill(lastCounter, -1);
+            int counted = 0;
+            int broken = 0;
+            uint lastStamp = 0U;
+            for (int i = 0; i < checkedPackets; i++)
+            {
+                byte* p = buffer + i * packet + sync;
+                if (p[0] != 0x47 || (p[1] & 0x80) != 0)
+                {
+                    return false;
+                }
+                int control = (p[3] >> 4) & 3;
+                if (control == 0 || (control == 2 && p[4] != 183) || (control == 3 && p[4] > 182))
+                {
+                    return false;
+                }
+                if (sync == 4)
+                {
+                    uint stamp = (uint)((p[-4] & 0x3F) << 24 | p[-3] << 16 | p[-2] << 8 | p[-1]);
+                    if (i > 0 && ((stamp - lastStamp) & 0x3FFFFFFFU) >= 0x20000000U)
+                    {
+                        return false;
+                    }
+                    lastStamp = stamp;
+                }
+                int pid = (p[1] & 0x1F) << 8 | p[2];
+                if (pid == 0x1FFF || (control & 1) == 0)
+                {
+                    // Null packets and packets without payload keep no counter.
+                    continue;
+                }
+                int counter = p[3] & 15;
+                bool discontinuity = (control & 2) != 0 && p[4] > 0 && (p[5] & 0x80) != 0;
+                if (lastCounter[pid] >= 0 && !discontinuity)
+                {
+                    counted++;
+                    if (counter != ((lastCounter[pid] + 1) & 15) && counter != lastCounter[pid])
+                    {
+                        broken++;
+                    }
+                }
+                lastCounter[pid] = counter;
+            }
+            return counted >= 4 && broken <= 1;
+        }
+
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
             int packet;
             int sync;
-            if (size >= 192 * 4 && buffer[4] == 0x47 && buffer[196] == 0x47 && buffer[388] == 0x47 && buffer[580] == 0x47)
+            if (size >= 192 * checkedPackets && buffer[4] == 0x47 && buffer[196] == 0x47 && packetsHold(buffer, 192, 4))
             {
                 packet = 192;
                 sync = 4;
             }
-            else if (size >= 188 * 4 && buffer[0] == 0x47 && buffer[188] == 0x47 && buffer[376] == 0x47 && buffer[564] == 0x47)
+            else if (size >= 188 * checkedPackets && buffer[0] == 0x47 && buffer[188] == 0x47 && packetsHold(buffer, 188, 0))
             {
                 packet = 188;
                 sync = 0;

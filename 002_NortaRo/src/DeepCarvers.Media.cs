@@ -33,7 +33,8 @@ namespace NortaRo
             int bitrateIndex = h[2] >> 4;
             int rateIndex = (h[2] >> 2) & 3;
             int padding = (h[2] >> 1) & 1;
-            if (version == 1 || layer == 0 || bitrateIndex == 0 || bitrateIndex == 15 || rateIndex == 3)
+            // Version, layer, bit rate and sample rate 01/00/1111/11 and emphasis 10 are reserved.
+            if (version == 1 || layer == 0 || bitrateIndex == 0 || bitrateIndex == 15 || rateIndex == 3 || (h[3] & 3) == 2)
             {
                 return 0;
             }
@@ -48,13 +49,20 @@ namespace NortaRo
             return factor * bitrate / rate + padding;
         }
 
+        /// <summary>Whether frame header h belongs to the same stream as the first one, f.</summary>
+        private static bool sameStream(byte[] f, byte[] h)
+        {
+            return (h[1] & 0xFE) == (f[1] & 0xFE) && (h[2] & 0x0C) == (f[2] & 0x0C) && (h[3] >> 6 == 3) == (f[3] >> 6 == 3);
+        }
+
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
             if (size < 16)
             {
                 return false;
             }
-            bool id3 = CarveView.starts(buffer, size, "ID3") && buffer[3] >= 2 && buffer[3] <= 4 && (buffer[6] | buffer[7] | buffer[8] | buffer[9]) < 0x80;
+            // ID3v2: version 2 to 4, a revision, flags only in the high nibble, a synchsafe size.
+            bool id3 = CarveView.starts(buffer, size, "ID3") && buffer[3] >= 2 && buffer[3] <= 4 && buffer[4] != 0xFF && (buffer[5] & 0x0F) == 0 && (buffer[6] | buffer[7] | buffer[8] | buffer[9]) < 0x80;
             if (!id3 && !(buffer[0] == 0xFF && (buffer[1] & 0xE0) == 0xE0))
             {
                 return false;
@@ -67,7 +75,18 @@ namespace NortaRo
                 pos = 10UL + tag + ((buffer[5] & 0x10) != 0 ? 10UL : 0UL);
             }
             byte[] header = new byte[4];
+            if (id3)
+            {
+                // Some taggers leave zero padding after the size the tag states.
+                for (int n = 0; n < 65536 && v.read(pos, header, 1) && header[0] == 0; n++)
+                {
+                    pos++;
+                }
+            }
+            byte[] first = new byte[4];
+            byte[] body = new byte[4096];
             int frames = 0;
+            int repeating = 0;
             while (v.read(pos, header, 4))
             {
                 int length = frameLength(header);
@@ -75,11 +94,26 @@ namespace NortaRo
                 {
                     break;
                 }
+                if (frames == 0)
+                {
+                    Array.Copy(header, first, 4);
+                }
+                else if (!sameStream(first, header))
+                {
+                    // A stream keeps its version, layer, sample rate and mono or stereo.
+                    break;
+                }
+                if (frames < 32 && length <= body.Length + 4 && v.read(pos + 4UL, body, length - 4) && body.AsSpan(0, length - 4).IndexOf(header) >= 0)
+                {
+                    // Coded audio holds no copy of its own frame header; tables and code that
+                    // repeat every few bytes do.
+                    repeating++;
+                }
                 pos += (ulong)length;
                 frames++;
             }
             // Without a tag only a run of frames shows an MP3, not a chance 0xFFE.
-            if (frames < (id3 ? 1 : 8))
+            if (frames < (id3 ? 2 : 8) || repeating * 4 > Math.Min(frames, 32))
             {
                 return false;
             }
