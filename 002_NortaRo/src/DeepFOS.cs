@@ -13,7 +13,7 @@ namespace NortaRo
 	/// <summary>
 	/// FOS carver holding a raw position pointer and no saved state of its own.
 	/// </summary>
-	internal class DeepFOS : DeepAbstract
+	internal partial class DeepFOS : DeepAbstract
 	{
 		private unsafe byte* fLocation;
 

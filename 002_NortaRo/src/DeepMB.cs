@@ -7,7 +7,7 @@ namespace NortaRo
     /// <summary>
     /// Scan state for one block while searching for the MB and MP signatures.
     /// </summary>
-    class DeepMB : DeepAbstract
+    partial class DeepMB : DeepAbstract
 
     {
 

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 namespace NortaRo
 {
-	internal class DeepDMF : DeepAbstract
+	internal partial class DeepDMF : DeepAbstract
 	{
 		/// <summary>
 		/// Both pointers start null and are released only if set, so freeing is skipped for a

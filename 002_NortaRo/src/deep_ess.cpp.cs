@@ -2,7 +2,7 @@ using Claunia.PropertyList;
 using System.Runtime.CompilerServices;
 namespace NortaRo
 {
-	internal class DeepESS : DeepAbstract
+	internal partial class DeepESS : DeepAbstract
 	{
 		/// <summary>
 		/// Raw pointer; this class does not free it.
