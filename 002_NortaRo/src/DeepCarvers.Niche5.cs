@@ -251,3 +251,276 @@ namespace NortaRo
         }
     }
 }
+
+namespace NortaRo
+{
+    /// <summary>
+    /// Redis database dumps (RDB): "REDIS" and a four-digit version, then the opcodes and the
+    /// key/value records (length-encoded strings) up to the 0xFF end opcode and, from version 5
+    /// on, its 8-byte checksum. A record of a type whose layout is not walked here (module and
+    /// stream values) leaves the rest to run to the next file.
+    /// </summary>
+    internal partial class DeepRDB
+    {
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (size < 16 || !CarveView.starts(buffer, size, "REDIS"))
+            {
+                return false;
+            }
+            int version = 0;
+            for (int i = 5; i < 9; i++)
+            {
+                if (buffer[i] < (byte)'0' || buffer[i] > (byte)'9')
+                {
+                    return false;
+                }
+                version = version * 10 + (buffer[i] - '0');
+            }
+            if (version < 1 || version > 99)
+            {
+                return false;
+            }
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            ulong pos = 9UL;
+            if (!walk(v, ref pos))
+            {
+                return pos > 9UL && CarveSimple.untilNext(this, buffer, size, nblock, "rdb", "Redis Database - ", pos);
+            }
+            return CarveView.emit(this, nblock, pos + (version >= 5 ? 8UL : 0UL), "rdb", "Redis Database - ");
+        }
+
+        /// <summary>
+        /// Walks the records from pos; true with pos after the end opcode, false with pos at the
+        /// first record that could not be walked.
+        /// </summary>
+        private static bool walk(CarveView v, ref ulong pos)
+        {
+            for (long n = 0; n < 100000000L; n++)
+            {
+                if (!v.u8(pos, out uint op))
+                {
+                    return false;
+                }
+                ulong at = pos + 1UL;
+                bool ok;
+                switch (op)
+                {
+                    case 0xFF:
+                        pos = at;
+                        return true;
+                    case 0xFA: // auxiliary field: name and value
+                        ok = skipString(v, ref at) && skipString(v, ref at);
+                        break;
+                    case 0xFE: // database selector
+                    case 0xF8: // idle time
+                        ok = length(v, ref at, out _, out bool enc1) && !enc1;
+                        break;
+                    case 0xFB: // hash table sizes
+                        ok = length(v, ref at, out _, out bool enc2) && !enc2 && length(v, ref at, out _, out bool enc3) && !enc3;
+                        break;
+                    case 0xFD: // expiry in seconds, then the record
+                        at += 4UL;
+                        ok = true;
+                        break;
+                    case 0xFC: // expiry in milliseconds, then the record
+                        at += 8UL;
+                        ok = true;
+                        break;
+                    case 0xF9: // access frequency
+                        at += 1UL;
+                        ok = true;
+                        break;
+                    default:
+                        ok = skipString(v, ref at) && skipValue(v, op, ref at);
+                        break;
+                }
+                if (!ok)
+                {
+                    return false;
+                }
+                pos = at;
+            }
+            return false;
+        }
+
+        private static bool skipValue(CarveView v, uint type, ref ulong at)
+        {
+            ulong count;
+            switch (type)
+            {
+                case 0: // string
+                case 9: // zipmap
+                case 10: // ziplist
+                case 11: // intset
+                case 12: // sorted set in a ziplist
+                case 13: // hash in a ziplist
+                case 16: // hash in a listpack
+                case 17: // sorted set in a listpack
+                case 20: // set in a listpack
+                    return skipString(v, ref at);
+                case 1: // list
+                case 2: // set
+                case 14: // quicklist of ziplists
+                    if (!count0(v, ref at, out count))
+                    {
+                        return false;
+                    }
+                    for (ulong i = 0; i < count; i++)
+                    {
+                        if (!skipString(v, ref at))
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                case 4: // hash: field and value
+                    if (!count0(v, ref at, out count))
+                    {
+                        return false;
+                    }
+                    for (ulong i = 0; i < count * 2UL; i++)
+                    {
+                        if (!skipString(v, ref at))
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                case 3: // sorted set: member and score as text (253-255: NaN and infinities)
+                case 5: // sorted set: member and binary double
+                    if (!count0(v, ref at, out count))
+                    {
+                        return false;
+                    }
+                    for (ulong i = 0; i < count; i++)
+                    {
+                        if (!skipString(v, ref at))
+                        {
+                            return false;
+                        }
+                        if (type == 5)
+                        {
+                            at += 8UL;
+                        }
+                        else
+                        {
+                            if (!v.u8(at, out uint len))
+                            {
+                                return false;
+                            }
+                            at += 1UL + (len >= 253U ? 0UL : len);
+                        }
+                    }
+                    return true;
+                case 18: // quicklist of listpacks: container type, then the listpack
+                    if (!count0(v, ref at, out count))
+                    {
+                        return false;
+                    }
+                    for (ulong i = 0; i < count; i++)
+                    {
+                        if (!length(v, ref at, out _, out bool encoded) || encoded || !skipString(v, ref at))
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>A plain length that counts elements (at most a billion).</summary>
+        private static bool count0(CarveView v, ref ulong at, out ulong count)
+        {
+            return length(v, ref at, out count, out bool encoded) && !encoded && count < 1000000000UL;
+        }
+
+        /// <summary>
+        /// A length: 6 bits, 14 bits, or 32/64 bits big-endian after 0x80/0x81; encoded (the top
+        /// bits 11) gives the format of a special string in value.
+        /// </summary>
+        private static bool length(CarveView v, ref ulong at, out ulong value, out bool encoded)
+        {
+            value = 0UL;
+            encoded = false;
+            if (!v.u8(at, out uint b))
+            {
+                return false;
+            }
+            at++;
+            switch (b >> 6)
+            {
+                case 0:
+                    value = b & 0x3FU;
+                    return true;
+                case 1:
+                    if (!v.u8(at, out uint low))
+                    {
+                        return false;
+                    }
+                    at++;
+                    value = (b & 0x3FU) << 8 | low;
+                    return true;
+                case 2:
+                    if (b == 0x80U && v.be32(at, out uint v32))
+                    {
+                        at += 4UL;
+                        value = v32;
+                        return true;
+                    }
+                    if (b == 0x81U && v.be32(at, out uint high) && v.be32(at + 4UL, out uint rest))
+                    {
+                        at += 8UL;
+                        value = (ulong)high << 32 | rest;
+                        return true;
+                    }
+                    return false;
+                default:
+                    encoded = true;
+                    value = b & 0x3FU;
+                    return true;
+            }
+        }
+
+        /// <summary>A string: its length and bytes, an 8/16/32-bit integer, or LZF-compressed.</summary>
+        private static bool skipString(CarveView v, ref ulong at)
+        {
+            if (!length(v, ref at, out ulong len, out bool encoded))
+            {
+                return false;
+            }
+            if (!encoded)
+            {
+                if (len > 1UL << 32)
+                {
+                    return false;
+                }
+                at += len;
+                return true;
+            }
+            switch (len)
+            {
+                case 0:
+                    at += 1UL;
+                    return true;
+                case 1:
+                    at += 2UL;
+                    return true;
+                case 2:
+                    at += 4UL;
+                    return true;
+                case 3:
+                    if (!count0(v, ref at, out ulong packed) || !count0(v, ref at, out _))
+                    {
+                        return false;
+                    }
+                    at += packed;
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    }
+}
