@@ -323,33 +323,86 @@ namespace NortaRo
         }
     }
 
-    /// <summary>ICO/CUR: the end of the last image its directory lists.</summary>
+    /// <summary>
+    /// ICO/CUR: a directory of a few images, each a BMP (BITMAPINFOHEADER) or a PNG; the images
+    /// lie one after another from the end of the directory, and the file ends with the last.
+    /// </summary>
     internal partial class DeepICO
     {
+        // The PNG signature and the length and type of the IHDR chunk that follows it.
+        private static readonly byte[] pngHead = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0x0D, 0x49, 0x48, 0x44, 0x52 };
+
         public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
         {
             if (size < 22 || buffer[0] != 0 || buffer[1] != 0 || buffer[3] != 0 || (buffer[2] != 1 && buffer[2] != 2))
             {
                 return false;
             }
+            bool cursor = buffer[2] == 2;
             int count = buffer[4] | buffer[5] << 8;
-            if (count == 0 || count > 256 || 6 + count * 16 > size)
+            if (count == 0 || count > 64 || 6 + count * 16 > size)
             {
                 return false;
             }
-            ulong end = 6UL + (ulong)count * 16UL;
+            uint directoryEnd = 6U + (uint)count * 16U;
+            (uint offset, uint length)[] images = new (uint, uint)[count];
             for (int i = 0; i < count; i++)
             {
                 byte* e = buffer + 6 + i * 16;
-                uint length = (uint)(e[8] | e[9] << 8 | e[10] << 16 | e[11] << 24);
-                uint offset = (uint)(e[12] | e[13] << 8 | e[14] << 16 | e[15] << 24);
-                if (e[3] != 0 || length == 0U || offset < 6U + (uint)count * 16U || length > 16U << 20)
+                uint planes = (uint)(e[4] | e[5] << 8);
+                uint bits = (uint)(e[6] | e[7] << 8);
+                // An icon's entry holds its planes (0 or 1) and colour depth; a cursor's holds the hotspot.
+                if (e[3] != 0 || !cursor && (planes > 1U || bits != 0U && bits != 1U && bits != 4U && bits != 8U && bits != 16U && bits != 24U && bits != 32U))
                 {
                     return false;
                 }
-                end = Math.Max(end, (ulong)offset + length);
+                images[i] = ((uint)(e[12] | e[13] << 8 | e[14] << 16 | e[15] << 24), (uint)(e[8] | e[9] << 8 | e[10] << 16 | e[11] << 24));
+                if (images[i].length < 40U || images[i].length > 16U << 20 || images[i].offset < directoryEnd || images[i].offset > 64U << 20)
+                {
+                    return false;
+                }
             }
-            bool cursor = buffer[2] == 2;
+            Array.Sort(images);
+            if (images[0].offset != directoryEnd)
+            {
+                return false;
+            }
+            CarveView v = new CarveView(this, nblock, buffer, size);
+            byte[] head = new byte[24];
+            ulong end = directoryEnd;
+            foreach ((uint offset, uint length) in images)
+            {
+                if (offset < end || !v.read(offset, head, head.Length))
+                {
+                    return false;
+                }
+                uint w;
+                uint h;
+                if (new ReadOnlySpan<byte>(head, 0, pngHead.Length).SequenceEqual(pngHead))
+                {
+                    w = (uint)(head[16] << 24 | head[17] << 16 | head[18] << 8 | head[19]);
+                    h = (uint)(head[20] << 24 | head[21] << 16 | head[22] << 8 | head[23]);
+                }
+                else
+                {
+                    uint headerSize = (uint)(head[0] | head[1] << 8 | head[2] << 16 | head[3] << 24);
+                    w = (uint)(head[4] | head[5] << 8 | head[6] << 16 | head[7] << 24);
+                    // The height counts the colour rows and the AND mask: twice the image's.
+                    h = (uint)(head[8] | head[9] << 8 | head[10] << 16 | head[11] << 24);
+                    uint planes = (uint)(head[12] | head[13] << 8);
+                    uint bits = (uint)(head[14] | head[15] << 8);
+                    if (headerSize != 40U || planes != 1U || bits != 1U && bits != 4U && bits != 8U && bits != 16U && bits != 24U && bits != 32U)
+                    {
+                        return false;
+                    }
+                }
+                // A palette and four bytes per pixel at most (with an AND mask well under that).
+                if (w == 0U || h == 0U || w > 4096U || h > 8192U || length > 1064UL + (ulong)w * h * 5UL)
+                {
+                    return false;
+                }
+                end = (ulong)offset + length;
+            }
             return CarveView.emit(this, nblock, end, cursor ? "cur" : "ico", cursor ? "Cursor - " : "Icon - ");
         }
     }

@@ -798,6 +798,23 @@ namespace NortaRo
             {
                 return false;
             }
+            // Past the signature nibble a frame holds the coded speech: its reflection coefficients,
+            // lags, gains and pulses change from frame to frame, so few of its bytes keep one value
+            // through all 100 frames (a table whose stride divides 33 keeps a third of them or more).
+            int steady = 0;
+            for (int k = 1; k < frame; k++)
+            {
+                int i = 1;
+                while (i < 100 && buffer[i * frame + k] == buffer[k])
+                {
+                    i++;
+                }
+                steady += i == 100 ? 1 : 0;
+            }
+            if (steady > 8)
+            {
+                return false;
+            }
             CarveView v = new CarveView(this, nblock, buffer, size);
             byte[] chunk = new byte[frame * 1024];
             ulong pos = 0UL;

@@ -39,7 +39,7 @@ namespace NortaRo
 
     /// <summary>
     /// Lotus Notes databases and templates: the 1A 00 signature and the size of the database
-    /// header after it; the on-disk structure version follows.
+    /// header after it; the on-disk structure version and the database ID follow.
     /// </summary>
     internal partial class DeepNSF
     {
@@ -51,7 +51,17 @@ namespace NortaRo
             }
             uint headerSize = (uint)(buffer[2] | buffer[3] << 8 | buffer[4] << 16 | buffer[5] << 24);
             m_Version = (uint)(buffer[6] | buffer[7] << 8);
-            if (headerSize < 0x100U || headerSize > 0x10000U || (headerSize & 0xFFU) != 0U)
+            // The on-disk structure versions of the Notes releases run from the teens to the
+            // sixties.
+            if (headerSize < 0x100U || headerSize > 0x10000U || (headerSize & 0xFFU) != 0U || m_Version < 16U || m_Version > 99U || buffer[8] != 0 || buffer[9] != 0)
+            {
+                return false;
+            }
+            // The database ID after the version is the TIMEDATE of the database's creation:
+            // hundredths of a second since midnight and a Julian day (here 1900 to 2100).
+            uint ticks = (uint)(buffer[10] | buffer[11] << 8 | buffer[12] << 16 | buffer[13] << 24);
+            uint day = (uint)(buffer[14] | buffer[15] << 8 | buffer[16] << 16);
+            if (ticks >= 8640000U && ticks != 0xFFFFFFFFU || day < 2415021U || day > 2488070U)
             {
                 return false;
             }
