@@ -102,7 +102,8 @@ namespace NortaRo
                 var d = _disk.disk;
                 if (d == null || d.imgInfo == null)
                 {
-                    throw new IOException("The disk was removed.");
+                    // Detached (its image closed): ERROR_DEVICE_NOT_CONNECTED, as a pulled device fails.
+                    throw new IOException("The disk was removed.", unchecked((int)0x8007048F));
                 }
                 fixed (byte* p = buffer)
                 {

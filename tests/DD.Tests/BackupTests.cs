@@ -127,18 +127,45 @@ public class BackupTests : IDisposable
         }
     }
 
-    [Fact]
-    public void DisconnectedSourceStopsTheBackupWithoutBadBlocks()
+    // An attached image read as the backup reads a disk, detached (as a pulled disk is) when the
+    // copy reaches its second MiB.
+    class DetachedImageStream : DDIOStream
+    {
+        readonly DiskInfo disk;
+        public DetachedImageStream(DiskInfo disk) : base(disk) { this.disk = disk; }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (Position + count > MiB && !disk.removed())
+                DisksEnumerator.shared.DetachDisk(disk);
+            return base.Read(buffer, offset, count);
+        }
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DisconnectedSourceStopsTheBackupWithoutBadBlocks(bool detachedImage)
     {
         var data = RandomBytes(3 * MiB);
         var output = Path.Combine(dir, "gone.dd");
         var range = new RangeBackup(0, (ulong)data.Length);
-
-        Assert.False(string.IsNullOrEmpty(Run(c => BackupFrom(new VanishingStream(data), output, range, r => true, c))));
-        Assert.True(range.disconnectDetected);
-        Assert.Empty(range.badList);
-        Assert.Contains(range.takeLog(), l => l.type == LogItemType.ltInterruptedSD);
-        Assert.Equal(data.AsSpan(0, MiB).ToArray(), File.ReadAllBytes(output));
+        var image = Path.Combine(dir, "disk.img");
+        File.WriteAllBytes(image, data);
+        var disk = DisksEnumerator.shared.AttachImage(image)!;
+        try
+        {
+            Stream source = detachedImage ? new DetachedImageStream(disk) : new VanishingStream(data);
+            Assert.False(string.IsNullOrEmpty(Run(c => BackupFrom(source, output, range, r => true, c))));
+            Assert.True(range.disconnectDetected);
+            Assert.Empty(range.badList);
+            Assert.Contains(range.takeLog(), l => l.type == LogItemType.ltInterruptedSD);
+            Assert.Equal(data.AsSpan(0, MiB).ToArray(), File.ReadAllBytes(output));
+        }
+        finally
+        {
+            DisksEnumerator.shared.DetachDisk(disk);
+        }
     }
 
     // A source whose reads past the first MiB wait until the test lets them go.

@@ -1245,9 +1245,10 @@ namespace DD.ViewModels
             View?.ReloadGrid(BackupParams.PartialRange, true);
         }
         /// <summary>
-        /// Treats a removed source as an enforced pause. It stops the timer, stamps StartPause for
-        /// pause accounting, closes open dialogs and shows an offline notice. Resume stays disabled
-        /// until the disk returns. After a completed backup it does nothing.
+        /// Treats a removed source as an enforced pause. It marks the range as disconnected (a
+        /// running copy stops at its next failed read with ltInterruptedSD), stops the timer,
+        /// stamps StartPause for pause accounting, closes open dialogs and shows an offline notice.
+        /// Resume stays disabled until the disk returns. After a completed backup it does nothing.
         /// </summary>
         private void DiskRemoved()
         {
@@ -1256,6 +1257,7 @@ namespace DD.ViewModels
             try
             {
                 SourceIsRemoved = true;
+                BackupParams.PartialRange.disconnectDetected = true;
                 StopUpdate();
                 StartPause = DateTime.Now;
                 NortaRo.Logger.Info("Backup - source disk removed: {0}/{1}",
