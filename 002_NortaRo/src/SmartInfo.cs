@@ -307,21 +307,21 @@ internal partial struct SmartInfo
     }
 
     /// <summary>
-    /// Total host reads (attribute 242, in the drive's units), or 0.
+    /// Total host reads in bytes (attribute 242 counts 512-byte sectors), or 0.
     /// </summary>
     internal static unsafe long GetDiskhostReads(SmartInfo* p)
     {
         Entry? e = find(GetAttributes(p), 0xF2);
-        return e == null ? 0 : e.Value.rawValue;
+        return e == null ? 0 : e.Value.rawValue * 512;
     }
 
     /// <summary>
-    /// Total host writes (attribute 241, in the drive's units), or 0.
+    /// Total host writes in bytes (attribute 241 counts 512-byte sectors), or 0.
     /// </summary>
     internal static unsafe long GetDiskhostWrites(SmartInfo* p)
     {
         Entry? e = find(GetAttributes(p), 0xF1);
-        return e == null ? 0 : e.Value.rawValue;
+        return e == null ? 0 : e.Value.rawValue * 512;
     }
 
     /// <summary>

@@ -32,7 +32,9 @@ public class SmartTests
             (0x05, 100, 0, 10),          // reallocated sectors
             (0x09, 98, 12345, 0),        // power-on hours
             (0x0C, 99, 678, 0),          // power cycles
-            (0xC2, 100, 0x0000_0019_0023, 0)); // temperature 35 °C (min/max in the higher bytes)
+            (0xC2, 100, 0x0000_0019_0023, 0), // temperature 35 °C (min/max in the higher bytes)
+            (0xF1, 100, 123_456_789, 0),  // host writes, in 512-byte sectors
+            (0xF2, 100, 987_654_321, 0)); // host reads
         using var w = SmartInfoWrapper.fromRawData(a, t, "FW1");
 
         Assert.True(w.IsCapable());
@@ -41,8 +43,10 @@ public class SmartTests
         Assert.Equal(SmartStatus.Good, w.temperatureStatus());
         Assert.Equal(12345, w.diskUptime());
         Assert.Equal(678, w.diskPowerCycles());
+        Assert.Equal(123_456_789L * 512, w.diskHostWrites());
+        Assert.Equal(987_654_321L * 512, w.diskHostReads());
         var attrs = w.smartAttributes();
-        Assert.Equal(new byte[] { 0x01, 0x05, 0x09, 0x0C, 0xC2 }, attrs.Select(x => x.Id).ToArray());
+        Assert.Equal(new byte[] { 0x01, 0x05, 0x09, 0x0C, 0xC2, 0xF1, 0xF2 }, attrs.Select(x => x.Id).ToArray());
         Assert.Equal(16u, attrs[0].BadValue);
         Assert.Equal(12345u, attrs[2].RawDECValue);
         Assert.All(attrs, x => Assert.Equal(SmartStatus.Good, x.Status));
