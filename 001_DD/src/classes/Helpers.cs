@@ -183,18 +183,20 @@ namespace DD.classes
             set => RegistryHelper.SaveIntValue((int)value, "LastSort");
         }
 
-        /// <summary>Free bytes of the volume that holds path; false when it cannot be read.</summary>
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GetDiskFreeSpaceEx(string lpDirectoryName, out ulong lpFreeBytesAvailable, out ulong lpTotalNumberOfBytes, out ulong lpTotalNumberOfFreeBytes);
+
+        /// <summary>Free bytes of the volume that holds the folder path, a local or a network one
+        /// (\\server\share); false when it cannot be read.</summary>
         public static bool DriveFreeBytes(string path, out ulong freeBytes)
         {
             freeBytes = 0;
             try
             {
-                string root = Path.GetPathRoot(Path.GetFullPath(path));
-                var drive = new DriveInfo(root);
-                if (!drive.IsReady)
-                    return false;
-                freeBytes = (ulong)drive.AvailableFreeSpace;
-                return true;
+                // A UNC name must end with a backslash.
+                string folder = Path.GetFullPath(path);
+                return GetDiskFreeSpaceEx(Path.EndsInDirectorySeparator(folder) ? folder : folder + "\\", out freeBytes, out _, out _);
             }
             catch (Exception)
             {
