@@ -257,6 +257,18 @@ namespace DD.ViewModels
             }
         }
 
+        /// <summary>The first-run statistics notice's button opens the preferences, where its setting is.</summary>
+        public override void NotificationMainAction(object sender, HandledEventArgs args)
+        {
+            base.NotificationMainAction(sender, args);
+            if (sender != null && ReferenceEquals(sender, Global.Instance.AppstatNotification))
+            {
+                Global.Instance.CloseNotification(sender);
+                Global.Instance.MainCommand.Execute(MainMenuCommands.mmSettings);
+                args.Handled = true;
+            }
+        }
+
         public override void ReloadSmartInfoAction(object sender, HandledEventArgs args)
         {
             base.ReloadSmartInfoAction(sender, args);
