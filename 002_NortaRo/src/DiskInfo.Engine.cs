@@ -304,6 +304,11 @@ namespace NortaRo
         /// </summary>
         public ScanType[] availableScanMethods()
         {
+            // An iPhone/iPad backup or device has no size and is read the one way, through its backup.
+            if (IdevSources.isIdevDisk(this))
+            {
+                return new[] { ScanType.QuickScan };
+            }
             if (diskType == DiskType.DTSSHDisconnected || size == 0)
             {
                 return null;

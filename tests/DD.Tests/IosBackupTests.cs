@@ -183,6 +183,8 @@ public class IosBackupTests : IDisposable
         Assert.NotNull(disk);
         Assert.Equal(DiskType.DTIOSBackup, disk.diskType);
         Assert.Equal("Test iPhone", disk.label);
+        // Offered the quick scan, though it has no size.
+        Assert.Equal(new[] { ScanType.QuickScan }, disk.availableScanMethods());
 
         Assert.Null(Scan(disk));
 
