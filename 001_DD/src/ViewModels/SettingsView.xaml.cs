@@ -41,9 +41,9 @@ return (bool) this.GetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlacehol
                 // This returns true only when the disk mask is inside NAS_MASK and the type is one
                 // of the three SSH or network kinds. The scan label is updated either way, but
                 // only when something is selected.
-                if (DD.Views.BaseDiskListView.NAS_MASK.HasFlag((System.Enum)DD.Views.BaseDiskListView.diskMask(this.SelectedItem.dInfo)) && ((this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHKnown) || (this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHNew) || (this.SelectedItem.DiskType == NortaRo.DiskType.dtNetwork)))
+                if (DD.Views.BaseDiskListView.NAS_MASK.HasFlag((System.Enum)DD.Views.BaseDiskListView.diskMask(this.SelectedItem.dInfo)) && ((this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHKnown) || (this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHNew) || (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH)))
                 {
-                    this.ScanButtonLabel = (this.SelectedItem.DiskType == NortaRo.DiskType.dtNetwork) ? DD.Resources.Strings.Default_aspx.msg3699 : DD.Resources.Strings.Default_aspx.msg3682;
+                    this.ScanButtonLabel = (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH) ? DD.Resources.Strings.Default_aspx.msg3699 : DD.Resources.Strings.Default_aspx.msg3682;
                     return true;
                 }
                 this.ScanButtonLabel = DD.Resources.Strings.Default_aspx.msg2706;
@@ -143,7 +143,7 @@ if (this.SelectedItem != null) { this.ScanButtonVisible = this.SelectedItem.dInf
                 return;
             }
 
-            if ((this.SelectedItem != null) && (this.SelectedItem.DiskType == NortaRo.DiskType.dtNetwork))
+            if ((this.SelectedItem != null) && (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH))
             {
                 NortaRo.DisksEnumerator.shared.refreshDisks(this.SelectedItem.dInfo, (string error, NortaRo.DiskInfo disk) =>
                 {
