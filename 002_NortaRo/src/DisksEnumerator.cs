@@ -384,6 +384,12 @@ namespace NortaRo
                 var uri = new Uri(url.ToString());
                 // Passwords are stored under the host's URL without the user (see removePassword).
                 connection = SSHConnection.connectionTo(uri, SSHConnection.savedPass(new UriBuilder(uri) { UserName = "" }.Uri, Uri.UnescapeDataString(uri.UserInfo)));
+                if (connection == null)
+                {
+                    // No stored password: the host cannot be reconnected.
+                    complete?.Invoke("Wrong connection parameters.", null);
+                    return;
+                }
             }
             if (connection == null)
             {

@@ -91,6 +91,14 @@ public class SshTests : IDisposable
                 f.ReadExactly(localBytes);
             }
             Assert.Equal(localBytes, remoteBytes);
+
+            // Connected without saving the password: Refresh (the screen's refreshDisks) cannot
+            // reconnect, and says so.
+            string refreshError = null;
+            using var refreshed = new ManualResetEventSlim();
+            DisksEnumerator.shared.refreshDisks(machine, (e, d) => { refreshError = e; refreshed.Set(); });
+            Assert.True(refreshed.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal("Wrong connection parameters.", refreshError);
         }
         finally
         {
