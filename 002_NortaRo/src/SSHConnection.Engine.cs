@@ -463,6 +463,17 @@ namespace NortaRo
                 DisksEnumerator.shared._DetachDisk(old);
             }
             DiskInfo machine = new DiskInfo();
+            // The host's entry found by mDNS (the same address and port) is replaced too; the
+            // host keeps its announcement, so that a later one does not list it again.
+            foreach (DiskInfo found in DisksEnumerator.shared.disks())
+            {
+                if (found.diskType == DiskType.dtSSHNew && (found.extraInfo[DiskInfo.ExtraSSHIPKey] as string == _host || found.extraInfo[DiskInfo.ExtraSSHIPKey] as string == _ip)
+                    && (ushort)found.extraInfo[DiskInfo.ExtraSSHPortKey] == (_port == 0 ? 22 : _port))
+                {
+                    machine.extraInfo[DiskInfo.ExtraSSHMDNSKey] = found.extraInfo[DiskInfo.ExtraSSHMDNSKey];
+                    DisksEnumerator.shared._DetachDisk(found);
+                }
+            }
             machine.diskType = DiskType.DTSSH;
             machine.label = _host;
             machine.bus = "SSH";
