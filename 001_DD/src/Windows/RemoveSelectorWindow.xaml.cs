@@ -298,7 +298,7 @@ namespace DD.Windows
                 return;
             }
         
-			var drive = Global.Instance.CleanupScanner.scannedDisk != null
+			var drive = Global.Instance.CleanupScanner.scannedDisk?.dInfo != null
                 ? Global.Instance.CleanupScanner.scannedDisk.dInfo.VolumeDosPath
                 : Path.GetPathRoot(Global.Instance.CleanupScanner.scannedFolder.FullPath);
 

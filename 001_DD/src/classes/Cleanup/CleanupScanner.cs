@@ -119,8 +119,13 @@ namespace DD.classes.Cleanup
         /// </summary>
         public void Start(object source, Func<RangeWithStage, bool> progress, Action<string> complete)
         {
-            scannedDisk = source as DiskInfoWrapper;
             scannedFolder = source as CustomFolder;
+            // A folder gets a wrapper of no disk, marked as a custom folder.
+            scannedDisk = source as DiskInfoWrapper ?? (scannedFolder != null ? DiskInfoWrapper.Get(null, true) : null);
+            if (scannedFolder != null)
+            {
+                scannedDisk.customFolder = scannedFolder;
+            }
             scannedPath = scannedFolder != null ? scannedFolder.FullPath : scannedDisk?.dInfo?.VolumeDosPath;
             rootFolder = null;
             Caddy.Clear();
