@@ -636,8 +636,8 @@ namespace DD.ViewModels
         }
 
         /// <summary>
-        /// Called once per removed or failed path; success updates totals, detaches the file from
-        /// its parent folder and drops it from the Caddy.
+        /// Called once per removed or failed path; success updates totals, detaches the file or
+        /// folder from its parent folder and drops it from the Caddy.
         /// </summary>
         void RemoveProcessedFileFromResults(AbstractFSObject obj, bool success, uint hrRes)
         {
@@ -680,6 +680,10 @@ namespace DD.ViewModels
                 {
                     removedSize += folder.size;
                     removedCount += (ulong)folder.allCount;
+                    if (scanner.Caddy.Contains(obj) && folder.parent is ExistingFolder folderParent && folderParent.children.Contains(folder))
+                    {
+                        folderParent.removeObject(folder);
+                    }
                 }
             }
             if (success)

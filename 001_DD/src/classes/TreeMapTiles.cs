@@ -52,7 +52,8 @@ namespace DD.classes
             for (long i = 0; i < count; i++)
             {
                 var child = data.childAtIndex(i);
-                if (child == null || child.size == 0)
+                // Removed or moved items have left the folder.
+                if (child == null || child.size == 0 || (child as ExistingFile)?.Removed == true || (child as ExistingFolder)?.Removed == true)
                     continue;
                 items.Add(new RhombTile { DataObject = child, Weight = child.size });
             }
