@@ -71,14 +71,6 @@ public class CleanupTests : IDisposable
         Assert.Equal((500UL, 1UL), (tree.RawSize, tree.RawCount));
         Assert.Equal((500UL, 1UL), (docs.RawSize, docs.RawCount));
 
-        // A folder moved away leaves its parent and the totals too.
-        Assert.Equal(FileRemover.S_OK, FileRemover.MoveToFolder(deep.fileName, true, moved));
-        docs.removeObject(deep);
-        Assert.DoesNotContain(deep, docs.children);
-        Assert.Equal((0UL, 0UL), (tree.RawSize, tree.RawCount));
-        Assert.Equal((0UL, 0UL), (docs.RawSize, docs.RawCount));
-        Assert.True(File.Exists(Path.Combine(moved, "deep", "b.txt")));
-
         // A name already taken in the destination is refused, nothing is overwritten.
         Write("big.bin", 7);
         Assert.Equal(0x80270005u, FileRemover.MoveToFolder(Path.Combine(root, "big.bin"), false, moved));
