@@ -103,13 +103,19 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Writes a found file's bytes, run by run, into its place under folder (its path in the
-        /// results). progress gets the bytes written and stops the copy by returning false. Returns
-        /// null, or what went wrong.
+        /// Writes a found file's bytes, run by run, into its place under folder: its path in the
+        /// results or, with volumes (the folder structure ignored), its top folder (its category),
+        /// the volume's folder that follows it when volumes names it, and its name. progress gets
+        /// the bytes written and stops the copy by returning false. Returns null, or what went
+        /// wrong.
         /// </summary>
-        internal string recoverFile(AbstractFile file, string folder, Func<ulong, bool> progress, out string target)
+        internal string recoverFile(AbstractFile file, string folder, ISet<string> volumes, Func<ulong, bool> progress, out string target)
         {
             string rel = (file.fileName ?? file._fileName ?? "file").TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
+            string[] parts = rel.Split(Path.DirectorySeparatorChar);
+            int keep = parts.Length > 2 && volumes != null && volumes.Contains(parts[1]) ? 2 : 1;
+            if (volumes != null && parts.Length > keep + 1)
+                rel = Path.Combine(Path.Combine(parts[..keep]), parts[^1]);
             target = Path.Combine(folder, rel);
             try
             {

@@ -79,7 +79,7 @@ namespace NortaRo.Scanners
                     continue;
                 any = true;
                 string saved = Scanner.shared.appendedName;
-                Scanner.shared.appendedName = "\\" + DiskInfo.fixFileName(string.IsNullOrEmpty(part.label) ? "Partition" : part.label);
+                Scanner.shared.appendedName = "\\" + volumeFolder(part);
                 try
                 {
                     scanFileSystem(part, arg, e);
@@ -92,6 +92,9 @@ namespace NortaRo.Scanners
             if (!any)
                 e.Result = "Error: the file system of this source can not be read";
         }
+
+        /// <summary>The folder a partition's files lie in: its label, or "Partition".</summary>
+        internal static string volumeFolder(DiskInfo part) => DiskInfo.fixFileName(string.IsNullOrEmpty(part.label) ? "Partition" : part.label);
 
         /// <summary>
         /// Whether the source holds a file system with files to list (TSK's raw and swap views of

@@ -601,8 +601,8 @@ namespace NortaRo
 
 		/// <summary>
 		/// Copies the marked files that are not yet recovered into the folder path, keeping their
-		/// folders, in the background. progress gets the file being written; complete gets null or
-		/// the error.
+		/// folders unless ignoreDirStructure is set, in the background. progress gets the file being
+		/// written; complete gets null or the error.
 		/// </summary>
 		public void recoverFiles(string path, RecoverProgressCallback progress, CompleteCallback complete)
 		{
@@ -660,6 +660,15 @@ namespace NortaRo
 				e.Result = "Error: no destination folder";
 				return;
 			}
+			// Without the folder structure a file goes straight into its category folder and the
+			// folder of its volume (a partition of the scanned disk, a lost partition).
+			HashSet<string> volumes = null;
+			if (ignoreDirStructure) {
+				volumes = new HashSet<string>(Scanners.QuickScan.hasFileTree(disk) ? new string[0]
+					: disk.children.Where(Scanners.QuickScan.hasFileTree).Select(Scanners.QuickScan.volumeFolder));
+				lock (sessionLock)
+					volumes.UnionWith(virtualPartitions.Select(DiskInfo.fixFileName));
+			}
 			List<AbstractFile> files;
 			lock (sessionLock) {
 				files = sc.m_resultFiles.OfType<AbstractFile>().Where(f => f._mark).ToList();
@@ -678,17 +687,13 @@ namespace NortaRo
 			using (var source = new SourceReader(disk, sc.partOffset, sc.sectorSize)) {
 				for (int i = 0; i < files.Count; i++) {
 					var f = files[i];
-					if (worker.CancellationPending) {
-						e.Cancel = true;
-						break;
-					}
 					// As the host reads it: location and length count files, curSize and
 					// totalSize count bytes of the whole recovery.
 					var state = new RangeWithFile((ulong)i, (ulong)files.Count, done, total, f);
 					_recoverState = state;
 					reportRecoverProgress(total == 0 ? 0 : (int)(done * 100 / total), state);
 					ulong before = done;
-					string error = source.recoverFile(f, dest, (ulong cur) => {
+					string error = source.recoverFile(f, dest, volumes, (ulong cur) => {
 						state.curSize = before + cur;
 						// The host answers a progress report with false to stop, also inside a
 						// long file.
@@ -714,6 +719,11 @@ namespace NortaRo
 					done += f.size;
 					state.location = (ulong)i + 1;
 					state.curSize = done;
+					// Checked after each file, so that a cancel inside the last one is answered too.
+					if (worker.CancellationPending) {
+						e.Cancel = true;
+						break;
+					}
 				}
 			}
 			sc.logError = log.Length > 0 ? log.ToString() : null;

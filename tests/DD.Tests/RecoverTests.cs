@@ -19,13 +19,22 @@ public class RecoverTests : IDisposable
 
     public void Dispose() => img.Dispose();
 
-    static string? Recover(string to)
+    static string? Recover(string to, RecoverProgressCallback? progress = null)
     {
         string? result = "no answer";
         using var done = new ManualResetEventSlim();
-        SessionManager.shared.recoverFiles(to, r => true, err => { result = err; done.Set(); });
+        SessionManager.shared.recoverFiles(to, progress ?? (r => true), err => { result = err; done.Set(); });
         Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         return result;
+    }
+
+    /// <summary>
+    /// Runs what the engine posts at once on the posting thread, so a host's answer to a progress
+    /// report is in before the engine goes on.
+    /// </summary>
+    sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => d(state);
     }
 
     static string Local(string fileName) => Path.Combine(fileName.TrimStart('\\').Split('\\'));
@@ -81,5 +90,53 @@ public class RecoverTests : IDisposable
         var keep = files.Single(f => f.name == "KEEP.DAT");
         Assert.True(keep.recovered);
         Assert.Equal(ScanImage.Kept, File.ReadAllBytes(Path.Combine(dest, Local(keep.fileName))));
+    }
+
+    [Fact]
+    public void WithoutTheFolderStructureAMarkedFileGoesStraightIntoItsCategoryAndVolumeFolder()
+    {
+        static void MarkKeepOnly()
+        {
+            SessionManager.shared.structuredFiles().Mark = false;
+            ScanImage.Files(SessionManager.shared.structuredFiles()).Single(f => f.name == "KEEP.DAT").Mark = true;
+        }
+        SessionManager.ignoreDirStructure = true;
+        try
+        {
+            MarkKeepOnly();
+            Assert.Null(Recover(dest));
+            // The same file system in a partition of a disk: its files lie in the volume's folder.
+            using var disk = new ScanImage(partitioned: true);
+            Assert.Null(ScanImage.Scan(ScanType.MegaScan));
+            MarkKeepOnly();
+            Assert.Null(Recover(dest));
+        }
+        finally
+        {
+            SessionManager.ignoreDirStructure = false;
+        }
+        string category = Path.Combine(dest, Localizer.LocalizeString("msg3508"));
+        Assert.Equal(ScanImage.Kept, File.ReadAllBytes(Path.Combine(category, "KEEP.DAT")));
+        Assert.Equal(ScanImage.Kept, File.ReadAllBytes(Path.Combine(category, "TESTVOL", "KEEP.DAT")));
+        Assert.Equal(2, Directory.GetFiles(dest, "*", SearchOption.AllDirectories).Length);
+    }
+
+    [Fact]
+    public void CancelDuringTheLastFileAnswersTheCancel()
+    {
+        AbstractFSObject? last = null;
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
+        try
+        {
+            // The host stops the recovery as soon as the last file is reported.
+            Assert.Equal("Error: cancelled by user", Recover(dest, r => { if (r.location + 1 < r.length) return true; last = r.file; return false; }));
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+        Assert.False(((AbstractFile)last!).recovered);
+        Assert.Equal(1UL, SessionManager.shared.selectedFiles);
     }
 }
