@@ -202,11 +202,21 @@ namespace DD
         /// <summary>What a copy that is not activated may recover in all.</summary>
         public ulong AllowedLimit => FreeRecoveryAllowance;
 
-        /// <summary>
-        /// What is left of the allowance: the larger of the sizes recovered so far that this
-        /// computer recorded and that the licence server reports.
-        /// </summary>
+        /// <summary>What is left of the allowance after what was recovered so far.</summary>
         public ulong LeftLimit
+        {
+            get
+            {
+                ulong used = RestoredSoFar;
+                return used >= AllowedLimit ? 0 : AllowedLimit - used;
+            }
+        }
+
+        /// <summary>
+        /// The size recovered so far: the larger of the sizes that this computer recorded and
+        /// that the licence server reports.
+        /// </summary>
+        private ulong RestoredSoFar
         {
             get
             {
@@ -220,8 +230,7 @@ namespace DD
                 {
                     Logger.Info("GetRestoredSize: {0}", ex.Message);
                 }
-                ulong used = Math.Max(local, server > 0 ? (ulong)server * 1024 * 1024 : 0);
-                return used >= AllowedLimit ? 0 : AllowedLimit - used;
+                return Math.Max(local, server > 0 ? (ulong)server * 1024 * 1024 : 0);
             }
         }
 
@@ -258,7 +267,7 @@ namespace DD
         /// <summary>Counts recovered bytes against the allowance, here and on the licence server.</summary>
         public void AppendRestoredSize(ulong size)
         {
-            ulong total = RegistryHelper.GetLongValue(RestoredSizeValue, 0) + size;
+            ulong total = RestoredSoFar + size;
             RegistryHelper.SaveLongValue(total, RestoredSizeValue);
             long megabytes = (long)((total + 1024 * 1024 - 1) / (1024 * 1024));
             Task.Run(() =>

@@ -20,5 +20,8 @@ namespace DD.Windows
         public bool IsGoodState { get; set; }
         public bool IsCustomLocation { get; set; }
         public bool IsRecent { get; set; }
+
+        /// <summary>The destination's folder: the path the destination list checks.</summary>
+        public override string ToString() => Folder;
     }
 }
