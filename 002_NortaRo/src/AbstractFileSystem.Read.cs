@@ -4,8 +4,9 @@ namespace NortaRo
 {
     /// <summary>
     /// The other half of AbstractFileSystem: where the file system lies, and reading a found
-    /// file's bytes, by its placement (runs of blocks from the start of the file system) or, for a
-    /// file the file system still lists, by its metadata address.
+    /// file's bytes, by its placement (runs of blocks from the start of the file system), from
+    /// the data its record held or, for a file the file system still lists, by its metadata
+    /// address.
     /// </summary>
     internal partial class AbstractFileSystem
     {
@@ -50,6 +51,14 @@ namespace NortaRo
             if (place != null && place.size > 0)
             {
                 readBytes = readPlaced(place, buf, want, pos);
+                return;
+            }
+            if (file.attributes != null && file.attributes.TryGetValue(Scanners.QuickScan.ResidentDataKey, out Claunia.PropertyList.NSObject kept)
+                && kept is Claunia.PropertyList.NSData data && (ulong)data.Bytes.Length >= file.size)
+            {
+                // The file's data lives inside its file-system record.
+                Array.Copy(data.Bytes, pos, buf, 0, want);
+                readBytes = want;
                 return;
             }
             var f = fs_info;

@@ -21,7 +21,7 @@ namespace NortaRo
     /// file calls insertRezFileWithExt and removeMe; the files found while a buffer was handed out
     /// are what getFilesFrom returns.
     /// </summary>
-    internal class DeepScanner : IDisposable
+    internal partial class DeepScanner : IDisposable
     {
         /// <summary>
         /// How many bytes past the current block every call may look at, when the source has them.
@@ -223,12 +223,23 @@ namespace NortaRo
 
         /// <summary>
         /// Ends the scan of the data: the carvers still following a file have reached the end of
-        /// the source before the end of their file, so those files are dropped.
+        /// the source before the end of their file, so those files are dropped; the carvers that
+        /// gathered a file system's records report its files (endOfData).
         /// </summary>
         internal void finish()
         {
             foreach (DeepAbstract deep in processList.ToArray())
+            {
+                try
+                {
+                    deep.endOfData();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Trace("DeepScanner: {0} failed at the end: {1}", deep.GetType().Name, ex.Message);
+                }
                 deep.Dispose();
+            }
             processList.Clear();
         }
 

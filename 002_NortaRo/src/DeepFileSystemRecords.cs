@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using Claunia.PropertyList;
+
+namespace NortaRo
+{
+    /// <summary>
+    /// A file or folder that a deep file-system scanner read from its file system's own records:
+    /// its number and its folder's, its name, size and date, where its record lies on the scanned
+    /// data (at, in bytes) and where its data lies: runs in the file system's own units (clusters,
+    /// blocks; a run that starts at ulong.MaxValue is sparse) or, when the record holds the data
+    /// itself, those bytes (resident).
+    /// </summary>
+    internal class DeepFsRecord
+    {
+        public ulong id;
+        public ulong parent;
+        /// <summary>Null for a record that is no user file; a folder without a name hides what it holds.</summary>
+        public string name;
+        public bool folder;
+        public ulong size;
+        public ulong at;
+        public ValueType date;
+        public List<FileRun> runs = new List<FileRun>();
+        public byte[] resident;
+
+        internal NSDictionary encodeToDictionary()
+        {
+            var d = new NSDictionary();
+            d["id"] = NSObject.Wrap((long)id);
+            d["parent"] = NSObject.Wrap((long)parent);
+            if (name != null)
+                d["name"] = NSObject.Wrap(name);
+            d["folder"] = NSObject.Wrap(folder);
+            d["size"] = NSObject.Wrap((long)size);
+            d["at"] = NSObject.Wrap((long)at);
+            if (date is DateTime t)
+                d["date"] = NSObject.Wrap((t - DateTime.UnixEpoch).TotalSeconds);
+            d["runs"] = new NSData(encodeRuns(runs));
+            if (resident != null)
+                d["resident"] = new NSData(resident);
+            return d;
+        }
+
+        internal static DeepFsRecord initWithDictionary(NSDictionary d)
+        {
+            var r = new DeepFsRecord();
+            NSObject o;
+            r.id = (ulong)((NSNumber)d["id"]).ToLong();
+            r.parent = (ulong)((NSNumber)d["parent"]).ToLong();
+            if (d.TryGetValue("name", out o)) r.name = o.ToString();
+            r.folder = ((NSNumber)d["folder"]).ToBool();
+            r.size = (ulong)((NSNumber)d["size"]).ToLong();
+            r.at = (ulong)((NSNumber)d["at"]).ToLong();
+            if (d.TryGetValue("date", out o)) r.date = DateTime.UnixEpoch.AddSeconds(((NSNumber)o).ToDouble());
+            r.runs = decodeRuns(((NSData)d["runs"]).Bytes);
+            if (d.TryGetValue("resident", out o)) r.resident = ((NSData)o).Bytes;
+            return r;
+        }
+
+        /// <summary>Runs as plist data: start and count of each, 8 bytes apiece.</summary>
+        internal static byte[] encodeRuns(List<FileRun> runs)
+        {
+            var b = new byte[runs.Count * 16];
+            for (int i = 0; i < runs.Count; i++)
+            {
+                BitConverter.GetBytes(runs[i].startBlock).CopyTo(b, i * 16);
+                BitConverter.GetBytes(runs[i].blockCount).CopyTo(b, i * 16 + 8);
+            }
+            return b;
+        }
+
+        internal static List<FileRun> decodeRuns(byte[] b)
+        {
+            var runs = new List<FileRun>();
+            for (int i = 0; i + 16 <= b.Length; i += 16)
+                runs.Add(new FileRun { startBlock = BitConverter.ToUInt64(b, i), blockCount = BitConverter.ToUInt64(b, i + 8) });
+            return runs;
+        }
+    }
+
+    internal partial class DeepAbstract
+    {
+        /// <summary>
+        /// The scan reached the end of the data while this carver was in processList. A carver
+        /// following a file has no file then (it is dropped after this); one that gathered a file
+        /// system's records reports their files here.
+        /// </summary>
+        internal virtual void endOfData()
+        {
+        }
+
+        /// <summary>
+        /// Reports the files among records (by their numbers) into group, each in the folders its
+        /// parent records name up to the root record: a parent whose record was not found becomes
+        /// a folder named by its number; a folder without a name hides its files. Runs count units
+        /// of unitBytes from byte unitAt of the scanned data; folder (or "") goes before each path.
+        /// </summary>
+        internal void insertFileSystemFiles(FileGroupType group, Dictionary<ulong, DeepFsRecord> records, ulong root,
+            long unitAt, ulong unitBytes, string folder)
+        {
+            foreach (DeepFsRecord r in records.Values)
+            {
+                if (r.folder || r.name == null || r.id == root)
+                    continue;
+                string path = "\\" + r.name.Replace('\\', '_');
+                ulong p = r.parent;
+                for (int depth = 0; p != root && path != null; depth++)
+                {
+                    if (!records.TryGetValue(p, out DeepFsRecord d) || !d.folder || depth > 255)
+                    {
+                        path = "\\Folder " + p + path;
+                        break;
+                    }
+                    path = d.name == null ? null : "\\" + d.name.Replace('\\', '_') + path;
+                    p = d.parent;
+                }
+                if (path != null)
+                    scanner.addFileSystemFile(group, folder + path, r, placeOf(r, unitAt, unitBytes));
+            }
+        }
+
+        /// <summary>
+        /// The blocks of the scanner that a record's runs cover; null when the record holds its
+        /// data or a run lies before the scanned data.
+        /// </summary>
+        private AbstractFilePlace placeOf(DeepFsRecord r, long unitAt, ulong unitBytes)
+        {
+            if (r.resident != null || r.runs.Count == 0)
+                return null;
+            ulong bs = (ulong)scanner.blocksize;
+            var list = new List<FileRun>();
+            foreach (FileRun run in r.runs)
+            {
+                var fr = new FileRun { startBlock = ulong.MaxValue, blockCount = (run.blockCount * unitBytes + bs - 1) / bs };
+                if (run.startBlock != ulong.MaxValue)
+                {
+                    long at = unitAt + (long)(run.startBlock * unitBytes);
+                    if (at < 0)
+                        return null;
+                    fr.startBlock = (ulong)at / bs;
+                }
+                int last = list.Count - 1;
+                if (last >= 0 && fr.startBlock != ulong.MaxValue && list[last].startBlock != ulong.MaxValue
+                    && list[last].startBlock + list[last].blockCount == fr.startBlock)
+                    list[last] = new FileRun { startBlock = list[last].startBlock, blockCount = list[last].blockCount + fr.blockCount };
+                else
+                    list.Add(fr);
+            }
+            return new AbstractFilePlace { m_block = list.ToArray() };
+        }
+    }
+
+    internal partial class DeepScanner
+    {
+        /// <summary>
+        /// Records a file a file-system scanner found from its records: at path (its folders
+        /// included) in group, with the record's size, date and data (place, or the bytes the
+        /// record holds).
+        /// </summary>
+        internal DDFile addFileSystemFile(FileGroupType group, string path, DeepFsRecord r, AbstractFilePlace place)
+        {
+            var file = new DDFile();
+            file._fileName = path;
+            file.fileCategory = (byte)group;
+            file.size = r.size;
+            file.filePlace = place;
+            file._date = r.date;
+            if (r.resident != null)
+                file.setAttribute(Scanners.QuickScan.ResidentDataKey, new NSData(r.resident));
+            lock (found)
+                found.Add(file);
+            foundCount++;
+            foundSize += r.size;
+            return file;
+        }
+    }
+}
