@@ -428,7 +428,9 @@ namespace NortaRo.Scanners
                     }
                     if (found != null)
                         pending.AddRange(found);
-                    block += (roundBytes + (ulong)bs - 1) / (ulong)bs;
+                    // A cancel inside the round stops the carvers at a block of it (their
+                    // currentBlock); the rest of the round is left for the resumed scan.
+                    block = scanner.isCancelled ? Math.Max(block, deep.currentBlock) : block + (roundBytes + (ulong)bs - 1) / (ulong)bs;
                     deep.currentBlock = block;
                     layout.advanceToPosition(block * (ulong)bs);
                     sc.bytesScanned = block * (double)bs;
