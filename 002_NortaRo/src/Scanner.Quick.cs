@@ -209,7 +209,8 @@ namespace NortaRo.Scanners
             if (namePtr == null)
                 return;
             string fileName = Marshal.PtrToStringUTF8((IntPtr)namePtr);
-            if (string.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..")
+            // TSK lists a FAT volume's label as an entry of the root folder, named with this mark.
+            if (string.IsNullOrEmpty(fileName) || fileName == "." || fileName == ".." || fileName.EndsWith(" (Volume Label Entry)", StringComparison.Ordinal))
                 return;
             uint nameType = *(uint*)(name + NAME_type);
             uint nameFlags = *(uint*)(name + NAME_flags);

@@ -23,7 +23,7 @@ public class BrowseTests : IDisposable
     static string[] Shown()
     {
         ScanImage.Update();
-        return ScanImage.Files(S.structuredFiles()).Select(f => f.name).Where(n => !n.Contains("Volume Label")).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+        return ScanImage.Files(S.structuredFiles()).Select(f => f.name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
     }
 
     static AbstractFile Carved(string ext) => ScanImage.Files(S.structuredFiles()).Single(f => f.name.EndsWith("." + ext));
@@ -88,7 +88,7 @@ public class BrowseTests : IDisposable
         ulong[] Sizes() => Enumerable.Range(0, (int)plain.childrenCount).Select(i => ((AbstractFile)plain.childAtIndex(i)).size).ToArray();
         plain.sort = FolderObjectSort.Size;
         Assert.Equal(Sizes().OrderBy(x => x), Sizes());
-        Assert.Equal(6, Sizes().Length);
+        Assert.Equal(5, Sizes().Length);
         plain.sort = FolderObjectSort.SizeReverse;
         Assert.Equal(Sizes().OrderByDescending(x => x), Sizes());
     }

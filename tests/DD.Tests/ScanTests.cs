@@ -22,6 +22,8 @@ public class ScanTests
         // FAT keeps a deleted name without its first letter.
         Assert.Contains((deleted + "\\DOCS\\_ONE.DAT", 3000UL), quick.Select(f => (f.path, f.size)));
         Assert.Equal(2, quick.Count(f => f.path.EndsWith(".DAT")));
+        // TSK's entry for the volume label (TESTVOL) is no file.
+        Assert.DoesNotContain(quick, f => f.path.Contains("Volume Label"));
 
         Assert.Null(ScanImage.Scan(ScanType.DeepScan));
         var deep = Found();
