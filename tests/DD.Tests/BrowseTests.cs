@@ -31,14 +31,14 @@ public class BrowseTests : IDisposable
     [Fact]
     public void FiltersByGroupExtensionNameAndSizeMarksAGroupAndReadsAFile()
     {
-        Assert.Equal(5, Shown().Length);
+        Assert.Equal(7, Shown().Length);
         S.filterGroup = FileGroupType.Pictures;
         Assert.Equal(new[] { "jpg", "png" }, Shown().Select(n => n[^3..]).ToArray());
         S.filterGroup = FileGroupType.AllFiles;
         S.filterExts = new[] { "PDF" };
         Assert.Single(Shown(), n => n.EndsWith(".pdf"));
         S.filterExtsExclude = true;
-        Assert.Equal(4, Shown().Length);
+        Assert.Equal(6, Shown().Length);
         S.filterExts = null;
         S.filterSearch = "keep";
         Assert.Equal(new[] { "KEEP.DAT" }, Shown());
@@ -49,15 +49,15 @@ public class BrowseTests : IDisposable
         S.filterSizeMax = (ulong)ScanImage.Jpeg.Length;
         Assert.Equal(2, Shown().Length);
         S.filterSizeMin = S.filterSizeMax = null;
-        Assert.Equal(5, Shown().Length);
+        Assert.Equal(7, Shown().Length);
 
         // Marking the group of carved files selects its files and sums their sizes; clearing
         // the whole tree leaves none.
         var carved = Carved("png").parent.parent;
         Assert.Equal(0UL, S.selectedFiles);
         S.SetMark(new AbstractFSObject[] { carved }, true);
-        Assert.Equal(3UL, S.selectedFiles);
-        Assert.Equal((ulong)(ScanImage.Png.Length + ScanImage.Jpeg.Length + ScanImage.Pdf.Length), S.selectedSize);
+        Assert.Equal(5UL, S.selectedFiles);
+        Assert.Equal((ulong)(ScanImage.Png.Length + ScanImage.Jpeg.Length + ScanImage.Pdf.Length + ScanImage.Zip.Length + ScanImage.Docx.Length), S.selectedSize);
         Assert.Equal(FSObjectMark.Partial, S.structuredFiles().mark);
         S.structuredFiles().Mark = false;
         Assert.Equal(0UL, S.selectedSize);
@@ -74,7 +74,7 @@ public class BrowseTests : IDisposable
     public void EmptySearchShowsAllAndSizeRangeWithMinAboveMaxShowsNone()
     {
         S.filterSearch = "";
-        Assert.Equal(5, Shown().Length);
+        Assert.Equal(7, Shown().Length);
         S.filterSizeMin = 4000UL;
         S.filterSizeMax = 1000UL;
         Assert.Empty(Shown());
@@ -88,7 +88,7 @@ public class BrowseTests : IDisposable
         ulong[] Sizes() => Enumerable.Range(0, (int)plain.childrenCount).Select(i => ((AbstractFile)plain.childAtIndex(i)).size).ToArray();
         plain.sort = FolderObjectSort.Size;
         Assert.Equal(Sizes().OrderBy(x => x), Sizes());
-        Assert.Equal(5, Sizes().Length);
+        Assert.Equal(7, Sizes().Length);
         plain.sort = FolderObjectSort.SizeReverse;
         Assert.Equal(Sizes().OrderByDescending(x => x), Sizes());
     }

@@ -12,16 +12,17 @@ using Xunit;
 
 /// <summary>
 /// A small FAT image the scan tests share: two files in its file system (one of them deleted)
-/// and, in its free space, a PNG, a JPEG and a PDF; attached and selected as the app does, and
+/// and, in its free space, a PNG, a JPEG, a PDF, a ZIP and a DOCX; attached and selected as the app does, and
 /// scanned through Scanner.shared.
 /// </summary>
 sealed class ScanImage : IDisposable
 {
     public const int Sector = 512, PartAt = 1 << 20;
     public const long PngAt = 2 << 20, JpegAt = (2 << 20) + 64 * 1024, PdfAt = (2 << 20) + 128 * 1024;
+    public const long ZipAt = 1 << 20, DocxAt = (1 << 20) + 64 * 1024;
     public static readonly byte[] Kept = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
     public static readonly byte[] Gone = Enumerable.Range(0, 3000).Select(i => (byte)(i * 13 + 1)).ToArray();
-    public static readonly byte[] Png = MakePng(), Jpeg = MakeJpeg(), Pdf = MakePdf();
+    public static readonly byte[] Png = MakePng(), Jpeg = MakeJpeg(), Pdf = MakePdf(), Zip = MakeZip(), Docx = MakeDocx();
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "scanimg-" + Guid.NewGuid().ToString("N"));
     public readonly string Path_;
@@ -51,7 +52,7 @@ sealed class ScanImage : IDisposable
         }
         using (var fs = new FileStream(Path_, FileMode.Open))
         {
-            foreach (var (at, data) in new[] { (PngAt, Png), (JpegAt, Jpeg), (PdfAt, Pdf) })
+            foreach (var (at, data) in new[] { (PngAt, Png), (JpegAt, Jpeg), (PdfAt, Pdf), (ZipAt, Zip), (DocxAt, Docx) })
             {
                 fs.Position = at;
                 fs.Write(data);
@@ -179,5 +180,56 @@ sealed class ScanImage : IDisposable
         foreach (int o in offs) s.Append($"{o:D10} 00000 n \n");
         s.Append($"trailer\n<< /Size {offs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         return Encoding.ASCII.GetBytes(s.ToString());
+    }
+
+    /// <summary>
+    /// A ZIP written as to a pipe (each entry's sizes in a descriptor after its data), with a
+    /// comment after its end record.
+    /// </summary>
+    static byte[] MakeZip()
+    {
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(new WriteOnly(ms), ZipArchiveMode.Create) { Comment = "DD test archive" })
+        {
+            foreach (var (name, data) in new[] { ("a.bin", Gone), ("b/c.txt", Encoding.ASCII.GetBytes(string.Join(",", Enumerable.Range(0, 2000)))) })
+            {
+                using var e = zip.CreateEntry(name).Open();
+                e.Write(data);
+            }
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>A DOCX: its content types, its relationships and a one-paragraph document.</summary>
+    static byte[] MakeDocx()
+    {
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            foreach (var (name, text) in new[] {
+                ("[Content_Types].xml", "<?xml version=\"1.0\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+                ("_rels/.rels", "<?xml version=\"1.0\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
+                ("word/document.xml", "<?xml version=\"1.0\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>DD</w:t></w:r></w:p></w:body></w:document>") })
+            {
+                using var w = new StreamWriter(zip.CreateEntry(name).Open());
+                w.Write(text);
+            }
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>A stream that can only be written forwards, as a pipe.</summary>
+    sealed class WriteOnly(Stream to) : Stream
+    {
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Write(byte[] buffer, int offset, int count) => to.Write(buffer, offset, count);
+        public override void Flush() { }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
     }
 }

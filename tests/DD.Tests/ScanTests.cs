@@ -12,7 +12,7 @@ public class ScanTests
     }
 
     [Fact]
-    public void QuickScanListsLiveAndDeletedFilesDeepScanCarvesPngJpegPdf()
+    public void QuickScanListsLiveAndDeletedFilesDeepScanCarvesPngJpegPdfZipDocx()
     {
         using var img = new ScanImage();
         Assert.Null(ScanImage.Scan(ScanType.QuickScan));
@@ -33,6 +33,16 @@ public class ScanTests
         Assert.Contains((carved + "png\\", (ulong)ScanImage.Png.Length, (ulong)(ScanImage.PngAt / ScanImage.Sector)), byFolder);
         Assert.Contains((carved + "jpg\\", (ulong)ScanImage.Jpeg.Length, (ulong)(ScanImage.JpegAt / ScanImage.Sector)), byFolder);
         Assert.Contains((carved + "pdf\\", (ulong)ScanImage.Pdf.Length, (ulong)(ScanImage.PdfAt / ScanImage.Sector)), byFolder);
+        // The ZIP (its sizes after each entry's data, a comment at its end) and the DOCX (a ZIP
+        // named by its content types) in full.
+        foreach (var (ext, data, at) in new[] { ("zip", ScanImage.Zip, ScanImage.ZipAt), ("docx", ScanImage.Docx, ScanImage.DocxAt) })
+        {
+            Assert.Contains((carved + ext + "\\", (ulong)data.Length, (ulong)(at / ScanImage.Sector)), byFolder);
+            using var stream = new DDIOStream(ScanImage.Files(SessionManager.shared.structuredFiles()).Single(f => f.name.EndsWith("." + ext)));
+            var bytes = new byte[data.Length + 10];
+            Assert.Equal(data.Length, stream.Read(bytes, 0, bytes.Length));
+            Assert.Equal(data, bytes.Take(data.Length));
+        }
         Assert.Equal(2UL, SessionManager.shared.countForFileGroup(FileGroupType.Pictures));
         Assert.True(SessionManager.shared.scanComplete);
     }
@@ -44,7 +54,8 @@ public class ScanTests
         Assert.Null(ScanImage.Scan(ScanType.MegaScan));
         var found = Found();
         Assert.Contains(("\\" + Localizer.LocalizeString("msg3508") + "\\TESTVOL\\DOCS\\KEEP.DAT", 5000UL), found.Select(f => (f.path, f.size)));
-        Assert.Contains(found, f => f.path.EndsWith(".png") && f.start == (ulong)((ScanImage.PartAt + ScanImage.PngAt) / ScanImage.Sector));
+        foreach (var (ext, at) in new[] { ("png", ScanImage.PngAt), ("zip", ScanImage.ZipAt), ("docx", ScanImage.DocxAt) })
+            Assert.Contains(found, f => f.path.EndsWith("." + ext) && f.start == (ulong)((ScanImage.PartAt + at) / ScanImage.Sector));
         var keep = ScanImage.Files(SessionManager.shared.structuredFiles()).Single(f => f.name == "KEEP.DAT");
         using var stream = new DDIOStream(keep);
         var bytes = new byte[ScanImage.Kept.Length];
@@ -92,6 +103,6 @@ public class ScanTests
         // Scanning the same source again goes on in the same session, to the end.
         Assert.Null(ScanImage.Scan(ScanType.DeepScan));
         Assert.True(SessionManager.shared.scanComplete);
-        Assert.Equal(3, Found().Count(f => f.start * ScanImage.Sector >= ScanImage.PngAt));
+        Assert.Equal(5, Found().Count(f => f.start * ScanImage.Sector >= ScanImage.ZipAt));
     }
 }
