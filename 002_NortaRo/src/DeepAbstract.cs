@@ -48,6 +48,14 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// The scan has read the whole source (DeepScanner.finish), while this carver was still in
+        /// the process list.
+        /// </summary>
+        internal virtual void sourceEnded()
+        {
+        }
+
+        /// <summary>
         /// Searches from the end and removes only the last entry that is this object. Always
         /// returns true, even when the object is not in the list.
         /// </summary>

@@ -223,12 +223,23 @@ namespace NortaRo
 
         /// <summary>
         /// Ends the scan of the data: the carvers still following a file have reached the end of
-        /// the source before the end of their file, so those files are dropped.
+        /// the source before the end of their file, so those files are dropped; the ones that
+        /// gathered a file system's records report its files now (sourceEnded).
         /// </summary>
         internal void finish()
         {
             foreach (DeepAbstract deep in processList.ToArray())
+            {
+                try
+                {
+                    deep.sourceEnded();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Trace("DeepScanner: {0} failed at the end of the source: {1}", deep.GetType().Name, ex.Message);
+                }
                 deep.Dispose();
+            }
             processList.Clear();
         }
 
@@ -278,6 +289,25 @@ namespace NortaRo
                 found.Add(file);
             foundCount++;
             foundSize += deep.fileSize;
+            return file;
+        }
+
+        /// <summary>
+        /// Records a file that a file system's records describe: path is its place in that file
+        /// system (its folders included), group the result group of the file system.
+        /// </summary>
+        internal DDFile addFoundRecordFile(string path, FileGroupType group, ulong size, ValueType date, AbstractFilePlace place)
+        {
+            var file = new DDFile();
+            file._fileName = path;
+            file.fileCategory = (byte)group;
+            file.size = size;
+            file.filePlace = place;
+            file._date = date;
+            lock (found)
+                found.Add(file);
+            foundCount++;
+            foundSize += size;
             return file;
         }
 

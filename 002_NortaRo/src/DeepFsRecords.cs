@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Claunia.PropertyList;
+
+namespace NortaRo
+{
+    /// <summary>
+    /// Base of the deep scanners that rebuild a file system from its own records (directory
+    /// entries, file records, inodes) in the data the deep scan reads. The one in the carver list
+    /// notes the first block that holds such a record and hands it to a collector of its own type
+    /// in the process list, which notes every later one (and is saved with an unfinished scan).
+    /// When the scan has read the whole source, the collector reads the noted blocks again and
+    /// reports the files it can place (rebuild), with their names, folders and data runs; their
+    /// runs count in the scan's blocks, as the carved files' do, so they are read and recovered
+    /// the same way.
+    /// </summary>
+    internal abstract class DeepFsRecords : DeepAbstract
+    {
+        /// <summary>The noted blocks, each as block * 4 + the kind of record it holds.</summary>
+        protected readonly List<ulong> noted = new List<ulong>();
+
+        /// <summary>The folders found: name and parent folder by the folder's own number.</summary>
+        protected readonly Dictionary<ulong, (string name, ulong parent)> folders = new Dictionary<ulong, (string, ulong)>();
+
+        protected DeepFsRecords(DeepScanner scanner, ulong block)
+            : base(scanner, block)
+        {
+        }
+
+        /// <summary>
+        /// The kind (0 to 3) of record that the block at p holds, -1 for none; size bytes from p
+        /// may be read.
+        /// </summary>
+        protected abstract unsafe int recordKind(byte* p, int size);
+
+        /// <summary>Reports the files that the noted records describe.</summary>
+        protected abstract void rebuild();
+
+        public override unsafe bool scanForSignature(byte* buffer, int size, ulong nblock)
+        {
+            if (scanner.quick || inProcess())
+                return false;
+            int kind = recordKind(buffer, size);
+            if (kind < 0)
+                return false;
+            var collector = (DeepFsRecords)scanner.createCarver(GetType());
+            collector.startBlock = nblock;
+            collector.noted.Add(nblock * 4 + (ulong)kind);
+            addToProcess(collector);
+            return false;
+        }
+
+        public override unsafe void process(byte* buf, int size, ulong nblock)
+        {
+            int kind = recordKind(buf, size);
+            if (kind >= 0)
+                noted.Add(nblock * 4 + (ulong)kind);
+        }
+
+        internal override void sourceEnded()
+        {
+            rebuild();
+        }
+
+        /// <summary>The byte offsets in the scanned data of the noted blocks of one kind, in order.</summary>
+        protected List<ulong> notedAt(int kind)
+        {
+            var list = new List<ulong>();
+            foreach (ulong n in noted)
+                if ((int)(n & 3) == kind)
+                    list.Add((n >> 2) * (ulong)scanner.blocksize);
+            return list;
+        }
+
+        /// <summary>
+        /// Up to size bytes of the scanned data from byte offset at (fewer at the end of the
+        /// source; null when it cannot be read).
+        /// </summary>
+        protected unsafe byte[] readData(ulong at, int size)
+        {
+            if (!DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
+                return null;
+            var b = new byte[size];
+            int got;
+            fixed (byte* p = b)
+                got = DeepSourceReader.read(path, baseOffset + scanner.dataOffset + at, p, size);
+            if (got <= 0)
+                return null;
+            Array.Resize(ref b, got);
+            return b;
+        }
+
+        /// <summary>
+        /// The noted blocks of one kind read again: each run of adjacent blocks, by the offset of
+        /// its first block, with its length and extra bytes after it (for a record that goes on
+        /// past its block) where the source has them.
+        /// </summary>
+        protected List<(ulong at, int length, byte[] data)> readRuns(int kind, int extra)
+        {
+            var runs = new List<(ulong, int, byte[])>();
+            List<ulong> at = notedAt(kind);
+            ulong bs = (ulong)scanner.blocksize;
+            for (int i = 0; i < at.Count;)
+            {
+                int j = i + 1;
+                while (j < at.Count && at[j] == at[j - 1] + bs)
+                    j++;
+                int length = (int)((ulong)(j - i) * bs);
+                byte[] data = readData(at[i], length + extra);
+                if (data != null)
+                    runs.Add((at[i], Math.Min(length, data.Length), data));
+                i = j;
+            }
+            return runs;
+        }
+
+        /// <summary>
+        /// The folder that each directory block (sorted, by offset) belongs to: a block where a
+        /// folder starts (starts) and the directory blocks right after it, up to the next start.
+        /// The blocks given to a folder join taken; one taken before ends the run.
+        /// </summary>
+        protected Dictionary<ulong, ulong> owners(List<ulong> sorted, Dictionary<ulong, ulong> starts, HashSet<ulong> taken)
+        {
+            var owner = new Dictionary<ulong, ulong>();
+            ulong bs = (ulong)scanner.blocksize, prev = 0, folder = 0;
+            bool inFolder = false;
+            foreach (ulong at in sorted)
+            {
+                if (starts.TryGetValue(at, out ulong f))
+                {
+                    folder = f;
+                    inFolder = true;
+                }
+                else if (at != prev + bs)
+                {
+                    inFolder = false;
+                }
+                prev = at;
+                if (inFolder && taken.Add(at))
+                    owner[at] = folder;
+                else
+                    inFolder = false;
+            }
+            return owner;
+        }
+
+        /// <summary>
+        /// The path of a found folder from the root folder (root) on, "" for the root; a folder
+        /// whose name was not found is called by its number.
+        /// </summary>
+        protected string folderPath(ulong folder, ulong root)
+        {
+            string path = "";
+            for (int depth = 0; folder != root && depth < 64; depth++)
+            {
+                if (!folders.TryGetValue(folder, out var f))
+                    return "\\Folder " + folder + path;
+                path = "\\" + f.name + path;
+                folder = f.parent;
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Reports a file of the rebuilt file system: path its place there, group the result
+        /// group, runs its data as (byte offset in the scanned data, bytes) in file order.
+        /// </summary>
+        protected DDFile insertRecordFile(string path, FileGroupType group, ulong size, ValueType date, List<(ulong at, ulong bytes)> runs)
+        {
+            ulong bs = (ulong)scanner.blocksize;
+            var place = new AbstractFilePlace();
+            place.size = runs.Count;
+            for (int i = 0; i < runs.Count; i++)
+            {
+                place.m_block[i].startBlock = runs[i].at / bs;
+                place.m_block[i].blockCount = (runs[i].bytes + bs - 1) / bs;
+            }
+            return scanner.addFoundRecordFile(path, group, size, date, place);
+        }
+
+        /// <summary>A DOS date and time (as FAT and exFAT keep them), or null when not valid.</summary>
+        protected static ValueType dosDate(uint date, uint time)
+        {
+            uint month = (date >> 5) & 15, day = date & 31, hour = time >> 11, minute = (time >> 5) & 63, second = (time & 31) * 2;
+            if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(1980 + (int)(date >> 9), (int)month) || hour > 23 || minute > 59 || second > 59)
+                return null;
+            return new DateTime(1980 + (int)(date >> 9), (int)month, (int)day, (int)hour, (int)minute, (int)second, DateTimeKind.Local);
+        }
+
+        public override NSDictionary encodeToDictionary()
+        {
+            NSDictionary dic = base.encodeToDictionary();
+            dic["noted"] = new NSData(MemoryMarshal.AsBytes(noted.ToArray().AsSpan()).ToArray());
+            return dic;
+        }
+
+        public override void initWithDictionary(NSDictionary dic)
+        {
+            base.initWithDictionary(dic);
+            if (dic != null && dic.TryGetValue("noted", out NSObject aux) && aux is NSData data)
+            {
+                noted.Clear();
+                noted.AddRange(MemoryMarshal.Cast<byte, ulong>(data.Bytes.AsSpan()).ToArray());
+            }
+        }
+    }
+}
