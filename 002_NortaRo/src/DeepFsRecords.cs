@@ -60,7 +60,14 @@ namespace NortaRo
 
         internal override void sourceEnded()
         {
-            rebuild();
+            try
+            {
+                rebuild();
+            }
+            finally
+            {
+                DeepSourceReader.close();
+            }
         }
 
         /// <summary>The byte offsets in the scanned data of the noted blocks of one kind, in order.</summary>
