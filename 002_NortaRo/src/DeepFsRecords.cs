@@ -153,6 +153,45 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// The data runs, as (byte offset in the scanned data, bytes), of a file of size bytes from
+        /// cluster first on, its clusters cs bytes long from heap (cluster 2) on: along its chain in
+        /// the FAT at fat (4-byte entries, the bits of mask used), or one cluster after the other
+        /// where there is no FAT (fat 0) or the first cluster's entry is blank. A chain that ends
+        /// early gives what it covers.
+        /// </summary>
+        protected List<(ulong at, ulong bytes)> clusterRuns(ulong first, ulong size, ulong cs, ulong heap, ulong fat, uint mask)
+        {
+            var runs = new List<(ulong at, ulong bytes)>();
+            byte[] sector = null;
+            ulong sectorAt = 0, left = size;
+            for (ulong c = first; fat != 0 && left > 0 && c >= 2;)
+            {
+                ulong at = fat + c * 4;
+                if (sector == null || at / 512 * 512 != sectorAt)
+                {
+                    sectorAt = at / 512 * 512;
+                    sector = readData(sectorAt, 512);
+                }
+                if (sector == null || sector.Length < 512)
+                    break;
+                uint next = BitConverter.ToUInt32(sector, (int)(at - sectorAt)) & mask;
+                if (next == 0 && runs.Count == 0)
+                    break;
+                ulong pos = heap + (c - 2) * cs, take = Math.Min(cs, left);
+                if (runs.Count > 0 && runs[^1].at + runs[^1].bytes == pos)
+                    runs[^1] = (runs[^1].at, runs[^1].bytes + take);
+                else
+                    runs.Add((pos, take));
+                left -= take;
+                // The end marks and the bad cluster mark lie at the top of the range.
+                c = next < mask - 8 ? next : 0;
+            }
+            if (runs.Count == 0)
+                runs.Add((heap + (first - 2) * cs, size));
+            return runs;
+        }
+
+        /// <summary>
         /// The path of a found folder from the root folder (root) on, "" for the root; a folder
         /// whose name was not found is called by its number.
         /// </summary>

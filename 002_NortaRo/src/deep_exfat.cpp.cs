@@ -168,7 +168,8 @@ namespace NortaRo
 		/// cluster size and where its cluster heap starts, as a surviving boot sector tells them,
 		/// or as its up-case table's place, its folders' first clusters and its bitmap's size (the
 		/// clusters must fit the source) agree on them; then reports the files of its folders. A
-		/// file without a FAT chain, or whose FAT is gone, takes clusters that follow one another.
+		/// file or folder without a FAT chain (NoFatChain), or whose FAT is gone (the FAT is known
+		/// only from a boot sector), takes clusters that follow one another.
 		/// </summary>
 		protected override void rebuild()
 		{
@@ -213,7 +214,7 @@ namespace NortaRo
 			var taken = new HashSet<ulong>();
 			foreach (var root in roots)
 			{
-				(ulong cs, ulong heap) best = (0, 0);
+				(ulong cs, ulong heap, ulong fat) best = (0, 0, 0);
 				foreach (var (at, b) in boots)
 				{
 					ulong bps = 1UL << b[108], cs = bps << b[109];
@@ -222,7 +223,7 @@ namespace NortaRo
 						ulong heap = at - back + BitConverter.ToUInt32(b, 88) * bps;
 						if (at >= back && b[108] >= 9 && b[108] <= 12 && heap + (BitConverter.ToUInt32(b, 96) - 2) * cs == root.at)
 						{
-							best = (cs, heap);
+							best = (cs, heap, at - back + BitConverter.ToUInt32(b, 80) * bps);
 						}
 					}
 				}
@@ -240,29 +241,31 @@ namespace NortaRo
 							&& dirBlocks.Contains(heap + (s.set.cluster - 2) * cs) && !rootBlocks.Contains(heap + (s.set.cluster - 2) * cs));
 						if (score >= bestScore)
 						{
-							best = (cs, heap);
+							best = (cs, heap, 0);
 							bestScore = score;
 						}
 					}
 				}
 				if (best.cs != 0)
 				{
-					rebuildVolume(sets, dirs, root.at, best.cs, best.heap, taken);
+					rebuildVolume(sets, dirs, root.at, best.cs, best.heap, best.fat, taken);
 				}
 			}
 		}
 
 		private void rebuildVolume(List<(ulong at, (string name, int attributes, int flags, ulong cluster, ulong size, ValueType date, int entries) set)> sets,
-			List<ulong> dirs, ulong rootAt, ulong cs, ulong heap, HashSet<ulong> taken)
+			List<ulong> dirs, ulong rootAt, ulong cs, ulong heap, ulong fat, HashSet<ulong> taken)
 		{
 			ulong root = (rootAt - heap) / cs + 2;
 			var starts = new Dictionary<ulong, ulong> { [rootAt] = root };
 			foreach (var (at, s) in sets.Where(s => (s.set.attributes & 0x10) != 0 && s.set.cluster >= 2))
 			{
-				// A folder without a FAT chain takes the clusters after its first.
-				for (ulong k = 0; k < ((s.flags & 2) != 0 ? (s.size + cs - 1) / cs : 1); k++)
+				foreach (var (run, bytes) in clusterRuns(s.cluster, s.size, cs, heap, (s.flags & 2) != 0 ? 0 : fat, 0xFFFFFFFF))
 				{
-					starts.TryAdd(heap + (s.cluster + k - 2) * cs, s.cluster);
+					for (ulong k = 0; k < bytes; k += cs)
+					{
+						starts.TryAdd(run + k, s.cluster);
+					}
 				}
 			}
 			Dictionary<ulong, ulong> owner = owners(dirs, starts, taken);
@@ -277,8 +280,8 @@ namespace NortaRo
 			{
 				if (owner.TryGetValue(at, out ulong folder) && (s.attributes & 0x10) == 0 && s.cluster >= 2 && s.size > 0)
 				{
-					var runs = new List<(ulong, ulong)> { (heap + (s.cluster - 2) * cs, s.size) };
-					insertRecordFile(folderPath(folder, root) + "\\" + s.name, FileGroupType.EXFATDeep, s.size, s.date, runs);
+					insertRecordFile(folderPath(folder, root) + "\\" + s.name, FileGroupType.EXFATDeep, s.size, s.date,
+						clusterRuns(s.cluster, s.size, cs, heap, (s.flags & 2) != 0 ? 0 : fat, 0xFFFFFFFF));
 				}
 			}
 		}

@@ -58,7 +58,8 @@ namespace NortaRo
 		}
 
 		/// <summary>
-		/// 1 for a FAT32 boot sector (the first one or its backup), 0 for a block of FAT directory
+		/// 1 for a FAT32 boot sector (the first one or its backup), 2 for the start of a FAT (the
+		/// media byte and the end marks of clusters 0 and 1), 0 for a block of FAT directory
 		/// entries (each one free, a part of a long name or a short entry, and at least one of the
 		/// last), else -1.
 		/// </summary>
@@ -67,6 +68,10 @@ namespace NortaRo
 			if (bootSector(p))
 			{
 				return 1;
+			}
+			if (p[0] >= 0xF0 && (*(uint*)p & 0xFFFFFF00) == 0x0FFFFF00 && (*(uint*)(p + 4) & 0x0FFFFFFF) == 0x0FFFFFFF)
+			{
+				return 2;
 			}
 			bool any = false;
 			for (int i = 0; i + 32 <= scanner.blocksize; i += 32)
@@ -135,8 +140,8 @@ namespace NortaRo
 		/// Places the volumes whose directories were found: for each, the cluster size and where
 		/// its data area starts, as a surviving boot sector tells them, or as the folders' "."
 		/// entries (their own first cluster) and the root folder (cluster 2, right where the data
-		/// area starts) agree on them; then reports their files, their clusters taken to follow one
-		/// another (the FAT may be gone).
+		/// area starts) agree on them; then reports their files, along their FAT chains, or with
+		/// their clusters one after the other where the FAT is gone.
 		/// </summary>
 		protected override void rebuild()
 		{
@@ -157,7 +162,7 @@ namespace NortaRo
 					anchors.Add((at, cluster(d, 0), dot(d, 32, "..") ? cluster(d, 32) : 0));
 				}
 			}
-			var boots = new List<(ulong cs, ulong data, ulong root)>();
+			var boots = new List<(ulong cs, ulong data, ulong root, ulong fat)>();
 			foreach (ulong at in notedAt(1))
 			{
 				byte[] b = readData(at, 512);
@@ -165,14 +170,14 @@ namespace NortaRo
 				{
 					continue;
 				}
-				ulong bps = BitConverter.ToUInt16(b, 11);
-				ulong dataSectors = BitConverter.ToUInt16(b, 14) + b[16] * (ulong)BitConverter.ToUInt32(b, 36);
+				ulong bps = BitConverter.ToUInt16(b, 11), reserved = BitConverter.ToUInt16(b, 14);
+				ulong dataSectors = reserved + b[16] * (ulong)BitConverter.ToUInt32(b, 36);
 				// The sector is the volume's first, or its backup (BkBootSec sectors in).
 				foreach (ulong back in new ulong[] { 0, BitConverter.ToUInt16(b, 50) * bps })
 				{
 					if (at >= back)
 					{
-						boots.Add((b[13] * bps, at - back + dataSectors * bps, BitConverter.ToUInt32(b, 44)));
+						boots.Add((b[13] * bps, at - back + dataSectors * bps, BitConverter.ToUInt32(b, 44), at - back + reserved * bps));
 					}
 				}
 			}
@@ -182,10 +187,12 @@ namespace NortaRo
 			{
 				var score = new Dictionary<(ulong cs, ulong data), int>();
 				var rootOf = new Dictionary<(ulong, ulong), ulong>();
+				var fatOf = new Dictionary<(ulong, ulong), ulong>();
 				foreach (var b in boots)
 				{
 					score[(b.cs, b.data)] = score.GetValueOrDefault((b.cs, b.data)) + 1;
 					rootOf[(b.cs, b.data)] = b.root;
+					fatOf[(b.cs, b.data)] = b.fat;
 				}
 				foreach (var a in anchors)
 				{
@@ -215,6 +222,10 @@ namespace NortaRo
 					break;
 				}
 				ulong rootCluster = rootOf.GetValueOrDefault(best, 2UL);
+				// Without a boot sector, the second of two FATs of the same size right before the
+				// data area.
+				List<ulong> fats = notedAt(2);
+				ulong fat = fatOf.GetValueOrDefault(best, fats.LastOrDefault(f => f < best.data && fats.Contains(f - (best.data - f))));
 				var starts = new Dictionary<ulong, ulong>();
 				foreach (var a in anchors.Where(a => a.at == best.data + (a.cluster - 2) * best.cs))
 				{
@@ -228,7 +239,7 @@ namespace NortaRo
 				{
 					starts[rootAt] = rootCluster;
 				}
-				rebuildVolume(dirs, sorted, starts, found, taken, best.cs, best.data, rootCluster);
+				rebuildVolume(dirs, sorted, starts, found, taken, best.cs, best.data, rootCluster, fat);
 			}
 		}
 
@@ -237,7 +248,7 @@ namespace NortaRo
 		/// (starts) and the directory blocks right after it; anchors are its folders' "." entries.
 		/// </summary>
 		private void rebuildVolume(Dictionary<ulong, byte[]> dirs, List<ulong> sorted, Dictionary<ulong, ulong> starts,
-			List<(ulong at, ulong cluster, ulong parent)> anchors, HashSet<ulong> taken, ulong cs, ulong dataAt, ulong root)
+			List<(ulong at, ulong cluster, ulong parent)> anchors, HashSet<ulong> taken, ulong cs, ulong dataAt, ulong root, ulong fat)
 		{
 			ulong bs = (ulong)scanner.blocksize;
 			var files = new List<(ulong folder, string name, ulong cluster, ulong size, ValueType date)>();
@@ -322,8 +333,8 @@ namespace NortaRo
 			}
 			foreach (var file in files)
 			{
-				var runs = new List<(ulong, ulong)> { (dataAt + (file.cluster - 2) * cs, file.size) };
-				insertRecordFile(folderPath(file.folder, root) + "\\" + file.name, FileGroupType.FAT32Deep, file.size, file.date, runs);
+				insertRecordFile(folderPath(file.folder, root) + "\\" + file.name, FileGroupType.FAT32Deep, file.size, file.date,
+					clusterRuns(file.cluster, file.size, cs, dataAt, fat, 0x0FFFFFFF));
 			}
 		}
 	}
