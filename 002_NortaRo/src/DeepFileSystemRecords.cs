@@ -115,8 +115,11 @@ namespace NortaRo
                     path = d.name == null ? null : "\\" + d.name.Replace('\\', '_') + path;
                     p = d.parent;
                 }
-                if (path != null)
-                    scanner.addFileSystemFile(group, folder + path, r, placeOf(r, unitAt, unitBytes));
+                if (path == null)
+                    continue;
+                DDFile file = scanner.addFoundRecordFile(folder + path, group, r.size, r.date, placeOf(r, unitAt, unitBytes));
+                if (r.resident != null)
+                    file.setAttribute(Scanners.QuickScan.ResidentDataKey, new NSData(r.resident));
             }
         }
 
@@ -148,31 +151,6 @@ namespace NortaRo
                     list.Add(fr);
             }
             return new AbstractFilePlace { m_block = list.ToArray() };
-        }
-    }
-
-    internal partial class DeepScanner
-    {
-        /// <summary>
-        /// Records a file a file-system scanner found from its records: at path (its folders
-        /// included) in group, with the record's size, date and data (place, or the bytes the
-        /// record holds).
-        /// </summary>
-        internal DDFile addFileSystemFile(FileGroupType group, string path, DeepFsRecord r, AbstractFilePlace place)
-        {
-            var file = new DDFile();
-            file._fileName = path;
-            file.fileCategory = (byte)group;
-            file.size = r.size;
-            file.filePlace = place;
-            file._date = r.date;
-            if (r.resident != null)
-                file.setAttribute(Scanners.QuickScan.ResidentDataKey, new NSData(r.resident));
-            lock (found)
-                found.Add(file);
-            foundCount++;
-            foundSize += r.size;
-            return file;
         }
     }
 }
