@@ -21,7 +21,7 @@ namespace NortaRo
     /// file calls insertRezFileWithExt and removeMe; the files found while a buffer was handed out
     /// are what getFilesFrom returns.
     /// </summary>
-    internal class DeepScanner : IDisposable
+    internal partial class DeepScanner : IDisposable
     {
         /// <summary>
         /// How many bytes past the current block every call may look at, when the source has them.

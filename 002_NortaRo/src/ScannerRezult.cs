@@ -74,9 +74,7 @@ namespace NortaRo
             categoryPrefixes[(int)FileGroupType.EXFATDeep] = L_FC_Deep + " - EXFAT";
             categoryPrefixes[(int)FileGroupType.EXFAT] = L_FC_Existing + " - EXFAT";
             categoryPrefixes[(int)FileGroupType.DeletedExFAT] = L_FC_Deleted + " - EXFAT";
-            // EXT4Deep gets the same " - FAT32" label as FAT32Deep, so both groups land in one
-            // folder.
-            categoryPrefixes[(int)FileGroupType.EXT4Deep] = L_FC_Deep + " - FAT32";
+            categoryPrefixes[(int)FileGroupType.EXT4Deep] = L_FC_Deep + " - EXT4";
             categoryPrefixes[(int)FileGroupType.FAT32Deep] = L_FC_Deep + " - FAT32";
             categoryPrefixes[(int)FileGroupType.APFSDeep] = L_FC_Deep + " - APFS";
 

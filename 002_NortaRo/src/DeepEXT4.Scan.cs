@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+
+namespace NortaRo
+{
+    // The ext4 scanner of the deep scan. A superblock (the primary one or a backup that a later
+    // block group keeps) tells where the file system starts (partOffset) and its block size
+    // (sectorSize); the group descriptors after it lead to the inode tables, whose inodes give
+    // the files' data (extents or block maps), and the directories' blocks give their names.
+    internal partial class DeepEXT4
+    {
+        private const ushort Magic = 0xEF53;
+
+        // The file systems already read, by where they start.
+        private readonly HashSet<ulong> readVolumes = new HashSet<ulong>();
+
+        private sealed class Inode
+        {
+            public ushort mode;
+            public ulong size;
+            public uint mtime;
+            public uint flags;
+            public byte[] blocks;
+        }
+
+        public override unsafe bool scanForSignature(byte* buf, int size, ulong nblock)
+        {
+            if (scanner.quick)
+                return false;
+            for (int at = 0; at < scanner.blocksize && at + 1024 <= size; at += 512)
+            {
+                if (*(ushort*)(buf + at + 56) != Magic)
+                    continue;
+                var sb = new ReadOnlySpan<byte>(buf + at, 1024).ToArray();
+                if (readVolume(sb, nblock * (ulong)scanner.blocksize + (ulong)at))
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Reads the file system whose superblock copy sb lies at byte pos of the scanned data,
+        /// unless it is no superblock or its file system was read already.
+        /// </summary>
+        private bool readVolume(byte[] sb, ulong pos)
+        {
+            uint logBlock = u32(sb, 24), perGroup = u32(sb, 32), inodesPerGroup = u32(sb, 40), firstData = u32(sb, 20);
+            if (logBlock > 6)
+                return false;
+            ulong bs = 1024UL << (int)logBlock;
+            uint group = u16(sb, 90);
+            uint inodeSize = u32(sb, 76) == 0 ? 128U : u16(sb, 88);
+            if (perGroup == 0 || perGroup > 8 * bs || inodesPerGroup == 0 || inodesPerGroup > 8 * bs || firstData != (bs == 1024 ? 1U : 0U)
+                || inodeSize < 128 || inodeSize > bs || (inodeSize & (inodeSize - 1)) != 0)
+                return false;
+            // The primary superblock lies 1024 bytes in; a backup starts its group's first block.
+            ulong back = group == 0 ? 1024 : ((ulong)group * perGroup + firstData) * bs;
+            if (pos < back || !readVolumes.Add(pos - back))
+                return false;
+            partOffset = pos - back;
+            sectorSize = bs;
+            uint incompat = u32(sb, 96), roCompat = u32(sb, 100);
+            ulong blocks = u32(sb, 4) | ((incompat & 0x80) != 0 ? (ulong)u32(sb, 336) << 32 : 0);
+            int descSize = (incompat & 0x80) != 0 ? Math.Max(32, (int)u16(sb, 254)) : 32;
+            ulong groups = (blocks - firstData + perGroup - 1) / perGroup;
+            // Only the primary descriptors are kept up to date, so only they tell which inodes
+            // were never used (with the group descriptor checksums that make them count).
+            bool trustUnused = group == 0 && (roCompat & 0x410) != 0;
+            byte[] gdt = readBlocks((ulong)group * perGroup + firstData + 1, (int)((groups * (ulong)descSize + bs - 1) / bs));
+            if (gdt == null)
+                return false;
+            var inodes = new Dictionary<ulong, Inode>();
+            for (ulong g = 0; g < groups && !Scanner.shared.isCancelled; g++)
+            {
+                int d = (int)g * descSize;
+                ulong table = u32(gdt, d + 8) | (descSize >= 64 ? (ulong)u32(gdt, d + 40) << 32 : 0);
+                uint count = inodesPerGroup;
+                if (trustUnused)
+                {
+                    if ((u16(gdt, d + 18) & 1) != 0)
+                        continue;
+                    count -= Math.Min(count, u16(gdt, d + 28) | (descSize >= 64 ? (uint)u16(gdt, d + 50) << 16 : 0));
+                }
+                byte[] t = table == 0 || table >= blocks ? null : readBlocks(table, (int)((count * inodeSize + bs - 1) / bs));
+                for (uint i = 0; t != null && i < count; i++)
+                {
+                    int o = (int)(i * inodeSize);
+                    ushort mode = u16(t, o);
+                    if ((mode & 0xF000) != 0x8000 && (mode & 0xF000) != 0x4000)
+                        continue;
+                    inodes[g * inodesPerGroup + i + 1] = new Inode
+                    {
+                        mode = mode,
+                        size = u32(t, o + 4) | (ulong)u32(t, o + 108) << 32,
+                        mtime = u32(t, o + 16),
+                        flags = u32(t, o + 32),
+                        blocks = t.AsSpan(o + 40, 60).ToArray(),
+                    };
+                }
+            }
+            // The names: each directory's entries (inode, record length, name length, type,
+            // name); without the file type feature the name length takes two bytes.
+            bool typed = (incompat & 2) != 0;
+            var names = new Dictionary<ulong, (ulong parent, string name)>();
+            foreach (var kv in inodes)
+            {
+                if ((kv.Value.mode & 0xF000) != 0x4000 || Scanner.shared.isCancelled)
+                    continue;
+                foreach (var (at, length) in runs(kv.Value))
+                {
+                    byte[] dir = at == ulong.MaxValue ? null : readScanned(at, (int)length);
+                    for (int b = 0; dir != null && b < dir.Length; b += (int)bs)
+                    {
+                        for (int e = b; e + 8 <= b + (int)bs;)
+                        {
+                            uint ino = u32(dir, e);
+                            int rec = u16(dir, e + 4), len = typed ? dir[e + 6] : u16(dir, e + 6);
+                            if (rec < 8 || e + rec > b + (int)bs || 8 + len > rec)
+                                break;
+                            string name = System.Text.Encoding.UTF8.GetString(dir, e + 8, len);
+                            if (ino != 0 && name != "." && name != ".." && !names.ContainsKey(ino))
+                                names[ino] = (kv.Key, name);
+                            e += rec;
+                        }
+                    }
+                }
+            }
+            // The files: regular inodes past the reserved ones whose data has a place.
+            uint firstIno = u32(sb, 76) == 0 ? 11 : u32(sb, 84);
+            foreach (var kv in inodes)
+            {
+                if ((kv.Value.mode & 0xF000) != 0x8000 || kv.Key < firstIno || kv.Value.size == 0 || Scanner.shared.isCancelled)
+                    continue;
+                var data = runs(kv.Value);
+                if (data.Count == 0 || data.TrueForAll(r => r.at == ulong.MaxValue))
+                    continue;
+                scanner.addFileSystemFile(FileGroupType.EXT4Deep, fileSystemPath(names, 2, kv.Key), kv.Value.size, data,
+                    DateTime.UnixEpoch.AddSeconds(kv.Value.mtime));
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The inode's data as byte places in the scanned data and lengths, in file order, over
+        /// its size rounded up to whole blocks; holes and unwritten extents have the place
+        /// ulong.MaxValue. Data kept in the inode itself has no place: the list is empty.
+        /// </summary>
+        private List<(ulong at, ulong length)> runs(Inode inode)
+        {
+            var map = new List<(ulong logical, ulong physical, ulong count)>();
+            ulong needed = (inode.size + sectorSize - 1) / sectorSize;
+            if ((inode.flags & 0x10000000) != 0)
+                return new List<(ulong, ulong)>();
+            if ((inode.flags & 0x80000) != 0)
+                extents(inode.blocks, 0, 0, map);
+            else
+            {
+                ulong logical = 0;
+                for (int i = 0; i < 15; i++)
+                    blockMap(u32(inode.blocks, 4 * i), i < 12 ? 0 : i - 11, ref logical, needed, map);
+            }
+            map.Sort((a, b) => a.logical.CompareTo(b.logical));
+            var list = new List<(ulong at, ulong length)>();
+            ulong next = 0;
+            foreach (var (logical, physical, count) in map)
+            {
+                if (logical < next || logical >= needed)
+                    continue;
+                if (logical > next)
+                    list.Add((ulong.MaxValue, (logical - next) * sectorSize));
+                ulong n = Math.Min(count, needed - logical);
+                list.Add((physical == ulong.MaxValue ? ulong.MaxValue : partOffset + physical * sectorSize, n * sectorSize));
+                next = logical + n;
+            }
+            if (next < needed && list.Count > 0)
+                list.Add((ulong.MaxValue, (needed - next) * sectorSize));
+            return list;
+        }
+
+        /// <summary>
+        /// The extents of an extent tree node (its header, then leaf extents or index entries
+        /// whose nodes are read in turn); an unwritten extent's blocks read as zeros.
+        /// </summary>
+        private void extents(byte[] node, int at, int level, List<(ulong, ulong, ulong)> map)
+        {
+            if (node == null || at + 12 > node.Length || u16(node, at) != 0xF30A || level > 5)
+                return;
+            int entries = u16(node, at + 2), depth = u16(node, at + 6);
+            for (int i = 0; i < entries && at + 24 + 12 * i <= node.Length; i++)
+            {
+                int e = at + 12 + 12 * i;
+                if (depth == 0)
+                {
+                    uint len = u16(node, e + 4);
+                    ulong start = u32(node, e + 8) | (ulong)u16(node, e + 6) << 32;
+                    map.Add((u32(node, e), len > 32768 ? ulong.MaxValue : start, len > 32768 ? len - 32768 : len));
+                }
+                else
+                    extents(readBlocks(u32(node, e + 4) | (ulong)u16(node, e + 8) << 32, 1), 0, level + 1, map);
+            }
+        }
+
+        /// <summary>
+        /// The blocks that a block map pointer covers: a data block (depth 0) or an indirect
+        /// block of the given depth; a zero pointer is a hole. Stops past the needed blocks.
+        /// </summary>
+        private void blockMap(uint ptr, int depth, ref ulong logical, ulong needed, List<(ulong, ulong, ulong)> map)
+        {
+            ulong per = sectorSize / 4, span = 1;
+            for (int i = 0; i < depth; i++)
+                span *= per;
+            if (logical >= needed)
+                return;
+            if (ptr == 0)
+            {
+                logical += span;
+                return;
+            }
+            if (depth == 0)
+            {
+                map.Add((logical++, ptr, 1));
+                return;
+            }
+            byte[] b = readBlocks(ptr, 1);
+            for (int i = 0; i < (int)per; i++)
+            {
+                if (b == null)
+                    logical += span / per;
+                else
+                    blockMap(u32(b, 4 * i), depth - 1, ref logical, needed, map);
+            }
+        }
+
+        private byte[] readBlocks(ulong block, int count)
+        {
+            return count <= 0 ? null : readScanned(partOffset + block * sectorSize, count * (int)sectorSize);
+        }
+
+        private static ushort u16(byte[] b, int at) => BitConverter.ToUInt16(b, at);
+
+        private static uint u32(byte[] b, int at) => BitConverter.ToUInt32(b, at);
+    }
+}

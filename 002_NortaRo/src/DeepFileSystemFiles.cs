@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+
+namespace NortaRo
+{
+    // What the deep scan's file-system scanners share: reading the scanned data at any place (a
+    // file system's tables lie before or after the record that tells where they are), and
+    // reporting a file that a file system's records describe, with its path and data runs.
+    internal partial class DeepScanner
+    {
+        /// <summary>
+        /// Records a file found in a file system's records: group names its result group, path
+        /// its folders and name ("\dir\name", the names as the file system gives them), runs its
+        /// data in file order as byte places in the scanned data and lengths (a place of
+        /// ulong.MaxValue is a hole, read as zeros). The runs count in this scan's blocks, as
+        /// the carved files' do, so the files are read and recovered the same way.
+        /// </summary>
+        internal DDFile addFileSystemFile(FileGroupType group, string path, ulong size, List<(ulong at, ulong length)> runs, DateTime? modified)
+        {
+            ulong bs = (ulong)blocksize;
+            var list = new List<FileRun>();
+            foreach (var (at, length) in runs)
+            {
+                ulong start = at == ulong.MaxValue ? ulong.MaxValue : at / bs;
+                ulong count = (length + bs - 1) / bs;
+                if (list.Count > 0)
+                {
+                    FileRun last = list[list.Count - 1];
+                    bool hole = start == ulong.MaxValue;
+                    if (hole ? last.startBlock == ulong.MaxValue : last.startBlock != ulong.MaxValue && last.startBlock + last.blockCount == start)
+                    {
+                        last.blockCount += count;
+                        list[list.Count - 1] = last;
+                        continue;
+                    }
+                }
+                list.Add(new FileRun { startBlock = start, blockCount = count });
+            }
+            var file = new DDFile();
+            file.fileName = path;
+            file.fileCategory = (byte)group;
+            file.size = size;
+            file.filePlace = new AbstractFilePlace { m_block = list.ToArray() };
+            file._date = modified;
+            lock (found)
+                found.Add(file);
+            foundCount++;
+            foundSize += size;
+            return file;
+        }
+    }
+
+    internal partial class DeepAbstract
+    {
+        /// <summary>
+        /// Reads n bytes at byte position pos of the scanned data; null when they cannot all be
+        /// read.
+        /// </summary>
+        protected unsafe byte[] readScanned(ulong pos, int n)
+        {
+            if (n <= 0 || !DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
+                return null;
+            var buf = new byte[n];
+            fixed (byte* p = buf)
+                return DeepSourceReader.read(path, baseOffset + scanner.dataOffset + pos, p, n) == n ? buf : null;
+        }
+
+        /// <summary>
+        /// The path of node in a file system's folder tree: names holds each named node's parent
+        /// and name, root is the root folder. A node whose chain of parents breaks off before the
+        /// root lies under a folder named after the first node without a name.
+        /// </summary>
+        internal static string fileSystemPath(Dictionary<ulong, (ulong parent, string name)> names, ulong root, ulong node)
+        {
+            string path = "";
+            for (int depth = 0; node != root; depth++)
+            {
+                if (depth > 256 || !names.TryGetValue(node, out var entry))
+                    return "\\" + node + path;
+                path = "\\" + entry.name.Replace('\\', '_') + path;
+                node = entry.parent;
+            }
+            return path;
+        }
+    }
+}
