@@ -13,11 +13,11 @@ namespace NortaRo
     {
         private static readonly byte[] Magic = Encoding.ASCII.GetBytes("_BHRfS_M");
 
-        // The file systems already read, by where they start.
-        private readonly HashSet<ulong> readVolumes = new HashSet<ulong>();
-
         // The chunks: logical start, length and place of the first stripe on the device.
         private readonly List<(ulong logical, ulong length, ulong physical)> chunks = new List<(ulong, ulong, ulong)>();
+
+        // The nodes one walk has read, so that a damaged tree that points back is read once.
+        private readonly HashSet<ulong> walked = new HashSet<ulong>();
 
         private byte[] fsid;
         private uint nodeSize;
@@ -48,7 +48,7 @@ namespace NortaRo
             uint sectors = u32(sb, 144), nodes = u32(sb, 148), sysSize = u32(sb, 160);
             if ((self != 0x10000 && self != 0x4000000 && self != 0x4000000000) || pos < self || sectors < 512
                 || (sectors & (sectors - 1)) != 0 || nodes < sectors || nodes > 65536 || (nodes & (nodes - 1)) != 0 || sysSize > 2048
-                || !readVolumes.Add(pos - self))
+                || !scanner.fileSystemsRead.Add("Btrfs at " + (pos - self)))
                 return false;
             partOffset = pos - self;
             sectorSize = sectors;
@@ -76,6 +76,9 @@ namespace NortaRo
             });
             foreach (var root in roots)
                 readTree(root.Key, root.Value);
+            // A read that the user stopped is done again when the scan goes on.
+            if (Scanner.shared.isCancelled)
+                scanner.fileSystemsRead.Remove("Btrfs at " + partOffset);
             return true;
         }
 
@@ -175,8 +178,11 @@ namespace NortaRo
         /// </summary>
         private void walk(ulong logical, int depth, Action<(ulong objectid, byte type, ulong offset), (byte[] b, int at, int size)> visit)
         {
+            if (depth == 0)
+                walked.Clear();
             ulong place = map(logical);
-            byte[] node = place == ulong.MaxValue || depth > 8 || Scanner.shared.isCancelled ? null : readScanned(partOffset + place, (int)nodeSize);
+            byte[] node = place == ulong.MaxValue || depth > 8 || !walked.Add(logical) || Scanner.shared.isCancelled ? null
+                : readScanned(partOffset + place, (int)nodeSize);
             if (node == null || u64(node, 48) != logical || !node.AsSpan(32, 16).SequenceEqual(fsid))
                 return;
             uint items = u32(node, 96);

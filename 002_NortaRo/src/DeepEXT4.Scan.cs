@@ -11,9 +11,6 @@ namespace NortaRo
     {
         private const ushort Magic = 0xEF53;
 
-        // The file systems already read, by where they start.
-        private readonly HashSet<ulong> readVolumes = new HashSet<ulong>();
-
         private sealed class Inode
         {
             public ushort mode;
@@ -55,12 +52,13 @@ namespace NortaRo
                 return false;
             // The primary superblock lies 1024 bytes in; a backup starts its group's first block.
             ulong back = group == 0 ? 1024 : ((ulong)group * perGroup + firstData) * bs;
-            if (pos < back || !readVolumes.Add(pos - back))
+            uint incompat = u32(sb, 96), roCompat = u32(sb, 100);
+            ulong blocks = u32(sb, 4) | ((incompat & 0x80) != 0 ? (ulong)u32(sb, 336) << 32 : 0);
+            string volume = "ext4 at " + (pos - back);
+            if (pos < back || blocks <= firstData || blocks > (scanner.dataSize - (pos - back)) / bs || !scanner.fileSystemsRead.Add(volume))
                 return false;
             partOffset = pos - back;
             sectorSize = bs;
-            uint incompat = u32(sb, 96), roCompat = u32(sb, 100);
-            ulong blocks = u32(sb, 4) | ((incompat & 0x80) != 0 ? (ulong)u32(sb, 336) << 32 : 0);
             int descSize = (incompat & 0x80) != 0 ? Math.Max(32, (int)u16(sb, 254)) : 32;
             ulong groups = (blocks - firstData + perGroup - 1) / perGroup;
             // Only the primary descriptors are kept up to date, so only they tell which inodes
@@ -81,10 +79,16 @@ namespace NortaRo
                         continue;
                     count -= Math.Min(count, u16(gdt, d + 28) | (descSize >= 64 ? (uint)u16(gdt, d + 50) << 16 : 0));
                 }
-                byte[] t = table == 0 || table >= blocks ? null : readBlocks(table, (int)((count * inodeSize + bs - 1) / bs));
-                for (uint i = 0; t != null && i < count; i++)
+                // The table is read a few MiB at a time.
+                uint per = (4U << 20) / inodeSize;
+                byte[] t = null;
+                for (uint i = 0; table != 0 && table < blocks && i < count; i++)
                 {
-                    int o = (int)(i * inodeSize);
+                    if (i % per == 0)
+                        t = readBlocks(table + i * inodeSize / bs, (int)((Math.Min(per, count - i) * inodeSize + bs - 1) / bs));
+                    if (t == null)
+                        break;
+                    int o = (int)(i % per * inodeSize);
                     ushort mode = u16(t, o);
                     if ((mode & 0xF000) != 0x8000 && (mode & 0xF000) != 0x4000)
                         continue;
@@ -108,14 +112,14 @@ namespace NortaRo
                     continue;
                 foreach (var (at, length) in runs(kv.Value))
                 {
-                    byte[] dir = at == ulong.MaxValue ? null : readScanned(at, (int)length);
-                    for (int b = 0; dir != null && b < dir.Length; b += (int)bs)
+                    for (ulong b = 0; at != ulong.MaxValue && b < length; b += bs)
                     {
-                        for (int e = b; e + 8 <= b + (int)bs;)
+                        byte[] dir = readScanned(at + b, (int)bs);
+                        for (int e = 0; dir != null && e + 8 <= dir.Length;)
                         {
                             uint ino = u32(dir, e);
                             int rec = u16(dir, e + 4), len = typed ? dir[e + 6] : u16(dir, e + 6);
-                            if (rec < 8 || e + rec > b + (int)bs || 8 + len > rec)
+                            if (rec < 8 || e + rec > dir.Length || 8 + len > rec)
                                 break;
                             string name = System.Text.Encoding.UTF8.GetString(dir, e + 8, len);
                             if (ino != 0 && name != "." && name != ".." && !names.ContainsKey(ino))
@@ -137,6 +141,9 @@ namespace NortaRo
                 scanner.addFileSystemFile(FileGroupType.EXT4Deep, fileSystemPath(names, 2, kv.Key), kv.Value.size, data,
                     DateTime.UnixEpoch.AddSeconds(kv.Value.mtime));
             }
+            // A read that the user stopped is done again when the scan goes on.
+            if (Scanner.shared.isCancelled)
+                scanner.fileSystemsRead.Remove(volume);
             return true;
         }
 

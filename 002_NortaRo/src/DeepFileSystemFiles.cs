@@ -9,6 +9,12 @@ namespace NortaRo
     internal partial class DeepScanner
     {
         /// <summary>
+        /// The file systems whose files this scan listed (their kind and where they start), so
+        /// that another copy of their superblock, or the scan going on later, lists them no more.
+        /// </summary>
+        internal readonly HashSet<string> fileSystemsRead = new HashSet<string>();
+
+        /// <summary>
         /// Records a file found in a file system's records: group names its result group, path
         /// its folders and name ("\dir\name", the names as the file system gives them), runs its
         /// data in file order as byte places in the scanned data and lengths (a place of

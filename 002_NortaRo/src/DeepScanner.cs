@@ -333,6 +333,10 @@ namespace NortaRo
                 catch (Exception) { }
             }
             dic["processList"] = procs;
+            var read = new NSArray();
+            foreach (string fs in fileSystemsRead)
+                read.Add(NSObject.Wrap(fs));
+            dic["fileSystemsRead"] = read;
             return dic;
         }
 
@@ -353,6 +357,9 @@ namespace NortaRo
                     foreach (var kv in counts)
                         foundPerExt[kv.Key] = (ulong)((NSNumber)kv.Value).ToLong();
             }
+            if (dic.TryGetValue("fileSystemsRead", out o) && o is NSArray read)
+                foreach (NSObject fs in read)
+                    fileSystemsRead.Add(fs.ToString());
             processList.Clear();
             if (dic.TryGetValue("processList", out o) && o is NSArray procs)
             {
