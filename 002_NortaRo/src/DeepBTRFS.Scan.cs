@@ -28,6 +28,7 @@ namespace NortaRo
             public ulong size;
             public ulong mtime;
             public bool noPlace;
+            public byte[] inline;
             public readonly List<(ulong offset, ulong logical, ulong length)> extents = new List<(ulong, ulong, ulong)>();
         }
 
@@ -111,8 +112,11 @@ namespace NortaRo
                 else if (key.type == 108 && item.size >= 21)
                 {
                     Inode n = of(key.objectid);
-                    // Inline or compressed data has no place of its own to read as it is.
-                    if (b[at + 20] == 0 || b[at + 16] != 0 || item.size < 53)
+                    // Data inline in the leaf is kept with the file; compressed data cannot be
+                    // read as it lies.
+                    if (b[at + 20] == 0 && b[at + 16] == 0 && key.offset == 0)
+                        n.inline = b.AsSpan(at + 21, item.size - 21).ToArray();
+                    else if (b[at + 20] == 0 || b[at + 16] != 0 || item.size < 53)
                         n.noPlace = true;
                     else
                     {
@@ -126,8 +130,15 @@ namespace NortaRo
             foreach (var kv in inodes)
             {
                 Inode n = kv.Value;
-                if ((n.mode & 0xF000) != 0x8000 || n.noPlace || n.size == 0 || n.extents.Count == 0 || Scanner.shared.isCancelled)
+                if ((n.mode & 0xF000) != 0x8000 || n.noPlace || n.size == 0 || Scanner.shared.isCancelled)
                     continue;
+                string path = top + fileSystemPath(names, 256, kv.Key);
+                if (n.inline != null && n.extents.Count == 0 && (ulong)n.inline.Length >= n.size)
+                {
+                    scanner.addFileSystemFile(FileGroupType.LostFilerBTRFS, path, n.size, new List<(ulong, ulong)>(),
+                        DateTime.UnixEpoch.AddSeconds(n.mtime), n.inline.AsSpan(0, (int)n.size).ToArray());
+                    continue;
+                }
                 n.extents.Sort((a, b) => a.offset.CompareTo(b.offset));
                 var runs = new List<(ulong at, ulong length)>();
                 ulong next = 0, end = (n.size + sectorSize - 1) / sectorSize * sectorSize;
@@ -144,10 +155,9 @@ namespace NortaRo
                 }
                 if (next < end)
                     runs.Add((ulong.MaxValue, end - next));
-                if (runs.TrueForAll(r => r.at == ulong.MaxValue))
+                if (n.inline != null || runs.TrueForAll(r => r.at == ulong.MaxValue))
                     continue;
-                scanner.addFileSystemFile(FileGroupType.LostFilerBTRFS, top + fileSystemPath(names, 256, kv.Key), n.size, runs,
-                    DateTime.UnixEpoch.AddSeconds(n.mtime));
+                scanner.addFileSystemFile(FileGroupType.LostFilerBTRFS, path, n.size, runs, DateTime.UnixEpoch.AddSeconds(n.mtime));
             }
         }
 

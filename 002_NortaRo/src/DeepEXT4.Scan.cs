@@ -98,7 +98,7 @@ namespace NortaRo
                         size = u32(t, o + 4) | (ulong)u32(t, o + 108) << 32,
                         mtime = u32(t, o + 16),
                         flags = u32(t, o + 32),
-                        blocks = t.AsSpan(o + 40, 60).ToArray(),
+                        blocks = inlineData(t, o, inodeSize) ?? t.AsSpan(o + 40, 60).ToArray(),
                     };
                 }
             }
@@ -110,23 +110,13 @@ namespace NortaRo
             {
                 if ((kv.Value.mode & 0xF000) != 0x4000 || Scanner.shared.isCancelled)
                     continue;
+                // An inline directory's entries follow its parent's inode number.
+                if ((kv.Value.flags & 0x10000000) != 0)
+                    entries(kv.Value.blocks, 4, typed, kv.Key, names);
                 foreach (var (at, length) in runs(kv.Value))
                 {
                     for (ulong b = 0; at != ulong.MaxValue && b < length; b += bs)
-                    {
-                        byte[] dir = readScanned(at + b, (int)bs);
-                        for (int e = 0; dir != null && e + 8 <= dir.Length;)
-                        {
-                            uint ino = u32(dir, e);
-                            int rec = u16(dir, e + 4), len = typed ? dir[e + 6] : u16(dir, e + 6);
-                            if (rec < 8 || e + rec > dir.Length || 8 + len > rec)
-                                break;
-                            string name = System.Text.Encoding.UTF8.GetString(dir, e + 8, len);
-                            if (ino != 0 && name != "." && name != ".." && !names.ContainsKey(ino))
-                                names[ino] = (kv.Key, name);
-                            e += rec;
-                        }
-                    }
+                        entries(readScanned(at + b, (int)bs), 0, typed, kv.Key, names);
                 }
             }
             // The files: regular inodes past the reserved ones whose data has a place.
@@ -135,16 +125,61 @@ namespace NortaRo
             {
                 if ((kv.Value.mode & 0xF000) != 0x8000 || kv.Key < firstIno || kv.Value.size == 0 || Scanner.shared.isCancelled)
                     continue;
+                // Inline data is kept with the file.
                 var data = runs(kv.Value);
-                if (data.Count == 0 || data.TrueForAll(r => r.at == ulong.MaxValue))
+                bool inline = (kv.Value.flags & 0x10000000) != 0 && kv.Value.size <= (ulong)kv.Value.blocks.Length;
+                if (!inline && (data.Count == 0 || data.TrueForAll(r => r.at == ulong.MaxValue)))
                     continue;
                 scanner.addFileSystemFile(FileGroupType.EXT4Deep, fileSystemPath(names, 2, kv.Key), kv.Value.size, data,
-                    DateTime.UnixEpoch.AddSeconds(kv.Value.mtime));
+                    DateTime.UnixEpoch.AddSeconds(kv.Value.mtime), inline ? kv.Value.blocks.AsSpan(0, (int)kv.Value.size).ToArray() : null);
             }
             // A read that the user stopped is done again when the scan goes on.
             if (Scanner.shared.isCancelled)
                 scanner.fileSystemsRead.Remove(volume);
             return true;
+        }
+
+        /// <summary>
+        /// The directory entries in dir from byte at on (inode, record length, name length,
+        /// type, name; without the file type feature the name length takes two bytes): each
+        /// named inode's first name and its folder.
+        /// </summary>
+        private static void entries(byte[] dir, int at, bool typed, ulong folder, Dictionary<ulong, (ulong parent, string name)> names)
+        {
+            for (int e = at; dir != null && e + 8 <= dir.Length;)
+            {
+                uint ino = u32(dir, e);
+                int rec = u16(dir, e + 4), len = typed ? dir[e + 6] : u16(dir, e + 6);
+                if (rec < 8 || e + rec > dir.Length || 8 + len > rec)
+                    break;
+                string name = System.Text.Encoding.UTF8.GetString(dir, e + 8, len);
+                if (ino != 0 && name != "." && name != ".." && !names.ContainsKey(ino))
+                    names[ino] = (folder, name);
+                e += rec;
+            }
+        }
+
+        /// <summary>
+        /// The data of an inode at t[o] that keeps it inline: its block area, then the value of
+        /// its "system.data" attribute in the inode's extra space; null for other inodes.
+        /// </summary>
+        private static byte[] inlineData(byte[] t, int o, uint inodeSize)
+        {
+            if ((u32(t, o + 32) & 0x10000000) == 0)
+                return null;
+            var data = new List<byte>(t.AsSpan(o + 40, 60).ToArray());
+            int x = o + 128 + (inodeSize > 128 ? u16(t, o + 128) : 0), end = o + (int)inodeSize;
+            if (inodeSize > 128 && x + 4 <= end && u32(t, x) == 0xEA020000)
+            {
+                for (int e = x + 4; e + 16 <= end && u32(t, e) != 0; e += (16 + t[e] + 3) & ~3)
+                {
+                    int from = x + 4 + u16(t, e + 2), len = (int)u32(t, e + 8);
+                    if (t[e + 1] == 7 && t[e] == 4 && e + 20 <= end && System.Text.Encoding.ASCII.GetString(t, e + 16, 4) == "data"
+                        && from + len <= end)
+                        data.AddRange(t.AsSpan(from, len).ToArray());
+                }
+            }
+            return data.ToArray();
         }
 
         /// <summary>

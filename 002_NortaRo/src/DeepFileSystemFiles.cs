@@ -19,9 +19,12 @@ namespace NortaRo
         /// its folders and name ("\dir\name", the names as the file system gives them), runs its
         /// data in file order as byte places in the scanned data and lengths (a place of
         /// ulong.MaxValue is a hole, read as zeros). The runs count in this scan's blocks, as
-        /// the carved files' do, so the files are read and recovered the same way.
+        /// the carved files' do, so the files are read and recovered the same way. Data kept in
+        /// the record itself (resident, with no runs) is kept with the file as the quick scan
+        /// keeps it.
         /// </summary>
-        internal DDFile addFileSystemFile(FileGroupType group, string path, ulong size, List<(ulong at, ulong length)> runs, DateTime? modified)
+        internal DDFile addFileSystemFile(FileGroupType group, string path, ulong size, List<(ulong at, ulong length)> runs, DateTime? modified,
+            byte[] resident = null)
         {
             ulong bs = (ulong)blocksize;
             var list = new List<FileRun>();
@@ -46,7 +49,10 @@ namespace NortaRo
             file.fileName = path;
             file.fileCategory = (byte)group;
             file.size = size;
-            file.filePlace = new AbstractFilePlace { m_block = list.ToArray() };
+            if (list.Count > 0)
+                file.filePlace = new AbstractFilePlace { m_block = list.ToArray() };
+            else if (resident != null)
+                file.setAttribute(Scanners.QuickScan.ResidentDataKey, new Claunia.PropertyList.NSData(resident));
             file._date = modified;
             lock (found)
                 found.Add(file);
