@@ -18,8 +18,8 @@ public class DeepExtTests : AttachedDiskTest
     /// <summary>
     /// Makes a volume of kib KiB holding docs/report.bin with the mkfs tool (args: "{0}" the
     /// volume, "{1}" the folder it is filled from), zeroes the primary superblock (bytes from
-    /// superblockAt on), deep-scans it as the app does and recovers what it found; the file's
-    /// group is the folder labelled label.
+    /// superblockAt on), deep-scans it as the app does, reads the file it found and recovers it;
+    /// the file's group is the folder labelled label.
     /// </summary>
     void FindAndRecover(string tool, string args, int kib, int superblockAt, int superblockSize, string label)
     {
@@ -42,6 +42,12 @@ public class DeepExtTests : AttachedDiskTest
             var file = Assert.Single(Files(SessionManager.shared.structuredFiles()), f => f.name == "report.bin");
             Assert.Equal(prefix + "\\docs\\report.bin", file.fileName);
             Assert.Equal((ulong)Report.Length, file.size);
+            using (var stream = new DDIOStream(file))
+            {
+                var bytes = new byte[Report.Length];
+                Assert.Equal(bytes.Length, stream.Read(bytes, 0, bytes.Length));
+                Assert.Equal(Report, bytes);
+            }
 
             file.Mark = true;
             var dest = Path.Combine(dir, "out");
