@@ -150,12 +150,15 @@ namespace NortaRo
                         runs.Add((ulong.MaxValue, offset - next));
                     ulong take = Math.Min(length, end - offset);
                     ulong place = logical == ulong.MaxValue ? ulong.MaxValue : map(logical);
+                    // Data in a chunk whose place is unknown cannot be read.
+                    if (logical != ulong.MaxValue && place == ulong.MaxValue)
+                        n.noPlace = true;
                     runs.Add((place == ulong.MaxValue ? ulong.MaxValue : partOffset + place, take));
                     next = offset + take;
                 }
                 if (next < end)
                     runs.Add((ulong.MaxValue, end - next));
-                if (n.inline != null || runs.TrueForAll(r => r.at == ulong.MaxValue))
+                if (n.inline != null || n.noPlace || runs.TrueForAll(r => r.at == ulong.MaxValue))
                     continue;
                 scanner.addFileSystemFile(FileGroupType.LostFilerBTRFS, path, n.size, runs, DateTime.UnixEpoch.AddSeconds(n.mtime));
             }

@@ -66,7 +66,10 @@ namespace NortaRo
             bool trustUnused = group == 0 && (roCompat & 0x410) != 0;
             byte[] gdt = readBlocks((ulong)group * perGroup + firstData + 1, (int)((groups * (ulong)descSize + bs - 1) / bs));
             if (gdt == null)
+            {
+                scanner.fileSystemsRead.Remove(volume);
                 return false;
+            }
             var inodes = new Dictionary<ulong, Inode>();
             for (ulong g = 0; g < groups && !Scanner.shared.isCancelled; g++)
             {
@@ -85,7 +88,7 @@ namespace NortaRo
                 for (uint i = 0; table != 0 && table < blocks && i < count; i++)
                 {
                     if (i % per == 0)
-                        t = readBlocks(table + i * inodeSize / bs, (int)((Math.Min(per, count - i) * inodeSize + bs - 1) / bs));
+                        t = readBlocks(table + (ulong)i * inodeSize / bs, (int)((Math.Min(per, count - i) * inodeSize + bs - 1) / bs));
                     if (t == null)
                         break;
                     int o = (int)(i % per * inodeSize);
