@@ -11,6 +11,9 @@ namespace NortaRo
     {
         private const ushort Magic = 0xEF53;
 
+        // The cookie of the restorer that reads the files found (0 until the first is found).
+        private byte restorerCookie;
+
         private sealed class Inode
         {
             public ushort mode;
@@ -128,13 +131,16 @@ namespace NortaRo
             {
                 if ((kv.Value.mode & 0xF000) != 0x8000 || kv.Key < firstIno || kv.Value.size == 0 || Scanner.shared.isCancelled)
                     continue;
-                // Inline data is kept with the file.
+                // Inline data is kept with the file; the others are read by the ext4 restorer.
+                if (restorerCookie == 0)
+                    restorerCookie = registerRestorer((path, offset, blockSize) => new DDEXT4Restorer(path, offset, blockSize));
                 var data = runs(kv.Value);
                 bool inline = (kv.Value.flags & 0x10000000) != 0 && kv.Value.size <= (ulong)kv.Value.blocks.Length;
                 if (!inline && (data.Count == 0 || data.TrueForAll(r => r.at == ulong.MaxValue)))
                     continue;
                 scanner.addFileSystemFile(FileGroupType.EXT4Deep, fileSystemPath(names, 2, kv.Key), kv.Value.size, data,
-                    DateTime.UnixEpoch.AddSeconds(kv.Value.mtime), inline ? kv.Value.blocks.AsSpan(0, (int)kv.Value.size).ToArray() : null);
+                    DateTime.UnixEpoch.AddSeconds(kv.Value.mtime), inline ? kv.Value.blocks.AsSpan(0, (int)kv.Value.size).ToArray() : null,
+                    restorerCookie);
             }
             // A read that the user stopped is done again when the scan goes on.
             if (Scanner.shared.isCancelled)

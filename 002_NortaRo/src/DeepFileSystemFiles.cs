@@ -19,12 +19,12 @@ namespace NortaRo
         /// its folders and name ("\dir\name", the names as the file system gives them), runs its
         /// data in file order as byte places in the scanned data and lengths (a place of
         /// ulong.MaxValue is a hole, read as zeros). The runs count in this scan's blocks, as
-        /// the carved files' do, so the files are read and recovered the same way. Data kept in
-        /// the record itself (resident, with no runs) is kept with the file as the quick scan
-        /// keeps it.
+        /// the carved files' do; a file with runs is recovered by the restorer registered under
+        /// cookie (0: the session's own run-based read). Data kept in the record itself
+        /// (resident, with no runs) is kept with the file as the quick scan keeps it.
         /// </summary>
         internal DDFile addFileSystemFile(FileGroupType group, string path, ulong size, List<(ulong at, ulong length)> runs, DateTime? modified,
-            byte[] resident = null)
+            byte[] resident = null, byte cookie = 0)
         {
             ulong bs = (ulong)blocksize;
             var list = new List<FileRun>();
@@ -50,7 +50,10 @@ namespace NortaRo
             file.fileCategory = (byte)group;
             file.size = size;
             if (list.Count > 0)
+            {
                 file.filePlace = new AbstractFilePlace { m_block = list.ToArray() };
+                file.restorerCookie = cookie;
+            }
             else if (resident != null)
                 file.setAttribute(Scanners.QuickScan.ResidentDataKey, new Claunia.PropertyList.NSData(resident));
             file._date = modified;
@@ -64,6 +67,21 @@ namespace NortaRo
 
     internal partial class DeepAbstract
     {
+        /// <summary>
+        /// Registers a restorer of the scanned data (the disk or image it lies on, where it
+        /// starts there, this scan's block size) made by make, under a new cookie of the session,
+        /// as the camera scan does; the cookie its files carry.
+        /// </summary>
+        protected byte registerRestorer(Func<string, ulong, ulong, AbstractRestorer> make)
+        {
+            if (!DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
+                return 0;
+            DBScannerSession session = SessionManager.shared.scan;
+            byte cookie = session != null ? ++session.currentCookie : (byte)1;
+            AbstractRestorer.register(cookie, make(path, baseOffset + scanner.dataOffset, (ulong)scanner.blocksize));
+            return cookie;
+        }
+
         /// <summary>
         /// Reads n bytes at byte position pos of the scanned data; null when they cannot all be
         /// read.

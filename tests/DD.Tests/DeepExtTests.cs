@@ -18,8 +18,8 @@ public class DeepExtTests : AttachedDiskTest
     /// <summary>
     /// Makes a volume of kib KiB holding docs/report.bin with the mkfs tool (args: "{0}" the
     /// volume, "{1}" the folder it is filled from), zeroes the primary superblock (bytes from
-    /// superblockAt on), deep-scans it as the app does, reads the file it found and recovers it;
-    /// the file's group is the folder labelled label.
+    /// superblockAt on), deep-scans it as the app does, saves and loads the session, reads the
+    /// file found and recovers it; the file's group is the folder labelled label.
     /// </summary>
     void FindAndRecover(string tool, string args, int kib, int superblockAt, int superblockSize, string label)
     {
@@ -38,6 +38,11 @@ public class DeepExtTests : AttachedDiskTest
             Assert.NotNull(Run(c => Scanner.shared.beginScan(ScanType.QuickScan, r => true, c)));
             Assert.Null(Run(c => Scanner.shared.beginScan(ScanType.DeepScan, r => true, c)));
             Assert.Null(Run(c => SessionManager.shared.updateFiles(null, c)));
+            // What follows works on the session saved and loaded again.
+            var session = Path.Combine(dir, "scan.ddscan");
+            Assert.Null(Run(c => SessionManager.shared.saveSession(session, r => true, c)));
+            Assert.Null(Run(c => SessionManager.shared.loadSession(session, r => true, c)));
+            DisksEnumerator.shared.selected = disk;
             string prefix = "\\" + Localizer.LocalizeString("msg2301") + " - " + label;
             var file = Assert.Single(Files(SessionManager.shared.structuredFiles()), f => f.name == "report.bin");
             Assert.Equal(prefix + "\\docs\\report.bin", file.fileName);
