@@ -77,10 +77,11 @@ namespace NortaRo
             });
             foreach (var root in roots)
                 readTree(root.Key, root.Value);
-            // A read that the user stopped is done again when the scan goes on.
-            if (Scanner.shared.isCancelled)
+            // A read that the user stopped is done again when the scan goes on, and one that
+            // found no file tree by another copy of the superblock.
+            if (Scanner.shared.isCancelled || roots.Count == 0)
                 scanner.fileSystemsRead.Remove("Btrfs at " + partOffset);
-            return true;
+            return roots.Count > 0;
         }
 
         /// <summary>

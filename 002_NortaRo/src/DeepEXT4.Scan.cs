@@ -68,13 +68,8 @@ namespace NortaRo
             // were never used (with the group descriptor checksums that make them count).
             bool trustUnused = group == 0 && (roCompat & 0x410) != 0;
             byte[] gdt = readBlocks((ulong)group * perGroup + firstData + 1, (int)((groups * (ulong)descSize + bs - 1) / bs));
-            if (gdt == null)
-            {
-                scanner.fileSystemsRead.Remove(volume);
-                return false;
-            }
             var inodes = new Dictionary<ulong, Inode>();
-            for (ulong g = 0; g < groups && !Scanner.shared.isCancelled; g++)
+            for (ulong g = 0; gdt != null && g < groups && !Scanner.shared.isCancelled; g++)
             {
                 int d = (int)g * descSize;
                 ulong table = u32(gdt, d + 8) | (descSize >= 64 ? (ulong)u32(gdt, d + 40) << 32 : 0);
@@ -142,10 +137,11 @@ namespace NortaRo
                     DateTime.UnixEpoch.AddSeconds(kv.Value.mtime), inline ? kv.Value.blocks.AsSpan(0, (int)kv.Value.size).ToArray() : null,
                     restorerCookie);
             }
-            // A read that the user stopped is done again when the scan goes on.
-            if (Scanner.shared.isCancelled)
+            // A read that the user stopped is done again when the scan goes on, and one that
+            // found no inode by another copy of the superblock.
+            if (Scanner.shared.isCancelled || inodes.Count == 0)
                 scanner.fileSystemsRead.Remove(volume);
-            return true;
+            return inodes.Count > 0;
         }
 
         /// <summary>
