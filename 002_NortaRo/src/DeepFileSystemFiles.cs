@@ -4,8 +4,9 @@ using System.Collections.Generic;
 namespace NortaRo
 {
     // What the deep scan's file-system scanners share: reading the scanned data at any place (a
-    // file system's tables lie before or after the record that tells where they are), and
-    // reporting a file that a file system's records describe, with its path and data runs.
+    // file system's tables lie before or after the record that tells where they are), reporting
+    // a file that a file system's records describe, with its path and data runs, and the
+    // restorer that recovers such files.
     internal partial class DeepScanner
     {
         /// <summary>
