@@ -20,7 +20,7 @@ namespace NortaRo
         public bool folder;
         public ulong size;
         public ulong at;
-        public ValueType date;
+        public DateTime? date;
         public List<FileRun> runs = new List<FileRun>();
         public byte[] resident;
 
@@ -117,40 +117,25 @@ namespace NortaRo
                 }
                 if (path == null)
                     continue;
-                DDFile file = scanner.addFoundRecordFile(folder + path, group, r.size, r.date, placeOf(r, unitAt, unitBytes));
-                if (r.resident != null)
-                    file.setAttribute(Scanners.QuickScan.ResidentDataKey, new NSData(r.resident));
+                scanner.addFileSystemFile(group, folder + path, r.size, byteRuns(r, unitAt, unitBytes), r.date, r.resident);
             }
         }
 
         /// <summary>
-        /// The blocks of the scanner that a record's runs cover; null when the record holds its
-        /// data or a run lies before the scanned data.
+        /// A record's runs as byte places in the scanned data and lengths (a sparse run's place
+        /// ulong.MaxValue); none when a run lies before the scanned data.
         /// </summary>
-        private AbstractFilePlace placeOf(DeepFsRecord r, long unitAt, ulong unitBytes)
+        private static List<(ulong at, ulong length)> byteRuns(DeepFsRecord r, long unitAt, ulong unitBytes)
         {
-            if (r.resident != null || r.runs.Count == 0)
-                return null;
-            ulong bs = (ulong)scanner.blocksize;
-            var list = new List<FileRun>();
+            var list = new List<(ulong at, ulong length)>();
             foreach (FileRun run in r.runs)
             {
-                var fr = new FileRun { startBlock = ulong.MaxValue, blockCount = (run.blockCount * unitBytes + bs - 1) / bs };
-                if (run.startBlock != ulong.MaxValue)
-                {
-                    long at = unitAt + (long)(run.startBlock * unitBytes);
-                    if (at < 0)
-                        return null;
-                    fr.startBlock = (ulong)at / bs;
-                }
-                int last = list.Count - 1;
-                if (last >= 0 && fr.startBlock != ulong.MaxValue && list[last].startBlock != ulong.MaxValue
-                    && list[last].startBlock + list[last].blockCount == fr.startBlock)
-                    list[last] = new FileRun { startBlock = list[last].startBlock, blockCount = list[last].blockCount + fr.blockCount };
-                else
-                    list.Add(fr);
+                long at = unitAt + (long)(run.startBlock * unitBytes);
+                if (run.startBlock != ulong.MaxValue && at < 0)
+                    return new List<(ulong, ulong)>();
+                list.Add((run.startBlock == ulong.MaxValue ? ulong.MaxValue : (ulong)at, run.blockCount * unitBytes));
             }
-            return new AbstractFilePlace { m_block = list.ToArray() };
+            return list;
         }
     }
 }

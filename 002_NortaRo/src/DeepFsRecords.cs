@@ -11,9 +11,7 @@ namespace NortaRo
     /// notes the first block that holds such a record and hands it to a collector of its own type
     /// in the process list, which notes every later one (and is saved with an unfinished scan).
     /// When the scan has read the whole source, the collector reads the noted blocks again and
-    /// reports the files it can place (rebuild), with their names, folders and data runs; their
-    /// runs count in the scan's blocks, as the carved files' do, so they are read and recovered
-    /// the same way.
+    /// reports the files it can place (rebuild), with their names, folders and data runs.
     /// </summary>
     internal abstract class DeepFsRecords : DeepAbstract
     {
@@ -208,25 +206,8 @@ namespace NortaRo
             return path;
         }
 
-        /// <summary>
-        /// Reports a file of the rebuilt file system: path its place there, group the result
-        /// group, runs its data as (byte offset in the scanned data, bytes) in file order.
-        /// </summary>
-        protected DDFile insertRecordFile(string path, FileGroupType group, ulong size, ValueType date, List<(ulong at, ulong bytes)> runs)
-        {
-            ulong bs = (ulong)scanner.blocksize;
-            var place = new AbstractFilePlace();
-            place.size = runs.Count;
-            for (int i = 0; i < runs.Count; i++)
-            {
-                place.m_block[i].startBlock = runs[i].at / bs;
-                place.m_block[i].blockCount = (runs[i].bytes + bs - 1) / bs;
-            }
-            return scanner.addFoundRecordFile(path, group, size, date, place);
-        }
-
         /// <summary>A DOS date and time (as FAT and exFAT keep them), or null when not valid.</summary>
-        protected static ValueType dosDate(uint date, uint time)
+        protected static DateTime? dosDate(uint date, uint time)
         {
             uint month = (date >> 5) & 15, day = date & 31, hour = time >> 11, minute = (time >> 5) & 63, second = (time & 31) * 2;
             if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(1980 + (int)(date >> 9), (int)month) || hour > 23 || minute > 59 || second > 59)

@@ -293,25 +293,6 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Records a file that a file system's records describe: path is its place in that file
-        /// system (its folders included), group the result group of the file system.
-        /// </summary>
-        internal DDFile addFoundRecordFile(string path, FileGroupType group, ulong size, ValueType date, AbstractFilePlace place)
-        {
-            var file = new DDFile();
-            file._fileName = path;
-            file.fileCategory = (byte)group;
-            file.size = size;
-            file.filePlace = place;
-            file._date = date;
-            lock (found)
-                found.Add(file);
-            foundCount++;
-            foundSize += size;
-            return file;
-        }
-
-        /// <summary>
         /// Records a partition a probe found: fs names its file system, startBlock and sizeBytes
         /// where it lies. It becomes a found file under "Partitions" (category Deep, as
         /// AbstractFile.isFoundPartition expects), which the scan turns into a new source.

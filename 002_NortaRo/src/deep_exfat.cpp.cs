@@ -126,7 +126,7 @@ namespace NortaRo
 		/// of d, when its checksum holds: its name (else null), attributes, stream flags, first
 		/// cluster, size, date and how many entries it takes.
 		/// </summary>
-		private static (string name, int attributes, int flags, ulong cluster, ulong size, ValueType date, int entries) entrySet(ReadOnlySpan<byte> d)
+		private static (string name, int attributes, int flags, ulong cluster, ulong size, DateTime? date, int entries) entrySet(ReadOnlySpan<byte> d)
 		{
 			int count = d.Length >= 64 ? d[1] : 0;
 			if ((d[0] | 0x80) != 0x85 || count < 2 || count > 18 || 32 * (count + 1) > d.Length || (d[32] | 0x80) != 0xC0)
@@ -174,7 +174,7 @@ namespace NortaRo
 		protected override void rebuild()
 		{
 			ulong bs = (ulong)scanner.blocksize;
-			var sets = new List<(ulong at, (string name, int attributes, int flags, ulong cluster, ulong size, ValueType date, int entries) set)>();
+			var sets = new List<(ulong at, (string name, int attributes, int flags, ulong cluster, ulong size, DateTime? date, int entries) set)>();
 			var roots = new List<(ulong at, ulong upcase, ulong bitmap)>();
 			List<ulong> dirs = notedAt(0);
 			foreach (var (at, length, data) in readRuns(0, 32 * 19))
@@ -253,7 +253,7 @@ namespace NortaRo
 			}
 		}
 
-		private void rebuildVolume(List<(ulong at, (string name, int attributes, int flags, ulong cluster, ulong size, ValueType date, int entries) set)> sets,
+		private void rebuildVolume(List<(ulong at, (string name, int attributes, int flags, ulong cluster, ulong size, DateTime? date, int entries) set)> sets,
 			List<ulong> dirs, ulong rootAt, ulong cs, ulong heap, ulong fat, HashSet<ulong> taken)
 		{
 			ulong root = (rootAt - heap) / cs + 2;
@@ -280,8 +280,8 @@ namespace NortaRo
 			{
 				if (owner.TryGetValue(at, out ulong folder) && (s.attributes & 0x10) == 0 && s.cluster >= 2 && s.size > 0)
 				{
-					insertRecordFile(folderPath(folder, root) + "\\" + s.name, FileGroupType.EXFATDeep, s.size, s.date,
-						clusterRuns(s.cluster, s.size, cs, heap, (s.flags & 2) != 0 ? 0 : fat, 0xFFFFFFFF));
+					scanner.addFileSystemFile(FileGroupType.EXFATDeep, folderPath(folder, root) + "\\" + s.name, s.size,
+						clusterRuns(s.cluster, s.size, cs, heap, (s.flags & 2) != 0 ? 0 : fat, 0xFFFFFFFF), s.date);
 				}
 			}
 		}

@@ -251,7 +251,7 @@ namespace NortaRo
 			List<(ulong at, ulong cluster, ulong parent)> anchors, HashSet<ulong> taken, ulong cs, ulong dataAt, ulong root, ulong fat)
 		{
 			ulong bs = (ulong)scanner.blocksize;
-			var files = new List<(ulong folder, string name, ulong cluster, ulong size, ValueType date)>();
+			var files = new List<(ulong folder, string name, ulong cluster, ulong size, DateTime? date)>();
 			var names = new List<string>();
 			Dictionary<ulong, ulong> owner = owners(sorted, starts, taken);
 			ulong prev = 0;
@@ -333,8 +333,8 @@ namespace NortaRo
 			}
 			foreach (var file in files)
 			{
-				insertRecordFile(folderPath(file.folder, root) + "\\" + file.name, FileGroupType.FAT32Deep, file.size, file.date,
-					clusterRuns(file.cluster, file.size, cs, dataAt, fat, 0x0FFFFFFF));
+				scanner.addFileSystemFile(FileGroupType.FAT32Deep, folderPath(file.folder, root) + "\\" + file.name, file.size,
+					clusterRuns(file.cluster, file.size, cs, dataAt, fat, 0x0FFFFFFF), file.date);
 			}
 		}
 	}
