@@ -97,17 +97,21 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// The path of node in a file system's folder tree: names holds each named node's parent
-        /// and name, root is the root folder. A node whose chain of parents breaks off before the
-        /// root lies under a folder named after the first node without a name.
+        /// The path of node in a file system's folder tree, or of the file or folder named child
+        /// in it: names holds each named node's parent and name, root is the root folder. Where
+        /// the chain of parents breaks off before the root, the first node not found is named by
+        /// its number ("Folder " and its number where something lies in it); a folder without a
+        /// name (null) hides what it holds: the path is null then.
         /// </summary>
-        internal static string fileSystemPath(Dictionary<ulong, (ulong parent, string name)> names, ulong root, ulong node)
+        internal static string fileSystemPath(Dictionary<ulong, (ulong parent, string name)> names, ulong root, ulong node, string child = null)
         {
-            string path = "";
+            string path = child == null ? "" : "\\" + child.Replace('\\', '_');
             for (int depth = 0; node != root; depth++)
             {
                 if (depth > 256 || !names.TryGetValue(node, out var entry))
-                    return "\\" + node + path;
+                    return "\\" + (path.Length > 0 ? "Folder " : "") + node + path;
+                if (entry.name == null)
+                    return null;
                 path = "\\" + entry.name.Replace('\\', '_') + path;
                 node = entry.parent;
             }

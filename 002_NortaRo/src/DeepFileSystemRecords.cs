@@ -92,32 +92,22 @@ namespace NortaRo
 
         /// <summary>
         /// Reports the files among records (by their numbers) into group, each in the folders its
-        /// parent records name up to the root record: a parent whose record was not found becomes
-        /// a folder named by its number; a folder without a name hides its files. Runs count units
-        /// of unitBytes from byte unitAt of the scanned data; folder (or "") goes before each path.
+        /// parent records name up to the root record (fileSystemPath). Runs count in units of
+        /// unitBytes from byte unitAt of the scanned data; folder (or "") goes before each path.
         /// </summary>
         internal void insertFileSystemFiles(FileGroupType group, Dictionary<ulong, DeepFsRecord> records, ulong root,
             long unitAt, ulong unitBytes, string folder)
         {
+            var folders = new Dictionary<ulong, (ulong parent, string name)>();
+            foreach (DeepFsRecord r in records.Values)
+                if (r.folder)
+                    folders[r.id] = (r.parent, r.name);
             foreach (DeepFsRecord r in records.Values)
             {
-                if (r.folder || r.name == null || r.id == root)
-                    continue;
-                string path = "\\" + r.name.Replace('\\', '_');
-                ulong p = r.parent;
-                for (int depth = 0; p != root && path != null; depth++)
-                {
-                    if (!records.TryGetValue(p, out DeepFsRecord d) || !d.folder || depth > 255)
-                    {
-                        path = "\\Folder " + p + path;
-                        break;
-                    }
-                    path = d.name == null ? null : "\\" + d.name.Replace('\\', '_') + path;
-                    p = d.parent;
-                }
-                if (path == null)
-                    continue;
-                scanner.addFileSystemFile(group, folder + path, r.size, byteRuns(r, unitAt, unitBytes), r.date, r.resident);
+                string path = r.folder || r.name == null || r.id == root ? null
+                    : fileSystemPath(folders, root, r.parent, r.name);
+                if (path != null)
+                    scanner.addFileSystemFile(group, folder + path, r.size, byteRuns(r, unitAt, unitBytes), r.date, r.resident);
             }
         }
 

@@ -18,8 +18,8 @@ namespace NortaRo
         /// <summary>The noted blocks, each as block * 4 + the kind of record it holds.</summary>
         protected readonly List<ulong> noted = new List<ulong>();
 
-        /// <summary>The folders found: name and parent folder by the folder's own number.</summary>
-        protected readonly Dictionary<ulong, (string name, ulong parent)> folders = new Dictionary<ulong, (string, ulong)>();
+        /// <summary>The folders found: parent folder and name by the folder's own number.</summary>
+        protected readonly Dictionary<ulong, (ulong parent, string name)> folders = new Dictionary<ulong, (ulong, string)>();
 
         protected DeepFsRecords(DeepScanner scanner, ulong block)
             : base(scanner, block)
@@ -187,23 +187,6 @@ namespace NortaRo
             if (runs.Count == 0)
                 runs.Add((heap + (first - 2) * cs, size));
             return runs;
-        }
-
-        /// <summary>
-        /// The path of a found folder from the root folder (root) on, "" for the root; a folder
-        /// whose name was not found is called by its number.
-        /// </summary>
-        protected string folderPath(ulong folder, ulong root)
-        {
-            string path = "";
-            for (int depth = 0; folder != root && depth < 64; depth++)
-            {
-                if (!folders.TryGetValue(folder, out var f))
-                    return "\\Folder " + folder + path;
-                path = "\\" + f.name + path;
-                folder = f.parent;
-            }
-            return path;
         }
 
         /// <summary>A DOS date and time (as FAT and exFAT keep them), or null when not valid.</summary>

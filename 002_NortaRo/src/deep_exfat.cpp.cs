@@ -273,14 +273,14 @@ namespace NortaRo
 			{
 				if (owner.TryGetValue(at, out ulong folder) && (s.attributes & 0x10) != 0 && s.cluster >= 2)
 				{
-					folders.TryAdd(s.cluster, (s.name, folder));
+					folders.TryAdd(s.cluster, (folder, s.name));
 				}
 			}
 			foreach (var (at, s) in sets)
 			{
 				if (owner.TryGetValue(at, out ulong folder) && (s.attributes & 0x10) == 0 && s.cluster >= 2 && s.size > 0)
 				{
-					scanner.addFileSystemFile(FileGroupType.EXFATDeep, folderPath(folder, root) + "\\" + s.name, s.size,
+					scanner.addFileSystemFile(FileGroupType.EXFATDeep, fileSystemPath(folders, root, folder, s.name), s.size,
 						clusterRuns(s.cluster, s.size, cs, heap, (s.flags & 2) != 0 ? 0 : fat, 0xFFFFFFFF), s.date);
 				}
 			}

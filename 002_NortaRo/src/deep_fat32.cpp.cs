@@ -314,7 +314,7 @@ namespace NortaRo
 					{
 						if (name != "." && name != ".." && c0 >= 2 && (!deleted || !folders.ContainsKey(c0)))
 						{
-							folders[c0] = (name, folder);
+							folders[c0] = (folder, name);
 						}
 					}
 					else if ((d[e + 11] & 0x08) == 0 && c0 >= 2 && BitConverter.ToUInt32(d, e + 28) > 0)
@@ -328,12 +328,12 @@ namespace NortaRo
 			{
 				if (!folders.ContainsKey(a.cluster))
 				{
-					folders[a.cluster] = ("Folder " + a.cluster, a.parent < 2 ? root : a.parent);
+					folders[a.cluster] = (a.parent < 2 ? root : a.parent, "Folder " + a.cluster);
 				}
 			}
 			foreach (var file in files)
 			{
-				scanner.addFileSystemFile(FileGroupType.FAT32Deep, folderPath(file.folder, root) + "\\" + file.name, file.size,
+				scanner.addFileSystemFile(FileGroupType.FAT32Deep, fileSystemPath(folders, root, file.folder, file.name), file.size,
 					clusterRuns(file.cluster, file.size, cs, dataAt, fat, 0x0FFFFFFF), file.date);
 			}
 		}
