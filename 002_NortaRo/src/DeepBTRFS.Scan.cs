@@ -197,7 +197,7 @@ namespace NortaRo
             ulong place = map(logical);
             byte[] node = place == ulong.MaxValue || depth > 8 || !walked.Add(logical) || Scanner.shared.isCancelled ? null
                 : readScanned(partOffset + place, (int)nodeSize);
-            if (node == null || u64(node, 48) != logical || !node.AsSpan(32, 16).SequenceEqual(fsid))
+            if (node == null || node.Length < nodeSize || u64(node, 48) != logical || !node.AsSpan(32, 16).SequenceEqual(fsid))
                 return;
             uint items = u32(node, 96);
             byte level = node[100];

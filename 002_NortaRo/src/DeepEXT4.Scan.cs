@@ -280,7 +280,8 @@ namespace NortaRo
 
         private byte[] readBlocks(ulong block, int count)
         {
-            return count <= 0 ? null : readScanned(partOffset + block * sectorSize, count * (int)sectorSize);
+            byte[] b = readScanned(partOffset + block * sectorSize, count * (int)sectorSize);
+            return b?.Length == count * (int)sectorSize ? b : null;
         }
 
         private static ushort u16(byte[] b, int at) => BitConverter.ToUInt16(b, at);

@@ -84,16 +84,21 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Reads n bytes at byte position pos of the scanned data; null when they cannot all be
-        /// read.
+        /// Up to n bytes of the scanned data from byte position pos (fewer at the end of the
+        /// source; null when none can be read).
         /// </summary>
         protected unsafe byte[] readScanned(ulong pos, int n)
         {
             if (n <= 0 || !DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
                 return null;
             var buf = new byte[n];
+            int got;
             fixed (byte* p = buf)
-                return DeepSourceReader.read(path, baseOffset + scanner.dataOffset + pos, p, n) == n ? buf : null;
+                got = DeepSourceReader.read(path, baseOffset + scanner.dataOffset + pos, p, n);
+            if (got <= 0)
+                return null;
+            Array.Resize(ref buf, got);
+            return buf;
         }
 
         /// <summary>

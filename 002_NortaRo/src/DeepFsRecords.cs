@@ -79,24 +79,6 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// Up to size bytes of the scanned data from byte offset at (fewer at the end of the
-        /// source; null when it cannot be read).
-        /// </summary>
-        protected unsafe byte[] readData(ulong at, int size)
-        {
-            if (!DeepSourceReader.resolve(DeepSourceReader.scannedDisk(), out string path, out ulong baseOffset))
-                return null;
-            var b = new byte[size];
-            int got;
-            fixed (byte* p = b)
-                got = DeepSourceReader.read(path, baseOffset + scanner.dataOffset + at, p, size);
-            if (got <= 0)
-                return null;
-            Array.Resize(ref b, got);
-            return b;
-        }
-
-        /// <summary>
         /// The noted blocks of one kind read again: each run of adjacent blocks, by the offset of
         /// its first block, with its length and extra bytes after it (for a record that goes on
         /// past its block) where the source has them.
@@ -112,7 +94,7 @@ namespace NortaRo
                 while (j < at.Count && at[j] == at[j - 1] + bs)
                     j++;
                 int length = (int)((ulong)(j - i) * bs);
-                byte[] data = readData(at[i], length + extra);
+                byte[] data = readScanned(at[i], length + extra);
                 if (data != null)
                     runs.Add((at[i], Math.Min(length, data.Length), data));
                 i = j;
@@ -168,7 +150,7 @@ namespace NortaRo
                 if (sector == null || at / 512 * 512 != sectorAt)
                 {
                     sectorAt = at / 512 * 512;
-                    sector = readData(sectorAt, 512);
+                    sector = readScanned(sectorAt, 512);
                 }
                 if (sector == null || sector.Length < 512)
                     break;

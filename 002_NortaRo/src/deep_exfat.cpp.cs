@@ -210,7 +210,7 @@ namespace NortaRo
 			}
 			var dirBlocks = new HashSet<ulong>(dirs);
 			var rootBlocks = new HashSet<ulong>(roots.Select(r => r.at));
-			var boots = notedAt(1).Select(at => (at, data: readData(at, 512))).Where(b => b.data != null && b.data.Length == 512).ToList();
+			var boots = notedAt(1).Select(at => (at, data: readScanned(at, 512))).Where(b => b.data != null && b.data.Length == 512).ToList();
 			var taken = new HashSet<ulong>();
 			foreach (var root in roots)
 			{

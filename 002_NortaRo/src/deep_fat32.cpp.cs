@@ -165,7 +165,7 @@ namespace NortaRo
 			var boots = new List<(ulong cs, ulong data, ulong root, ulong fat)>();
 			foreach (ulong at in notedAt(1))
 			{
-				byte[] b = readData(at, 512);
+				byte[] b = readScanned(at, 512);
 				if (b == null || b.Length < 512)
 				{
 					continue;
