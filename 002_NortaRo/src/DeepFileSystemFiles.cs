@@ -4,9 +4,10 @@ using System.Collections.Generic;
 namespace NortaRo
 {
     // What the deep scan's file-system scanners share: reading the scanned data at any place (a
-    // file system's tables lie before or after the record that tells where they are), reporting
-    // a file that a file system's records describe, with its path and data runs, and the
-    // restorer that recovers such files.
+    // file system's tables lie before or after the record that tells where they are), the path
+    // of a file from its parent links, reporting a file that a file system's records describe,
+    // with its path and data runs, the restorer that recovers such files, and the end-of-data
+    // hook where a scanner that gathered records reports their files.
     internal partial class DeepScanner
     {
         /// <summary>
@@ -68,6 +69,15 @@ namespace NortaRo
 
     internal partial class DeepAbstract
     {
+        /// <summary>
+        /// The scan reached the end of the data while this carver was in processList. A carver
+        /// following a file has no file then (it is dropped after this); one that gathered a file
+        /// system's records reports their files here.
+        /// </summary>
+        internal virtual void endOfData()
+        {
+        }
+
         /// <summary>
         /// Registers a restorer of the scanned data (the disk or image it lies on, where it
         /// starts there, this scan's block size) made by make, under a new cookie of the session,

@@ -24,7 +24,7 @@ internal partial class DeepNTFS : DeepAbstract
 	/// The FILE records the carver that follows the scan (in processList) has found, each with
 	/// where it lies.
 	/// </summary>
-	private readonly List<DeepFsRecord> records = new List<DeepFsRecord>();
+	private readonly List<NtfsRecord> records = new List<NtfsRecord>();
 
 	/// <summary>
 	/// Where NTFS volumes may start: from each copy of the $MFT record found (first) and from
@@ -54,6 +54,97 @@ internal partial class DeepNTFS : DeepAbstract
 				vcn -= run.blockCount;
 			}
 			return -1;
+		}
+
+		/// <summary>
+		/// The runs as byte places in the scanned data and lengths (a sparse run's place
+		/// ulong.MaxValue); none when a run lies before the scanned data.
+		/// </summary>
+		public List<(ulong at, ulong length)> byteRuns(List<FileRun> runs)
+		{
+			var list = new List<(ulong at, ulong length)>();
+			foreach (FileRun run in runs)
+			{
+				long at = start + (long)(run.startBlock * cluster);
+				if (run.startBlock != ulong.MaxValue && at < 0)
+					return new List<(ulong, ulong)>();
+				list.Add((run.startBlock == ulong.MaxValue ? ulong.MaxValue : (ulong)at, run.blockCount * cluster));
+			}
+			return list;
+		}
+	}
+
+	/// <summary>
+	/// A file or folder read from a FILE record: its number and its folder's, its name, size and
+	/// date, where its record lies on the scanned data (at, in bytes) and where its data lies:
+	/// runs of clusters (a run that starts at ulong.MaxValue is sparse) or, when the record holds
+	/// the data itself, those bytes (resident).
+	/// </summary>
+	private class NtfsRecord
+	{
+		public ulong id;
+		public ulong parent;
+		/// <summary>Null for a record that is no user file; a folder without a name hides what it holds.</summary>
+		public string name;
+		public bool folder;
+		public ulong size;
+		public ulong at;
+		public DateTime? date;
+		public List<FileRun> runs = new List<FileRun>();
+		public byte[] resident;
+
+		internal NSDictionary encodeToDictionary()
+		{
+			var d = new NSDictionary();
+			d["id"] = NSObject.Wrap((long)id);
+			d["parent"] = NSObject.Wrap((long)parent);
+			if (name != null)
+				d["name"] = NSObject.Wrap(name);
+			d["folder"] = NSObject.Wrap(folder);
+			d["size"] = NSObject.Wrap((long)size);
+			d["at"] = NSObject.Wrap((long)at);
+			if (date is DateTime t)
+				d["date"] = NSObject.Wrap((t - DateTime.UnixEpoch).TotalSeconds);
+			d["runs"] = new NSData(encodeRuns(runs));
+			if (resident != null)
+				d["resident"] = new NSData(resident);
+			return d;
+		}
+
+		internal static NtfsRecord initWithDictionary(NSDictionary d)
+		{
+			var r = new NtfsRecord();
+			NSObject o;
+			r.id = (ulong)((NSNumber)d["id"]).ToLong();
+			r.parent = (ulong)((NSNumber)d["parent"]).ToLong();
+			if (d.TryGetValue("name", out o)) r.name = o.ToString();
+			r.folder = ((NSNumber)d["folder"]).ToBool();
+			r.size = (ulong)((NSNumber)d["size"]).ToLong();
+			r.at = (ulong)((NSNumber)d["at"]).ToLong();
+			if (d.TryGetValue("date", out o)) r.date = DateTime.UnixEpoch.AddSeconds(((NSNumber)o).ToDouble());
+			r.runs = decodeRuns(((NSData)d["runs"]).Bytes);
+			if (d.TryGetValue("resident", out o)) r.resident = ((NSData)o).Bytes;
+			return r;
+		}
+
+		/// <summary>Runs as plist data: start and count of each, 8 bytes apiece.</summary>
+		internal static byte[] encodeRuns(List<FileRun> runs)
+		{
+			var b = new byte[runs.Count * 16];
+			for (int i = 0; i < runs.Count; i++)
+			{
+				BitConverter.GetBytes(runs[i].startBlock).CopyTo(b, i * 16);
+				BitConverter.GetBytes(runs[i].blockCount).CopyTo(b, i * 16 + 8);
+			}
+			return b;
+		}
+
+		internal static List<FileRun> decodeRuns(byte[] b)
+		{
+			var runs = new List<FileRun>();
+			for (int i = 0; i + 16 <= b.Length; i += 16)
+				runs.Add(new FileRun { startBlock = BitConverter.ToUInt64(b, i), blockCount = BitConverter.ToUInt64(b, i + 8) });
+			return runs;
 		}
 	}
 
@@ -146,7 +237,7 @@ internal partial class DeepNTFS : DeepAbstract
 			b[i * 512 - 2] = b[usaAt + 2 * i];
 			b[i * 512 - 1] = b[usaAt + 2 * i + 1];
 		}
-		var r = new DeepFsRecord { id = BitConverter.ToUInt32(b, 44), at = at, folder = (BitConverter.ToUInt16(b, 22) & 2) != 0 };
+		var r = new NtfsRecord { id = BitConverter.ToUInt32(b, 44), at = at, folder = (BitConverter.ToUInt16(b, 22) & 2) != 0 };
 		bool dosName = false, data = false, readable = true;
 		ulong cluster = 0;
 		for (int a = BitConverter.ToUInt16(b, 20), len; a + 16 <= used && BitConverter.ToUInt32(b, a) != 0xFFFFFFFF; a += len)
@@ -225,32 +316,41 @@ internal partial class DeepNTFS : DeepAbstract
 	/// <summary>
 	/// The end of the data: each record goes to the volume whose $MFT puts it where it was found
 	/// (the copies in $MFTMirr match none of the files), and each volume's files are reported
-	/// under "Deep - NTFS" in their folders (under the volume's place when there are several).
+	/// under "Deep - NTFS" in the folders their parent records name up to the root record (5),
+	/// under the volume's place when there are several.
 	/// </summary>
 	internal override void endOfData()
 	{
-		var found = new Dictionary<NtfsVolume, Dictionary<ulong, DeepFsRecord>>();
-		foreach (DeepFsRecord r in records)
+		var found = new Dictionary<NtfsVolume, Dictionary<ulong, NtfsRecord>>();
+		foreach (NtfsRecord r in records)
 		{
 			NtfsVolume v = volumes.FirstOrDefault(x => x.positionOf(r.id) == (long)r.at);
 			if (v == null)
 				continue;
 			v = volumes.First(x => x.start == v.start);
 			if (!found.ContainsKey(v))
-				found[v] = new Dictionary<ulong, DeepFsRecord>();
+				found[v] = new Dictionary<ulong, NtfsRecord>();
 			found[v][r.id] = r;
 		}
 		var withFiles = found.Where(kv => kv.Value.Values.Any(r => !r.folder && r.name != null)).ToList();
-		foreach (var kv in withFiles)
-			insertFileSystemFiles(FileGroupType.LostFilerNTFS, kv.Value, 5, kv.Key.start, kv.Key.cluster,
-				withFiles.Count > 1 ? "\\Volume at " + kv.Key.start : "");
+		foreach (var (v, byId) in withFiles)
+		{
+			var folders = byId.Values.Where(r => r.folder).ToDictionary(r => r.id, r => (r.parent, r.name));
+			foreach (NtfsRecord r in byId.Values)
+			{
+				string path = r.folder || r.name == null || r.id == 5 ? null : fileSystemPath(folders, 5, r.parent, r.name);
+				if (path != null)
+					scanner.addFileSystemFile(FileGroupType.LostFilerNTFS, (withFiles.Count > 1 ? "\\Volume at " + v.start : "") + path,
+						r.size, v.byteRuns(r.runs), r.date, r.resident);
+			}
+		}
 	}
 
 	public override NSDictionary encodeToDictionary()
 	{
 		NSDictionary dic = base.encodeToDictionary();
 		var recs = new NSArray();
-		foreach (DeepFsRecord r in records)
+		foreach (NtfsRecord r in records)
 			recs.Add(r.encodeToDictionary());
 		dic["records"] = recs;
 		var vols = new NSArray();
@@ -260,7 +360,7 @@ internal partial class DeepNTFS : DeepAbstract
 			d["start"] = NSObject.Wrap(v.start);
 			d["cluster"] = NSObject.Wrap((long)v.cluster);
 			d["recordSize"] = NSObject.Wrap((long)v.recordSize);
-			d["mft"] = new NSData(DeepFsRecord.encodeRuns(v.mft));
+			d["mft"] = new NSData(NtfsRecord.encodeRuns(v.mft));
 			vols.Add(d);
 		}
 		dic["volumes"] = vols;
@@ -275,7 +375,7 @@ internal partial class DeepNTFS : DeepAbstract
 			return;
 		if (dic.TryGetValue("records", out o))
 			foreach (NSObject r in (NSArray)o)
-				records.Add(DeepFsRecord.initWithDictionary((NSDictionary)r));
+				records.Add(NtfsRecord.initWithDictionary((NSDictionary)r));
 		if (dic.TryGetValue("volumes", out o))
 			foreach (NSDictionary d in ((NSArray)o).Cast<NSDictionary>())
 				volumes.Add(new NtfsVolume
@@ -283,7 +383,7 @@ internal partial class DeepNTFS : DeepAbstract
 					start = ((NSNumber)d["start"]).ToLong(),
 					cluster = (ulong)((NSNumber)d["cluster"]).ToLong(),
 					recordSize = (ulong)((NSNumber)d["recordSize"]).ToLong(),
-					mft = DeepFsRecord.decodeRuns(((NSData)d["mft"]).Bytes)
+					mft = NtfsRecord.decodeRuns(((NSData)d["mft"]).Bytes)
 				});
 	}
 
