@@ -140,25 +140,14 @@ namespace NortaRo
                         DateTime.UnixEpoch.AddSeconds(n.mtime), n.inline.AsSpan(0, (int)n.size).ToArray());
                     continue;
                 }
-                n.extents.Sort((a, b) => a.offset.CompareTo(b.offset));
-                var runs = new List<(ulong at, ulong length)>();
-                ulong next = 0, end = (n.size + sectorSize - 1) / sectorSize * sectorSize;
-                foreach (var (offset, logical, length) in n.extents)
+                var runs = fileRuns(n.extents, (n.size + sectorSize - 1) / sectorSize * sectorSize);
+                for (int i = 0; i < runs.Count; i++)
                 {
-                    if (offset < next || offset >= end)
-                        continue;
-                    if (offset > next)
-                        runs.Add((ulong.MaxValue, offset - next));
-                    ulong take = Math.Min(length, end - offset);
-                    ulong place = logical == ulong.MaxValue ? ulong.MaxValue : map(logical);
                     // Data in a chunk whose place is unknown cannot be read.
-                    if (logical != ulong.MaxValue && place == ulong.MaxValue)
-                        n.noPlace = true;
-                    runs.Add((place == ulong.MaxValue ? ulong.MaxValue : partOffset + place, take));
-                    next = offset + take;
+                    ulong place = runs[i].at == ulong.MaxValue ? ulong.MaxValue : map(runs[i].at);
+                    n.noPlace |= runs[i].at != ulong.MaxValue && place == ulong.MaxValue;
+                    runs[i] = (place == ulong.MaxValue ? ulong.MaxValue : partOffset + place, runs[i].length);
                 }
-                if (next < end)
-                    runs.Add((ulong.MaxValue, end - next));
                 if (n.inline != null || n.noPlace || runs.TrueForAll(r => r.at == ulong.MaxValue))
                     continue;
                 scanner.addFileSystemFile(FileGroupType.LostFilerBTRFS, path, n.size, runs, DateTime.UnixEpoch.AddSeconds(n.mtime));

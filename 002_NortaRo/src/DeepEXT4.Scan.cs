@@ -189,8 +189,8 @@ namespace NortaRo
 
         /// <summary>
         /// The inode's data as byte places in the scanned data and lengths, in file order, over
-        /// its size rounded up to whole blocks; holes and unwritten extents have the place
-        /// ulong.MaxValue. Data kept in the inode itself has no place: the list is empty.
+        /// its size rounded up to whole blocks (fileRuns); holes and unwritten extents have the
+        /// place ulong.MaxValue. Data kept in the inode itself has no place: the list is empty.
         /// </summary>
         private List<(ulong at, ulong length)> runs(Inode inode)
         {
@@ -206,22 +206,8 @@ namespace NortaRo
                 for (int i = 0; i < 15; i++)
                     blockMap(u32(inode.blocks, 4 * i), i < 12 ? 0 : i - 11, ref logical, needed, map);
             }
-            map.Sort((a, b) => a.logical.CompareTo(b.logical));
-            var list = new List<(ulong at, ulong length)>();
-            ulong next = 0;
-            foreach (var (logical, physical, count) in map)
-            {
-                if (logical < next || logical >= needed)
-                    continue;
-                if (logical > next)
-                    list.Add((ulong.MaxValue, (logical - next) * sectorSize));
-                ulong n = Math.Min(count, needed - logical);
-                list.Add((physical == ulong.MaxValue ? ulong.MaxValue : partOffset + physical * sectorSize, n * sectorSize));
-                next = logical + n;
-            }
-            if (next < needed && list.Count > 0)
-                list.Add((ulong.MaxValue, (needed - next) * sectorSize));
-            return list;
+            return fileRuns(map.ConvertAll(m => (m.logical * sectorSize, m.physical == ulong.MaxValue ? ulong.MaxValue : partOffset + m.physical * sectorSize,
+                m.count * sectorSize)), needed * sectorSize);
         }
 
         /// <summary>

@@ -112,6 +112,32 @@ namespace NortaRo
         }
 
         /// <summary>
+        /// A file's data in file order over its first end bytes, as byte places and lengths, from
+        /// its extents (offset in the file, place, length; a place of ulong.MaxValue is a hole):
+        /// the gaps between them are holes; an extent that overlaps the one before it or starts
+        /// past the end is left out.
+        /// </summary>
+        internal static List<(ulong at, ulong length)> fileRuns(List<(ulong offset, ulong at, ulong length)> extents, ulong end)
+        {
+            extents.Sort((a, b) => a.offset.CompareTo(b.offset));
+            var runs = new List<(ulong at, ulong length)>();
+            ulong next = 0;
+            foreach (var (offset, at, length) in extents)
+            {
+                if (offset < next || offset >= end)
+                    continue;
+                if (offset > next)
+                    runs.Add((ulong.MaxValue, offset - next));
+                ulong take = Math.Min(length, end - offset);
+                runs.Add((at, take));
+                next = offset + take;
+            }
+            if (next < end)
+                runs.Add((ulong.MaxValue, end - next));
+            return runs;
+        }
+
+        /// <summary>
         /// The path of node in a file system's folder tree, or of the file or folder named child
         /// in it: names holds each named node's parent and name, root is the root folder. Where
         /// the chain of parents breaks off before the root, the first node not found is named by
