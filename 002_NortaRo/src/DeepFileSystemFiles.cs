@@ -5,9 +5,9 @@ namespace NortaRo
 {
     // What the deep scan's file-system scanners share: reading the scanned data at any place (a
     // file system's tables lie before or after the record that tells where they are), the path
-    // of a file from its parent links, reporting a file that a file system's records describe,
-    // with its path and data runs, the restorer that recovers such files, and the end-of-data
-    // hook where a scanner that gathered records reports their files.
+    // of a file from its parent links, its data runs from its extents, reporting a file that a
+    // file system's records describe, with its path and data runs, the restorer that recovers
+    // such files, and the end-of-data hook where a scanner that gathered records reports them.
     internal partial class DeepScanner
     {
         /// <summary>
