@@ -488,7 +488,7 @@ public class DDWindowCommand : BaseCommand
 		// localized text lacks these exact substrings, Replace leaves it unchanged. Example: "...,
 		// *.vhdx)" becomes "..., *.vhdx, *.s01, ..., *.sparsebundle)".
 		filterMacApfsTypes	=	filterMacApfsTypes.Replace(", *.vhdx)", ", *.vhdx, *.s01, *.e01, *.l01, *.ex01, *.lx01, *.hdd, *.sparsebundle)");
-		filterMacApfsTypes	=	filterMacApfsTypes.Replace("; *.vhdx", "; *.vhdx; *.s01; *.e01; *.l01; *.ex01; *.lx01, *.hdd, *.sparsebundle");
+		filterMacApfsTypes	=	filterMacApfsTypes.Replace("; *.vhdx", "; *.vhdx; *.s01; *.e01; *.l01; *.ex01; *.lx01; *.hdd; *.sparsebundle");
 		filterMacApfsTypes	+=	LocalizeString("msg3044");
 		dialog.Filter = filterMacApfsTypes;
 		bool? toRet = dialog.ShowDialog();
