@@ -115,6 +115,10 @@ namespace DD
 
             var menuItems = new List<MenuItem>();
             menuItems.AddRange(menu.Items.OfType<MenuItem>());
+            // Tag 10 marks the separator added below after the disk entries; removing it here
+            // keeps separators from piling up on each open.
+            foreach (var sep in menu.Items.OfType<Separator>().Where(s => Equals(s.Tag, 10)).ToList())
+                menu.Items.Remove(sep);
 
             // Items are copied to a list first because removing from menu.Items while enumerating
             // it would throw.
@@ -127,8 +131,6 @@ namespace DD
                     menu.Items.Remove(item);
                 }
 
-                // Tag 10 marks the separator added below after the disk entries; removing it here
-                // keeps separators from piling up on each open.
                 if (Convert.ToInt32(item.Tag) == 10)
                 {
                     menu.Items.Remove(item);
