@@ -142,8 +142,8 @@ namespace PreviewHandlerWPF
             // Zero is STGM_READ, so only the write flag chosen below is added to it.
             pstatstg.grfMode = 0;
 
-            // Only writable streams get a mode here; a stream that can only be read reaches the
-            // else branch and throws IOException.
+            // A stream that can neither be read nor written reaches the else branch and throws
+            // IOException.
             if (this._stream.CanRead && this._stream.CanWrite)
             {
                 //Stream can be read and written to, i.e. exists
@@ -153,6 +153,10 @@ namespace PreviewHandlerWPF
             {
                 //Stream is write only
                 pstatstg.grfMode |= 0x00000001; // STGM_WRITE
+            }
+            else if (this._stream.CanRead)
+            {
+                //Stream is read only, grfMode stays STGM_READ
             }
             else
             {
