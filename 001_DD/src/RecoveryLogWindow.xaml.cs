@@ -125,6 +125,9 @@ namespace DD {
             var item = lvLog.ContainerFromElement(imgFile) as ListBoxItem;
             item.IsSelected = true;
             var recoveryExternal = lvLog.SelectedItem as AbstractFile;
+            if (recoveryExternal == null) {
+                return;
+            }
             try {
                 // recoveredFileName is added straight onto RecoveryPath, so the path must already
                 // end with a separator or the name must start with one.
@@ -132,8 +135,7 @@ namespace DD {
                 ProcessStartHelper.OpenFolderAndSelectItem(System.IO.Path.GetDirectoryName(fullPath), fullPath);
             }
             catch (Exception err) {
-                // This logging line reads recoveryExternal itself, so it throws again if the
-                // selected item is not an AbstractFile.
+                // This logging line reads recoveryExternal itself, which is an AbstractFile here.
                 Logger.Info("show in explorer: {0}", recoveryExternal.Name);
                 Logger.Info(err.Message);
             }
