@@ -425,6 +425,7 @@ public partial class ucDriveTreeView : BaseView
         //if writing to VOL failed - show error
         if (!data.VC.write())
         {
+            data.VC.isActive = !data.VC.isActive;
             var messageBox = new CustomMessageBoxWindow(DD.Resources.Strings.Default_aspx.msg2981, DD.Resources.Strings.Default_aspx.msg2980, MessageBoxButton.OK, MessageBoxImage.Error, true);
             messageBox.OkButtonText = DD.Resources.Strings.Default_aspx.msgok;
             // The overlay is shown only while the modal error dialog is open.
