@@ -151,8 +151,8 @@ namespace DD.ViewModels
             }
         }
         /// <summary>
-        /// The notified name differs in case from the property name StateValue, so bindings to
-        /// StateValue may not refresh when it changes.
+        /// The notified name matches the property name StateValue, so bindings to
+        /// StateValue refresh when it changes.
         /// </summary>
         public string StateValue
         {
@@ -160,7 +160,7 @@ namespace DD.ViewModels
             set
             {
                 stateValue = value;
-                OnPropertyChanged("stateValue");
+                OnPropertyChanged("StateValue");
             }
         }
 
