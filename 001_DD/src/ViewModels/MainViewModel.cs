@@ -38,15 +38,16 @@ namespace DD.ViewModels
 		/// </summary>
 		string AskPasswordDialog(string title, string informativeText, string[] buttons)
 		{
-			passwordWindow = new PasswordWindow(title, informativeText, buttons);
+			PasswordWindow window = new PasswordWindow(title, informativeText, buttons);
+			passwordWindow = window;
 			passwordWindow.Owner = Global.Instance.MainWindow;
 			Global.Instance.OverlayVisible = true;
 			passwordWindow.ShowDialog();
 			Global.Instance.OverlayVisible = false;
 			string res = null;
-			if (passwordWindow.Result == MessageBoxResult.OK)
+			if (window.Result == MessageBoxResult.OK)
 			{
-				res = passwordWindow.PasswordString;
+				res = window.PasswordString;
 			}
 			passwordWindow = null;
 			return res;
