@@ -343,9 +343,11 @@ namespace DD.ViewModels
             // together, keeping both lists aligned by index.
             if (SelectedItem.VC.patterns[pattern.index].Length != 0 && pattern.Title.Length == 0)
             {
+                VaultPatterns = new List<VaultPattern>();
                 SelectedItem.VC.patterns.RemoveAt(pattern.index);
                 SelectedItem.VC.patternFlags.RemoveAt(pattern.index);
                 SelectedItem.VC.write();
+                VaultPatterns = SelectedItem.vaultPatterns;
                 return;
             }
 
@@ -407,6 +409,9 @@ namespace DD.ViewModels
             SelectedItem.VC.resetRV();
             // The configuration is reread from the volume after the reset.
             SelectedItem.VC = SelectedItem.dInfo.vaultConf;
+            VaultFolders = new List<string>();
+            VaultPatterns = new List<VaultPattern>();
+            SelectedItem = SelectedItem;
         }
 
         /// <summary>
