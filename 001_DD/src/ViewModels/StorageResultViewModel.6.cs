@@ -4188,9 +4188,8 @@ namespace DD.ViewModels
                         break;
                     }                        
                 }
-                // This requires properties.Extension to be non-null whenever an extension item is
-                // reached.
-                if (si.ActionType == SideMenuActionType.smExtension && si.Title.ToUpper() == properties.Extension.ToUpper())
+                // An extension item matches only when properties.Extension is set.
+                if (si.ActionType == SideMenuActionType.smExtension && properties.Extension != null && si.Title.ToUpper() == properties.Extension.ToUpper())
                 {
                     search = si;
                     break;
