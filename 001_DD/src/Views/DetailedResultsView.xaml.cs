@@ -899,7 +899,7 @@ namespace DD.Views
                     item.IsEnabled = false;
                     if (!ViewModel.IsOffline)
                     {
-                        if (ViewModel.RootFolder.allCount != 0)
+                        if (ViewModel.RootFolder != null && ViewModel.RootFolder.allCount != 0)
                         {
                             int index = Convert.ToInt32(item.Tag);
                             if (index == 0) item.IsEnabled = true; /* mark all */
@@ -927,7 +927,7 @@ namespace DD.Views
                                     if (index == 5 && !item_in.IsFolder) item.IsEnabled = item_in.AllowHexView; /* hexedit */
                                 }
                                 
-                                if (index == 4) item.IsEnabled = item_in.AllowPreview; /* preview file */
+                                if (index == 4 && item_in != null) item.IsEnabled = item_in.AllowPreview; /* preview file */
                                 if(index == 9 && item_in != null) item.IsEnabled = true; /* show in explorer*/
                                 // Preview, hex view and Explorer act on one item, so they are
                                 // hidden when several items are selected.
