@@ -143,7 +143,7 @@ namespace DD.Views
             if (wrapper != null && DiskInfoWrapper.HasRaid(disk))
                 return false;
             // not gpr available
-            if (!wrapper.IsGPRAvailable && !ShowHidden)
+            if ((wrapper == null || !wrapper.IsGPRAvailable) && !ShowHidden)
                 return false;
             // 1,099,511,627,776 bytes is 2^40; larger disks are hidden unless hidden devices are
             // shown.
