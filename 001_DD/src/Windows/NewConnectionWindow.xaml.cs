@@ -18,9 +18,12 @@ namespace DD.Windows
         /// parsed or is out of range.
         /// </summary>
         UInt64 port = 22;
+        bool isClosed = false;
         public NewConnectionWindow()
         {
             InitializeComponent();
+
+            Closed += (s, e) => isClosed = true;
 
             txtPort.Text = "22";
             
@@ -79,8 +82,11 @@ namespace DD.Windows
                 {
                     // Setting DialogResult closes a modal dialog with success; the caller learns
                     // the outcome only through it.
-                    DialogResult = true;
-                    Close();
+                    if (!isClosed)
+                    {
+                        DialogResult = true;
+                        Close();
+                    }
                 }
             });
         }
