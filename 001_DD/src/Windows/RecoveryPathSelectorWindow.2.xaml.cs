@@ -285,8 +285,15 @@ namespace DD.Windows
             }
             catch (Exception)
             {
-                this.DialogResult = false;
-                this.Close();
+                if (this.IsLoaded)
+                {
+                    this.DialogResult = false;
+                    this.Close();
+                }
+                else
+                {
+                    this.Loaded += (s, args) => { this.DialogResult = false; };
+                }
             }
         }
 
