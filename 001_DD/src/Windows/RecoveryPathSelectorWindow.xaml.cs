@@ -281,9 +281,21 @@ namespace DD.Windows
             }
             catch (Exception)
             {
-                // Any enumeration failure ends the dialog with a false result.
-                DialogResult = false;
-                Close();
+                // Any enumeration failure ends the dialog with a false result. During construction
+                // the dialog is not shown yet, so the close waits until it is loaded.
+                if (IsLoaded)
+                {
+                    DialogResult = false;
+                    Close();
+                }
+                else
+                {
+                    Loaded += (s, e) =>
+                    {
+                        DialogResult = false;
+                        Close();
+                    };
+                }
             }
 
 
