@@ -42,10 +42,11 @@ namespace DD.classes
             {
                 if (sender is CustomAlertWindow)
                     ((CustomAlertWindow)sender).Close();
+                OnActivationLater = null;
                 OnActivationCompleteHandler?.Invoke(sender, new HandledEventArgs() { Handled = false });
+                // The handlers are cleared only once loading succeeded.
+                OnActivationCompleteHandler = null;
             }
-            // The handler is cleared whether or not loading succeeded.
-            OnActivationCompleteHandler = null;
         }
 
         void ShowConnectionErrorAlert()
@@ -88,6 +89,7 @@ namespace DD.classes
                     DoActivate(ActivationKey);
                 }));
                 thread.Start();
+                return;
             }
             else if (result == MessageBoxResult.No)
             {
