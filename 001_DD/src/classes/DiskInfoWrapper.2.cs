@@ -910,7 +910,7 @@ public class DiskInfoWrapper : DependencyObject, INotifyPropertyChanged
     {
         get
         {
-            if (dInfo == null) { return ""; }
+            if (dInfo == null || dInfo.smartInfo == null) { return ""; }
             string drvInfo = "";
             if (dInfo.smartInfo.ssdHealthLevel() > 0)
             {
@@ -927,7 +927,7 @@ public class DiskInfoWrapper : DependencyObject, INotifyPropertyChanged
         get
         {
             // A temperature at or below -1000 means no reading.
-            if (dInfo == null || (dInfo.smartInfo.diskTemperature() <= -1000))
+            if (dInfo == null || dInfo.smartInfo == null || (dInfo.smartInfo.diskTemperature() <= -1000))
             {
                 return "--";
             }
@@ -1048,7 +1048,7 @@ public class DiskInfoWrapper : DependencyObject, INotifyPropertyChanged
     {
         get
         {
-            if (dInfo != null)
+            if (dInfo != null && dInfo.smartInfo != null)
             {
                 return dInfo.smartInfo.temperatureStatus();
             }
