@@ -248,7 +248,8 @@ namespace DD.classes
                     return true;
             }
             foreach (DiskInfo child in dInfo.children)
-                return HasBitlockerPartitions(child);
+                if (HasBitlockerPartitions(child))
+                    return true;
             return false;
         }
 
@@ -1074,7 +1075,7 @@ namespace DD.classes
             get
             {
                 // A temperature at or below -1000 means no reading.
-                if (dInfo == null || dInfo.smartInfo.diskTemperature() <= -1000)
+                if (dInfo == null || dInfo.smartInfo == null || dInfo.smartInfo.diskTemperature() <= -1000)
                 {
                     return "--";
                 }
@@ -1101,7 +1102,7 @@ namespace DD.classes
         {
             get
             {
-                if (dInfo == null || dInfo.smartInfo.diskTemperature() <= -1000)
+                if (dInfo == null || dInfo.smartInfo == null || dInfo.smartInfo.diskTemperature() <= -1000)
                 {
                     return "--";
                 }
@@ -1211,7 +1212,7 @@ namespace DD.classes
         {
             get
             {
-                if (dInfo != null)
+                if (dInfo != null && dInfo.smartInfo != null)
                     return (SmartStatus)dInfo.smartInfo.temperatureStatus();
                 return NortaRo.SmartStatus.Unknown;
             }
