@@ -296,7 +296,7 @@ namespace DD.classes {
 		/// overwritten, and other destination values remain.
 		/// </summary>
 		public static void CopyRegistryKey(string sourceKeyPath, string destinationKeyPath) {
-			using (RegistryKey sourceKey = GetRegKey(sourceKeyPath, false)) {
+			using (RegistryKey sourceKey = Registry.CurrentUser.OpenSubKey(sourceKeyPath, false)) {
 				if (sourceKey == null) {
 					throw new ArgumentException("Source key not found: " + sourceKeyPath);
 				}
