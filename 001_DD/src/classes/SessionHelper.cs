@@ -125,7 +125,7 @@ namespace DD.classes
 				// The default is a boxed int, which cannot be unboxed as long. An entry without
 				// SessionDate therefore ends in the catch and yields null.
 				long lBinary = (long)key.GetValue(SESSION_DATE_KEY, 0);
-				if (lBinary > 0) {
+				if (lBinary != 0) {
 					si.DateTime = DateTime.FromBinary(lBinary);
 				}
 				else {
