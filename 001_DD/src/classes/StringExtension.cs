@@ -51,7 +51,7 @@ namespace DD.classes
 
         // Trailing separators are ignored, so "C:\a\b\" gives "C:\a\" with the final separator
         // kept. A path with no separator gives "".
-        int index = path.Trim(new char[] { '/', '\\' }).LastIndexOfAny(new char[] { '\\', '/' });
+        int index = path.TrimEnd(new char[] { '/', '\\' }).LastIndexOfAny(new char[] { '\\', '/' });
         if (index >= 0)
           return path.Remove(index + 1);
 
