@@ -325,14 +325,18 @@ namespace DD.classes
       storyboard.Children.Add(anim2);
       storyboard.Children.Add(anim4);
       
-      // HoldEnd keeps the animated values. Setting the local values to the same targets keeps the
-      // layout right once the animation is removed or replaced.
+      // HoldEnd keeps the animated values. The local values are set to the same targets and the
+      // animations are then removed, so later local changes take effect.
       storyboard.Completed += new EventHandler((s, args) =>
       {
         tileView.Width = tileView.FrameSize.Width;
         tileView.Height = tileView.FrameSize.Height;
         Canvas.SetLeft(tileView, tileView.FramePoint.X);
         Canvas.SetTop(tileView, tileView.FramePoint.Y);
+        tileView.BeginAnimation(Rectangle.WidthProperty, null);
+        tileView.BeginAnimation(Rectangle.HeightProperty, null);
+        tileView.BeginAnimation(Canvas.LeftProperty, null);
+        tileView.BeginAnimation(Canvas.TopProperty, null);
       });
 
       storyboard.Begin(tileView);
