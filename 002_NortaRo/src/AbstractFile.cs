@@ -300,7 +300,7 @@ namespace NortaRo
             if (this.attributes == null)
                 this.attributes = new NSDictionary();
             if(value != null)
-                this.attributes.Add(key, value);
+                this.attributes[key] = value;
             else
             {
                 this.attributes.Remove(key);
@@ -316,7 +316,7 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal virtual bool isFoundPartition()
         {
-            if (this.fileCategory == 0 && this.filePlace.size > 0)
+            if (this.fileCategory == 0 && this.filePlace != null && this.filePlace.size > 0)
             {
                 string n = fileName;
                 if(n.StartsWith("\\Partitions") || n.StartsWith(ScannerRezult.part_prefix))
