@@ -23,11 +23,12 @@ namespace NortaRo
 	}
 	unsafe void delete()
 	{
-		// fs_info is not cleared after closing, so calling this a second time would pass the
+		// fs_info is cleared after closing, so calling this a second time does not pass the
 		// already-closed handle to tsk_fs_close again.
 		var lfs_info = fs_info;
 		if (lfs_info != null)
 		{
+			fs_info = null;
 			Module1.tsk_fs_close(lfs_info);
 		}
 		GC.KeepAlive(this);
