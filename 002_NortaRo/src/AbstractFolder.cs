@@ -590,7 +590,7 @@ public partial class AbstractFolder : AbstractFSObject
                 if (result != FSObjectMark.Undef)
                 {
                     // A file that could not take the requested state makes the result mixed.
-                    if (mark ? result != FSObjectMark.Checked : result != FSObjectMark.Unchecked)
+                    if (result != (flag2 ? FSObjectMark.Checked : FSObjectMark.Unchecked))
                     {
                         flag = false;
                     }
