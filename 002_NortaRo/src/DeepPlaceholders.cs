@@ -209,6 +209,7 @@ namespace NortaRo
                     dic["isGPX"] = Claunia.PropertyList.NSObject.Wrap(isGPX);
 
                     dic["isMBOX"] = Claunia.PropertyList.NSObject.Wrap(isMBOX);
+                    dic["isENEX"] = Claunia.PropertyList.NSObject.Wrap(isENEX);
 
                     dic["isEWD"] = Claunia.PropertyList.NSObject.Wrap(isEWD);
                     dic["isSESX"] = Claunia.PropertyList.NSObject.Wrap(isSESX);
@@ -411,11 +412,17 @@ namespace NortaRo
 
                 if (dic.TryGetValue("isMBOX", out obj))
                     isMBOX = ((Claunia.PropertyList.NSNumber)obj).ToBool();
+                if (dic.TryGetValue("isENEX", out obj))
+                    isENEX = ((Claunia.PropertyList.NSNumber)obj).ToBool();
 
                 if (dic.TryGetValue("isEWD", out obj))
                     isEWD = ((Claunia.PropertyList.NSNumber)obj).ToBool();
                 if (dic.TryGetValue("isSESX", out obj))
                     isSESX = ((Claunia.PropertyList.NSNumber)obj).ToBool();
+                if (dic.TryGetValue("isSHW", out obj))
+                    isSHW = ((Claunia.PropertyList.NSNumber)obj).ToBool();
+                if (dic.TryGetValue("isSBK", out obj))
+                    isSBK = ((Claunia.PropertyList.NSNumber)obj).ToBool();
                 
                 if (dic.TryGetValue("isVBS", out obj))
                     isVBS = ((Claunia.PropertyList.NSNumber)obj).ToBool();
