@@ -143,6 +143,11 @@ namespace NortaRo
             }
 
             {
+                NSNumber b = NSNumber.Wrap (isABCDDB);
+                dict ["isABCDDB"] = b;
+            }
+
+            {
                 NSNumber b = NSNumber.Wrap (isSKETCH);
                 dict ["isSKETCH"] = b;
             }
@@ -269,6 +274,11 @@ namespace NortaRo
                 val = null;
                 if (dic.TryGetValue ("isSKETCH", out val)) {
                     isSKETCH = ((NSNumber)val).ToBool ();
+                }
+
+                val = null;
+                if (dic.TryGetValue ("isABCDDB", out val)) {
+                    isABCDDB = ((NSNumber)val).ToBool ();
                 }
 
             
