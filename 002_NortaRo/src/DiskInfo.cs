@@ -335,7 +335,7 @@ namespace NortaRo
                         return null;
                     }
 
-                    if (Module1.odl(fs.tskFS(), offset, size, true))
+                    if (fs != null && Module1.odl(fs.tskFS(), offset, size, true))
                     {
                         GC.KeepAlive(this);
 
@@ -642,11 +642,13 @@ namespace NortaRo
         /// </summary>
         internal void makeReadOnly()
         {
+            // Descendants are checked before taking the lock, so no child lock is taken under it.
+            bool wiRaid = physicalNumber >= 0 && containsWiRaid();
             lock (_lockObj)
             {
                 if (physicalNumber >= 0 && !readonlyByScan && !isDiskReadonly)
                 {
-                    if (containsWiRaid() == false && setReadOnly(true))
+                    if (wiRaid == false && setReadOnly(true))
                     {
                         readonlyByScan = true;
                     }
@@ -695,9 +697,9 @@ namespace NortaRo
         /// </summary>
         internal bool containsWiRaid()
         {
+            var children= allChildren;
             lock (_lockObj)
             {
-               var children= allChildren;
                 for(var i=0;i<children.Length;i++)
                 {
                     if(children[i].diskType == DiskType.DTWinRaid)
