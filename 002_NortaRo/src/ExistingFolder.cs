@@ -574,6 +574,7 @@ namespace NortaRo
       @lock lock3;
       flag = true;
       existingFolder2 = @object as ExistingFolder;
+      existingFile = null;
       lock3 = new @lock(this);
       try
       {
@@ -611,8 +612,7 @@ namespace NortaRo
           currentLock.release();
         }
         existingFolder = this;
-        // Mirrors addObject, but ancestor all-files lists are not updated here, only this folder's
-        // own.
+        // Mirrors addObject, including the ancestor all-files lists.
         if (_markForRemove != flag)
         {
           while (true)
@@ -621,6 +621,10 @@ namespace NortaRo
             if (existingFolder == (ExistingFolder)null)
             {
               break;
+            }
+            if (existingFile != null && existingFolder._folderType == null)
+            {
+              existingFolder._allFiles.removeObject(existingFile);
             }
             lock2 = new @lock(existingFolder);
             try
