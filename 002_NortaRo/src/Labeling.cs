@@ -93,7 +93,7 @@ namespace NortaRo
                 {
                     normalized = normalizeSpaces(normalized);
                 }
-                if (minSize > 0 && normalized.Length < minSize)
+                if (normalized == null || minSize > 0 && normalized.Length < minSize)
                 {
                     return null;
                 }else if (maxSize > 0 && normalized.Length > maxSize)
