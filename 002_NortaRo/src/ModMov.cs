@@ -1080,7 +1080,7 @@ namespace NortaRo
 								xmlText = xmlText.Substring(0, xmlText.Length - 1);
 							}
 
-							if (!(Double.TryParse(xmlText, out m_Rate)))
+							if (!(Double.TryParse(xmlText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out m_Rate)))
 							{
 								m_Rate = 0;
 							}
