@@ -309,9 +309,9 @@ namespace NortaRo
 				var file = (AbstractFile)list[i];
 				file.fixSize(tskfs);
 				file.fileName = appendedName + file._fileName;
-				if (disk.fs.isVirtual && (file.fileCategory == FileCategory.unreadable))
+				if (fs != null && fs.isVirtual && (file.fileCategory == FileCategory.unreadable))
 					file.fileCategory = FileCategory.@virtual;
-				if (disk.fs.isVirtual && (file.fileCategory == FileCategory.undelete))
+				if (fs != null && fs.isVirtual && (file.fileCategory == FileCategory.undelete))
 					file.fileCategory = FileCategory.virtualU;
 				var cat = file.fileCategory;
 				// Only files that stay unreadable or undelete after the remapping above take space
