@@ -80,6 +80,7 @@ namespace NortaRo
         // Token: 0x0600008B RID: 139 RVA: 0x00004FFC File Offset: 0x000031FC
         private void OnDispose()
         {
+            unmap();
         }
 
         // Token: 0x06000014 RID: 20
