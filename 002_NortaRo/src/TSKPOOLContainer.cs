@@ -13,13 +13,14 @@ namespace NortaRo
         }
 
         /// <summary>
-        /// The pool pointer is not cleared after closing, so calling this twice closes it twice.
+        /// The pool pointer is cleared after closing, so calling this twice closes it once.
         /// </summary>
         private unsafe void free_struct()
         {
             _TSK_POOL_INFO *_pool = pool;
             if (_pool != null)
             {
+                pool = null;
                 Module1.tsk_pool_close(_pool);
             }
             GC.KeepAlive(this);
