@@ -17,13 +17,17 @@ namespace NortaRo
 		}
 
 		/// <summary>
-		/// Unlike the other release methods, this has no null check and does not clear m_lp, so it
-		/// relies on running only once.
+		/// Like the other release methods, this checks for null and clears m_lp, so it
+		/// may run more than once.
 		/// </summary>
 		private unsafe void ReleaseNative()
 		{
-			Module1.scrap__exfat_xscan_loop(m_lp);
-			Module1.delete(m_lp, 80uL);
+			if (m_lp != null)
+			{
+				Module1.scrap__exfat_xscan_loop(m_lp);
+				Module1.delete(m_lp, 80uL);
+				m_lp = null;
+			}
 			GC.KeepAlive(this);
 		}
 
