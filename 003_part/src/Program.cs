@@ -74,9 +74,9 @@ class Program
                 using var robocopyProc = Process.Start(robocopyInfo)!;
                 robocopyProc.WaitForExit();
                 var rct = robocopyProc.ExitCode;
-                // Robocopy exit codes up to 8 report success or partial differences; higher codes
+                // Robocopy exit codes below 8 report success or partial differences; 8 and higher
                 // mean the copy failed.
-                if (rct is < 0 or > 8)
+                if (rct is < 0 or >= 8)
                 {
                     throw new Exception("Copy .net failed!");
                 }
