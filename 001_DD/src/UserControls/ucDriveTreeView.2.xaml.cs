@@ -458,8 +458,8 @@ namespace DD.UserControls
 		}
 
 		/// <summary>
-		/// The flag is flipped before write(). If the write fails, the flag stays flipped and only
-		/// an error dialog is shown.
+		/// The flag is flipped before write(). If the write fails, the flag is flipped back and an
+		/// error dialog is shown.
 		/// </summary>
 		public void ChangeProtectionState(DiskInfoWrapper data)
 		{
@@ -471,6 +471,7 @@ namespace DD.UserControls
 			data.VC.isActive = !data.VC.isActive;
 			if (!data.VC.write())
 			{
+				data.VC.isActive = !data.VC.isActive;
 				CustomMessageBoxWindow messageBox = new CustomMessageBoxWindow(DD.Resources.Strings.Default_aspx.msg2981, DD.Resources.Strings.Default_aspx.msg2980, MessageBoxButton.OK, MessageBoxImage.Error);
 				messageBox.OkButtonText = DD.Resources.Strings.Default_aspx.msgok;
 				Global.Instance.OverlayVisible = true;
