@@ -342,6 +342,7 @@ namespace DD.ViewModels
         this.SelectedItem.VC.patterns.RemoveAt(vaultPattern.index);
         this.SelectedItem.VC.patternFlags.RemoveAt(vaultPattern.index);
         this.SelectedItem.VC.write();
+        this.VaultPatterns = this.SelectedItem.vaultPatterns;
       }
       else
       {
@@ -358,6 +359,7 @@ namespace DD.ViewModels
         return;
       this.SelectedItem.VC.resetRV();
       this.SelectedItem.VC = this.SelectedItem.dInfo.vaultConf;
+      this.SelectedItem = this.SelectedItem;
     }
 
     /// <summary>
