@@ -1049,13 +1049,12 @@ namespace DD.classes
         {
             get
             {
-                if (dInfo == null)
+                if (dInfo == null || dInfo.smartInfo == null)
                     return "";
 
                 string text = "";
 
-                // The SSD health line appears only for a positive level. This getter reads
-                // smartInfo without a null check.
+                // The SSD health line appears only for a positive level.
                 if (dInfo.smartInfo.ssdHealthLevel() > 0)
                 {
                     text = Strings.msg0799 + " " + dInfo.smartInfo.ssdHealthLevel().ToString() + "% \n";
