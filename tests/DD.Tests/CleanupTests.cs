@@ -78,6 +78,18 @@ public class CleanupTests : IDisposable
     }
 
     [Fact]
+    public void RemovedFileLeavesTheAllFilesListsOfItsAncestors()
+    {
+        ExistingFolder tree = Scan();
+        var docs = (ExistingFolder)folders[Path.Combine(root, "docs")];
+        var b = (ExistingFile)files[Path.Combine(root, "docs", "deep", "b.txt")];
+        ((ExistingFolder)b.parent).removeObject(b);
+        tree.allFiles.sort = FolderObjectSort.BySizeReverted;
+        Assert.Equal(new[] { "big.bin", "a.txt" }, tree.allFiles.children.Select(f => f.name));
+        Assert.Equal(new[] { "a.txt" }, docs.allFiles.children.Select(f => f.name));
+    }
+
+    [Fact]
     public void PathsGoneSinceTheScanReportTheirNotFoundErrors()
     {
         Scan();
