@@ -66,4 +66,26 @@ public class LauncherTests : IDisposable
         MakeVersion(part, "10.0.1", true);
         Assert.Throws<Exception>(() => CopyDirectory(Path.Combine(root, "dotnet"), Path.Combine(root, "local"), part));
     }
+
+    [Fact]
+    public void ThrowsWhenSomeFilesCouldNotBeCopied()
+    {
+        // Robocopy exits with 8 when some files could not be copied.
+        const string part = @"host\fxr";
+        MakeVersion(part, "9.0.1", true);
+        var bin = Path.Combine(root, "bin");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "robocopy"), "#!/bin/sh\nexit 8\n");
+        File.SetUnixFileMode(Path.Combine(bin, "robocopy"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            Assert.Throws<Exception>(() => CopyDirectory(Path.Combine(root, "dotnet"), Path.Combine(root, "local"), part));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
 }
