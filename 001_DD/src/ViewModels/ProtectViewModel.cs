@@ -84,6 +84,7 @@ namespace DD.ViewModels
           Global.Instance.OverlayVisible = false;
           Logger.Info("can't write VaultConfig");
           active = false;
+          this.SelectedItem.VC.isActive = active;
         }
       }
       if (active)
