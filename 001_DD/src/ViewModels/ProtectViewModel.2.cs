@@ -206,6 +206,7 @@ namespace DD.ViewModels
 
                     Logger.Info("can't write VaultConfig");
                     active = false;
+                    SelectedItem.VC.isActive = active;
                 }
             }
 
