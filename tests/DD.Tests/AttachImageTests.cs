@@ -2,7 +2,7 @@ using NortaRo;
 using Xunit;
 
 /// <summary>
-/// Job 5: attaching a disk image (DisksEnumerator.AttachImage, as the attach command calls it)
+/// Attaching a disk image (DisksEnumerator.AttachImage, as the attach command calls it)
 /// lists the disk with its partitions; detaching removes them.
 /// </summary>
 [Collection("DisksEnumerator.selected")]

@@ -1,7 +1,7 @@
 using NortaRo;
 using Xunit;
 
-/// <summary>Issue 7: the filters, marks and the stream of a found file, after a scan of all methods.</summary>
+/// <summary>The filters, marks and the stream of a found file, after a scan of all methods.</summary>
 [Collection("DisksEnumerator.selected")]
 public class BrowseTests : IDisposable
 {

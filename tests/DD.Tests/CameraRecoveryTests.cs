@@ -4,7 +4,7 @@ using NortaRo;
 using Xunit;
 
 /// <summary>
-/// Job 12: camera media recovery. The camera scan (Scanner.beginScan with stGPRScan and the
+/// Camera media recovery. The camera scan (Scanner.beginScan with stGPRScan and the
 /// parameters GPRStartView gives) rebuilds an MP4 whose clusters another file's clusters split,
 /// and the recovery writes it whole.
 /// </summary>

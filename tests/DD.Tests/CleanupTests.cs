@@ -4,7 +4,7 @@ using NortaRo.Cleanup;
 using NortaRo.Cleanup.Remover;
 using Xunit;
 
-// Clean up (issue 18): the size analysis and the removal, through the NortaRo engine as the
+// Clean up: the size analysis and the removal, through the NortaRo engine as the
 // clean-up screens call it (FolderSizeScanner.Scan, FileRemover, ExistingFolder.removeObject).
 public class CleanupTests : IDisposable
 {

@@ -3,7 +3,7 @@ using NortaRo;
 using Xunit;
 
 /// <summary>
-/// Issue 24: the deep scan (Scanner.beginScan, as StorageResultViewModel.StartScan starts it)
+/// The deep scan (Scanner.beginScan, as StorageResultViewModel.StartScan starts it)
 /// finds the files of a volume that the quick scan can no longer open (its boot sectors or
 /// superblock zeroed) from its file system's own records: each file keeps its name, folder and
 /// size in its file system's group, survives a session save and load, reads through the file

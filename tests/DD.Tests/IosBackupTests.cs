@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 using NortaRo;
 using Xunit;
 
-// iPhone backup (issue 13): a backup folder in the usual backup place, found by the disk list,
+// iPhone backup: a backup folder in the usual backup place, found by the disk list,
 // scanned with the normal Scan, and its chats and contacts recovered as the exported pages.
 [Collection("DisksEnumerator.selected")]
 public class IosBackupTests : IDisposable

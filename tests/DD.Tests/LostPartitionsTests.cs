@@ -2,7 +2,7 @@ using NortaRo;
 using Xunit;
 
 /// <summary>
-/// Job 10: the lost-partition scan (Scanner.beginScan with stLostPartitions, as
+/// The lost-partition scan (Scanner.beginScan with stLostPartitions, as
 /// StorageStartViewModel starts it) finds the file systems of a disk whose partition table is
 /// blank and adds them to the disk as virtual partitions.
 /// </summary>

@@ -4,7 +4,7 @@ using DokanNet;
 using NortaRo;
 using Xunit;
 
-/// <summary>Issue 15: the Dokan file-system callbacks of a mounted session (MountSession), called as the driver would.</summary>
+/// <summary>The Dokan file-system callbacks of a mounted session (MountSession), called as the driver would.</summary>
 [Collection("DisksEnumerator.selected")]
 public class MountTests : IDisposable
 {

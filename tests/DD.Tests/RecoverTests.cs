@@ -2,7 +2,7 @@
 using NortaRo;
 using Xunit;
 
-/// <summary>Issue 8: recovering the marked files of a scan to a folder with SessionManager.recoverFiles.</summary>
+/// <summary>Recovering the marked files of a scan to a folder with SessionManager.recoverFiles.</summary>
 [Collection("DisksEnumerator.selected")]
 public class RecoverTests : IDisposable
 {

@@ -1,7 +1,7 @@
 using NortaRo;
 using Xunit;
 
-/// <summary>Issue 6: quick and deep scans of an image, through Scanner.shared.beginScan.</summary>
+/// <summary>Quick and deep scans of an image, through Scanner.shared.beginScan.</summary>
 [Collection("DisksEnumerator.selected")]
 public class ScanTests
 {

@@ -2,7 +2,7 @@
 using NortaRo;
 using Xunit;
 
-/// <summary>Issue 9: saving a scan session and loading it again (SessionManager.saveSession/loadSession).</summary>
+/// <summary>Saving a scan session and loading it again (SessionManager.saveSession/loadSession).</summary>
 [Collection("DisksEnumerator.selected")]
 public class SessionTests : IDisposable
 {

@@ -1,7 +1,7 @@
 using NortaRo;
 using Xunit;
 
-// Remote disks over SSH (issue 14), against the OpenSSH server that tests/setup/t3.sh starts on
+// Remote disks over SSH, against the OpenSSH server that tests/setup/t3.sh starts on
 // 127.0.0.1:2222 with the account ddtest and a loop device over /var/lib/ddtests/ssh-fat.img, a
 // FAT16 file system holding REMOTE.BIN.
 [Collection("DisksEnumerator.selected")]
