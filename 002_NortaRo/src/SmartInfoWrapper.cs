@@ -6,14 +6,10 @@ using NortaRo;
 
 namespace NortaRo
 {
-    // Token: 0x02000006 RID: 6
     public partial class SmartInfoWrapper : IDisposable
     {
-        // Token: 0x04000011 RID: 17
         internal unsafe SmartInfo* smart;
-        // Token: 0x04000012 RID: 18
         internal readonly object _smartLock = new object();
-        // Token: 0x0600001F RID: 31 RVA: 0x00005304 File Offset: 0x00003504
         internal unsafe void unmap()
         {
             // unmap takes the same lock as every reader, so no getter can use the native SmartInfo
@@ -32,12 +28,10 @@ namespace NortaRo
                 }
             }
         }
-        // Token: 0x06000012 RID: 18
         public unsafe SmartInfoWrapper()
         {
         }
 
-        // Token: 0x0600008A RID: 138 RVA: 0x00004F24 File Offset: 0x00003124
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
@@ -48,7 +42,6 @@ namespace NortaRo
             OnFinalize();
         }
 
-        // Token: 0x06000013 RID: 19
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsCapable()
         {
@@ -77,13 +70,11 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x0600008B RID: 139 RVA: 0x00004FFC File Offset: 0x000031FC
         private void OnDispose()
         {
             unmap();
         }
 
-        // Token: 0x06000014 RID: 20
         public unsafe SmartStatus status()
         {
             if (smart == null)
@@ -112,7 +103,6 @@ namespace NortaRo
             return SmartStatus.Unknown;
         }
 
-        // Token: 0x0600008D RID: 141 RVA: 0x000050A4 File Offset: 0x000032A4
         private unsafe void OnFinalize()
         {
             // The finalizer path takes no lock. The pointer is nulled after release so it is freed
@@ -127,7 +117,6 @@ namespace NortaRo
             }
         }
 
-        // Token: 0x06000015 RID: 21
         public unsafe SmartStatus temperatureStatus()
         {
             if (smart == null)
@@ -156,7 +145,6 @@ namespace NortaRo
             return SmartStatus.Unknown;
         }
 
-        // Token: 0x06000016 RID: 22
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool refresh()
         {
@@ -179,7 +167,6 @@ namespace NortaRo
             return true;
         }
 
-        // Token: 0x06000017 RID: 23
         public unsafe int ssdHealthLevel()
         {
             // The numeric getters return 0 when there is no native data, so callers cannot tell
@@ -201,7 +188,6 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x06000018 RID: 24
         public unsafe int ssdHealthStatus()
         {
             int result;
@@ -221,7 +207,6 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x06000019 RID: 25
         public unsafe int diskTemperature()
         {
             int result;
@@ -241,7 +226,6 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x0600001A RID: 26
         public unsafe int diskUptime()
         {
             int result;
@@ -260,7 +244,6 @@ namespace NortaRo
             GC.KeepAlive(this);
             return result;
         }
-        // Token: 0x0600001B RID: 27
         public unsafe int diskPowerCycles()
         {
             int result;
@@ -280,7 +263,6 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x0600001C RID: 28
         public unsafe long diskHostReads()
         {
             long result;
@@ -302,7 +284,6 @@ namespace NortaRo
             return result;
         }
 
-        // Token: 0x0600001D RID: 29
         public unsafe long diskHostWrites()
         {
             long result;

@@ -6,12 +6,10 @@ using NortaRo;
 
 namespace NortaRo
 {
-    // Token: 0x0200000D RID: 13
     public partial class VaultConfig: IDisposable
     {
         private unsafe void* vaultConf;
 
-        // Token: 0x0600004E RID: 78 RVA: 0x000056A0 File Offset: 0x000038A0
         private unsafe void _clearConf()
         {
             // The rod is taken from the held basket frame and demolished. The field is nulled in
@@ -24,7 +22,6 @@ namespace NortaRo
             vaultConf = null;
         }
 
-        // Token: 0x06000050 RID: 80 RVA: 0x000056DC File Offset: 0x000038DC
         public void restoreDefaults()
         {
             unsafe {
@@ -42,7 +39,6 @@ namespace NortaRo
             _updateInfo();
         }
 
-        // Token: 0x06000051 RID: 81 RVA: 0x00005718 File Offset: 0x00003918
         public void resetRV()
         {
             // This acts only through the service by device path and does not touch vaultConf.
@@ -52,10 +48,8 @@ namespace NortaRo
 
         private string path;
 
-        // Token: 0x04000033 RID: 51
         public bool isActive;
 
-        // Token: 0x0600004B RID: 75
         public unsafe VaultConfig(DiskInfo disk)
         {
             // The device path is captured once. Every later service call addresses the volume by
@@ -65,7 +59,6 @@ namespace NortaRo
             _updateInfo();
         }
 
-        // Token: 0x0600004F RID: 79 RVA: 0x00005560 File Offset: 0x00003760
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
@@ -78,19 +71,16 @@ namespace NortaRo
             OnDispose();
         }
 
-        // Token: 0x06000054 RID: 84 RVA: 0x000055AC File Offset: 0x000037AC
         private void OnDispose()
         {
             _clearConf();
         }
 
-        // Token: 0x06000055 RID: 85 RVA: 0x00005768 File Offset: 0x00003968
         private void OnFinalize()
         {
             OnDispose();
         }
 
-        // Token: 0x06000056 RID: 86 RVA: 0x00005450 File Offset: 0x00003650
         public void Dispose()
         {
             Dispose(true);
