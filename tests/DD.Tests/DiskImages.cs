@@ -1,7 +1,7 @@
 using System.Diagnostics;
 
 /// <summary>
-/// Small disk images for the t1 tests: file systems made by the Debian tools (tests/setup/t1.sh)
+/// Small disk images for the tests: file systems made by the Debian tools (tests/setup/disk-images.sh)
 /// and DOS partition tables written here.
 /// </summary>
 static class DiskImages

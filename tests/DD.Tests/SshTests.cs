@@ -1,7 +1,7 @@
 using NortaRo;
 using Xunit;
 
-// Remote disks over SSH, against the OpenSSH server that tests/setup/t3.sh starts on
+// Remote disks over SSH, against the OpenSSH server that tests/setup/ssh-server.sh starts on
 // 127.0.0.1:2222 with the account ddtest and a loop device over /var/lib/ddtests/ssh-fat.img, a
 // FAT16 file system holding REMOTE.BIN.
 [Collection("DisksEnumerator.selected")]
@@ -26,7 +26,7 @@ public class SshTests : IDisposable
         DiskInfo disk = null;
         using var done = new ManualResetEventSlim();
         DisksEnumerator.shared.connectSHH(Host, Port, User, password, false, (e, d) => { error = e; disk = d; done.Set(); });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no answer from connectSHH (is tests/setup/t3.sh run?)");
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no answer from connectSHH (is tests/setup/ssh-server.sh run?)");
         return (error, disk);
     }
 

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# What the t1 tests need: mkfs.fat (dosfstools), mkfs.exfat (exfatprogs), mkfs.ext4 (e2fsprogs)
+# What the disk images of the tests need: mkfs.fat (dosfstools), mkfs.exfat (exfatprogs), mkfs.ext4 (e2fsprogs)
 # and mkntfs/ntfscp (ntfs-3g) make the file systems of small test images, wimlib-imagex (wimtools)
 # writes folders into an NTFS image, ewfacquire (ewf-tools) an EnCase image; libtsk19 reads them.
 set -euo pipefail

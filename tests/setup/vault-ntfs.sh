@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# What the t2 tests need: mkntfs (ntfs-3g) to make the small NTFS volume of the vault tests.
+# What the vault tests need: mkntfs (ntfs-3g) to make their small NTFS volume.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 if ! command -v mkntfs >/dev/null 2>&1; then

@@ -35,7 +35,7 @@ chmod 644 "$img" "$dir/REMOTE.BIN"
 # Where loop devices cannot be attached (some containers), the test reads another disk the
 # server lists.
 if [ -z "$(losetup -j "$img" 2>/dev/null)" ]; then
-  losetup -f -r "$img" 2>/dev/null || echo "t3.sh: no loop device for $img" >&2
+  losetup -f -r "$img" 2>/dev/null || echo "ssh-server.sh: no loop device for $img" >&2
 fi
 
 ssh-keygen -A >/dev/null
@@ -64,5 +64,5 @@ for _ in $(seq 50); do
   fi
   sleep 0.2
 done
-echo "t3.sh: sshd does not answer on 127.0.0.1:2222" >&2
+echo "ssh-server.sh: sshd does not answer on 127.0.0.1:2222" >&2
 exit 1
