@@ -357,7 +357,7 @@ namespace NortaRo
         /// <summary>
         /// Connects to an SSH host and adds its disks; complete gets an error text or the host disk.
         /// </summary>
-        public void connectSHH(string host, ushort port, string username, string password, bool save, CompleteDiskCallback complete)
+        public void connectSSH(string host, ushort port, string username, string password, bool save, CompleteDiskCallback complete)
         {
             var connection = SSHConnection.connectionTo(host, port, username, password);
             if (connection == null)

@@ -18,15 +18,15 @@ public class SshTests : IDisposable
         if (Directory.Exists(output)) Directory.Delete(output, true);
     }
 
-    // As NewConnectionWindow does: DisksEnumerator.connectSHH, the answer on another thread.
+    // As NewConnectionWindow does: DisksEnumerator.connectSSH, the answer on another thread.
     static (string error, DiskInfo disk) Connect(string password)
     {
         DisksEnumerator.shared.startWatch();
         string error = null;
         DiskInfo disk = null;
         using var done = new ManualResetEventSlim();
-        DisksEnumerator.shared.connectSHH(Host, Port, User, password, false, (e, d) => { error = e; disk = d; done.Set(); });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no answer from connectSHH (is tests/setup/ssh-server.sh run?)");
+        DisksEnumerator.shared.connectSSH(Host, Port, User, password, false, (e, d) => { error = e; disk = d; done.Set(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no answer from connectSSH (is tests/setup/ssh-server.sh run?)");
         return (error, disk);
     }
 

@@ -63,7 +63,7 @@ namespace DD.Windows
             {
                 realPort = Convert.ToUInt16(txtPort.Text);
             }
-            NortaRo.DisksEnumerator.shared.connectSHH(txtIP.Text, realPort, txtUserName.Text, txtPassword.Password, chkSave.IsChecked.Value, CompleteDiskCallback);
+            NortaRo.DisksEnumerator.shared.connectSSH(txtIP.Text, realPort, txtUserName.Text, txtPassword.Password, chkSave.IsChecked.Value, CompleteDiskCallback);
         }
 
         private void CompleteDiskCallback(string error, NortaRo.DiskInfo disk)
