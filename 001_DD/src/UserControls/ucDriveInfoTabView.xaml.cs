@@ -263,11 +263,11 @@ namespace DD.UserControls
 			List<DetailedInfo> ListInfo = new List<DetailedInfo>();
 
 			DiskInfo info = driveInfo.dInfo;
-			// For GroupOrder 300 and 400 the model fields come from the first parent disk rather
+			// For logical volumes and partitions the model fields come from the first parent disk rather
 			// than from the entry itself.
 			if (driveInfo.dInfo != null && driveInfo.dInfo.parents != null && driveInfo.dInfo.parents.Count() > 0)
 			{
-				if ((int)driveInfo.GroupOrder == 300 || (int)driveInfo.GroupOrder == 400)
+				if (driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGLogicalVolumes || driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGPartitions)
 				{
 					info = driveInfo.dInfo.parents.First();
 				}
@@ -296,10 +296,10 @@ namespace DD.UserControls
 			uc.lvInfo.ItemsSource = uc.Info;
 			lvInfo.Items.Add(uc);
 
-			// For GroupOrder 100 and 200 a block is added for each child, headed by the child's
-			// label. For 300 and 400 one block describes the entry itself, under the msg2712
+			// For hardware disks and RAIDs a block is added for each child, headed by the child's
+			// label. For logical volumes and partitions one block describes the entry itself, under the msg2712
 			// header.
-			if ((int)driveInfo.GroupOrder == 100 || (int)driveInfo.GroupOrder == 200)
+			if (driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGHardwareDisks || driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGRaids)
 			{
 			    for (int i = 0; i < driveInfo.dInfo.children.Count(); i++)
 			        SetMoreInfo(driveInfo.dInfo.children[i], driveInfo.dInfo.children[i].label);
@@ -307,7 +307,7 @@ namespace DD.UserControls
 			    return;
 			}
 
-			if ((int)driveInfo.GroupOrder == 300 || (int)driveInfo.GroupOrder == 400)
+			if (driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGLogicalVolumes || driveInfo.GroupOrder == DD.classes.DiskTypeGroup.DTGPartitions)
 			{
 				SetMoreInfo(driveInfo.dInfo);
 				return;
