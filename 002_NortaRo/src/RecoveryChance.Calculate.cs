@@ -28,9 +28,9 @@ namespace NortaRo
             __fileSystem = disk?.fs;
             __isSsdWithTrim = false;
             __isDeepScanFreeSpaceOnly = Scanner.shared.scanFreeSpaceOnly;
-            __isQuickscan = scan.scanType == 1;
-            __isDeepscan = scan.scanType == 0;
-            __isMegascan = scan.scanType == 16;
+            __isQuickscan = scan.scanType == (int)ScanType.QuickScan;
+            __isDeepscan = scan.scanType == (int)ScanType.DeepScan;
+            __isMegascan = scan.scanType == (int)ScanType.MegaScan;
 
             List<AbstractFSObject> all;
             lock (SessionManager.shared.sessionLock)
