@@ -15,8 +15,7 @@ internal partial class Module1
 		CScannerRezult* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.jya(ptr);
 				flag = true;
@@ -31,8 +30,7 @@ internal partial class Module1
 		{
 			// The flag is still false only when the constructor threw. In that case the raw block
 			// is released and the exception keeps propagating, so the storage does not leak.
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -82,8 +80,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void FreeAnsiBuffer(sbyte* pBuff, sbyte* pszFixedBuffer, int nFixedBufferLength)
 	{
-		bool flag = pBuff != pszFixedBuffer;
-		if (flag)
+		if (pBuff != pszFixedBuffer)
 		{
 			Module1.free(pBuff);
 		}
@@ -105,8 +102,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static std.dq* Allocate(std.dn* ptr, ulong _Count)
 	{
-		bool flag = _Count > 4611686018427387903UL;
-		if (flag)
+		if (_Count > 4611686018427387903UL)
 		{
 			Module1.kch();
 		}
@@ -136,8 +132,7 @@ internal partial class Module1
 	internal unsafe static void AllocateWideHeap(ATL.dz* ptr, ulong nBytes)
 	{
 		char* ptr2 = (char*)Module1.malloc(nBytes);
-		bool flag = ptr2 == null;
-		if (flag)
+		if (ptr2 == null)
 		{
 			Module1.ThrowHResult(-2147024882);
 		}
@@ -147,8 +142,7 @@ internal partial class Module1
 	internal unsafe static void AllocateAnsiHeap(ATL.ea* ptr, ulong nBytes)
 	{
 		sbyte* ptr2 = (sbyte*)Module1.malloc(nBytes);
-		bool flag = ptr2 == null;
-		if (flag)
+		if (ptr2 == null)
 		{
 			Module1.ThrowHResult(-2147024882);
 		}
@@ -157,8 +151,7 @@ internal partial class Module1
 
 	internal unsafe static std.dr* Allocate(std.dp* ptr, ulong _Count)
 	{
-		bool flag = _Count > 1152921504606846975UL;
-		if (flag)
+		if (_Count > 1152921504606846975UL)
 		{
 			Module1.kch();
 		}
@@ -181,8 +174,7 @@ internal partial class Module1
 
 	internal unsafe static std.dr** Allocate(std.ds* ptr, ulong _Count)
 	{
-		bool flag = _Count > 2305843009213693951UL;
-		if (flag)
+		if (_Count > 2305843009213693951UL)
 		{
 			Module1.kch();
 		}
@@ -217,8 +209,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int CompareElements(ATL.ba* pElement1, char** pElement2)
 	{
-		bool flag = pElement1 == null || pElement2 == null;
-		if (flag)
+		if (pElement1 == null || pElement2 == null)
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
@@ -241,8 +232,7 @@ internal partial class Module1
 		{
 			// Dividing the maximum by tLeft gives the largest right operand that cannot overflow.
 			// Example: tLeft = 2 allows tRight up to 0x7FFFFFFFFFFFFFFF.
-			bool flag = 18446744073709551615UL / tLeft >= tRight;
-			if (flag)
+			if (18446744073709551615UL / tLeft >= tRight)
 			{
 				result = tLeft * tRight;
 			}
@@ -265,9 +255,8 @@ internal partial class Module1
 	internal static void ThrowLastError()
 	{
 		uint lastError = Module1.GetLastError();
-		bool flag = (int)lastError <= 0;
 		uint num;
-		if (flag)
+		if ((int)lastError <= 0)
 		{
 			num = lastError;
 		}
@@ -291,8 +280,7 @@ internal partial class Module1
 	/// </summary>
 	internal static void ThrowHResult(int hr)
 	{
-		bool flag = hr == -2147024882;
-		if (flag)
+		if (hr == -2147024882)
 		{
 			Module1.AfxThrowMemoryException();
 		}
@@ -357,8 +345,7 @@ internal partial class Module1
 		{
 			// Checking bit 31 after each 8-bit shift tests the high bit of every byte in turn,
 			// from the most significant byte down.
-			bool flag = (dwValue & 2147483648U) != 0U;
-			if (flag)
+			if ((dwValue & 2147483648U) != 0U)
 			{
 				return 0U;
 			}
@@ -381,8 +368,7 @@ internal partial class Module1
 		CDeepAAC* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kdw(ptr, null, 0UL);
 				flag = true;
@@ -395,8 +381,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -416,8 +401,7 @@ internal partial class Module1
 
 	internal unsafe static void FreeWideBuffer(char* pBuff, char* pszFixedBuffer, int nFixedBufferLength)
 	{
-		bool flag = pBuff != pszFixedBuffer;
-		if (flag)
+		if (pBuff != pszFixedBuffer)
 		{
 			Module1.free(pBuff);
 		}
@@ -461,8 +445,7 @@ internal partial class Module1
 	internal unsafe static std.gu* Allocate(std.gr* ptr, ulong _Count)
 	{
 		// 461168601842738790 is floor(2^64 / 40), so _Count * 40 cannot wrap.
-		bool flag = _Count > 461168601842738790UL;
-		if (flag)
+		if (_Count > 461168601842738790UL)
 		{
 			Module1.kch();
 		}
@@ -500,16 +483,14 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int CopyMemorySafe(void* _Destination, ulong _DestinationSize, void* _Source, ulong _SourceSize)
 	{
-		bool flag = _SourceSize == 0UL;
 		int result;
-		if (flag)
+		if (_SourceSize == 0UL)
 		{
 			result = 0;
 		}
 		else
 		{
-			bool flag2 = _Destination == null;
-			if (flag2)
+			if (_Destination == null)
 			{
 				*Module1._errno() = 22;
 				Module1._invalid_parameter_noinfo();
@@ -517,8 +498,7 @@ internal partial class Module1
 			}
 			else
 			{
-				bool flag3 = _Source == null;
-				if (flag3)
+				if (_Source == null)
 				{
 					*Module1._errno() = 22;
 					Module1._invalid_parameter_noinfo();
@@ -528,8 +508,7 @@ internal partial class Module1
 				{
 					// The copy is refused outright rather than truncated when the destination is
 					// too small.
-					bool flag4 = _DestinationSize < _SourceSize;
-					if (flag4)
+					if (_DestinationSize < _SourceSize)
 					{
 						*Module1._errno() = 34;
 						Module1._invalid_parameter_noinfo();
@@ -555,8 +534,7 @@ internal partial class Module1
 		CDeepAEP* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kgn(ptr, null, 0UL);
 				flag = true;
@@ -569,8 +547,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -595,8 +572,7 @@ internal partial class Module1
 		CDeepAIF* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.khh(ptr, null, 0UL);
 				flag = true;
@@ -609,8 +585,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -635,8 +610,7 @@ internal partial class Module1
 		CDeepAMR* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kia(ptr, null, 0UL);
 				flag = true;
@@ -649,8 +623,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -676,8 +649,7 @@ internal partial class Module1
 	internal unsafe static char* Allocate(std.ih* ptr, ulong _Count)
 	{
 		// A count above 2^63 - 1 would overflow when doubled for two-byte characters.
-		bool flag = _Count > 9223372036854775807UL;
-		if (flag)
+		if (_Count > 9223372036854775807UL)
 		{
 			Module1.kch();
 		}
@@ -713,8 +685,7 @@ internal partial class Module1
 		CDeepASF* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kjx(ptr, null, 0UL);
 				flag = true;
@@ -727,8 +698,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -753,8 +723,7 @@ internal partial class Module1
 		CDeepBKF* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kkp(ptr, null, 0UL);
 				flag = true;
@@ -767,8 +736,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -798,8 +766,7 @@ internal partial class Module1
 		CDeepBPN* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.klr(ptr, null, 0UL);
 				flag = true;
@@ -812,8 +779,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -833,8 +799,7 @@ internal partial class Module1
 		CDeepC4D* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kmb(ptr, null, 0UL);
 				flag = true;
@@ -847,8 +812,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -883,8 +847,7 @@ internal partial class Module1
 		CDeepCST* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.knj(ptr, null, 0UL);
 				flag = true;
@@ -897,8 +860,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -928,8 +890,7 @@ internal partial class Module1
 		CDeepDMF* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kok(ptr, null, 0UL);
 				flag = true;
@@ -942,8 +903,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1021,8 +981,7 @@ internal partial class Module1
 		CDeepDOC* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kpg(ptr, null, 0UL);
 				flag = true;
@@ -1035,8 +994,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1160,8 +1118,7 @@ internal partial class Module1
 	internal unsafe static void Destroy(std.mq* self)
 	{
 		ulong num = (ulong)(*(long*)self);
-		bool flag = num != 0UL;
-		if (flag)
+		if (num != 0UL)
 		{
 			Module1.kqx(num);
 		}
@@ -1169,8 +1126,7 @@ internal partial class Module1
 
 	internal unsafe static std._Container_proxy* Allocate(std.dy* ptr, ulong _Count)
 	{
-		bool flag = _Count > 1152921504606846975UL;
-		if (flag)
+		if (_Count > 1152921504606846975UL)
 		{
 			Module1.kch();
 		}
@@ -1195,8 +1151,7 @@ internal partial class Module1
 	{
 		// 384307168202282325 is floor(2^64 / 48), the largest count whose byte size fits in 64
 		// bits.
-		bool flag = _Count > 384307168202282325UL;
-		if (flag)
+		if (_Count > 384307168202282325UL)
 		{
 			Module1.kch();
 		}
@@ -1219,8 +1174,7 @@ internal partial class Module1
 
 	internal unsafe static std.mh* Allocate(std.lu* ptr, ulong _Count)
 	{
-		bool flag = _Count > 576460752303423487UL;
-		if (flag)
+		if (_Count > 576460752303423487UL)
 		{
 			Module1.kch();
 		}
@@ -1243,8 +1197,7 @@ internal partial class Module1
 
 	internal unsafe static uint* Allocate(std.lo* ptr, ulong _Count)
 	{
-		bool flag = _Count > 4611686018427387903UL;
-		if (flag)
+		if (_Count > 4611686018427387903UL)
 		{
 			Module1.kch();
 		}
@@ -1267,8 +1220,7 @@ internal partial class Module1
 
 	internal unsafe static std.lj* Allocate(std.lw* ptr, ulong _Count)
 	{
-		bool flag = _Count > 461168601842738790UL;
-		if (flag)
+		if (_Count > 461168601842738790UL)
 		{
 			Module1.kch();
 		}
@@ -1291,8 +1243,7 @@ internal partial class Module1
 
 	internal unsafe static std.ll* Allocate(std.lx* ptr, ulong _Count)
 	{
-		bool flag = _Count > 384307168202282325UL;
-		if (flag)
+		if (_Count > 384307168202282325UL)
 		{
 			Module1.kch();
 		}
@@ -1325,8 +1276,7 @@ internal partial class Module1
 
 	internal unsafe static uint** Allocate(std.ma* ptr, ulong _Count)
 	{
-		bool flag = _Count > 2305843009213693951UL;
-		if (flag)
+		if (_Count > 2305843009213693951UL)
 		{
 			Module1.kch();
 		}
@@ -1349,8 +1299,7 @@ internal partial class Module1
 
 	internal unsafe static std.ia* Allocate(std.kv* ptr, ulong _Count)
 	{
-		bool flag = _Count > 576460752303423487UL;
-		if (flag)
+		if (_Count > 576460752303423487UL)
 		{
 			Module1.kch();
 		}
@@ -1446,8 +1395,7 @@ internal partial class Module1
 		CDeepDV* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kvy(ptr, null, 0UL);
 				flag = true;
@@ -1460,8 +1408,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1516,8 +1463,7 @@ internal partial class Module1
 		CDeepFH* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.kza(ptr, null, 0UL);
 				flag = true;
@@ -1530,8 +1476,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1561,8 +1506,7 @@ internal partial class Module1
 		CDeepFLV* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.lab(ptr, null, 0UL);
 				flag = true;
@@ -1575,8 +1519,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1601,8 +1544,7 @@ internal partial class Module1
 		CDeepFP7* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.lav(ptr, null, 0UL);
 				flag = true;
@@ -1615,8 +1557,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1636,8 +1577,7 @@ internal partial class Module1
 		CDeepGIF* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.lbf(ptr, null, 0UL);
 				flag = true;
@@ -1650,8 +1590,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1696,8 +1635,7 @@ internal partial class Module1
 		CDeepIND* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.ldg(ptr, null, 0UL);
 				flag = true;
@@ -1710,8 +1648,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1764,8 +1701,7 @@ internal partial class Module1
 		CDeepJPG* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.les(ptr, null, 0UL);
 				flag = true;
@@ -1778,8 +1714,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1807,8 +1742,7 @@ internal partial class Module1
 		CDeepKDBX* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.lfp(ptr, null, 0UL);
 				flag = true;
@@ -1821,8 +1755,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
@@ -1852,8 +1785,7 @@ internal partial class Module1
 		CDeepM2TS* result;
 		try
 		{
-			bool flag2 = ptr != null;
-			if (flag2)
+			if (ptr != null)
 			{
 				result = Module1.lgq(ptr, null, 0UL);
 				flag = true;
@@ -1866,8 +1798,7 @@ internal partial class Module1
 		}
 		finally
 		{
-			bool flag3 = !flag;
-			if (flag3)
+			if (!flag)
 			{
 				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
 			}
