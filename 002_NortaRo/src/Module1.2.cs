@@ -26,7 +26,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -59,7 +59,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -87,7 +87,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -115,7 +115,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -143,7 +143,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -175,8 +175,8 @@ internal partial class Module1
 
     internal static ulong MovByteSwap8(ulong val)
     {
-        val = ((val >> 8 ^ val << 8) & (ulong)71777214294589695L) ^ val << 8;
-        val = ((val >> 16 ^ val << 16) & (ulong)281470681808895L) ^ val << 16;
+        val = ((val >> 8 ^ val << 8) & 71777214294589695L) ^ val << 8;
+        val = ((val >> 16 ^ val << 16) & 281470681808895L) ^ val << 16;
         // An unsigned shift brings in zeros, so no mask is needed here, unlike the signed version.
         return (val >> 32) | val << 32;
     }
@@ -233,7 +233,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -310,7 +310,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -363,7 +363,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -411,7 +411,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -444,7 +444,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -461,8 +461,8 @@ internal partial class Module1
 
     internal static ulong PsdByteSwap8(ulong val)
     {
-        val = ((val >> 8 ^ val << 8) & (ulong)71777214294589695L) ^ val << 8;
-        val = ((val >> 16 ^ val << 16) & (ulong)281470681808895L) ^ val << 16;
+        val = ((val >> 8 ^ val << 8) & 71777214294589695L) ^ val << 8;
+        val = ((val >> 16 ^ val << 16) & 281470681808895L) ^ val << 16;
         return (val >> 32) | val << 32;
     }
 
@@ -499,7 +499,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -621,7 +621,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -649,7 +649,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -677,7 +677,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -715,7 +715,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -743,7 +743,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -776,7 +776,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -808,8 +808,8 @@ internal partial class Module1
 
     internal static ulong SmartByteSwap8(ulong val)
     {
-        val = ((val >> 8 ^ val << 8) & (ulong)71777214294589695L) ^ val << 8;
-        val = ((val >> 16 ^ val << 16) & (ulong)281470681808895L) ^ val << 16;
+        val = ((val >> 8 ^ val << 8) & 71777214294589695L) ^ val << 8;
+        val = ((val >> 16 ^ val << 16) & 281470681808895L) ^ val << 16;
         return (val >> 32) | val << 32;
     }
 
@@ -831,7 +831,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -859,7 +859,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -918,7 +918,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -1039,7 +1039,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -1072,7 +1072,7 @@ internal partial class Module1
         }
         catch
         {
-            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), (void*)memory);
+            ___CxxCallUnwindDelDtor((delegate*<void*, void>)(&kbq), memory);
             throw;
         }
     }
@@ -1414,15 +1414,15 @@ internal partial class Module1
 
     internal static ulong SwapBytes8First(ulong val)
     {
-        val = ((val >> 8 ^ val << 8) & (ulong)71777214294589695L) ^ val << 8;
-        val = ((val >> 16 ^ val << 16) & (ulong)281470681808895L) ^ val << 16;
+        val = ((val >> 8 ^ val << 8) & 71777214294589695L) ^ val << 8;
+        val = ((val >> 16 ^ val << 16) & 281470681808895L) ^ val << 16;
         return (val >> 32) | val << 32;
     }
 
     internal static ulong SwapBytes8Second(ulong val)
     {
-        val = ((val >> 8 ^ val << 8) & (ulong)71777214294589695L) ^ val << 8;
-        val = ((val >> 16 ^ val << 16) & (ulong)281470681808895L) ^ val << 16;
+        val = ((val >> 8 ^ val << 8) & 71777214294589695L) ^ val << 8;
+        val = ((val >> 16 ^ val << 16) & 281470681808895L) ^ val << 16;
         return (val >> 32) | val << 32;
     }
 

@@ -70,7 +70,7 @@ internal partial class Module1
 		// The payload length is in bytes, two per character. Example: 5 characters write 10 bytes.
 		uint num = (uint)((ulong)Module1.otd((ATL.cy*)str) * 2UL);
 		char* source = Module1.osd((ATL.cy*)str);
-		Module1.osn(self, (void*)source, num);
+		Module1.osn(self, source, num);
 		return self;
 	}
 
@@ -936,7 +936,7 @@ internal partial class Module1
 		val = (((val >> 16) ^ (val << 16)) & 281470681808895L) ^ (val << 16);
 		// The low half is masked after the arithmetic right shift so that sign bits do not spill
 		// into the result's lower 32 bits.
-		return ((val >> 32) & (long)uint.MaxValue) | (val << 32);
+		return ((val >> 32) & uint.MaxValue) | (val << 32);
 	}
 
 	internal unsafe static CRuntimeClass* DeepBaseClass16()
