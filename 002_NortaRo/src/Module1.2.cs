@@ -1101,11 +1101,7 @@ internal partial class Module1
 
         if (!string.IsNullOrEmpty(path2) && !(path2 == "\\"))
         {
-            var text = path2.TrimStart('\\');
-            var text2 = text.TrimEnd('\\');
-            var text3 = @"\";
-
-            return path1.TrimEnd('\\') + text3 + text2;
+            return path1.TrimEnd('\\') + @"\" + path2.TrimStart('\\').TrimEnd('\\');
         }
 
         return path1;

@@ -69,8 +69,7 @@ internal partial class Module1
 		Module1.AfxWriteStringLength(self, (ulong)Module1.otd((ATL.cy*)str), 1);
 		// The payload length is in bytes, two per character. Example: 5 characters write 10 bytes.
 		uint num = (uint)((ulong)Module1.otd((ATL.cy*)str) * 2UL);
-		char* source = Module1.osd((ATL.cy*)str);
-		Module1.osn(self, source, num);
+		Module1.osn(self, Module1.osd((ATL.cy*)str), num);
 		return self;
 	}
 
@@ -213,8 +212,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		char* v = *pElement2;
-		return (Module1.osk(pElement1, v) == 0) ? 1 : 0;
+		return (Module1.osk(pElement1, *pElement2) == 0) ? 1 : 0;
 	}
 
 	/// <summary>
