@@ -155,7 +155,7 @@ namespace NortaRo
         {
             // Byte and KB values keep the raw count or two decimals; from MB up, whole numbers
             // print without decimals.
-            double v = (double)_size*0.0009765625;
+            double v = _size*0.0009765625;
             bool c = v < 1.0;
             if(c)
                 return String.Format("{0} bytes", _size);
@@ -172,7 +172,7 @@ namespace NortaRo
                 
                 // The Int32 cast only checks for a whole number; the value here is always below
                 // 1024, so it cannot overflow.
-                c = v == (double)(Int32)v;
+                c = v == (Int32)v;
                 String f = c ? "{0:f0} MB" : "{0:f2} MB";
                 return String.Format(f, v3);
             }
@@ -182,7 +182,7 @@ namespace NortaRo
             if (c)
             {
                 double v3 = (double)v;
-                c = v == (double)(Int32)v;
+                c = v == (Int32)v;
                 String f = c ? "{0:f0} GB" : "{0:f2} GB";
                 return String.Format(f, v3);
             }
@@ -192,7 +192,7 @@ namespace NortaRo
             if (c)
             {
                 double v3 = (double)v;
-                c = v == (double)(Int32)v;
+                c = v == (Int32)v;
                 String f = c ? "{0:f0} TB" : "{0:f2} TB";
                 return String.Format(f, v3);
             }
@@ -201,7 +201,7 @@ namespace NortaRo
             if (v2 < 1.0)
             {
                 double v3 = (double)v;
-                c = v == (double)(Int32)v;
+                c = v == (Int32)v;
                 String f = c ? "{0:f0} PB" : "{0:f2} PB";
                 return String.Format(f, v3);
             }
