@@ -97,7 +97,7 @@ namespace NortaRo
 			nSDictionary["isFH11"] = nSNumber;
 			// minSize is a uint, so it is widened to long for the plist number; initWithDictionary
 			// casts it back to uint.
-			nSNumber = NSObject.Wrap((long)minSize);
+			nSNumber = NSObject.Wrap(minSize);
 			nSDictionary["minSize"] = nSNumber;
 			// Keeps this instance reachable until every field has been read into the dictionary.
 			GC.KeepAlive(this);
