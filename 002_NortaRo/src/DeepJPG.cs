@@ -99,7 +99,7 @@ namespace NortaRo
 			byte* jpg_block = m_jpg_block;
 			if (jpg_block != null)
 			{
-				delete((void*)jpg_block, 1ul);
+				delete(jpg_block, 1ul);
 				m_jpg_block = null;
 			}
 		}
@@ -116,11 +116,11 @@ namespace NortaRo
 				fileSize = m_pixel_motion_photo_size + m_pixel_photo_aec_debug_size + fileSize;
 			}
 			// Raw 24-bit pixel size in bytes: 4000 x 3000 x 24 >> 3 = 36,000,000.
-			ulong num = ((ulong)yres * (ulong)xres * 24L) >> 3;
+			ulong num = ((ulong)yres * xres * 24L) >> 3;
 			// The upper bound is never below 104857600 bytes (100 MiB); a larger image raises it
 			// to its raw pixel size.
 			long num2 = (num <= 104857600) ? 104857600 : ((long)num);
-			ulong num3 = (ulong)fileSize;
+			ulong num3 = fileSize;
 			// Files of 512 bytes or less, or at least the bound, are dropped as unlikely to be
 			// real images.
 			if (num3 > 512 && num3 < (ulong)num2)
@@ -153,13 +153,13 @@ namespace NortaRo
 			if (num > 0u)
 			{
 				nSNumber = NSObject.Wrap(num);
-				nSDictionary["xres"] = (NSObject)nSNumber;
+				nSDictionary["xres"] = nSNumber;
 			}
 			num = yres;
 			if (num > 0u)
 			{
 				nSNumber = NSObject.Wrap(num);
-				nSDictionary["yres"] = (NSObject)nSNumber;
+				nSDictionary["yres"] = nSNumber;
 			}
 			string text = m_Title;
 			// Null metadata is left out of the dictionary rather than stored as an empty value.
@@ -223,30 +223,30 @@ namespace NortaRo
 				nSDictionary["documentName"] = value10;
 			}
 			nSNumber = NSObject.Wrap(mpoImages);
-			nSDictionary["mpoImages"] = (NSObject)nSNumber;
+			nSDictionary["mpoImages"] = nSNumber;
 			nSNumber = NSObject.Wrap(flagMPO);
 			// Saved under the key "isMPO", not the field name flagMPO.
-			nSDictionary["isMPO"] = (NSObject)nSNumber;
+			nSDictionary["isMPO"] = nSNumber;
 			nSNumber = NSObject.Wrap(isBaselineMpFile);
-			nSDictionary["isBaselineMpFile"] = (NSObject)nSNumber;
+			nSDictionary["isBaselineMpFile"] = nSNumber;
 			nSNumber = NSObject.Wrap(searchMPO);
-			nSDictionary["searchMPO"] = (NSObject)nSNumber;
+			nSDictionary["searchMPO"] = nSNumber;
 			nSNumber = NSObject.Wrap(searchJPG);
-			nSDictionary["searchJPG"] = (NSObject)nSNumber;
+			nSDictionary["searchJPG"] = nSNumber;
 			nSNumber = NSObject.Wrap(searchINSP);
-			nSDictionary["searchINSP"] = (NSObject)nSNumber;
+			nSDictionary["searchINSP"] = nSNumber;
 			nSNumber = NSObject.Wrap(m_search_insta360_trailer);
-			nSDictionary["m_search_insta360_trailer"] = (NSObject)nSNumber;
+			nSDictionary["m_search_insta360_trailer"] = nSNumber;
 			// Unsigned sizes are saved as signed longs; values above long.MaxValue would come out
 			// negative.
 			nSNumber = NSObject.Wrap((long)m_insta64_trailer_size);
-			nSDictionary["m_insta64_trailer_size"] = (NSObject)nSNumber;
+			nSDictionary["m_insta64_trailer_size"] = nSNumber;
 			nSNumber = NSObject.Wrap(m_search_pixel_motion_photo);
-			nSDictionary["m_search_pixel_motion_photo"] = (NSObject)nSNumber;
+			nSDictionary["m_search_pixel_motion_photo"] = nSNumber;
 			nSNumber = NSObject.Wrap((long)m_pixel_motion_photo_size);
-			nSDictionary["m_pixel_motion_photo_size"] = (NSObject)nSNumber;
+			nSDictionary["m_pixel_motion_photo_size"] = nSNumber;
 			nSNumber = NSObject.Wrap((long)m_pixel_photo_aec_debug_size);
-			nSDictionary["m_pixel_photo_aec_debug_size"] = (NSObject)nSNumber;
+			nSDictionary["m_pixel_photo_aec_debug_size"] = nSNumber;
 			GC.KeepAlive(this);
 			return nSDictionary;
 		}
