@@ -35,11 +35,11 @@ namespace NortaRo
             nSDictionary["nextchunk"] = value4;
             NSNumber value5 = NSObject.Wrap((long)this.m_lastUnxoredBlock);
             nSDictionary["lastUnxoredBlock"] = value5;
-            NSNumber value6 = NSObject.Wrap((long)this.xor_type);
+            NSNumber value6 = NSObject.Wrap(this.xor_type);
             nSDictionary["xor_type"] = value6;
-            NSNumber value7 = NSObject.Wrap((long)this.m_blockCount);
+            NSNumber value7 = NSObject.Wrap(this.m_blockCount);
             nSDictionary["blockCount"] = value7;
-            NSNumber value8 = NSObject.Wrap((long)this.m_version);
+            NSNumber value8 = NSObject.Wrap(this.m_version);
             nSDictionary["version"] = value8;
             if (!string.IsNullOrEmpty(this.fileName))
             {
@@ -183,11 +183,11 @@ namespace NortaRo
                     int num2;
                     if (negative)
                     {
-                        num2 = -(int)num;
+                        num2 = -num;
                     }
                     else
                     {
-                        num2 = (int)num;
+                        num2 = num;
                     }
                     return (byte)num2;
                 }
@@ -221,7 +221,7 @@ namespace NortaRo
                     {
                         index = (file_pos >> 12 & 255UL);
                     }
-                    buffer[num] = (byte)(this.xxor[(int)((byte)index)] ^ buffer[num]);
+                    buffer[num] = (byte)(this.xxor[(byte)index] ^ buffer[num]);
                     file_pos += 1UL;
                     // The end check comes before the increment so the last index is processed and
                     // the loop stops without running past the buffer.
@@ -247,7 +247,7 @@ namespace NortaRo
             byte* block = this.m_block;
             if (block != null)
             {
-                Module1.delete((void*)block, 1UL);
+                Module1.delete(block, 1UL);
                 this.m_block = null;
             }
         }
