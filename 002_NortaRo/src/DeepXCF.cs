@@ -316,21 +316,21 @@ namespace NortaRo
             NSNumber value3 = NSObject.Wrap((long)this.m_cachedSize);
             nSDictionary["cachedSize"] = value3;
             // The parse state enum is stored as its int value.
-            NSNumber value4 = NSObject.Wrap((long)(int)this.m_ParseState);
+            NSNumber value4 = NSObject.Wrap((int)this.m_ParseState);
             nSDictionary["parseState"] = value4;
-            NSNumber value5 = NSObject.Wrap((long)this.m_lastPropId);
+            NSNumber value5 = NSObject.Wrap(this.m_lastPropId);
             nSDictionary["lastPropId"] = value5;
-            NSNumber value6 = NSObject.Wrap((long)this.m_rleDecodedSizeLeft);
+            NSNumber value6 = NSObject.Wrap(this.m_rleDecodedSizeLeft);
             nSDictionary["rleDecodedSizeLeft"] = value6;
-            NSNumber value7 = NSObject.Wrap((long)this.m_processedHierarchyWidth);
+            NSNumber value7 = NSObject.Wrap(this.m_processedHierarchyWidth);
             nSDictionary["processedHierarchyWidth"] = value7;
-            NSNumber value8 = NSObject.Wrap((long)this.m_processedHierarchyHeight);
+            NSNumber value8 = NSObject.Wrap(this.m_processedHierarchyHeight);
             nSDictionary["processedHierarchyHeight"] = value8;
-            NSNumber value9 = NSObject.Wrap((long)this.m_processedHierarchyBpp);
+            NSNumber value9 = NSObject.Wrap(this.m_processedHierarchyBpp);
             nSDictionary["processedHierarchyBpp"] = value9;
-            NSNumber value10 = NSObject.Wrap((long)this.m_Compression);
+            NSNumber value10 = NSObject.Wrap(this.m_Compression);
             nSDictionary["compression"] = value10;
-            NSNumber value11 = NSObject.Wrap((long)this.m_Version);
+            NSNumber value11 = NSObject.Wrap(this.m_Version);
             nSDictionary["version"] = value11;
             // Zero width or height is left out, matching the nonzero check used when naming.
             uint num = this.m_Width;
@@ -416,7 +416,7 @@ namespace NortaRo
             byte* block = this.m_block;
             if (block != null)
             {
-                Module1.delete((void*)block, 1UL);
+                Module1.delete(block, 1UL);
                 this.m_block = null;
             }
         }
