@@ -72,7 +72,7 @@ namespace NortaRo
         }
         finally
         {
-          ((global::System.IDisposable)lock2).Dispose();
+          lock2.Dispose();
         }
       }
     }
@@ -527,7 +527,7 @@ namespace NortaRo
           while (true)
           {
             existingFolder = existingFolder.parent as ExistingFolder;
-            if (existingFolder == (ExistingFolder)null)
+            if (existingFolder == null)
             {
               break;
             }
@@ -544,7 +544,7 @@ namespace NortaRo
             }
             finally
             {
-              ((global::System.IDisposable)lock2).Dispose();
+              lock2.Dispose();
             }
             if (existingFolder._markForRemove == flag)
             {
@@ -556,7 +556,7 @@ namespace NortaRo
       }
       finally
       {
-        ((global::System.IDisposable)lock3).Dispose();
+        lock3.Dispose();
       }
       GC.KeepAlive(this);
     }
@@ -618,7 +618,7 @@ namespace NortaRo
           while (true)
           {
             existingFolder = existingFolder.parent as ExistingFolder;
-            if (existingFolder == (ExistingFolder)null)
+            if (existingFolder == null)
             {
               break;
             }
@@ -635,7 +635,7 @@ namespace NortaRo
             }
             finally
             {
-              ((global::System.IDisposable)lock2).Dispose();
+              lock2.Dispose();
             }
             if (existingFolder._markForRemove == flag)
             {
@@ -647,7 +647,7 @@ namespace NortaRo
       }
       finally
       {
-        ((global::System.IDisposable)lock3).Dispose();
+        lock3.Dispose();
       }
       GC.KeepAlive(this);
     }
