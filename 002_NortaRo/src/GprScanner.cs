@@ -1124,7 +1124,7 @@ namespace NortaRo
             m4_search* searches = m4s;
             if (searches != null)
             {
-                Module1._aligned_free((void*)searches);
+                Module1._aligned_free(searches);
                 m4s = null;
             }
             std.mq* queue = m4s_queue;
@@ -1133,45 +1133,45 @@ namespace NortaRo
                 // The container's contents are released before its own storage is deleted;
                 // reversing the order would leave the contents unreleased.
                 Module1.hcs(queue);
-                Module1.delete((void*)queue, 40UL);
+                Module1.delete(queue, 40UL);
                 m4s_queue = null;
             }
             m4_cluster_search* commonSearches = f3gp_m4cs;
             if (commonSearches != null)
             {
-                Module1._aligned_free((void*)commonSearches);
+                Module1._aligned_free(commonSearches);
                 f3gp_m4cs = null;
             }
             m4_cluster_search* heroSearches = f3gp_herocs;
             if (heroSearches != null)
             {
-                Module1._aligned_free((void*)heroSearches);
+                Module1._aligned_free(heroSearches);
                 f3gp_herocs = null;
             }
             sectionSearchStatistics* sections = foundSections;
             if (sections != null)
             {
-                Module1._aligned_free((void*)sections);
+                Module1._aligned_free(sections);
                 foundSections = null;
             }
             signsSearchStatistics* signs = foundSigns;
             if (signs != null)
             {
-                Module1._aligned_free((void*)signs);
+                Module1._aligned_free(signs);
                 foundSigns = null;
             }
             kn* notSuitableBlocks = diskBlockNotSuitableForVideoNalContinue;
             if (notSuitableBlocks != null)
             {
                 Module1.gxh((std.kx*)notSuitableBlocks);
-                Module1.delete((void*)notSuitableBlocks, 16UL);
+                Module1.delete(notSuitableBlocks, 16UL);
                 diskBlockNotSuitableForVideoNalContinue = null;
             }
             std.mp* moovBoxes = possibly_moov_boxes;
             if (moovBoxes != null)
             {
                 Module1.hco((std.ne*)moovBoxes);
-                Module1.delete((void*)moovBoxes, 16UL);
+                Module1.delete(moovBoxes, 16UL);
                 possibly_moov_boxes = null;
             }
         }
@@ -1247,7 +1247,7 @@ namespace NortaRo
             // The product is computed in int before widening, so it must fit in 32 bits.
             ulong num3 = (uint)(sectorSize * (int)clusterStartSector);
             ulong num4 = selectedDisk.size - num3;
-            clusterCount = num4 / (ulong)clusterSizeBytes;
+            clusterCount = num4 / clusterSizeBytes;
             clusterParametersByDefault = true;
         }
 
@@ -1607,19 +1607,19 @@ namespace NortaRo
             m4_search* clusterSearches = cluster_m4_scan;
             if (clusterSearches != null)
             {
-                Module1._aligned_free((void*)clusterSearches);
+                Module1._aligned_free(clusterSearches);
                 cluster_m4_scan = null;
             }
             m4_cluster_search* commonSearches = cluster_m4cs_scan;
             if (commonSearches != null)
             {
-                Module1._aligned_free((void*)commonSearches);
+                Module1._aligned_free(commonSearches);
                 cluster_m4cs_scan = null;
             }
             m4_cluster_search* heroSearches = cluster_herocs_scan;
             if (heroSearches != null)
             {
-                Module1._aligned_free((void*)heroSearches);
+                Module1._aligned_free(heroSearches);
                 cluster_herocs_scan = null;
             }
         }
@@ -1978,7 +1978,7 @@ namespace NortaRo
                     keyValuePair = array2[j];
                     // Each share is truncated, not rounded. Example: counts 30 and 10 give 75 and
                     // 25; counts 1, 1 and 1 give 33 each, so the total can be below 100.
-                    float num10 = ((float)keyValuePair.Value * 100f) / (float)num8;
+                    float num10 = (keyValuePair.Value * 100f) / num8;
                     Dictionary<GprCameraType, int> dictionary = cameraTypesDetected;
                     dictionary.Add(keyValuePair.Key, (int)num10);
                 }
@@ -2168,12 +2168,12 @@ namespace NortaRo
 
         internal void reportReconstructionProgress([MarshalAs(UnmanagedType.U1)] bool force)
         {
-            reportReconstructionProgress((RangeWithGprScanStat)null, force);
+            reportReconstructionProgress(null, force);
         }
 
         internal void reportReconstructionProgress()
         {
-            reportReconstructionProgress((RangeWithGprScanStat)null, false);
+            reportReconstructionProgress(null, false);
         }
 
         /// <summary>
@@ -2358,7 +2358,7 @@ namespace NortaRo
                 return null;
             }
             FileRun[] m_block = abstractFilePlace.m_block;
-            return (ValueType)m_block[m_block.Length - 1];
+            return m_block[m_block.Length - 1];
         }
 
         /// <summary>
@@ -2468,7 +2468,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber trailerSize = NSObject.Wrap((long)durationMs);
+            NSNumber trailerSize = NSObject.Wrap(durationMs);
             fileInfoDict["gprInsta360OneX5TrailerSize"] = trailerSize;
             GC.KeepAlive(this);
         }
@@ -2584,7 +2584,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber duration = NSObject.Wrap((long)durationMs);
+            NSNumber duration = NSObject.Wrap(durationMs);
             fileInfoDict["gprVideoDuration"] = duration;
             GC.KeepAlive(this);
         }
@@ -2667,7 +2667,7 @@ namespace NortaRo
             }
             NSNumber start = NSObject.Wrap((long)moovStart);
             fileInfoDict["gprMoovStart"] = start;
-            NSNumber length = NSObject.Wrap((long)getDataLength);
+            NSNumber length = NSObject.Wrap(getDataLength);
             fileInfoDict["gprMoovLength"] = length;
         }
 
@@ -2689,11 +2689,11 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber start = NSObject.Wrap((long)mdatStart);
+            NSNumber start = NSObject.Wrap(mdatStart);
             fileInfoDict["gprMdatStart"] = start;
             NSNumber length = NSObject.Wrap((long)mdatLength);
             fileInfoDict["gprMdatLength"] = length;
-            NSNumber index = NSObject.Wrap((long)mdatIndex);
+            NSNumber index = NSObject.Wrap(mdatIndex);
             fileInfoDict["gprMdatIndex"] = index;
             NSNumber isContinuous = NSObject.Wrap(isMdatContinuous);
             fileInfoDict["gprMdatContinuous"] = isContinuous;
@@ -2718,7 +2718,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber start = NSObject.Wrap((long)mdatStart);
+            NSNumber start = NSObject.Wrap(mdatStart);
             fileInfoDict["gprMdatStart"] = start;
             NSNumber length = NSObject.Wrap((long)mdatLength);
             fileInfoDict["gprMdatLength"] = length;
@@ -2742,7 +2742,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber ctype = NSObject.Wrap((long)(int)type);
+            NSNumber ctype = NSObject.Wrap((int)type);
             fileInfoDict["gprCameraType"] = ctype;
         }
 
@@ -2926,7 +2926,7 @@ namespace NortaRo
         internal unsafe H265_NAL_UNIT_TYPE h265_getNalUnitType(byte* byte_)
         {
             ushort num = *(ushort*)byte_;
-            num = (ushort)((int)(num << 8 & 65280) | (int)(num >> 8));
+            num = (ushort)((num << 8 & 65280) | (num >> 8));
             // The forbidden bit (0x8000) must be clear. The type is bits 9 to 14. Reserved types
             // 10 to 15 and 22 to 31, and everything from 41 up, are rejected.
             if ((num & 32768) == 0)
@@ -2996,7 +2996,7 @@ namespace NortaRo
         internal unsafe bool h265_isSlice(byte* byte_)
         {
             ushort num = *(ushort*)byte_;
-            num = (ushort)((int)(num << 8 & 65280) | (int)(num >> 8));
+            num = (ushort)((num << 8 & 65280) | (num >> 8));
             if ((num & 32768) == 0 && (num & 7) != 0)
             {
                 ushort num2 = (ushort)((num & 32256) >> 9);
@@ -3021,7 +3021,7 @@ namespace NortaRo
         internal unsafe bool h265_isKeyFrameSlice(byte* byte_)
         {
             ushort num = *(ushort*)byte_;
-            num = (ushort)((int)(num << 8 & 65280) | (int)(num >> 8));
+            num = (ushort)((num << 8 & 65280) | (num >> 8));
             if ((num & 32768) == 0 && (num & 7) == 0)
             {
                 ushort num2 = (ushort)((num & 32256) >> 9);
@@ -3216,7 +3216,7 @@ namespace NortaRo
         {
             SessionManager shared = SessionManager.shared;
             _ = Scanner.shared;
-            DBScannerSession dBScannerSession = shared.scan as DBScannerSession;
+            DBScannerSession dBScannerSession = shared.scan;
             shared._waitForProcessListFinished();
             List<AbstractFSObject> resultFiles = dBScannerSession.m_resultFiles;
             if (resultFiles.Count == 0)
