@@ -825,10 +825,10 @@ namespace NortaRo
 		{
 			NSDictionary dic = base.encodeToDictionary();
 
-			NSNumber nsNumber = NSObject.Wrap((long)m_nextchunk);
+			NSNumber nsNumber = NSObject.Wrap(m_nextchunk);
 			dic["m_nextchunk"] = nsNumber;
 
-			nsNumber = NSObject.Wrap((long)blockCnt);
+			nsNumber = NSObject.Wrap(blockCnt);
 			dic["blockCnt"] = nsNumber;
 
 			byte[] buf = new Byte[DeepMPGBlockSize];
