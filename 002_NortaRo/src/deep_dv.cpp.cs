@@ -33,7 +33,7 @@ namespace NortaRo
 			NSDictionary nSDictionary2 = nSDictionary;
 			// The int is widened to long for the plist and narrowed back on restore, so values
 			// stay within int range.
-			NSObject nSObject = NSObject.Wrap((long)m_dv_nextchunk);
+			NSObject nSObject = NSObject.Wrap(m_dv_nextchunk);
 			nSDictionary2["m_dv_nextchunk"] = nSObject;
 			byte[] array = new byte[DeepDVBlockSize];
 			Marshal.Copy(new IntPtr(m_dv_block), array, 0, DeepDVBlockSize);
