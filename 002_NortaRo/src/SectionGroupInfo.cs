@@ -15,13 +15,10 @@ internal class SectionGroupInfo
 	public static uint[] clusterSizeValues;
 	static SectionGroupInfo()
 	{
-		int num = 0;
-		uint[] array = null;
-		clusterSizeCount = num;
-		clusterSizeValues = array;
+		clusterSizeCount = 0;
+		clusterSizeValues = null;
 		// Cluster sizes in sectors; the last, 1024, sets the hash used by getHash.
-		uint[] array2 = new uint[9] { 4u, 8u, 16u, 32u, 64u, 128u, 256u, 512u, 1024u };
-		clusterSizeValues = array2;
+		clusterSizeValues = new uint[9] { 4u, 8u, 16u, 32u, 64u, 128u, 256u, 512u, 1024u };
 		clusterSizeCount = clusterSizeValues.Length;
 	}
 	public SectionGroupInfo(SectionGroupInfo source)
@@ -39,16 +36,15 @@ internal class SectionGroupInfo
 	{
 		this.sectorSize = sectorSize;
 		// For example block 10, sector size 512 and offset 4 give 5124.
-		ulong num = sectorSize * block + offset;
-		diskOffsetMin = num;
-		diskOffsetMax = num;
+		ulong diskOffset = sectorSize * block + offset;
+		diskOffsetMin = diskOffset;
+		diskOffsetMax = diskOffset;
 	}
 	public uint getOffsetForClusterSizeSectors(uint clusterSizeSectors, uint startSector)
 	{
-		uint num = sectorSize;
 		// Masking needs a power-of-two cluster size, for example 512 times 8 gives mask 4095;
 		// subtracting the start sector may wrap round as uint.
-		return (uint)((int)(diskOffsetMin & num * clusterSizeSectors - 1) - (int)(num * startSector));
+		return (uint)((int)(diskOffsetMin & sectorSize * clusterSizeSectors - 1) - (int)(sectorSize * startSector));
 	}
 	public uint getOffsetForClusterSizeBytes(uint clusterSizeBytes, uint startSector)
 	{
@@ -59,32 +55,30 @@ internal class SectionGroupInfo
 	/// </summary>
 	public uint getHash()
 	{
-		int num = clusterSizeCount - 1;
-		uint num2 = clusterSizeValues[num];
-		return getOffsetForClusterSizeSectors(num2, 0u);
+		return getOffsetForClusterSizeSectors(clusterSizeValues[clusterSizeCount - 1], 0u);
 	}
 	/// <summary>
 	/// Adds the other group's count and widens this span to cover both; returns the new count.
 	/// </summary>
 	public uint increaseCount(SectionGroupInfo an)
 	{
-		uint num = an.count + count;
-		count = num;
-		ulong num2 = diskOffsetMin;
-		ulong num3 = diskOffsetMax;
-		ulong num4 = num2;
-		if (num2 >= an.diskOffsetMin)
+		uint newCount = an.count + count;
+		count = newCount;
+		ulong oldMin = diskOffsetMin;
+		ulong oldMax = diskOffsetMax;
+		ulong min = oldMin;
+		if (oldMin >= an.diskOffsetMin)
 		{
-			num4 = an.diskOffsetMin;
+			min = an.diskOffsetMin;
 		}
-		diskOffsetMin = num4;
-		ulong num5 = num3;
-		if (num3 <= an.diskOffsetMax)
+		diskOffsetMin = min;
+		ulong max = oldMax;
+		if (oldMax <= an.diskOffsetMax)
 		{
-			num5 = an.diskOffsetMax;
+			max = an.diskOffsetMax;
 		}
-		diskOffsetMax = num5;
-		return num;
+		diskOffsetMax = max;
+		return newCount;
 	}
 	public uint getCount()
 	{
