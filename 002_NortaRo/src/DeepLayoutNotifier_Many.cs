@@ -21,53 +21,53 @@ namespace NortaRo
 		/// </summary>
 		private int ComparePartition(uint lf, uint rt)
 		{
-			byte b;
-			byte b2;
-			ulong num;
-			ulong num2;
-			DiskInfo diskInfo = m_partitions[lf >> 1];
-			b = (byte)(lf & 1);
-			DiskInfo diskInfo2 = m_partitions[rt >> 1];
-			b2 = (byte)(rt & 1);
-			if (diskInfo == diskInfo2)
+			byte lfIsEnd;
+			byte rtIsEnd;
+			ulong rtPos;
+			ulong lfPos;
+			DiskInfo lfPartition = m_partitions[lf >> 1];
+			lfIsEnd = (byte)(lf & 1);
+			DiskInfo rtPartition = m_partitions[rt >> 1];
+			rtIsEnd = (byte)(rt & 1);
+			if (lfPartition == rtPartition)
 			{
-				if (b < b2)
+				if (lfIsEnd < rtIsEnd)
 				{
 					return -1;
 				}
-				if (b > b2)
+				if (lfIsEnd > rtIsEnd)
 				{
 					return 1;
 				}
 				return 0;
 			}
 			// A boundary's position is the offset for a start and offset plus size for an end.
-			num2 = diskInfo.offset;
-			if (b != 0)
+			lfPos = lfPartition.offset;
+			if (lfIsEnd != 0)
 			{
-				num2 += diskInfo.size;
+				lfPos += lfPartition.size;
 			}
-			num = diskInfo2.offset;
-			if (b2 != 0)
+			rtPos = rtPartition.offset;
+			if (rtIsEnd != 0)
 			{
-				num += diskInfo2.size;
+				rtPos += rtPartition.size;
 			}
-			if (num2 < num)
+			if (lfPos < rtPos)
 			{
 				GC.KeepAlive(this);
 				return -1;
 			}
-			if (num2 > num)
+			if (lfPos > rtPos)
 			{
 				return 1;
 			}
 			// At the same position an end sorts before a start, so an adjacent partition closes
 			// before the next one opens.
-			if (b < b2)
+			if (lfIsEnd < rtIsEnd)
 			{
 				return 1;
 			}
-			if (b > b2)
+			if (lfIsEnd > rtIsEnd)
 			{
 				return -1;
 			}
@@ -79,27 +79,27 @@ namespace NortaRo
 		private uint CalculIndexStep(ulong nextPos)
 		{
 		DiskInfo[] partitions = m_partitions;
-		uint num = m_index;
-		while (num < m_offsets.Length)
+		uint index = m_index;
+		while (index < m_offsets.Length)
 		{
-			uint num2 = m_offsets[num];
-				DiskInfo diskInfo = partitions[num2 >> 1];
-				byte b = (byte)(num2 & 1);
-			ulong num3 = ((b != 0) ? (diskInfo.size + diskInfo.offset) : diskInfo.offset);
-			if (nextPos < num3)
+			uint code = m_offsets[index];
+				DiskInfo partition = partitions[code >> 1];
+				byte isEnd = (byte)(code & 1);
+			ulong boundary = ((isEnd != 0) ? (partition.size + partition.offset) : partition.offset);
+			if (nextPos < boundary)
 			{
 				break;
 			}
 			// A start exactly at nextPos is not yet passed and stops the count; an end there is
 			// counted.
-			if (nextPos == num3 && b == 0)
+			if (nextPos == boundary && isEnd == 0)
 			{
 				break;
 			}
-			num++;
+			index++;
 		}
 		GC.KeepAlive(this);
-		return num - m_index;
+		return index - m_index;
 	}
 };
 }
