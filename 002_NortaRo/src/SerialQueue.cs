@@ -13,38 +13,38 @@ namespace NortaRo
     public class SerialQueue : IDisposable
     {
         /// <summary>
-        /// Holds one job; at most one of action1, action2 or func is set, and Run checks them in
+        /// Holds one job; at most one of action, actionWithArgument or func is set, and Run checks them in
         /// that order.
         /// </summary>
         private sealed class SerialQueueTask
         {
-            private Action action1;
+            private Action action;
 
-            private Action<object> action2;
+            private Action<object> actionWithArgument;
 
             private Func<object, object> func;
 
-            private object @object;
+            private object argument;
 
             private ManualResetEvent mre;
 
             public object result;
 
-            public SerialQueueTask(Func<object, object> func, object @object)
+            public SerialQueueTask(Func<object, object> func, object argument)
             {
                 this.func = func;
-                this.@object = @object;
+                this.argument = argument;
             }
 
-            public SerialQueueTask(Action<object> action, object @object)
+            public SerialQueueTask(Action<object> action, object argument)
             {
-                action2 = action;
-                this.@object = @object;
+                actionWithArgument = action;
+                this.argument = argument;
             }
 
             public SerialQueueTask(Action action)
             {
-                action1 = action;
+                this.action = action;
             }
 
             /// <summary>
@@ -60,18 +60,17 @@ namespace NortaRo
             {
                 try
                 {
-                    if (action1 != null)
+                    if (action != null)
                     {
-                        action1();
+                        action();
                     }
-                    else if (action2 != null)
+                    else if (actionWithArgument != null)
                     {
-                        action2(@object);
+                        actionWithArgument(argument);
                     }
                     else if (func != null)
                     {
-                        Func<object, object> func = this.func;
-                        result = func(@object);
+                        result = func(argument);
                     }
                 }
                 finally
@@ -132,16 +131,16 @@ namespace NortaRo
             }
         }
 
-        public object Enqueue(Func<object, object> func, object @object)
+        public object Enqueue(Func<object, object> func, object argument)
         {
-            SerialQueueTask serialQueueTask = new SerialQueueTask(func, @object);
+            SerialQueueTask serialQueueTask = new SerialQueueTask(func, argument);
             // A call from the worker thread runs inline, because queueing it and waiting would
             // block the worker on its own job forever.
             if (Thread.CurrentThread == thread)
             {
                 if (func != null)
                 {
-                    object result = func(@object);
+                    object result = func(argument);
                     GC.KeepAlive(this);
                     return result;
                 }
@@ -158,9 +157,9 @@ namespace NortaRo
             return serialQueueTask.result;
         }
 
-        public void Enqueue(Action<object> action, object @object, bool async)
+        public void Enqueue(Action<object> action, object argument, bool async)
         {
-            SerialQueueTask serialQueueTask = new SerialQueueTask(action, @object);
+            SerialQueueTask serialQueueTask = new SerialQueueTask(action, argument);
             // Only synchronous calls run inline on the worker; async calls from the worker are
             // queued behind the current job.
             if (!async)
@@ -169,7 +168,7 @@ namespace NortaRo
                 {
                     if (action != null)
                     {
-                        action(@object);
+                        action(argument);
                     }
 
                     GC.KeepAlive(this);
@@ -217,9 +216,9 @@ namespace NortaRo
             GC.KeepAlive(this);
         }
 
-        public void Enqueue(Action<object> action, object @object)
+        public void Enqueue(Action<object> action, object argument)
         {
-            Enqueue(action, @object, async: true);
+            Enqueue(action, argument, async: true);
         }
 
         public void Enqueue(Action action)
