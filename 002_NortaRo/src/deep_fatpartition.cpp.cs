@@ -18,26 +18,24 @@ namespace NortaRo
 
 		public override NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
+			NSDictionary dict = base.encodeToDictionary();
 			// The ulong is stored as a signed long; values above long.MaxValue come back intact
 			// through the matching cast on restore.
-			NSObject nSObject = NSObject.Wrap((long)m_lastVbrPosition);
-			nSDictionary2["m_lastVbrPosition"] = nSObject;
+			dict["m_lastVbrPosition"] = NSObject.Wrap((long)m_lastVbrPosition);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		public override void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("m_lastVbrPosition", out nSObject))
+				value = null;
+				if (dic.TryGetValue("m_lastVbrPosition", out value))
 				{
-					m_lastVbrPosition = (ulong)((NSNumber)nSObject).ToLong();
+					m_lastVbrPosition = (ulong)((NSNumber)value).ToLong();
 				}
 				// Runs only when dic is not null, unlike the other restore methods.
 				GC.KeepAlive(this);
