@@ -12,15 +12,15 @@ namespace NortaRo
 		private bool foundEndBlock;
 		public DeepC4D(DeepScanner scanner, ulong block) : base(scanner, block)
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				foundEndBlock = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -32,24 +32,22 @@ namespace NortaRo
 		/// </summary>
 		public override NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
-			NSObject nSObject = NSObject.Wrap(foundEndBlock);
-			nSDictionary2["foundEndBlock"] = nSObject;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["foundEndBlock"] = NSObject.Wrap(foundEndBlock);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		public override void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("foundEndBlock", out nSObject))
+				value = null;
+				if (dic.TryGetValue("foundEndBlock", out value))
 				{
-					foundEndBlock = ((NSNumber)nSObject).ToBool();
+					foundEndBlock = ((NSNumber)value).ToBool();
 				}
 			}
 			GC.KeepAlive(this);
