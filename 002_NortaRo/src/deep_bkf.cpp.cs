@@ -32,38 +32,31 @@ namespace NortaRo
 		/// </summary>
 		public override unsafe NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
-			NSObject nSObject = NSObject.Wrap(m_nextchunk);
-			nSDictionary2["m_nextchunk"] = nSObject;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["m_nextchunk"] = NSObject.Wrap(m_nextchunk);
 			byte[] array = new byte[DeepBKFBlockSize];
 			Marshal.Copy(new IntPtr(m_atom), array, 0, DeepBKFBlockSize);
-			NSDictionary nSDictionary3 = nSDictionary;
-			NSData nSData = NSObject.Wrap(array);
-			nSDictionary3["m_atom"] = nSData;
+			dict["m_atom"] = NSObject.Wrap(array);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		public override unsafe void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("m_nextchunk", out nSObject))
+				value = null;
+				if (dic.TryGetValue("m_nextchunk", out value))
 				{
-					m_nextchunk = ((NSNumber)nSObject).ToLong();
+					m_nextchunk = ((NSNumber)value).ToLong();
 				}
 				// Needs at least 16 bytes of stored data and an allocated m_atom, or the copy
 				// fails.
-				if (dic.TryGetValue("m_atom", out nSObject))
+				if (dic.TryGetValue("m_atom", out value))
 				{
-					byte[] src = (byte[])nSObject.ToObject();
-					int count = DeepBKFBlockSize;
-					IntPtr destination = new IntPtr(m_atom);
-					Marshal.Copy(src, 0, destination, count);
+					Marshal.Copy((byte[])value.ToObject(), 0, new IntPtr(m_atom), DeepBKFBlockSize);
 				}
 			}
 			GC.KeepAlive(this);
