@@ -29,41 +29,34 @@ namespace NortaRo
 
 		public override unsafe NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
+			NSDictionary dict = base.encodeToDictionary();
 			// The int is widened to long for the plist and narrowed back on restore, so values
 			// stay within int range.
-			NSObject nSObject = NSObject.Wrap(m_dv_nextchunk);
-			nSDictionary2["m_dv_nextchunk"] = nSObject;
+			dict["m_dv_nextchunk"] = NSObject.Wrap(m_dv_nextchunk);
 			byte[] array = new byte[DeepDVBlockSize];
 			Marshal.Copy(new IntPtr(m_dv_block), array, 0, DeepDVBlockSize);
-			NSDictionary nSDictionary3 = nSDictionary;
-			NSData nSData = NSObject.Wrap(array);
-			nSDictionary3["m_dv_block"] = nSData;
+			dict["m_dv_block"] = NSObject.Wrap(array);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		public override unsafe void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("m_dv_nextchunk", out nSObject))
+				value = null;
+				if (dic.TryGetValue("m_dv_nextchunk", out value))
 				{
 					// The cast drops the high bits of a stored value outside the int range.
-					m_dv_nextchunk = (int)((NSNumber)nSObject).ToLong();
+					m_dv_nextchunk = (int)((NSNumber)value).ToLong();
 				}
 				// The stored data must have at least 8 bytes and m_dv_block must be allocated
 				// before restoring.
-				if (dic.TryGetValue("m_dv_block", out nSObject))
+				if (dic.TryGetValue("m_dv_block", out value))
 				{
-					byte[] src = (byte[])nSObject.ToObject();
-					int count = DeepDVBlockSize;
-					IntPtr destination = new IntPtr(m_dv_block);
-					Marshal.Copy(src, 0, destination, count);
+					Marshal.Copy((byte[])value.ToObject(), 0, new IntPtr(m_dv_block), DeepDVBlockSize);
 				}
 			}
 			GC.KeepAlive(this);
