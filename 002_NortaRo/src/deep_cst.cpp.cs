@@ -14,18 +14,18 @@ namespace NortaRo
 		/// </summary>
 		public DeepCST(DeepScanner scanner, ulong block) : base(scanner, block)
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				searchCST = false;
 				searchCXT = false;
 				searchDIR = false;
 				searchDXR = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -34,21 +34,13 @@ namespace NortaRo
 
 		public override NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
-			NSObject nSObject = NSObject.Wrap(searchCST);
-			nSDictionary2["searchCST"] = nSObject;
-			NSDictionary nSDictionary3 = nSDictionary;
-			NSObject nSObject2 = NSObject.Wrap(searchCXT);
-			nSDictionary3["searchCXT"] = nSObject2;
-			NSDictionary nSDictionary4 = nSDictionary;
-			NSObject nSObject3 = NSObject.Wrap(searchDIR);
-			nSDictionary4["searchDIR"] = nSObject3;
-			NSDictionary nSDictionary5 = nSDictionary;
-			NSObject nSObject4 = NSObject.Wrap(searchDXR);
-			nSDictionary5["searchDXR"] = nSObject4;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["searchCST"] = NSObject.Wrap(searchCST);
+			dict["searchCXT"] = NSObject.Wrap(searchCXT);
+			dict["searchDIR"] = NSObject.Wrap(searchDIR);
+			dict["searchDXR"] = NSObject.Wrap(searchDXR);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		/// <summary>
@@ -57,26 +49,26 @@ namespace NortaRo
 		/// </summary>
 		public override void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("searchCST", out nSObject))
+				value = null;
+				if (dic.TryGetValue("searchCST", out value))
 				{
-					searchCST = ((NSNumber)nSObject).ToBool();
+					searchCST = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchCXT", out nSObject))
+				if (dic.TryGetValue("searchCXT", out value))
 				{
-					searchCXT = ((NSNumber)nSObject).ToBool();
+					searchCXT = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchDIR", out nSObject))
+				if (dic.TryGetValue("searchDIR", out value))
 				{
-					searchDIR = ((NSNumber)nSObject).ToBool();
+					searchDIR = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchDXR", out nSObject))
+				if (dic.TryGetValue("searchDXR", out value))
 				{
-					searchDXR = ((NSNumber)nSObject).ToBool();
+					searchDXR = ((NSNumber)value).ToBool();
 				}
 			}
 			GC.KeepAlive(this);
