@@ -46,34 +46,20 @@ namespace NortaRo
 		/// </summary>
 		public override unsafe NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
-			NSObject nSObject = NSObject.Wrap(searchWMV);
-			nSDictionary2["searchWMV"] = nSObject;
-			NSDictionary nSDictionary3 = nSDictionary;
-			NSObject nSObject2 = NSObject.Wrap(searchASF);
-			nSDictionary3["searchASF"] = nSObject2;
-			NSDictionary nSDictionary4 = nSDictionary;
-			NSObject nSObject3 = NSObject.Wrap(searchWMA);
-			nSDictionary4["searchWMA"] = nSObject3;
-			NSDictionary nSDictionary5 = nSDictionary;
-			NSObject nSObject4 = NSObject.Wrap(isWMA);
-			nSDictionary5["isWMA"] = nSObject4;
-			NSDictionary nSDictionary6 = nSDictionary;
-			NSObject nSObject5 = NSObject.Wrap(isWMV);
-			nSDictionary6["isWMV"] = nSObject5;
-			NSDictionary nSDictionary7 = nSDictionary;
-			NSObject nSObject6 = NSObject.Wrap(m_asf_nextchunk);
-			nSDictionary7["m_asf_nextchunk"] = nSObject6;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["searchWMV"] = NSObject.Wrap(searchWMV);
+			dict["searchASF"] = NSObject.Wrap(searchASF);
+			dict["searchWMA"] = NSObject.Wrap(searchWMA);
+			dict["isWMA"] = NSObject.Wrap(isWMA);
+			dict["isWMV"] = NSObject.Wrap(isWMV);
+			dict["m_asf_nextchunk"] = NSObject.Wrap(m_asf_nextchunk);
 			// Takes a managed snapshot of the 24 native bytes so the plist holds plain data, not a
 			// pointer.
 			byte[] array = new byte[DeepASFBlockSize];
 			Marshal.Copy(new IntPtr(m_asf_block), array, 0, DeepASFBlockSize);
-			NSDictionary nSDictionary8 = nSDictionary;
-			NSData nSData = NSObject.Wrap(array);
-			nSDictionary8["m_asf_block"] = nSData;
+			dict["m_asf_block"] = NSObject.Wrap(array);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		/// <summary>
@@ -82,44 +68,41 @@ namespace NortaRo
 		/// </summary>
 		public override unsafe void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("searchWMV", out nSObject))
+				value = null;
+				if (dic.TryGetValue("searchWMV", out value))
 				{
-					searchWMV = ((NSNumber)nSObject).ToBool();
+					searchWMV = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchASF", out nSObject))
+				if (dic.TryGetValue("searchASF", out value))
 				{
-					searchASF = ((NSNumber)nSObject).ToBool();
+					searchASF = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchWMA", out nSObject))
+				if (dic.TryGetValue("searchWMA", out value))
 				{
-					searchWMA = ((NSNumber)nSObject).ToBool();
+					searchWMA = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isWMA", out nSObject))
+				if (dic.TryGetValue("isWMA", out value))
 				{
-					isWMA = ((NSNumber)nSObject).ToBool();
+					isWMA = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isWMV", out nSObject))
+				if (dic.TryGetValue("isWMV", out value))
 				{
-					isWMV = ((NSNumber)nSObject).ToBool();
+					isWMV = ((NSNumber)value).ToBool();
 				}
-				nSObject = null;
-				if (dic.TryGetValue("m_asf_nextchunk", out nSObject))
+				value = null;
+				if (dic.TryGetValue("m_asf_nextchunk", out value))
 				{
-					m_asf_nextchunk = ((NSNumber)nSObject).ToLong();
+					m_asf_nextchunk = ((NSNumber)value).ToLong();
 				}
 				// The stored data must hold at least DeepASFBlockSize bytes, or Marshal.Copy
 				// throws; extra bytes are ignored. The native buffer must already exist.
-				if (dic.TryGetValue("m_asf_block", out nSObject))
+				if (dic.TryGetValue("m_asf_block", out value))
 				{
-					byte[] src = (byte[])nSObject.ToObject();
-					int count = DeepASFBlockSize;
-					IntPtr destination = new IntPtr(m_asf_block);
-					Marshal.Copy(src, 0, destination, count);
+					Marshal.Copy((byte[])value.ToObject(), 0, new IntPtr(m_asf_block), DeepASFBlockSize);
 				}
 			}
 			GC.KeepAlive(this);
