@@ -19,7 +19,7 @@ namespace NortaRo
 		/// </summary>
 		public DeepBPN(DeepScanner scanner, ulong block) : base(scanner, block)
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				searchPLN = false;
@@ -30,11 +30,11 @@ namespace NortaRo
 				isPLA = false;
 				isBPN = false;
 				isTPL = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -47,33 +47,17 @@ namespace NortaRo
 		/// </summary>
 		public override NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSDictionary nSDictionary2 = nSDictionary;
-			NSObject nSObject = NSObject.Wrap(searchPLN);
-			nSDictionary2["searchPLN"] = nSObject;
-			NSDictionary nSDictionary3 = nSDictionary;
-			NSObject nSObject2 = NSObject.Wrap(searchPLA);
-			nSDictionary3["searchPLA"] = nSObject2;
-			NSDictionary nSDictionary4 = nSDictionary;
-			NSObject nSObject3 = NSObject.Wrap(searchBPN);
-			nSDictionary4["searchBPN"] = nSObject3;
-			NSDictionary nSDictionary5 = nSDictionary;
-			NSObject nSObject4 = NSObject.Wrap(searchTPL);
-			nSDictionary5["searchTPL"] = nSObject4;
-			NSDictionary nSDictionary6 = nSDictionary;
-			NSObject nSObject5 = NSObject.Wrap(isPLN);
-			nSDictionary6["isPLN"] = nSObject5;
-			NSDictionary nSDictionary7 = nSDictionary;
-			NSObject nSObject6 = NSObject.Wrap(isPLA);
-			nSDictionary7["isPLA"] = nSObject6;
-			NSDictionary nSDictionary8 = nSDictionary;
-			NSObject nSObject7 = NSObject.Wrap(isBPN);
-			nSDictionary8["isBPN"] = nSObject7;
-			NSDictionary nSDictionary9 = nSDictionary;
-			NSObject nSObject8 = NSObject.Wrap(isTPL);
-			nSDictionary9["isTPL"] = nSObject8;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["searchPLN"] = NSObject.Wrap(searchPLN);
+			dict["searchPLA"] = NSObject.Wrap(searchPLA);
+			dict["searchBPN"] = NSObject.Wrap(searchBPN);
+			dict["searchTPL"] = NSObject.Wrap(searchTPL);
+			dict["isPLN"] = NSObject.Wrap(isPLN);
+			dict["isPLA"] = NSObject.Wrap(isPLA);
+			dict["isBPN"] = NSObject.Wrap(isBPN);
+			dict["isTPL"] = NSObject.Wrap(isTPL);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		/// <summary>
@@ -82,42 +66,42 @@ namespace NortaRo
 		/// </summary>
 		public override void initWithDictionary(NSDictionary dic)
 		{
-			NSObject nSObject = null;
+			NSObject value = null;
 			base.initWithDictionary(dic);
 			if (dic != null)
 			{
-				nSObject = null;
-				if (dic.TryGetValue("searchPLN", out nSObject))
+				value = null;
+				if (dic.TryGetValue("searchPLN", out value))
 				{
-					searchPLN = ((NSNumber)nSObject).ToBool();
+					searchPLN = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchPLA", out nSObject))
+				if (dic.TryGetValue("searchPLA", out value))
 				{
-					searchPLA = ((NSNumber)nSObject).ToBool();
+					searchPLA = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchBPN", out nSObject))
+				if (dic.TryGetValue("searchBPN", out value))
 				{
-					searchBPN = ((NSNumber)nSObject).ToBool();
+					searchBPN = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("searchTPL", out nSObject))
+				if (dic.TryGetValue("searchTPL", out value))
 				{
-					searchTPL = ((NSNumber)nSObject).ToBool();
+					searchTPL = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isPLN", out nSObject))
+				if (dic.TryGetValue("isPLN", out value))
 				{
-					isPLN = ((NSNumber)nSObject).ToBool();
+					isPLN = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isPLA", out nSObject))
+				if (dic.TryGetValue("isPLA", out value))
 				{
-					isPLA = ((NSNumber)nSObject).ToBool();
+					isPLA = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isBPN", out nSObject))
+				if (dic.TryGetValue("isBPN", out value))
 				{
-					isBPN = ((NSNumber)nSObject).ToBool();
+					isBPN = ((NSNumber)value).ToBool();
 				}
-				if (dic.TryGetValue("isTPL", out nSObject))
+				if (dic.TryGetValue("isTPL", out value))
 				{
-					isTPL = ((NSNumber)nSObject).ToBool();
+					isTPL = ((NSNumber)value).ToBool();
 				}
 			}
 			GC.KeepAlive(this);
