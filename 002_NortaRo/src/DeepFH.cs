@@ -47,7 +47,7 @@ namespace NortaRo
 		{
 			// Stays false until every field is set, so the finally block can tell a constructor
 			// that threw from one that finished.
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				searchFH3 = false;
@@ -59,13 +59,13 @@ namespace NortaRo
 				isFH10 = false;
 				isFH11 = false;
 				minSize = 0;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
 				// Only an exception before the last assignment reaches here; the base part is
 				// released so a half-built carver holds nothing.
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -78,30 +78,21 @@ namespace NortaRo
 		/// </summary>
 		public override NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
-			NSNumber nSNumber = NSObject.Wrap(searchFH3);
-			nSDictionary["searchFH3"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchFH8);
-			nSDictionary["searchFH8"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchFH10);
-			nSDictionary["searchFH10"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchFH11);
-			nSDictionary["searchFH11"] = nSNumber;
-			nSNumber = NSObject.Wrap(isFH3);
-			nSDictionary["isFH3"] = nSNumber;
-			nSNumber = NSObject.Wrap(isFH8);
-			nSDictionary["isFH8"] = nSNumber;
-			nSNumber = NSObject.Wrap(isFH10);
-			nSDictionary["isFH10"] = nSNumber;
-			nSNumber = NSObject.Wrap(isFH11);
-			nSDictionary["isFH11"] = nSNumber;
+			NSDictionary dict = base.encodeToDictionary();
+			dict["searchFH3"] = NSObject.Wrap(searchFH3);
+			dict["searchFH8"] = NSObject.Wrap(searchFH8);
+			dict["searchFH10"] = NSObject.Wrap(searchFH10);
+			dict["searchFH11"] = NSObject.Wrap(searchFH11);
+			dict["isFH3"] = NSObject.Wrap(isFH3);
+			dict["isFH8"] = NSObject.Wrap(isFH8);
+			dict["isFH10"] = NSObject.Wrap(isFH10);
+			dict["isFH11"] = NSObject.Wrap(isFH11);
 			// minSize is a uint, so it is widened to long for the plist number; initWithDictionary
 			// casts it back to uint.
-			nSNumber = NSObject.Wrap(minSize);
-			nSDictionary["minSize"] = nSNumber;
+			dict["minSize"] = NSObject.Wrap(minSize);
 			// Keeps this instance reachable until every field has been read into the dictionary.
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		/// <summary>
