@@ -50,65 +50,57 @@ internal partial class DeepOGG : DeepAbstract
 
 	public override unsafe NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
-		NSNumber nSNumber = NSObject.Wrap(searchOGG);
-		nSDictionary["searchOGG"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(searchOGM);
-		nSDictionary["searchOGM"] = nSNumber2;
-		NSNumber nSNumber3 = NSObject.Wrap(isOGG);
-		nSDictionary["isOGG"] = nSNumber3;
-		NSNumber nSNumber4 = NSObject.Wrap(isOGM);
-		nSDictionary["isOGM"] = nSNumber4;
-		NSNumber nSNumber5 = NSObject.Wrap(m_nextchunk);
-		nSDictionary["m_nextchunk"] = nSNumber5;
+		NSDictionary dict = base.encodeToDictionary();
+		dict["searchOGG"] = NSObject.Wrap(searchOGG);
+		dict["searchOGM"] = NSObject.Wrap(searchOGM);
+		dict["isOGG"] = NSObject.Wrap(isOGG);
+		dict["isOGM"] = NSObject.Wrap(isOGM);
+		dict["m_nextchunk"] = NSObject.Wrap(m_nextchunk);
 		// m_block must point at least DeepOGGBlockSize bytes here, or the copy reads past it; a
 		// null block cannot be encoded.
 		byte[] array = new byte[DeepOGGBlockSize];
 		Marshal.Copy(new IntPtr(m_block), array, 0, DeepOGGBlockSize);
-		NSData nSData = NSObject.Wrap(array);
-		nSDictionary["m_block"] = nSData;
+		dict["m_block"] = NSObject.Wrap(array);
 		// Keeps this object alive until the native block has been copied out.
 		GC.KeepAlive(this);
-		return nSDictionary;
+		return dict;
 	}
 
 	public override unsafe void initWithDictionary(NSDictionary dic)
 	{
-		NSObject nSObject = null;
+		NSObject value = null;
 		base.initWithDictionary(dic);
 		// A null dictionary restores only what the base restores; a missing key leaves that field
 		// unchanged.
 		if (dic != null)
 		{
-			nSObject = null;
-			if (dic.TryGetValue("searchOGG", out nSObject))
+			value = null;
+			if (dic.TryGetValue("searchOGG", out value))
 			{
-				searchOGG = ((NSNumber)nSObject).ToBool();
+				searchOGG = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("searchOGM", out nSObject))
+			if (dic.TryGetValue("searchOGM", out value))
 			{
-				searchOGM = ((NSNumber)nSObject).ToBool();
+				searchOGM = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("isOGG", out nSObject))
+			if (dic.TryGetValue("isOGG", out value))
 			{
-				isOGG = ((NSNumber)nSObject).ToBool();
+				isOGG = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("isOGM", out nSObject))
+			if (dic.TryGetValue("isOGM", out value))
 			{
-				isOGM = ((NSNumber)nSObject).ToBool();
+				isOGM = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("m_nextchunk", out nSObject))
+			if (dic.TryGetValue("m_nextchunk", out value))
 			{
 				// Stored as a long in the plist and narrowed back to int.
-				m_nextchunk = (int)((NSNumber)nSObject).ToLong();
+				m_nextchunk = (int)((NSNumber)value).ToLong();
 			}
-			if (dic.TryGetValue("m_block", out nSObject))
+			if (dic.TryGetValue("m_block", out value))
 			{
 				// The saved data must hold at least DeepOGGBlockSize bytes and m_block must
 				// already be allocated.
-				byte[] array = (byte[])nSObject.ToObject();
-				IntPtr destination = new IntPtr(m_block);
-				Marshal.Copy(array, 0, destination, DeepOGGBlockSize);
+				Marshal.Copy((byte[])value.ToObject(), 0, new IntPtr(m_block), DeepOGGBlockSize);
 			}
 		}
 		GC.KeepAlive(this);
