@@ -76,21 +76,21 @@ internal partial class DeepR3D : DeepAbstract
 				metaData[6] = imageDate;
 				modifiedDate = imageDate;
 			}
-			uint num = m_Width;
-			if (num > 0)
+			uint width = m_Width;
+			if (width > 0)
 			{
-				uint num2 = m_Height;
-				if (num2 > 0)
+				uint height = m_Height;
+				if (height > 0)
 				{
-					metaData[9] = num;
-					metaData[10] = num2;
+					metaData[9] = width;
+					metaData[10] = height;
 				}
 			}
-			string text2 = Labeling.makeFileName(metaData);
-			if (text2 != null)
+			string fileName = Labeling.makeFileName(metaData);
+			if (fileName != null)
 			{
-				text2 = Labeling.normalizeFileName(text2);
-				base.setDetectedFileName(text2);
+				fileName = Labeling.normalizeFileName(fileName);
+				base.setDetectedFileName(fileName);
 			}
 		}
 	}
@@ -128,73 +128,60 @@ internal partial class DeepR3D : DeepAbstract
 
 	public override unsafe NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
-		NSNumber nSNumber = NSObject.Wrap(isBlocked);
-		nSDictionary["isBlocked"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(m_nextchunk);
-		nSDictionary["m_nextchunk"] = nSNumber2;
+		NSDictionary dict = base.encodeToDictionary();
+		dict["isBlocked"] = NSObject.Wrap(isBlocked);
+		dict["m_nextchunk"] = NSObject.Wrap(m_nextchunk);
 		byte[] array = new byte[DeepR3DBlockSize];
 		// m_block must hold DeepR3DBlockSize bytes; a null block cannot be encoded.
 		Marshal.Copy(new IntPtr(m_block), array, 0, DeepR3DBlockSize);
-		NSData nSData = NSObject.Wrap(array);
-		nSDictionary["m_block"] = nSData;
-		uint num = m_Width;
-		if (num > 0)
+		dict["m_block"] = NSObject.Wrap(array);
+		uint width = m_Width;
+		if (width > 0)
 		{
-			NSNumber nSNumber3 = NSObject.Wrap(num);
-			nSDictionary["width"] = nSNumber3;
+			dict["width"] = NSObject.Wrap(width);
 		}
-		uint num2 = m_Height;
-		if (num2 > 0)
+		uint height = m_Height;
+		if (height > 0)
 		{
-			NSNumber nSNumber4 = NSObject.Wrap(num2);
-			nSDictionary["height"] = nSNumber4;
+			dict["height"] = NSObject.Wrap(height);
 		}
 		string text = m_Model;
 		if (text != null)
 		{
-			NSObject nSObject = NSObject.Wrap(text);
-			nSDictionary["model"] = nSObject;
+			dict["model"] = NSObject.Wrap(text);
 		}
 		text = m_Description;
 		if (text != null)
 		{
-			NSObject nSObject2 = NSObject.Wrap(text);
-			nSDictionary["description"] = nSObject2;
+			dict["description"] = NSObject.Wrap(text);
 		}
 		text = m_Creator;
 		if (text != null)
 		{
-			NSObject nSObject3 = NSObject.Wrap(text);
-			nSDictionary["creator"] = nSObject3;
+			dict["creator"] = NSObject.Wrap(text);
 		}
 		ValueType valueType = m_DateTime;
 		if (valueType != null)
 		{
-			NSObject nSObject4 = NSObject.Wrap(valueType);
-			nSDictionary["dateTime"] = nSObject4;
+			dict["dateTime"] = NSObject.Wrap(valueType);
 		}
 		valueType = m_DateTimeOriginal;
 		if (valueType != null)
 		{
-			NSObject nSObject5 = NSObject.Wrap(valueType);
-			nSDictionary["dateTimeOriginal"] = nSObject5;
+			dict["dateTimeOriginal"] = NSObject.Wrap(valueType);
 		}
 		text = m_DocumentName;
 		if (text != null)
 		{
-			NSObject nSObject6 = NSObject.Wrap(text);
-			nSDictionary["documentName"] = nSObject6;
+			dict["documentName"] = NSObject.Wrap(text);
 		}
 		text = m_TimeCode;
 		if (text != null)
 		{
-			NSObject nSObject7 = NSObject.Wrap(text);
-			nSDictionary["timeCode"] = nSObject7;
+			dict["timeCode"] = NSObject.Wrap(text);
 		}
-		NSDictionary result = nSDictionary;
 		GC.KeepAlive(this);
-		return result;
+		return dict;
 	}
 
 	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
