@@ -40,7 +40,7 @@ internal partial class DeepPNG : DeepAbstract
 	public DeepPNG(DeepScanner scanner, ulong block)
 		: base(scanner, block)
 	{
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			m_parse_state = ParseState.PNG_HEADER;
@@ -57,11 +57,11 @@ internal partial class DeepPNG : DeepAbstract
 			m_DateTime = null;
 			m_DateTimeDigitized = null;
 			m_DateTimeOriginal = null;
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				base.Dispose(true);
 			}
@@ -132,105 +132,90 @@ internal partial class DeepPNG : DeepAbstract
 			// The same date picked for the name also becomes the file's modified date.
 			modifiedDate = imageDate;
 		}
-		uint num = xres;
+		uint width = xres;
 		// Resolution goes in only when both sides are non-zero, so a half-known size never shows
 		// up in the name.
-		if (num > 0)
+		if (width > 0)
 		{
-			uint num2 = yres;
-			if (num2 > 0)
+			uint height = yres;
+			if (height > 0)
 			{
-				metaData[9] = num;
-				metaData[10] = num2;
+				metaData[9] = width;
+				metaData[10] = height;
 			}
 		}
 		// A null name leaves the detected file name unchanged.
-		string text2 = Labeling.makeFileName(metaData);
-		if (text2 != null)
+		string fileName = Labeling.makeFileName(metaData);
+		if (fileName != null)
 		{
-			text2 = Labeling.normalizeFileName(text2);
-			base.setDetectedFileName(text2);
+			fileName = Labeling.normalizeFileName(fileName);
+			base.setDetectedFileName(fileName);
 		}
 	}
 
 	public override NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
-		NSNumber nSNumber = NSObject.Wrap((int)m_parse_state);
-		nSDictionary["m_parseState"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(m_png_chunksize);
-		nSDictionary["m_png_chunksize"] = nSNumber2;
-		NSNumber nSNumber3 = NSObject.Wrap(m_png_nextchunk);
-		nSDictionary["m_png_nextchunk"] = nSNumber3;
+		NSDictionary dict = base.encodeToDictionary();
+		dict["m_parseState"] = NSObject.Wrap((int)m_parse_state);
+		dict["m_png_chunksize"] = NSObject.Wrap(m_png_chunksize);
+		dict["m_png_nextchunk"] = NSObject.Wrap(m_png_nextchunk);
 		// Zero sizes and null strings are left out of the dictionary rather than stored as empty.
-		uint num = xres;
-		if (num > 0)
+		uint width = xres;
+		if (width > 0)
 		{
-			NSNumber nSNumber4 = NSObject.Wrap(num);
-			nSDictionary["xres"] = nSNumber4;
+			dict["xres"] = NSObject.Wrap(width);
 		}
-		uint num2 = yres;
-		if (num2 > 0)
+		uint height = yres;
+		if (height > 0)
 		{
-			NSNumber nSNumber5 = NSObject.Wrap(num2);
-			nSDictionary["yres"] = nSNumber5;
+			dict["yres"] = NSObject.Wrap(height);
 		}
 		string text = m_Title;
 		if (text != null)
 		{
-			NSObject nSObject = NSObject.Wrap(text);
-			nSDictionary["title"] = nSObject;
+			dict["title"] = NSObject.Wrap(text);
 		}
 		text = m_Head;
 		if (text != null)
 		{
-			NSObject nSObject2 = NSObject.Wrap(text);
-			nSDictionary["head"] = nSObject2;
+			dict["head"] = NSObject.Wrap(text);
 		}
 		text = m_Model;
 		if (text != null)
 		{
-			NSObject nSObject3 = NSObject.Wrap(text);
-			nSDictionary["model"] = nSObject3;
+			dict["model"] = NSObject.Wrap(text);
 		}
 		text = m_Make;
 		if (text != null)
 		{
-			NSObject nSObject4 = NSObject.Wrap(text);
-			nSDictionary["make"] = nSObject4;
+			dict["make"] = NSObject.Wrap(text);
 		}
 		text = m_Description;
 		if (text != null)
 		{
-			NSObject nSObject5 = NSObject.Wrap(text);
-			nSDictionary["description"] = nSObject5;
+			dict["description"] = NSObject.Wrap(text);
 		}
 		text = m_Creator;
 		if (text != null)
 		{
-			NSObject nSObject6 = NSObject.Wrap(text);
-			nSDictionary["creator"] = nSObject6;
+			dict["creator"] = NSObject.Wrap(text);
 		}
 		ValueType valueType = m_DateTime;
 		if (valueType != null)
 		{
-			NSObject nSObject7 = NSObject.Wrap(valueType);
-			nSDictionary["dateTime"] = nSObject7;
+			dict["dateTime"] = NSObject.Wrap(valueType);
 		}
 		valueType = m_DateTimeOriginal;
 		if (valueType != null)
 		{
-			NSObject nSObject8 = NSObject.Wrap(valueType);
-			nSDictionary["dateTimeOriginal"] = nSObject8;
+			dict["dateTimeOriginal"] = NSObject.Wrap(valueType);
 		}
 		valueType = m_DateTimeDigitized;
 		if (valueType != null)
 		{
-			NSObject nSObject9 = NSObject.Wrap(valueType);
-			nSDictionary["dateTimeDigitized"] = nSObject9;
+			dict["dateTimeDigitized"] = NSObject.Wrap(valueType);
 		}
-		NSDictionary result = nSDictionary;
 		GC.KeepAlive(this);
-		return result;
+		return dict;
 	}
 }
