@@ -75,94 +75,73 @@ internal partial class DeepPSD : DeepAbstract
 
 	public override unsafe NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
+		NSDictionary dict = base.encodeToDictionary();
 		byte[] array = new byte[DeepPSDBlockSize];
 		// A null m_psd_block cannot be encoded.
 		Marshal.Copy(new IntPtr(m_psd_block), array, 0, DeepPSDBlockSize);
-		NSData nSData = NSObject.Wrap(array);
-		nSDictionary["m_psd_block"] = nSData;
-		NSNumber nSNumber = NSObject.Wrap(m_nextchunk);
-		nSDictionary["m_nextchunk"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(n_block);
-		nSDictionary["n_block"] = nSNumber2;
-		NSNumber nSNumber3 = NSObject.Wrap(isPSB);
-		nSDictionary["isPSB"] = nSNumber3;
-		NSNumber nSNumber4 = NSObject.Wrap(searchPSB);
-		nSDictionary["searchPSB"] = nSNumber4;
-		NSNumber nSNumber5 = NSObject.Wrap(searchPSD);
-		nSDictionary["searchPSD"] = nSNumber5;
-		NSNumber nSNumber6 = NSObject.Wrap(m_channels);
-		nSDictionary["channels"] = nSNumber6;
-		NSNumber nSNumber7 = NSObject.Wrap(m_depth);
-		nSDictionary["depth"] = nSNumber7;
-		NSNumber nSNumber8 = NSObject.Wrap(m_rows);
-		nSDictionary["rows"] = nSNumber8;
-		NSNumber nSNumber9 = NSObject.Wrap(m_columns);
-		nSDictionary["columns"] = nSNumber9;
-		NSNumber nSNumber10 = NSObject.Wrap(m_colorMode);
-		nSDictionary["colorMode"] = nSNumber10;
+		dict["m_psd_block"] = NSObject.Wrap(array);
+		dict["m_nextchunk"] = NSObject.Wrap(m_nextchunk);
+		dict["n_block"] = NSObject.Wrap(n_block);
+		dict["isPSB"] = NSObject.Wrap(isPSB);
+		dict["searchPSB"] = NSObject.Wrap(searchPSB);
+		dict["searchPSD"] = NSObject.Wrap(searchPSD);
+		dict["channels"] = NSObject.Wrap(m_channels);
+		dict["depth"] = NSObject.Wrap(m_depth);
+		dict["rows"] = NSObject.Wrap(m_rows);
+		dict["columns"] = NSObject.Wrap(m_columns);
+		dict["colorMode"] = NSObject.Wrap(m_colorMode);
 		string text = m_Title;
 		if (text != null)
 		{
-			NSObject nSObject = NSObject.Wrap(text);
-			nSDictionary["title"] = nSObject;
+			dict["title"] = NSObject.Wrap(text);
 		}
 		text = m_Head;
 		if (text != null)
 		{
-			NSObject nSObject2 = NSObject.Wrap(text);
-			nSDictionary["head"] = nSObject2;
+			dict["head"] = NSObject.Wrap(text);
 		}
 		text = m_Model;
 		if (text != null)
 		{
-			NSObject nSObject3 = NSObject.Wrap(text);
-			nSDictionary["model"] = nSObject3;
+			dict["model"] = NSObject.Wrap(text);
 		}
 		text = m_Make;
 		if (text != null)
 		{
-			NSObject nSObject4 = NSObject.Wrap(text);
-			nSDictionary["make"] = nSObject4;
+			dict["make"] = NSObject.Wrap(text);
 		}
 		text = m_Description;
 		if (text != null)
 		{
-			NSObject nSObject5 = NSObject.Wrap(text);
-			nSDictionary["description"] = nSObject5;
+			dict["description"] = NSObject.Wrap(text);
 		}
 		text = m_Creator;
 		if (text != null)
 		{
-			NSObject nSObject6 = NSObject.Wrap(text);
-			nSDictionary["creator"] = nSObject6;
+			dict["creator"] = NSObject.Wrap(text);
 		}
 		ValueType valueType = m_DateTime;
 		if (valueType != null)
 		{
-			NSObject nSObject7 = NSObject.Wrap(valueType);
-			nSDictionary["dateTime"] = nSObject7;
+			dict["dateTime"] = NSObject.Wrap(valueType);
 		}
 		valueType = m_DateTimeOriginal;
 		if (valueType != null)
 		{
-			NSObject nSObject8 = NSObject.Wrap(valueType);
-			nSDictionary["dateTimeOriginal"] = nSObject8;
+			dict["dateTimeOriginal"] = NSObject.Wrap(valueType);
 		}
 		valueType = m_DateTimeDigitized;
 		if (valueType != null)
 		{
-			NSObject nSObject9 = NSObject.Wrap(valueType);
-			nSDictionary["dateTimeDigitized"] = nSObject9;
+			dict["dateTimeDigitized"] = NSObject.Wrap(valueType);
 		}
 		text = m_DocumentName;
 		if (text != null)
 		{
-			NSObject nSObject10 = NSObject.Wrap(text);
-			nSDictionary["documentName"] = nSObject10;
+			dict["documentName"] = NSObject.Wrap(text);
 		}
 		GC.KeepAlive(this);
-		return nSDictionary;
+		return dict;
 	}
 
 	/// <summary>
@@ -191,22 +170,22 @@ internal partial class DeepPSD : DeepAbstract
 		// ignored.
 		if (m_DateTime == null)
 		{
-			string text = null;
-			string text2 = null;
+			string iptcDate = null;
+			string iptcTime = null;
 			if (metaIptc.ContainsKey(14082))
 			{
-				text = (string)metaIptc[14082];
+				iptcDate = (string)metaIptc[14082];
 			}
 			if (metaIptc.ContainsKey(15362))
 			{
-				text2 = (string)metaIptc[15362];
+				iptcTime = (string)metaIptc[15362];
 			}
-			if (text != null && text2 != null)
+			if (iptcDate != null && iptcTime != null)
 			{
-				ValueType valueType = Labeling.getDateTimeFromIptcDateAndTime(text, text2);
-				if (valueType != null)
+				ValueType dateTime = Labeling.getDateTimeFromIptcDateAndTime(iptcDate, iptcTime);
+				if (dateTime != null)
 				{
-					m_DateTime = valueType;
+					m_DateTime = dateTime;
 				}
 			}
 		}
@@ -261,11 +240,11 @@ internal partial class DeepPSD : DeepAbstract
 		metaData[9] = m_rows;
 		metaData[10] = m_columns;
 		metaData[11] = m_depth;
-		string text2 = Labeling.makeFileName(metaData);
-		if (text2 != null)
+		string fileName = Labeling.makeFileName(metaData);
+		if (fileName != null)
 		{
-			text2 = Labeling.normalizeFileName(text2);
-			base.setDetectedFileName(text2);
+			fileName = Labeling.normalizeFileName(fileName);
+			base.setDetectedFileName(fileName);
 		}
 	}
 
