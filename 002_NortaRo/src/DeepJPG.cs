@@ -116,14 +116,14 @@ namespace NortaRo
 				fileSize = m_pixel_motion_photo_size + m_pixel_photo_aec_debug_size + fileSize;
 			}
 			// Raw 24-bit pixel size in bytes: 4000 x 3000 x 24 >> 3 = 36,000,000.
-			ulong num = ((ulong)yres * xres * 24L) >> 3;
+			ulong rawSize = ((ulong)yres * xres * 24L) >> 3;
 			// The upper bound is never below 104857600 bytes (100 MiB); a larger image raises it
 			// to its raw pixel size.
-			long num2 = (num <= 104857600) ? 104857600 : ((long)num);
-			ulong num3 = fileSize;
+			long maxSize = (rawSize <= 104857600) ? 104857600 : ((long)rawSize);
+			ulong size = fileSize;
 			// Files of 512 bytes or less, or at least the bound, are dropped as unlikely to be
 			// real images.
-			if (num3 > 512 && num3 < (ulong)num2)
+			if (size > 512 && size < (ulong)maxSize)
 			{
 				// Runs before the file is inserted so the metadata-based name and date apply to
 				// it.
@@ -137,118 +137,92 @@ namespace NortaRo
 
 		public override unsafe NSDictionary encodeToDictionary()
 		{
-			NSDictionary nSDictionary = base.encodeToDictionary();
+			NSDictionary dict = base.encodeToDictionary();
 			byte[] array = new byte[DeepJPGBlockSize];
 			// Reads DeepJPGBlockSize bytes from m_jpg_block, so the block must be allocated
 			// whenever state is saved.
 			Marshal.Copy((IntPtr)((void*)m_jpg_block), array, 0, DeepJPGBlockSize);
-			NSData nSData = NSObject.Wrap(array);
-			nSDictionary["m_jpg_block"] = nSData;
-			NSNumber nSNumber = NSObject.Wrap(m_jpg_nextchunk);
-			nSDictionary["m_jpg_nextchunk"] = nSNumber;
-			nSNumber = NSObject.Wrap(m_jpg_img_scan);
-			nSDictionary["m_jpg_img_scan"] = nSNumber;
-			uint num = xres;
+			dict["m_jpg_block"] = NSObject.Wrap(array);
+			dict["m_jpg_nextchunk"] = NSObject.Wrap(m_jpg_nextchunk);
+			dict["m_jpg_img_scan"] = NSObject.Wrap(m_jpg_img_scan);
+			uint resolution = xres;
 			// Zero means the size is unknown, so no key is written.
-			if (num > 0u)
+			if (resolution > 0u)
 			{
-				nSNumber = NSObject.Wrap(num);
-				nSDictionary["xres"] = nSNumber;
+				dict["xres"] = NSObject.Wrap(resolution);
 			}
-			num = yres;
-			if (num > 0u)
+			resolution = yres;
+			if (resolution > 0u)
 			{
-				nSNumber = NSObject.Wrap(num);
-				nSDictionary["yres"] = nSNumber;
+				dict["yres"] = NSObject.Wrap(resolution);
 			}
 			string text = m_Title;
 			// Null metadata is left out of the dictionary rather than stored as an empty value.
 			if (text != null)
 			{
-				NSObject value = NSObject.Wrap(text);
-				nSDictionary["title"] = value;
+				dict["title"] = NSObject.Wrap(text);
 			}
 			text = m_Head;
 			if (text != null)
 			{
-				NSObject value2 = NSObject.Wrap(text);
-				nSDictionary["head"] = value2;
+				dict["head"] = NSObject.Wrap(text);
 			}
 			text = m_Model;
 			if (text != null)
 			{
-				NSObject value3 = NSObject.Wrap(text);
-				nSDictionary["model"] = value3;
+				dict["model"] = NSObject.Wrap(text);
 			}
 			text = m_Make;
 			if (text != null)
 			{
-				NSObject value4 = NSObject.Wrap(text);
-				nSDictionary["make"] = value4;
+				dict["make"] = NSObject.Wrap(text);
 			}
 			text = m_Description;
 			if (text != null)
 			{
-				NSObject value5 = NSObject.Wrap(text);
-				nSDictionary["description"] = value5;
+				dict["description"] = NSObject.Wrap(text);
 			}
 			text = m_Creator;
 			if (text != null)
 			{
-				NSObject value6 = NSObject.Wrap(text);
-				nSDictionary["creator"] = value6;
+				dict["creator"] = NSObject.Wrap(text);
 			}
 			ValueType valueType = m_DateTime;
 			if (valueType != null)
 			{
-				NSObject value7 = NSObject.Wrap(valueType);
-				nSDictionary["dateTime"] = value7;
+				dict["dateTime"] = NSObject.Wrap(valueType);
 			}
 			valueType = m_DateTimeOriginal;
 			if (valueType != null)
 			{
-				NSObject value8 = NSObject.Wrap(valueType);
-				nSDictionary["dateTimeOriginal"] = value8;
+				dict["dateTimeOriginal"] = NSObject.Wrap(valueType);
 			}
 			valueType = m_DateTimeDigitized;
 			if (valueType != null)
 			{
-				NSObject value9 = NSObject.Wrap(valueType);
-				nSDictionary["dateTimeDigitized"] = value9;
+				dict["dateTimeDigitized"] = NSObject.Wrap(valueType);
 			}
 			text = m_DocumentName;
 			if (text != null)
 			{
-				NSObject value10 = NSObject.Wrap(text);
-				nSDictionary["documentName"] = value10;
+				dict["documentName"] = NSObject.Wrap(text);
 			}
-			nSNumber = NSObject.Wrap(mpoImages);
-			nSDictionary["mpoImages"] = nSNumber;
-			nSNumber = NSObject.Wrap(flagMPO);
+			dict["mpoImages"] = NSObject.Wrap(mpoImages);
 			// Saved under the key "isMPO", not the field name flagMPO.
-			nSDictionary["isMPO"] = nSNumber;
-			nSNumber = NSObject.Wrap(isBaselineMpFile);
-			nSDictionary["isBaselineMpFile"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchMPO);
-			nSDictionary["searchMPO"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchJPG);
-			nSDictionary["searchJPG"] = nSNumber;
-			nSNumber = NSObject.Wrap(searchINSP);
-			nSDictionary["searchINSP"] = nSNumber;
-			nSNumber = NSObject.Wrap(m_search_insta360_trailer);
-			nSDictionary["m_search_insta360_trailer"] = nSNumber;
+			dict["isMPO"] = NSObject.Wrap(flagMPO);
+			dict["isBaselineMpFile"] = NSObject.Wrap(isBaselineMpFile);
+			dict["searchMPO"] = NSObject.Wrap(searchMPO);
+			dict["searchJPG"] = NSObject.Wrap(searchJPG);
+			dict["searchINSP"] = NSObject.Wrap(searchINSP);
+			dict["m_search_insta360_trailer"] = NSObject.Wrap(m_search_insta360_trailer);
 			// Unsigned sizes are saved as signed longs; values above long.MaxValue would come out
 			// negative.
-			nSNumber = NSObject.Wrap((long)m_insta64_trailer_size);
-			nSDictionary["m_insta64_trailer_size"] = nSNumber;
-			nSNumber = NSObject.Wrap(m_search_pixel_motion_photo);
-			nSDictionary["m_search_pixel_motion_photo"] = nSNumber;
-			nSNumber = NSObject.Wrap((long)m_pixel_motion_photo_size);
-			nSDictionary["m_pixel_motion_photo_size"] = nSNumber;
-			nSNumber = NSObject.Wrap((long)m_pixel_photo_aec_debug_size);
-			nSDictionary["m_pixel_photo_aec_debug_size"] = nSNumber;
+			dict["m_insta64_trailer_size"] = NSObject.Wrap((long)m_insta64_trailer_size);
+			dict["m_search_pixel_motion_photo"] = NSObject.Wrap(m_search_pixel_motion_photo);
+			dict["m_pixel_motion_photo_size"] = NSObject.Wrap((long)m_pixel_motion_photo_size);
+			dict["m_pixel_photo_aec_debug_size"] = NSObject.Wrap((long)m_pixel_photo_aec_debug_size);
 			GC.KeepAlive(this);
-			return nSDictionary;
+			return dict;
 		}
 
 		/// <summary>
@@ -275,20 +249,20 @@ namespace NortaRo
 			}
 			if (m_DateTime == null)
 			{
-				string text = null;
-				string text2 = null;
+				string iptcDate = null;
+				string iptcTime = null;
 				if (metaIptc.ContainsKey(14082))
 				{
-					text = (string)metaIptc[14082];
+					iptcDate = (string)metaIptc[14082];
 				}
 				if (metaIptc.ContainsKey(15362))
 				{
-					text2 = (string)metaIptc[15362];
+					iptcTime = (string)metaIptc[15362];
 				}
 				// A date alone or a time alone cannot form a timestamp, so both are needed.
-				if (text != null && text2 != null)
+				if (iptcDate != null && iptcTime != null)
 				{
-					ValueType dateTimeFromIptcDateAndTime = getDateTimeFromIptcDateAndTime(text, text2);
+					ValueType dateTimeFromIptcDateAndTime = getDateTimeFromIptcDateAndTime(iptcDate, iptcTime);
 					if (dateTimeFromIptcDateAndTime != null)
 					{
 						m_DateTime = dateTimeFromIptcDateAndTime;
@@ -349,19 +323,19 @@ namespace NortaRo
 			{
 				dictionary[7] = text;
 			}
-			uint num = xres;
+			uint width = xres;
 			// Resolution is added only when both sides are known, so a name never shows half a
 			// size.
-			if (num > 0u && yres > 0u)
+			if (width > 0u && yres > 0u)
 			{
-				dictionary[9] = num;
+				dictionary[9] = width;
 				dictionary[10] = yres;
 			}
-			string text2 = makeFileName(dictionary);
-			if (text2 != null)
+			string fileName = makeFileName(dictionary);
+			if (fileName != null)
 			{
-				text2 = normalizeFileName(text2);
-				setDetectedFileName(text2);
+				fileName = normalizeFileName(fileName);
+				setDetectedFileName(fileName);
 			}
 		}
 
