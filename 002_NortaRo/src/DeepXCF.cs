@@ -28,103 +28,103 @@ namespace NortaRo
             }
             Dictionary<ushort, object> dictionary = new Dictionary<ushort, object>();
             XmlElement documentElement = xmlDocument.DocumentElement;
-            string text = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.Model']", null);
+            string model = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.Model']", null);
             // Only non-empty values are normalized. An empty string is still stored, while a
             // missing tag stores nothing.
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(model))
             {
-                text = Labeling.normalizeString(text, 0, 4, true, true);
+                model = Labeling.normalizeString(model, 0, 4, true, true);
             }
-            if (text != null)
+            if (model != null)
             {
-                dictionary[65281] = text;
+                dictionary[65281] = model;
             }
-            string text2 = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.Make']", null);
-            if (!string.IsNullOrEmpty(text2))
+            string make = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.Make']", null);
+            if (!string.IsNullOrEmpty(make))
             {
-                text2 = Labeling.normalizeString(text2, 0, 4, true, true);
+                make = Labeling.normalizeString(make, 0, 4, true, true);
             }
-            if (text2 != null)
+            if (make != null)
             {
-                dictionary[65282] = text2;
+                dictionary[65282] = make;
             }
-            string text3 = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.DateTime']", null);
-            if (!string.IsNullOrEmpty(text3))
+            string dateTime = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Image.DateTime']", null);
+            if (!string.IsNullOrEmpty(dateTime))
             {
                 // Date strings go through different normalize arguments than text fields before
                 // parsing.
-                text3 = Labeling.normalizeString(text3, 29, 19, true, true);
+                dateTime = Labeling.normalizeString(dateTime, 29, 19, true, true);
             }
-            if (text3 != null)
+            if (dateTime != null)
             {
                 // A date is stored only when it parses; unparseable text is dropped.
-                ValueType dateTimeFromString = Labeling.getDateTimeFromString(text3);
+                ValueType dateTimeFromString = Labeling.getDateTimeFromString(dateTime);
                 if (dateTimeFromString != null)
                 {
                     dictionary[65287] = dateTimeFromString;
                 }
             }
-            string text4 = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Photo.DateTimeDigitized']", null);
-            if (!string.IsNullOrEmpty(text4))
+            string dateDigitized = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Photo.DateTimeDigitized']", null);
+            if (!string.IsNullOrEmpty(dateDigitized))
             {
-                text4 = Labeling.normalizeString(text4, 29, 19, true, true);
+                dateDigitized = Labeling.normalizeString(dateDigitized, 29, 19, true, true);
             }
-            if (text4 != null)
+            if (dateDigitized != null)
             {
-                ValueType dateTimeFromString2 = Labeling.getDateTimeFromString(text4);
-                if (dateTimeFromString2 != null)
+                ValueType digitized = Labeling.getDateTimeFromString(dateDigitized);
+                if (digitized != null)
                 {
-                    dictionary[65288] = dateTimeFromString2;
+                    dictionary[65288] = digitized;
                 }
             }
-            string text5 = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Photo.DateTimeOriginal']", null);
-            if (!string.IsNullOrEmpty(text5))
+            string dateOriginal = this.getXmlElementTextValue(documentElement, "tag[@name='Exif.Photo.DateTimeOriginal']", null);
+            if (!string.IsNullOrEmpty(dateOriginal))
             {
-                text5 = Labeling.normalizeString(text5, 29, 19, true, true);
+                dateOriginal = Labeling.normalizeString(dateOriginal, 29, 19, true, true);
             }
-            if (text5 != null)
+            if (dateOriginal != null)
             {
-                ValueType dateTimeFromString3 = Labeling.getDateTimeFromString(text5);
-                if (dateTimeFromString3 != null)
+                ValueType original = Labeling.getDateTimeFromString(dateOriginal);
+                if (original != null)
                 {
-                    dictionary[65289] = dateTimeFromString3;
+                    dictionary[65289] = original;
                 }
             }
-            string text6 = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.creator']", null);
-            if (!string.IsNullOrEmpty(text6))
+            string creator = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.creator']", null);
+            if (!string.IsNullOrEmpty(creator))
             {
-                text6 = Labeling.normalizeString(text6, 0, 4, true, true);
+                creator = Labeling.normalizeString(creator, 0, 4, true, true);
             }
-            if (text6 != null)
+            if (creator != null)
             {
-                dictionary[65284] = text6;
+                dictionary[65284] = creator;
             }
-            string text7 = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.description']", null);
-            if (!string.IsNullOrEmpty(text7))
+            string description = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.description']", null);
+            if (!string.IsNullOrEmpty(description))
             {
-                text7 = Labeling.normalizeString(text7, 0, 4, true, true);
+                description = Labeling.normalizeString(description, 0, 4, true, true);
             }
-            if (text7 != null)
+            if (description != null)
             {
-                dictionary[65283] = text7;
+                dictionary[65283] = description;
             }
-            string text8 = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.title']", null);
-            if (!string.IsNullOrEmpty(text8))
+            string title = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.dc.title']", null);
+            if (!string.IsNullOrEmpty(title))
             {
-                text8 = Labeling.normalizeString(text8, 0, 4, true, true);
+                title = Labeling.normalizeString(title, 0, 4, true, true);
             }
-            if (text8 != null)
+            if (title != null)
             {
-                dictionary[65285] = text8;
+                dictionary[65285] = title;
             }
-            string text9 = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.photoshop.Headline']", null);
-            if (!string.IsNullOrEmpty(text9))
+            string headline = this.getXmlElementTextValue(documentElement, "tag[@name='Xmp.photoshop.Headline']", null);
+            if (!string.IsNullOrEmpty(headline))
             {
-                text9 = Labeling.normalizeString(text9, 0, 4, true, true);
+                headline = Labeling.normalizeString(headline, 0, 4, true, true);
             }
-            if (text9 != null)
+            if (headline != null)
             {
-                dictionary[65286] = text9;
+                dictionary[65286] = headline;
             }
             GC.KeepAlive(this);
             return dictionary;
@@ -176,17 +176,17 @@ namespace NortaRo
                     dictionary[6] = imageDate;
                     base.modifiedDate = imageDate;
                 }
-                uint num = this.m_Width;
-                if (num > 0u && this.m_Height > 0u)
+                uint width = this.m_Width;
+                if (width > 0u && this.m_Height > 0u)
                 {
-                    dictionary[9] = num;
+                    dictionary[9] = width;
                     dictionary[10] = this.m_Height;
                 }
-                string text = Labeling.makeFileName(dictionary);
-                if (text != null)
+                string fileName = Labeling.makeFileName(dictionary);
+                if (fileName != null)
                 {
-                    text = Labeling.normalizeFileName(text);
-                    this.setDetectedFileName(text);
+                    fileName = Labeling.normalizeFileName(fileName);
+                    this.setDetectedFileName(fileName);
                 }
             }
         }
@@ -277,9 +277,9 @@ namespace NortaRo
         public bool isFileDataCached(ulong dataOffset, uint dataSize)
         {
             DeepScanner scanner = base.scanner;
-            ulong num = (ulong)((long)scanner.blocksize) * base.startBlock + dataOffset;
-            ulong num2 = dataSize;
-            return ulong.MaxValue - num >= num2 && num >= scanner.dataOffset && num2 + num <= scanner.dataSize + scanner.dataOffset;
+            ulong start = (ulong)((long)scanner.blocksize) * base.startBlock + dataOffset;
+            ulong size = dataSize;
+            return ulong.MaxValue - start >= size && start >= scanner.dataOffset && size + start <= scanner.dataSize + scanner.dataOffset;
         }
 
         /// <summary>
@@ -306,101 +306,79 @@ namespace NortaRo
         /// </summary>
         public override unsafe NSDictionary encodeToDictionary()
         {
-            NSDictionary nSDictionary = base.encodeToDictionary();
+            NSDictionary dict = base.encodeToDictionary();
             byte[] array = new byte[DeepXCF.DeepXCFBlockSize];
             Marshal.Copy((IntPtr)((void*)this.m_block), array, 0, DeepXCF.DeepXCFBlockSize);
-            NSData value = NSObject.Wrap(array);
-            nSDictionary["block"] = value;
-            NSNumber value2 = NSObject.Wrap(this.m_nextchunk);
-            nSDictionary["nextchunk"] = value2;
-            NSNumber value3 = NSObject.Wrap((long)this.m_cachedSize);
-            nSDictionary["cachedSize"] = value3;
+            dict["block"] = NSObject.Wrap(array);
+            dict["nextchunk"] = NSObject.Wrap(this.m_nextchunk);
+            dict["cachedSize"] = NSObject.Wrap((long)this.m_cachedSize);
             // The parse state enum is stored as its int value.
-            NSNumber value4 = NSObject.Wrap((int)this.m_ParseState);
-            nSDictionary["parseState"] = value4;
-            NSNumber value5 = NSObject.Wrap(this.m_lastPropId);
-            nSDictionary["lastPropId"] = value5;
-            NSNumber value6 = NSObject.Wrap(this.m_rleDecodedSizeLeft);
-            nSDictionary["rleDecodedSizeLeft"] = value6;
-            NSNumber value7 = NSObject.Wrap(this.m_processedHierarchyWidth);
-            nSDictionary["processedHierarchyWidth"] = value7;
-            NSNumber value8 = NSObject.Wrap(this.m_processedHierarchyHeight);
-            nSDictionary["processedHierarchyHeight"] = value8;
-            NSNumber value9 = NSObject.Wrap(this.m_processedHierarchyBpp);
-            nSDictionary["processedHierarchyBpp"] = value9;
-            NSNumber value10 = NSObject.Wrap(this.m_Compression);
-            nSDictionary["compression"] = value10;
-            NSNumber value11 = NSObject.Wrap(this.m_Version);
-            nSDictionary["version"] = value11;
+            dict["parseState"] = NSObject.Wrap((int)this.m_ParseState);
+            dict["lastPropId"] = NSObject.Wrap(this.m_lastPropId);
+            dict["rleDecodedSizeLeft"] = NSObject.Wrap(this.m_rleDecodedSizeLeft);
+            dict["processedHierarchyWidth"] = NSObject.Wrap(this.m_processedHierarchyWidth);
+            dict["processedHierarchyHeight"] = NSObject.Wrap(this.m_processedHierarchyHeight);
+            dict["processedHierarchyBpp"] = NSObject.Wrap(this.m_processedHierarchyBpp);
+            dict["compression"] = NSObject.Wrap(this.m_Compression);
+            dict["version"] = NSObject.Wrap(this.m_Version);
             // Zero width or height is left out, matching the nonzero check used when naming.
-            uint num = this.m_Width;
-            if (num > 0u)
+            uint width = this.m_Width;
+            if (width > 0u)
             {
-                NSNumber value12 = NSObject.Wrap((long)((ulong)num));
-                nSDictionary["width"] = value12;
+                dict["width"] = NSObject.Wrap((long)((ulong)width));
             }
-            uint num2 = this.m_Height;
-            if (num2 > 0u)
+            uint height = this.m_Height;
+            if (height > 0u)
             {
-                NSNumber value13 = NSObject.Wrap((long)((ulong)num2));
-                nSDictionary["height"] = value13;
+                dict["height"] = NSObject.Wrap((long)((ulong)height));
             }
             string imageTitle = this.m_Title;
             if (imageTitle != null)
             {
-                NSObject value14 = NSObject.Wrap(imageTitle);
-                nSDictionary["title"] = value14;
+                dict["title"] = NSObject.Wrap(imageTitle);
             }
             string imageHead = this.m_Head;
             if (imageHead != null)
             {
-                NSObject value15 = NSObject.Wrap(imageHead);
-                nSDictionary["head"] = value15;
+                dict["head"] = NSObject.Wrap(imageHead);
             }
             string imageModel = this.m_Model;
             if (imageModel != null)
             {
-                NSObject value16 = NSObject.Wrap(imageModel);
-                nSDictionary["model"] = value16;
+                dict["model"] = NSObject.Wrap(imageModel);
             }
             string imageMake = this.m_Make;
             if (imageMake != null)
             {
-                NSObject value17 = NSObject.Wrap(imageMake);
-                nSDictionary["make"] = value17;
+                dict["make"] = NSObject.Wrap(imageMake);
             }
             string imageDescription = this.m_Description;
             if (imageDescription != null)
             {
-                NSObject value18 = NSObject.Wrap(imageDescription);
-                nSDictionary["description"] = value18;
+                dict["description"] = NSObject.Wrap(imageDescription);
             }
             string imageCreator = this.m_Creator;
             if (imageCreator != null)
             {
-                NSObject value19 = NSObject.Wrap(imageCreator);
-                nSDictionary["creator"] = value19;
+                dict["creator"] = NSObject.Wrap(imageCreator);
             }
             ValueType dateTime = this.m_DateTime;
             if (dateTime != null)
             {
-                NSObject value20 = NSObject.Wrap(dateTime);
-                nSDictionary["dateTime"] = value20;
+                dict["dateTime"] = NSObject.Wrap(dateTime);
             }
             ValueType dateTimeOriginal = this.m_DateTimeOriginal;
             if (dateTimeOriginal != null)
             {
-                NSObject value21 = NSObject.Wrap(dateTimeOriginal);
-                nSDictionary["dateTimeOriginal"] = value21;
+                dict["dateTimeOriginal"] = NSObject.Wrap(dateTimeOriginal);
             }
             ValueType dateTimeDigitized = this.m_DateTimeDigitized;
             if (dateTimeDigitized != null)
             {
-                NSObject value22 = NSObject.Wrap(dateTimeDigitized);
-                nSDictionary["dateTimeDigitized"] = value22;
+                dict["dateTimeDigitized"] = NSObject.Wrap(dateTimeDigitized);
             }
             GC.KeepAlive(this);
-            return nSDictionary;
+            return dict;
         }
 
         private void delete()
