@@ -12,68 +12,51 @@ namespace NortaRo
         /// </summary>
         public override unsafe NSDictionary encodeToDictionary()
         {
-            NSDictionary nSDictionary = base.encodeToDictionary();
+            NSDictionary dict = base.encodeToDictionary();
             byte[] array = new byte[DeepPTX.DeepPTXBlockSize];
             Marshal.Copy((IntPtr)((void*)this.m_block), array, 0, DeepPTX.DeepPTXBlockSize);
-            NSData value = NSObject.Wrap(array);
-            nSDictionary["block"] = value;
+            dict["block"] = NSObject.Wrap(array);
             // Null arrays and null or empty strings are left out. On load, the matching field then
             // keeps its current value.
-            byte[] array2 = this.xxor;
-            if (array2 != null)
+            byte[] xor = this.xxor;
+            if (xor != null)
             {
-                NSData value2 = NSObject.Wrap(array2);
-                nSDictionary["xxor"] = value2;
+                dict["xxor"] = NSObject.Wrap(xor);
             }
-            byte[] array3 = this.buffer_unxored;
-            if (array3 != null)
+            byte[] unxored = this.buffer_unxored;
+            if (unxored != null)
             {
-                NSData value3 = NSObject.Wrap(array3);
-                nSDictionary["buffer_unxored"] = value3;
+                dict["buffer_unxored"] = NSObject.Wrap(unxored);
             }
-            NSNumber value4 = NSObject.Wrap(this.m_nextchunk);
-            nSDictionary["nextchunk"] = value4;
-            NSNumber value5 = NSObject.Wrap((long)this.m_lastUnxoredBlock);
-            nSDictionary["lastUnxoredBlock"] = value5;
-            NSNumber value6 = NSObject.Wrap(this.xor_type);
-            nSDictionary["xor_type"] = value6;
-            NSNumber value7 = NSObject.Wrap(this.m_blockCount);
-            nSDictionary["blockCount"] = value7;
-            NSNumber value8 = NSObject.Wrap(this.m_version);
-            nSDictionary["version"] = value8;
+            dict["nextchunk"] = NSObject.Wrap(this.m_nextchunk);
+            dict["lastUnxoredBlock"] = NSObject.Wrap((long)this.m_lastUnxoredBlock);
+            dict["xor_type"] = NSObject.Wrap(this.xor_type);
+            dict["blockCount"] = NSObject.Wrap(this.m_blockCount);
+            dict["version"] = NSObject.Wrap(this.m_version);
             if (!string.IsNullOrEmpty(this.fileName))
             {
-                NSObject value9 = NSObject.Wrap(this.fileName);
-                nSDictionary["fileName"] = value9;
+                dict["fileName"] = NSObject.Wrap(this.fileName);
             }
             if (!string.IsNullOrEmpty(this.fileType))
             {
-                NSObject value10 = NSObject.Wrap(this.fileType);
-                nSDictionary["fileType"] = value10;
+                dict["fileType"] = NSObject.Wrap(this.fileType);
             }
             if (!string.IsNullOrEmpty(this.fileVersion))
             {
-                NSObject value11 = NSObject.Wrap(this.fileVersion);
-                nSDictionary["fileVersion"] = value11;
+                dict["fileVersion"] = NSObject.Wrap(this.fileVersion);
             }
             if (!string.IsNullOrEmpty(this.productName))
             {
-                NSObject value12 = NSObject.Wrap(this.productName);
-                nSDictionary["productName"] = value12;
+                dict["productName"] = NSObject.Wrap(this.productName);
             }
             // The flags and counters are always written, so a round trip restores them exactly.
-            NSNumber value13 = NSObject.Wrap(this.is_be);
-            nSDictionary["is_be"] = value13;
-            NSNumber value14 = NSObject.Wrap(this.searchPTX);
-            nSDictionary["searchPTX"] = value14;
-            NSNumber value15 = NSObject.Wrap(this.searchPTXP);
-            nSDictionary["searchPTXP"] = value15;
-            NSNumber value16 = NSObject.Wrap(this.searchPTS);
-            nSDictionary["searchPTS"] = value16;
-            NSNumber value17 = NSObject.Wrap(this.searchPTF);
-            nSDictionary["searchPTF"] = value17;
+            dict["is_be"] = NSObject.Wrap(this.is_be);
+            dict["searchPTX"] = NSObject.Wrap(this.searchPTX);
+            dict["searchPTXP"] = NSObject.Wrap(this.searchPTXP);
+            dict["searchPTS"] = NSObject.Wrap(this.searchPTS);
+            dict["searchPTF"] = NSObject.Wrap(this.searchPTF);
             GC.KeepAlive(this);
-            return nSDictionary;
+            return dict;
         }
 
         /// <summary>
@@ -91,9 +74,7 @@ namespace NortaRo
                 // shorter than that makes Marshal.Copy throw.
                 if (dic.TryGetValue("block", out obj))
                 {
-                    byte[] array = (byte[])obj.ToObject();
-                    IntPtr destination = (IntPtr)((void*)this.m_block);
-                    Marshal.Copy(array, 0, destination, DeepPTX.DeepPTXBlockSize);
+                    Marshal.Copy((byte[])obj.ToObject(), 0, (IntPtr)((void*)this.m_block), DeepPTX.DeepPTXBlockSize);
                 }
                 if (dic.TryGetValue("xxor", out obj))
                 {
@@ -175,25 +156,25 @@ namespace NortaRo
         {
             // The counter is a ushort so it can reach 256 and end the loop instead of wrapping as
             // a byte would.
-            ushort num = 0;
+            ushort n = 0;
             do
             {
-                if ((num * mul & 255) == xor_value)
+                if ((n * mul & 255) == xor_value)
                 {
-                    int num2;
+                    int delta;
                     if (negative)
                     {
-                        num2 = -num;
+                        delta = -n;
                     }
                     else
                     {
-                        num2 = num;
+                        delta = n;
                     }
-                    return (byte)num2;
+                    return (byte)delta;
                 }
-                num += 1;
+                n += 1;
             }
-            while (num < 256);
+            while (n < 256);
             return 0;
         }
 
@@ -206,9 +187,9 @@ namespace NortaRo
         /// </summary>
         public void unxor(byte[] buffer, ulong file_pos, int buffer_pos)
         {
-            int num = buffer_pos;
-            int num2 = buffer.Length - 1;
-            if (buffer_pos <= num2)
+            int pos = buffer_pos;
+            int last = buffer.Length - 1;
+            if (buffer_pos <= last)
             {
                 while (true)
                 {
@@ -221,15 +202,15 @@ namespace NortaRo
                     {
                         index = (file_pos >> 12 & 255UL);
                     }
-                    buffer[num] = (byte)(this.xxor[(byte)index] ^ buffer[num]);
+                    buffer[pos] = (byte)(this.xxor[(byte)index] ^ buffer[pos]);
                     file_pos += 1UL;
                     // The end check comes before the increment so the last index is processed and
                     // the loop stops without running past the buffer.
-                    if (num == num2)
+                    if (pos == last)
                     {
                         break;
                     }
-                    num++;
+                    pos++;
                 }
             }
         }
