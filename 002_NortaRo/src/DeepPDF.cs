@@ -80,37 +80,33 @@ internal partial class DeepPDF : DeepAbstract
 	/// </summary>
 	private unsafe void finalizePDF()
 	{
-		zu* ptr = fileID;
-		if (ptr != null)
+		zu* id = fileID;
+		if (id != null)
 		{
-			zu* ptr2 = ptr;
-			Module1.mxc(ptr2);
-			Module1.delete(ptr2, 24uL);
+			Module1.mxc(id);
+			Module1.delete(id, 24uL);
 			fileID = null;
 		}
-		te* ptr3 = infoMetaData;
-		if (ptr3 != null)
+		te* metaData = infoMetaData;
+		if (metaData != null)
 		{
-			te* ptr4 = ptr3;
 			// The same pointer is passed as both argument types.
-			Module1.mer((th*)ptr4, (ti*)ptr4);
-			Module1.delete(ptr4, 16uL);
+			Module1.mer((th*)metaData, (ti*)metaData);
+			Module1.delete(metaData, 16uL);
 			infoMetaData = null;
 		}
-		zv* ptr5 = xrefTableOffsets;
-		if (ptr5 != null)
+		zv* xrefOffsets = xrefTableOffsets;
+		if (xrefOffsets != null)
 		{
-			zv* ptr6 = ptr5;
-			Module1.mxa(ptr6);
-			Module1.delete(ptr6, 24uL);
+			Module1.mxa(xrefOffsets);
+			Module1.delete(xrefOffsets, 24uL);
 			xrefTableOffsets = null;
 		}
-		CCryptInfo* ptr7 = cryptInfo;
-		if (ptr7 != null)
+		CCryptInfo* crypt = cryptInfo;
+		if (crypt != null)
 		{
-			CCryptInfo* ptr8 = ptr7;
-			Module1.msf(ptr8);
-			Module1.delete(ptr8, 416uL);
+			Module1.msf(crypt);
+			Module1.delete(crypt, 416uL);
 			cryptInfo = null;
 		}
 	}
@@ -120,22 +116,22 @@ internal partial class DeepPDF : DeepAbstract
 	/// </summary>
 	public override void initWithDictionary(NSDictionary dic)
 	{
-		NSObject nSObject = null;
+		NSObject value = null;
 		base.initWithDictionary(dic);
 		if (dic != null)
 		{
-			nSObject = null;
-			if (dic.TryGetValue("isAI", out nSObject))
+			value = null;
+			if (dic.TryGetValue("isAI", out value))
 			{
-				isAI = ((NSNumber)nSObject).ToBool();
+				isAI = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("searchAI", out nSObject))
+			if (dic.TryGetValue("searchAI", out value))
 			{
-				searchAI = ((NSNumber)nSObject).ToBool();
+				searchAI = ((NSNumber)value).ToBool();
 			}
-			if (dic.TryGetValue("searchPDF", out nSObject))
+			if (dic.TryGetValue("searchPDF", out value))
 			{
-				searchPDF = ((NSNumber)nSObject).ToBool();
+				searchPDF = ((NSNumber)value).ToBool();
 			}
 		}
 		GC.KeepAlive(this);
@@ -143,16 +139,12 @@ internal partial class DeepPDF : DeepAbstract
 
 	public override NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
-		NSNumber nSNumber = NSObject.Wrap(isAI);
-		nSDictionary["isAI"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(searchAI);
-		nSDictionary["searchAI"] = nSNumber2;
-		NSNumber nSNumber3 = NSObject.Wrap(searchPDF);
-		nSDictionary["searchPDF"] = nSNumber3;
-		NSDictionary result = nSDictionary;
+		NSDictionary dict = base.encodeToDictionary();
+		dict["isAI"] = NSObject.Wrap(isAI);
+		dict["searchAI"] = NSObject.Wrap(searchAI);
+		dict["searchPDF"] = NSObject.Wrap(searchPDF);
 		GC.KeepAlive(this);
-		return result;
+		return dict;
 	}
 
 	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
