@@ -29,42 +29,40 @@ namespace NortaRo
     public static Dictionary<string, NSDictionary> Discover(Dictionary<string, NSDictionary> backups)
     {
       string path;
-      ulong num;
-      bool flag;
-      bool flag2;
-      string str;
+      ulong now;
+      bool silent;
+      string userProfile;
       // Raw Stopwatch ticks, not DateTime ticks; the quiet window below is computed in the same
       // unit.
-      num = ((ulong)Stopwatch.GetTimestamp());
-      if (num < m_silentUntil)
+      now = ((ulong)Stopwatch.GetTimestamp());
+      if (now < m_silentUntil)
       {
-        flag = true;
+        silent = true;
       }
       else
       {
-        flag = false;
+        silent = false;
       }
-      flag2 = flag;
       bool result = false;
-      str = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-      path = Path.Combine(str, "Apple", "MobileSync", "Backup");
+      userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+      path = Path.Combine(userProfile, "Apple", "MobileSync", "Backup");
       if (Directory.Exists(path))
       {
         // Both known backup roots are scanned; a folder found under both is keyed by its full
         // path, so the two never collide.
-        result = ProcessBackupsPlace(path, backups, flag2);
+        result = ProcessBackupsPlace(path, backups, silent);
       }
-      path = Path.Combine(str, "AppData", "Roaming", "Apple Computer", "MobileSync", "Backup");
+      path = Path.Combine(userProfile, "AppData", "Roaming", "Apple Computer", "MobileSync", "Backup");
       if (Directory.Exists(path))
       {
         // Non-short-circuit OR so the second root is scanned even when the first already failed.
-        result = ProcessBackupsPlace(path, backups, flag2) | result;
+        result = ProcessBackupsPlace(path, backups, silent) | result;
       }
-      if (result && !flag2)
+      if (result && !silent)
       {
         // After a logged failure, further failures stay quiet for 900 seconds, e.g. with a
         // frequency of 10,000,000 that is 9,000,000,000 ticks past now.
-        m_silentUntil = (ulong)(Stopwatch.Frequency * 900) + num;
+        m_silentUntil = (ulong)(Stopwatch.Frequency * 900) + now;
       }
       // The caller's dictionary is filled in place and returned; entries from earlier calls are
       // kept or overwritten, never removed.
@@ -78,84 +76,78 @@ namespace NortaRo
     public static NSDictionary InfoForFolder(string path, [MarshalAs(UnmanagedType.U1)] bool isCustom)
     {
       IdevBackup.Version version;
-      NSDictionary nSDictionary;
-      NSDictionary nSDictionary2;
-      NSObject nSObject = null;
+      NSDictionary info;
+      NSDictionary plist;
+      NSObject value = null;
       NSString model;
-      NSObject nSObject2;
       version = DetectVersion(path);
       if (version == IdevBackup.Version.Empty)
       {
         throw new global::System.Exception("Unknown backup version.");
       }
       model = null;
-      nSObject = null;
-      nSDictionary = new NSDictionary();
-      NSNumber nSNumber;
-      NSNumber nSNumber2;
-      nSObject2 = NSObject.Wrap(path);
-      nSDictionary["path"] = nSObject2;
-      nSNumber2 = new NSNumber((int)version);
-      nSDictionary["version"] = (NSObject)(object)nSNumber2;
-      nSNumber = new NSNumber(isCustom);
-      nSDictionary["isCustom"] = (NSObject)(object)nSNumber;
-      nSDictionary2 = PropertyListParser.Parse(Path.Combine(path, "Info.plist")) as NSDictionary;
+      value = null;
+      info = new NSDictionary();
+      info["path"] = NSObject.Wrap(path);
+      info["version"] = (NSObject)(object)new NSNumber((int)version);
+      info["isCustom"] = (NSObject)(object)new NSNumber(isCustom);
+      plist = PropertyListParser.Parse(Path.Combine(path, "Info.plist")) as NSDictionary;
       // Display Name wins over Device Name; only the first key found is used.
-      if (nSDictionary2.TryGetValue("Display Name", out nSObject) || nSDictionary2.TryGetValue("Device Name", out nSObject))
+      if (plist.TryGetValue("Display Name", out value) || plist.TryGetValue("Device Name", out value))
       {
-        model = nSObject as NSString;
+        model = value as NSString;
       }
-      if (nSDictionary2.TryGetValue("Target Identifier", out nSObject))
+      if (plist.TryGetValue("Target Identifier", out value))
       {
-        nSDictionary["udid"] = nSObject;
+        info["udid"] = value;
       }
-      if (nSDictionary2.TryGetValue("Serial Number", out nSObject))
+      if (plist.TryGetValue("Serial Number", out value))
       {
-        nSDictionary["serialNumber"] = nSObject;
+        info["serialNumber"] = value;
       }
-      if (nSDictionary2.TryGetValue("Product Version", out nSObject))
+      if (plist.TryGetValue("Product Version", out value))
       {
-        nSDictionary["os.version"] = nSObject;
+        info["os.version"] = value;
       }
-      if (nSDictionary2.TryGetValue("Last Backup Date", out nSObject))
+      if (plist.TryGetValue("Last Backup Date", out value))
       {
-        nSDictionary["lastBackup"] = nSObject;
+        info["lastBackup"] = value;
       }
-      nSDictionary2 = PropertyListParser.Parse(Path.Combine(path, "Manifest.plist")) as NSDictionary;
-      if (nSDictionary2.TryGetValue("IsEncrypted", out nSObject))
+      plist = PropertyListParser.Parse(Path.Combine(path, "Manifest.plist")) as NSDictionary;
+      if (plist.TryGetValue("IsEncrypted", out value))
       {
-        nSDictionary["isEncrypted"] = nSObject;
+        info["isEncrypted"] = value;
       }
       // Manifest.plist values only fill gaps left by Info.plist, so Info.plist takes precedence
       // for date and serial number.
-      if (!nSDictionary.ContainsKey("lastBackup") && nSDictionary2.TryGetValue("Date", out nSObject))
+      if (!info.ContainsKey("lastBackup") && plist.TryGetValue("Date", out value))
       {
-        nSDictionary["lastBackup"] = nSObject;
+        info["lastBackup"] = value;
       }
-      if (!nSDictionary.ContainsKey("serialNumber") && nSDictionary2.TryGetValue("SerialNumber", out nSObject))
+      if (!info.ContainsKey("serialNumber") && plist.TryGetValue("SerialNumber", out value))
       {
-        nSDictionary["serialNumber"] = nSObject;
+        info["serialNumber"] = value;
       }
       // An empty name counts as missing, so the manifest's DeviceName is tried next.
       if (model == null || (model.Content.Length == 0))
       {
-        if (nSDictionary2.TryGetValue("DeviceName", out nSObject))
+        if (plist.TryGetValue("DeviceName", out value))
         {
-          model = nSObject as NSString;
+          model = value as NSString;
         }
       }
-      NSObject nSObject3;
+      NSObject displayName;
       if (model != null && (model.Content.Length > 0))
       {
-        nSObject3 = model;
+        displayName = model;
       }
       else
       {
         // Last resort: the folder name itself, so displayName is always set.
-        nSObject3 = NSObject.Wrap(Path.GetFileName(path));
+        displayName = NSObject.Wrap(Path.GetFileName(path));
       }
-      nSDictionary["displayName"] = nSObject3;
-      return nSDictionary;
+      info["displayName"] = displayName;
+      return info;
     }
 
     /// <summary>
@@ -186,7 +178,7 @@ namespace NortaRo
     {
       int i;
       DirectoryInfo[] directories;
-      string text;
+      string folder;
       object[] args;
       object[] details;
       bool result = false;
@@ -197,19 +189,18 @@ namespace NortaRo
         {
           DirectoryInfo directoryInfo;
           directoryInfo = directories[i];
-          text = directoryInfo.FullName;
+          folder = directoryInfo.FullName;
           try
           {
             // One damaged backup is logged and skipped without stopping the scan of its siblings.
-            NSDictionary value2 = InfoForFolder(text, false);
-            backups[text] = value2;
+            backups[folder] = InfoForFolder(folder, false);
           }
           catch (global::System.Exception ex)
           {
             result = true;
             if (!silent)
             {
-              details = new object[2] { text, ex.Message };
+              details = new object[2] { folder, ex.Message };
               Logger.Info("[iOS] Backup at {0} is damaged. {1}", details);
             }
           }
