@@ -56,9 +56,9 @@ public partial class AbstractFolder : AbstractFSObject
     {
         get
         {
-            long num = _children.Count;
+            long count = _children.Count;
             GC.KeepAlive(this);
-            return num;
+            return count;
         }
     }
 
@@ -96,9 +96,9 @@ public partial class AbstractFolder : AbstractFSObject
         lock (this)
         {
             int count = _children.Count;
-            for (int num = 0; num < count; num++)
+            for (int i = 0; i < count; i++)
             {
-                AbstractFSObject abstractFSObject = _children[num];
+                AbstractFSObject abstractFSObject = _children[i];
                 if (filename == abstractFSObject.fileName)
                 {
                     GC.KeepAlive(this);
@@ -130,13 +130,13 @@ public partial class AbstractFolder : AbstractFSObject
         lock (this)
         {
             int count = _children.Count;
-            for (int num = 0; num < count; num++)
+            for (int i = 0; i < count; i++)
             {
-                AbstractFSObject abstractFSObject = _children[num];
+                AbstractFSObject abstractFSObject = _children[i];
                 if (filename == abstractFSObject.fileName)
                 {
                     GC.KeepAlive(this);
-                    return num;
+                    return i;
                 }
             }
             return -1L;
@@ -191,11 +191,11 @@ public partial class AbstractFolder : AbstractFSObject
                 Monitor.Enter(this, ref lockTaken);
                 _mark = value;
                 List<AbstractFSObject> children = _children;
-                byte mark2 = (byte)((value == FSObjectMark.Checked) ? 1 : 0);
+                byte check = (byte)((value == FSObjectMark.Checked) ? 1 : 0);
                 // recurseSet pushes the new state into every descendant and returns what the
                 // folder really ends up with. For example, checking a folder with one unmarkable
                 // child gives Partial, not Checked.
-                FSObjectMark depth_result = recurseSet(mark2 != 0, children);
+                FSObjectMark depth_result = recurseSet(check != 0, children);
                 _mark = depth_result;
                 // An empty folder has nothing to be checked, so it stays Undef whatever was
                 // requested.
@@ -293,10 +293,7 @@ public partial class AbstractFolder : AbstractFSObject
             string result;
             if (string.IsNullOrEmpty(text))
             {
-                Func<string, string> localizeString = Localizer.LocalizeString;
-                string text2 = "msg0059";
-                text2 = localizeString(text2);
-                result = text2;
+                result = Localizer.LocalizeString("msg0059");
             }
             else
             {
@@ -337,7 +334,7 @@ public partial class AbstractFolder : AbstractFSObject
     internal virtual void addObject(AbstractFSObject @object)
     {
         FSObjectMark mark = @object.mark;
-        ulong num = 1uL;
+        ulong addedCount = 1uL;
         bool lockTaken = false;
         try
         {
@@ -352,8 +349,8 @@ public partial class AbstractFolder : AbstractFSObject
             // 3 here and to every ancestor, while a file adds 1.
             if (@object is AbstractFolder abstractFolder)
             {
-                num = abstractFolder._count;
-                _count += num;
+                addedCount = abstractFolder._count;
+                _count += addedCount;
             }
             else
             {
@@ -374,7 +371,7 @@ public partial class AbstractFolder : AbstractFSObject
                 lock (parent)
                 {
                     parent._rawSize += size;
-                    parent._count += num;
+                    parent._count += addedCount;
                 }
                 mark = parent.updateMark(mark);
                 parent = parent.parent;
@@ -392,24 +389,24 @@ public partial class AbstractFolder : AbstractFSObject
 
     public virtual void removeObject(AbstractFSObject @object)
     {
-        ulong num = 0uL;
+        ulong removedSize = 0uL;
         ulong removedCount = 0uL;
         bool lockTaken = false;
         try
         {
             Monitor.Enter(this, ref lockTaken);
-            int num2 = _children.IndexOf(@object);
-            bool flag2 = false;
+            int index = _children.IndexOf(@object);
+            bool removed = false;
             // An object that is not a child changes nothing and returns before any ancestor is
             // touched.
-            if (num2 >= 0)
+            if (index >= 0)
             {
-                num = @object.size;
+                removedSize = @object.size;
                 removedCount = (@object is AbstractFolder removedFolder) ? removedFolder._count : 1uL;
-                _rawSize -= num;
+                _rawSize -= removedSize;
                 _count -= removedCount;
-                flag2 = true;
-                _children.RemoveAt(num2);
+                removed = true;
+                _children.RemoveAt(index);
                 if (_children.Count == 0)
                 {
                     _mark = FSObjectMark.Undef;
@@ -417,7 +414,7 @@ public partial class AbstractFolder : AbstractFSObject
             }
             Monitor.Exit(this);
             lockTaken = false;
-            if (!flag2)
+            if (!removed)
             {
                 return;
             }
@@ -435,7 +432,7 @@ public partial class AbstractFolder : AbstractFSObject
                 lock (parent)
                 {
                     parent._count -= removedCount;
-                    parent._rawSize -= num;
+                    parent._rawSize -= removedSize;
                 }
                 mark = parent.updateMark(mark);
                 parent = parent.parent;
@@ -536,24 +533,24 @@ public partial class AbstractFolder : AbstractFSObject
     /// </summary>
     internal static FSObjectMark recurseSet([MarshalAs(UnmanagedType.U1)] bool mark, List<AbstractFSObject> _children)
     {
-        // flag stays true only while every child seen so far has the same state as the first one.
-        bool flag = true;
+        // allSame stays true only while every child seen so far has the same state as the first one.
+        bool allSame = true;
         FSObjectMark result = FSObjectMark.Undef;
-        for (int i2 = 0; i2 < _children.Count; i2++)
+        for (int i = 0; i < _children.Count; i++)
         {
-            AbstractFSObject abstractFSObject = _children[i2];
-            bool flag2 = mark && abstractFSObject.canMark;
+            AbstractFSObject abstractFSObject = _children[i];
+            bool childMark = mark && abstractFSObject.canMark;
             if (abstractFSObject is AbstractFolder abstractFolder)
             {
                 lock (abstractFolder)
                 {
-                    abstractFolder._mark = recurseSet(flag2, abstractFolder._children);
+                    abstractFolder._mark = recurseSet(childMark, abstractFolder._children);
                     if (result != FSObjectMark.Undef)
                     {
                         // Undef subfolders are empty and do not affect the combined state.
-                        if (flag && abstractFolder.mark != FSObjectMark.Undef && result != abstractFolder.mark)
+                        if (allSame && abstractFolder.mark != FSObjectMark.Undef && result != abstractFolder.mark)
                         {
-                            flag = false;
+                            allSame = false;
                         }
                     }
                     else
@@ -567,20 +564,18 @@ public partial class AbstractFolder : AbstractFSObject
                 // The session counters change only when a file's state actually flips, so setting
                 // the same state twice never counts a file twice. Checking files of 10 and 20
                 // bytes adds 2 files and 30 bytes.
-                if (flag2 != abstractFile._mark)
+                if (childMark != abstractFile._mark)
                 {
-                    abstractFile._mark = flag2;
-                    if (flag2)
+                    abstractFile._mark = childMark;
+                    if (childMark)
                     {
                         SessionManager.shared.__selectedFiles++;
-                        ulong size = abstractFile.size;
-                        SessionManager.shared.__selectedSize += size;
+                        SessionManager.shared.__selectedSize += abstractFile.size;
                     }
                     else
                     {
                         SessionManager.shared.__selectedFiles--;
-                        ulong size2 = abstractFile.size;
-                        SessionManager.shared.__selectedSize -= size2;
+                        SessionManager.shared.__selectedSize -= abstractFile.size;
                     }
                     if (abstractFSObject is DDFile dDFile)
                     {
@@ -590,20 +585,20 @@ public partial class AbstractFolder : AbstractFSObject
                 if (result != FSObjectMark.Undef)
                 {
                     // A file that could not take the requested state makes the result mixed.
-                    if (result != (flag2 ? FSObjectMark.Checked : FSObjectMark.Unchecked))
+                    if (result != (childMark ? FSObjectMark.Checked : FSObjectMark.Unchecked))
                     {
-                        flag = false;
+                        allSame = false;
                     }
                 }
                 else
                 {
-                    result = flag2 ? FSObjectMark.Checked : FSObjectMark.Unchecked;
+                    result = childMark ? FSObjectMark.Checked : FSObjectMark.Unchecked;
                 }
             }
         }
         if (result != FSObjectMark.Undef)
         {
-            return flag ? result : FSObjectMark.Partial;
+            return allSame ? result : FSObjectMark.Partial;
         }
         return mark ? FSObjectMark.Checked : FSObjectMark.Unchecked;
     }
@@ -620,20 +615,20 @@ public partial class AbstractFolder : AbstractFSObject
         }
         if (_children.Count != 0)
         {
-            FSObjectMark mark2 = _mark;
-            if (mark2 == FSObjectMark.Undef)
+            FSObjectMark current = _mark;
+            if (current == FSObjectMark.Undef)
             {
                 _mark = mark;
             }
-            else if (mark2 != mark)
+            else if (current != mark)
             {
                 _mark = FSObjectMark.Partial;
                 if (mark != FSObjectMark.Partial)
                 {
                     bool allSame = true;
-                    for (int num = 0; num < _children.Count; num++)
+                    for (int i = 0; i < _children.Count; i++)
                     {
-                        AbstractFSObject abstractFSObject = _children[num];
+                        AbstractFSObject abstractFSObject = _children[i];
                         if (abstractFSObject.mark == FSObjectMark.Partial || mark != abstractFSObject.mark)
                         {
                             allSame = false;
@@ -681,8 +676,8 @@ public partial class AbstractFolder : AbstractFSObject
             _mark = FSObjectMark.Unchecked;
             return;
         }
-        ulong num = (ulong)_children.Count;
-        if (SessionManager.shared.__selectedFiles == num)
+        ulong childCount = (ulong)_children.Count;
+        if (SessionManager.shared.__selectedFiles == childCount)
         {
             _mark = FSObjectMark.Checked;
         }
@@ -812,12 +807,7 @@ public partial class AbstractFolder : AbstractFSObject
     {
         get
         {
-            string text = name;
-            string str = ")";
-            long count = (long)_count;
-            string str2 = " (";
-            object arg = count;
-            string result = text + str2 + arg + str;
+            string result = name + " (" + (long)_count + ")";
             GC.KeepAlive(this);
             return result;
         }
@@ -827,9 +817,8 @@ public partial class AbstractFolder : AbstractFSObject
     {
         get
         {
-            string text = StringSize;
-            string str = " - ";
-            string result = Name + str + text;
+            string sizeText = StringSize;
+            string result = Name + " - " + sizeText;
             GC.KeepAlive(this);
             return result;
         }
@@ -881,9 +870,7 @@ public partial class AbstractFolder : AbstractFSObject
     {
         get
         {
-            Func<string, string> localizeString = Localizer.LocalizeString;
-            string text = "msg0083";
-            text = localizeString(text);
+            string text = Localizer.LocalizeString("msg0083");
             GC.KeepAlive(this);
             return text;
         }
