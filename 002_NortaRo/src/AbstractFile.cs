@@ -384,33 +384,31 @@ namespace NortaRo
         /// </summary>
         internal static String GetFileDescription(string file)
         {
-            Microsoft.Win32.RegistryKey registryKey = null;
-            Microsoft.Win32.RegistryKey registryKey2 = null;
+            Microsoft.Win32.RegistryKey extensionKey = null;
+            Microsoft.Win32.RegistryKey classKey = null;
             try
             {
-                string text = new FileInfo(file).Extension;
-                if (string.IsNullOrEmpty(text))
+                string extension = new FileInfo(file).Extension;
+                if (string.IsNullOrEmpty(extension))
                 {
                     return null;
                 }
-                string text2 = text.ToLowerInvariant();
-                registryKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(text2);
-                if (registryKey == null)
+                extensionKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(extension.ToLowerInvariant());
+                if (extensionKey == null)
                 {
                     return null;
                 }
-                string text3 = registryKey.GetValue(null) as string;
-                if (string.IsNullOrEmpty(text3))
+                string className = extensionKey.GetValue(null) as string;
+                if (string.IsNullOrEmpty(className))
                 {
                     return null;
                 }
-                registryKey2 = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(text3);
-                if (registryKey2 == null)
+                classKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(className);
+                if (classKey == null)
                 {
                     return null;
                 }
-                string text4 = registryKey2.GetValue(null) as string;
-                return text4;
+                return classKey.GetValue(null) as string;
             }
             catch (Exception) 
             {
@@ -418,13 +416,13 @@ namespace NortaRo
             }
             finally
             {
-                if (registryKey2 != null)
+                if (classKey != null)
                 {
-                    registryKey2.Close();
+                    classKey.Close();
                 }
-                if (registryKey != null)
+                if (extensionKey != null)
                 {
-                    registryKey.Close();
+                    extensionKey.Close();
                 }
             }
         }
