@@ -60,8 +60,8 @@ namespace NortaRo
     {
       set
       {
-        @lock lock2;
-        lock2 = new @lock(this);
+        @lock folderLock;
+        folderLock = new @lock(this);
         try
         {
           if (_sort != value)
@@ -72,7 +72,7 @@ namespace NortaRo
         }
         finally
         {
-          lock2.Dispose();
+          folderLock.Dispose();
         }
       }
     }
@@ -227,12 +227,10 @@ namespace NortaRo
       {
         if (parent != null)
         {
-          string text;
           string left;
-          text = _fileName;
           // Builds the full path by walking up through parents; a root holds its complete path in
           // _fileName.
-          left = Path.Combine(parent.fileName, text);
+          left = Path.Combine(parent.fileName, _fileName);
           GC.KeepAlive(this);
           return left;
         }
@@ -287,15 +285,9 @@ namespace NortaRo
             // The stored time is taken as UTC and shown in local time with the short general
             // pattern.
             dateTime = DateTime.SpecifyKind(_date, DateTimeKind.Utc);
-            string text;
-            DateTime dateTime2;
-            DateTime dateTime3;
-            dateTime2 = dateTime;
-            dateTime3 = dateTime2.ToLocalTime();
-            text = "g";
-            string result2 = dateTime3.ToString(text);
+            string localTime = dateTime.ToLocalTime().ToString("g");
             GC.KeepAlive(this);
-            return result2;
+            return localTime;
           }
         }
         catch (global::System.Exception)
@@ -313,10 +305,8 @@ namespace NortaRo
         // A removed folder reports the localized removal message instead of its stored error.
         if (_removed)
         {
-          string path1;
           string left;
-          path1 = "msg0694";
-          left = Localizer.LocalizeString(path1);
+          left = Localizer.LocalizeString("msg0694");
           GC.KeepAlive(this);
           return left;
         }
@@ -468,32 +458,32 @@ namespace NortaRo
     internal override void addObject(AbstractFSObject @object)
     {
       bool flag;
-      ExistingFolder existingFolder;
+      ExistingFolder ancestor;
       ExistingFile existingFile;
-      ExistingFolder existingFolder2;
+      ExistingFolder addedFolder;
       @lock currentLock = null;
       ulong rawSize;
       ulong rawCount;
-      @lock lock2;
-      @lock lock3;
+      @lock ancestorLock;
+      @lock folderLock;
       flag = true;
-      existingFolder2 = @object as ExistingFolder;
+      addedFolder = @object as ExistingFolder;
       existingFile = null;
-      lock3 = new @lock(this);
+      folderLock = new @lock(this);
       try
       {
-        currentLock = lock3;
+        currentLock = folderLock;
         // Duplicates are not checked; adding the same object twice counts its size and count
         // twice.
         _children.Add(@object);
-        if (existingFolder2 != null)
+        if (addedFolder != null)
         {
-          if (existingFolder2.parent == null)
+          if (addedFolder.parent == null)
           {
-            existingFolder2.parent = this;
+            addedFolder.parent = this;
           }
-          rawSize = existingFolder2.size;
-          rawCount = existingFolder2._count;
+          rawSize = addedFolder.size;
+          rawCount = addedFolder._count;
           _rawSize = rawSize + _rawSize;
           _count = rawCount + _count;
           // This folder's lock is released early so ancestors are locked one at a time, not all at
@@ -519,34 +509,34 @@ namespace NortaRo
           _count = _count + 1;
           currentLock.release();
         }
-        existingFolder = this;
+        ancestor = this;
         // A folder marked for removal does not push totals upward; the walk also stops at the
         // first marked ancestor after updating it.
         if (_markForRemove != flag)
         {
           while (true)
           {
-            existingFolder = existingFolder.parent as ExistingFolder;
-            if (existingFolder == null)
+            ancestor = ancestor.parent as ExistingFolder;
+            if (ancestor == null)
             {
               break;
             }
-            if (existingFile != null && existingFolder._folderType == null)
+            if (existingFile != null && ancestor._folderType == null)
             {
-              existingFolder._allFiles.addObject(existingFile);
+              ancestor._allFiles.addObject(existingFile);
             }
-            lock2 = new @lock(existingFolder);
+            ancestorLock = new @lock(ancestor);
             try
             {
-              currentLock = lock2;
-              existingFolder._rawSize = existingFolder._rawSize + rawSize;
-              existingFolder._count = existingFolder._count + rawCount;
+              currentLock = ancestorLock;
+              ancestor._rawSize = ancestor._rawSize + rawSize;
+              ancestor._count = ancestor._count + rawCount;
             }
             finally
             {
-              lock2.Dispose();
+              ancestorLock.Dispose();
             }
-            if (existingFolder._markForRemove == flag)
+            if (ancestor._markForRemove == flag)
             {
               return;
             }
@@ -556,7 +546,7 @@ namespace NortaRo
       }
       finally
       {
-        lock3.Dispose();
+        folderLock.Dispose();
       }
       GC.KeepAlive(this);
     }
@@ -564,32 +554,32 @@ namespace NortaRo
     public override void removeObject(AbstractFSObject @object)
     {
       bool flag;
-      ExistingFolder existingFolder;
-      ExistingFolder existingFolder2;
+      ExistingFolder ancestor;
+      ExistingFolder addedFolder;
       @lock currentLock = null;
       ExistingFile existingFile;
       ulong rawSize;
       ulong rawCount;
-      @lock lock2;
-      @lock lock3;
+      @lock ancestorLock;
+      @lock folderLock;
       flag = true;
-      existingFolder2 = @object as ExistingFolder;
+      addedFolder = @object as ExistingFolder;
       existingFile = null;
-      lock3 = new @lock(this);
+      folderLock = new @lock(this);
       try
       {
-        currentLock = lock3;
+        currentLock = folderLock;
         // Totals are subtracted even if the object was not a child; unsigned counters wrap below
         // zero.
         _children.Remove(@object);
-        if (existingFolder2 != null)
+        if (addedFolder != null)
         {
-          if (existingFolder2.parent == null)
+          if (addedFolder.parent == null)
           {
-            existingFolder2.parent = this;
+            addedFolder.parent = this;
           }
-          rawSize = existingFolder2.size;
-          rawCount = existingFolder2._count;
+          rawSize = addedFolder.size;
+          rawCount = addedFolder._count;
           _rawSize = _rawSize - rawSize;
           _count = _count - rawCount;
           currentLock.release();
@@ -611,33 +601,33 @@ namespace NortaRo
           _count = _count - 1;
           currentLock.release();
         }
-        existingFolder = this;
+        ancestor = this;
         // Mirrors addObject, including the ancestor all-files lists.
         if (_markForRemove != flag)
         {
           while (true)
           {
-            existingFolder = existingFolder.parent as ExistingFolder;
-            if (existingFolder == null)
+            ancestor = ancestor.parent as ExistingFolder;
+            if (ancestor == null)
             {
               break;
             }
-            if (existingFile != null && existingFolder._folderType == null)
+            if (existingFile != null && ancestor._folderType == null)
             {
-              existingFolder._allFiles.removeObject(existingFile);
+              ancestor._allFiles.removeObject(existingFile);
             }
-            lock2 = new @lock(existingFolder);
+            ancestorLock = new @lock(ancestor);
             try
             {
-              currentLock = lock2;
-              existingFolder._rawSize = existingFolder._rawSize - rawSize;
-              existingFolder._count = existingFolder._count - rawCount;
+              currentLock = ancestorLock;
+              ancestor._rawSize = ancestor._rawSize - rawSize;
+              ancestor._count = ancestor._count - rawCount;
             }
             finally
             {
-              lock2.Dispose();
+              ancestorLock.Dispose();
             }
-            if (existingFolder._markForRemove == flag)
+            if (ancestor._markForRemove == flag)
             {
               return;
             }
@@ -647,7 +637,7 @@ namespace NortaRo
       }
       finally
       {
-        lock3.Dispose();
+        folderLock.Dispose();
       }
       GC.KeepAlive(this);
     }
