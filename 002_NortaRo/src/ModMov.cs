@@ -177,17 +177,17 @@ namespace NortaRo
 		/// </summary>
 		private string makeMovFileName()
 		{
-			string bstr1;
-			string str1 = null;
-			string str2;
-			string str3;
+			string labeled;
+			string sizeAndDuration = null;
+			string author;
+			string authorOrTitle;
 			int intMinutes = 0;
 			int intSeconds = 0;
-			string str5, str6, str7, str9, str10;
+			string str5, copyright, str7, producer, other;
 			int intHours;
-			string strA, strB, strC, strD, strE;
-			string strF;
-			uint xxx;
+			string head, album, genre, model, strE;
+			string label;
+			uint duration;
 			bool blnWH, blnTimeLen;
 
 			//media file should have width and duration properties; add those no matter what
@@ -196,14 +196,14 @@ namespace NortaRo
 			blnTimeLen = false;
 			if (this.m_movHeight != 0 && (this.m_movWidth != 0))
 				blnWH = true;
-			xxx = this.m_movDuration;
+			duration = this.m_movDuration;
 			// m_movDuration is taken as whole seconds. For 3725 it gives 62 minutes, 5 seconds and
 			// 1 hour, so minutes drop to 2 and the suffix reads "01h02m"; seconds are dropped once
 			// hours appear.
-			if (xxx != 0)
+			if (duration != 0)
 			{
-				intMinutes = (int)(xxx / 60);
-				intSeconds = (int)(xxx % 60);
+				intMinutes = (int)(duration / 60);
+				intSeconds = (int)(duration % 60);
 				intHours = intMinutes / 60;
 				if (intHours > 0)
 				{
@@ -222,16 +222,16 @@ namespace NortaRo
 				{
 					if (intHours > 0)
 					{
-						str1 = string.Format("{0}x{1} {2:D2}h{3:D2}m", new object[] { this.m_movWidth, this.m_movHeight, intHours, intMinutes });
+						sizeAndDuration = string.Format("{0}x{1} {2:D2}h{3:D2}m", new object[] { this.m_movWidth, this.m_movHeight, intHours, intMinutes });
 					}
 					else
 					{
-						str1 = string.Format("{0}x{1} {2:D2}m{3:D2}s", new object[] { this.m_movWidth, this.m_movHeight, intMinutes, intSeconds });
+						sizeAndDuration = string.Format("{0}x{1} {2:D2}m{3:D2}s", new object[] { this.m_movWidth, this.m_movHeight, intMinutes, intSeconds });
 					}
 				}
 				else
 				{
-					str1 = string.Format("{0}x{1}", this.m_movWidth, this.m_movHeight);
+					sizeAndDuration = string.Format("{0}x{1}", this.m_movWidth, this.m_movHeight);
 				}
 			}
 			else
@@ -240,11 +240,11 @@ namespace NortaRo
 				{
 					if (intHours > 0)
 					{
-						str1 = string.Format("{0:D2}h{1:D2}m", intHours, intMinutes);
+						sizeAndDuration = string.Format("{0:D2}h{1:D2}m", intHours, intMinutes);
 					}
 					else
 					{
-						str1 = string.Format("{0:D2}m{1:D2}s", intMinutes, intSeconds);
+						sizeAndDuration = string.Format("{0:D2}m{1:D2}s", intMinutes, intSeconds);
 					}
 				}
 			}
@@ -273,28 +273,28 @@ namespace NortaRo
 
 				this.m_Year = getLargestProperty(movYearProperties, m_movMetaProperties);
 
-				str9 = getLargestProperty(movProducerProperties, m_movMetaProperties);
+				producer = getLargestProperty(movProducerProperties, m_movMetaProperties);
 
-				str6 = getLargestProperty(movCopyrightProperties, m_movMetaProperties);
+				copyright = getLargestProperty(movCopyrightProperties, m_movMetaProperties);
 
-				str10 = getLargestProperty(movOtherProperties, m_movMetaProperties);
+				other = getLargestProperty(movOtherProperties, m_movMetaProperties);
 
 				// Author takes precedence over artist; the title is joined only when one of them
 				// exists, giving "author - title".
 				if (!(this.m_Author == null))
 				{
-					str2 = this.m_Author;
+					author = this.m_Author;
 				}
 				else
 				{
 					if (!(this.m_Artist == null))
 					{
-						str2 = this.m_Artist;
+						author = this.m_Artist;
 					}
 					else
-						str2 = null;
+						author = null;
 				}
-				if (!(str2 == null))
+				if (!(author == null))
 				{
 					str7 = this.m_Title;
 				}
@@ -302,37 +302,37 @@ namespace NortaRo
 					str7 = null;
 				if (!(str7 == null))
 				{
-					strF = string.Format("{0} - {1}", str2, str7);
+					label = string.Format("{0} - {1}", author, str7);
 				}
 				else
 				{
-					if (str2 != null)
-						str3 = str2;
+					if (author != null)
+						authorOrTitle = author;
 					else
 					{
 						if (!(this.m_Title == null))
 						{
-							str3 = this.m_Title;
+							authorOrTitle = this.m_Title;
 						}
 						else
-							str3 = null;
+							authorOrTitle = null;
 					}
-					strF = str3;
+					label = authorOrTitle;
 
 					//if we have album title candidate, and a filename section candidate
-					strB = this.m_Album;
-					if (!(strB == null))
+					album = this.m_Album;
+					if (!(album == null))
 					{
-						if (!(str3 == null))
+						if (!(authorOrTitle == null))
 						{
-							strF = string.Format("{0} - {1}", str3, strB);
+							label = string.Format("{0} - {1}", authorOrTitle, album);
 						}
 						else
 						{
-							strC = this.m_Genre;
-							if (!(strC == null))
+							genre = this.m_Genre;
+							if (!(genre == null))
 							{
-								strF = strB + " - " + strC;
+								label = album + " - " + genre;
 							}
 
 
@@ -343,84 +343,81 @@ namespace NortaRo
 								// strings stored under year keys are skipped.
 								if (strE.Length == 2 || this.m_Year.Length == 4)
 								{
-									string stro22Temp_0;
-									string stro4Temp_1 = this.m_Year;
-									stro22Temp_0 = " - ";
-									string stro2Temp_2;
-									if (strF == null)
+									string prefix;
+									if (label == null)
 									{
-										stro2Temp_2 = this.m_Album;
+										prefix = this.m_Album;
 									}
 									else
 									{
-										stro2Temp_2 = strF;
+										prefix = label;
 									}
 
-									strF = stro2Temp_2 + stro22Temp_0 + stro4Temp_1;
+									label = prefix + " - " + this.m_Year;
 								}
 							}
-							if (strF == null)
+							if (label == null)
 							{
 								//lastly, adding a description or copyright if found to album
 								str5 = this.m_Description;
 								if (str5 != null)
 								{
-									strF = this.m_Album + " - " + str5;
+									label = this.m_Album + " - " + str5;
 								}
-								if (strF == null && str6 != null)
+								if (label == null && copyright != null)
 								{
-									strF = this.m_Album + " - " + str6;
+									label = this.m_Album + " - " + copyright;
 								}
 							}
 						}
 					}
 					else
 					{
-						strF = null;
-						if (str3 != null)
+						label = null;
+						if (authorOrTitle != null)
 						{
 							//lastly, adding a description or copyright if found to album
 							str5 = this.m_Description;
 							if (str5 != null)
 							{
-								strF = str3 + " - " + str5;
+								label = authorOrTitle + " - " + str5;
 							}
-							else if (str6 != null)
+							else if (copyright != null)
 							{
-								strF = str3 + " - " + str6;
+								label = authorOrTitle + " - " + copyright;
 							}
 						}
 					}
 				}
 
-				if (strF != null)
+				if (label != null)
 				{
-					if (!(str1 == null))
+					if (!(sizeAndDuration == null))
 					{
-						bstr1 = Labeling.addStringWithEllipsis(strF, str1); GC.KeepAlive(this); return bstr1;
+						labeled = Labeling.addStringWithEllipsis(label, sizeAndDuration); GC.KeepAlive(this); return labeled;
 					}
-					GC.KeepAlive(this); return strF;
+					GC.KeepAlive(this); return label;
 				}
 
 				//if no obvious name fits, then maybe use 'type' or something more obscure, starting
 				//with device
 				strE = null;
-				strD = this.m_Model;
+				model = this.m_Model;
 				// Drops the make when the model already contains it, ignoring case, so "Canon"
 				// plus "Canon EOS R5" does not repeat the brand.
-				if (strD != null && this.m_Make != null)
+				if (model != null && this.m_Make != null)
 				{
-					if (strD.ToLower().Contains(this.m_Make.ToLower()))
+					if (model.ToLower().Contains(this.m_Make.ToLower()))
 					{
 						this.m_Make = null;
 					}
 				}
 				if (this.m_Make != null)
 				{
-					strD = this.m_Model;
-					if (strD != null)
+					model = this.m_Model;
+					if (model != null)
 					{
-						strE = this.m_Make + " " + strD;
+						strE = this.m_Make + " " + model;
 					}
 					else
 					{
@@ -429,86 +426,86 @@ namespace NortaRo
 				}
 				else
 				{
-					strD = this.m_Model;
-					if (strD != null)
+					model = this.m_Model;
+					if (model != null)
 					{
-						strE = strD;
+						strE = model;
 					}
 				}
 
 				if (!(this.m_Title == null))
 				{
-					strF = this.m_Title;
+					label = this.m_Title;
 				}
 				else
 				{
-					if (str2 != null)
+					if (author != null)
 					{
-						strF = str2;
+						label = author;
 					}
 					else
 					{
 						str5 = this.m_Album;
 						if (str5 != null)
 						{
-							strF = str5;
+							label = str5;
 						}
 						else
 						{
-							strA = this.m_Head;
-							if (strA != null)
+							head = this.m_Head;
+							if (head != null)
 							{
-								strF = strA;
+								label = head;
 							}
 							else
 							{
-								if (str9 != null)
-									strF = str9;
+								if (producer != null)
+									label = producer;
 							}
 						}
 					}
 				}
-				if (!(strF == null))
+				if (!(label == null))
 				{
 					// The device part is appended and returned only when a name part exists as
 					// well; a name with no device falls through to the description, encoder and
 					// genre steps.
 					if (strE != null)
 					{
-						strF = strF + " - " + strE;
-						if (!(str1 == null))
+						label = label + " - " + strE;
+						if (!(sizeAndDuration == null))
 						{
-							bstr1 = Labeling.addStringWithEllipsis(strF, str1); GC.KeepAlive(this); return bstr1;
+							labeled = Labeling.addStringWithEllipsis(label, sizeAndDuration); GC.KeepAlive(this); return labeled;
 						}
-						GC.KeepAlive(this); return strF;
+						GC.KeepAlive(this); return label;
 					}
 				}
 				else if (strE != null)
 				{
-					if (str1 != null)
+					if (sizeAndDuration != null)
 					{
-						bstr1 = Labeling.addStringWithEllipsis(strE, str1); GC.KeepAlive(this); return bstr1;
+						labeled = Labeling.addStringWithEllipsis(strE, sizeAndDuration); GC.KeepAlive(this); return labeled;
 					}
 					GC.KeepAlive(this); return strE;
 				}
 
-				if (!(strF == null))
+				if (!(label == null))
 				{
 					//add description if nothing yet, or add what is left: info, creator, genre, copyright
 					str7 = this.m_Description;
 					if (str7 != null)
 					{
-						strF = strF + " - " + str7;
-						// With no size or duration suffix, strF is replaced by the bare
+						label = label + " - " + str7;
+						// With no size or duration suffix, label is replaced by the bare
 						// description here, discarding the joined name; the encoder and genre
 						// branches below do the same.
-						if (!(str1 == null))
+						if (!(sizeAndDuration == null))
 						{
-							strF = Labeling.addStringWithEllipsis(strF, str1);
+							label = Labeling.addStringWithEllipsis(label, sizeAndDuration);
 						}
 						else
 						{
-							strF = this.m_Description;
+							label = this.m_Description;
 						}
 					}
 					else
@@ -516,29 +513,29 @@ namespace NortaRo
 						str5 = this.m_Creator;
 						if (str5 != null)
 						{
-							strF = strF + " - " + str5;
-							if (!(str1 == null))
+							label = label + " - " + str5;
+							if (!(sizeAndDuration == null))
 							{
-								strF = Labeling.addStringWithEllipsis(strF, str1);
+								label = Labeling.addStringWithEllipsis(label, sizeAndDuration);
 							}
 							else
 							{
-								strF = this.m_Creator;
+								label = this.m_Creator;
 							}
 						}
 						else
 						{
-							strC = this.m_Genre;
-							if (strC != null)
+							genre = this.m_Genre;
+							if (genre != null)
 							{
-								strF = strF + " - " + strC;
-								if (!(str1 == null))
+								label = label + " - " + genre;
+								if (!(sizeAndDuration == null))
 								{
-									strF = Labeling.addStringWithEllipsis(strF, str1);
+									label = Labeling.addStringWithEllipsis(label, sizeAndDuration);
 								}
 								else
 								{
-									strF = this.m_Genre;
+									label = this.m_Genre;
 								}
 							}
 						}
@@ -549,67 +546,67 @@ namespace NortaRo
 					str7 = this.m_Description;
 					if (str7 != null)
 					{
-						strF = str7;
+						label = str7;
 					}
 					else
 					{
 						str5 = this.m_Creator;
 						if (str5 != null)
 						{
-							strF = str5;
+							label = str5;
 						}
 						else
 						{
-							strC = this.m_Genre;
-							if (strC != null)
+							genre = this.m_Genre;
+							if (genre != null)
 							{
-								strF = strC;
+								label = genre;
 							}
 							else
 							{
-								if (str10 != null)
-									strF = str10;
+								if (other != null)
+									label = other;
 							}
 						}
 					}
 				}
 
 				//add copyright at the end at in the album case
-				if (str6 != null)
+				if (copyright != null)
 				{
-					if (!(strF == null))
+					if (!(label == null))
 					{
-						strF = strF + " - " + str6;
+						label = label + " - " + copyright;
 					}
 					else
 					{
-						strF = str6;
+						label = copyright;
 					}
 				}
 
-				if (!(strF == null))
+				if (!(label == null))
 				{
-					if (!(str1 == null))
+					if (!(sizeAndDuration == null))
 					{
-						strF = Labeling.addStringWithEllipsis(strF, str1);
+						label = Labeling.addStringWithEllipsis(label, sizeAndDuration);
 					}
-					if (!(strF == null))
+					if (!(label == null))
 					{
-						GC.KeepAlive(this); return strF;
+						GC.KeepAlive(this); return label;
 					}
 				}
 
-				if (str1 != null)
+				if (sizeAndDuration != null)
 				{
-					bstr1 = string.Format("file {0}", str1); GC.KeepAlive(this); return bstr1;
+					labeled = string.Format("file {0}", sizeAndDuration); GC.KeepAlive(this); return labeled;
 				}
 
 			}
 			else
 			{
-				if (str1 != null)
+				if (sizeAndDuration != null)
 				{
-					bstr1 = string.Format("file {0}", str1); GC.KeepAlive(this); return bstr1;
+					labeled = string.Format("file {0}", sizeAndDuration); GC.KeepAlive(this); return labeled;
 				}
 			}
 
@@ -648,26 +645,26 @@ namespace NortaRo
 			string tstr;
 			ValueType vt;
 			string str1;
-			string str2;
-			string str3;
-			string str4;
-			string str5;
+			string description;
+			string model;
+			string make;
+			string head;
 
 			str1 = this.m_Title;
 			if (!(str1 == null))
 				dic[0] = str1;
-			str5 = this.m_Head;
-			if (!(str5 == null))
-				dic[1] = str5;
-			str4 = this.m_Make;
-			if (!(str4 == null))
-				dic[2] = str4;
-			str3 = this.m_Model;
-			if (!(str3 == null))
-				dic[3] = str3;
-			str2 = this.m_Description;
-			if (!(str2 == null))
-				dic[4] = str2;
+			head = this.m_Head;
+			if (!(head == null))
+				dic[1] = head;
+			make = this.m_Make;
+			if (!(make == null))
+				dic[2] = make;
+			model = this.m_Model;
+			if (!(model == null))
+				dic[3] = model;
+			description = this.m_Description;
+			if (!(description == null))
+				dic[4] = description;
 			str1 = this.m_Creator;
 			if (!(str1 == null))
 				dic[5] = str1;
@@ -704,7 +701,7 @@ namespace NortaRo
 		{
 			string str = null;
 			string result;
-			string str2 = string.Empty;
+			string largest = string.Empty;
 			var qx = propNames.GetLowerBound(0);
 			var qxx = propNames.GetUpperBound(0);
 			for (; qx <= qxx; qx++)
@@ -714,16 +711,16 @@ namespace NortaRo
 				str = null;
 				if (props.TryGetValue(strPropName, out str))
 				{
-					if (!(str == null) && str2.Length < str.Length)
+					if (!(str == null) && largest.Length < str.Length)
 					{
-						str2 = str;
+						largest = str;
 					}
 				}
 			}
-			if (string.IsNullOrEmpty(str2))
+			if (string.IsNullOrEmpty(largest))
 				result = null;
 			else
-				result = str2;
+				result = largest;
 			GC.KeepAlive(this); return result;
 		}
 
@@ -825,16 +822,13 @@ namespace NortaRo
 		{
 			NSDictionary dic = base.encodeToDictionary();
 
-			NSNumber nsNumber = NSObject.Wrap(m_nextchunk);
-			dic["m_nextchunk"] = nsNumber;
+			dic["m_nextchunk"] = NSObject.Wrap(m_nextchunk);
 
-			nsNumber = NSObject.Wrap(blockCnt);
-			dic["blockCnt"] = nsNumber;
+			dic["blockCnt"] = NSObject.Wrap(blockCnt);
 
 			byte[] buf = new Byte[DeepMPGBlockSize];
 			Marshal.Copy((IntPtr)m_block, buf, 0, DeepMPGBlockSize);
-			NSData pdBuf = NSObject.Wrap(buf);
-			dic["m_block"] = pdBuf;
+			dic["m_block"] = NSObject.Wrap(buf);
 
 			GC.KeepAlive(this); return dic;
 		}
@@ -864,9 +858,7 @@ namespace NortaRo
 
 				if (dic.TryGetValue("m_block", out obj))
 				{
-					byte[] array = (byte[])obj.ToObject();
-					IntPtr ptr1 = (IntPtr)m_block;
-					Marshal.Copy(array, 0, ptr1, DeepMPGBlockSize);
+					Marshal.Copy((byte[])obj.ToObject(), 0, (IntPtr)m_block, DeepMPGBlockSize);
 				}
 			}
 			GC.KeepAlive(this);
@@ -1167,22 +1159,22 @@ namespace NortaRo
 			if (string.IsNullOrEmpty(this.detectedFileName()))
 			{
 
-				string str7;
+				string duration;
 				Dictionary<ushort, object> dic;
 				int cnt;
 				ulong seconds;
 				ValueType vt;
 				string str;
-				string str2;
-				string str3;
-				string str4;
-				string str5;
-				string str6;
+				string product;
+				string company;
+				string model;
+				string make;
+				string documentName;
 				uint uvar_index;
 				ulong tmp;
 				ulong hours;
 
-				str7 = null;
+				duration = null;
 				if (this.m_Rate > 0)
 				{
 					if (this.m_Duration > 0)
@@ -1201,11 +1193,11 @@ namespace NortaRo
 							if (intHours > 0)
 							{
 								cnt = cnt + (int)hours * -60;
-								str7 = string.Format("{0:D2}h{1:D2}m", intHours, cnt);
+								duration = string.Format("{0:D2}h{1:D2}m", intHours, cnt);
 							}
 							else
 							{
-								str7 = string.Format("{0:D2}m{1:D2}s", cnt, strSeconds);
+								duration = string.Format("{0:D2}m{1:D2}s", cnt, strSeconds);
 							}
 						}
 					}
@@ -1223,35 +1215,35 @@ namespace NortaRo
 
 				// The clip name, when present, stands for the whole label and suppresses make,
 				// model and company.
-				str6 = this.m_DocumentName;
-				if (!(str6 == null))
+				documentName = this.m_DocumentName;
+				if (!(documentName == null))
 				{
-					dic[7] = str6;
+					dic[7] = documentName;
 				}
 				else
 				{
-					str5 = this.m_Make;
-					if (!(str5 == null))
-						dic[2] = str5;
-					str4 = this.m_Model;
-					if (!(str4 == null))
-						dic[3] = str4;
-					str3 = this.m_Company;
-					if (!(str3 == null))
+					make = this.m_Make;
+					if (!(make == null))
+						dic[2] = make;
+					model = this.m_Model;
+					if (!(model == null))
+						dic[3] = model;
+					company = this.m_Company;
+					if (!(company == null))
 					{
-						str2 = this.m_Product;
-						if (str2 == null)
-							str = str3;
+						product = this.m_Product;
+						if (product == null)
+							str = company;
 						else
 						{
 							// Combines company and product so neither is repeated when one starts
 							// with the other.
-							if (str2.StartsWith(str3))
-								str = str2;
-							else if (str3.StartsWith(str2))
-								str = str3;
+							if (product.StartsWith(company))
+								str = product;
+							else if (company.StartsWith(product))
+								str = company;
 							else
-								str = str3 + " " + str2;
+								str = company + " " + product;
 						}
 						dic[4] = str;
 					}
@@ -1267,7 +1259,7 @@ namespace NortaRo
 				str = Labeling.makeFileName(dic);
 				if (str != null)
 				{
-					if (str7 != null)
+					if (duration != null)
 					{
 						// Drops one trailing separator before the duration is added, so the
 						// ellipsis join does not leave a dangling "_", " " or "-".
@@ -1275,7 +1267,7 @@ namespace NortaRo
 						{
 							str = str.Substring(0, str.Length - 1);
 						}
-						str = Labeling.addStringWithEllipsis(str, str7);
+						str = Labeling.addStringWithEllipsis(str, duration);
 					}
 					str = Labeling.normalizeFileName(str); //sets Found label
 					this.setDetectedFileName(str);
