@@ -853,15 +853,13 @@ namespace NortaRo
                 KeyValuePair<GprCameraType, int>[] cameraTypes;
                 if (currentStage == 1)
                 {
-                    KeyValuePair<GprCameraType, int>[] array = getCameraTypesSorted(cameraTypesDetectedByImages);
+                    cameraTypes = getCameraTypesSorted(cameraTypesDetectedByImages);
                     GC.KeepAlive(this);
-                    cameraTypes = array;
                 }
                 else
                 {
-                    KeyValuePair<GprCameraType, int>[] array = getCameraTypesSorted(cameraTypesDetected);
+                    cameraTypes = getCameraTypesSorted(cameraTypesDetected);
                     GC.KeepAlive(this);
-                    cameraTypes = array;
                 }
                 if (cameraTypes == null)
                 {
@@ -889,15 +887,13 @@ namespace NortaRo
                 KeyValuePair<GprCameraType, int>[] cameraTypes;
                 if (currentStage == 1)
                 {
-                    KeyValuePair<GprCameraType, int>[] array = getCameraTypesSorted(cameraTypesDetectedByImages);
+                    cameraTypes = getCameraTypesSorted(cameraTypesDetectedByImages);
                     GC.KeepAlive(this);
-                    cameraTypes = array;
                 }
                 else
                 {
-                    KeyValuePair<GprCameraType, int>[] array = getCameraTypesSorted(cameraTypesDetected);
+                    cameraTypes = getCameraTypesSorted(cameraTypesDetected);
                     GC.KeepAlive(this);
-                    cameraTypes = array;
                 }
                 if (cameraTypes == null)
                 {
@@ -922,13 +918,13 @@ namespace NortaRo
             get
             {
                 NSDictionary scanParameters;
-                NSObject obj = null;
+                NSObject value = null;
                 scanParameters = SessionManager.shared.scanParameters;
-                if (scanParameters != null && scanParameters.TryGetValue("CameraType", out obj))
+                if (scanParameters != null && scanParameters.TryGetValue("CameraType", out value))
                 {
-                    int num2 = ((NSNumber)obj).ToInt();
+                    int selected = ((NSNumber)value).ToInt();
                     GC.KeepAlive(this);
-                    return (GprCameraType)num2;
+                    return (GprCameraType)selected;
                 }
                 GC.KeepAlive(this);
                 return GprCameraType.Auto;
@@ -1063,9 +1059,9 @@ namespace NortaRo
             {
                 HashSet<ulong> notReconstructedAll = new HashSet<ulong>(notReconstructedFtypOffsets);
                 notReconstructedAll.ExceptWith(reconstructedFtypOffsets);
-                int num = notReconstructedAll.Count;
+                int count = notReconstructedAll.Count;
                 GC.KeepAlive(this);
-                return (uint)num;
+                return (uint)count;
             }
         }
         public uint ReconstructedOverall
@@ -1182,10 +1178,9 @@ namespace NortaRo
         /// </summary>
         internal int SortPartitionBySizeDesc(DiskInfo a, DiskInfo b)
         {
-            ulong size = b.size;
-            int num = size.CompareTo(a.size);
+            int order = b.size.CompareTo(a.size);
             GC.KeepAlive(this);
-            return num;
+            return order;
         }
 
         /// <summary>
@@ -1234,8 +1229,8 @@ namespace NortaRo
             {
                 // For other file systems only 16, 32, 64 or 128 sectors per cluster are accepted.
                 // Any other value, including 0, becomes 64.
-                uint num2 = clusterSizeSectors;
-                if (num2 != 16U && num2 != 32U && num2 != 64U && num2 != 128U)
+                uint sectors = clusterSizeSectors;
+                if (sectors != 16U && sectors != 32U && sectors != 64U && sectors != 128U)
                 {
                     clusterSizeSectors = 64U;
                 }
@@ -1245,9 +1240,8 @@ namespace NortaRo
             // - 16384) / 32768 clusters; any partial tail cluster is dropped.
             clusterSizeBytes = (uint)sectorSize * clusterSizeSectors;
             // The product is computed in int before widening, so it must fit in 32 bits.
-            ulong num3 = (uint)(sectorSize * (int)clusterStartSector);
-            ulong num4 = selectedDisk.size - num3;
-            clusterCount = num4 / clusterSizeBytes;
+            ulong clusterAreaStart = (uint)(sectorSize * (int)clusterStartSector);
+            clusterCount = (selectedDisk.size - clusterAreaStart) / clusterSizeBytes;
             clusterParametersByDefault = true;
         }
 
@@ -1592,13 +1586,13 @@ namespace NortaRo
                 startBlock = (((FileRun)sectorFileRun).startBlock - clusterStartSector) / clusterSizeSectors;
             }
             clusterFileRun.startBlock = startBlock;
-            ulong num2 = ((FileRun)sectorFileRun).blockCount / clusterSizeSectors;
-            clusterFileRun.blockCount = num2;
+            ulong clusters = ((FileRun)sectorFileRun).blockCount / clusterSizeSectors;
+            clusterFileRun.blockCount = clusters;
             // A partial cluster at the end still occupies a whole cluster, so the count is rounded
             // up. Example: 100 / 64 = 1 with a remainder, so 2.
             if (((FileRun)sectorFileRun).blockCount % clusterSizeSectors != 0UL)
             {
-                clusterFileRun.blockCount = num2 + 1UL;
+                clusterFileRun.blockCount = clusters + 1UL;
             }
         }
 
@@ -1923,8 +1917,7 @@ namespace NortaRo
         {
             KeyValuePair<GprCameraType, int> keyValuePair;
             Dictionary<GprCameraType, int>.Enumerator enumerator;
-            string text = cameraType2Name(cameraTypeSelectedByUser);
-            Logger.Info($"[GoPro]: camera type selected by user: {text}");
+            Logger.Info($"[GoPro]: camera type selected by user: {cameraType2Name(cameraTypeSelectedByUser)}");
             determinePossibleCameraTypes();
             if (cameraTypesDetected.Count == 0)
             {
@@ -1932,55 +1925,53 @@ namespace NortaRo
                 GC.KeepAlive(this);
                 return;
             }
-            int num = 0;
+            int weakCount = 0;
             bool hasWeakCommonType = cameraTypesDetected.ContainsKey(GprCameraType.CommonMoovFirst);
             if (hasWeakCommonType)
             {
-                num = cameraTypesDetected[GprCameraType.CommonMoovFirst];
+                weakCount = cameraTypesDetected[GprCameraType.CommonMoovFirst];
                 // A count of 0 or int.MaxValue for a common layout is not taken as a real vote.
                 // That entry is removed before percentages are computed.
-                if (num == int.MaxValue || num == 0)
+                if (weakCount == int.MaxValue || weakCount == 0)
                 {
                     cameraTypesDetected.Remove(GprCameraType.CommonMoovFirst);
                 }
             }
-            int num2 = 0;
+            int strongCount = 0;
             bool hasStrongCommonType = cameraTypesDetected.ContainsKey(GprCameraType.CommonMdatFirst);
             if (hasStrongCommonType)
             {
-                num2 = cameraTypesDetected[GprCameraType.CommonMdatFirst];
-                if (num2 == int.MaxValue || num2 == 0)
+                strongCount = cameraTypesDetected[GprCameraType.CommonMdatFirst];
+                if (strongCount == int.MaxValue || strongCount == 0)
                 {
                     cameraTypesDetected.Remove(GprCameraType.CommonMdatFirst);
                 }
             }
             bool hasCommonType = cameraTypesDetected.ContainsKey(GprCameraType.Common);
-            KeyValuePair<GprCameraType, int>[] array2 = null;
+            KeyValuePair<GprCameraType, int>[] sortedTypes = null;
             if (cameraTypesDetected.Count > 0)
             {
-                KeyValuePair<GprCameraType, int>[] array3 = getCameraTypesSorted(cameraTypesDetected);
+                sortedTypes = getCameraTypesSorted(cameraTypesDetected);
                 GC.KeepAlive(this);
-                array2 = array3;
             }
-            if (array2 != null)
+            if (sortedTypes != null)
             {
-                int num8 = array2[0].Value;
+                int total = sortedTypes[0].Value;
                 // The first element of the sorted array is taken as the detected type, so
                 // getCameraTypesSorted must put the strongest type first.
-                cameraType = array2[0].Key;
-                for (int j = 1; j < array2.Length; j++)
+                cameraType = sortedTypes[0].Key;
+                for (int j = 1; j < sortedTypes.Length; j++)
                 {
-                    num8 = array2[j].Value + num8;
+                    total = sortedTypes[j].Value + total;
                 }
                 cameraTypesDetected.Clear();
-                for (int j = 0; j < array2.Length; j++)
+                for (int j = 0; j < sortedTypes.Length; j++)
                 {
-                    keyValuePair = array2[j];
+                    keyValuePair = sortedTypes[j];
                     // Each share is truncated, not rounded. Example: counts 30 and 10 give 75 and
                     // 25; counts 1, 1 and 1 give 33 each, so the total can be below 100.
-                    float num10 = (keyValuePair.Value * 100f) / num8;
-                    Dictionary<GprCameraType, int> dictionary = cameraTypesDetected;
-                    dictionary.Add(keyValuePair.Key, (int)num10);
+                    float share = (keyValuePair.Value * 100f) / total;
+                    cameraTypesDetected.Add(keyValuePair.Key, (int)share);
                 }
             }
             if (cameraTypesDetected.Count == 0)
@@ -1997,15 +1988,13 @@ namespace NortaRo
                     {
                         keyValuePair = enumerator.Current;
                         ValueType value = keyValuePair.Value;
-                        string text2 = cameraType2Name(keyValuePair.Key);
-                        Logger.Info($"[GoPro]:\t{text2} - ~{value}%");
+                        Logger.Info($"[GoPro]:\t{cameraType2Name(keyValuePair.Key)} - ~{value}%");
                     } while (enumerator.MoveNext());
                 }
             }
             else
             {
-                string text3 = cameraType2Name(cameraType);
-                Logger.Info($"[GoPro]: detected camera type: {text3}");
+                Logger.Info($"[GoPro]: detected camera type: {cameraType2Name(cameraType)}");
             }
             bool addWeakCommonType;
             bool addStrongCommonType;
@@ -2015,27 +2004,25 @@ namespace NortaRo
             if (hasCommonType)
             {
                 cameraTypesDetected.Remove(GprCameraType.Common);
-                addWeakCommonType = !hasWeakCommonType || num > 0;
-                addStrongCommonType = !hasStrongCommonType || num2 > 0;
+                addWeakCommonType = !hasWeakCommonType || weakCount > 0;
+                addStrongCommonType = !hasStrongCommonType || strongCount > 0;
             }
             else
             {
-                addWeakCommonType = hasWeakCommonType && num > 0;
-                addStrongCommonType = hasStrongCommonType && num2 > 0;
+                addWeakCommonType = hasWeakCommonType && weakCount > 0;
+                addStrongCommonType = hasStrongCommonType && strongCount > 0;
             }
             if (addWeakCommonType && !cameraTypesDetected.ContainsKey(GprCameraType.CommonMoovFirst))
             {
                 // Re-added layouts get a nominal count of 1. The percentages above were already
                 // computed, so this value does not change them.
                 cameraTypesDetected.Add(GprCameraType.CommonMoovFirst, 1);
-                string text4 = cameraType2Name(GprCameraType.CommonMoovFirst);
-                Logger.Info($"[GoPro]: camera type {text4} has been added to the reconstruction process!");
+                Logger.Info($"[GoPro]: camera type {cameraType2Name(GprCameraType.CommonMoovFirst)} has been added to the reconstruction process!");
             }
             if (addStrongCommonType && !cameraTypesDetected.ContainsKey(GprCameraType.CommonMdatFirst))
             {
                 cameraTypesDetected.Add(GprCameraType.CommonMdatFirst, 1);
-                string text5 = cameraType2Name(GprCameraType.CommonMdatFirst);
-                Logger.Info($"[GoPro]: camera type {text5} has been added to the reconstruction process!");
+                Logger.Info($"[GoPro]: camera type {cameraType2Name(GprCameraType.CommonMdatFirst)} has been added to the reconstruction process!");
             }
             GC.KeepAlive(this);
         }
@@ -2053,13 +2040,13 @@ namespace NortaRo
                 GC.KeepAlive(this);
                 return count;
             }
-            int num = 0;
-            if (detectedTyped.TryGetValue(typeToAdd, out num))
+            int votes = 0;
+            if (detectedTyped.TryGetValue(typeToAdd, out votes))
             {
                 detectedTyped.Remove(typeToAdd);
             }
-            num++;
-            cameraTypesDetectedByImages.Add(typeToAdd, num);
+            votes++;
+            cameraTypesDetectedByImages.Add(typeToAdd, votes);
 
             int count2 = detectedTyped.Count;
             GC.KeepAlive(this);
@@ -2184,8 +2171,7 @@ namespace NortaRo
             int dicValue = 0;
             if (dic.TryGetValue(val, out dicValue))
             {
-                int num = dic[val];
-                dicValue = num + 1;
+                dicValue = dic[val] + 1;
                 dic[val] = dicValue;
             }
             else
@@ -2204,11 +2190,11 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool tryRenameFileByDescription(ref AbstractFile file, NSDictionary tags)
         {
-            NSObject obj = null;
+            NSObject value = null;
             string description;
-            if (tags.TryGetValue("tagDescription", out obj))
+            if (tags.TryGetValue("tagDescription", out value))
             {
-                description = (string)obj.ToObject();
+                description = (string)value.ToObject();
                 if (Path.IsPathFullyQualified(description) || description.StartsWith("DCIM\\", StringComparison.InvariantCultureIgnoreCase))
                 {
                     string descriptionFileName = Module1.gsp(description);
@@ -2288,28 +2274,27 @@ namespace NortaRo
             {
                 filePlace.size = 1;
                 FileRun[] m_block = filePlace.m_block;
-                ref FileRun ptr = ref m_block[0];
-                ptr = fileRunForAdd;
+                m_block[0] = fileRunForAdd;
                 return;
             }
 
             ulong startBlock;
-            FileRun[] m_block2 = filePlace.m_block;
-            ref FileRun ptr2 = ref m_block2[m_block2.Length - 1];
-            startBlock = ptr2.startBlock;
+            FileRun[] runs = filePlace.m_block;
+            ref FileRun lastRun = ref runs[runs.Length - 1];
+            startBlock = lastRun.startBlock;
             // A last run whose startBlock is ulong.MaxValue is never merged by adjacency. Its end
             // position has no meaning.
             if (startBlock != ulong.MaxValue)
             {
-                ulong blockCount = ptr2.blockCount;
+                ulong blockCount = lastRun.blockCount;
                 // Example: last run 100..149 (start 100, count 50) and a new run starting at 150
                 // become one run with count 50 plus the new count.
                 if (blockCount + startBlock == fileRunForAdd.startBlock)
                 {
-                    ptr2.blockCount = fileRunForAdd.blockCount + blockCount;
+                    lastRun.blockCount = fileRunForAdd.blockCount + blockCount;
                     // After a merge the caller's run is replaced with the merged run, so the
                     // caller sees the combined start and count.
-                    fileRunForAdd = ptr2;
+                    fileRunForAdd = lastRun;
                     return;
                 }
             }
@@ -2317,15 +2302,13 @@ namespace NortaRo
             // added twice. The new count replaces the old one; it is not summed.
             if (startBlock == fileRunForAdd.startBlock)
             {
-                ptr2.blockCount = fileRunForAdd.blockCount;
+                lastRun.blockCount = fileRunForAdd.blockCount;
                 return;
             }
             // Otherwise the list grows by one and the new run becomes the last element.
-            int size = filePlace.size + 1;
-            filePlace.size = size;
-            m_block2 = filePlace.m_block;
-            ref FileRun ptr3 = ref m_block2[m_block2.Length - 1];
-            ptr3 = fileRunForAdd;
+            filePlace.size = filePlace.size + 1;
+            runs = filePlace.m_block;
+            runs[runs.Length - 1] = fileRunForAdd;
         }
 
         /// <summary>
@@ -2340,8 +2323,7 @@ namespace NortaRo
                 abstractFilePlace = new AbstractFilePlace();
                 abstractFilePlace.size = 1;
                 FileRun[] m_block = abstractFilePlace.m_block;
-                ref FileRun ptr = ref m_block[0];
-                ptr = fileRun;
+                m_block[0] = fileRun;
                 return;
             }
             addFileRunToEnd(abstractFilePlace, ref fileRun);
@@ -2468,8 +2450,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber trailerSize = NSObject.Wrap(durationMs);
-            fileInfoDict["gprInsta360OneX5TrailerSize"] = trailerSize;
+            fileInfoDict["gprInsta360OneX5TrailerSize"] = NSObject.Wrap(durationMs);
             GC.KeepAlive(this);
         }
 
@@ -2506,8 +2487,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber hasTrailerSign = NSObject.Wrap(val);
-            fileInfoDict["gprHasInsta360OneX4TrailerSig"] = hasTrailerSign;
+            fileInfoDict["gprHasInsta360OneX4TrailerSig"] = NSObject.Wrap(val);
             GC.KeepAlive(this);
         }
 
@@ -2545,8 +2525,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber hasTrailerSign = NSObject.Wrap(val);
-            fileInfoDict["gprHasInsta360Trailer"] = hasTrailerSign;
+            fileInfoDict["gprHasInsta360Trailer"] = NSObject.Wrap(val);
             GC.KeepAlive(this);
         }
 
@@ -2625,8 +2604,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber hasChainSign = NSObject.Wrap(true);
-            fileInfoDict["gprContinuousChain"] = hasChainSign;
+            fileInfoDict["gprContinuousChain"] = NSObject.Wrap(true);
             GC.KeepAlive(this);
         }
 
@@ -2665,10 +2643,8 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber start = NSObject.Wrap((long)moovStart);
-            fileInfoDict["gprMoovStart"] = start;
-            NSNumber length = NSObject.Wrap(getDataLength);
-            fileInfoDict["gprMoovLength"] = length;
+            fileInfoDict["gprMoovStart"] = NSObject.Wrap((long)moovStart);
+            fileInfoDict["gprMoovLength"] = NSObject.Wrap(getDataLength);
         }
 
         /// <summary>
@@ -2689,14 +2665,10 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber start = NSObject.Wrap(mdatStart);
-            fileInfoDict["gprMdatStart"] = start;
-            NSNumber length = NSObject.Wrap((long)mdatLength);
-            fileInfoDict["gprMdatLength"] = length;
-            NSNumber index = NSObject.Wrap(mdatIndex);
-            fileInfoDict["gprMdatIndex"] = index;
-            NSNumber isContinuous = NSObject.Wrap(isMdatContinuous);
-            fileInfoDict["gprMdatContinuous"] = isContinuous;
+            fileInfoDict["gprMdatStart"] = NSObject.Wrap(mdatStart);
+            fileInfoDict["gprMdatLength"] = NSObject.Wrap((long)mdatLength);
+            fileInfoDict["gprMdatIndex"] = NSObject.Wrap(mdatIndex);
+            fileInfoDict["gprMdatContinuous"] = NSObject.Wrap(isMdatContinuous);
         }
 
         /// <summary>
@@ -2718,10 +2690,8 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber start = NSObject.Wrap(mdatStart);
-            fileInfoDict["gprMdatStart"] = start;
-            NSNumber length = NSObject.Wrap((long)mdatLength);
-            fileInfoDict["gprMdatLength"] = length;
+            fileInfoDict["gprMdatStart"] = NSObject.Wrap(mdatStart);
+            fileInfoDict["gprMdatLength"] = NSObject.Wrap((long)mdatLength);
         }
 
         /// <summary>
@@ -2742,8 +2712,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber ctype = NSObject.Wrap((int)type);
-            fileInfoDict["gprCameraType"] = ctype;
+            fileInfoDict["gprCameraType"] = NSObject.Wrap((int)type);
         }
 
         /// <summary>
@@ -2757,12 +2726,12 @@ namespace NortaRo
             attributes = file.attributes;
             if (attributes != null && attributes.TryGetValue("GprFileDataInfoKey", out objFileInfoDict))
             {
-                long num = -1L;
+                long type = -1L;
                 if (((NSDictionary)objFileInfoDict).TryGetValue("gprCameraType", out objFileInfoDict))
                 {
-                    num = (long)(NSNumber)objFileInfoDict;
+                    type = (long)(NSNumber)objFileInfoDict;
                 }
-                return (GprCameraType)(int)num;
+                return (GprCameraType)(int)type;
             }
             return GprCameraType.Auto;
         }
@@ -2786,8 +2755,7 @@ namespace NortaRo
                 fileInfoDict = new NSDictionary();
                 file.setAttribute("GprFileDataInfoKey", fileInfoDict);
             }
-            NSNumber length = NSObject.Wrap((long)fileSize);
-            fileInfoDict["gprConfirmedFileSize"] = length;
+            fileInfoDict["gprConfirmedFileSize"] = NSObject.Wrap((long)fileSize);
             GC.KeepAlive(this);
         }
 
@@ -2820,9 +2788,9 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool isBlockAlreadyInUse(ulong block, [MarshalAs(UnmanagedType.U1)] bool checkMap)
         {
-            ulong num = (ulong)sectorSize * block;
+            ulong offset = (ulong)sectorSize * block;
             bool result;
-            if (!diskOffsetNotUsedFtyp.Contains(num) && !diskOffsetNotUsedMoov.Contains(num) && !diskOffsetImageSig.Contains(num) && !diskOffsetWavSig.Contains(num))
+            if (!diskOffsetNotUsedFtyp.Contains(offset) && !diskOffsetNotUsedMoov.Contains(offset) && !diskOffsetImageSig.Contains(offset) && !diskOffsetWavSig.Contains(offset))
             {
                 // The map is indexed by cluster number relative to the cluster area start, so the
                 // sector is converted first.
@@ -2888,30 +2856,30 @@ namespace NortaRo
         /// </summary>
         internal unsafe H264_NAL_UNIT_TYPE h264_getNalUnitType(byte* byte_)
         {
-            byte b = *byte_;
-            if ((b & 128) == 0)
+            byte header = *byte_;
+            if ((header & 128) == 0)
             {
-                byte b2 = (byte)(b & 31);
-                if (b2 >= 1)
+                byte nalType = (byte)(header & 31);
+                if (nalType >= 1)
                 {
                     // Only types 1 to 13 and 19 are accepted; reserved and unspecified types are
                     // rejected.
-                    if (b2 <= 13 || b2 == 19)
+                    if (nalType <= 13 || nalType == 19)
                     {
-                        byte b3 = (byte)((b & 96) >> 5);
+                        byte nalRefIdc = (byte)((header & 96) >> 5);
                         // Per H.264, SPS (7), PPS (8), IDR slices (5) and SPS extension (13) must
                         // have a non-zero nal_ref_idc.
-                        if (b3 == 0 && (b2 == 7 || b2 == 13 || b2 == 8 || b2 == 5))
+                        if (nalRefIdc == 0 && (nalType == 7 || nalType == 13 || nalType == 8 || nalType == 5))
                         {
                             return H264_NAL_UNIT_TYPE.UNSPECIFIED;
                         }
                         // Per H.264, SEI (6), access unit delimiter (9), end of sequence (10), end
                         // of stream (11) and filler (12) must have nal_ref_idc 0.
-                        if (b3 != 0 && (b2 == 6 || b2 == 9 || b2 == 10 || b2 == 11 || b2 == 12))
+                        if (nalRefIdc != 0 && (nalType == 6 || nalType == 9 || nalType == 10 || nalType == 11 || nalType == 12))
                         {
                             return H264_NAL_UNIT_TYPE.UNSPECIFIED;
                         }
-                        return (H264_NAL_UNIT_TYPE)b2;
+                        return (H264_NAL_UNIT_TYPE)nalType;
                     }
                 }
             }
@@ -2925,62 +2893,62 @@ namespace NortaRo
         /// </summary>
         internal unsafe H265_NAL_UNIT_TYPE h265_getNalUnitType(byte* byte_)
         {
-            ushort num = *(ushort*)byte_;
-            num = (ushort)((num << 8 & 65280) | (num >> 8));
+            ushort header = *(ushort*)byte_;
+            header = (ushort)((header << 8 & 65280) | (header >> 8));
             // The forbidden bit (0x8000) must be clear. The type is bits 9 to 14. Reserved types
             // 10 to 15 and 22 to 31, and everything from 41 up, are rejected.
-            if ((num & 32768) == 0)
+            if ((header & 32768) == 0)
             {
-                ushort num2 = (ushort)((num & 32256) >> 9);
-                if (num2 < 10 || num2 > 15)
+                ushort nalType = (ushort)((header & 32256) >> 9);
+                if (nalType < 10 || nalType > 15)
                 {
-                    if ((num2 < 22 || num2 > 31) && num2 < 41)
+                    if ((nalType < 22 || nalType > 31) && nalType < 41)
                     {
                         // nuh_temporal_id_plus1 is the low 3 bits. Per H.265, 0 is never allowed.
-                        ushort num3 = (ushort)(num & 7);
-                        if (num3 == 0)
+                        ushort temporalIdPlus1 = (ushort)(header & 7);
+                        if (temporalIdPlus1 == 0)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // IRAP types 16 to 23 require TemporalId 0, which is a stored value of 1.
-                        if (num2 >= 16 && num2 <= 23 && num3 != 1)
+                        if (nalType >= 16 && nalType <= 23 && temporalIdPlus1 != 1)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // TSA types 2 and 3 require TemporalId greater than 0.
-                        if ((num2 == 2 || num2 == 3) && num3 < 2)
+                        if ((nalType == 2 || nalType == 3) && temporalIdPlus1 < 2)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // nuh_layer_id is bits 3 to 8. STSA types 4 and 5 in the base layer also
                         // require TemporalId greater than 0.
-                        ushort num4 = (ushort)((num & 504) >> 3);
-                        if (num4 == 0 && (num2 == 5 || num2 == 4) && num3 < 2)
+                        ushort layerId = (ushort)((header & 504) >> 3);
+                        if (layerId == 0 && (nalType == 5 || nalType == 4) && temporalIdPlus1 < 2)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // VPS (32) and SPS (33) require TemporalId 0.
-                        if ((num2 == 32 || num2 == 33) && num3 != 1)
+                        if ((nalType == 32 || nalType == 33) && temporalIdPlus1 != 1)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // End of bitstream (37) must be in layer 0. End of sequence (36) and end
                         // of bitstream both require TemporalId 0.
-                        if (num2 == 37 && num4 != 0)
+                        if (nalType == 37 && layerId != 0)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
-                        if ((num2 == 37 || num2 == 36) && num3 != 1)
+                        if ((nalType == 37 || nalType == 36) && temporalIdPlus1 != 1)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
                         // An access unit delimiter (35) is rejected only when both TemporalId is
                         // non-zero and the layer is non-zero.
-                        if (num2 == 35 && num3 != 1 && num4 != 0)
+                        if (nalType == 35 && temporalIdPlus1 != 1 && layerId != 0)
                         {
                             return H265_NAL_UNIT_TYPE.INVALID;
                         }
-                        return (H265_NAL_UNIT_TYPE)num2;
+                        return (H265_NAL_UNIT_TYPE)nalType;
                     }
                 }
             }
@@ -2995,12 +2963,12 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal unsafe bool h265_isSlice(byte* byte_)
         {
-            ushort num = *(ushort*)byte_;
-            num = (ushort)((num << 8 & 65280) | (num >> 8));
-            if ((num & 32768) == 0 && (num & 7) != 0)
+            ushort header = *(ushort*)byte_;
+            header = (ushort)((header << 8 & 65280) | (header >> 8));
+            if ((header & 32768) == 0 && (header & 7) != 0)
             {
-                ushort num2 = (ushort)((num & 32256) >> 9);
-                switch (num2)
+                ushort nalType = (ushort)((header & 32256) >> 9);
+                switch (nalType)
                 {
                     case 0:
                     case 1:
@@ -3020,12 +2988,12 @@ namespace NortaRo
         [return: MarshalAs(UnmanagedType.U1)]
         internal unsafe bool h265_isKeyFrameSlice(byte* byte_)
         {
-            ushort num = *(ushort*)byte_;
-            num = (ushort)((num << 8 & 65280) | (num >> 8));
-            if ((num & 32768) == 0 && (num & 7) == 0)
+            ushort header = *(ushort*)byte_;
+            header = (ushort)((header << 8 & 65280) | (header >> 8));
+            if ((header & 32768) == 0 && (header & 7) == 0)
             {
-                ushort num2 = (ushort)((num & 32256) >> 9);
-                if (num2 == 20 || num2 == 19)
+                ushort nalType = (ushort)((header & 32256) >> 9);
+                if (nalType == 20 || nalType == 19)
                 {
                     return true;
                 }
@@ -3228,8 +3196,8 @@ namespace NortaRo
             for (int i = 0; i < resultFiles.Count; i++)
             {
                 DDFile file = (DDFile)resultFiles[i];
-                string text = Module1.gsr(file._fileName).ToLower();
-                if (string.IsNullOrWhiteSpace(text))
+                string extension = Module1.gsr(file._fileName).ToLower();
+                if (string.IsNullOrWhiteSpace(extension))
                 {
                     continue;
                 }
@@ -3237,12 +3205,12 @@ namespace NortaRo
                 // Only files starting on a cluster boundary are marked. The mask test assumes the
                 // cluster size in sectors is a power of two. Video extensions are skipped because
                 // video files are handled separately.
-                if (((clusterSizeSectors - 1U) & sectorsFromClusterStart) != 0UL || text == ".mp4" || text == ".lrv" || text == ".360" || text == ".insv" || text == ".lrf" || text == ".mov")
+                if (((clusterSizeSectors - 1U) & sectorsFromClusterStart) != 0UL || extension == ".mp4" || extension == ".lrv" || extension == ".360" || extension == ".insv" || extension == ".lrf" || extension == ".mov")
                 {
                     continue;
                 }
                 ulong confirmedSizeForFile = getConfirmedSizeForFile(file);
-                bool isIntactImageOrAudio = (text == ".jpg" || text == ".insp" || text == ".mpo" || text == ".thm" || text == ".wav") && RecoveryChance.getFileDataIntegrity(file);
+                bool isIntactImageOrAudio = (extension == ".jpg" || extension == ".insp" || extension == ".mpo" || extension == ".thm" || extension == ".wav") && RecoveryChance.getFileDataIntegrity(file);
                 int usedClusters;
                 if (confirmedSizeForFile > 0UL)
                 {
