@@ -1620,9 +1620,8 @@ namespace NortaRo
 
         internal static void initCameraTypeStrings(ref Dictionary<GprCameraType, string> names, ref Dictionary<GprCameraType, string> folders)
         {
-            Dictionary<GprCameraType, string> dictionary = new Dictionary<GprCameraType, string>();
-            names = dictionary;
-            dictionary.Add(GprCameraType.Auto, "Auto");
+            names = new Dictionary<GprCameraType, string>();
+            names.Add(GprCameraType.Auto, "Auto");
             names.Add(GprCameraType.Unknown, "Unknown");
             names.Add(GprCameraType.Common, "Common Video Files");
             names.Add(GprCameraType.Hero, "Hero");
@@ -1661,9 +1660,8 @@ namespace NortaRo
             names.Add(GprCameraType.Olympus, "Olympus");
             names.Add(GprCameraType.Ricoh, "Ricoh");
             names.Add(GprCameraType.iPhone, "iPhone");
-            Dictionary<GprCameraType, string> dictionary2 = new Dictionary<GprCameraType, string>();
-            folders = dictionary2;
-            dictionary2.Add(GprCameraType.Auto, "Other");
+            folders = new Dictionary<GprCameraType, string>();
+            folders.Add(GprCameraType.Auto, "Other");
             folders.Add(GprCameraType.Unknown, "Unknown");
             folders.Add(GprCameraType.Common, "Common Video Files");
             folders.Add(GprCameraType.Hero, "Hero");
@@ -2080,9 +2078,8 @@ namespace NortaRo
         {
             // The maker is upper-cased before lookup, so "Canon" matches "CANON". Makers missing
             // from the table return Auto.
-            string key2 = maker.ToUpper();
             GprCameraType gprCameraType = GprCameraType.Unknown;
-            if (_cameraMakeForType.TryGetValue(key2, out gprCameraType))
+            if (_cameraMakeForType.TryGetValue(maker.ToUpper(), out gprCameraType))
             {
                 return gprCameraType;
             }
@@ -3341,15 +3338,15 @@ namespace NortaRo
             if (isWholeDisk(disk))
             {
                 DiskInfo[] children = selectedDisk.children;
-                foreach (DiskInfo disk2 in children)
+                foreach (DiskInfo child in children)
                 {
                     if (Scanner.shared.isCancelled)
                     {
                         break;
                     }
-                    if (disk2.diskType != DiskType.DTBitlockerVolume && diskCanQuickScan(disk2))
+                    if (child.diskType != DiskType.DTBitlockerVolume && diskCanQuickScan(child))
                     {
-                        Module1.lbx(disk2, null, true, true);
+                        Module1.lbx(child, null, true, true);
                     }
                 }
             }
