@@ -197,20 +197,20 @@ namespace NortaRo
         /// </summary>
         public ValueType GetImageDate()
         {
-            ValueType valueType = this.m_DateTime;
-            if (valueType != null)
+            ValueType dateTime = this.m_DateTime;
+            if (dateTime != null)
             {
-                return valueType;
+                return dateTime;
             }
-            ValueType valueType2 = this.m_DateTimeOriginal;
-            if (valueType2 != null)
+            ValueType original = this.m_DateTimeOriginal;
+            if (original != null)
             {
-                return valueType2;
+                return original;
             }
-            ValueType valueType3 = this.m_DateTimeDigitized;
-            if (valueType3 != null)
+            ValueType digitized = this.m_DateTimeDigitized;
+            if (digitized != null)
             {
-                return valueType3;
+                return digitized;
             }
             return null;
         }
