@@ -1366,8 +1366,7 @@ namespace NortaRo
                 Dictionary<uint, SectionGroupInfo>.Enumerator enumerator = largerSections.GetEnumerator();
                 enumerator.MoveNext();
                 KeyValuePair<uint, SectionGroupInfo> current = enumerator.Current;
-                ClusterParametersSuggested item = new ClusterParametersSuggested(largerClusterSize, (current.Key - 4U) / (uint)sectorSize, current.Value.count);
-                suggestedClusterParameters.Add(item);
+                suggestedClusterParameters.Add(new ClusterParametersSuggested(largerClusterSize, (current.Key - 4U) / (uint)sectorSize, current.Value.count));
                 GC.KeepAlive(this);
                 return true;
             }
