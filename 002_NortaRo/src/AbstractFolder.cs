@@ -287,8 +287,7 @@ public partial class AbstractFolder : AbstractFSObject
             string text = name;
             if (text != null)
             {
-                string[] items = text.Split(AbstractFile.invisibleChars);
-                text = string.Join("", items);
+                text = string.Join("", text.Split(AbstractFile.invisibleChars));
             }
             string result;
             if (string.IsNullOrEmpty(text))
