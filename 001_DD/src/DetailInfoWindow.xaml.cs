@@ -57,7 +57,7 @@ namespace DD
         /// </summary>
         private void SetRaidExtraInfo(DetailedInfo element, DiskInfo info)
         {
-            ConcurrentDictionary<string, object> raidInfo = (ConcurrentDictionary<string, object>)((ConcurrentDictionary<string, object>)info.extraInfo)["ExtraInfoRaidKey"];
+            ConcurrentDictionary<string, object> raidInfo = (ConcurrentDictionary<string, object>)info.extraInfo["ExtraInfoRaidKey"];
 
             element.Children.Add(new DetailedInfo()
             {
@@ -163,7 +163,7 @@ namespace DD
             }
 
             // RAID members get RAID rows; anything else gets the hardware rows below.
-            if (((ConcurrentDictionary<string, object>)g.extraInfo).ContainsKey("ExtraInfoRaidKey"))
+            if (g.extraInfo.ContainsKey("ExtraInfoRaidKey"))
             {
                 SetRaidExtraInfo(generalInfo, g);
             }
@@ -297,7 +297,7 @@ namespace DD
             }
 
             // RAID children show only RAID rows and skip the filesystem, offset and path rows.
-            if (((ConcurrentDictionary<string, object>)info.extraInfo).ContainsKey("ExtraInfoRaidKey"))
+            if (info.extraInfo.ContainsKey("ExtraInfoRaidKey"))
             {
                 SetRaidExtraInfo(result, info);
                 return result;

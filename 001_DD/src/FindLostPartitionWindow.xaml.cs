@@ -61,11 +61,11 @@ namespace DD
         /// </summary>
         public bool UpdateProgress(Range range)
         {
-            PrgrBar.Maximum = (double)range.length;
+            PrgrBar.Maximum = range.length;
             // A zero length would give a zero maximum, so 100 stands in to keep the bar usable.
             if (range.length == 0)
                 PrgrBar.Maximum = 100;
-            PrgrBar.Value = (double)range.location;
+            PrgrBar.Value = range.location;
             if (range is RangeWithStage)
                 txtScanStatus.Text = CalcRemain((RangeWithStage)range);
             if (CancelScan)
@@ -156,7 +156,7 @@ namespace DD
 
             // At location 0 the division yields infinity or NaN, and the int cast of that value is
             // unspecified.
-            int remain_secs = (int)((((double)elapsed.TotalSeconds) / ((Range)range).location) * (((Range)range).length - ((Range)range).location));
+            int remain_secs = (int)((((double)elapsed.TotalSeconds) / range.location) * (range.length - range.location));
 
 
             var result = TimeLabel((int)elapsed.TotalSeconds, remain_secs);

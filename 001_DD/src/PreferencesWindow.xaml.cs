@@ -38,7 +38,7 @@ namespace DD
 
             // Ratio of 96 to the desktop's logical DPI. For example at 144 DPI this gives 96 / 144
             // = 0.667, converting device pixels to WPF units.
-            return (96f / (float)logicalPixelsX);
+            return (96f / logicalPixelsX);
         }
 
         private List<UserControl> listControls;

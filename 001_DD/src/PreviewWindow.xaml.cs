@@ -131,7 +131,7 @@ namespace DD
         /// </summary>
         public void ChangePinWindow()
         {
-            Window thisParentWindow = GetWindow(this) as Window;
+            Window thisParentWindow = GetWindow(this);
             if (Convert.ToBoolean(RegistryHelper.GetIntValue("PreviewPin", 0))) {
                 thisParentWindow.Owner = Global.Instance.MainWindow; 
                 thisParentWindow.Topmost = true;

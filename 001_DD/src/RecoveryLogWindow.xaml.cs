@@ -306,8 +306,8 @@ namespace DD {
                     var header = (GridViewColumnHeader)col.Header;
                     var SortIndicatorImage = (Image)header.Template.FindName("SortIndicator", header);
                     if (SortIndicatorImage != null) {
-                        if (Convert.ToInt32(((GridViewColumnHeader)header).Tag) == columnTag) {
-                            _sortColumn = (GridViewColumnHeader)header;
+                        if (Convert.ToInt32(header.Tag) == columnTag) {
+                            _sortColumn = header;
                             SortIndicatorImage.Visibility = Visibility.Visible;
                             if (_sortDirection == ListSortDirection.Ascending) {
                                 SortIndicatorImage.Source = Utils.FindImageByName("SortIconAsc");

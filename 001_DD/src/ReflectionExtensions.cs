@@ -165,7 +165,7 @@ namespace DD
                 {
                     // Progress is updated every 200 bytes to limit reflection cost.
                     if (i % 200 == 0)
-                        myProvider.SetPropertyValue("LongProcessProgress", (double)myProvider.Position / (double)myProvider.Length);
+                        myProvider.SetPropertyValue("LongProcessProgress", myProvider.Position / (double)myProvider.Length);
 
                     // The long-process flag cleared from outside is the cancel signal.
                     if (!myProvider.IsOnLongProcess)
