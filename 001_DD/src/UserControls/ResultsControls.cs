@@ -476,8 +476,8 @@ namespace DD.UserControls
 
         public override void ApplyAction(object sender, EventArgs args)
         {
-            FilterProperties.FromSize = ulong.TryParse(from.Text, out ulong a) ? a * 1024 * 1024 : (ulong?)null;
-            FilterProperties.ToSize = ulong.TryParse(to.Text, out ulong b) ? b * 1024 * 1024 : (ulong?)null;
+            FilterProperties.FromSize = ulong.TryParse(from.Text, out ulong a) ? a * 1024 * 1024 : null;
+            FilterProperties.ToSize = ulong.TryParse(to.Text, out ulong b) ? b * 1024 * 1024 : null;
             FilterProperties.isActive = FilterProperties.FromSize.HasValue || FilterProperties.ToSize.HasValue;
             FilterProperties.FilterTitle = FilterProperties.isActive
                 ? string.Format("{0} \u2013 {1}", FilterProperties.FromSize?.StringFromSize(false) ?? "0", FilterProperties.ToSize?.StringFromSize(false) ?? "\u221E")

@@ -109,7 +109,7 @@ namespace DD.UserControls
         /// </summary>
         public AbstractFSObject SelectedItem
         {
-            get { return (AbstractFSObject)(AbstractFSObject)this.GetValue(SelectedItemProperty); }
+            get { return (AbstractFSObject)this.GetValue(SelectedItemProperty); }
             set
             {
                 IsInfoVisible = (value != null);
@@ -124,7 +124,7 @@ namespace DD.UserControls
         /// </summary>
         public AbstractFSObject CurrentItem
         {
-            get { return (AbstractFSObject)(AbstractFSObject)this.GetValue(CurrentItemProperty); }
+            get { return (AbstractFSObject)this.GetValue(CurrentItemProperty); }
             set
             {
                 IsInfoVisible = (value != null);

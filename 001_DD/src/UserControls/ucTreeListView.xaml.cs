@@ -284,7 +284,7 @@ namespace DD.UserControls
             {
                 chkAllHeader = (CheckBox)sender;
                 if (RootNode != null)
-                    ((ToggleButton)chkAllHeader).IsChecked = RootNode.Mark;
+                    chkAllHeader.IsChecked = RootNode.Mark;
             }
             catch { }
         }
@@ -296,7 +296,7 @@ namespace DD.UserControls
 
             try
             {
-                ((ToggleButton)chkAllHeader).IsChecked = RootNode.Mark;
+                chkAllHeader.IsChecked = RootNode.Mark;
             }
             catch (Exception) { }
 
@@ -323,7 +323,7 @@ namespace DD.UserControls
         {
             if (chkAllHeader != null && RootNode != null)
             {
-                ((ToggleButton)chkAllHeader).IsChecked = RootNode.Mark;
+                chkAllHeader.IsChecked = RootNode.Mark;
             }
             // Rows.OnReset rebuilds the rows and would drop the selection, so the selection is
             // saved and restored around it.
@@ -486,11 +486,11 @@ namespace DD.UserControls
                 var items = SelectedItems;
                 if (items is not null && items.Length > 0)
                 {
-                    var item = (AbstractFSObject)items.First();
+                    var item = items.First();
                     // Every selected item gets one mark derived from the first item. It becomes
                     // true only when that item's Mark is explicitly false; null (mixed) or true
                     // unmarks all of them.
-                    var mark = (bool)(item.Mark.HasValue && !item.Mark.Value);
+                    var mark = item.Mark.HasValue && !item.Mark.Value;
                     SessionManager.shared.SetMark(items, mark);
                 }
                 // Space is always consumed, even with no selection, so the list never gets its

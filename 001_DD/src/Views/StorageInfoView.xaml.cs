@@ -63,7 +63,7 @@ namespace DD.Views
 
         public object SelectedItem
         {
-            get { return (object)GetValue(SelectedItemProperty); }
+            get { return GetValue(SelectedItemProperty); }
             set { SetValue(SelectedItemProperty, value); OnPropertyChanged(nameof(SelectedItem)); }
         }
 

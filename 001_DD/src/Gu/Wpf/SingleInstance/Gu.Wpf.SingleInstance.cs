@@ -181,7 +181,7 @@ namespace Gu.Wpf.SingleInstance
             {
                 // Answer the sender at once; the handler runs after the message returns.
                 if (dispatcher != null)
-                    dispatcher.BeginInvoke(secondInstanceHandler, (IList<string>)args);
+                    dispatcher.BeginInvoke(secondInstanceHandler, args);
                 else
                     secondInstanceHandler(args);
             }
