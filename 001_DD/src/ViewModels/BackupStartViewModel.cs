@@ -39,7 +39,7 @@ namespace DD.ViewModels
 			{
 				foreach (DiskInfoWrapper diw2 in Global.Instance.DisksList)
 				{
-					if ((object)diw2.dInfo == di)
+					if (diw2.dInfo == di)
 					{
 						SelectedItem = diw2;
 					}
@@ -230,7 +230,7 @@ namespace DD.ViewModels
 				{
 					// Assumes every node Tag is a DiskInfoTreeItem; any other Tag makes the
 					// as-cast yield null and the member access throws.
-					SelectedItem = ((_selectedNode.Tag as DiskInfoTreeItem).DIWrapper as DiskInfoWrapper);
+					SelectedItem = (_selectedNode.Tag as DiskInfoTreeItem).DIWrapper;
 				}
 				OnPropertyChanged("SelectedNode");
 			}
@@ -268,7 +268,7 @@ namespace DD.ViewModels
 			backupParamsWindow = new BackupParamsWindow();
 			backupParamsWindow.FileName = fileName;
 			backupParamsWindow.SelectedDisk = SelectedItem;
-			backupParamsWindow.Owner = (Window)Global.Instance.MainWindow;
+			backupParamsWindow.Owner = Global.Instance.MainWindow;
 
 			OverlayVisible = true;
 			var res = backupParamsWindow.ShowDialog();
@@ -291,7 +291,7 @@ namespace DD.ViewModels
 			base.DiskRemoved(diw);
 			// Disks are matched by dInfo reference, not by value, so only the exact object the
 			// window holds triggers the close.
-			if (backupParamsWindow != null && (object)backupParamsWindow.SelectedDisk.dInfo == (object)diw.dInfo)
+			if (backupParamsWindow != null && backupParamsWindow.SelectedDisk.dInfo == diw.dInfo)
 			{
 				backupParamsWindow.Close();
 				backupParamsWindow = null;

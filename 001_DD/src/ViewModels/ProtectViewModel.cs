@@ -13,7 +13,7 @@ namespace DD.ViewModels
     public static DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof (ItemsSource), typeof (List<DiskInfoWrapper>), typeof (ProtectViewModel));
     public static DependencyProperty VaultFoldersProperty = DependencyProperty.Register(nameof (VaultFolders), typeof (List<string>), typeof (ProtectViewModel));
     public static DependencyProperty VaultPatternsProperty = DependencyProperty.Register(nameof (VaultPatterns), typeof (List<VaultPattern>), typeof (ProtectViewModel));
-    public static DependencyProperty TutorialLinkVisibleProperty = DependencyProperty.Register(nameof (TutorialLinkVisible), typeof (bool), typeof (ProtectViewModel), new PropertyMetadata((object) true));
+    public static DependencyProperty TutorialLinkVisibleProperty = DependencyProperty.Register(nameof (TutorialLinkVisible), typeof (bool), typeof (ProtectViewModel), new PropertyMetadata(true));
     private bool protectInfoLabelVisible;
     private bool protectInfoSecondLabelVisible;
     private bool sourceSelectorVisible;
@@ -43,7 +43,7 @@ namespace DD.ViewModels
             l.Add(disk);
           }
         }
-        l.Sort((Comparison<DiskInfoWrapper>) ((x, y) => x.VolumePath.CompareTo(y.VolumePath)));
+        l.Sort((x, y) => x.VolumePath.CompareTo(y.VolumePath));
       }
       this.ItemsSource = l;
       if (this.ItemsSource.Count > 0)
@@ -58,7 +58,7 @@ namespace DD.ViewModels
       }
       else
       {
-        this.SelectedItem = (DiskInfoWrapper) null;
+        this.SelectedItem = null;
         this.SourceSelectorVisible = false;
         this.ProtectStateImage = ImageExtension.ImageSourceFromBitmap(DD.Properties.Resources.protectGuaranteeOffIcon_200pct);
       }
@@ -122,7 +122,7 @@ namespace DD.ViewModels
     public override void UpdateNaviControls()
     {
       if (this.AppstatNotification != null)
-        Global.Instance.CloseNotification((object) this.AppstatNotification);
+        Global.Instance.CloseNotification(this.AppstatNotification);
       base.UpdateNaviControls();
       this.Title = "Disk Drill";
       this.BackButtonEnable = false;
@@ -253,7 +253,7 @@ namespace DD.ViewModels
       get => (List<DiskInfoWrapper>) this.GetValue(ProtectViewModel.ItemsSourceProperty);
       set
       {
-        this.SetValue(ProtectViewModel.ItemsSourceProperty, (object) value);
+        this.SetValue(ProtectViewModel.ItemsSourceProperty, value);
         this.OnPropertyChanged(nameof (ItemsSource));
       }
     }
@@ -267,7 +267,7 @@ namespace DD.ViewModels
       get => this.SelectedItem.vaultFolders;
       set
       {
-        this.SetValue(ProtectViewModel.VaultFoldersProperty, (object) value);
+        this.SetValue(ProtectViewModel.VaultFoldersProperty, value);
         this.OnPropertyChanged(nameof (VaultFolders));
       }
     }
@@ -277,7 +277,7 @@ namespace DD.ViewModels
       get => this.SelectedItem.vaultPatterns;
       set
       {
-        this.SetValue(ProtectViewModel.VaultPatternsProperty, (object) value);
+        this.SetValue(ProtectViewModel.VaultPatternsProperty, value);
         this.OnPropertyChanged(nameof (VaultPatterns));
       }
     }
@@ -287,7 +287,7 @@ namespace DD.ViewModels
       get => (bool) this.GetValue(ProtectViewModel.TutorialLinkVisibleProperty);
       set
       {
-        this.SetValue(ProtectViewModel.TutorialLinkVisibleProperty, (object) value);
+        this.SetValue(ProtectViewModel.TutorialLinkVisibleProperty, value);
         this.OnPropertyChanged(nameof (TutorialLinkVisible));
       }
     }
@@ -305,7 +305,7 @@ namespace DD.ViewModels
       DiskInfoWrapper diw = (DiskInfoWrapper) di;
       // Find returns null when the drive is not listed, e.g. while the vault service is inactive,
       // which leaves no selection.
-      DiskInfoWrapper diskInfoWrapper = this.ItemsSource.Find((Predicate<DiskInfoWrapper>) (x => x.dInfo.diskUID == diw.dInfo.diskUID));
+      DiskInfoWrapper diskInfoWrapper = this.ItemsSource.Find(x => x.dInfo.diskUID == diw.dInfo.diskUID);
       this.SelectedItem = diskInfoWrapper;
     }
 
@@ -369,7 +369,7 @@ namespace DD.ViewModels
     /// </summary>
     public void DefaultsAction(int flag)
     {
-      if ((object) this.SelectedItem == null || this.SelectedItem.dInfo == null || this.SelectedItem.VC == null)
+      if (this.SelectedItem == null || this.SelectedItem.dInfo == null || this.SelectedItem.VC == null)
         return;
       if (!Utils.CheckServiceVailtActivity())
         return;
@@ -423,7 +423,7 @@ namespace DD.ViewModels
           {
             string str = this.SelectedItem.dInfo.label + " (" + this.SelectedItem.dInfo.VolumeDosPath + ")";
             // The resource uses "%@" placeholders, which are turned into {0} for string.Format.
-            messageBoxWindow = new CustomMessageBoxWindow(string.Format(Resources.Strings.Default_aspx.msg0598.Replace("%@", "{0}"), (object) str), Resources.Strings.Default_aspx.msg0589, MessageBoxButton.OK, MessageBoxImage.Exclamation, true);
+            messageBoxWindow = new CustomMessageBoxWindow(string.Format(Resources.Strings.Default_aspx.msg0598.Replace("%@", "{0}"), str), Resources.Strings.Default_aspx.msg0589, MessageBoxButton.OK, MessageBoxImage.Exclamation, true);
             messageBoxWindow.OkButtonText = Resources.Strings.Default_aspx.msgok;
             Global.Instance.OverlayVisible = true;
             messageBoxWindow.ShowDialog();

@@ -269,7 +269,7 @@ namespace DD.ViewModels
 
             // If no recover state is present, a zero range stands in. The subtraction below can
             // then go negative, for example 0 − 5 selected files gives −5.
-            RangeWithFile r = SessionManager.shared.recoverState as RangeWithFile;
+            RangeWithFile r = SessionManager.shared.recoverState;
             if (r == null)
             {
                 r = new RangeWithFile(0, 0, 0, 0, null);
@@ -277,7 +277,7 @@ namespace DD.ViewModels
             // The figures shown are totals minus the files still selected. For example, a length
             // of 120 with 20 selected reports 100.
             MainCaptionLabel = Tools.sprintf(Localizer.LocalizeString("msg2725"),
-                ((NortaRo.Range)r).length - SessionManager.shared.selectedFiles,
+                r.length - SessionManager.shared.selectedFiles,
                 StringExtension.StringFromSize(r.totalSize - SessionManager.shared.selectedSize, true));
 
             MainImageSource = Utils.FindImageByName("FolderIcon");

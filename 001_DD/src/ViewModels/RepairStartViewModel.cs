@@ -8,14 +8,14 @@ namespace DD.ViewModels
     /// <summary>
     /// The default is false, and the constructor sets false again.
     /// </summary>
-    public static DependencyProperty TutorialLinkVisibleProperty = DependencyProperty.Register(nameof (TutorialLinkVisible), typeof (bool), typeof (RepairStartViewModel), new PropertyMetadata((object) false));
+    public static DependencyProperty TutorialLinkVisibleProperty = DependencyProperty.Register(nameof (TutorialLinkVisible), typeof (bool), typeof (RepairStartViewModel), new PropertyMetadata(false));
 
     public bool TutorialLinkVisible
     {
       get => (bool) this.GetValue(RepairStartViewModel.TutorialLinkVisibleProperty);
       set
       {
-        this.SetValue(RepairStartViewModel.TutorialLinkVisibleProperty, (object) value);
+        this.SetValue(RepairStartViewModel.TutorialLinkVisibleProperty, value);
         this.OnPropertyChanged(nameof (TutorialLinkVisible));
       }
     }
@@ -40,7 +40,7 @@ namespace DD.ViewModels
       base.UpdateNaviControls();
       if (this.AppstatNotification == null)
         return;
-      Global.Instance.CloseNotification((object) this.AppstatNotification);
+      Global.Instance.CloseNotification(this.AppstatNotification);
     }
   }
 }

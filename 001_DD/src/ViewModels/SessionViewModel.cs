@@ -147,7 +147,7 @@ namespace DD.ViewModels
             ScanType scanType = si.ScanType;
 
             // The format takes the file count, then the size turned into readable text.
-            SessionFilesCount = Tools.sprintf(Localizer.LocalizeString("msg2725"), (ulong)si.ChildrenCount, ((ulong)si.Size).StringFromSize(true));
+            SessionFilesCount = Tools.sprintf(Localizer.LocalizeString("msg2725"), (ulong)si.ChildrenCount, si.Size.StringFromSize(true));
             SessionLostPartitionCount = Tools.sprintf(Localizer.LocalizeString("msg2813"), ((ulong)si.LostPartitionCount).ToString());
 
             SessionState = scanType.ScanTypeToString();

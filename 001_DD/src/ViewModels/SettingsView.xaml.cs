@@ -7,7 +7,7 @@ namespace DD.ViewModels
 {
     public partial class StorageStartViewModel : StorageStartBaseViewModel
     {
-        public static System.Windows.DependencyProperty SSHEmptyPlaceholderVisibleProperty = System.Windows.DependencyProperty.Register( "SHEmptyPlaceholderVisible", typeof (bool), typeof (StorageStartViewModel), new System.Windows.PropertyMetadata((object) false));
+        public static System.Windows.DependencyProperty SSHEmptyPlaceholderVisibleProperty = System.Windows.DependencyProperty.Register( "SHEmptyPlaceholderVisible", typeof (bool), typeof (StorageStartViewModel), new System.Windows.PropertyMetadata(false));
 
         public StorageStartViewModel(HomeViewModel home)
         {
@@ -32,7 +32,7 @@ namespace DD.ViewModels
         }
 
         public bool SSHEmptyPlaceholderVisible { get {
-return (bool) this.GetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlaceholderVisibleProperty); } set { this.SetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlaceholderVisibleProperty, (object) value); this.OnPropertyChanged("SSHEmptyPlaceholderVisible"); } }
+return (bool) this.GetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlaceholderVisibleProperty); } set { this.SetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlaceholderVisibleProperty, value); this.OnPropertyChanged("SSHEmptyPlaceholderVisible"); } }
 
         private bool CheckSSH()
         {
@@ -41,7 +41,7 @@ return (bool) this.GetValue(DD.ViewModels.StorageStartViewModel.SSHEmptyPlacehol
                 // This returns true only when the disk mask is inside NAS_MASK and the type is one
                 // of the three SSH or network kinds. The scan label is updated either way, but
                 // only when something is selected.
-                if (DD.Views.BaseDiskListView.NAS_MASK.HasFlag((System.Enum)DD.Views.BaseDiskListView.diskMask(this.SelectedItem.dInfo)) && ((this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHKnown) || (this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHNew) || (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH)))
+                if (DD.Views.BaseDiskListView.NAS_MASK.HasFlag(DD.Views.BaseDiskListView.diskMask(this.SelectedItem.dInfo)) && ((this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHKnown) || (this.SelectedItem.DiskType == NortaRo.DiskType.dtSSHNew) || (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH)))
                 {
                     this.ScanButtonLabel = (this.SelectedItem.DiskType == NortaRo.DiskType.DTSSH) ? DD.Resources.Strings.Default_aspx.msg3699 : DD.Resources.Strings.Default_aspx.msg3682;
                     return true;
@@ -121,7 +121,7 @@ if (this.SelectedItem != null) { this.ScanButtonVisible = this.SelectedItem.dInf
                 this.OverlayVisible = true;
                 // These casts throw unless extraInfo holds the address as a string and the port
                 // boxed as a ushort.
-                var extraInfo = (System.Collections.Concurrent.ConcurrentDictionary<string, object>)this.SelectedItem.dInfo.extraInfo;
+                var extraInfo = this.SelectedItem.dInfo.extraInfo;
                 string sshAddress = (string)extraInfo["ExtraSSHIP"];
                 ushort sshPort = (ushort)extraInfo["ExtraSSHPort"];
                 // The address and port come from the discovered item and are locked, so the user
@@ -358,9 +358,9 @@ return; }
 
 // The scan starts before ShowDialog because ShowDialog blocks until the window closes. The
 // progress callback hands the window's UpdateProgress result back to the scanner.
-NortaRo.Scanner.shared.beginScan(NortaRo.ScanType.stLostPartitions, (NortaRo.ScanProgressCallback)((range) => { Global.Instance.SetProgressValue(range);
-return FLPWmd.UpdateProgress(range); }), (NortaRo.CompleteCallback)((error) => { if (error != null) { NortaRo.Logger.Info("lost partition error: {0}", error); } else { NortaRo.Logger.Info("lost partition complete"); }
-FLPWmd.ScanComplete(); })); FLPWmd.ShowDialog(); } catch (System.Exception ex) { NortaRo.Logger.Info("ScanLostPartition exception: {0}", ex.Message); }
+NortaRo.Scanner.shared.beginScan(NortaRo.ScanType.stLostPartitions, (range) => { Global.Instance.SetProgressValue(range);
+return FLPWmd.UpdateProgress(range); }, (error) => { if (error != null) { NortaRo.Logger.Info("lost partition error: {0}", error); } else { NortaRo.Logger.Info("lost partition complete"); }
+FLPWmd.ScanComplete(); }); FLPWmd.ShowDialog(); } catch (System.Exception ex) { NortaRo.Logger.Info("ScanLostPartition exception: {0}", ex.Message); }
 this.OverlayVisible = false; }
 
         /// <summary>

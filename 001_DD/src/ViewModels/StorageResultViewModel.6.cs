@@ -1949,11 +1949,11 @@ namespace DD.ViewModels
         {
 
             // While busy, the button offers pause if the scanner allows it, and stop otherwise.
-            if ((bool)NortaRo.Scanner.shared.isBusy)
+            if (NortaRo.Scanner.shared.isBusy)
             {
                 canPaused = NortaRo.Scanner.shared.canPaused;
-                StartStopButtonImage = ((bool)NortaRo.Scanner.shared.canPaused) ? Utils.FindImageByName("GlobalNavButtonPause") : Utils.FindImageByName("GlobalNavButtonStop");
-                StartStopButtonTitle = ((bool)NortaRo.Scanner.shared.canPaused) ? Strings.msg2081 : Strings.stopScan;
+                StartStopButtonImage = NortaRo.Scanner.shared.canPaused ? Utils.FindImageByName("GlobalNavButtonPause") : Utils.FindImageByName("GlobalNavButtonStop");
+                StartStopButtonTitle = NortaRo.Scanner.shared.canPaused ? Strings.msg2081 : Strings.stopScan;
                 CanRestartOrResume = true;
                 ShowDuplicateEnabled = false;
             }
@@ -2202,7 +2202,7 @@ namespace DD.ViewModels
                     YesLabel = Localizer.LocalizeString("msgyes"),
                     YesButtonText = Localizer.LocalizeString("msgyes"),
                     NoButtonText = Localizer.LocalizeString("msgno"),
-                    Owner = (Window)Global.Instance.MainWindow,
+                    Owner = Global.Instance.MainWindow,
                 };
                 scan_dialog.ButtonYesClickEvent += MessageBoxButtonYesClick;
                 scan_dialog.ButtonNOClickEvent += MessageBoxButtonNOClick;
@@ -3103,7 +3103,7 @@ namespace DD.ViewModels
             OverlayVisible = true;
             RecoveryPathSelector = new RecoveryPathSelectorWindow
             {
-                Owner = (Window)Global.Instance.MainWindow,
+                Owner = Global.Instance.MainWindow,
             };
             bool? s = false;
             try
@@ -3709,7 +3709,7 @@ namespace DD.ViewModels
                     DDIOStream stream = new DDIOStream(f);
                     var wh = new HexViewerWindow()
                     {
-                        Owner = (Window)Global.Instance.MainWindow,
+                        Owner = Global.Instance.MainWindow,
                         HexEdit =
                         {
                             ReadOnlyMode = true,
@@ -4558,7 +4558,7 @@ namespace DD.ViewModels
                 YesLabel = Strings.msgyes,
                 YesButtonText = Strings.msg0925,
                 NoButtonText = Strings.msgcancel,
-                Owner = (Window)Global.Instance.MainWindow,
+                Owner = Global.Instance.MainWindow,
             };
             cba.ShowDialog();
             
@@ -5283,7 +5283,7 @@ namespace DD.ViewModels
                     d = d.allParents[0];
                 }
                 backupObject = new ScanObject();
-                backupObject.Item = DiskInfoWrapper.Get(d as DiskInfo);
+                backupObject.Item = DiskInfoWrapper.Get(d);
                 backupObject.Args = DD.classes.NotificationActionType.ntBackup;
                 backupObject.ActionType = DD.classes.NotificationActionType.ntBackup;
 
