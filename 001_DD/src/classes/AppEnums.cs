@@ -32,10 +32,10 @@ namespace DD
         // No bit: the "other" storage view's mask, which BaseDiskListView.shouldDisplayDisk reads
         // as the leftover disks (iOS sources among them).
         DTUnknowMask = 0,
-        DTInternalDiskMask = 1UL << (int)NortaRo.DiskType.DTInternalDisk,
-        DTExternalDiskMask = 1UL << (int)NortaRo.DiskType.DTExternalDisk,
-        DTVolumeMask = 1UL << (int)NortaRo.DiskType.DTVolume,
-        DTSSHPlaceholderMask = 1UL << (int)NortaRo.DiskType.DTSSH
+        DTInternalDiskMask = 1UL << NortaRo.DiskType.DTInternalDisk,
+        DTExternalDiskMask = 1UL << NortaRo.DiskType.DTExternalDisk,
+        DTVolumeMask = 1UL << NortaRo.DiskType.DTVolume,
+        DTSSHPlaceholderMask = 1UL << NortaRo.DiskType.DTSSH
     }
 
     /// <summary>Long operations that are running; several can run at once.</summary>

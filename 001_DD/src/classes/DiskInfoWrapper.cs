@@ -1212,7 +1212,7 @@ namespace DD.classes
             get
             {
                 if (dInfo != null && dInfo.smartInfo != null)
-                    return (SmartStatus)dInfo.smartInfo.temperatureStatus();
+                    return dInfo.smartInfo.temperatureStatus();
                 return NortaRo.SmartStatus.Unknown;
             }
         }

@@ -58,7 +58,7 @@ namespace DD.classes
     public Panel DropPanel
     {
       get { return (Panel)GetValue(DropPanelProperty); }
-      set { SetValue(DropPanelProperty, (System.Windows.Controls.Panel)value); }
+      set { SetValue(DropPanelProperty, value); }
     }
 
     public static readonly DependencyProperty MouseDoubleClickEventProperty =
