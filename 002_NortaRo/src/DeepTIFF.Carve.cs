@@ -334,7 +334,7 @@ namespace NortaRo
                 return uint.MaxValue;
             }
             m_ifdCount++;
-            reach((ulong)offset + 2UL + (ulong)entries.Length);
+            reach(offset + 2UL + (ulong)entries.Length);
             uint[] stripOffsets = null;
             uint[] stripCounts = null;
             uint[] tileOffsets = null;
@@ -355,7 +355,7 @@ namespace NortaRo
                 uint valueOffset = u32(entries, e + 8);
                 if (bytes > 4UL)
                 {
-                    reach((ulong)valueOffset + bytes);
+                    reach(valueOffset + bytes);
                 }
                 switch (tag)
                 {

@@ -60,21 +60,21 @@ namespace NortaRo
         /// </summary>
         private void processIptcData(Dictionary<UInt16, Object> metaIptc)
         {
-            if ((m_Title == null) && (metaIptc.ContainsKey((UInt16)0x0502)))
+            if ((m_Title == null) && (metaIptc.ContainsKey(0x0502)))
             {
-                m_Title = (String)metaIptc[(UInt16)0x0502];
+                m_Title = (String)metaIptc[0x0502];
             }
-            if ((m_Head == null) && (metaIptc.ContainsKey((UInt16)0x6902)))
+            if ((m_Head == null) && (metaIptc.ContainsKey(0x6902)))
             {
-                m_Head = (String)metaIptc[(UInt16)0x6902];
+                m_Head = (String)metaIptc[0x6902];
             }
-            if ((m_Description == null) && (metaIptc.ContainsKey((UInt16)0x7802)))
+            if ((m_Description == null) && (metaIptc.ContainsKey(0x7802)))
             {
-                m_Description = (String)metaIptc[(UInt16)0x7802];
+                m_Description = (String)metaIptc[0x7802];
             }
-            if ((m_Creator == null) && (metaIptc.ContainsKey((UInt16)0x5002)))
+            if ((m_Creator == null) && (metaIptc.ContainsKey(0x5002)))
             {
-                m_Creator = (String)metaIptc[(UInt16)0x5002];
+                m_Creator = (String)metaIptc[0x5002];
             }
             // A date is taken only when both the IPTC date and time records are present; either
             // one alone leaves the date unset.
@@ -85,13 +85,13 @@ namespace NortaRo
                 dateIptc = null;
                 timeIptc = null;
 
-                if (metaIptc.ContainsKey((UInt16)0x3702))
+                if (metaIptc.ContainsKey(0x3702))
                 {
-                    dateIptc = (String)metaIptc[(UInt16)0x3702];
+                    dateIptc = (String)metaIptc[0x3702];
                 }
-                if (metaIptc.ContainsKey((UInt16)0x3C02))
+                if (metaIptc.ContainsKey(0x3C02))
                 {
-                    timeIptc = (String)metaIptc[(UInt16)0x3C02];
+                    timeIptc = (String)metaIptc[0x3C02];
                 }
 
                 if ((dateIptc != null) && (timeIptc != null))
@@ -125,58 +125,58 @@ namespace NortaRo
                 String metaTitle = m_Title;
                 if (metaTitle != null)
                 {
-                    metaAdobe[(UInt16)0] = metaTitle;
+                    metaAdobe[0] = metaTitle;
                 }
                 String metaHeadline = m_Head;
                 if (metaHeadline != null)
                 {
-                    metaAdobe[(UInt16)1] = metaHeadline;
+                    metaAdobe[1] = metaHeadline;
                 }
                 String metaMake = m_Make;
                 if (metaMake != null)
                 {
-                    metaAdobe[(UInt16)2] = metaMake;
+                    metaAdobe[2] = metaMake;
                 }
                 String metaModel = m_Model;
                 if (metaModel != null)
                 {
-                    metaAdobe[(UInt16)3] = metaModel;
+                    metaAdobe[3] = metaModel;
                 }
                 String metaDescription = m_Description;
                 if (metaDescription != null)
                 {
-                    metaAdobe[(UInt16)4] = metaDescription;
+                    metaAdobe[4] = metaDescription;
                 }
                 String metaCreator = m_Creator;
                 if (metaCreator != null)
                 {
-                    metaAdobe[(UInt16)5] = metaCreator;
+                    metaAdobe[5] = metaCreator;
                 }
                 String metaTimeCode= m_TimeCode;
                 if (metaTimeCode != null)
                 {
-                    metaAdobe[(UInt16)8] = metaTimeCode;
+                    metaAdobe[8] = metaTimeCode;
                 }
                 // The chosen date also becomes the file's modified date, not only part of the
                 // name.
                 ValueType metaDate = GetImageDate();
                 if (metaDate != null)
                 {
-                    metaAdobe[(UInt16)6] = metaDate;
+                    metaAdobe[6] = metaDate;
                     modifiedDate = metaDate;
                 }
                 String metaDocumentName = m_DocumentName;
                 if (metaDocumentName != null)
                 {
-                    metaAdobe[(UInt16)7] = (Object)metaDocumentName;
+                    metaAdobe[7] = metaDocumentName;
                 }
                 // Width and height are added only as a pair and only when both are non-zero, so a
                 // half-known size never reaches the name.
                 UInt32 w = m_xres;
                 if ((w > 0) && (m_yres > 0))
                 {
-                    metaAdobe[(UInt16)9] = w;
-                    metaAdobe[(UInt16)10] = m_yres;
+                    metaAdobe[9] = w;
+                    metaAdobe[10] = m_yres;
                 }
 
                 // A null result leaves the detected name unset, so the file keeps whatever default

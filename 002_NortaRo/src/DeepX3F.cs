@@ -104,7 +104,7 @@ namespace NortaRo
                 uint u = xres;
                 if (u > 0) {
                     // Widened to long for the plist number type.
-                    NSNumber b = NSObject.Wrap((long)u);
+                    NSNumber b = NSObject.Wrap(u);
                     dict["xres"] = b;
                 }
             }
@@ -112,7 +112,7 @@ namespace NortaRo
             {
                 uint u = yres;
                 if (u > 0) {
-                    NSNumber b = NSObject.Wrap((long)u);
+                    NSNumber b = NSObject.Wrap(u);
                     dict["yres"] = b;
                 }
             }
@@ -120,7 +120,7 @@ namespace NortaRo
             {
                 string value = m_Title;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["title"] = n;
                 }
             }
@@ -128,7 +128,7 @@ namespace NortaRo
             {
                 string value = m_Head;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["head"] = n;
                 }
             }
@@ -136,7 +136,7 @@ namespace NortaRo
             {
                 string value = m_Model;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["model"] = n;
                 }
             }
@@ -144,7 +144,7 @@ namespace NortaRo
             {
                 string value = m_Make;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["make"] = n;
                 }
             }
@@ -152,7 +152,7 @@ namespace NortaRo
             {
                 string value = m_Description;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["description"] = n;
                 }
             }
@@ -160,7 +160,7 @@ namespace NortaRo
             {
                 string value = m_Creator;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["creator"] = n;
                 }
             }
@@ -168,7 +168,7 @@ namespace NortaRo
             {
                 System.ValueType value = m_DateTime;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["dateTime"] = n;
                 }
             }
@@ -176,7 +176,7 @@ namespace NortaRo
             {
                 System.ValueType value = m_DateTimeOriginal;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["dateTimeOriginal"] = n;
                 }
             }
@@ -184,7 +184,7 @@ namespace NortaRo
             {
                 System.ValueType value = m_DateTimeDigitized;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["dateTimeDigitized"] = n;
                 }
             }
@@ -192,7 +192,7 @@ namespace NortaRo
             {
                 string value = m_DocumentName;
                 if (value != null) {
-                    NSObject n = NSObject.Wrap ((object)value);
+                    NSObject n = NSObject.Wrap (value);
                     dict ["documentName"] = n;
                 }
             }
