@@ -423,7 +423,7 @@ namespace NortaRo
             {
                 return false;
             }
-            return CarveView.emit(this, nblock, (ulong)dataOffset + (ulong)allocated * blockSize, "vdi", "VDI Disk Image - ");
+            return CarveView.emit(this, nblock, dataOffset + (ulong)allocated * blockSize, "vdi", "VDI Disk Image - ");
         }
     }
 

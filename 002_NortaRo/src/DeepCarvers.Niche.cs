@@ -89,7 +89,7 @@ namespace NortaRo
             ulong pos = from;
             while (pos < limit)
             {
-                int want = (int)Math.Min((ulong)chunk, limit - pos + (ulong)pattern.Length - 1UL);
+                int want = (int)Math.Min(chunk, limit - pos + (ulong)pattern.Length - 1UL);
                 int n = readUpTo(v, pos, data, want);
                 if (n < pattern.Length)
                 {
@@ -334,7 +334,7 @@ namespace NortaRo
                 {
                     return false;
                 }
-                pos += (ulong)chunk;
+                pos += chunk;
             }
             return false;
         }
@@ -458,7 +458,7 @@ namespace NortaRo
             {
                 return false;
             }
-            ulong pos = (ulong)pages * 4096UL;
+            ulong pos = pages * 4096UL;
             byte[] head = new byte[32];
             byte[] tail = new byte[16];
             while (v.read(pos, head, 32) && head.AsSpan(0, 16).SequenceEqual(objectHeader))

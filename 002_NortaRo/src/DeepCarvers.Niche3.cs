@@ -53,7 +53,7 @@ namespace NortaRo
                     new ReadOnlySpan<byte>(h, DeepLHAHeaderSize).CopyTo(new Span<byte>(m_lha_entry, DeepLHAHeaderSize));
                 }
                 uint packed = (uint)(header[7] | header[8] << 8 | header[9] << 16 | header[10] << 24);
-                ulong headerSize = header[20] == 2 ? (ulong)(header[0] | header[1] << 8) : (ulong)header[0] + 2UL;
+                ulong headerSize = header[20] == 2 ? (ulong)(header[0] | header[1] << 8) : header[0] + 2UL;
                 pos += headerSize + packed;
                 m_nextchunk = (long)pos;
             }

@@ -117,7 +117,7 @@ namespace NortaRo
         /// <summary>The NUL-ended UTF-16 string at character index at.</summary>
         private static string utf16z(byte[] chars, uint at)
         {
-            int start = (int)Math.Min((ulong)at * 2UL, (ulong)chars.Length);
+            int start = (int)Math.Min(at * 2UL, (ulong)chars.Length);
             int end = start;
             while (end + 1 < chars.Length && (chars[end] | chars[end + 1]) != 0)
             {

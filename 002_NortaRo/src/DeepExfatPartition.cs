@@ -22,13 +22,13 @@ namespace NortaRo
             // and m_pscan are freed as well.
             if (m_hops != null) {
                 GC.RemoveMemoryPressure(784);
-                Cg.delete((void*)m_hops, 160);
+                Cg.delete(m_hops, 160);
                 m_hops = null;
 
-                Cg.delete((void*)m_bench, 24);
+                Cg.delete(m_bench, 24);
                 m_bench = null;
 
-                Cg.delete((void*)m_pscan, 600);
+                Cg.delete(m_pscan, 600);
                 m_pscan = null;
             }
         }

@@ -174,7 +174,7 @@ namespace NortaRo
                 if (Scanner.shared.isCancelled)
                     break;
                 ulong off = i * bs;
-                int remain = (int)Math.Min(size - off + validAfter, (ulong)int.MaxValue);
+                int remain = (int)Math.Min(size - off + validAfter, int.MaxValue);
                 scanBlock(p + off, remain, nblock + i, process);
             }
             return takeFound();

@@ -256,7 +256,7 @@ namespace NortaRo
             {
                 string val = Extension;
                 if (val != null) {
-                    NSObject item = NSObject.Wrap((object)val);
+                    NSObject item = NSObject.Wrap(val);
                     optiondict[DSOptionsExtesion] = item;
                 }
             }
@@ -264,7 +264,7 @@ namespace NortaRo
             {
                 string val = Type;
                 if (val != null) {
-                    NSObject item = NSObject.Wrap((object)val);
+                    NSObject item = NSObject.Wrap(val);
                     optiondict[DSOptionsType] = item;
                 }
             }
