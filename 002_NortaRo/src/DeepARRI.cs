@@ -167,7 +167,7 @@ namespace NortaRo
         /// </summary>
         private ulong calculateRawDataSize()
         {
-            return (ulong)((this.xres * 12 >> 3) * this.yres);
+            return (this.xres * 12 >> 3) * this.yres;
         }
     }
 }

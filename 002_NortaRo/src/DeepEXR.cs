@@ -207,7 +207,7 @@ namespace NortaRo
             else
             {
                 // The read is limited to valueSize bytes.
-                result = Labeling.getStringSafe((void*)charBuffer, (uint)valueSize);
+                result = Labeling.getStringSafe(charBuffer, (uint)valueSize);
             }
 
             GC.KeepAlive(this);

@@ -47,7 +47,7 @@ namespace NortaRo
 			byte* member = m_member;
 			if (member != null)
 			{
-				delete((void*)member, 1ul);
+				delete(member, 1ul);
 				m_member = null;
 			}
 		}

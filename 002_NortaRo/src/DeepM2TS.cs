@@ -77,7 +77,7 @@ namespace NortaRo
             ret["isTS"] = is__ts;
             NSNumber m_nextchunk_;
             // The int is widened to long because the plist number is stored as a long.
-            m_nextchunk_ = NSObject.Wrap((long)(this.m_nextchunk));
+            m_nextchunk_ = NSObject.Wrap(this.m_nextchunk);
             ret["m_nextchunk"] = m_nextchunk_;
             // Keeps this object alive until every field has been read.
             GC.KeepAlive(this);

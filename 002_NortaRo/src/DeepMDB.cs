@@ -32,7 +32,7 @@ namespace NortaRo
         {
             NSDictionary ret = base.encodeToDictionary();
             NSNumber m_nextchunk_;
-            m_nextchunk_ = NSObject.Wrap((long)(this.m_nextchunk));
+            m_nextchunk_ = NSObject.Wrap(this.m_nextchunk);
             ret["m_nextchunk"] = m_nextchunk_;
             GC.KeepAlive(this);
             return ret;

@@ -34,7 +34,7 @@ namespace NortaRo
                 var v = m_atom;
                 if (v != null)
                 {
-                    NativeMethods.delete((void*)v, 1ul);
+                    NativeMethods.delete(v, 1ul);
                     m_atom = null;
                 };
             };

@@ -87,7 +87,7 @@ namespace NortaRo
                     {
                         break;
                     }
-                    boxSize = (ulong)(p[8] << 24 | p[9] << 16 | p[10] << 8 | p[11]) << 32 | (ulong)(uint)(p[12] << 24 | p[13] << 16 | p[14] << 8 | p[15]);
+                    boxSize = (ulong)(p[8] << 24 | p[9] << 16 | p[10] << 8 | p[11]) << 32 | (uint)(p[12] << 24 | p[13] << 16 | p[14] << 8 | p[15]);
                     header = 16UL;
                 }
                 if (!isTopLevel(type, m_atomcnt) || boxSize < header)
