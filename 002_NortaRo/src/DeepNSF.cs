@@ -49,13 +49,13 @@ namespace NortaRo
                 string t = m_Title;
                 if (t != null)
                 {
-                    dic[(UInt16)0] = t;
+                    dic[0] = t;
                 }
 
                 System.ValueType d = m_DateTime;
                 if (d != null)
                 {
-                    dic[(UInt16)6] = d;
+                    dic[6] = d;
                     // The date found in the file also becomes the recovered file's modified date.
                     modifiedDate = d;
                 }

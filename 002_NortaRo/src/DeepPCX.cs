@@ -20,9 +20,9 @@ internal partial class DeepPCX : DeepAbstract
 	{
 		NSDictionary nSDictionary = base.encodeToDictionary();
 		// Widened to long so the plist number round-trips through ToLong in initWithDictionary.
-		NSNumber nSNumber = NSObject.Wrap((long)xres);
+		NSNumber nSNumber = NSObject.Wrap(xres);
 		nSDictionary["xres"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap((long)yres);
+		NSNumber nSNumber2 = NSObject.Wrap(yres);
 		nSDictionary["yres"] = nSNumber2;
 		NSDictionary result = nSDictionary;
 		global::System.GC.KeepAlive(this);

@@ -52,9 +52,9 @@ namespace NortaRo
 			byte* block;
 
 			block = m_rar_block;
-			if ((IntPtr) block != (IntPtr) 0)
+			if ((IntPtr) block != 0)
 			{
-				Module1.delete((void*) block, (ulong) 1);
+				Module1.delete(block, 1);
 				m_rar_block = null;
 			}
         }
@@ -73,7 +73,7 @@ namespace NortaRo
 			System.Runtime.InteropServices.Marshal.Copy((IntPtr) this.m_rar_block, numArray, 0, DeepRAR.DeepRARBlockSize);
 			Claunia.PropertyList.NSData Wrap = Claunia.PropertyList.NSObject.Wrap(numArray);
 			NSDictionary["m_rar_block"] = Wrap;
-			NSDictionary["m_rar_nextchunk64"] = Claunia.PropertyList.NSObject.Wrap((long)this.m_rar_nextchunk64);
+			NSDictionary["m_rar_nextchunk64"] = Claunia.PropertyList.NSObject.Wrap(this.m_rar_nextchunk64);
 			NSDictionary["isV5"] = Claunia.PropertyList.NSObject.Wrap(this.m_isV5);
 			NSDictionary["isVolume"] = Claunia.PropertyList.NSObject.Wrap(this.m_isVolume);
 			NSDictionary["isNewPartName"] = Claunia.PropertyList.NSObject.Wrap(this.m_isNewPartName);
@@ -85,13 +85,13 @@ namespace NortaRo
 			// object already has.
 			if (str != null)
 			{
-				NSDictionary["firstFileName"] = Claunia.PropertyList.NSObject.Wrap((object)str);
+				NSDictionary["firstFileName"] = Claunia.PropertyList.NSObject.Wrap(str);
 			}
 			// The short counters are widened to long for storage; restore narrows them back
 			// through ushort, so values above 32767 come back negative, e.g. 40000 becomes -25536.
-			NSDictionary["volumeNumber"] = Claunia.PropertyList.NSObject.Wrap((long)this.m_volumeNumber);
-			NSDictionary["fileCount"] = Claunia.PropertyList.NSObject.Wrap((long)this.m_fileCount);
-			NSDictionary["unpVer"] = Claunia.PropertyList.NSObject.Wrap((long)this.m_UnpVer);
+			NSDictionary["volumeNumber"] = Claunia.PropertyList.NSObject.Wrap(this.m_volumeNumber);
+			NSDictionary["fileCount"] = Claunia.PropertyList.NSObject.Wrap(this.m_fileCount);
+			NSDictionary["unpVer"] = Claunia.PropertyList.NSObject.Wrap(this.m_UnpVer);
 			// Keeps this object reachable until the native block has been read, so a finalizer
 			// cannot free it during the copy.
 			GC.KeepAlive(this);

@@ -88,7 +88,7 @@ namespace NortaRo
             {
                 return true;
             }
-            ulong fileSize = (ulong)riffSize + 8UL;
+            ulong fileSize = riffSize + 8UL;
             if (scanner.dataSize != 0UL && (nblock * (ulong)scanner.blocksize + fileSize > scanner.dataSize))
             {
                 return false;

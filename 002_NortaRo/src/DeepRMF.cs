@@ -56,8 +56,8 @@ namespace NortaRo
             NSDictionary["searchRA"] = Claunia.PropertyList.NSObject.Wrap(this.searchRA);
             NSDictionary["searchRM"] = Claunia.PropertyList.NSObject.Wrap(this.searchRM);
             NSDictionary["isRA"] = Claunia.PropertyList.NSObject.Wrap(this.isRA);
-            NSDictionary["m_nextchunk"] = Claunia.PropertyList.NSObject.Wrap((long)this.m_nextchunk);
-            NSDictionary["chunkcnt"] = Claunia.PropertyList.NSObject.Wrap((long)this.chunkcnt);
+            NSDictionary["m_nextchunk"] = Claunia.PropertyList.NSObject.Wrap(this.m_nextchunk);
+            NSDictionary["chunkcnt"] = Claunia.PropertyList.NSObject.Wrap(this.chunkcnt);
             GC.KeepAlive(this);
             return NSDictionary;
         }

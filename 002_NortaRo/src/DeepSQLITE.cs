@@ -170,12 +170,12 @@ namespace NortaRo
             {
                 // Widened to long because plist numbers are stored as long; initWithDictionary
                 // narrows it back to int.
-                NSNumber b = NSNumber.Wrap ((long)m_nextchunk);
+                NSNumber b = NSNumber.Wrap (m_nextchunk);
                 dict ["m_nextchunk"] = b;
             }
 
             {
-                NSNumber b = NSNumber.Wrap ((long)pageSize);
+                NSNumber b = NSNumber.Wrap (pageSize);
                 dict ["pageSize"] = b;
             }
 

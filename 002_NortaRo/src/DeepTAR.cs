@@ -40,11 +40,11 @@ namespace NortaRo
         {
             NSDictionary nSDictionary = base.encodeToDictionary();
             // The unsigned chunk counter is stored as a long and narrowed back to uint on load.
-            NSNumber value = NSObject.Wrap((long)this.m_nextchunk);
+            NSNumber value = NSObject.Wrap(this.m_nextchunk);
             nSDictionary["m_nextchunk"] = value;
-            NSNumber value2 = NSObject.Wrap((long)this.m_fileCount);
+            NSNumber value2 = NSObject.Wrap(this.m_fileCount);
             nSDictionary["m_fileCount"] = value2;
-            NSNumber value3 = NSObject.Wrap((long)this.m_emptyBlockCount);
+            NSNumber value3 = NSObject.Wrap(this.m_emptyBlockCount);
             nSDictionary["m_emptyBlockCount"] = value3;
             NSNumber value4 = NSObject.Wrap(this.searchTAR);
             nSDictionary["searchTAR"] = value4;

@@ -33,7 +33,7 @@ namespace NortaRo
             // from both Dispose and the finalizer.
             byte* block = m_block;
             if (block != null) {
-                Cg.delete((void*)block, 1);
+                Cg.delete(block, 1);
                 m_block = null;
             }
         }
@@ -118,21 +118,21 @@ namespace NortaRo
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchZPR", out obj)) {
-                    searchZPR = (bool)((NSNumber)obj).ToBool();
+                    searchZPR = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchZBR", out obj)) {
-                    searchZBR = (bool)((NSNumber)obj).ToBool();
+                    searchZBR = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("isZPR", out obj)) {
-                    isZPR = (bool)((NSNumber)obj).ToBool();
+                    isZPR = ((NSNumber)obj).ToBool();
                 }
             }
 
