@@ -108,7 +108,7 @@ public sealed partial class IdevJournalHtml
 		}
 		m_doc.Save(path);
 		// Keeps the object reachable until the XML write finishes.
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	/// <summary>
@@ -117,25 +117,25 @@ public sealed partial class IdevJournalHtml
 	public void MarkBold()
 	{
 		m_styles.Add("bold-part");
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void MarkItalic()
 	{
 		m_styles.Add("italic-part");
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void MarkUnderline()
 	{
 		m_styles.Add("underline-part");
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void MarkStrikeout()
 	{
 		m_styles.Add("strikeout-part");
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	/// <summary>
@@ -159,7 +159,7 @@ public sealed partial class IdevJournalHtml
 	public void AddTimestamp(string sval)
 	{
 		HtmlTemplateF.UpdateText(m_timestampEl, sval);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void AddTitle(string sval)
@@ -228,7 +228,7 @@ public sealed partial class IdevJournalHtml
 		HtmlTemplateF.UpdateAttachment(m_fileLinkEl, attFile, attName);
 		m_fileThumbEl = HtmlTemplateF.UpdatePicture(m_fileThumbEl, m_fileThumbImgEl, thumb);
 		m_attListRef = HtmlTemplateF.AppendStanza(m_attListEl, m_fileEl, m_attListRef);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void AddPlaceLatitude(double lat, double lon, string link)
@@ -248,7 +248,7 @@ public sealed partial class IdevJournalHtml
 			{
 				m_placeLocationEl.RemoveAttribute("href");
 			}
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
 		}
 	}
 
@@ -270,7 +270,7 @@ public sealed partial class IdevJournalHtml
 				sval = nameText;
 			}
 			HtmlTemplateF.UpdateText(m_placeAddressEl, sval);
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
 		}
 	}
 
@@ -288,7 +288,7 @@ public sealed partial class IdevJournalHtml
 			if (endTs == 0.0)
 			{
 				HtmlTemplateF.UpdateText(placeTimeEl, "");
-				GC.KeepAlive((object)this);
+				GC.KeepAlive(this);
 				return;
 			}
 			startTs = endTs;
@@ -304,7 +304,7 @@ public sealed partial class IdevJournalHtml
 		{
 			string sval = Module1.hbs(startSeconds, "G");
 			HtmlTemplateF.UpdateText(m_placeTimeEl, sval);
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
 			return;
 		}
 		DateTimeOffset startLocal = DateTimeOffset.FromUnixTimeSeconds(startSeconds).ToLocalTime();
@@ -315,7 +315,7 @@ public sealed partial class IdevJournalHtml
 		string endText = ((!(startLocal.Date == endLocal.Date)) ? Module1.hbs(endSeconds, "G") : Module1.hbs(endSeconds, "t"));
 		string rangeText = $"{startText} - {endText}";
 		HtmlTemplateF.UpdateText(m_placeTimeEl, rangeText);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	/// <summary>
@@ -328,7 +328,7 @@ public sealed partial class IdevJournalHtml
 		{
 			m_hasPlaces = true;
 			m_placesListRef = HtmlTemplateF.AppendStanza(m_placesListEl, placeEl, m_placesListRef);
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
 		}
 	}
 }
@@ -382,13 +382,13 @@ public sealed class IdevWalletHtml
 				m_fieldValueEl = HtmlTemplateF.SelectElDropId(m_fieldEl, ".//*[@dd-id='field-value']");
 			}
 		}
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void SaveToFile(string path)
 	{
 		m_doc.Save(path);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void StartCard()
@@ -413,7 +413,7 @@ public sealed class IdevWalletHtml
 	public void AddLogo(string filename)
 	{
 		m_cardLogoEl = HtmlTemplateF.UpdatePicture(m_cardLogoEl, m_cardLogoImgEl, filename);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	/// <summary>
@@ -425,7 +425,7 @@ public sealed class IdevWalletHtml
 		HtmlTemplateF.UpdateText(m_fieldLabelEl, label);
 		HtmlTemplateF.UpdateText(m_fieldValueEl, sval);
 		m_cardListRef = HtmlTemplateF.AppendStanza(m_cardListEl, m_fieldEl, m_cardListRef);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 }
 
@@ -475,25 +475,25 @@ public sealed class IdevNoteHtml
 			m_missThumbImgEl = missThumbEl;
 			m_missThumbEl = missThumbEl;
 		}
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void SaveToFile(string path)
 	{
 		m_doc.Save(path);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void AddTitle(string sval)
 	{
 		HtmlTemplateF.UpdateText(m_titleEl, sval);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void AddPlainText(string sval)
 	{
 		HtmlTemplateF.UpdateText(m_plainTextEl, sval);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	public void AddAttachment(string href, string title, string thumb)
@@ -501,7 +501,7 @@ public sealed class IdevNoteHtml
 		HtmlTemplateF.UpdateAttachment(m_fileLinkEl, href, title);
 		m_fileThumbEl = HtmlTemplateF.UpdatePicture(m_fileThumbEl, m_fileThumbImgEl, thumb);
 		m_listRef = HtmlTemplateF.AppendStanza(m_listEl, m_fileEl, m_listRef);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 
 	/// <summary>
@@ -513,6 +513,6 @@ public sealed class IdevNoteHtml
 		HtmlTemplateF.UpdateText(m_missNameEl, name);
 		m_missThumbEl = HtmlTemplateF.UpdatePicture(m_missThumbEl, m_missThumbImgEl, thumb);
 		m_listRef = HtmlTemplateF.AppendStanza(m_listEl, m_missEl, m_listRef);
-		GC.KeepAlive((object)this);
+		GC.KeepAlive(this);
 	}
 }
