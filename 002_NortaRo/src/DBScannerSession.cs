@@ -156,9 +156,9 @@ namespace NortaRo
                 cmd.Parameters.AddWithValue("$d", (int)file._deletedState);
                 cmd.Parameters.AddWithValue("$m", file._mark ? 1 : 0);
                 cmd.Parameters.AddWithValue("$r", file._recovered ? 1 : 0);
-                cmd.Parameters.AddWithValue("$t", file._date is DateTime dt ? (object)(dt.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds : DBNull.Value);
-                cmd.Parameters.AddWithValue("$p", file.filePlace != null ? BinaryPropertyListWriter.WriteToArray(file.filePlace.encode()) : (object)DBNull.Value);
-                cmd.Parameters.AddWithValue("$a", file.attributes != null && file.attributes.Count > 0 ? encodeAttributes(file.attributes) : (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$t", file._date is DateTime dt ? (dt.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds : DBNull.Value);
+                cmd.Parameters.AddWithValue("$p", file.filePlace != null ? BinaryPropertyListWriter.WriteToArray(file.filePlace.encode()) : DBNull.Value);
+                cmd.Parameters.AddWithValue("$a", file.attributes != null && file.attributes.Count > 0 ? encodeAttributes(file.attributes) : DBNull.Value);
                 cmd.Parameters.AddWithValue("$k", (int)file.restorerCookie);
                 cmd.ExecuteNonQuery();
                 using (var id = command("SELECT last_insert_rowid()"))
@@ -505,13 +505,13 @@ namespace NortaRo
         {
             var res = new NSDictionary();
             res[SessionManager.SessionStatDiskUIDKey] = NSObject.Wrap(diskUID ?? "");
-            res[SessionManager.SessionStatScanTypeKey] = NSObject.Wrap((long)scanType);
+            res[SessionManager.SessionStatScanTypeKey] = NSObject.Wrap(scanType);
             res[SessionManager.SessionStatFilesKey] = NSObject.Wrap((long)_rawFiles._count);
             res[SessionManager.SessionStatSizeKey] = NSObject.Wrap((long)_rawFiles._rawSize);
             res[SessionManager.SessionStatCompletedKey] = NSObject.Wrap(completed);
             res[SessionManager.SessionStatLostKey] = NSObject.Wrap(lostPartitions);
             res[SessionManager.SessionStatDiskNameKey] = NSObject.Wrap(string.IsNullOrEmpty(diskName) ? Localizer.LocalizeString("msg0059") : diskName);
-            res[SessionManager.SessionStatDiskTypeKey] = NSObject.Wrap((long)(int)diskType);
+            res[SessionManager.SessionStatDiskTypeKey] = NSObject.Wrap((int)diskType);
             res[SessionManager.SessionStatIsCancelledKey] = NSObject.Wrap(isCancelled);
             res[SessionManager.SessionStatDateKey] = NSObject.Wrap(DateTime.Now);
             return res;
@@ -525,8 +525,8 @@ namespace NortaRo
             var d = new NSDictionary();
             d["diskUID"] = NSObject.Wrap(diskUID ?? "");
             d["diskName"] = NSObject.Wrap(diskName ?? "");
-            d["diskType"] = NSObject.Wrap((long)(int)diskType);
-            d["scanType"] = NSObject.Wrap((long)scanType);
+            d["diskType"] = NSObject.Wrap((int)diskType);
+            d["scanType"] = NSObject.Wrap(scanType);
             d["partOffset"] = NSObject.Wrap((long)partOffset);
             d["partSize"] = NSObject.Wrap((long)partSize);
             d["completed"] = NSObject.Wrap(completed);
@@ -547,7 +547,7 @@ namespace NortaRo
                 d["deepScanner"] = deep;
             // The restorers the session's scans registered (cookies 1 to currentCookie), each
             // with its class, so loading registers them again for the files that carry them.
-            d["currentCookie"] = NSObject.Wrap((long)currentCookie);
+            d["currentCookie"] = NSObject.Wrap(currentCookie);
             var restorers = new NSDictionary();
             for (int c = 1; c <= currentCookie; c++)
             {

@@ -51,7 +51,7 @@ namespace NortaRo
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }

@@ -18,7 +18,7 @@ internal class DDHLinkRestorer : AbstractRestorer, IDisposable
 		var handle = m_handle;
 		if (handle != null)
 		{
-			((IDisposable)handle).Dispose();
+			handle.Dispose();
 		}
 		GC.KeepAlive(this);
 	}

@@ -169,7 +169,7 @@ namespace NortaRo
         void __del_refs_internal() {
             byte* aac_block = m_aac_block;
             if (aac_block != null) {
-                Cg.delete((void*)aac_block, 1);
+                Cg.delete(aac_block, 1);
                 m_aac_block = null;
             }
         }
@@ -409,42 +409,42 @@ namespace NortaRo
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchAAC", out obj)) {
-                    searchAAC = (bool)((NSNumber)obj).ToBool();
+                    searchAAC = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchMPA", out obj)) {
-                    searchMPA = (bool)((NSNumber)obj).ToBool();
+                    searchMPA = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchMP3", out obj)) {
-                    searchMP3 = (bool)((NSNumber)obj).ToBool();
+                    searchMP3 = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("isAAC", out obj)) {
-                    isAAC = (bool)((NSNumber)obj).ToBool();
+                    isAAC = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("isMPA", out obj)) {
-                    isMPA = (bool)((NSNumber)obj).ToBool();
+                    isMPA = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("isMP3", out obj)) {
-                    isMP3 = (bool)((NSNumber)obj).ToBool();
+                    isMP3 = ((NSNumber)obj).ToBool();
                 }
             }
 
@@ -570,7 +570,7 @@ namespace NortaRo
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("procceedXtra", out obj)) {
-                    procceedXtra = (bool)((NSNumber)obj).ToBool();
+                    procceedXtra = ((NSNumber)obj).ToBool();
                 }
             }
 
@@ -645,21 +645,21 @@ namespace NortaRo
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchAIF", out obj)) {
-                    searchAIF = (bool)((NSNumber)obj).ToBool();
+                    searchAIF = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchLXO", out obj)) {
-                    searchLXO = (bool)((NSNumber)obj).ToBool();
+                    searchLXO = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchLWO", out obj)) {
-                    searchLWO = (bool)((NSNumber)obj).ToBool();
+                    searchLWO = ((NSNumber)obj).ToBool();
                 }
             }
 
@@ -703,7 +703,7 @@ namespace NortaRo
         void __del_refs_internal() {
             byte* block = m_block;
             if (block != null) {
-                Cg.delete((void*)block, 1);
+                Cg.delete(block, 1);
                 m_block = null;
             }
         }
@@ -740,21 +740,21 @@ namespace NortaRo
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchAMR", out obj)) {
-                    searchAMR = (bool)((NSNumber)obj).ToBool();
+                    searchAMR = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("searchAWB", out obj)) {
-                    searchAWB = (bool)((NSNumber)obj).ToBool();
+                    searchAWB = ((NSNumber)obj).ToBool();
                 }
             }
 
             if (dic != null) {
                 obj = null;
                 if (dic.TryGetValue("wideband", out obj)) {
-                    wideband = (bool)((NSNumber)obj).ToBool();
+                    wideband = ((NSNumber)obj).ToBool();
                 }
             }
 

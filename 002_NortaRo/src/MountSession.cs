@@ -30,7 +30,7 @@ namespace NortaRo
             if ( path != null && path != @"\" ) {
                 try {
                     var d = SessionManager.shared.getFolderFor(dirOf(path));
-                    if ( d != null ) { var ret = (AbstractFSObject)d.fsObjectOf(path); GC.KeepAlive(this); return(ret); }
+                    if ( d != null ) { var ret = d.fsObjectOf(path); GC.KeepAlive(this); return(ret); }
                 }
                 catch(Exception) {
                 }

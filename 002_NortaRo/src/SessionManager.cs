@@ -840,13 +840,13 @@ namespace NortaRo
 					}
 					res = new NSDictionary();
 					res[SessionStatDiskUIDKey] = NSObject.Wrap(scan.diskUID);
-					res[SessionStatScanTypeKey] = NSObject.Wrap((long)(int)scanType);
+					res[SessionStatScanTypeKey] = NSObject.Wrap((int)scanType);
 					res[SessionStatFilesKey] = NSObject.Wrap((long)scan._rawFiles._count);
 					res[SessionStatSizeKey] = NSObject.Wrap((long)scan._rawFiles._rawSize);
 					res[SessionStatCompletedKey] = NSObject.Wrap(scan.completed);
-					res[SessionStatLostKey] = NSObject.Wrap((long)virtualPartitions.Count);
+					res[SessionStatLostKey] = NSObject.Wrap(virtualPartitions.Count);
 					res[SessionStatDiskNameKey] = NSObject.Wrap(String.IsNullOrEmpty(scan.diskName) ? Localizer.LocalizeString("msg0059") : scan.diskName);
-					res[SessionStatDiskTypeKey] = NSObject.Wrap((long)(int)scan.diskType);
+					res[SessionStatDiskTypeKey] = NSObject.Wrap((int)scan.diskType);
 					res[SessionStatIsCancelledKey] = NSObject.Wrap(scan.isCancelled);
 					GC.KeepAlive(this);
 				}
