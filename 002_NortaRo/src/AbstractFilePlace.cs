@@ -55,7 +55,7 @@ namespace NortaRo
         /// </summary>
         public ulong sizeForSector(int sectorSize)
         {
-            return blockCount * (ulong)(uint)sectorSize;
+            return blockCount * (uint)sectorSize;
         }
 
         public ulong sizeForSector(uint sectorSize)

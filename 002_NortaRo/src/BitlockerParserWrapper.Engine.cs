@@ -293,7 +293,7 @@ namespace NortaRo
             {
                 return 0;
             }
-            ulong n = Math.Min((ulong)size, io->size - (ulong)io->pos);
+            ulong n = Math.Min(size, io->size - (ulong)io->pos);
             nint r = Module1.tsk_img_read(io->img, io->offset + io->pos, buffer, (nuint)n);
             if (r > 0)
             {

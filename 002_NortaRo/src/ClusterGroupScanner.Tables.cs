@@ -100,7 +100,7 @@ namespace NortaRo
                 return 0;
             }
             ulong left = clustersBufferSize - currentClusterOffset;
-            return (uint)Math.Min(left, (ulong)gprScanner.clusterSizeBytes);
+            return (uint)Math.Min(left, gprScanner.clusterSizeBytes);
         }
 
         /// <summary>

@@ -108,8 +108,8 @@ namespace NortaRo
                             // AbstractFile; the recovery chance is the low 4 bits.
                             byte dsB = (byte)((AbstractFile)(b))._deletedState;
                             byte dsA = (byte)((AbstractFile)(a))._deletedState;
-                            RECOVERY_CHANCE rcB = (RECOVERY_CHANCE)(dsB & (byte)0xF);
-                            RECOVERY_CHANCE rcA = (RECOVERY_CHANCE)(dsA & (byte)0xF);
+                            RECOVERY_CHANCE rcB = (RECOVERY_CHANCE)(dsB & 0xF);
+                            RECOVERY_CHANCE rcA = (RECOVERY_CHANCE)(dsA & 0xF);
                             if (rcA == rcB)
                             {
                                 rz_i = 0;
@@ -215,8 +215,8 @@ namespace NortaRo
                         {
                             byte dsA = (byte)((AbstractFile)(a))._deletedState;
                             byte dsB = (byte)((AbstractFile)(b))._deletedState;
-                            RECOVERY_CHANCE rcA = (RECOVERY_CHANCE)(dsA & (byte)0xF);
-                            RECOVERY_CHANCE rcB = (RECOVERY_CHANCE)(dsB & (byte)0xF);
+                            RECOVERY_CHANCE rcA = (RECOVERY_CHANCE)(dsA & 0xF);
+                            RECOVERY_CHANCE rcB = (RECOVERY_CHANCE)(dsB & 0xF);
                             if (rcA == rcB)
                             {
                                 rz_i = 0;

@@ -479,7 +479,7 @@ namespace NortaRo
             uint rootCluster = BitConverter.ToUInt32(boot, 96);
             int bytesPerSector = 1 << boot[108];
             int sectorsPerCluster = 1 << boot[109];
-            long rootOff = off + ((long)heapOffset + (long)(rootCluster - 2) * sectorsPerCluster) * bytesPerSector;
+            long rootOff = off + (heapOffset + (rootCluster - 2) * sectorsPerCluster) * bytesPerSector;
             var root = readBytes(img, rootOff, bytesPerSector * sectorsPerCluster);
             if (root == null)
             {

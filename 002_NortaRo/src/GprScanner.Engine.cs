@@ -410,7 +410,7 @@ namespace NortaRo
                     break;
                 }
                 units++;
-                ulong next = (ulong)pos + 4UL + length;
+                ulong next = pos + 4UL + length;
                 if (next >= size)
                 {
                     return true;

@@ -196,7 +196,7 @@ namespace NortaRo
             frameMap = new SectorMap();
             frameMap.initMap(clusterCount);
             // About 16 MiB per read, whole clusters.
-            ulong perRead = Math.Max(1UL, Math.Min((ulong)clustersPerRead, (16UL << 20) / clusterSizeBytes));
+            ulong perRead = Math.Max(1UL, Math.Min(clustersPerRead, (16UL << 20) / clusterSizeBytes));
             int groupBytes = (int)(clusterSizeBytes * perRead);
             byte* buffer = (byte*)NativeMemory.AlignedAlloc((nuint)groupBytes, 4096);
             try
@@ -449,7 +449,7 @@ namespace NortaRo
                 return null;
             }
             byte[] data = new byte[clusterSizeBytes * count];
-            if (readDisk(((ulong)clusterStartSector + cluster * clusterSizeSectors) * (ulong)sectorSize, data, data.Length) != data.Length)
+            if (readDisk((clusterStartSector + cluster * clusterSizeSectors) * (ulong)sectorSize, data, data.Length) != data.Length)
             {
                 return null;
             }
@@ -464,7 +464,7 @@ namespace NortaRo
                 return null;
             }
             byte[] data = new byte[clusterSizeBytes];
-            ulong position = sourceBase + ((ulong)clusterStartSector + cluster * clusterSizeSectors) * (ulong)sectorSize;
+            ulong position = sourceBase + (clusterStartSector + cluster * clusterSizeSectors) * (ulong)sectorSize;
             fixed (byte* p = data)
             {
                 if (DeepSourceReader.read(sourcePath, position, p, data.Length) != data.Length)
@@ -1264,7 +1264,7 @@ namespace NortaRo
 
             private static ulong be32(byte[] b, int at)
             {
-                return (ulong)((uint)b[at] << 24 | (uint)b[at + 1] << 16 | (uint)b[at + 2] << 8 | b[at + 3]);
+                return (uint)b[at] << 24 | (uint)b[at + 1] << 16 | (uint)b[at + 2] << 8 | b[at + 3];
             }
 
             private static ulong be64(byte[] b, int at)

@@ -24,7 +24,7 @@ namespace NortaRo
     }
 
     public IdevDeviceHandle()
-      : base((nint)0, true)
+      : base(0, true)
     {
     }
   }

@@ -409,7 +409,7 @@ namespace NortaRo
                     (x.domain.StartsWith("AppDomain-") && x.path.StartsWith("Documents/"))))
                 {
                     string folder = Path.Combine("Files", e.domain, Path.GetDirectoryName(e.path.Replace('/', Path.DirectorySeparatorChar)) ?? "");
-                    AddFile(folder, Path.GetFileName(e.path), LocalFile(e), e.mtime > 0 ? DateTimeOffset.FromUnixTimeSeconds(e.mtime).UtcDateTime : (DateTime?)null);
+                    AddFile(folder, Path.GetFileName(e.path), LocalFile(e), e.mtime > 0 ? DateTimeOffset.FromUnixTimeSeconds(e.mtime).UtcDateTime : null);
                 }
             });
         }
@@ -1178,7 +1178,7 @@ namespace NortaRo
                                 if (r.IsDBNull(0) || r.IsDBNull(1)) continue;
                                 string local = LocalFile(Find("CameraRollDomain", "Media/" + Str(r, 0) + "/" + Str(r, 1)));
                                 string folder = Num(r, 3) != 0 ? Path.Combine("Photos", "Recently Deleted") : "Photos";
-                                AddFile(folder, Str(r, 1), local, r.IsDBNull(2) ? (DateTime?)null : FromAppleTime(Num(r, 2)));
+                                AddFile(folder, Str(r, 1), local, r.IsDBNull(2) ? null : FromAppleTime(Num(r, 2)));
                             }
                     }
                 }
@@ -1258,7 +1258,7 @@ namespace NortaRo
                             while (r.Read())
                             {
                                 var html = new IdevJournalHtml(tpl);
-                                DateTime? date = r.IsDBNull(2) ? (DateTime?)null : FromAppleTime(Num(r, 2));
+                                DateTime? date = r.IsDBNull(2) ? null : FromAppleTime(Num(r, 2));
                                 html.AddTimestamp(date.HasValue ? date.Value.ToLocalTime().ToString("g") : "");
                                 html.AddTitle(Str(r, 0) ?? "");
                                 html.AddContent(Str(r, 1) ?? "");

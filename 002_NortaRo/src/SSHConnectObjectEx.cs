@@ -50,7 +50,7 @@ namespace NortaRo
           // Already connected: report the existing disk and skip connecting again.
           if (diskType == DiskType.DTSSH)
           {
-            complete((string)null, diskInfo);
+            complete(null, diskInfo);
             GC.KeepAlive(this);
             return;
           }
@@ -85,7 +85,7 @@ namespace NortaRo
           nSArray = DisksEnumerator.loadSSHList();
           if (!nSArray.ContainsObject(uri.ToString()))
           {
-            nSArray.Add((object)uri.ToString());
+            nSArray.Add(uri.ToString());
             DisksEnumerator.saveSSHList(nSArray);
           }
         }
@@ -106,7 +106,7 @@ namespace NortaRo
       }
       finally
       {
-        ((global::System.IDisposable)busyLock).Dispose();
+        busyLock.Dispose();
       }
     }
   }

@@ -92,7 +92,7 @@ namespace NortaRo
             RemoteImage image = TskExternalImage.ownerOf<RemoteImage>(img);
             if (image == null || off < 0) return -1;
             long done = 0;
-            long want = (long)Math.Min((ulong)len, (ulong)Math.Max(0, image.size - off));
+            long want = (long)Math.Min(len, (ulong)Math.Max(0, image.size - off));
             while (done < want)
             {
                 long pos = off + done;

@@ -417,7 +417,7 @@ namespace NortaRo.Scanners
                         }
                         limit = free.m_block[freeIndex].startBlock + free.m_block[freeIndex].blockCount;
                     }
-                    int round = (int)Math.Min((ulong)roundBlocksMax, limit - block);
+                    int round = (int)Math.Min(roundBlocksMax, limit - block);
                     int want = round * bs + look;
                     int got = source.read(block * (ulong)bs, buffer, 0, want);
                     if (got <= 0)

@@ -343,7 +343,7 @@ namespace NortaRo
         {
             // The type code comes from _getFtype and selects the exFAT handler. The cast throws if
             // the session returned is of another type.
-            return (ExfatSession)_getSessionForPartition(part, (uint)_getFtype());
+            return (ExfatSession)_getSessionForPartition(part, _getFtype());
         }
 
         ExfatSession m_exfatSession;

@@ -43,7 +43,7 @@ internal partial struct SmartInfo
         SmartInfo* p = (SmartInfo*)Module1.@new(224UL);
         new Span<byte>(p, 224).Clear();
         State st = new State { source = source };
-        p->alignment = (long)GCHandle.ToIntPtr(GCHandle.Alloc(st));
+        p->alignment = GCHandle.ToIntPtr(GCHandle.Alloc(st));
         Refresh(p);
         return p;
     }

@@ -36,7 +36,7 @@ namespace NortaRo
         /// </summary>
         internal static TSK_IMG_INFO* open(long size, uint sectorSize, delegate* unmanaged[Cdecl]<TSK_IMG_INFO*, long, byte*, nuint, nint> read, object owner)
         {
-            void* ext = tsk_img_malloc((nuint)TskImgInfoSize);
+            void* ext = tsk_img_malloc(TskImgInfoSize);
             if (ext == null)
             {
                 return null;
