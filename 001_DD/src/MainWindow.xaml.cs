@@ -263,9 +263,9 @@ namespace DD
             }
             // The saved language name is computed but not used by the rest of this handler.
             string twoLetterISOLanguageName = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
-            string text = RegistryHelper.GetStringValue("Language", twoLetterISOLanguageName);
-            text = new CultureInfo(text).NativeName;
-            text = text.First<char>().ToString().ToUpper() + text.Substring(1);
+            string languageName = RegistryHelper.GetStringValue("Language", twoLetterISOLanguageName);
+            languageName = new CultureInfo(languageName).NativeName;
+            languageName = languageName.First<char>().ToString().ToUpper() + languageName.Substring(1);
             // The crash dump menu shows only when Alt is held as the menu opens.
             if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
             {
@@ -299,14 +299,14 @@ namespace DD
             // The popup's area is offset left by any horizontal offset and moved down by 70 pixels
             // before testing the mouse; a click outside it hides the onboarding control.
             Point point = popup.TranslatePoint(new Point(0.0, 0.0), this);
-            double num = point.X;
-            double num2 = point.Y;
+            double left = point.X;
+            double top = point.Y;
             if (popup.HorizontalOffset != 0.0)
             {
-                num -= Math.Abs(popup.HorizontalOffset);
+                left -= Math.Abs(popup.HorizontalOffset);
             }
-            num2 += 70.0;
-            Rect rect = new Rect(num, num2, popup.Width, popup.Height);
+            top += 70.0;
+            Rect rect = new Rect(left, top, popup.Width, popup.Height);
             Point position = Mouse.GetPosition(this);
             if (!rect.Contains(position))
             {
@@ -341,11 +341,11 @@ namespace DD
             }
             foreach (Object obj in menu.Items)
             {
-                MenuItem menuItem2 = (MenuItem)obj;
-                menuItem2.IsChecked = false;
-                if (menuItem2.Tag.ToString() == language)
+                MenuItem item = (MenuItem)obj;
+                item.IsChecked = false;
+                if (item.Tag.ToString() == language)
                 {
-                    menuItem2.IsChecked = true;
+                    item.IsChecked = true;
                 }
             }
             (Application.Current as App).notifyHelper.ShowInfoNotification("Disk Drill", AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg3122")));
@@ -369,17 +369,17 @@ namespace DD
             // Each code must be a culture name known to CultureInfo, or the menu fails while
             // loading; "pt-BR" and "pt" are listed apart.
             List<string> list = new List<string> { "en", "ar", "de", "es", "fr", "hi", "it", "ja", "ko", "ms", "nl", "pl", "pt-BR", "pt", "ru", "sv", "tr", "zh" };
-            foreach (string text in list)
+            foreach (string code in list)
             {
-                string text2 = new CultureInfo(text).NativeName;
+                string nativeName = new CultureInfo(code).NativeName;
                 // Native names such as "español" begin in lower case, so the first letter is
                 // raised: "Español".
-                text2 = text2.First<char>().ToString().ToUpper() + text2.Substring(1);
+                nativeName = nativeName.First<char>().ToString().ToUpper() + nativeName.Substring(1);
                 MenuItem newItem = new MenuItem();
-                newItem.Header = text2;
+                newItem.Header = nativeName;
                 newItem.IsChecked = false;
-                newItem.Tag = text;
-                if (text == stringValue)
+                newItem.Tag = code;
+                if (code == stringValue)
                 {
                     newItem.IsChecked = true;
                 }
@@ -416,11 +416,11 @@ namespace DD
             }
             menu.Items.Clear();
             // With no registry key or no saved value the dump type is 0, which checks "Default".
-            long num = 0L;
+            long dumpType = 0L;
             Microsoft.Win32.RegistryKey regKey = RegistryHelper.GetRegKey("Software\\RalleRen\\Disk Drill");
             if (regKey != null)
             {
-                num = Convert.ToInt64(regKey.GetValue("MemoryDumpType", 0));
+                dumpType = Convert.ToInt64(regKey.GetValue("MemoryDumpType", 0));
             }
             string text = "Default";
             MenuItem newItem = new MenuItem();
@@ -430,7 +430,7 @@ namespace DD
             // them leaves every item unchecked.
             newItem.Tag = 0;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
-            if (num == 0L)
+            if (dumpType == 0L)
             {
                 newItem.IsChecked = true;
             }
@@ -441,7 +441,7 @@ namespace DD
             newItem.IsChecked = false;
             newItem.Tag = 2;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
-            if (num == Convert.ToInt64(newItem.Tag))
+            if (dumpType == Convert.ToInt64(newItem.Tag))
             {
                 newItem.IsChecked = true;
             }
@@ -452,7 +452,7 @@ namespace DD
             newItem.IsChecked = false;
             newItem.Tag = 4;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
-            if (num == Convert.ToInt64(newItem.Tag))
+            if (dumpType == Convert.ToInt64(newItem.Tag))
             {
                 newItem.IsChecked = true;
             }
@@ -463,7 +463,7 @@ namespace DD
             newItem.IsChecked = false;
             newItem.Tag = 16;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
-            if (num == Convert.ToInt64(newItem.Tag))
+            if (dumpType == Convert.ToInt64(newItem.Tag))
             {
                 newItem.IsChecked = true;
             }
@@ -474,7 +474,7 @@ namespace DD
             newItem.IsChecked = false;
             newItem.Tag = 32;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
-            if (num == Convert.ToInt64(newItem.Tag))
+            if (dumpType == Convert.ToInt64(newItem.Tag))
             {
                 newItem.IsChecked = true;
             }
@@ -595,12 +595,12 @@ namespace DD
             LoadRecentlySessions(null);
             if (loadedSessionInfo != null)
             {
-                int num = recentlySessions.FindIndex((SessionInfo x) => x.uid == loadedSessionInfo.uid);
-                if (num >= 0)
+                int index = recentlySessions.FindIndex((SessionInfo x) => x.uid == loadedSessionInfo.uid);
+                if (index >= 0)
                 {
                     // Session entries sit after the first five fixed items of the left panel, so
                     // the session found at index 2 of recentlySessions is selected as item 7.
-                    MainState = num + 5;
+                    MainState = index + 5;
                 }
             }
             else
@@ -819,14 +819,14 @@ namespace DD
                 return;
             }
             dlg = new Microsoft.Win32.OpenFileDialog();
-            string text = Localizer.LocalizeString("msg3043");
-            text += Localizer.LocalizeString("msg3044");
-            dlg.Filter = text;
-            Nullable<bool> nullable = dlg.ShowDialog();
+            string filter = Localizer.LocalizeString("msg3043");
+            filter += Localizer.LocalizeString("msg3044");
+            dlg.Filter = filter;
+            Nullable<bool> result = dlg.ShowDialog();
             bool flag = true;
             // Only an explicit OK (true) attaches the image; cancel or closing gives false or
             // null.
-            if ((nullable.GetValueOrDefault() == flag) & (nullable != null))
+            if ((result.GetValueOrDefault() == flag) & (result != null))
             {
                 AttachImage(dlg.FileName);
             }
