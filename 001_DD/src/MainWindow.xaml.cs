@@ -143,8 +143,7 @@ namespace DD
         {
             // The container selector is right-aligned against the info panel, leaving room for the
             // menu and help buttons, minus one pixel.
-            double num = tabDriveInfo.ActualWidth - (cbMenu.ActualWidth + btnHelp.ActualWidth);
-            panDiskListContainers.Margin = new Thickness(0.0, 0.0, num - 1.0, 0.0);
+            panDiskListContainers.Margin = new Thickness(0.0, 0.0, tabDriveInfo.ActualWidth - (cbMenu.ActualWidth + btnHelp.ActualWidth) - 1.0, 0.0);
             Popup popup = (Popup)cbContainers.Template.FindName("Popup", cbContainers);
             if (popup != null)
             {
@@ -422,9 +421,8 @@ namespace DD
             {
                 dumpType = Convert.ToInt64(regKey.GetValue("MemoryDumpType", 0));
             }
-            string text = "Default";
             MenuItem newItem = new MenuItem();
-            newItem.Header = text;
+            newItem.Header = "Default";
             newItem.IsChecked = false;
             // Tags are the dump type values written as a DWORD; a saved value matching none of
             // them leaves every item unchecked.
@@ -435,9 +433,8 @@ namespace DD
                 newItem.IsChecked = true;
             }
             menu.Items.Add(newItem);
-            text = "Full Memory";
             newItem = new MenuItem();
-            newItem.Header = text;
+            newItem.Header = "Full Memory";
             newItem.IsChecked = false;
             newItem.Tag = 2;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
@@ -446,9 +443,8 @@ namespace DD
                 newItem.IsChecked = true;
             }
             menu.Items.Add(newItem);
-            text = "Handle Data";
             newItem = new MenuItem();
-            newItem.Header = text;
+            newItem.Header = "Handle Data";
             newItem.IsChecked = false;
             newItem.Tag = 4;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
@@ -457,9 +453,8 @@ namespace DD
                 newItem.IsChecked = true;
             }
             menu.Items.Add(newItem);
-            text = "Scan Memory";
             newItem = new MenuItem();
-            newItem.Header = text;
+            newItem.Header = "Scan Memory";
             newItem.IsChecked = false;
             newItem.Tag = 16;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
@@ -468,9 +463,8 @@ namespace DD
                 newItem.IsChecked = true;
             }
             menu.Items.Add(newItem);
-            text = "Unloaded Modules";
             newItem = new MenuItem();
-            newItem.Header = text;
+            newItem.Header = "Unloaded Modules";
             newItem.IsChecked = false;
             newItem.Tag = 32;
             newItem.Click += new RoutedEventHandler(DumpSubMenuClick);
@@ -823,10 +817,9 @@ namespace DD
             filter += Localizer.LocalizeString("msg3044");
             dlg.Filter = filter;
             Nullable<bool> result = dlg.ShowDialog();
-            bool flag = true;
             // Only an explicit OK (true) attaches the image; cancel or closing gives false or
             // null.
-            if ((result.GetValueOrDefault() == flag) & (result != null))
+            if ((result.GetValueOrDefault() == true) & (result != null))
             {
                 AttachImage(dlg.FileName);
             }
@@ -839,8 +832,7 @@ namespace DD
             // 488) is refused with a message and never attached. A 1024-byte file passes.
             if (new System.IO.FileInfo(path).Length % 512L != 0L)
             {
-                string text = AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg2002"), path, "DiskDrill");
-                System.Windows.MessageBox.Show(this, text, Default_aspx.msg0995, MessageBoxButton.OK, MessageBoxImage.Hand);
+                System.Windows.MessageBox.Show(this, AT.MIN.Tools.sprintf(Localizer.LocalizeString("msg2002"), path, "DiskDrill"), Default_aspx.msg0995, MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
             DisksEnumerator.shared.AttachImage(path);
