@@ -73,8 +73,8 @@ namespace DD.ViewModels
       if (this.SelectedItem.IsActiveVC != active)
       {
         this.SelectedItem.VC.isActive = active;
-        bool flag = this.SelectedItem.VC.write();
-        if (!flag & active)
+        bool written = this.SelectedItem.VC.write();
+        if (!written & active)
         {
           CustomMessageBoxWindow boxWindow = new CustomMessageBoxWindow(Resources.Strings.Default_aspx.msg2981, Resources.Strings.Default_aspx.msg2980, MessageBoxButton.OK, MessageBoxImage.Hand, true);
           boxWindow.OkButtonText = Resources.Strings.Default_aspx.msgok;
@@ -329,13 +329,13 @@ namespace DD.ViewModels
         return;
       VaultPattern vaultPattern = (VaultPattern) sender;
       // Flag bits: Files = 1, Subfolders = 2, Path = 4, so Files plus Path gives 5.
-      uint num = 0;
+      uint flags = 0;
       if (vaultPattern.Files)
-        num = 1U;
+        flags = 1U;
       if (vaultPattern.Subfolders)
-        num |= 2U;
+        flags |= 2U;
       if (vaultPattern.Path)
-        num |= 4U;
+        flags |= 4U;
       // Clearing the title of a non-empty pattern deletes that entry from both lists. Any other
       // edit updates the title and flags in place.
       if (this.SelectedItem.VC.patterns[vaultPattern.index].Length != 0 && vaultPattern.Title.Length == 0)
@@ -349,7 +349,7 @@ namespace DD.ViewModels
       {
         if (this.SelectedItem.VC.patterns[vaultPattern.index] != vaultPattern.Title)
           this.SelectedItem.VC.patterns[vaultPattern.index] = vaultPattern.Title;
-        this.SelectedItem.VC.patternFlags[vaultPattern.index] = num;
+        this.SelectedItem.VC.patternFlags[vaultPattern.index] = flags;
         this.SelectedItem.VC.write();
       }
     }
@@ -364,16 +364,16 @@ namespace DD.ViewModels
     }
 
     /// <summary>
-    /// flag 0 restores the default folders; any other value restores the default extension
+    /// listKind 0 restores the default folders; any other value restores the default extension
     /// patterns.
     /// </summary>
-    public void DefaultsAction(int flag)
+    public void DefaultsAction(int listKind)
     {
       if (this.SelectedItem == null || this.SelectedItem.dInfo == null || this.SelectedItem.VC == null)
         return;
       if (!Utils.CheckServiceVailtActivity())
         return;
-      if (flag == 0)
+      if (listKind == 0)
       {
         this.VaultFolders = new List<string>();
         this.SelectedItem.VC.restoreDefaultFolders();
@@ -387,11 +387,11 @@ namespace DD.ViewModels
       }
     }
 
-    public void AddAction(int flag, object o)
+    public void AddAction(int listKind, object o)
     {
       if (!Utils.CheckServiceVailtActivity())
         return;
-      if (flag == 0)
+      if (listKind == 0)
       {
         // The browser opens at the selected volume, and a cancelled dialog (null) does nothing.
         string folderName = FolderBrowser.Show((Application.Current as App).MainWindow, null, null, this.SelectedItem.dInfo.VolumeDosPath);
@@ -403,14 +403,14 @@ namespace DD.ViewModels
             // This keeps the volume's last character, the separator. With "D:\" and "D:\Photos" it
             // stores "\Photos".
             folderName = folderName.Remove(0, this.SelectedItem.dInfo.VolumeDosPath.Length - 1);
-            bool flag1 = false;
+            bool alreadyListed = false;
             for (int index = 0; index < this.SelectedItem.VC.folders.Count; ++index)
             {
               if (folderName == this.SelectedItem.VC.folders[index])
-                flag1 = true;
+                alreadyListed = true;
             }
             // A folder that is already listed is silently ignored and nothing is written.
-            if (!flag1)
+            if (!alreadyListed)
             {
               this.VaultFolders = new List<string>();
               this.SelectedItem.VC.folders.Add(folderName);
@@ -421,9 +421,9 @@ namespace DD.ViewModels
           }
           else
           {
-            string str = this.SelectedItem.dInfo.label + " (" + this.SelectedItem.dInfo.VolumeDosPath + ")";
+            string volumeName = this.SelectedItem.dInfo.label + " (" + this.SelectedItem.dInfo.VolumeDosPath + ")";
             // The resource uses "%@" placeholders, which are turned into {0} for string.Format.
-            messageBoxWindow = new CustomMessageBoxWindow(string.Format(Resources.Strings.Default_aspx.msg0598.Replace("%@", "{0}"), str), Resources.Strings.Default_aspx.msg0589, MessageBoxButton.OK, MessageBoxImage.Exclamation, true);
+            messageBoxWindow = new CustomMessageBoxWindow(string.Format(Resources.Strings.Default_aspx.msg0598.Replace("%@", "{0}"), volumeName), Resources.Strings.Default_aspx.msg0589, MessageBoxButton.OK, MessageBoxImage.Exclamation, true);
             messageBoxWindow.OkButtonText = Resources.Strings.Default_aspx.msgok;
             Global.Instance.OverlayVisible = true;
             messageBoxWindow.ShowDialog();
@@ -445,7 +445,7 @@ namespace DD.ViewModels
     /// <summary>
     /// o is a single int or a List&lt;int&gt;; any other value removes nothing and only writes.
     /// </summary>
-    public void RemoveAction(int flag, object o)
+    public void RemoveAction(int listKind, object o)
     {
       if (!Utils.CheckServiceVailtActivity())
         return;
@@ -457,7 +457,7 @@ namespace DD.ViewModels
       }
       if (o is List<int>)
         intList = (List<int>) o;
-      if (flag == 0)
+      if (listKind == 0)
       {
         this.VaultFolders = new List<string>();
         // Each RemoveAt shifts later entries, so indices are applied in the given order. Removing
