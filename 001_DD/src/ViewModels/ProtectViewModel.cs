@@ -305,8 +305,7 @@ namespace DD.ViewModels
       DiskInfoWrapper diw = (DiskInfoWrapper) di;
       // Find returns null when the drive is not listed, e.g. while the vault service is inactive,
       // which leaves no selection.
-      DiskInfoWrapper diskInfoWrapper = this.ItemsSource.Find(x => x.dInfo.diskUID == diw.dInfo.diskUID);
-      this.SelectedItem = diskInfoWrapper;
+      this.SelectedItem = this.ItemsSource.Find(x => x.dInfo.diskUID == diw.dInfo.diskUID);
     }
 
     public ProtectViewModel()
@@ -452,8 +451,7 @@ namespace DD.ViewModels
       List<int> intList = new List<int>();
       if (o is int)
       {
-        int num = (int) o;
-        intList.Add(num);
+        intList.Add((int) o);
       }
       if (o is List<int>)
         intList = (List<int>) o;
