@@ -553,9 +553,9 @@ namespace DD
             }
             catch (System.Runtime.CompilerServices.RuntimeWrappedException exc)
             {
-                string str1;
-                str1 = exc.WrappedException as string;
-                if (str1 != null) { Logger.Info(str1); }
+                string message;
+                message = exc.WrappedException as string;
+                if (message != null) { Logger.Info(message); }
             }
             catch (Exception exc)
             {
