@@ -204,8 +204,7 @@ namespace DD
             // Setting -1 first makes the saved index raise a selection change even when it equals
             // the current one.
             cbListView.SelectedIndex = -1;
-            int intValue = RegistryHelper.GetIntValue(cbListView.Name, 0);
-            cbListView.SelectedIndex = intValue;
+            cbListView.SelectedIndex = RegistryHelper.GetIntValue(cbListView.Name, 0);
             Popup popup = (Popup)cbListView.Template.FindName("Popup", cbListView);
             if (popup != null)
             {
@@ -261,8 +260,7 @@ namespace DD
                 miSMART.Checked = false;
             }
             // The saved language name is computed but not used by the rest of this handler.
-            string twoLetterISOLanguageName = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
-            string languageName = RegistryHelper.GetStringValue("Language", twoLetterISOLanguageName);
+            string languageName = RegistryHelper.GetStringValue("Language", Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName);
             languageName = new CultureInfo(languageName).NativeName;
             languageName = languageName.First<char>().ToString().ToUpper() + languageName.Substring(1);
             // The crash dump menu shows only when Alt is held as the menu opens.
@@ -306,8 +304,7 @@ namespace DD
             }
             top += 70.0;
             Rect rect = new Rect(left, top, popup.Width, popup.Height);
-            Point position = Mouse.GetPosition(this);
-            if (!rect.Contains(position))
+            if (!rect.Contains(Mouse.GetPosition(this)))
             {
                 control.Hide();
             }
@@ -633,8 +630,7 @@ namespace DD
 
         private void UpdateSmartAttributes(object sender, EventArgs e)
         {
-            WindowCollection ownedWindows = OwnedWindows;
-            foreach (Object obj in ownedWindows)
+            foreach (Object obj in OwnedWindows)
             {
                 if (obj is SmartAttrsWindow)
                 {
@@ -769,8 +765,7 @@ namespace DD
 
         public void MenuAbout_Click(object sender, RoutedEventArgs e)
         {
-            WindowCollection ownedWindows = OwnedWindows;
-            foreach (Object obj in ownedWindows)
+            foreach (Object obj in OwnedWindows)
             {
                 if (obj is AboutWindow)
                 {
