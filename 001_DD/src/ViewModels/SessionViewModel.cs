@@ -730,8 +730,7 @@ namespace DD.ViewModels
 
             try
             {
-                string format = "d";
-                return dt.ToString(format);
+                return dt.ToString("d");
             }
             catch (ArgumentOutOfRangeException e)
             {
@@ -747,8 +746,7 @@ namespace DD.ViewModels
 
         public string SessionTimeString()
         {
-            string format = "t";
-            return SessionDateValue.ToString(format);
+            return SessionDateValue.ToString("t");
         }
 
         public string DaysAgo()
