@@ -939,8 +939,7 @@ namespace DD.classes
             }
 
             var lastwritetime = System.IO.File.GetLastWriteTime(path);
-            string format = "MM/d/yy";
-            return lastwritetime.ToString(format);
+            return lastwritetime.ToString("MM/d/yy");
 
         }
 
@@ -1321,8 +1320,7 @@ namespace DD.classes
             get
             {
                 // Version 6.1 is Windows 7.
-                var s7 = (Environment.OSVersion.Version.Major == 6 & Environment.OSVersion.Version.Minor == 1 );
-                return s7;
+                return (Environment.OSVersion.Version.Major == 6 & Environment.OSVersion.Version.Minor == 1 );
             }
         }
 
