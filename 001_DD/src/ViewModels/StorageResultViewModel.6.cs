@@ -2455,8 +2455,7 @@ namespace DD.ViewModels
             for (int i = 0; i < AllTypesList.Count; i++)
             {
                 FileTypeItem fti = AllTypesList[i];
-                ulong count = SessionManager.shared.countForFileGroup(fti.FileType);
-                fti.Count = count;
+                fti.Count = SessionManager.shared.countForFileGroup(fti.FileType);
             }
         }
 
@@ -3487,8 +3486,7 @@ namespace DD.ViewModels
                     {
                         if (!SessionManager.shared.scanComplete && !IsOffline)
                         {
-                            string scanType = Strings.msg3273;
-                            var result = new CustomMessageBoxWindow(Strings.msg3274, scanType,
+                            var result = new CustomMessageBoxWindow(Strings.msg3274, Strings.msg3273,
                                 MessageBoxButton.YesNo, MessageBoxImage.Warning)
                             {
                                 YesButtonText = Strings.msgyes,
@@ -3523,8 +3521,7 @@ namespace DD.ViewModels
                 if ((NortaRo.Scanner.shared.isBusy))
                 {
                     args.Handled = true;
-                    string msg = Strings.msg3395;
-                    MessageBoxResult result = Utils.ShowInterruptMessage(msg);
+                    MessageBoxResult result = Utils.ShowInterruptMessage(Strings.msg3395);
                     if (result == MessageBoxResult.Yes)
                     {
                         if (NortaRo.Scanner.shared.isBusy)
@@ -4084,8 +4081,7 @@ namespace DD.ViewModels
                         ShowItem item = (ShowItem)properties.ObjectValue;
                         if (item.ObjectValue != null)
                         {
-                            AbstractFolder show = (AbstractFolder)item.ObjectValue;
-                            ShowFolder = show;
+                            ShowFolder = (AbstractFolder)item.ObjectValue;
                             CurrentPath = ShowFolder.fileName;
                         }
                         else
