@@ -442,8 +442,7 @@ namespace DD.UserControls
             e.Handled = true;
             var button = sender as Button;
             var container = (TreeListItem)lvFileList.ContainerFromElement(button);
-            var df = new HandledEventArgs();
-            ViewModel.ShowHexAction(container.Content, df);
+            ViewModel.ShowHexAction(container.Content, new HandledEventArgs());
         }
 
         private void GridViewColumnHeader_PreviewMouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
