@@ -6,7 +6,7 @@ using pugi;
 using pugi.impl.u;
 
 /// <summary>
-/// The linked-in runtime pieces of Module1.4: the XML parser's buffer conversions and node
+/// The linked-in runtime pieces of Module1.RuntimeHelpers.cs: the XML parser's buffer conversions and node
 /// helpers, the COM/ATL string and array helpers, the critical-section start-up, the
 /// application object and the module start-up state.
 /// </summary>
