@@ -13,11 +13,9 @@ using Strings = DD.Resources.Strings.Default_aspx;
 namespace DD.ViewModels
 {
     /// <summary>
-    /// The members of the results view model that the spare partial copies
-    /// (StorageResultViewModel.cs/.2/.3/.4/.5/.Panels) hold and the built copy (.6) and its views
-    /// call: the preview reload event, the preview state, the toolbar start/stop image and
-    /// argument, the saved toolbar states, the lost-partition labels and the BitLocker and GPR
-    /// "skipping wrong files" notices.
+    /// Part of the results view model: the preview reload event and the preview state, the
+    /// toolbar start/stop image and argument, the saved toolbar states, the filter view refresh,
+    /// the lost-partition labels and the BitLocker and GPR "skipping wrong files" notices.
     /// </summary>
     public partial class StorageResultViewModel
     {
