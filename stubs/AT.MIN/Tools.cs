@@ -1,4 +1,4 @@
-// Stand-in for AT.MIN, the C# port of the C printf family that 001_DD formats its localized
+// Stand-in for AT.MIN, the C# port of the C printf family that DD formats its localized
 // messages with: Tools.sprintf(format, args), also called as an extension ("fmt".sprintf(args)).
 // Own code, written from the callers: it formats C printf conversions
 // (%[n$][flags][width][.precision][length]conversion) and the %@ object conversion that the
@@ -463,10 +463,10 @@ namespace AT.MIN
 
 namespace AT.MIN.Common
 {
-    // Named by a using directive in 001_DD; nothing in it is called.
+    // Named by a using directive in DD; nothing in it is called.
 }
 
 namespace MIN.Tools
 {
-    // Named by a using directive in 001_DD; nothing in it is called.
+    // Named by a using directive in DD; nothing in it is called.
 }

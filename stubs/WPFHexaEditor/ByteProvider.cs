@@ -1,6 +1,6 @@
 // Stand-in for WPFHexaEditor's byte provider (WpfHexaEditor.Core.Bytes.ByteProvider): the stream
 // that a HexEditor shows, read and searched by position. Own code, written from the callers in
-// 001_DD, which also reach its private field _stream and its long-process events by reflection.
+// DD, which also reach its private field _stream and its long-process events by reflection.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for WPFHexaEditor's caret and scroll-marker kinds (WpfHexaEditor.Core). Own code,
-// written from the callers: the HexEditor's blinking caret, which 001_DD stops by reflection
+// written from the callers: the HexEditor's blinking caret, which DD stops by reflection
 // (field _caret) before it closes the editor.
 using System;
 using System.Windows;

@@ -1,6 +1,6 @@
 // Stand-in for WPFHexaEditor's find dialog (WpfHexaEditor.Dialog.FindWindow). Own code, written
 // from the callers: the bytes to find are typed in a small editable HexEditor (field FindHexEdit)
-// or as text, and searched in the editor that opened the dialog (field _parent). 001_DD reaches
+// or as text, and searched in the editor that opened the dialog (field _parent). DD reaches
 // both fields by reflection and may swap the two find buttons' Click handlers for its own.
 using System.IO;
 using System.Text;

@@ -1,8 +1,8 @@
 // Stand-in for the WPFHexaEditor control library (assembly WPFHexaEditor, namespace
-// WpfHexaEditor): the HexEditor control that 001_DD's hex viewer shows disk and file contents in,
+// WpfHexaEditor): the HexEditor control that DD's hex viewer shows disk and file contents in,
 // and the find dialog. Own code, written from the callers: offsets, hex and text columns over a
 // ByteProvider, scrolling, selection, highlights, bookmarks, copy, find, a context menu, and
-// editing of streams that allow it (the find dialog's pattern editor). 001_DD reaches these
+// editing of streams that allow it (the find dialog's pattern editor). DD reaches these
 // private members by reflection, so their names are kept: _provider, _caret, BaseGrid,
 // StatusBarGrid, MarkerGrid, HexDataStackPanel, LinesInfoStackPanel, HexHeaderStackPanel,
 // StringDataStackPanel, SetScrollMarker, UpdateHighLight.

@@ -301,10 +301,10 @@ namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
 
 namespace Microsoft.WindowsAPICodePack.Taskbar
 {
-    // Named by a using directive in 001_DD; nothing in it is called.
+    // Named by a using directive in DD; nothing in it is called.
 }
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
-    // Named by a using directive in 001_DD; nothing in it is called.
+    // Named by a using directive in DD; nothing in it is called.
 }
