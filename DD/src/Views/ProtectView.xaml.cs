@@ -7,7 +7,7 @@ using DD.ViewModels;
 namespace DD.Views
 {
     /// <summary>
-    /// The data protection screen: its buttons call ProtectViewModel's actions (flag 0 for the
+    /// The data protection screen: its buttons call ProtectViewModel's actions (listKind 0 for the
     /// folders, 1 for the patterns).
     /// </summary>
     public partial class ProtectView : BaseView
