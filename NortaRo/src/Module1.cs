@@ -10,29 +10,29 @@ internal partial class Module1
 	{
 		// 400 bytes must match the native size of CScannerRezult. The constructor assumes at least
 		// that much storage.
-		CScannerRezult* ptr = (CScannerRezult*)Module1.@new(400UL);
-		bool flag = false;
+		CScannerRezult* memory = (CScannerRezult*)Module1.@new(400UL);
+		bool constructed = false;
 		CScannerRezult* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.jya(ptr);
-				flag = true;
+				result = Module1.jya(memory);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			// The flag is still false only when the constructor threw. In that case the raw block
+			// The constructed flag is still false only when the constructor threw. In that case the raw block
 			// is released and the exception keeps propagating, so the storage does not leak.
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -52,12 +52,12 @@ internal partial class Module1
 	/// The proxy is detached before it is deleted, so the container never holds a dangling pointer.
 	/// 16 is the proxy's allocation size.
 	/// </summary>
-	internal unsafe static void FreeContainerProxy(std.dk* A_0)
+	internal unsafe static void FreeContainerProxy(std.dk* self)
 	{
-		Module1.jyu(A_0);
-		std._Container_proxy* ptr = *(std._Container_proxy**)A_0;
-		*(std._Container_proxy**)A_0 = null;
-		Module1.delete(ptr, 16UL);
+		Module1.jyu(self);
+		std._Container_proxy* proxy = *(std._Container_proxy**)self;
+		*(std._Container_proxy**)self = null;
+		Module1.delete(proxy, 16UL);
 	}
 
 	/// <summary>
@@ -68,8 +68,8 @@ internal partial class Module1
 	{
 		Module1.AfxWriteStringLength(self, (ulong)Module1.otd((ATL.cy*)str), 1);
 		// The payload length is in bytes, two per character. Example: 5 characters write 10 bytes.
-		uint num = (uint)((ulong)Module1.otd((ATL.cy*)str) * 2UL);
-		Module1.osn(self, Module1.osd((ATL.cy*)str), num);
+		uint byteCount = (uint)((ulong)Module1.otd((ATL.cy*)str) * 2UL);
+		Module1.osn(self, Module1.osd((ATL.cy*)str), byteCount);
 		return self;
 	}
 
@@ -99,99 +99,99 @@ internal partial class Module1
 	/// Sizes the block for _Count elements of 4 bytes each. A count above max/4 goes to the length
 	/// error before the multiply can overflow. A zero count returns null.
 	/// </summary>
-	internal unsafe static std.dq* Allocate(std.dn* ptr, ulong _Count)
+	internal unsafe static std.dq* Allocate(std.dn* self, ulong _Count)
 	{
 		if (_Count > 4611686018427387903UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 4UL;
-		void* ptr2;
+		ulong byteCount = _Count * 4UL;
+		void* block;
 		// Requests of 4096 bytes or more take the separate large-block path. Whatever frees this
 		// block must use the same size so it picks the matching path.
-		if (num >= 4096UL)
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.dq*)ptr2;
+		return (std.dq*)block;
 	}
 
 	/// <summary>
 	/// Raises the out-of-memory exception instead of storing null, so the stored pointer is never
 	/// null after a normal return.
 	/// </summary>
-	internal unsafe static void AllocateWideHeap(ATL.dz* ptr, ulong nBytes)
+	internal unsafe static void AllocateWideHeap(ATL.dz* self, ulong nBytes)
 	{
-		char* ptr2 = (char*)Module1.malloc(nBytes);
-		if (ptr2 == null)
+		char* buffer = (char*)Module1.malloc(nBytes);
+		if (buffer == null)
 		{
 			Module1.ThrowHResult(-2147024882);
 		}
-		*(char**)ptr = ptr2;
+		*(char**)self = buffer;
 	}
 
-	internal unsafe static void AllocateAnsiHeap(ATL.ea* ptr, ulong nBytes)
+	internal unsafe static void AllocateAnsiHeap(ATL.ea* self, ulong nBytes)
 	{
-		sbyte* ptr2 = (sbyte*)Module1.malloc(nBytes);
-		if (ptr2 == null)
+		sbyte* buffer = (sbyte*)Module1.malloc(nBytes);
+		if (buffer == null)
 		{
 			Module1.ThrowHResult(-2147024882);
 		}
-		*(sbyte**)ptr = ptr2;
+		*(sbyte**)self = buffer;
 	}
 
-	internal unsafe static std.dr* Allocate(std.dp* ptr, ulong _Count)
+	internal unsafe static std.dr* Allocate(std.dp* self, ulong _Count)
 	{
 		if (_Count > 1152921504606846975UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 16UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 16UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.dr*)ptr2;
+		return (std.dr*)block;
 	}
 
-	internal unsafe static std.dr** Allocate(std.ds* ptr, ulong _Count)
+	internal unsafe static std.dr** Allocate(std.ds* self, ulong _Count)
 	{
 		if (_Count > 2305843009213693951UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 8UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 8UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.dr**)ptr2;
+		return (std.dr**)block;
 	}
 
 	internal unsafe static void Dump(CObject* self, CDumpContext* dc)
@@ -253,18 +253,18 @@ internal partial class Module1
 	internal static void ThrowLastError()
 	{
 		uint lastError = Module1.GetLastError();
-		uint num;
+		uint hresult;
 		if ((int)lastError <= 0)
 		{
-			num = lastError;
+			hresult = lastError;
 		}
 		else
 		{
 			// Builds the HRESULT for a Win32 code: the failure bit plus the Win32 facility, with
 			// the code in the low 16 bits. Example: code 5 becomes 0x80070005.
-			num = (lastError & 65535U) | 2147942400U;
+			hresult = (lastError & 65535U) | 2147942400U;
 		}
-		Module1.ThrowHResult((int)num);
+		Module1.ThrowHResult((int)hresult);
 	}
 
 	internal unsafe static void* AllocateObject(ulong nSize)
@@ -337,9 +337,9 @@ internal partial class Module1
 	/// </summary>
 	internal static uint DecodeSynchsafe(uint dwValue)
 	{
-		uint num = 0U;
-		uint num2 = 0U;
-		while (num2 < 4U)
+		uint result = 0U;
+		uint byteIndex = 0U;
+		while (byteIndex < 4U)
 		{
 			// Checking bit 31 after each 8-bit shift tests the high bit of every byte in turn,
 			// from the most significant byte down.
@@ -350,38 +350,38 @@ internal partial class Module1
 			// Takes the low seven bits of the current top byte and appends them below the bits
 			// already gathered. Four rounds give at most 28 significant bits, so the result never
 			// exceeds 0x0FFFFFFF.
-			num = (((dwValue >> 24) & 127U) | (num << 7));
+			result = (((dwValue >> 24) & 127U) | (result << 7));
 			dwValue <<= 8;
-			num2 += 1U;
+			byteIndex += 1U;
 		}
-		return num;
+		return result;
 	}
 
 	internal unsafe static CObject* CreateDeepAAC()
 	{
 		// The byte count must equal the native object size. The constructor receives null and 0 as
 		// its two extra arguments.
-		CDeepAAC* ptr = (CDeepAAC*)Module1.@new(136UL);
-		bool flag = false;
+		CDeepAAC* memory = (CDeepAAC*)Module1.@new(136UL);
+		bool constructed = false;
 		CDeepAAC* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kdw(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kdw(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -440,28 +440,28 @@ internal partial class Module1
 		return self;
 	}
 
-	internal unsafe static std.gu* Allocate(std.gr* ptr, ulong _Count)
+	internal unsafe static std.gu* Allocate(std.gr* self, ulong _Count)
 	{
 		// 461168601842738790 is floor(2^64 / 40), so _Count * 40 cannot wrap.
 		if (_Count > 461168601842738790UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 40UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 40UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.gu*)ptr2;
+		return (std.gu*)block;
 	}
 
 	internal unsafe static void DestroyList(std.gy* list)
@@ -527,27 +527,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepAEP()
 	{
-		CDeepAEP* ptr = (CDeepAEP*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepAEP* memory = (CDeepAEP*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepAEP* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kgn(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kgn(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -565,27 +565,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepAIF()
 	{
-		CDeepAIF* ptr = (CDeepAIF*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepAIF* memory = (CDeepAIF*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepAIF* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.khh(ptr, null, 0UL);
-				flag = true;
+				result = Module1.khh(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -603,27 +603,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepAMR()
 	{
-		CDeepAMR* ptr = (CDeepAMR*)Module1.@new(80UL);
-		bool flag = false;
+		CDeepAMR* memory = (CDeepAMR*)Module1.@new(80UL);
+		bool constructed = false;
 		CDeepAMR* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kia(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kia(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -644,28 +644,28 @@ internal partial class Module1
 		return 9223372036854775806UL;
 	}
 
-	internal unsafe static char* Allocate(std.ih* ptr, ulong _Count)
+	internal unsafe static char* Allocate(std.ih* self, ulong _Count)
 	{
 		// A count above 2^63 - 1 would overflow when doubled for two-byte characters.
 		if (_Count > 9223372036854775807UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 2UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 2UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (char*)ptr2;
+		return (char*)block;
 	}
 
 	internal unsafe static void Release(std.ij._Bxty* self)
@@ -678,27 +678,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepASF()
 	{
-		CDeepASF* ptr = (CDeepASF*)Module1.@new(96UL);
-		bool flag = false;
+		CDeepASF* memory = (CDeepASF*)Module1.@new(96UL);
+		bool constructed = false;
 		CDeepASF* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kjx(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kjx(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -716,27 +716,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepBKF()
 	{
-		CDeepBKF* ptr = (CDeepBKF*)Module1.@new(80UL);
-		bool flag = false;
+		CDeepBKF* memory = (CDeepBKF*)Module1.@new(80UL);
+		bool constructed = false;
 		CDeepBKF* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kkp(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kkp(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -759,27 +759,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepBPN()
 	{
-		CDeepBPN* ptr = (CDeepBPN*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepBPN* memory = (CDeepBPN*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepBPN* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.klr(ptr, null, 0UL);
-				flag = true;
+				result = Module1.klr(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -792,27 +792,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepC4D()
 	{
-		CDeepC4D* ptr = (CDeepC4D*)Module1.@new(72UL);
-		bool flag = false;
+		CDeepC4D* memory = (CDeepC4D*)Module1.@new(72UL);
+		bool constructed = false;
 		CDeepC4D* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kmb(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kmb(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -840,27 +840,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepCST()
 	{
-		CDeepCST* ptr = (CDeepCST*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepCST* memory = (CDeepCST*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepCST* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.knj(ptr, null, 0UL);
-				flag = true;
+				result = Module1.knj(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -883,27 +883,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepDMF()
 	{
-		CDeepDMF* ptr = (CDeepDMF*)Module1.@new(88UL);
-		bool flag = false;
+		CDeepDMF* memory = (CDeepDMF*)Module1.@new(88UL);
+		bool constructed = false;
 		CDeepDMF* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kok(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kok(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -974,27 +974,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepDOC()
 	{
-		CDeepDOC* ptr = (CDeepDOC*)Module1.@new(96UL);
-		bool flag = false;
+		CDeepDOC* memory = (CDeepDOC*)Module1.@new(96UL);
+		bool constructed = false;
 		CDeepDOC* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kpg(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kpg(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1005,12 +1005,12 @@ internal partial class Module1
 		return Module1.kfd();
 	}
 
-	internal unsafe static void FreeContainerProxy(std.kr* A_0)
+	internal unsafe static void FreeContainerProxy(std.kr* self)
 	{
-		Module1.kqv(A_0);
-		std._Container_proxy* ptr = *(std._Container_proxy**)A_0;
-		*(std._Container_proxy**)A_0 = null;
-		Module1.delete(ptr, 16UL);
+		Module1.kqv(self);
+		std._Container_proxy* proxy = *(std._Container_proxy**)self;
+		*(std._Container_proxy**)self = null;
+		Module1.delete(proxy, 16UL);
 	}
 
 	internal unsafe static void Destroy(std.ku* self)
@@ -1072,9 +1072,9 @@ internal partial class Module1
 		return _Ptr;
 	}
 
-	internal unsafe static std.lb* InitIterator(std.lb* self, std.ll* A_0, std.lm* A_1)
+	internal unsafe static std.lb* InitIterator(std.lb* self, std.ll* _Pnode, std.lm* _Plist)
 	{
-		*(std.ll**)self = A_0;
+		*(std.ll**)self = _Pnode;
 		return self;
 	}
 
@@ -1115,37 +1115,37 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void Destroy(std.mq* self)
 	{
-		ulong num = (ulong)(*(long*)self);
-		if (num != 0UL)
+		ulong pointer = (ulong)(*(long*)self);
+		if (pointer != 0UL)
 		{
-			Module1.kqx(num);
+			Module1.kqx(pointer);
 		}
 	}
 
-	internal unsafe static std._Container_proxy* Allocate(std.dy* ptr, ulong _Count)
+	internal unsafe static std._Container_proxy* Allocate(std.dy* self, ulong _Count)
 	{
 		if (_Count > 1152921504606846975UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 16UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 16UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std._Container_proxy*)ptr2;
+		return (std._Container_proxy*)block;
 	}
 
-	internal unsafe static std.mj* Allocate(std.lr* ptr, ulong _Count)
+	internal unsafe static std.mj* Allocate(std.lr* self, ulong _Count)
 	{
 		// 384307168202282325 is floor(2^64 / 48), the largest count whose byte size fits in 64
 		// bits.
@@ -1153,113 +1153,113 @@ internal partial class Module1
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 48UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 48UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.mj*)ptr2;
+		return (std.mj*)block;
 	}
 
-	internal unsafe static std.mh* Allocate(std.lu* ptr, ulong _Count)
+	internal unsafe static std.mh* Allocate(std.lu* self, ulong _Count)
 	{
 		if (_Count > 576460752303423487UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 32UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 32UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.mh*)ptr2;
+		return (std.mh*)block;
 	}
 
-	internal unsafe static uint* Allocate(std.lo* ptr, ulong _Count)
+	internal unsafe static uint* Allocate(std.lo* self, ulong _Count)
 	{
 		if (_Count > 4611686018427387903UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 4UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 4UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (uint*)ptr2;
+		return (uint*)block;
 	}
 
-	internal unsafe static std.lj* Allocate(std.lw* ptr, ulong _Count)
+	internal unsafe static std.lj* Allocate(std.lw* self, ulong _Count)
 	{
 		if (_Count > 461168601842738790UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 40UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 40UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.lj*)ptr2;
+		return (std.lj*)block;
 	}
 
-	internal unsafe static std.ll* Allocate(std.lx* ptr, ulong _Count)
+	internal unsafe static std.ll* Allocate(std.lx* self, ulong _Count)
 	{
 		if (_Count > 384307168202282325UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 48UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 48UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.ll*)ptr2;
+		return (std.ll*)block;
 	}
 
 	internal unsafe static void Destroy(std.mt* self)
@@ -1272,50 +1272,50 @@ internal partial class Module1
 		Module1.kss((std.mp*)self);
 	}
 
-	internal unsafe static uint** Allocate(std.ma* ptr, ulong _Count)
+	internal unsafe static uint** Allocate(std.ma* self, ulong _Count)
 	{
 		if (_Count > 2305843009213693951UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 8UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 8UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (uint**)ptr2;
+		return (uint**)block;
 	}
 
-	internal unsafe static std.ia* Allocate(std.kv* ptr, ulong _Count)
+	internal unsafe static std.ia* Allocate(std.kv* self, ulong _Count)
 	{
 		if (_Count > 576460752303423487UL)
 		{
 			Module1.kch();
 		}
-		ulong num = _Count * 32UL;
-		void* ptr2;
-		if (num >= 4096UL)
+		ulong byteCount = _Count * 32UL;
+		void* block;
+		if (byteCount >= 4096UL)
 		{
-			ptr2 = Module1.kci(num);
+			block = Module1.kci(byteCount);
 		}
-		else if (num != 0UL)
+		else if (byteCount != 0UL)
 		{
-			ptr2 = Module1.@new(num);
+			block = Module1.@new(byteCount);
 		}
 		else
 		{
-			ptr2 = null;
+			block = null;
 		}
-		return (std.ia*)ptr2;
+		return (std.ia*)block;
 	}
 
 	internal unsafe static void Destroy(std.nh* self)
@@ -1388,27 +1388,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepDV()
 	{
-		CDeepDV* ptr = (CDeepDV*)Module1.@new(72UL);
-		bool flag = false;
+		CDeepDV* memory = (CDeepDV*)Module1.@new(72UL);
+		bool constructed = false;
 		CDeepDV* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kvy(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kvy(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1456,27 +1456,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepFH()
 	{
-		CDeepFH* ptr = (CDeepFH*)Module1.@new(80UL);
-		bool flag = false;
+		CDeepFH* memory = (CDeepFH*)Module1.@new(80UL);
+		bool constructed = false;
 		CDeepFH* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.kza(ptr, null, 0UL);
-				flag = true;
+				result = Module1.kza(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1499,27 +1499,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepFLV()
 	{
-		CDeepFLV* ptr = (CDeepFLV*)Module1.@new(80UL);
-		bool flag = false;
+		CDeepFLV* memory = (CDeepFLV*)Module1.@new(80UL);
+		bool constructed = false;
 		CDeepFLV* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.lab(ptr, null, 0UL);
-				flag = true;
+				result = Module1.lab(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1537,27 +1537,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepFP7()
 	{
-		CDeepFP7* ptr = (CDeepFP7*)Module1.@new(72UL);
-		bool flag = false;
+		CDeepFP7* memory = (CDeepFP7*)Module1.@new(72UL);
+		bool constructed = false;
 		CDeepFP7* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.lav(ptr, null, 0UL);
-				flag = true;
+				result = Module1.lav(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1570,27 +1570,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepGIF()
 	{
-		CDeepGIF* ptr = (CDeepGIF*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepGIF* memory = (CDeepGIF*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepGIF* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.lbf(ptr, null, 0UL);
-				flag = true;
+				result = Module1.lbf(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1628,27 +1628,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepIND()
 	{
-		CDeepIND* ptr = (CDeepIND*)Module1.@new(64UL);
-		bool flag = false;
+		CDeepIND* memory = (CDeepIND*)Module1.@new(64UL);
+		bool constructed = false;
 		CDeepIND* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.ldg(ptr, null, 0UL);
-				flag = true;
+				result = Module1.ldg(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1694,27 +1694,27 @@ internal partial class Module1
 	{
 		// 256 bytes, the largest block among these scanners, must stay in step with the native
 		// layout of CDeepJPG.
-		CDeepJPG* ptr = (CDeepJPG*)Module1.@new(256UL);
-		bool flag = false;
+		CDeepJPG* memory = (CDeepJPG*)Module1.@new(256UL);
+		bool constructed = false;
 		CDeepJPG* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.les(ptr, null, 0UL);
-				flag = true;
+				result = Module1.les(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1735,27 +1735,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepKDBX()
 	{
-		CDeepKDBX* ptr = (CDeepKDBX*)Module1.@new(72UL);
-		bool flag = false;
+		CDeepKDBX* memory = (CDeepKDBX*)Module1.@new(72UL);
+		bool constructed = false;
 		CDeepKDBX* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.lfp(ptr, null, 0UL);
-				flag = true;
+				result = Module1.lfp(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
@@ -1778,27 +1778,27 @@ internal partial class Module1
 
 	internal unsafe static CObject* CreateDeepM2TS()
 	{
-		CDeepM2TS* ptr = (CDeepM2TS*)Module1.@new(72UL);
-		bool flag = false;
+		CDeepM2TS* memory = (CDeepM2TS*)Module1.@new(72UL);
+		bool constructed = false;
 		CDeepM2TS* result;
 		try
 		{
-			if (ptr != null)
+			if (memory != null)
 			{
-				result = Module1.lgq(ptr, null, 0UL);
-				flag = true;
+				result = Module1.lgq(memory, null, 0UL);
+				constructed = true;
 			}
 			else
 			{
 				result = null;
-				flag = true;
+				constructed = true;
 			}
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, ptr);
+				Module1.___CxxCallUnwindDelDtor(&Module1.DeleteObject, memory);
 			}
 		}
 		return (CObject*)result;
