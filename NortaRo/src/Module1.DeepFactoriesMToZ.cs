@@ -1209,49 +1209,49 @@ internal partial class Module1
             return str;
         }
 
-        List<byte> list;
-        uint value;
+        List<byte> filtered;
+        uint codePoint;
         int num;
 
         // UTF-32 gives exactly four bytes per code point, so the loop can step through the array
         // in fixed strides of four.
-        byte[] array = Encoding.UTF32.GetBytes(str);
+        byte[] utf32 = Encoding.UTF32.GetBytes(str);
 
-        if (array != null)
+        if (utf32 != null)
         {
-            num = array.Length;
+            num = utf32.Length;
             if (num != 0 && num % 4 == 0)
             {
-                list = new List<byte>(num);
+                filtered = new List<byte>(num);
                 num = 0;
-                while (num < array.Length)
+                while (num < utf32.Length)
                 {
-                    value = BitConverter.ToUInt32(array, num);
+                    codePoint = BitConverter.ToUInt32(utf32, num);
                     bool keep;
 
                     // Code points below 64976 (0xFDD0) are kept.
-                    if (value < 64976u) keep = true;
-                    else if (value < 65008u) keep = false;
+                    if (codePoint < 64976u) keep = true;
+                    else if (codePoint < 65008u) keep = false;
                     else
                     {
                         // Any code point whose low 16 bits are 0xFFFE or 0xFFFF is a noncharacter
                         // in every plane, so it is dropped. Values above 1114111 (0x10FFFF) fall
                         // outside the Unicode range and are dropped too. For example, 0x1FFFE is
                         // removed.
-                        keep = ((value & 65535u) != 65535u)
-                            && ((value & 65534u) != 65534u)
-                            && value <= 1114111u;
+                        keep = ((codePoint & 65535u) != 65535u)
+                            && ((codePoint & 65534u) != 65534u)
+                            && codePoint <= 1114111u;
                     }
 
                     if (keep)
                     {
-                        list.AddRange(BitConverter.GetBytes(value));
+                        filtered.AddRange(BitConverter.GetBytes(codePoint));
                     }
 
                     num += 4;
                 }
 
-                return Encoding.UTF32.GetString(list.ToArray());
+                return Encoding.UTF32.GetString(filtered.ToArray());
             }
         }
 
@@ -1320,17 +1320,17 @@ internal partial class Module1
     /// </summary>
     internal static unsafe uint GetSentryState(CScannerSentry* sentry)
     {
-        int num;
+        int cancelledBit;
         if (!Scanner.shared.isCancelled)
         {
-            num = 0;
+            cancelledBit = 0;
         }
         else
         {
-            num = 1;
+            cancelledBit = 1;
         }
 
-        return (uint)(num | 2);
+        return (uint)(cancelledBit | 2);
     }
 
     internal static unsafe void BreakStaleWaits(std.uk* condition)
@@ -1438,11 +1438,11 @@ internal partial class Module1
     internal static unsafe string StringFromAtl(ATL.ba* _from_obj)
     {
         var length = (ulong)otd((ATL.cy*)_from_obj);
-        var ptr = osd((ATL.cy*)_from_obj);
+        var chars = osd((ATL.cy*)_from_obj);
         // The check runs before the cast, so an over-long length cannot wrap to a negative count.
         if (length > int.MaxValue)
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
-        return new string(ptr, 0, (int)length);
+        return new string(chars, 0, (int)length);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1478,10 +1478,10 @@ internal partial class Module1
     /// </summary>
     internal static uint ConvertSynchSafeIntegerToUintFast(uint dwValue)
     {
-        uint num = 0u;
-        uint num2 = 0u;
+        uint byteIndex = 0u;
+        uint result = 0u;
 
-        while (num < 4u)
+        while (byteIndex < 4u)
         {
             // A byte with its top bit set is not valid in this encoding, so the whole value is
             // rejected and 0 is returned. A caller cannot tell that result apart from a true zero.
@@ -1492,14 +1492,14 @@ internal partial class Module1
 
             // This takes the low seven bits of the current top byte and appends them below the
             // bits gathered so far. The most significant byte comes first.
-            num2 = (dwValue >> 24 & 127u) | num2 << 7;
+            result = (dwValue >> 24 & 127u) | result << 7;
             // This shifts the next byte into the top position, so the sign-bit test above checks
             // each byte in turn.
             dwValue <<= 8;
-            num += 1u;
+            byteIndex += 1u;
         }
 
-        return num2;
+        return result;
     }
 
     internal static unsafe void AssignIteratorPair(std.xe* pair)
