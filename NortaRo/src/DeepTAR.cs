@@ -10,7 +10,7 @@ namespace NortaRo
         /// </summary>
         public DeepTAR(DeepScanner scanner, ulong block) : base(scanner, block)
         {
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 this.m_nextchunk = 0u;
@@ -21,11 +21,11 @@ namespace NortaRo
                 this.isTAR = false;
                 this.isXHW = true;
                 this.m_emptyBlockCount = 0;
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -38,24 +38,24 @@ namespace NortaRo
         /// </summary>
         public override NSDictionary encodeToDictionary()
         {
-            NSDictionary nSDictionary = base.encodeToDictionary();
+            NSDictionary dict = base.encodeToDictionary();
             // The unsigned chunk counter is stored as a long and narrowed back to uint on load.
-            NSNumber value = NSObject.Wrap(this.m_nextchunk);
-            nSDictionary["m_nextchunk"] = value;
-            NSNumber value2 = NSObject.Wrap(this.m_fileCount);
-            nSDictionary["m_fileCount"] = value2;
-            NSNumber value3 = NSObject.Wrap(this.m_emptyBlockCount);
-            nSDictionary["m_emptyBlockCount"] = value3;
-            NSNumber value4 = NSObject.Wrap(this.searchTAR);
-            nSDictionary["searchTAR"] = value4;
-            NSNumber value5 = NSObject.Wrap(this.searchXHW);
-            nSDictionary["searchXHW"] = value5;
-            NSNumber value6 = NSObject.Wrap(this.isTAR);
-            nSDictionary["isTAR"] = value6;
-            NSNumber value7 = NSObject.Wrap(this.isXHW);
-            nSDictionary["isXHW"] = value7;
+            NSNumber nextChunk = NSObject.Wrap(this.m_nextchunk);
+            dict["m_nextchunk"] = nextChunk;
+            NSNumber fileCount = NSObject.Wrap(this.m_fileCount);
+            dict["m_fileCount"] = fileCount;
+            NSNumber emptyBlockCount = NSObject.Wrap(this.m_emptyBlockCount);
+            dict["m_emptyBlockCount"] = emptyBlockCount;
+            NSNumber searchTar = NSObject.Wrap(this.searchTAR);
+            dict["searchTAR"] = searchTar;
+            NSNumber searchXhw = NSObject.Wrap(this.searchXHW);
+            dict["searchXHW"] = searchXhw;
+            NSNumber isTar = NSObject.Wrap(this.isTAR);
+            dict["isTAR"] = isTar;
+            NSNumber isXhw = NSObject.Wrap(this.isXHW);
+            dict["isXHW"] = isXhw;
             GC.KeepAlive(this);
-            return nSDictionary;
+            return dict;
         }
 
         /// <summary>
