@@ -51,25 +51,25 @@ public class ClusterParametersSuggested : IEquatable<ClusterParametersSuggested>
 		{
 			return 1;
 		}
-		uint num = numberOfMatchingFiles;
-		uint num2 = other.numberOfMatchingFiles;
-		if (num != num2)
+		uint ownFiles = numberOfMatchingFiles;
+		uint otherFiles = other.numberOfMatchingFiles;
+		if (ownFiles != otherFiles)
 		{
-			uint num3 = num2;
-			int result = num3.CompareTo(num);
+			uint otherFilesCopy = otherFiles;
+			int result = otherFilesCopy.CompareTo(ownFiles);
 			GC.KeepAlive(this);
 			return result;
 		}
-		uint num4 = size;
-		uint num5 = other.size;
-		if (num4 != num5)
+		uint ownSize = size;
+		uint otherSize = other.size;
+		if (ownSize != otherSize)
 		{
-			uint num6 = num5;
-			int result2 = num6.CompareTo(num4);
+			uint otherSizeCopy = otherSize;
+			int result = otherSizeCopy.CompareTo(ownSize);
 			GC.KeepAlive(this);
-			return result2;
+			return result;
 		}
-		uint num7 = start;
-		return num7.CompareTo(other.start);
+		uint ownStart = start;
+		return ownStart.CompareTo(other.start);
 	}
 };
