@@ -11,16 +11,16 @@ internal partial class SectorMap : IDisposable
 	private unsafe byte* bitMap;
 	private unsafe void ReleaseBuffers()
 	{
-		byte* ptr = bitMap;
-		if (ptr != null)
+		byte* buffer = bitMap;
+		if (buffer != null)
 		{
-			Module1._aligned_free(ptr);
+			Module1._aligned_free(buffer);
 			bitMap = null;
 		}
-		ptr = mapBuffer;
-		if (ptr != null)
+		buffer = mapBuffer;
+		if (buffer != null)
 		{
-			Module1._aligned_free(ptr);
+			Module1._aligned_free(buffer);
 			mapBuffer = null;
 		}
 	}
@@ -28,10 +28,10 @@ internal partial class SectorMap : IDisposable
 	{
 	// Rounds the sector count up to a multiple of 8, for example 13 becomes 16, and stores it as a
 	// count of bits.
-	ulong num = (sectCount + 7 >> 3) * 8;
-		mapBufferSize = num;
+	ulong bitCount = (sectCount + 7 >> 3) * 8;
+		mapBufferSize = bitCount;
 		// Allocates one bit per sector, so 16 sectors take 2 bytes, aligned to 16.
-		mapBuffer = (byte*)Module1._aligned_malloc(num >> 3, 16uL);
+		mapBuffer = (byte*)Module1._aligned_malloc(bitCount >> 3, 16uL);
 		clearMap();
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -43,9 +43,9 @@ internal partial class SectorMap : IDisposable
 		{
 			// Adding ulong.MaxValue wraps round, so this decrements sectCount by one.
 			sectCount += ulong.MaxValue;
-			ulong result = sect;
+			ulong current = sect;
 			sect++;
-			setSect(result);
+			setSect(current);
 		}
 		while (sectCount != 0L);
 	}
@@ -54,14 +54,14 @@ internal partial class SectorMap : IDisposable
 [return: MarshalAs(UnmanagedType.U1)]
 public bool testSectRange(ulong sect, ulong range)
 {
-	ulong num = 0uL;
+	ulong offset = 0uL;
 	if (0uL < range)
 	{
-		while (!testSect(num + sect))
+		while (!testSect(offset + sect))
 		{
 			// checked makes the counter throw rather than wrap on overflow.
-			num = checked(num + 1);
-			if (num >= range)
+			offset = checked(offset + 1);
+			if (offset >= range)
 			{
 				return false;
 			}
@@ -73,9 +73,9 @@ public bool testSectRange(ulong sect, ulong range)
 /// <summary>
 /// Native buffers are freed only on explicit Dispose; no finalizer path frees them.
 /// </summary>
-protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 {
-	if (A_0)
+	if (disposing)
 	{
 		ReleaseBuffers();
 	}
