@@ -19,19 +19,19 @@ namespace NortaRo
         /// </summary>
         public override int Compare(string a, string b)
         {
-            ulong value = 0uL;
-            DBScannerSession._extCount.TryGetValue(a, out value);
-            ulong value2 = 0uL;
-            DBScannerSession._extCount.TryGetValue(b, out value2);
+            ulong countA = 0uL;
+            DBScannerSession._extCount.TryGetValue(a, out countA);
+            ulong countB = 0uL;
+            DBScannerSession._extCount.TryGetValue(b, out countB);
             GC.KeepAlive(this);
             int result;
-            if (value > value2)
+            if (countA > countB)
             {
                 result = -1;
             }
             else
             {
-                result = ((value < value2) ? 1 : 0);
+                result = ((countA < countB) ? 1 : 0);
             }
 
             return result;
