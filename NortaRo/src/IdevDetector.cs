@@ -55,7 +55,7 @@ namespace NortaRo
       }
     }
 
-    protected void raise_OnAttach(string value0, NSDictionary value1, nint value2)
+    protected void raise_OnAttach(string udid, NSDictionary info, nint amDevice)
     {
       IdevAttachDevice idevAttachDevice;
       // Copied to a local first so a concurrent remove cannot null the field between the check and
@@ -63,7 +63,7 @@ namespace NortaRo
       idevAttachDevice = m_attachHandlers;
       if (idevAttachDevice != null)
       {
-        idevAttachDevice(value0, value1, value2);
+        idevAttachDevice(udid, info, amDevice);
       }
     }
 
@@ -83,13 +83,13 @@ namespace NortaRo
       }
     }
 
-    protected void raise_OnDetach(string value0)
+    protected void raise_OnDetach(string udid)
     {
       IdevDetachDevice idevDetachDevice;
       idevDetachDevice = m_detachHandlers;
       if (idevDetachDevice != null)
       {
-        idevDetachDevice(value0);
+        idevDetachDevice(udid);
       }
     }
 
