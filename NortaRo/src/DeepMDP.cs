@@ -11,15 +11,15 @@ namespace NortaRo
         /// </summary>
         public DeepMDP(DeepScanner scanner, ulong block) : base(scanner, block)
         {
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 this.clearData();
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -50,33 +50,33 @@ namespace NortaRo
             if (this.detectedFileName() == null)
             {
                 Dictionary<ushort, object> dictionary = new Dictionary<ushort, object>();
-                ValueType valueType = this.m_DateTime;
-                ValueType valueType2;
-                if (valueType != null)
+                ValueType dateTime = this.m_DateTime;
+                ValueType date;
+                if (dateTime != null)
                 {
-                    valueType2 = valueType;
+                    date = dateTime;
                 }
                 else
                 {
-                    valueType2 = null;
+                    date = null;
                 }
-                if (valueType2 != null)
+                if (date != null)
                 {
-                    dictionary[6] = valueType2;
-                    base.modifiedDate = valueType2;
+                    dictionary[6] = date;
+                    base.modifiedDate = date;
                 }
-                uint num = this.xres;
-                if (num > 0u && this.yres > 0u)
+                uint width = this.xres;
+                if (width > 0u && this.yres > 0u)
                 {
-                    dictionary[9] = num;
+                    dictionary[9] = width;
                     dictionary[10] = this.yres;
                 }
                 // A null result leaves the detected name unset.
-                string text = Labeling.makeFileName(dictionary);
-                if (text != null)
+                string fileName = Labeling.makeFileName(dictionary);
+                if (fileName != null)
                 {
-                    text = Labeling.normalizeFileName(text);
-                    this.setDetectedFileName(text);
+                    fileName = Labeling.normalizeFileName(fileName);
+                    this.setDetectedFileName(fileName);
                 }
             }
         }
@@ -86,10 +86,10 @@ namespace NortaRo
         /// </summary>
         private ValueType GetImageDate()
         {
-            ValueType valueType = this.m_DateTime;
-            if (valueType != null)
+            ValueType dateTime = this.m_DateTime;
+            if (dateTime != null)
             {
-                return valueType;
+                return dateTime;
             }
             return null;
         }
