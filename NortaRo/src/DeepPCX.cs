@@ -18,32 +18,32 @@ internal partial class DeepPCX : DeepAbstract
 
 	public override NSDictionary encodeToDictionary()
 	{
-		NSDictionary nSDictionary = base.encodeToDictionary();
+		NSDictionary dict = base.encodeToDictionary();
 		// Widened to long so the plist number round-trips through ToLong in initWithDictionary.
-		NSNumber nSNumber = NSObject.Wrap(xres);
-		nSDictionary["xres"] = nSNumber;
-		NSNumber nSNumber2 = NSObject.Wrap(yres);
-		nSDictionary["yres"] = nSNumber2;
-		NSDictionary result = nSDictionary;
+		NSNumber xresNumber = NSObject.Wrap(xres);
+		dict["xres"] = xresNumber;
+		NSNumber yresNumber = NSObject.Wrap(yres);
+		dict["yres"] = yresNumber;
+		NSDictionary result = dict;
 		global::System.GC.KeepAlive(this);
 		return result;
 	}
 
 	public override void initWithDictionary(NSDictionary dic)
 	{
-		NSObject nSObject = null;
+		NSObject value = null;
 		base.initWithDictionary(dic);
 		if (dic != null)
 		{
-			nSObject = null;
-			if (dic.TryGetValue("xres", out nSObject))
+			value = null;
+			if (dic.TryGetValue("xres", out value))
 			{
 				// Narrowed back to uint; values above uint range would wrap.
-				xres = (uint)((NSNumber)nSObject).ToLong();
+				xres = (uint)((NSNumber)value).ToLong();
 			}
-			if (dic.TryGetValue("yres", out nSObject))
+			if (dic.TryGetValue("yres", out value))
 			{
-				yres = (uint)((NSNumber)nSObject).ToLong();
+				yres = (uint)((NSNumber)value).ToLong();
 			}
 		}
 		global::System.GC.KeepAlive(this);
