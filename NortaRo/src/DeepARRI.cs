@@ -36,11 +36,11 @@ namespace NortaRo
         {
             NSDictionary dic = base.encodeToDictionary();
 
-            NSNumber value = NSObject.Wrap(this.searchARI);
-            dic["searchARI"] = value;
+            NSNumber searchAri = NSObject.Wrap(this.searchARI);
+            dic["searchARI"] = searchAri;
 
-            NSNumber value2 = NSObject.Wrap(this.searchARX);
-            dic["searchARX"] = value2;
+            NSNumber searchArx = NSObject.Wrap(this.searchARX);
+            dic["searchARX"] = searchArx;
 
             GC.KeepAlive(this);
             return dic;
