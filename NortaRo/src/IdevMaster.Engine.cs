@@ -739,7 +739,7 @@ namespace NortaRo
             {
                 ulong key = varint();
                 int type = (int)(key & 7);
-                int num = (int)(key >> 3);
+                int fieldNumber = (int)(key >> 3);
                 switch (type)
                 {
                     case 0: varint(); break;
@@ -748,7 +748,7 @@ namespace NortaRo
                     case 2:
                         int len = (int)varint();
                         if (p + len > msg.Length) return null;
-                        if (num == field)
+                        if (fieldNumber == field)
                         {
                             var r = new byte[len];
                             Array.Copy(msg, p, r, 0, len);
