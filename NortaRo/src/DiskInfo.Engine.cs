@@ -541,14 +541,14 @@ namespace NortaRo
             try
             {
                 uint blockSize = vs->block_size;
-                int num = 0;
+                int partitionNumber = 0;
                 for (TSK_VS_PART_INFO* part = vs->part_list; part != null; part = part->next)
                 {
                     if ((part->flags & TSK_VS_PART_FLAG_ENUM.TSK_VS_PART_FLAG_ALLOC) == 0)
                     {
                         continue;
                     }
-                    num++;
+                    partitionNumber++;
                     var child = new DiskInfo();
                     child.diskType = DiskType.DTPartition;
                     child.sectorSize = sectorSize;
@@ -564,7 +564,7 @@ namespace NortaRo
                     }
                     else
                     {
-                        child.label = String.Format("{0} {1}", label, num);
+                        child.label = String.Format("{0} {1}", label, partitionNumber);
                     }
                     if (desc != null)
                     {
@@ -775,12 +775,12 @@ namespace NortaRo
             child.fs.blockSize = sectorSize;
             child.fs.isVirtual = true;
             child.diskUID = d.diskUID + "-v" + abs.ToString();
-            int num;
+            int lostNumber;
             lock (_lockObj)
             {
-                num = _children.Count(c => c.isVirtualFS) + 1;
+                lostNumber = _children.Count(c => c.isVirtualFS) + 1;
             }
-            child._buildLostName("Lost", num);
+            child._buildLostName("Lost", lostNumber);
             child.addParent(this);
             addChild(child);
             var cb = DisksEnumerator.shared.addedCallback;
@@ -853,11 +853,11 @@ namespace NortaRo
                 complete?.Invoke("No stored connection for this disk.");
                 return;
             }
-            var obj = new SSHConnectObject();
-            obj.complete = complete;
-            obj.connection = connection;
-            obj.sshDisk = this;
-            new System.Threading.Thread(obj._connect) { IsBackground = true }.Start();
+            var connect = new SSHConnectObject();
+            connect.complete = complete;
+            connect.connection = connection;
+            connect.sshDisk = this;
+            new System.Threading.Thread(connect._connect) { IsBackground = true }.Start();
         }
 
         /// <summary>
