@@ -194,12 +194,12 @@ namespace DD.Views
         {
             txtSSHConnect.Inlines.Clear();
             Hyperlink currentLink = null;
-            string value = DD.Resources.Strings.Default_aspx.msg3676;
+            string message = DD.Resources.Strings.Default_aspx.msg3676;
             // The pattern splits the string into the text before the anchor, the href, and the
             // link text. The greedy text2 runs to the last closing tag, and anything after that
             // tag is dropped. If there is no match, the text block stays empty.
             var regex = new Regex("(?<text1>.*?)\\<a\\s+href=\"(?<link>.*?)\"\\>(?<text2>.*)<\\/a>");
-            var match = regex.Match(value);
+            var match = regex.Match(message);
             if (match.Success)
             {
                 // Named groups come after group "0" in the order they appear in the pattern:
