@@ -116,12 +116,12 @@ namespace DD.Views
 
         private void Thumb_DragDelta(object sender, RoutedEventArgs e)
         {
-            Thumb t = e.OriginalSource as Thumb;
+            Thumb thumb = e.OriginalSource as Thumb;
             DragDeltaEventArgs args = e as DragDeltaEventArgs;
             if (args == null)
                 return;
 
-            GridViewColumnHeader column = t.TemplatedParent as GridViewColumnHeader;
+            GridViewColumnHeader column = thumb.TemplatedParent as GridViewColumnHeader;
             if (column == null)
                 return;
 
@@ -130,7 +130,7 @@ namespace DD.Views
             // Usable width leaves room for the vertical scrollbar plus 8 px, e.g. 800 - 17 - 8 =
             // 775.
             double lvWidth = lvSmartAttrs.ActualWidth - SystemParameters.VerticalScrollBarWidth - 8;
-            double allColonsWidth = 0.0;
+            double allColumnsWidth = 0.0;
 
             // On shrinking, minimum widths are 50 for ID, 130 for name and 70 for the rest. The
             // status column then takes up the slack: total 745 in 775 makes it 30 wider.
@@ -145,8 +145,8 @@ namespace DD.Views
                 if (column.Column.ActualWidth < 70 && columnIndex > 1)
                     column.Column.Width = 70;
 
-                allColonsWidth = gvAttrs.Columns.Sum(i => i.ActualWidth);
-                ColumnStatus.Width += lvWidth - allColonsWidth;
+                allColumnsWidth = gvAttrs.Columns.Sum(i => i.ActualWidth);
+                ColumnStatus.Width += lvWidth - allColumnsWidth;
 
                 return;
             }
@@ -157,9 +157,9 @@ namespace DD.Views
 
             GridView gridview = lvSmartAttrs.View as GridView;
 
-            allColonsWidth = gridview.Columns.Sum(i => i.ActualWidth);
+            allColumnsWidth = gridview.Columns.Sum(i => i.ActualWidth);
 
-            double extraWidth = allColonsWidth - lvWidth;
+            double extraWidth = allColumnsWidth - lvWidth;
 
             // If status would fall under 70, the dragged column gives the overflow back: overflow
             // 40 with status 90 gives 50, so the dragged column shrinks by 40.
@@ -176,8 +176,8 @@ namespace DD.Views
                 if (!double.IsInfinity(max) && column.Column.ActualWidth > max)
                 {
                     column.Column.Width = max;
-                    allColonsWidth = gridview.Columns.Sum(i => i.ActualWidth);
-                    ColumnStatus.Width += lvWidth - allColonsWidth;
+                    allColumnsWidth = gridview.Columns.Sum(i => i.ActualWidth);
+                    ColumnStatus.Width += lvWidth - allColumnsWidth;
                 }
                 return;
             }
@@ -258,36 +258,36 @@ namespace DD.Views
         {
             txtExtendedOptDescr.Inlines.Clear();
             Hyperlink newLink = null;
-            string value = DD.Resources.Strings.Default_aspx.msg3695;
+            string message = DD.Resources.Strings.Default_aspx.msg3695;
             // Splits the resource text into leading text, link target and link text. Only the
             // first anchor becomes a link, and any text after the closing tag is dropped. Without
             // a match the description stays empty.
             Regex r = new Regex("(?<text1>.*?)\\<a\\s+href=\"(?<link>.*?)\"\\>(?<text2>.*)<\\/a>", RegexOptions.None);
-            var hrefMatch = r.Match(value);
+            var hrefMatch = r.Match(message);
             if (hrefMatch.Success)
             {
                 // Relies on groups coming in pattern order (text1, link, text2), so the link
                 // exists before its text is added. Group "0" is skipped because its name does not
                 // start with "text".
-                foreach (Group m in hrefMatch.Groups)
+                foreach (Group group in hrefMatch.Groups)
                 {
-                    if (m.Name == "link")
+                    if (group.Name == "link")
                     {
                         newLink = new Hyperlink()
                         {
-                            NavigateUri = new Uri(m.Value)
+                            NavigateUri = new Uri(group.Value)
                         };
                     }
-                    else if (newLink != null && m.Name == "text2")
+                    else if (newLink != null && group.Name == "text2")
                     {
-                        newLink.Inlines.Add(m.Value);
+                        newLink.Inlines.Add(group.Value);
                         newLink.RequestNavigate += Hyperlink_RequestNavigate;
                         txtExtendedOptDescr.Inlines.Add(newLink);
                         newLink = null;
                     }
-                    else if (m.Name.StartsWith("text"))
+                    else if (group.Name.StartsWith("text"))
                     {
-                        txtExtendedOptDescr.Inlines.Add(m.Value);
+                        txtExtendedOptDescr.Inlines.Add(group.Value);
                     }
                 }
             }
