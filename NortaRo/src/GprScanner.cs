@@ -2986,7 +2986,7 @@ namespace NortaRo
         {
             ushort header = *(ushort*)byte_;
             header = (ushort)((header << 8 & 65280) | (header >> 8));
-            if ((header & 32768) == 0 && (header & 7) == 0)
+            if ((header & 32768) == 0 && (header & 7) != 0)
             {
                 ushort nalType = (ushort)((header & 32256) >> 9);
                 if (nalType == 20 || nalType == 19)

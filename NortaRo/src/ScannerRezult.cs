@@ -78,7 +78,8 @@ namespace NortaRo
             categoryPrefixes[(int)FileGroupType.FAT32Deep] = L_FC_Deep + " - FAT32";
             categoryPrefixes[(int)FileGroupType.APFSDeep] = L_FC_Deep + " - APFS";
 
-            // EXT4 is labelled " - APFS", so those files share the folder name used for APFS.
+            // The quick scan puts an APFS volume's live files in the EXT4 group (Scanner.Quick),
+            // so it is labelled " - APFS".
             categoryPrefixes[(int)FileGroupType.EXT4] = L_FC_Existing + " - APFS";
             categoryPrefixes[(int)FileGroupType.DeletedAPFS] = L_FC_Deleted + " - APFS";
             // DeletedFat32 gets the bare deleted prefix with no file system suffix.
